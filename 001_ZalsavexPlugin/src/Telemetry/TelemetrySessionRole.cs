@@ -1,0 +1,7 @@
+namespace Zalsavex.Plugin.Telemetry;
+
+public enum TelemetrySessionRole
+{
+    PluginOwner,
+    Consumer
+}

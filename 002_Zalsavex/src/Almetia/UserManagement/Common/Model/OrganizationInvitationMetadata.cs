@@ -1,0 +1,5 @@
+namespace Almetia.UserManagement.Common.Model;
+
+public class OrganizationInvitationMetadata : InvitationMetadata
+{
+}

@@ -1,0 +1,24 @@
+using System;
+
+namespace Zalsavex.Plugin.Core.Progress
+{
+  /// <summary>
+  /// Payload for one representation's publish result, tagged with its index, id, type and status.
+  /// </summary>
+  public class ReprPublishedEventArgs : EventArgs
+  {
+    public int Index { get; }
+    public Guid Id { get; }
+    public ConversionType ConversionType { get; }
+    public ConversionStatus ConversionStatus { get; }
+
+    public ReprPublishedEventArgs(int index, Guid id, ConversionType conversionType,
+      ConversionStatus conversionStatus)
+    {
+      Index = index;
+      Id = id;
+      ConversionType = conversionType;
+      ConversionStatus = conversionStatus;
+    }
+  }
+}

@@ -1,0 +1,51 @@
+using System;
+using System.Threading.Tasks;
+using System.Windows.Input;
+
+namespace Zalsavex.Plugin.Core.UI.Commands
+{
+    public class AsyncRelayCommand<TParam> : ICommand
+    {
+        private readonly Func<TParam, Task> execute;
+
+        private readonly Predicate<TParam> canExecute;
+
+        /// <summary>
+        /// Subscribing throws, so a UI that binds to this command and subscribes fails at once.
+        /// </summary>
+        public event EventHandler CanExecuteChanged
+        {
+            add
+            {
+                throw new NotSupportedException();
+            }
+            remove
+            {
+                throw new NotSupportedException();
+            }
+        }
+
+        public AsyncRelayCommand(Func<TParam, Task> execute, Predicate<TParam> canExecute = null)
+        {
+            execute.ThrowIfNull(nameof(execute));
+            this.execute = execute;
+            this.canExecute = canExecute;
+        }
+
+        public bool CanExecute(object parameter)
+        {
+            // A parameter that is not a TParam throws InvalidCastException; a missing predicate
+            // means always allowed.
+            return canExecute?.Invoke((TParam)parameter) ?? true;
+        }
+
+        /// <summary>
+        /// The returned task is dropped, so exceptions from execute are not seen by the caller.
+        /// </summary>
+        public void Execute(object parameter)
+        {
+            //Fire and forget
+            execute.Invoke((TParam)parameter);
+        }
+    }
+}

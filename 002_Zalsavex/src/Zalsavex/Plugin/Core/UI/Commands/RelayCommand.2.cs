@@ -1,0 +1,50 @@
+using System;
+using System.Windows.Input;
+
+namespace Zalsavex.Plugin.Core.UI.Commands
+{
+    public class RelayCommand<TParam> : ICommand
+    {
+        private readonly Action<TParam> execute;
+
+        private readonly Predicate<TParam> canExecute;
+
+        /// <summary>
+        /// Subscribing throws, since this command never raises CanExecuteChanged.
+        /// </summary>
+        public event EventHandler CanExecuteChanged
+        {
+            add
+            {
+                throw new NotSupportedException();
+            }
+            remove
+            {
+                throw new NotSupportedException();
+            }
+        }
+
+        public RelayCommand(Action<TParam> execute, Predicate<TParam> canExecute = null)
+        {
+            execute.ThrowIfNull(nameof(execute));
+            this.execute = execute;
+            this.canExecute = canExecute;
+        }
+
+        /// <summary>
+        /// A parameter that is not a TParam throws InvalidCastException.
+        /// </summary>
+        public bool CanExecute(object parameter)
+        {
+            return canExecute?.Invoke((TParam)parameter) ?? true;
+        }
+
+        /// <summary>
+        /// Runs with the parameter cast to TParam, without checking CanExecute first.
+        /// </summary>
+        public void Execute(object parameter)
+        {
+            execute.Invoke((TParam)parameter);
+        }
+    }
+}

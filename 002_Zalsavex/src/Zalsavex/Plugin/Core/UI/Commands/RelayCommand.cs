@@ -1,0 +1,50 @@
+using System;
+using System.Windows.Input;
+
+namespace Zalsavex.Plugin.Core.UI.Commands
+{
+    public class RelayCommand : ICommand
+    {
+        private readonly Action execute;
+
+        private readonly Func<bool> canExecute;
+
+        /// <summary>
+        /// Subscribing throws, since this command never raises CanExecuteChanged.
+        /// </summary>
+        public event EventHandler CanExecuteChanged
+        {
+            add
+            {
+                throw new NotSupportedException();
+            }
+            remove
+            {
+                throw new NotSupportedException();
+            }
+        }
+
+        public RelayCommand(Action execute, Func<bool> canExecute = null)
+        {
+            execute.ThrowIfNull(nameof(execute));
+            this.execute = execute;
+            this.canExecute = canExecute;
+        }
+
+        /// <summary>
+        /// The parameter is ignored; a missing predicate means always allowed.
+        /// </summary>
+        public bool CanExecute(object parameter)
+        {
+            return canExecute?.Invoke() ?? true;
+        }
+
+        /// <summary>
+        /// Runs whatever the parameter is, without checking CanExecute.
+        /// </summary>
+        public void Execute(object parameter)
+        {
+            execute.Invoke();
+        }
+    }
+}

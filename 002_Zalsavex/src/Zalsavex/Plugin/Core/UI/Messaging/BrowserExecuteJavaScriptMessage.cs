@@ -1,0 +1,15 @@
+namespace Zalsavex.Plugin.Core.UI.Messaging
+{
+    public class BrowserExecuteJavaScriptMessage
+    {
+        /// <summary>
+        /// Script text sent to receivers of this message.
+        /// </summary>
+        public string Script { get; }
+
+        public BrowserExecuteJavaScriptMessage(string script)
+        {
+            Script = script;
+        }
+    }
+}

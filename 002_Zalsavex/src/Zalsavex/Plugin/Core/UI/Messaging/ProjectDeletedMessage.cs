@@ -1,0 +1,18 @@
+namespace Zalsavex.Plugin.Core.UI.Messaging
+{
+    /// <summary>
+    /// A message that gets sent when a project gets deleted.
+    /// </summary>
+    public class ProjectDeletedMessage
+    {
+        /// <summary>
+        /// Projects are keyed by a long id, unlike the Guid ids used for boards and assets.
+        /// </summary>
+        public long ProjectId { get; }
+
+        public ProjectDeletedMessage(long projectId)
+        {
+            ProjectId = projectId;
+        }
+    }
+}

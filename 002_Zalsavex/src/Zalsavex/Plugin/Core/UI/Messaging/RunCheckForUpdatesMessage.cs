@@ -1,0 +1,9 @@
+namespace Zalsavex.Plugin.Core.UI.Messaging
+{
+    /// <summary>
+    /// A message that gets sent when Zalsavex need to check for updates asap.
+    /// </summary>
+    public class RunCheckForUpdatesMessage
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Almetia.Core.Model.External.Schema
+{
+    /// <summary>
+    /// All Revit schemas must implement this interface
+    /// </summary>
+    public interface IExternalSchema
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Almetia.Core.Serialization.Json.Converter
+{
+    public static partial class AlmetiaObjectConverter
+    {
+    }
+}

@@ -1,0 +1,13 @@
+#nullable enable
+using System;
+
+namespace Zalsavex.Plugin.Core.Exceptions;
+
+/// <summary>
+/// Raised when a request would exceed a size limit.
+/// </summary>
+public class RequestSizeLimitException : Exception
+{
+    public RequestSizeLimitException(string message) : base(message)
+    { }
+}

@@ -1,0 +1,24 @@
+using System;
+
+namespace Zalsavex.Plugin.Core.Progress
+{
+    /// <summary>
+    /// The constructor takes conversions before objects, matching ReportPublishingStarted.
+    /// </summary>
+    public class PublishStartedEventArgs : EventArgs
+    {
+        public int ConversionsQuantity { get; }
+        public int ObjectQuantity { get; }
+        public ConversionType ConversionType { get; }
+
+        public PublishStartedEventArgs(
+            int totalConversions,
+            int totalObjects,
+            ConversionType conversionType)
+        {
+            ConversionsQuantity = totalConversions;
+            ObjectQuantity = totalObjects;
+            ConversionType = conversionType;
+        }
+    }
+}

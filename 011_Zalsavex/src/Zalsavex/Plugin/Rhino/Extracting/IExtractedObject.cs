@@ -1,0 +1,14 @@
+using System;
+
+namespace Zalsavex.Plugin.Rhino.Extracting
+{
+    /// <summary>
+    /// The hash holds 32 bits of content identity for the object with this id.
+    /// </summary>
+    public interface IExtractedObject
+    {
+        Guid Id { get; set; }
+
+        uint Hash { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Zalsavex.Plugin.Rhino.Extracting
+{
+    /// <summary>
+    /// Extracted objects that point to another object by id.
+    /// </summary>
+    public interface IExtractedReferenceObject
+    {
+        Guid ReferenceId { get; set; }
+    }
+}

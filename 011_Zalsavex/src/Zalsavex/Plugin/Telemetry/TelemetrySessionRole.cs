@@ -1,0 +1,12 @@
+namespace Zalsavex.Plugin.Telemetry
+{
+    /// <summary>
+    /// Whether this process owns the telemetry session or joins one.
+    /// </summary>
+    public enum TelemetrySessionRole
+    {
+        PluginOwner,
+
+        Consumer
+    }
+}

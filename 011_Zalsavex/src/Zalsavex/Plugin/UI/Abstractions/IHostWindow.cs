@@ -1,0 +1,9 @@
+using System;
+
+namespace Zalsavex.Plugin.UI.Abstractions
+{
+    public interface IHostWindow
+    {
+        IntPtr GetMainWindowHandle();
+    }
+}

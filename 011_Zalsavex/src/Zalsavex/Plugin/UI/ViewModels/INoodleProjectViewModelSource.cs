@@ -1,0 +1,7 @@
+namespace Zalsavex.Plugin.UI.ViewModels
+{
+    public interface INoodleProjectViewModelSource
+    {
+        public NoodleProjectViewModel ActiveProjectViewModel { get; }
+    }
+}

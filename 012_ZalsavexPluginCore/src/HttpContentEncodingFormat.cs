@@ -1,0 +1,10 @@
+namespace Zalsavex.Plugin.Core;
+
+/// <summary>
+/// Compression formats for HTTP content bodies.
+/// </summary>
+public enum HttpContentEncodingFormat
+{
+    GZip,
+    Deflate
+}
