@@ -257,9 +257,9 @@ namespace Zalsavex.Data.Model.V1 {
     /// <summary>Field number for the "Type" field.</summary>
     public const int TypeFieldNumber = 1;
     /// <summary>
-    /// Unknown is the default: it is never written and it counts as unset in MergeFrom.
+    /// Unspecified is the default: it is never written and it counts as unset in MergeFrom.
     /// </summary>
-    private global::Zalsavex.Data.Model.V1.Geometry2dEntryType type_ = global::Zalsavex.Data.Model.V1.Geometry2dEntryType.Unknown;
+    private global::Zalsavex.Data.Model.V1.Geometry2dEntryType type_ = global::Zalsavex.Data.Model.V1.Geometry2dEntryType.Unspecified;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("protoc", null)]
     public global::Zalsavex.Data.Model.V1.Geometry2dEntryType Type {
@@ -287,7 +287,7 @@ namespace Zalsavex.Data.Model.V1 {
 
     /// <summary>Field number for the "Status" field.</summary>
     public const int StatusFieldNumber = 3;
-    private global::Zalsavex.Data.Model.V1.Geometry2dEntryStatus status_ = global::Zalsavex.Data.Model.V1.Geometry2dEntryStatus.Unknown;
+    private global::Zalsavex.Data.Model.V1.Geometry2dEntryStatus status_ = global::Zalsavex.Data.Model.V1.Geometry2dEntryStatus.Unspecified;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("protoc", null)]
     public global::Zalsavex.Data.Model.V1.Geometry2dEntryStatus Status {
@@ -382,11 +382,11 @@ namespace Zalsavex.Data.Model.V1 {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("protoc", null)]
     public override int GetHashCode() {
       int hash = 1;
-      if (Type != global::Zalsavex.Data.Model.V1.Geometry2dEntryType.Unknown) hash ^= Type.GetHashCode();
+      if (Type != global::Zalsavex.Data.Model.V1.Geometry2dEntryType.Unspecified) hash ^= Type.GetHashCode();
       // Default-valued fields are left out of the hash, as they are left out of the wire, so an
       // unset field and one set to its default hash the same.
       if (Priority != 0) hash ^= Priority.GetHashCode();
-      if (Status != global::Zalsavex.Data.Model.V1.Geometry2dEntryStatus.Unknown) hash ^= Status.GetHashCode();
+      if (Status != global::Zalsavex.Data.Model.V1.Geometry2dEntryStatus.Unspecified) hash ^= Status.GetHashCode();
       if (frame_ != null) hash ^= Frame.GetHashCode();
       if (primitiveCase_ == PrimitiveOneofCase.Curves) hash ^= Curves.GetHashCode();
       // Mixes in the case number so that an empty Curves differs from no primitive at all.
@@ -413,7 +413,7 @@ namespace Zalsavex.Data.Model.V1 {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("protoc", null)]
     void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
       // Tag 8 is field 1 with varint wire type 0; likewise 16 for Priority and 24 for Status.
-      if (Type != global::Zalsavex.Data.Model.V1.Geometry2dEntryType.Unknown) {
+      if (Type != global::Zalsavex.Data.Model.V1.Geometry2dEntryType.Unspecified) {
         output.WriteRawTag(8);
         output.WriteEnum((int) Type);
       }
@@ -422,7 +422,7 @@ namespace Zalsavex.Data.Model.V1 {
         output.WriteRawTag(16);
         output.WriteUInt32(Priority);
       }
-      if (Status != global::Zalsavex.Data.Model.V1.Geometry2dEntryStatus.Unknown) {
+      if (Status != global::Zalsavex.Data.Model.V1.Geometry2dEntryStatus.Unspecified) {
         output.WriteRawTag(24);
         output.WriteEnum((int) Status);
       }
@@ -443,14 +443,14 @@ namespace Zalsavex.Data.Model.V1 {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("protoc", null)]
     public int CalculateSize() {
       int size = 0;
-      if (Type != global::Zalsavex.Data.Model.V1.Geometry2dEntryType.Unknown) {
+      if (Type != global::Zalsavex.Data.Model.V1.Geometry2dEntryType.Unspecified) {
         // Enums are written as int32 varints, so a negative value takes 10 bytes.
         size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) Type);
       }
       if (Priority != 0) {
         size += 1 + pb::CodedOutputStream.ComputeUInt32Size(Priority);
       }
-      if (Status != global::Zalsavex.Data.Model.V1.Geometry2dEntryStatus.Unknown) {
+      if (Status != global::Zalsavex.Data.Model.V1.Geometry2dEntryStatus.Unspecified) {
         size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) Status);
       }
       if (frame_ != null) {
@@ -471,15 +471,15 @@ namespace Zalsavex.Data.Model.V1 {
       if (other == null) {
         return;
       }
-      // proto3 merge: only non-default scalars overwrite, so Unknown, 0 and Unknown in other leave
+      // proto3 merge: only non-default scalars overwrite, so Unspecified, 0 and Unspecified in other leave
       // this side's values unchanged.
-      if (other.Type != global::Zalsavex.Data.Model.V1.Geometry2dEntryType.Unknown) {
+      if (other.Type != global::Zalsavex.Data.Model.V1.Geometry2dEntryType.Unspecified) {
         Type = other.Type;
       }
       if (other.Priority != 0) {
         Priority = other.Priority;
       }
-      if (other.Status != global::Zalsavex.Data.Model.V1.Geometry2dEntryStatus.Unknown) {
+      if (other.Status != global::Zalsavex.Data.Model.V1.Geometry2dEntryStatus.Unspecified) {
         Status = other.Status;
       }
       if (other.frame_ != null) {
