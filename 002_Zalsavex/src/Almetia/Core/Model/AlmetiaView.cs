@@ -6,14 +6,21 @@ namespace Almetia.Core.Model;
 /// <summary>
 /// A view that holds a single Target, either the full object or a reference to it.
 /// </summary>
-public sealed class AlmetiaView : AlmetiaObjectBase, IComplexObject
+public sealed class AlmetiaView : AlmetiaObjectBase, IComplexObject, IKnownAlmetiaObject, IViewer, IContainedObject, IMappedRepresentableObject, IDisplayable
 {
     public Guid ObjectId { get; set; }
     public Guid? ParentObjectId { get; set; }
+    public Guid? ContainerId { get => ParentObjectId; set => ParentObjectId = value; }
+    public ContainedProperties? ContainedProperties { get; set; }
+    public string? GalleryOrder { get; set; }
     public IRepresentation[]? MappedRepresentations { get; set; }
     public IRepresentation? Thumbnail { get; set; }
     public string? Snapshot { get; set; }
     public IAlmetiaObject? Target { get; set; }
+    public IAlmetiaObject? CameraTarget { get => Target; set => Target = value; }
+    public Camera? Camera { get; set; }
+    public bool? IsConstrained { get; set; }
+    public IAlmetiaObject? ViewerReference { get; set; }
 
     public bool IsFlat => !IsUnflat;
     /// <summary>

@@ -7,6 +7,16 @@ namespace Almetia.Core.Model;
 /// </summary>
 public sealed class ExternalReference : AlmetiaObjectBase, IReference, IExternalObject
 {
+    public ExternalReference()
+    {
+    }
+
+    public ExternalReference(string externalId, ExternalIdType externalIdType)
+    {
+        ExternalId = externalId;
+        ExternalIdType = externalIdType;
+    }
+
     public string ExternalId { get; set; } = null!;
 
     public ExternalIdType ExternalIdType { get; set; }

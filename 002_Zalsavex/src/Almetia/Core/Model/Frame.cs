@@ -7,12 +7,14 @@ namespace Almetia.Core.Model;
 /// A frame whose children sit in AlmetiaObjects. Children are either full objects (unflat) or
 /// references (flat).
 /// </summary>
-public class Frame : AlmetiaObjectBase, IComplexObject
+public class Frame : AlmetiaObjectBase, IComplexObject, IKnownAlmetiaObject, IContainedObject, IMappedRepresentableObject, IDisplayable
 {
     public string? Name { get; set; } = null!;
     public IList<IAlmetiaObject>? AlmetiaObjects { get; set; }
     public Guid ObjectId { get; set; }
     public Guid? ParentObjectId { get; set; }
+    public Guid? ContainerId { get => ParentObjectId; set => ParentObjectId = value; }
+    public ContainedProperties? ContainedProperties { get; set; }
     public double Width { get; set; }
     public double Height { get; set; }
     public IRepresentation[]? MappedRepresentations { get; set; }

@@ -13,6 +13,7 @@ public sealed class Project
     public Guid ProjectGuid { get; set; }
     public Guid? OrganizationId { get; set; }
     public string ProjectName { get; set; } = null!;
+    public ProjectStatus? Status { get; set; }
 
     public List<Representation>? Representations { get; set; }
     public UnitSettings? Units { get; set; }

@@ -5,6 +5,17 @@ namespace Almetia.Core.Model;
 /// </summary>
 public sealed class SourceProperties
 {
+    public SourceProperties()
+    {
+    }
+
+    public SourceProperties(string? sourceId, ExternalIdType? sourceSystem, IEnumerable<SourceTagsType>? sourceTags = null)
+    {
+        SourceId = sourceId;
+        SourceSystem = sourceSystem;
+        SourceTags = sourceTags;
+    }
+
     public string? SourceId { get; set; }
     public ExternalIdType? SourceSystem { get; set; }
     public IEnumerable<SourceTagsType>? SourceTags { get; set; }

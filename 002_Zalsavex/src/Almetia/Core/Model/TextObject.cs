@@ -4,18 +4,22 @@ using Almetia.Core.Model.Geometry2;
 namespace Almetia.Core.Model;
 
 /// <summary>
-/// This class does not override Equals, so equality is by reference, unlike the id-based types
-/// here.
+/// Like the other id-based types here, a text object is equal to any known object with its ObjectId.
 /// </summary>
-public class TextObject : AlmetiaObjectBase, IKnownAlmetiaObject, IChildObject, IDrawOrder
+public class TextObject : AlmetiaObjectBase, IKnownAlmetiaObject, IChildObject, IContainedObject, IDrawOrder
 {
     public Plane Plane { get; set; }
     public string? Content { get; set; }
     public double Width { get; set; }
     public Guid? ParentObjectId { get; set; }
+    public Guid? ContainerId { get => ParentObjectId; set => ParentObjectId = value; }
+    public ContainedProperties? ContainedProperties { get; set; }
     public double Order { get; set; }
     public IStyleComponent[]? Styles { get; set; }
     public Guid ObjectId { get; set; }
+
+    public override bool Equals(object? obj) => this.AlmetiaObjectEquals(obj);
+    public override int GetHashCode() => this.AlmetiaObjectGetHashCode();
 
     public IKnownAlmetiaObject Copy(IIdMapper mapper, IKnownAlmetiaObject? template = null)
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Almetia.Core.Model;
+using AlmetiaObjectType = Almetia.Core.Model.AlmetiaObjectType;
 using Almetia.Core.Serialization.Json;
 using Almetia.Core.Serialization.Json.Model;
 using Almetia.DataService.Client.Enums;

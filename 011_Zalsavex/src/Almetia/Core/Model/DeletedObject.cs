@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Almetia.Core.ObjectProperties;
 
 namespace Almetia.Core.Model
 {

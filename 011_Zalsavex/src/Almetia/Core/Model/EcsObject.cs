@@ -7,7 +7,7 @@ namespace Almetia.Core.Model
     /// Its contents are opaque JSON. Copy remaps only the object id and container id, and the clone
     /// keeps sharing the same Contents document.
     /// </summary>
-    public sealed class EcsObject : AAlmetiaObjectBase, IContainedObject
+    public sealed class EcsObject : AAlmetiaObjectBase, IContainedObject, IKnownAlmetiaObject
     {
         public Guid ObjectId { get; set; }
         public JsonDocument Contents { get; set; }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Text.Json;
-using Almetia.Core.Algorithm;
 using Almetia.Core.Model.External;
 using Almetia.UserManagement.Common.Model;
 using Murmur;
@@ -15,7 +14,7 @@ namespace Almetia.Core.Model
 	/// A typed link that goes out of OutObjectId and into InObjectId. Members that do not apply to
 	/// edges throw NotSupportedException on both get and set.
 	/// </summary>
-	public class Edge : IReference
+	public class Edge : IReference, IKnownAlmetiaObject
 	{
 		public Guid ObjectId { get; set; }
 		public Guid InObjectId { get; set; }

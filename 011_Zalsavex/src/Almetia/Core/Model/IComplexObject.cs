@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using Almetia.Core.Graph;
 
 namespace Almetia.Core.Model
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 
-using Almetia.Core.Graph;
 
 namespace Almetia.Core.Model
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json;
 
-using Almetia.Core.Graph;
 
 namespace Almetia.Core.Model
 {

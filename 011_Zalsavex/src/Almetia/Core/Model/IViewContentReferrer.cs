@@ -1,4 +1,3 @@
-using Almetia.Core.Graph;
 
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using Almetia.Plugin.Resources;
 using System;
 using System.Collections.Generic;
 

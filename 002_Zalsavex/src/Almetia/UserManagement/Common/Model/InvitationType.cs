@@ -2,7 +2,8 @@ namespace Almetia.UserManagement.Common.Model
 {
     /// <summary>
     /// Class for an invitation types. 
-    /// Currently accepted invitation types are Organization and Project.
+    /// Accepted invitation types are Organization, Project, both together, and a request for
+    /// project access.
     /// </summary>
     public enum InvitationType
     {
@@ -10,6 +11,8 @@ namespace Almetia.UserManagement.Common.Model
         /// Values start at 1, so zero is no defined invitation type.
         /// </summary>
         Organization = 1,
-        Project = 2
+        Project = 2,
+        OrganizationAndProject = 3,
+        ProjectAccessRequest = 4
     }
 }

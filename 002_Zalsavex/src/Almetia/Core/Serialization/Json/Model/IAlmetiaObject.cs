@@ -12,6 +12,8 @@ namespace Almetia.Core.Serialization.Json.Model
         uint AlmetiaObjectType { get; }
         Guid? AlmetiaObjectId { get; set; }
         Guid? ParentObjectId { get; set; }
+        double? ChildOrder { get; set; }
+        int? ObjectState { get; set; }
         string ExternalId { get; set; }
         /// <summary>
         /// A nullable uint, while the ExternalIdType enum is a byte. An unchecked cast keeps only
@@ -25,6 +27,8 @@ namespace Almetia.Core.Serialization.Json.Model
         string Author { get; set; }
         string CreatedBy { get; set; }
         string ModifiedBy { get; set; }
+        Guid? CreatedByUuid { get; set; }
+        Guid? ModifiedByUuid { get; set; }
         DateTime? CreatedTimestamp { get; set; }
         DateTime? ModifiedTimestamp { get; set; }
     }

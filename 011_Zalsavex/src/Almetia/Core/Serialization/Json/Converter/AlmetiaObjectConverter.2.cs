@@ -703,7 +703,7 @@ namespace Almetia.Core.Serialization.Json.Converter
                     // The camera object is passed on as is, while the camera target is converted
                     // as a Almetia object.
                     viewerObj.Camera = coreViewerObj.Camera;
-                    viewerObj.CameraTarget = Convert(coreViewerObj.CameraTarget, containerId);
+                    viewerObj.CameraTarget = Convert(coreViewerObj.CameraTarget, null, containerId);
                     viewerObj.IsConstrained = coreViewerObj.IsConstrained;
                     viewerObj.ViewerReference = Convert(coreViewerObj.ViewerReference, null, containerId);
 

@@ -1,5 +1,6 @@
 using Almetia.Core.Model;
 using Almetia.Core.Serialization.Json.Model;
+using IAlmetiaObject = Almetia.Core.Serialization.Json.Model.IAlmetiaObject;
 using System;
 using System.Linq;
 

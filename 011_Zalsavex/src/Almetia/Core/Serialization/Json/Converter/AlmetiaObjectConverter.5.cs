@@ -560,8 +560,8 @@ namespace Almetia.Core.Serialization.Json.Converter
             ConvertJsonContainedProperties(jsonObj, coreObject);
             ConvertJsonAlmetiaObjectProperties(jsonObj, coreObject, coreSourceProperties);
             ConvertJsonRepresentations(jsonObj, coreObject);
-            // The last argument is passed as null for every object.
-            ConvertJsonViewObjects(jsonObj, coreObject, null);
+            // The id map and changeset id are passed as null for every object.
+            ConvertJsonViewObjects(jsonObj, coreObject, null, null);
 
             return coreObject;
         }

@@ -62,7 +62,7 @@ namespace Almetia.Core.Serialization.Json.Converter
             if (jsonObject is Serialization.Json.Model.IDetailLevels detailLevelJson
                 && result is Model.IDetailLevels detailLevel)
             {
-                detailLevelJson.DetailLevels = detailLevel.DetailLevels == null ? default : RepresentationConverter.Convert(detailLevel.DetailLevels);
+                detailLevel.DetailLevels = detailLevelJson.DetailLevels == null ? default : RepresentationConverter.Convert(detailLevelJson.DetailLevels);
             }
 
             if (jsonObject is Serialization.Json.Model.IRepresentable representableJson
@@ -192,8 +192,8 @@ namespace Almetia.Core.Serialization.Json.Converter
             }
 
             return jsonValue.Value
-                    ? Model.DisplayModifierOption.On
-                    : Model.DisplayModifierOption.Off;
+                    ? Model.DisplayModifierOption.Enabled
+                    : Model.DisplayModifierOption.Disabled;
         }
 
         private static void ConvertJsonAlmetiaObjectProperties(Serialization.Json.Model.IAlmetiaObject jsonObject, Model.IAlmetiaObject result, Model.SourceProperties? coreSourceProperties)

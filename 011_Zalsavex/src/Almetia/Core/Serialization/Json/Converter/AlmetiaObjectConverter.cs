@@ -1,14 +1,11 @@
 using Almetia.Core.Model;
 using Almetia.Core.Serialization.Json.Model;
-using Almetia.Core.Utils;
 using System;
 
 namespace Almetia.Core.Serialization.Json.Converter;
 
 public static partial class AlmetiaObjectConverter
 {
-    public const string ViewName = "almetia/view/name";
-
     /// <summary>
     /// Returns null for null input; otherwise every call yields an object, assigning a fresh Guid
     /// when the JSON carries no AlmetiaObjectId, so repeated conversions of an id-less object get

@@ -15,7 +15,7 @@ public static class ChangeConverter
         {
             // ReSharper disable once RedundantCast
             ChangeType = (byte)(ushort)coreChg.ChangeType,
-            AlmetiaObject = AlmetiaObjectConverter.Convert(coreChg.AlmetiaObject, createdTimestamp: createdTimestamp)
+            AlmetiaObject = AlmetiaObjectConverter.Convert(coreChg.AlmetiaObject, modifiedTimestamp: createdTimestamp)
         };
     }
 
@@ -28,7 +28,7 @@ public static class ChangeConverter
         return new Core.Model.Change
         {
             ChangeType = (ChangeType)jsonChg.ChangeType,
-            AlmetiaObject = AlmetiaObjectConverter.Convert(jsonChg.AlmetiaObject, parentObjectId: containerId ?? jsonChg.AlmetiaObject.ParentObjectId,
+            AlmetiaObject = AlmetiaObjectConverter.Convert(jsonChg.AlmetiaObject, containerId: containerId ?? jsonChg.AlmetiaObject.ParentObjectId,
                 externalIdMap: externalIdMap, externalProperties: jsonChg.AlmetiaObject.ExternalProperties != null
                     ? ExternalPropertiesConverter.Convert(jsonChg.AlmetiaObject.ExternalProperties) : null)
         };

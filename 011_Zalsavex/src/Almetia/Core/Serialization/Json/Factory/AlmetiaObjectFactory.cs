@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using Almetia.Core.Model;
+using AlmetiaObjectType = Almetia.Core.Model.AlmetiaObjectType;
 using Almetia.Core.Serialization.Json.Model;
 using Almetia.Core.Serialization.Json.Model.Assets;
 using Almetia.Core.Serialization.Json.Model.External;

@@ -1,6 +1,4 @@
-using Almetia.Core.Model.Serialization;
 using Almetia.Core.Model;
-using Almetia.Core.Model.Interfaces;
 
 
 namespace Almetia.Core.Serialization.Json.Model

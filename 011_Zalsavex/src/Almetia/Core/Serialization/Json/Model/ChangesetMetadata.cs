@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Almetia.Core.Model.Serialization;
 using Almetia.Core.Model;
-using Almetia.Core.Model.Interfaces;
 
 
 namespace Almetia.Core.Serialization.Json.Model

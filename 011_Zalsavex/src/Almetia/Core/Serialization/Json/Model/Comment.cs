@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using Almetia.Core.Model;
 using Almetia.Core.Model.Geometry;
-using Almetia.Core.Model.Interfaces;
 using Almetia.Core.Model.Geometry2;
 using Almetia.Core.Serialization.Json.Model.External;
 

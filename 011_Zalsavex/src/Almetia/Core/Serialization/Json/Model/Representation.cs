@@ -18,6 +18,7 @@ namespace Almetia.Core.Serialization.Json.Model
         /// </summary>
         public string SignedUri { get; set; }
         public string Base64Data { get; set; }
+        public string Author { get; set; }
         public string CreatedBy { get; set; }
         public DateTime? CreatedTimestamp { get; set; }
     }

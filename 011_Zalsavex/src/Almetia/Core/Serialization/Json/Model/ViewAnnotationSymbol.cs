@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Almetia.Core.Model.Interfaces;
 using Almetia.Core.Serialization.Json.Model.External;
 
 namespace Almetia.Core.Serialization.Json.Model

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Almetia.Core.Model;
-using Almetia.Core.Model.Interfaces;
 using Almetia.Core.Model.Geometry;
 using Almetia.Core.Model.Geometry2;
 using Almetia.Core.Serialization.Json.Model.External;

@@ -1,5 +1,6 @@
 using Almetia.Core.Model;
 using Almetia.Core.Serialization.Json.Model;
+using Change = Almetia.Core.Serialization.Json.Model.Change;
 using System;
 using System.Collections.Generic;
 

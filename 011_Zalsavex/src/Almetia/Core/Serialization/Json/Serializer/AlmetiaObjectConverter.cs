@@ -1,4 +1,4 @@
-using Almetia.Core.Model;
+using AlmetiaObjectType = Almetia.Core.Model.AlmetiaObjectType;
 using Almetia.Core.Serialization.Json.Model;
 using Almetia.Core.Serialization.Json.Model.Assets;
 using Almetia.Core.Serialization.Json.Model.Geometry;

@@ -1,0 +1,9 @@
+namespace Almetia.Core.Serialization.Json.Model
+{
+    /// <summary>
+    /// A JSON asset produced by a generating service from other objects.
+    /// </summary>
+    public interface IGeneratedAsset : IAlmetiaObject
+    {
+    }
+}

@@ -1,0 +1,631 @@
+// Stand-in for Revit's API (RevitAPI): geometry objects. Lines and arcs carry real maths; solids, meshes and faces
+// exist as types the add-in walks through, but the stand-in models no element geometry (get_Geometry is empty).
+// Written from the add-in's calls only.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public abstract class GeometryObject
+    {
+        public ElementId GraphicsStyleId { get; internal set; } = ElementId.InvalidElementId;
+        public int Id { get; internal set; } = -1;
+    }
+
+    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
+    {
+        private readonly List<GeometryObject> objects;
+
+        internal GeometryElement(IEnumerable<GeometryObject> objects)
+        {
+            this.objects = objects.ToList();
+        }
+
+        public GeometryElement GetTransformed(Transform transform) =>
+            new GeometryElement(objects.Select(o => o is Curve c ? c.CreateTransformed(transform) : o));
+
+        public IEnumerator<GeometryObject> GetEnumerator() => objects.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class GeometryInstance : GeometryObject
+    {
+        internal GeometryInstance(GeometryElement symbolGeometry, Transform transform, ElementId symbolId)
+        {
+            SymbolGeometry = symbolGeometry;
+            Transform = transform;
+            SymbolId = symbolId;
+        }
+
+        private GeometryElement SymbolGeometry { get; }
+        private ElementId SymbolId { get; }
+        public Transform Transform { get; }
+
+        public GeometryElement GetInstanceGeometry() => SymbolGeometry.GetTransformed(Transform);
+        public GeometryElement GetInstanceGeometry(Transform transform) => SymbolGeometry.GetTransformed(transform.Multiply(Transform));
+        public GeometryElement GetSymbolGeometry() => SymbolGeometry;
+        public GeometryElement GetSymbolGeometry(Transform transform) => SymbolGeometry.GetTransformed(transform);
+        public SymbolGeometryId GetSymbolGeometryId() => new SymbolGeometryId(SymbolId);
+    }
+
+    public class SymbolGeometryId
+    {
+        internal SymbolGeometryId(ElementId symbolId)
+        {
+            SymbolId = symbolId;
+        }
+
+        public ElementId SymbolId { get; }
+    }
+
+    public class Point : GeometryObject
+    {
+        private Point(XYZ coord)
+        {
+            Coord = coord;
+        }
+
+        public XYZ Coord { get; }
+        public static Point Create(XYZ coord) => new Point(coord);
+    }
+
+    public class Profile : GeometryObject
+    {
+        internal Profile()
+        {
+        }
+    }
+
+    public class PolyLine : GeometryObject
+    {
+        private readonly List<XYZ> coordinates;
+
+        private PolyLine(IEnumerable<XYZ> coordinates)
+        {
+            this.coordinates = coordinates.ToList();
+        }
+
+        public int NumberOfCoordinates => coordinates.Count;
+        public static PolyLine Create(IList<XYZ> coordinates) => new PolyLine(coordinates);
+    }
+
+    public class Solid : GeometryObject
+    {
+        internal Solid()
+        {
+        }
+
+        public FaceArray Faces { get; } = new();
+        public EdgeArray Edges { get; } = new();
+        public double Volume => 0;
+        public double SurfaceArea => Faces.Sum(f => f.Area);
+        public XYZ ComputeCentroid() => XYZ.Zero;
+        public BoundingBoxXYZ GetBoundingBox() => new BoundingBoxXYZ();
+    }
+
+    public static class SolidUtils
+    {
+        public static Solid CreateTransformed(Solid solid, Transform transform) => new Solid();
+    }
+
+    public static class BooleanOperationsUtils
+    {
+        /// <summary>The stand-in keeps no solid geometry: cutting yields an empty solid.</summary>
+        public static Solid CutWithHalfSpace(Solid solid, Plane plane) => new Solid();
+    }
+
+    public class Mesh : GeometryObject
+    {
+        private readonly List<XYZ> vertices;
+        private readonly List<MeshTriangle> triangles;
+
+        internal Mesh(IEnumerable<XYZ> vertices, IEnumerable<(int A, int B, int C)> triangles)
+        {
+            this.vertices = vertices.ToList();
+            this.triangles = triangles.Select(t => new MeshTriangle(this.vertices, t.A, t.B, t.C)).ToList();
+        }
+
+        public IList<XYZ> Vertices => vertices;
+        public int NumTriangles => triangles.Count;
+        public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
+        public MeshTriangle get_Triangle(int index) => triangles[index];
+    }
+
+    public class MeshTriangle
+    {
+        private readonly IList<XYZ> vertices;
+        private readonly int[] indices;
+
+        internal MeshTriangle(IList<XYZ> vertices, int a, int b, int c)
+        {
+            this.vertices = vertices;
+            indices = new[] { a, b, c };
+        }
+
+        public XYZ get_Vertex(int index) => vertices[indices[index]];
+        public uint get_Index(int index) => (uint)indices[index];
+    }
+
+    public abstract class Face : GeometryObject
+    {
+        public double Area => 0;
+        public EdgeArrayArray EdgeLoops { get; } = new();
+        public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
+        public Mesh Triangulate() => new Mesh(Enumerable.Empty<XYZ>(), Enumerable.Empty<(int, int, int)>());
+        public Mesh Triangulate(double levelOfDetail) => Triangulate();
+        public XYZ Evaluate(UV params_) => XYZ.Zero;
+        public BoundingBoxUV GetBoundingBox() => new BoundingBoxUV();
+    }
+
+    public class PlanarFace : Face
+    {
+        public XYZ FaceNormal { get; internal set; } = XYZ.BasisZ;
+        public XYZ Origin { get; internal set; } = XYZ.Zero;
+    }
+
+    public class CylindricalFace : Face
+    {
+        public XYZ Axis { get; internal set; } = XYZ.BasisZ;
+    }
+
+    public class ConicalFace : Face
+    {
+        public XYZ Axis { get; internal set; } = XYZ.BasisZ;
+    }
+
+    public class RevolvedFace : Face
+    {
+        public XYZ Axis { get; internal set; } = XYZ.BasisZ;
+    }
+
+    public class RuledFace : Face
+    {
+    }
+
+    public class Edge : GeometryObject
+    {
+        private readonly Curve curve;
+
+        internal Edge(Curve curve)
+        {
+            this.curve = curve;
+        }
+
+        public double ApproximateLength => curve.ApproximateLength;
+        public Curve AsCurve() => curve;
+        public IList<XYZ> Tessellate() => curve.Tessellate();
+    }
+
+    public class FaceArray : IEnumerable<Face>
+    {
+        private readonly List<Face> faces = new();
+
+        public int Size => faces.Count;
+        public bool IsEmpty => faces.Count == 0;
+        public Face this[int index] => faces[index];
+        public IEnumerator<Face> GetEnumerator() => faces.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class EdgeArray : IEnumerable<Edge>
+    {
+        private readonly List<Edge> edges = new();
+
+        public int Size => edges.Count;
+        public bool IsEmpty => edges.Count == 0;
+        public Edge this[int index] => edges[index];
+        public IEnumerator<Edge> GetEnumerator() => edges.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class EdgeArrayArray : IEnumerable<EdgeArray>
+    {
+        private readonly List<EdgeArray> loops = new();
+
+        public int Size => loops.Count;
+        public bool IsEmpty => loops.Count == 0;
+        public EdgeArray this[int index] => loops[index];
+        public IEnumerator<EdgeArray> GetEnumerator() => loops.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public enum SetComparisonResult
+    {
+        Disjoint = 4,
+        Overlap = 8,
+        Subset = 16,
+        Superset = 32,
+        Equal = 64,
+    }
+
+    public class IntersectionResult
+    {
+        internal IntersectionResult(XYZ point)
+        {
+            XYZPoint = point;
+        }
+
+        public XYZ XYZPoint { get; }
+    }
+
+    public class IntersectionResultArray : IEnumerable<IntersectionResult>
+    {
+        private readonly List<IntersectionResult> results = new();
+
+        internal void Append(IntersectionResult result) => results.Add(result);
+        public int Size => results.Count;
+        public bool IsEmpty => results.Count == 0;
+        public IntersectionResult this[int index] => results[index];
+        public IEnumerator<IntersectionResult> GetEnumerator() => results.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>A curve over the parameter range [start, end]; subclasses give the point at a raw parameter.</summary>
+    public abstract class Curve : GeometryObject
+    {
+        protected Curve(double startParameter, double endParameter, bool isBound)
+        {
+            StartParameter = startParameter;
+            EndParameter = endParameter;
+            IsBound = isBound;
+        }
+
+        private double StartParameter { get; }
+        private double EndParameter { get; }
+        public bool IsBound { get; private set; }
+        public Reference? Reference => null;
+
+        public double Length => ApproximateLength;
+
+        public virtual double ApproximateLength
+        {
+            get
+            {
+                var points = Tessellate();
+                var length = 0.0;
+                for (var i = 1; i < points.Count; i++)
+                {
+                    length += points[i].DistanceTo(points[i - 1]);
+                }
+
+                return length;
+            }
+        }
+
+        public double GetEndParameter(int index) => index == 0 ? StartParameter : EndParameter;
+
+        public XYZ GetEndPoint(int index) => PointAt(GetEndParameter(index));
+
+        public XYZ Evaluate(double parameter, bool normalized) => PointAt(Raw(parameter, normalized));
+
+        /// <summary>Point (Origin), first derivative (BasisX) and second derivative (BasisY) at a parameter.</summary>
+        public Transform ComputeDerivatives(double parameter, bool normalized)
+        {
+            var t = Raw(parameter, normalized);
+            const double h = 1e-6;
+            var before = PointAt(t - h);
+            var at = PointAt(t);
+            var after = PointAt(t + h);
+            var first = after.Subtract(before).Divide(2 * h);
+            var second = after.Subtract(at.Multiply(2)).Add(before).Divide(h * h);
+            var result = Transform.Identity;
+            result.Origin = at;
+            result.BasisX = first;
+            result.BasisY = second;
+            result.BasisZ = first.CrossProduct(second);
+            return result;
+        }
+
+        public virtual IList<XYZ> Tessellate()
+        {
+            const int segments = 16;
+            return Enumerable.Range(0, segments + 1).Select(i => PointAt(StartParameter + (EndParameter - StartParameter) * i / segments)).ToList();
+        }
+
+        public abstract Curve CreateTransformed(Transform transform);
+
+        public void MakeUnbound() => IsBound = false;
+
+        public Curve Clone() => CreateTransformed(Transform.Identity);
+
+        /// <summary>A copy moved sideways by <paramref name="offsetDist"/> in the plane normal to <paramref name="referenceVector"/>.</summary>
+        public Curve CreateOffset(double offsetDist, XYZ referenceVector)
+        {
+            var tangent = ComputeDerivatives(0.5, true).BasisX.Normalize();
+            var side = referenceVector.CrossProduct(tangent).Normalize();
+            return CreateTransformed(Transform.CreateTranslation(side.Multiply(offsetDist)));
+        }
+
+        public SetComparisonResult Intersect(Curve curve) => Intersect(curve, out _);
+
+        /// <summary>Intersects the tessellations of both curves.</summary>
+        public SetComparisonResult Intersect(Curve curve, out IntersectionResultArray resultArray)
+        {
+            resultArray = new IntersectionResultArray();
+            var a = Tessellate();
+            var b = curve.Tessellate();
+            for (var i = 1; i < a.Count; i++)
+            {
+                for (var j = 1; j < b.Count; j++)
+                {
+                    if (SegmentIntersection(a[i - 1], a[i], b[j - 1], b[j]) is { } point)
+                    {
+                        resultArray.Append(new IntersectionResult(point));
+                    }
+                }
+            }
+
+            return resultArray.IsEmpty ? SetComparisonResult.Disjoint : SetComparisonResult.Overlap;
+        }
+
+        private static XYZ? SegmentIntersection(XYZ p1, XYZ p2, XYZ q1, XYZ q2)
+        {
+            var d1 = p2.Subtract(p1);
+            var d2 = q2.Subtract(q1);
+            var r = p1.Subtract(q1);
+            var a = d1.DotProduct(d1);
+            var e = d2.DotProduct(d2);
+            var b = d1.DotProduct(d2);
+            var c = d1.DotProduct(r);
+            var f = d2.DotProduct(r);
+            var denominator = a * e - b * b;
+            if (Math.Abs(denominator) < 1e-12)
+            {
+                return null;
+            }
+
+            var s = Math.Clamp((b * f - c * e) / denominator, 0, 1);
+            var t = Math.Clamp((a * f - b * c) / denominator, 0, 1);
+            var onFirst = p1.Add(d1.Multiply(s));
+            var onSecond = q1.Add(d2.Multiply(t));
+            return onFirst.DistanceTo(onSecond) < 1e-9 ? onFirst : null;
+        }
+
+        private double Raw(double parameter, bool normalized) =>
+            normalized ? StartParameter + (EndParameter - StartParameter) * parameter : parameter;
+
+        internal abstract XYZ PointAt(double parameter);
+    }
+
+    public class Line : Curve
+    {
+        private Line(XYZ origin, XYZ direction, double length, bool isBound)
+            : base(0, length, isBound)
+        {
+            Origin = origin;
+            Direction = direction;
+        }
+
+        public XYZ Origin { get; }
+        public XYZ Direction { get; }
+
+        public override double ApproximateLength => GetEndParameter(1);
+
+        public static Line CreateBound(XYZ endpoint1, XYZ endpoint2)
+        {
+            var length = endpoint1.DistanceTo(endpoint2);
+            if (length < 1.0 / 256.0)
+            {
+                throw new Exceptions.ArgumentsInconsistentException("The curve is too short.");
+            }
+
+            return new Line(endpoint1, endpoint2.Subtract(endpoint1).Normalize(), length, true);
+        }
+
+        public override IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
+
+        public override Curve CreateTransformed(Transform transform) =>
+            new Line(transform.OfPoint(Origin), transform.OfVector(Direction).Normalize(), transform.OfVector(Direction.Multiply(GetEndParameter(1))).GetLength(), IsBound);
+
+        internal override XYZ PointAt(double parameter) => Origin.Add(Direction.Multiply(parameter));
+    }
+
+    /// <summary>A circular arc: Center + Radius·(cos t·XDirection + sin t·YDirection).</summary>
+    public class Arc : Curve
+    {
+        private Arc(XYZ center, double radius, XYZ xDirection, XYZ yDirection, double start, double end)
+            : base(start, end, true)
+        {
+            Center = center;
+            Radius = radius;
+            XDirection = xDirection;
+            YDirection = yDirection;
+        }
+
+        public XYZ Center { get; }
+        public double Radius { get; }
+        public XYZ XDirection { get; }
+        public XYZ YDirection { get; }
+        public XYZ Normal => XDirection.CrossProduct(YDirection);
+
+        public override double ApproximateLength => Radius * (GetEndParameter(1) - GetEndParameter(0));
+
+        /// <summary>The arc from <paramref name="end0"/> to <paramref name="end1"/> through <paramref name="pointOnArc"/>.</summary>
+        public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc)
+        {
+            var a = pointOnArc.Subtract(end0);
+            var b = end1.Subtract(end0);
+            var normal = a.CrossProduct(b);
+            if (normal.GetLength() < 1e-12)
+            {
+                throw new Exceptions.ArgumentsInconsistentException("The points are collinear.");
+            }
+
+            // Circumcentre of the triangle end0, pointOnArc, end1.
+            var toCenter = b.CrossProduct(normal).Multiply(a.DotProduct(a)).Add(normal.CrossProduct(a).Multiply(b.DotProduct(b)))
+                .Divide(2 * normal.DotProduct(normal));
+            var center = end0.Add(toCenter);
+            var radius = toCenter.GetLength();
+            var xDirection = end0.Subtract(center).Normalize();
+            var yDirection = normal.Normalize().CrossProduct(xDirection);
+            double Angle(XYZ p)
+            {
+                var v = p.Subtract(center);
+                var angle = Math.Atan2(v.DotProduct(yDirection), v.DotProduct(xDirection));
+                return angle < 0 ? angle + 2 * Math.PI : angle;
+            }
+
+            return new Arc(center, radius, xDirection, yDirection, 0, Angle(end1));
+        }
+
+        public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
+            new Arc(center, radius, xAxis.Normalize(), yAxis.Normalize(), startAngle, endAngle);
+
+        public override Curve CreateTransformed(Transform transform)
+        {
+            var x = transform.OfVector(XDirection);
+            return new Arc(transform.OfPoint(Center), Radius * x.GetLength(), x.Normalize(), transform.OfVector(YDirection).Normalize(), GetEndParameter(0), GetEndParameter(1));
+        }
+
+        internal override XYZ PointAt(double parameter) =>
+            Center.Add(XDirection.Multiply(Radius * Math.Cos(parameter))).Add(YDirection.Multiply(Radius * Math.Sin(parameter)));
+    }
+
+    public class Ellipse : Curve
+    {
+        private Ellipse(XYZ center, double radiusX, double radiusY, XYZ xDirection, XYZ yDirection, double start, double end)
+            : base(start, end, true)
+        {
+            Center = center;
+            RadiusX = radiusX;
+            RadiusY = radiusY;
+            XDirection = xDirection;
+            YDirection = yDirection;
+        }
+
+        public XYZ Center { get; }
+        public double RadiusX { get; }
+        public double RadiusY { get; }
+        public XYZ XDirection { get; }
+        public XYZ YDirection { get; }
+        public XYZ Normal => XDirection.CrossProduct(YDirection);
+
+        public static Curve CreateCurve(XYZ center, double xRadius, double yRadius, XYZ xAxis, XYZ yAxis, double startParameter, double endParameter) =>
+            new Ellipse(center, xRadius, yRadius, xAxis.Normalize(), yAxis.Normalize(), startParameter, endParameter);
+
+        public override Curve CreateTransformed(Transform transform) =>
+            new Ellipse(transform.OfPoint(Center), RadiusX * transform.Scale, RadiusY * transform.Scale, transform.OfVector(XDirection).Normalize(),
+                transform.OfVector(YDirection).Normalize(), GetEndParameter(0), GetEndParameter(1));
+
+        internal override XYZ PointAt(double parameter) =>
+            Center.Add(XDirection.Multiply(RadiusX * Math.Cos(parameter))).Add(YDirection.Multiply(RadiusY * Math.Sin(parameter)));
+    }
+
+    /// <summary>A spline through its points, evaluated as a polyline over [0, 1].</summary>
+    public class HermiteSpline : Curve
+    {
+        internal HermiteSpline(IList<XYZ> controlPoints)
+            : base(0, 1, true)
+        {
+            ControlPoints = controlPoints.ToList();
+        }
+
+        internal IList<XYZ> ControlPoints { get; }
+
+        public override Curve CreateTransformed(Transform transform) => new HermiteSpline(ControlPoints.Select(transform.OfPoint).ToList());
+
+        internal override XYZ PointAt(double parameter) => Polyline.At(ControlPoints, parameter);
+    }
+
+    /// <summary>A NURBS curve. The stand-in evaluates it through its control polygon over [0, 1].</summary>
+    public class NurbSpline : Curve
+    {
+        internal NurbSpline(IList<XYZ> controlPoints, IList<double> weights, IList<double> knots, int degree, bool rational)
+            : base(0, 1, true)
+        {
+            CtrlPoints = controlPoints.ToList();
+            Weights = new DoubleArray(weights);
+            Knots = new DoubleArray(knots);
+            Degree = degree;
+            isRational = rational;
+        }
+
+        public IList<XYZ> CtrlPoints { get; }
+        public DoubleArray Weights { get; }
+        public DoubleArray Knots { get; }
+        public int Degree { get; }
+        public bool isRational { get; }
+
+        public static Curve CreateCurve(HermiteSpline hermiteSpline) =>
+            new NurbSpline(hermiteSpline.ControlPoints, hermiteSpline.ControlPoints.Select(_ => 1.0).ToList(), new List<double>(), 3, false);
+
+        public override Curve CreateTransformed(Transform transform) =>
+            new NurbSpline(CtrlPoints.Select(transform.OfPoint).ToList(), Weights.ToList(), Knots.ToList(), Degree, isRational);
+
+        internal override XYZ PointAt(double parameter) => Polyline.At(CtrlPoints, parameter);
+    }
+
+    internal static class Polyline
+    {
+        internal static XYZ At(IList<XYZ> points, double parameter)
+        {
+            if (points.Count == 1)
+            {
+                return points[0];
+            }
+
+            var position = Math.Clamp(parameter, 0, 1) * (points.Count - 1);
+            var index = Math.Min((int)position, points.Count - 2);
+            return points[index].Add(points[index + 1].Subtract(points[index]).Multiply(position - index));
+        }
+    }
+
+    public class DoubleArray : IEnumerable<double>
+    {
+        private readonly List<double> values;
+
+        internal DoubleArray(IEnumerable<double> values)
+        {
+            this.values = values.ToList();
+        }
+
+        public int Size => values.Count;
+        public double this[int index] => values[index];
+        public IEnumerator<double> GetEnumerator() => values.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class CurveLoop : IEnumerable<Curve>
+    {
+        private readonly List<Curve> curves = new();
+
+        public void Append(Curve curve) => curves.Add(curve);
+        public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class CurveArray : IEnumerable<Curve>
+    {
+        private readonly List<Curve> curves = new();
+
+        public int Size => curves.Count;
+        public bool IsEmpty => curves.Count == 0;
+        public void Append(Curve curve) => curves.Add(curve);
+        public Curve this[int index] => curves[index];
+        public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class CurveArrArray : IEnumerable<CurveArray>
+    {
+        private readonly List<CurveArray> arrays = new();
+
+        public int Size => arrays.Count;
+        public bool IsEmpty => arrays.Count == 0;
+        public CurveArray this[int index] => arrays[index];
+        public IEnumerator<CurveArray> GetEnumerator() => arrays.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class ModelCurveArray : IEnumerable<ModelCurve>
+    {
+        private readonly List<ModelCurve> curves = new();
+
+        public int Size => curves.Count;
+        public bool IsEmpty => curves.Count == 0;
+        public IEnumerator<ModelCurve> GetEnumerator() => curves.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
