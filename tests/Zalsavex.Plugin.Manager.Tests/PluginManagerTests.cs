@@ -16,6 +16,7 @@ public class PluginManagerTests
         var temp = Path.Combine(Path.GetTempPath(), "zalsavex-manager-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(temp);
         Environment.SetEnvironmentVariable("TMPDIR", temp + Path.DirectorySeparatorChar);
+        Environment.SetEnvironmentVariable("OTEL_EXPORTER_OTLP_ENDPOINT", "http://127.0.0.1:4318");
     }
 
     [Fact]

@@ -71,7 +71,7 @@ internal sealed class SimpleTelemetry : IDisposable
                 options.AddOtlpExporter(config =>
                 {
                     config.Protocol = OtlpExportProtocol.HttpProtobuf;
-                    config.Endpoint = new Uri($"{TelemetryConstants.TelemetryNewRelicEndpoint}/v1/logs");
+                    config.Endpoint = new Uri($"{Environment.GetEnvironmentVariable("OTEL_EXPORTER_OTLP_ENDPOINT") ?? TelemetryConstants.TelemetryNewRelicEndpoint}/v1/logs");
                     config.Headers = TelemetryConstants.TelemetryNewRelicHeaders;
                 });
                 options.SetResourceBuilder(resourceBuilder);
