@@ -5,7 +5,6 @@ using Zalsavex.Plugin.Installer.Common.Install.Resources;
 using Zalsavex.Plugin.Installer.Common.Install.Utilities;
 using Zalsavex.Plugin.Installer.Providers;
 using Zalsavex.Plugin.Resources;
-using NuGet.Versioning;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,12 +32,12 @@ namespace Zalsavex.Plugin.Installer
 		/// loggers from this instance.
 		/// </summary>
 		internal static readonly SimpleTelemetry Telemetry = new SimpleTelemetry(
-			applicationName: "zalsavex-installer",
-			applicationVersion: Program.AppVersion,
-			logFolderPath: CommonPaths.InstallerTempDirectoryPath,
-			loggerLogFileName: "ZalsavexPluginsInstaller.log",
-			minimumTelemetryLevel: LogLevel.Information,
-			minimumLoggerLevel: LogLevel.Information);
+			serviceName: "zalsavex-installer",
+			serviceVersion: GetProductVersion(Assembly.GetEntryAssembly()!),
+			logsPath: CommonPaths.InstallerTempDirectoryPath,
+			logFileName: "ZalsavexPluginsInstaller.log",
+			telemetryLogLevel: LogLevel.Information,
+			fileLogLogLevel: LogLevel.Information);
 		internal static readonly IAppsDirectoryProvider AppsDirectoryProvider = new AppsDirectoryProvider();
 
 		private static readonly Lazy<AppsManagerLauncher> lazyAppsManagerLauncher =
@@ -89,24 +88,24 @@ namespace Zalsavex.Plugin.Installer
             // Must run before any UI. The install, update and uninstall hook callbacks below run
             // during this call.
             VelopackApp.Build()
-				.WithFirstRun((SemanticVersion v) =>
+				.OnFirstRun((SemanticVersion v) =>
 				{
 					logger.LogInformation("The first run of {Version} version.", v);
 				})
-				.WithRestarted((SemanticVersion v) =>
+				.OnRestarted((SemanticVersion v) =>
 				{
 					logger.LogInformation("Restarted {Version} version.", v);
 					// Captured by the lambda and read after Run returns.
 					restarted = true;
 				})
-				.WithAfterInstallFastCallback(OnAppInstall)
-				.WithAfterUpdateFastCallback(OnAppUpdate)
-				.WithBeforeUninstallFastCallback(OnAppUninstall)
-				.WithBeforeUpdateFastCallback((SemanticVersion v) =>
+				.OnAfterInstallFastCallback(OnAppInstall)
+				.OnAfterUpdateFastCallback(OnAppUpdate)
+				.OnBeforeUninstallFastCallback(OnAppUninstall)
+				.OnBeforeUpdateFastCallback((SemanticVersion v) =>
 				{ 
 					logger.LogDebug("Before update {Version} version.", v);
 				})
-				.Run(velopackLogger);
+				.SetLogger(new VelopackLogger(velopackLogger)).Run();
 
 			var args = Environment.GetCommandLineArgs().Skip(1).ToArray();
 			var isUpdateFirstRun = args.Contains(UpdatedMarker);
@@ -151,7 +150,7 @@ namespace Zalsavex.Plugin.Installer
 
 		private static bool MoveApps()
 		{
-			string installerVersion = new UpdateManager(Constants.InstallerRepositoryURL).CurrentVersion!.ToString();
+			string installerVersion = new UpdateManager(Common.Install.Resources.Constants.InstallerRepositoryURL).CurrentVersion!.ToString();
 			string fullInstallationDirectory = CommonPaths.InstallationPath;
 			return MoveApps(installerVersion, fullInstallationDirectory);
 		}
@@ -256,7 +255,7 @@ namespace Zalsavex.Plugin.Installer
 
 				// Clears the pending request only after the files are in place, so a failed move
 				// is retried on the next start.
-				Common.AppsManager.AppsManagerConfiguration.SetIsMoveAppsRequested(appsRoot, isRequested: false, installerVersion.ToString(), newVersionFolderPath);
+				Common.AppsManager.AppsManagerConfiguration.SetIsMoveAppsRequested(appsRoot, isMoveAppsRequested: false, installerVersion.ToString(), newVersionFolderPath);
 				logger?.LogInformation("Plugins {VersionedDirectoryName} installed.", installerVersion);
 			}
 			catch (Exception ex)
@@ -279,7 +278,7 @@ namespace Zalsavex.Plugin.Installer
 			{
 				Directory.CreateDirectory(appsRoot);
 			}
-			Common.AppsManager.AppsManagerConfiguration.SetIsMoveAppsRequested(appsRoot, isRequested: true, versionFolderName: string.Empty, fullFolderPath: string.Empty);
+			Common.AppsManager.AppsManagerConfiguration.SetIsMoveAppsRequested(appsRoot, isMoveAppsRequested: true, version: string.Empty, appsVersionedPath: string.Empty);
 		}
 
 		private static void OnAppUpdate(SemanticVersion version)

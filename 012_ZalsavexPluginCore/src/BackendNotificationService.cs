@@ -1,4 +1,3 @@
-using Almetia.Core.Extensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
@@ -596,7 +595,7 @@ namespace Zalsavex.Plugin.Core
 
             try
             {
-                _ = await v2Client.UnsubscribeUserProjectsAsync(this.cachedUserId.Value, organizationId).ConfigureAwait(false);
+                await v2Client.UnsubscribeUserProjectsAsync(this.cachedUserId.Value, organizationId).ConfigureAwait(false);
                 this.logger.LogDebug("Closed project notification channel for org {OrgId}.", organizationId);
             }
             catch (OperationCanceledException)
@@ -721,7 +720,7 @@ namespace Zalsavex.Plugin.Core
 
             // Make sure cachedUserId is populated before subscribing.
             _ = await this.GetOrFetchUserIdAsync().ConfigureAwait(false);
-            _ = await v2Client.SubscribeProjectMembersAsync(project.ProjectGuid.Value, cancellationToken).ConfigureAwait(false);
+            await v2Client.SubscribeProjectMembersAsync(project.ProjectGuid.Value, cancellationToken).ConfigureAwait(false);
         }
 
         private async Task CloseProjectMembersChannelAsync(DomainProject project)
@@ -740,7 +739,7 @@ namespace Zalsavex.Plugin.Core
         {
             try
             {
-                _ = await client.UnsubscribeProjectMembersAsync(projectId).ConfigureAwait(false);
+                await client.UnsubscribeProjectMembersAsync(projectId).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
@@ -770,7 +769,7 @@ namespace Zalsavex.Plugin.Core
                 return;
             }
 
-            _ = await v2Client.SubscribeUserModelsAsync(userId.Value, project.ProjectGuid.Value, cancellationToken).ConfigureAwait(false);
+            await v2Client.SubscribeUserModelsAsync(userId.Value, project.ProjectGuid.Value, cancellationToken).ConfigureAwait(false);
         }
 
         private async Task CloseProjectModelsChannelAsync(DomainProject project)
@@ -785,7 +784,7 @@ namespace Zalsavex.Plugin.Core
 
             try
             {
-                _ = await v2Client.UnsubscribeUserModelsAsync(this.cachedUserId.Value, project.ProjectGuid.Value).ConfigureAwait(false);
+                await v2Client.UnsubscribeUserModelsAsync(this.cachedUserId.Value, project.ProjectGuid.Value).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {

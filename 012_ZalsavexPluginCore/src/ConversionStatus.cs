@@ -1,5 +1,3 @@
-using Zalsavex.Plugin.Core.Models.Proxy;
-using Zalsavex.Plugin.Core.Validation;
 
 namespace Zalsavex.Plugin.Core {
     /// <summary>

@@ -4,6 +4,7 @@ namespace Zalsavex.Plugin.Core {
     /// </summary>
     public enum ConversionType {
         General,
-        Sheets
+        Sheets,
+        UpdateAsset
     }
 }

@@ -183,7 +183,7 @@ public class PluginComment
         // Comments whose conversion yields null are left out of the output instead of failing.
         return AlmetiaJsonSerializer.Serialize(
             this.FlatComments
-                .Select(c => c.ToAlmetia())
+                .Select(c => Transport.Converters.CommentConverter.ToAlmetia(c))
                 .Where(c => c is not null)
                 .Select(c => AlmetiaObjectConverter.Convert(c!))
                 .ToList<IAlmetiaObject>());

@@ -634,9 +634,9 @@ public sealed class ProjectAssetsService : IProjectAssetsService, IDisposable
     {
         if (disposed) return;
 
-        // Only react to model asset deletions.
+        // Only react to model asset deletions. The deleted type is the server's object type code.
         var type = deletedObject.DeletedObjectType;
-        if (type != (uint)DomainObjectType.THREEDMODELASSET && type != (uint)DomainObjectType.THREEDMODELDYNAMICASSET)
+        if (type != (uint)Almetia.Core.Model.AlmetiaObjectType.ThreeDModelDynamicAsset)
         {
             return;
         }

@@ -16,5 +16,5 @@ public static class ZalsavexObjectConstants
         nameof(DomainAsset.TransformationMatrix),
     ];
 
-    public static readonly DomainAssetType[] AssetInstanceType = [DomainAssetType.ALMETIA_INSTANCE];
+    public static readonly DomainAssetType[] AssetInstanceType = [DomainAssetType.AssetInstance];
 }

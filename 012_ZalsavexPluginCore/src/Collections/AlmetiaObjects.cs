@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using Almetia.Core.Model;
-using Zalsavex.Plugin.Core.Validation;
 
 namespace Zalsavex.Plugin.Core.Collections;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Validation;
 
 namespace Zalsavex.Plugin.Core.Collections;
 

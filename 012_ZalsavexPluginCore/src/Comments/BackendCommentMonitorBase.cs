@@ -5,7 +5,6 @@ using Zalsavex.Plugin.Core.Models;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Options;
 using Zalsavex.Plugin.Core.Transport;
-using Zalsavex.Plugin.Core.Validation;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,7 +7,6 @@ using Zalsavex.Plugin.Core.Models;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Streaming;
 using Zalsavex.Plugin.Core.Transport;
-using Zalsavex.Plugin.Core.Validation;
 
 namespace Zalsavex.Plugin.Core.Comments
 {

@@ -149,7 +149,7 @@ public abstract class CommentRepositoryBase<TKey> : ICommentsRepository
         // throws ArgumentOutOfRangeException.
         var index = pluginComments.FindIndex(c => c.RootCommentId == comment.RootCommentId);
         pluginComments[index] = comment;
-        CommentChanged?.Invoke(this, new CommentChangedEventArgs(DomainChangeType.Update, comment));
+        CommentChanged?.Invoke(this, new CommentChangedEventArgs(DomainChangeType.Modify, comment));
     }
 
     /// <summary>
@@ -158,7 +158,7 @@ public abstract class CommentRepositoryBase<TKey> : ICommentsRepository
     public void ModifyReply(PluginComment comment, DomainComment reply)
     {
         comment.UpdateReply(reply);
-        CommentChanged?.Invoke(this, new CommentChangedEventArgs(DomainChangeType.Update, comment, reply));
+        CommentChanged?.Invoke(this, new CommentChangedEventArgs(DomainChangeType.Modify, comment, reply));
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Transport;
-using Zalsavex.Plugin.Core.Validation;
 
 namespace Zalsavex.Plugin.Core.Comments;
 

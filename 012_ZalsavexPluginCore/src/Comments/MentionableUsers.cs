@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Validation;
 
 namespace Zalsavex.Plugin.Core.Comments;
 

@@ -1,5 +1,4 @@
 using System.Buffers;
-using Almetia.Core.Extensions;
 using Almetia.Core.Model;
 using Zalsavex.Plugin.Core.Collections;
 using Zalsavex.Plugin.Core.Conversions.Interfaces;
@@ -70,7 +69,7 @@ public static class ConversionResultExtensions
             new DomainRepresentation
             {
                 RepresentationId = representationId,
-                MimeType = DomainMimeType.PngImage
+                MimeType = DomainMimeType.Png
             };
         return new[]
         {

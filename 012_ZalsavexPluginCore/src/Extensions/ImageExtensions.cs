@@ -1,6 +1,5 @@
 using System.Drawing.Imaging;
 using System.Drawing;
-using Zalsavex.Plugin.Core.Validation;
 using System.Buffers;
 
 namespace Zalsavex.Plugin.Core.Extensions;

@@ -1,5 +1,4 @@
 using Zalsavex.Plugin.Core.Conversions.Interfaces;
-using Zalsavex.Plugin.Core.Validation;
 
 namespace Zalsavex.Plugin.Core.Extensions;
 

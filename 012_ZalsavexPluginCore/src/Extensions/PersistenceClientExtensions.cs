@@ -1,5 +1,5 @@
 using Zalsavex.Api.V1;
-using Zalsavex.Api.V1.Persistence;
+using static Zalsavex.Api.V1.Persistence;
 using Google.Protobuf;
 using System.Runtime.CompilerServices;
 using System.Threading;

@@ -1,24 +1,12 @@
-using Almetia.Core.Serialization.Json.Abstractions;
 using Microsoft.Extensions.DependencyInjection;
 using Zalsavex.AccountManagement.Common;
-using Zalsavex.AccountManagement.Common.Models.Rest;
-using Zalsavex.AccountManagement.Common.Services.Abstractions;
-using Zalsavex.Plugin.Core.Api.WebSockets;
 using Zalsavex.Plugin.Core.Authentication;
-using Zalsavex.Plugin.Core.Authentication.Abstractions;
-using Zalsavex.Plugin.Core.Cache;
-using Zalsavex.Plugin.Core.Drawings;
 using Zalsavex.Plugin.Core.Import;
 using Zalsavex.Plugin.Core.Managers;
-using Zalsavex.Plugin.Core.Repositories.Projects;
-using Zalsavex.Plugin.Core.SubscriptionPlans;
 using Zalsavex.Plugin.Core.SyncStatus;
-using Zalsavex.Plugin.Core.Validation;
 using Zalsavex.Plugin.Core.Services;
 using Zalsavex.Plugin.Core.State;
 using Zalsavex.Plugin.Auth;
-using Zalsavex.Plugin.Core.Services.Diagnostics;
-using Zalsavex.Plugin.Core.Services.Domain;
 using Zalsavex.Plugin.Core.Services.StandardLibrary;
 
 namespace Zalsavex.Plugin.Core.Extensions;

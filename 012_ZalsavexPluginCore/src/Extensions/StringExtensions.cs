@@ -1,5 +1,4 @@
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Validation;
 
 namespace Zalsavex.Plugin.Core.Extensions;
 
@@ -19,13 +18,13 @@ public static class StringExtensions
         if (string.IsNullOrWhiteSpace(filePath))
             return DomainMimeType.Unknown;
 
-        // Matching ignores case and a leading dot, so "A.JPG" maps to Jpeg and a name with no
+        // Matching ignores case and a leading dot, so "A.JPG" maps to Jpg and a name with no
         // extension maps to Unknown.
         string extension = Path.GetExtension(filePath).TrimStart('.').ToLower();
 
         return extension switch
         {
-            "jpg" or "jpeg" => DomainMimeType.Jpeg,
+            "jpg" or "jpeg" => DomainMimeType.Jpg,
             "png" => DomainMimeType.Png,
             "svg" => DomainMimeType.Svg,
             "pdf" => DomainMimeType.Pdf,

@@ -7,20 +7,20 @@ namespace Zalsavex.Plugin.Core.Extensions;
 public static class UnitConversionExtensions
 {
     /// <summary>
-    /// Factors are metres per unit. Unknown is treated as metres, so converting to or from it uses
+    /// Factors are metres per unit. None is treated as metres, so converting to or from it uses
     /// a factor of 1.
     /// </summary>
     private static readonly Dictionary<DomainUnit, double> conversionScale = new Dictionary<DomainUnit, double>
     {
-        { DomainUnit.Millimeters, 0.001 },
-        { DomainUnit.Centimeters, 0.01 },
-        { DomainUnit.Meters, 1.0 },
-        { DomainUnit.Kilometers, 1000.0 },
-        { DomainUnit.Inches, 0.0254 },
-        { DomainUnit.Feet, 0.3048 },
+        { DomainUnit.Millimeter, 0.001 },
+        { DomainUnit.Centimeter, 0.01 },
+        { DomainUnit.Meter, 1.0 },
+        { DomainUnit.Kilometer, 1000.0 },
+        { DomainUnit.Inch, 0.0254 },
+        { DomainUnit.Foot, 0.3048 },
         { DomainUnit.Yard, 0.9144 },
         { DomainUnit.Mile, 1609.344 },
-        { DomainUnit.Unknown, 1.0 }
+        { DomainUnit.None, 1.0 }
     };
 
     public static double GetScaleFactor(this DomainUnit sourceUnit, DomainUnit targetUnit)

@@ -57,7 +57,7 @@ namespace Zalsavex.Plugin.Core.Extensions
         /// Safely compares two URI strings. Falls back to ordinal-ignore-case
         /// string comparison if either value isn't a valid absolute URI.
         /// </summary>
-        public static bool UriEqual(string a, string b)
+        public static bool UriEqual(this string a, string b)
         {
             if (!Uri.TryCreate(a, UriKind.Absolute, out var uriA) ||
                 !Uri.TryCreate(b, UriKind.Absolute, out var uriB))

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using Zalsavex.Plugin.Core.Diagnostics;
 using Zalsavex.Plugin.Core.Transport.V2;
 using Zalsavex.Plugin.Core.Utilities;
-using Zalsavex.Plugin.Core.Validation;
 
 namespace Zalsavex.Plugin.Core.Import;
 

@@ -7,7 +7,7 @@ using Google.Protobuf;
 using Grpc.Core;
 using Microsoft.Extensions.Logging;
 using Zalsavex.Api.V1;
-using Zalsavex.Api.V1.Persistence;
+using static Zalsavex.Api.V1.Persistence;
 using Zalsavex.Plugin.Core.Diagnostics;
 using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Transport;

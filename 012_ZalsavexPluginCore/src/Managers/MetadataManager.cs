@@ -10,7 +10,6 @@ using Zalsavex.Plugin.Core.Serialization.Json;
 using Zalsavex.Plugin.Core.Streaming;
 using Zalsavex.Plugin.Core.SyncStatus;
 using Zalsavex.Plugin.Core.Transport;
-using Zalsavex.Plugin.Core.Validation;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -208,7 +207,7 @@ namespace Zalsavex.Plugin.Core.Managers
                 // Every path through this method ends in Connected or Disconnected, so the status
                 // never stays in Connecting. Missing access and a null fetch both count as
                 // connected.
-                syncStatusInfo.Connecting(coreOptionsMonitor.CurrentValue.EnvMode, logEvent: true);
+                syncStatusInfo.Connecting(coreOptionsMonitor.CurrentValue.EnvMode);
                 // The access checks run on the shared cancellationToken field, not on ct. At this
                 // point both come from the same request.
                 var hasAccess = await CheckAccesses(project);
@@ -242,7 +241,7 @@ namespace Zalsavex.Plugin.Core.Managers
         {
             try
             {
-                syncStatusInfo.Connecting(coreOptionsMonitor.CurrentValue.EnvMode, logEvent: true);
+                syncStatusInfo.Connecting(coreOptionsMonitor.CurrentValue.EnvMode);
                 var projectStreamConfigMap = await userSettingsManager.FetchLatestStreamConfigMapAsync(cancellationToken);
                 logger.LogTrace("Latest project stream config map is requested.");
                 syncStatusInfo.Connected(coreOptionsMonitor.CurrentValue.EnvMode);

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using global::Almetia.Core.Serialization.Json;
 using global::Almetia.Core.Serialization.Json.Model;
-using global::Almetia.Core.Serialization.Json.Model.Request;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Http.Connections.Client;
 using Microsoft.AspNetCore.SignalR;

@@ -15,7 +15,6 @@ using Zalsavex.Plugin.Auth;
 using Zalsavex.Plugin.Core.Authentication;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Utilities;
-using Zalsavex.Plugin.Core.Validation;
 using Zalsavex.Events.V1;
 
 namespace Zalsavex.Plugin.Core.Notifications;

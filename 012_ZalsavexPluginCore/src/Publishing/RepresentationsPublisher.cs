@@ -142,7 +142,7 @@ internal static class RepresentationsPublisher
         Guid? changesetId,
         CancellationToken cancellationToken)
     {
-        RepresentationBulkResponse response;
+        Almetia.Core.Serialization.Json.REST.RepresentationBulkCreateResponse response;
         try
         {
             // One MIME type per representation, in representable order; the response ids are
@@ -164,7 +164,7 @@ internal static class RepresentationsPublisher
         var assignedCount = 0;
         // Deferred query; each Skip/Take re-walks it from the start, so e.g. quantities 2 and 3
         // take ids 0-1 then 2-4.
-        var representationIds = response.Representations.Select(r => r.RepresentationId);
+        var representationIds = response.Representations.Select(r => r.RepresentationId.GetValueOrDefault());
         
         var uploadTasks = new List<KeyValuePair<DomainRepresentation, ReadOnlySequence<byte>>>();
 
@@ -203,7 +203,7 @@ internal static class RepresentationsPublisher
     }
 
     private static async Task UploadRepresentationWithSemaphore(
-        RepresentationBulkResponse response,
+        Almetia.Core.Serialization.Json.REST.RepresentationBulkCreateResponse response,
         DomainRepresentation representation,
         ReadOnlySequence<byte> data,
         IStreamProgressReporter streamProgressReporter,
@@ -239,7 +239,7 @@ internal static class RepresentationsPublisher
     }
 
     private static async Task UploadRepresentation(
-        RepresentationBulkResponse response,
+        Almetia.Core.Serialization.Json.REST.RepresentationBulkCreateResponse response,
         DomainRepresentation representation,
         ReadOnlySequence<byte> data,
         IStreamProgressReporter streamProgressReporter,
@@ -267,7 +267,7 @@ internal static class RepresentationsPublisher
                 {
                     // The representation id must be a key in the response's post fields, or the
                     // lookup throws and the upload counts as failed.
-                    await s3Transport.UploadRepresentation(response.PresignedPost.Uri,
+                    await s3Transport.UploadRepresentation(response.PresignedPost.Uri.ToString(),
                         response.RepresentationPostFields[representationId],
                         response.PresignedPost.DataFormFields, data, cancellationToken);
                     return Task.CompletedTask;

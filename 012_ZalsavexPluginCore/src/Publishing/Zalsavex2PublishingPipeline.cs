@@ -155,7 +155,7 @@ internal class Zalsavex2PublishingPipeline : IPublishingPipeline
             }
 
             streamProgressReporter.ReportPublishingFinished(conversionType, ConversionStatus.Success);
-            return new PublishResult(true, anyPublished: true, changeResultsList, publishedChangesets);
+            return new PublishResult(true, isZalsavex2: true, changeResultsList, publishedChangesets);
         }
         catch (ChangesetResponseErrorException)
         {

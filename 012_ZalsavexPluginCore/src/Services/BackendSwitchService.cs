@@ -5,7 +5,6 @@ using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Hosting;
 using Zalsavex.Plugin.Core.Messaging;
 using Zalsavex.Plugin.Core.Options;
-using Zalsavex.Plugin.Core.Validation;
 using Zalsavex.Plugin.Settings;
 
 namespace Zalsavex.Plugin.Core.Services;

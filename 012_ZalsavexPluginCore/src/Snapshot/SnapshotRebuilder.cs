@@ -1,13 +1,11 @@
 using Microsoft.Extensions.Logging;
 using Zalsavex.Plugin.Core.Diagnostics;
 using Zalsavex.Plugin.Core.Extensions;
-using Zalsavex.Plugin.Core.Facades.Converters;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Streaming;
 using Zalsavex.Plugin.Core.Transport;
 using Zalsavex.Plugin.Core.Transport.V2;
 using Zalsavex.Plugin.Core.Utilities;
-using Zalsavex.Plugin.Core.Validation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -57,7 +55,7 @@ namespace Zalsavex.Plugin.Core.Snapshot
                 IEnumerable<DomainObject> flatSceneState;
                 using (var t = new TimeMeasurement($"Transport.GetFlatSceneState model asset, project {project.ProjectId}, asset {assetId}", logger))
                 {
-                    flatSceneState = await transport.GetFlatSceneState(project, assetId, linkedModelIds, cancellationToken: cancellationToken);
+                    flatSceneState = await transport.GetFlatSceneState(project, assetId, linkedModelIds, includeProperties: false, includeExternalProperties: true, cancellationToken: cancellationToken);
                 }
 
                 // A null or empty result clears the state instead of keeping an earlier fetch, so
@@ -178,7 +176,7 @@ namespace Zalsavex.Plugin.Core.Snapshot
 
                 // When 3D models are not among the fetched types, the main document asset is
                 // fetched on its own, because extension needs it to find the document source ID.
-                if (!AssetTypesForExtension.Contains(DomainAssetType.ThreeDModel))
+                if (!AssetTypesForExtension.Contains(DomainAssetType.ThreeDModelDynamicAsset))
                 {
                     using (new TimeMeasurement($"Transport.GetAsset main document, project {project.ProjectId}, asset {mainDocAssetId}", logger))
                     {
@@ -199,7 +197,7 @@ namespace Zalsavex.Plugin.Core.Snapshot
             }
         }
 
-        protected static readonly DomainAssetType[] ThreeDModelAssetTypes = [DomainAssetType.ThreeDModel];
+        protected static readonly DomainAssetType[] ThreeDModelAssetTypes = [DomainAssetType.ThreeDModelDynamicAsset];
         /// <summary>
         /// A single default-valued element, not an empty array.
         /// </summary>

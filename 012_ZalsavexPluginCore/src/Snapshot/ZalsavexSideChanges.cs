@@ -1,5 +1,4 @@
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Validation;
 using System.Collections.Generic;
 
 namespace Zalsavex.Plugin.Core.Snapshot

@@ -13,7 +13,6 @@ using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Models;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Models.Metadata;
-using Zalsavex.Plugin.Core.Models.Scene;
 using Zalsavex.Plugin.Core.Options;
 using Zalsavex.Plugin.Core.Progress;
 using Zalsavex.Plugin.Core.Publishing;

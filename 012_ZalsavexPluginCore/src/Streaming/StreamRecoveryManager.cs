@@ -6,7 +6,6 @@ using Zalsavex.Plugin.Auth;
 using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Managers;
 using Zalsavex.Plugin.Core.Notifications;
-using Zalsavex.Plugin.Core.Rtm;
 
 namespace Zalsavex.Plugin.Core.Streaming;
 

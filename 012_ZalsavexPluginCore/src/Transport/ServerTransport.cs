@@ -28,7 +28,6 @@ using Zalsavex.Plugin.Core.Options;
 using Zalsavex.Plugin.Core.Transport.Converters;
 using Zalsavex.Plugin.Core.Services;
 using Zalsavex.Plugin.Core.Serialization.Json.Converter;
-using Zalsavex.Plugin.Core.Validation;
 
 namespace Zalsavex.Plugin.Core.Transport
 {
@@ -42,7 +41,7 @@ namespace Zalsavex.Plugin.Core.Transport
         private static readonly DomainAssetType[] DynamicAssetTypes =
         [
             DomainAssetType.ThreeDModelDynamicAsset,
-            DomainAssetType.DynamicAsset
+            DomainAssetType.SheetSet
         ];
 
         private sealed class AssetRelationsResponse
@@ -87,7 +86,7 @@ namespace Zalsavex.Plugin.Core.Transport
         {
             logger.LogDebug("Create comment: {CommentId}, with content: {Content}.", comment.ObjectId, comment.Content);
 
-            var change = new DomainChange { Object = comment, ChangeType = DomainChangeType.New };
+            var change = new DomainChange { Object = comment, ChangeType = DomainChangeType.Create };
             return CreateAndSendChangeset([change], project, assetId, boardId, cancellationToken);
         }
 
@@ -100,7 +99,7 @@ namespace Zalsavex.Plugin.Core.Transport
         {
             logger.LogDebug("Update comment: {CommentId}, with content: {Content}.", comment.ObjectId, comment.Content);
 
-            var change = new DomainChange { Object = comment, ChangeType = DomainChangeType.Changed };
+            var change = new DomainChange { Object = comment, ChangeType = DomainChangeType.Modify };
             return CreateAndSendChangeset([change], project, assetId, boardId, cancellationToken);
         }
 
@@ -108,7 +107,7 @@ namespace Zalsavex.Plugin.Core.Transport
         {
             logger.LogDebug("Delete comment: {CommentId}, with content: {Content}.", comment.ObjectId, comment.Content);
 
-            var change = new DomainChange { Object = comment, ChangeType = DomainChangeType.Deleted };
+            var change = new DomainChange { Object = comment, ChangeType = DomainChangeType.Delete };
             return CreateAndSendChangeset([change], project, assetId, null, cancellationToken);
         }
 
@@ -479,7 +478,7 @@ namespace Zalsavex.Plugin.Core.Transport
         }
 
         public Task<int> SendChangesetStream(
-            IEnumerable<(DomainObject Object, bool IsLink)> objects,
+            IEnumerable<(DomainObject Object, bool CountsAsDesignAppObject)> objects,
             DomainProject project,
             Guid modelAssetId,
             IEnumerable<DomainThreeDModelDynamicAsset> modelAssets,
@@ -733,11 +732,11 @@ namespace Zalsavex.Plugin.Core.Transport
         {
             var response = await GetHttp($"/v1/resources/{resourceKey}", cancellationToken);
             var content = await response.ParseResponse();
-            var representation = AlmetiaJsonSerializer.Deserialize<Representation>(content);
+            var representation = AlmetiaJsonSerializer.Deserialize<Almetia.Core.Serialization.Json.Model.Representation>(content);
             return representation?.SignedUri ?? string.Empty;
         }
 
-        public async Task<RepresentationBulkResponse?> CreateRepresentations(
+        public async Task<RepresentationBulkCreateResponse?> CreateRepresentations(
             DomainProject project,
             IEnumerable<DomainMimeType> mimeTypes,
             CancellationToken cancellationToken)
@@ -751,11 +750,11 @@ namespace Zalsavex.Plugin.Core.Transport
                 representations[i] = new RepresentationRequest { MimeType = mimeTypeList[i].ToMimeString() };
             }
 
-            var request = new RepresentationBulkRequest { Data = representations };
+            var request = new RepresentationCreateRequest { Data = representations };
             var jsonString = AlmetiaJsonSerializer.Serialize(request);
             var response = await PostJsonHttp($"/v1/projects/{project.ProjectId}/representations/bulk", jsonString, cancellationToken);
             var content = await response.ParseResponse();
-            return AlmetiaJsonSerializer.Deserialize<RepresentationBulkResponse>(content);
+            return AlmetiaJsonSerializer.Deserialize<RepresentationBulkCreateResponse>(content);
         }
         
         public async Task SendUserSettings(UserSettings settings, CancellationToken cancellationToken)

@@ -8,7 +8,7 @@ using Grpc.Core;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Zalsavex.Api.V1;
-using Zalsavex.Api.V1.Persistence;
+using static Zalsavex.Api.V1.Persistence;
 using Zalsavex.Plugin.Auth;
 using Zalsavex.Plugin.Core.Diagnostics;
 using Zalsavex.Plugin.Core.Domain.Data.Spatial;
@@ -20,7 +20,7 @@ using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Models.UserSettings;
 using Zalsavex.Plugin.Core.Net;
 using Zalsavex.Plugin.Core.Serialization;
-using Zalsavex.Plugin.Core.Serialization.Json.Model;
+using ProjectJsonDto = Almetia.Core.Serialization.Json.Model.Project;
 using Zalsavex.Plugin.Core.Options;
 using Zalsavex.Plugin.Core.Serialization.Json;
 using System.Text.Json;
@@ -29,8 +29,6 @@ using Zalsavex.Plugin.Core.Transport.Converters;
 using Zalsavex.Plugin.Core.Utilities;
 using Zalsavex.Plugin.Core.Transport.V2;
 using Zalsavex.Plugin.Core.Transport.V2.Converters;
-using Zalsavex.Plugin.Core.Transport.V2.Model;
-using Zalsavex.Plugin.Core.Validation;
 using ApiModel = Zalsavex.Api.V1.Model;
 
 namespace Zalsavex.Plugin.Core.Transport;
@@ -411,7 +409,7 @@ public sealed class ServerTransport2 : ITransport
             var models = await GetProjectModels(project, client, cancellationToken);
             // The lookup is keyed by model id. Only models listed in this project can be queried,
             // and requested ids outside this set are ignored.
-            var shallowAssets = models.Select(m => (Asset: EntityToDomainConverter.ToDomainDynamicAsset(m, entity: null), Model: m)).ToDictionary(x => x.Asset.ObjectId);
+            var shallowAssets = models.Select(m => (Asset: EntityToDomainConverter.ToDomainDynamicAsset(m, modelRootEntity: null), Model: m)).ToDictionary(x => x.Asset.ObjectId);
             var session = new FlatSceneReconstructSession(client, callOptions);
             ApiModel? hostModel = null;
             DomainThreeDModelDynamicAsset? hostModelAsset = null;
@@ -1020,7 +1018,7 @@ public sealed class ServerTransport2 : ITransport
     {
         return error switch
         {
-            ChangesetResponse.Types.Error.MaxKnownVersionMismatch => "The client's model is out of date because an entity in the changeset changed after max_known_version.",
+            ChangesetResponse.Types.Error.ConcurrentEntityUpdate => "The client's model is out of date because an entity in the changeset changed after max_known_version.",
             _ => "No rejection reason was specified.",
         };
     }
@@ -1114,23 +1112,23 @@ public sealed class ServerTransport2 : ITransport
         throw new NotImplementedException("GetSignedResourceUrl is not implemented in ServerTransport2");
     }
 
-    public async Task<RepresentationBulkResponse?> CreateRepresentations(DomainProject project, IEnumerable<DomainMimeType> mimeTypes, CancellationToken cancellationToken)
+    public async Task<Almetia.Core.Serialization.Json.REST.RepresentationBulkCreateResponse?> CreateRepresentations(DomainProject project, IEnumerable<DomainMimeType> mimeTypes, CancellationToken cancellationToken)
     {
         var mimes = mimeTypes.ToList();
-        var wrappers = new RepresentationRequest[mimes.Count];
+        var wrappers = new Almetia.Core.Serialization.Json.REST.RepresentationRequest[mimes.Count];
         for (var i = 0; i < wrappers.Length; i++)
         {
-            wrappers[i] = new RepresentationRequest { MimeType = mimes[i].ToMimeString() };
+            wrappers[i] = new Almetia.Core.Serialization.Json.REST.RepresentationRequest { MimeType = mimes[i].ToMimeString() };
         }
 
-        var body = V2Json.Serialize(new RepresentationBulkRequest { Data = wrappers });
+        var body = V2Json.Serialize(new Almetia.Core.Serialization.Json.REST.RepresentationCreateRequest { Data = wrappers });
 
         var response = await this.PostJsonHttp(
             $"/v1/projects/{project.ProjectGuid}/representations/bulk?checksum=true",
             body,
             cancellationToken);
 
-        return V2Json.Deserialize<RepresentationBulkResponse>(await response.ParseResponse())
+        return V2Json.Deserialize<Almetia.Core.Serialization.Json.REST.RepresentationBulkCreateResponse>(await response.ParseResponse())
             ?? throw new InvalidOperationException("Failed to deserialize representation bulk response.");
     }
 

@@ -5,8 +5,6 @@ using System.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Zalsavex.Plugin.Core.Options;
-using Zalsavex.Plugin.Core.S3;
-using Zalsavex.Plugin.Core.Version;
 
 namespace Zalsavex.Plugin.Core.Transport
 {

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Options;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Extensions;
 using Zalsavex.Plugin.Core.Options;
 using Almetia.Core.Serialization.Json.Model;
 using Zalsavex.Api.V1;
@@ -195,7 +194,7 @@ namespace Zalsavex.Plugin.Core.Transport
         /// null.
         /// </summary>
         public Task<int> SendChangesetStream(
-            IEnumerable<(DomainObject Object, bool Delete)> objects,
+            IEnumerable<(DomainObject Object, bool CountsAsDesignAppObject)> objects,
             DomainProject project,
             Guid modelAssetId,
             IEnumerable<DomainThreeDModelDynamicAsset> modelAssets,
@@ -324,7 +323,7 @@ namespace Zalsavex.Plugin.Core.Transport
             CancellationToken cancellationToken)
             => Active.GetSignedResourceUrl(resourceKey, cancellationToken);
 
-        public Task<RepresentationBulkResponse> CreateRepresentations(
+        public Task<Almetia.Core.Serialization.Json.REST.RepresentationBulkCreateResponse> CreateRepresentations(
             DomainProject project,
             IEnumerable<DomainMimeType> mimeTypes,
             CancellationToken cancellationToken)

@@ -6,7 +6,7 @@ using Zalsavex.Plugin.Core.Diagnostics;
 using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Options;
-using Zalsavex.Plugin.Core.Serialization.Json.Model;
+using ProjectJsonDto = Almetia.Core.Serialization.Json.Model.Project;
 using Zalsavex.Plugin.Core.Transport;
 using Zalsavex.Plugin.Core.Transport.Converters;
 using Zalsavex.Plugin.Core.Transport.V2;
@@ -125,7 +125,7 @@ namespace Zalsavex.Plugin.Core.Services.StandardLibrary
                 }
 
                 StandardLibraryModel library;
-                using (new TimeMeasurement("Resolve Standard Library", logger, isMilliseconds: true))
+                using (new TimeMeasurement("Resolve Standard Library", logger))
                 {
                     library = resolveOverride is null
                         ? await ResolveLibraryModelAsync(cancellationToken).ConfigureAwait(false)
@@ -177,7 +177,7 @@ namespace Zalsavex.Plugin.Core.Services.StandardLibrary
                 }
 
                 IReadOnlyList<TitleBlockType> types;
-                using (new TimeMeasurement("Query Standard Library title blocks", logger, isMilliseconds: true))
+                using (new TimeMeasurement("Query Standard Library title blocks", logger))
                 {
                     types = await QueryTitleBlockTypesAsync(library, cancellationToken).ConfigureAwait(false);
                 }

@@ -9,7 +9,7 @@ using Google.Protobuf;
 namespace Zalsavex.Plugin.Core.Services.StandardLibrary
 {
     /// <summary>
-    /// Builds title-block types from entities tagged Tema whose parameter declarations hold all
+    /// Builds title-block types from entities tagged TitleBlock whose parameter declarations hold all
     /// four border lines.
     /// </summary>
     internal static class TitleBlockTypeReader
@@ -44,9 +44,9 @@ namespace Zalsavex.Plugin.Core.Services.StandardLibrary
                 }
             }
 
-            // Requires the Tema tag category, parameter declarations, and valid extents. If a
+            // Requires the TitleBlock tag category, parameter declarations, and valid extents. If a
             // component appears twice, the last one read wins.
-            if (tag?.Category != TagCategory.Tema || declarations is null || !TryExtents(declarations, out var width, out var height))
+            if (tag?.Category != TagCategory.TitleBlock || declarations is null || !TryExtents(declarations, out var width, out var height))
             {
                 return false;
             }
@@ -116,12 +116,12 @@ namespace Zalsavex.Plugin.Core.Services.StandardLibrary
                 return false;
             }
 
-            Curve2 geometry;
+            Zalsavex.Data.Geometry.V1.Curve2 geometry;
             try
             {
                 // The default value holds a serialized Curve2. Bytes that cannot be parsed count
                 // as a missing border.
-                geometry = Curve2.Parser.ParseFrom(declaration.DefaultValue.Value);
+                geometry = Zalsavex.Data.Geometry.V1.Curve2.Parser.ParseFrom(declaration.DefaultValue.Value);
             }
             catch (InvalidProtocolBufferException)
             {

@@ -38,7 +38,7 @@ public static class AlmetiaLineToLine2Converter
         var dir = len > 1e-10
             ? new UnitVector2 { X = dx / len, Y = dy / len }
             : new UnitVector2 { X = 1.0, Y = 0.0 };
-        var domain = new Domain { Start = 0.0, End = len };
+        var domain = new Zalsavex.Data.Geometry.V1.Domain { Start = 0.0, End = len };
 
         return new Line2 { Origin = origin, Dir = dir, Domain = domain };
     }

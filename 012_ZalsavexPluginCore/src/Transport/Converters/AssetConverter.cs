@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Buffers;
 using System.Linq;
 
 using Almetia.Core.Model;
@@ -154,7 +155,7 @@ public static class AssetConverter
             almetiaAsset.Thumbnail = new Representation
             {
                 Data = new System.Buffers.ReadOnlySequence<byte>(domainAsset.Thumbnail.Data),
-                MimeType = domainAsset.Thumbnail.MimeType.GetValueOrDefault(DomainMimeType.PNG).ToMimeString()
+                MimeType = domainAsset.Thumbnail.MimeType.GetValueOrDefault(DomainMimeType.Png).ToMimeString()
             };
         }
 
@@ -289,7 +290,7 @@ public static class AssetConverter
             almetiaAsset.Thumbnail = new Representation
             {
                 Data = new System.Buffers.ReadOnlySequence<byte>(domainAsset.Thumbnail.Data),
-                MimeType = domainAsset.Thumbnail.MimeType.GetValueOrDefault(DomainMimeType.PNG).ToMimeString()
+                MimeType = domainAsset.Thumbnail.MimeType.GetValueOrDefault(DomainMimeType.Png).ToMimeString()
             };
         }
 

@@ -32,7 +32,7 @@ public static class ChangeConverter
         if (domainChange == null) return null;
 
         // A deleted comment with a known ObjectId is sent as a tombstone carrying its ids.
-        if (domainChange.ChangeType == DomainChangeType.Deleted &&
+        if (domainChange.ChangeType == DomainChangeType.Delete &&
             domainChange.Object is DomainComment dc &&
             dc.ObjectId != Guid.Empty)
         {

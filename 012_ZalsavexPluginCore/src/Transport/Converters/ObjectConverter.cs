@@ -185,7 +185,7 @@ namespace Zalsavex.Plugin.Core.Transport.Converters
         {
             if (domainUnit == null)
             {
-                return Almetia.Core.Model.Geometry.Unit.METERS;
+                return Almetia.Core.Model.Geometry.Unit.Meter;
             }
 
             return UnitConverter.ToAlmetia(domainUnit.Value);

@@ -21,7 +21,7 @@ internal static class ZalsavexEntityChangeParser
         // entity with components is converted normally and then marked as removed.
         bool isRemoval = entity.Deleted != null;
         // A deletion that carries no components has nothing to convert, so only the id is kept and
-        // the state is set to Removed.
+        // the state is set to Deleted.
         if (isRemoval && entity.Components.Count == 0)
         {
             var entityId = GuidSerializationHelper.FromBigEndianBytes(entity.EntityId);
@@ -34,7 +34,7 @@ internal static class ZalsavexEntityChangeParser
             return new DomainObject
             {
                 ObjectId = entityId,
-                State = DomainObjectState.Removed
+                State = DomainObjectState.Deleted
             };
         }
 
@@ -48,7 +48,7 @@ internal static class ZalsavexEntityChangeParser
         // Removal is applied after conversion so the converter's own state is overridden.
         if (isRemoval)
         {
-            converted.State = DomainObjectState.Removed;
+            converted.State = DomainObjectState.Deleted;
         }
 
         return converted;

@@ -14,6 +14,7 @@ using Zalsavex.Plugin.Telemetry;
 using System;
 using System.IO;
 
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 using LogLevel = Microsoft.Extensions.Logging.LogLevel;
 
 namespace Zalsavex.Plugin.Installer.Common.Telemetry
@@ -181,7 +182,7 @@ namespace Zalsavex.Plugin.Installer.Common.Telemetry
                     options.AddOtlpExporter(config =>
                     {
                         config.Protocol = OtlpExportProtocol.HttpProtobuf;
-                        config.Endpoint = new Uri("https://otlp.nr-data.net:4318/v1/logs");
+                        config.Endpoint = new Uri((Environment.GetEnvironmentVariable("OTEL_EXPORTER_OTLP_ENDPOINT") ?? "https://otlp.nr-data.net:4318") + "/v1/logs");
                         config.Headers = "api-key=<TELEMETRY_API_KEY>";
                     });
                     options.SetResourceBuilder(ResourceBuilder);

@@ -29,4 +29,6 @@ public enum RefreshTrigger
     /// First time subscribing to this project's notifications (initial load).
     /// </summary>
     Subscribe,
+
+    ContentReady,
 }

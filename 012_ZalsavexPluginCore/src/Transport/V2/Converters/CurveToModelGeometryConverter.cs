@@ -21,7 +21,7 @@ public static class CurveToModelGeometryConverter
             : new Zalsavex.Data.Model.V1.Curve2 { Curve = curve2 }.ToByteString().ToByteArray();
     }
 
-    public static CoordinateSystem3 ToCoordinateSystem3Component(DomainCurve curve)
+    public static Zalsavex.Data.Model.V1.CoordinateSystem3 ToCoordinateSystem3Component(DomainCurve curve)
     {
         // With no workplane, no frame is produced, matching the world-XY fallback used for the
         // curve.

@@ -109,7 +109,7 @@ internal static class DomainObjectExtensions
             Priority = entry.Priority,
             Plane = new UnboundedPlane
             {
-                Origin = new Point3
+                Origin = new Zalsavex.Data.Geometry.V1.Point3
                 {
                     X = plane.Origin.X,
                     Y = plane.Origin.Y,
@@ -139,7 +139,7 @@ internal static class DomainObjectExtensions
             Priority = entry.Priority,
             Cylinder = new UnboundedCylinder
             {
-                Origin = new Point3
+                Origin = new Zalsavex.Data.Geometry.V1.Point3
                 {
                     X = cylinder.Origin.X,
                     Y = cylinder.Origin.Y,
@@ -175,8 +175,8 @@ internal static class DomainObjectExtensions
         0 => RevitDetailLevel.Coarse,
         1 => RevitDetailLevel.Medium,
         2 => RevitDetailLevel.Fine,
-        3 => RevitDetailLevel.Default,
-        _ => RevitDetailLevel.Unknown
+        3 => RevitDetailLevel.Undefined,
+        _ => RevitDetailLevel.Unspecified
     };
 
     /// <summary>
@@ -302,7 +302,7 @@ internal static class DomainObjectExtensions
         RhinoObjectBase externalObjectBase = new()
         {
             RhinoObjectId = ByteString.CopyFrom(GuidSerializationHelper.ToBigEndianBytes(rhinoObjectBase.RhinoObjectId)),
-            Hash = rhinoObjectBase.Hash
+            Hash = rhinoObjectBase.Hash.ToString(System.Globalization.CultureInfo.InvariantCulture)
         };
 
         components.Add(new Component

@@ -254,7 +254,7 @@ public static class DomainSheetToEntityConverter
                 TypeTag = ComponentTypeTags.Tag,
                 Value = new Zalsavex.Data.Tag.V1.Tag
                 {
-                    Category = Zalsavex.Data.Tag.V1.TagCategory.DrawingUnderlay,
+                    Category = Zalsavex.Data.Tag.V1.TagCategory.TitleBlock,
                 }.ToByteString(),
             },
             new()

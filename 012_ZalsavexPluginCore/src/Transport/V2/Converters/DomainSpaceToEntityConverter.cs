@@ -127,7 +127,7 @@ public sealed class DomainSpaceToEntityConverter : ExtrudedProfileInstanceConver
             TypeTag = ComponentTypeTags.IfcValue,
             Value = new Zalsavex.Data.External.V1.IfcValue
             {
-                Value = Zalsavex.Data.External.V1.Ifc.SpaceSpace,
+                Value = Zalsavex.Data.External.V1.Ifc.Space,
             }.ToByteString(),
         });
     }
@@ -135,10 +135,10 @@ public sealed class DomainSpaceToEntityConverter : ExtrudedProfileInstanceConver
     /// <summary>
     /// Origin at zero with X and Z along the world axes: the world frame.
     /// </summary>
-    private static CoordinateSystem3 CreateIdentityWorkplane()
+    private static Zalsavex.Data.Geometry.V1.CoordinateSystem3 CreateIdentityWorkplane()
         => new()
         {
-            Origin = new Point3(),
+            Origin = new Zalsavex.Data.Geometry.V1.Point3(),
             XAxis = new UnitVector3 { X = 1, Y = 0, Z = 0 },
             ZAxis = new UnitVector3 { X = 0, Y = 0, Z = 1 },
         };

@@ -47,7 +47,7 @@ public static class DomainStaticAssetToEntityConverter
             component => component.TypeTag == ComponentTypeTags.RevitCategoryValue);
         if (!hasRevitCategory)
         {
-            entity.Components.Add(new()
+            entity.Components.Add(new Component
             {
                 TypeTag = ComponentTypeTags.RevitCategoryValue,
                 Value = new Zalsavex.Data.External.V1.RevitCategoryValue
@@ -109,7 +109,7 @@ public static class DomainStaticAssetToEntityConverter
                 TypeTag = ComponentTypeTags.Representation,
                 Value = new Zalsavex.Data.Core.V1.Representation
                 {
-                    Id = new RepresentationReference
+                    Id = new Zalsavex.Data.Core.V1.RepresentationReference
                     {
                         RepresentationId = ByteString.CopyFrom(blob.RepresentationId.ToBigEndianBytes()),
                     },
@@ -151,10 +151,10 @@ public static class DomainStaticAssetToEntityConverter
     }
 
     private static Zalsavex.Data.Core.V1.MimeType ToGrpcMimeType(DomainMimeType? mimeType)
-        => mimeType == DomainMimeType.ImageJpg
+        => mimeType == DomainMimeType.Jpg
             ? Zalsavex.Data.Core.V1.MimeType.ImageJpg
             : Zalsavex.Data.Core.V1.MimeType.ImagePng;
 
     private static string ToExtension(DomainMimeType? mimeType)
-        => mimeType == DomainMimeType.ImageJpg ? "jpg" : "png";
+        => mimeType == DomainMimeType.Jpg ? "jpg" : "png";
 }

@@ -6,7 +6,6 @@ using Google.Protobuf.WellKnownTypes;
 using Zalsavex.Api.V1;
 using Zalsavex.Data.Core.V1;
 using Zalsavex.Plugin.Core.Domain.Data.Spatial;
-using Zalsavex.Plugin.Core.Graphics.Data;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Services.StandardLibrary;
 using Zalsavex.Plugin.Core.Transport.V2.HostedOpening;
@@ -81,7 +80,7 @@ namespace Zalsavex.Plugin.Core.Transport.V2.Converters
          DomainBoundarySlab domainSlab => NativeConverter<BoundarySlabToEntityConverter>.Default.Convert(domainSlab, modelAssetId, instanceProperties),
          
          DomainSpace { } domainSpace when library is { } standardLibrary => 
-            new DomainSpaceToEntityConverter(standardLibrary).Convert(domainSpace, modelAssetId, strictFace: false),
+            new DomainSpaceToEntityConverter(standardLibrary).Convert(domainSpace, modelAssetId),
          
          DomainHostedOpening { } domainHostedOpening  when library is { } standardLibrary =>
             HostedOpeningToEntityConverter.ToEntity(domainHostedOpening, modelAssetId, standardLibrary),

@@ -196,7 +196,7 @@ namespace Zalsavex.Plugin.Core.Transport.V2.Converters
 
       private static DomainMimeType ToDomainMimeType(MimeType? mimeType)
       {
-         return mimeType == MimeType.Png ? DomainMimeType.Png : DomainMimeType.Obj;
+         return mimeType == MimeType.ImagePng ? DomainMimeType.Png : DomainMimeType.Obj;
       }
 
       private static DomainThreeDModelDynamicAsset CreateThreeDAsset(Guid objectId, Guid? parentObjectId, ParsedComponents parsed, DomainExternalProperties externalProperties, string sourceTag, bool isModel = false)

@@ -113,9 +113,9 @@ internal static class Geometry2dComponentBuilder
 
     geometry2d.Entries.Add(key, new Geometry2dEntry
     {
-      Type = Geometry2dEntryType.Curve,
+      Type = Geometry2dEntryType.Model,
       Priority = priority++,
-      Status = Geometry2dEntryStatus.Normal,
+      Status = Geometry2dEntryStatus.Succeeded,
       Frame = frame
       ,
       Curves = curves

@@ -12,7 +12,7 @@ public static class GraphicsGeometryToMeshConverter
   {
     // Only triangle meshes with vertices are read; any malformed buffer gives null rather than an
     // exception.
-    if (geometry == null || geometry.Topology != Topology.TriangleMesh || geometry.NumVertices == 0)
+    if (geometry == null || geometry.Topology != Topology.Triangles || geometry.NumVertices == 0)
     {
       return null;
     }
@@ -25,7 +25,7 @@ public static class GraphicsGeometryToMeshConverter
     var attr = geometry.AttributeMetadata[0];
     // Only the first attribute is read. It must be three 32-bit floats, and the stride must cover
     // those 12 bytes.
-    if (attr.DataType != AttributeDataType.Single || attr.Dimension != 3 || attr.Stride < 12)
+    if (attr.DataType != AttributeDataType.Float32 || attr.Dimension != 3 || attr.Stride < 12)
     {
       return null;
     }
@@ -54,7 +54,7 @@ public static class GraphicsGeometryToMeshConverter
     var indexMetadata = geometry.IndexMetadata;
     // Any type other than UInt16 is sized as 4 bytes here; types that are neither UInt16 nor
     // UInt32 are rejected further down.
-    var indexSize = indexMetadata.DataType == IndexDataType.UInt16 ? 2L : 4L;
+    var indexSize = indexMetadata.DataType == IndexDataType.Uint16 ? 2L : 4L;
     if ((long)indexMetadata.Offset + (long)indexMetadata.NumIndices * indexSize > data.Length)
     {
       return null;
@@ -63,7 +63,7 @@ public static class GraphicsGeometryToMeshConverter
     var indexOffset = (int)indexMetadata.Offset;
     var numIndices = (int)indexMetadata.NumIndices;
     var rawIndices = new List<int>(numIndices);
-    if (indexMetadata.DataType == IndexDataType.UInt16)
+    if (indexMetadata.DataType == IndexDataType.Uint16)
     {
       for (var i = 0; i < numIndices; i++)
       {
@@ -76,7 +76,7 @@ public static class GraphicsGeometryToMeshConverter
         rawIndices.Add(BitConverter.ToUInt16(data, idx));
       }
     }
-    else if (indexMetadata.DataType == IndexDataType.UInt32)
+    else if (indexMetadata.DataType == IndexDataType.Uint32)
     {
       for (var i = 0; i < numIndices; i++)
       {
@@ -113,7 +113,7 @@ public static class GraphicsGeometryToMeshConverter
 
     return new DomainMesh
     {
-      Vertices = vertexCoords,
+      Vertices = vertexCoords.ToList(),
       Faces = faces
     };
   }

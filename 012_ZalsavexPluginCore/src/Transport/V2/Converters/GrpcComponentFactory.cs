@@ -157,7 +157,7 @@ public static class GrpcComponentFactory
   /// </summary>
   /// <param name="baseColor">The domain color or null.</param>
   /// <returns>A gRPC Color with Srgb values in range [0..255].</returns>
-  public static Sv1.Color CreateColor(Domain.DomainBaseColor? baseColor)
+  public static Sv1.Color CreateColor(Models.Domain.DomainBaseColor? baseColor)
   {
     if (baseColor == null)
     {

@@ -85,14 +85,14 @@ public static class MeshToGraphicsGeometryConverter
       {
         indices16[i] = (ushort)indices[i];
       }
-      indexDataType = Zalsavex.Data.Graphics.V1.IndexDataType.UInt16;
+      indexDataType = Zalsavex.Data.Graphics.V1.IndexDataType.Uint16;
       indexData = new byte[indices16.Length * 2];
       System.Buffer.BlockCopy(indices16, 0, indexData, 0, indexData.Length);
     }
     else
     {
       var indices32 = indices.ToArray();
-      indexDataType = Zalsavex.Data.Graphics.V1.IndexDataType.UInt32;
+      indexDataType = Zalsavex.Data.Graphics.V1.IndexDataType.Uint32;
       indexData = new byte[indices32.Length * 4];
       System.Buffer.BlockCopy(indices32, 0, indexData, 0, indexData.Length);
     }
@@ -119,7 +119,7 @@ public static class MeshToGraphicsGeometryConverter
       Offset = 0,
       Id = AttributeId.Position,
       Dimension = 3,
-      DataType = AttributeDataType.Single,
+      DataType = AttributeDataType.Float32,
       Stride = 12
     };
 
@@ -132,8 +132,8 @@ public static class MeshToGraphicsGeometryConverter
 
     var graphicsGeometry = new Zalsavex.Data.Graphics.V1.Geometry
     {
-      Topology = Topology.TriangleMesh,
-      Encoding = Encoding.Interleaved,
+      Topology = Topology.Triangles,
+      Encoding = Encoding.Unencoded,
       NumVertices = (uint)vertexCount,
       AttributeMetadata = { attrMeta },
       IndexMetadata = indexMetadata,

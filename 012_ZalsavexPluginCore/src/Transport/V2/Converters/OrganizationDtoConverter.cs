@@ -1,5 +1,4 @@
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Transport.V2.Model;
 
 namespace Zalsavex.Plugin.Core.Transport.V2.Converters;
 

@@ -138,7 +138,7 @@ public sealed class BoundarySlabAssetToEntityConverter : NativeTypeAssetConverte
                     ParameterName = "thickness",
                     StartReferenceId = HostReferenceId,
                     EndReferenceId = OppositeReferenceId,
-                    Kind = ReferenceGeometryParameterMappingKind.Length
+                    Kind = ReferenceGeometryParameterMappingKind.Linear
                 }
             }
         };
@@ -196,12 +196,12 @@ public sealed class BoundarySlabAssetToEntityConverter : NativeTypeAssetConverte
 
     private static ParametricExpression Sub(ParametricExpression left, ParametricExpression right)
     {
-        return Binary(ParametricOperator.Subtract, left, right);
+        return Binary(ParametricOperator.Sub, left, right);
     }
 
     private static ParametricExpression Mul(ParametricExpression left, ParametricExpression right)
     {
-        return Binary(ParametricOperator.Multiply, left, right);
+        return Binary(ParametricOperator.Mul, left, right);
     }
 
     private static ParametricExpression Max(ParametricExpression left, ParametricExpression right)

@@ -132,7 +132,7 @@ public abstract class ExtrudedProfileInstanceConverter<TInstance> : NativeInstan
         var curves = new Curve2List();
         foreach (DomainCurveGeometry curve in loop)
         {
-            Curve2? encoded = CurveToModelGeometryConverter.ToGeometryCurve2(curve, workplane);
+            Zalsavex.Data.Geometry.V1.Curve2? encoded = CurveToModelGeometryConverter.ToGeometryCurve2(curve, workplane);
             if (encoded is null)
             {
                 if (SkipInvalidCurves)

@@ -145,9 +145,9 @@ namespace Zalsavex.Plugin.Core.Transport.V2.NativeGeometry
                     [LeftFaceReferenceId] = CurveBasedOffset(LeftFacePlaneName, DefaultReferencePriority, curve, coordinateSystem, thicknessHalf),
                     [RightFaceReferenceId] = CurveBasedOffset(RightFacePlaneName, DefaultReferencePriority, curve, coordinateSystem, thicknessNegativeHalf),
                     [TopReferenceId] = CurveLocationZOffsetPlane(TopPlaneName, DefaultReferencePriority, curve, coordinateSystem, Binding(height),
-                        PlaneUsingCurveLocationZOffsetDefinition.Types.NormalDirection.CurveDirection),
+                        PlaneUsingCurveLocationZOffsetDefinition.Types.NormalDirection.PositiveZ),
                     [BottomReferenceId] = CurveLocationZOffsetPlane(BottomPlaneName, DefaultReferencePriority, curve, coordinateSystem, Literal(0),
-                        PlaneUsingCurveLocationZOffsetDefinition.Types.NormalDirection.CurveBinormal)
+                        PlaneUsingCurveLocationZOffsetDefinition.Types.NormalDirection.NegativeZ)
                 }
             };
         }
@@ -234,7 +234,7 @@ namespace Zalsavex.Plugin.Core.Transport.V2.NativeGeometry
                     {
                         Curve = CurveInput(curve),
                         CoordinateSystem = CoordinateSystemInput(coordinateSystem),
-                        Location = new CurveLocationDefinition { NamedLocation = CurveLocationDefinition.Types.NamedLocation.Middle },
+                        Location = new CurveLocationDefinition { NamedLocation = CurveLocationDefinition.Types.NamedLocation.Midpoint },
                         ZOffset = zOffset,
                         NormalDirection = normalDirection
                     }
@@ -266,7 +266,7 @@ namespace Zalsavex.Plugin.Core.Transport.V2.NativeGeometry
             {
                 BinaryOp = new ParametricBinaryOp
                 {
-                    Operator = ParametricOperator.Parametricdivide,
+                    Operator = ParametricOperator.Div,
                     Left = left,
                     Right = Literal(right)
                 }

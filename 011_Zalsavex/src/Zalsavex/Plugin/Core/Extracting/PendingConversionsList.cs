@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zalsavex.Plugin.Core.Conversions.Extraction;
 using Zalsavex.Plugin.Core.Conversions.Interfaces;
 using Zalsavex.Plugin.Core.Conversions.Pending;
 using Zalsavex.Plugin.Core.Models.Domain;

@@ -282,7 +282,7 @@ namespace Zalsavex.Plugin.Core.Hosting
                 var invalidPath = settingsPath + InvalidExtSuffix;
                 try
                 {
-                    _ = FileUtilities.Copy(settingsPath, invalidPath);
+                    FileUtilities.Copy(settingsPath, invalidPath);
                 }
                 catch
                 {

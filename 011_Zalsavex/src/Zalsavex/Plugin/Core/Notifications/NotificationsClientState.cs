@@ -9,5 +9,6 @@ public enum NotificationsClientState
     Connected,
     Reconnecting,
     ConnectionClosed,
-    ConnectionClosedError
+    ConnectionClosedError,
+    NotConnected
 }

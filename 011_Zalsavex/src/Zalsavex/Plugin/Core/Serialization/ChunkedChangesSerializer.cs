@@ -250,7 +250,7 @@ internal class ChunkedChangesSerializer : IDisposable
         }
 
         List<DomainChange> domainChanges = changesInChunk.Select(c => ChangeConverter.ToDomain(c)).Where(c => c != null).Cast<DomainChange>().ToList();
-        List<DomainArtifact> domainArtifacts = artifactsInChunk.ToDomain().ToList();
+        List<DomainArtifact> domainArtifacts = ObjectConverter.ToDomain(artifactsInChunk).ToList();
 
         return (new PublishedChangeset(changesetId, domainChanges, domainArtifacts), chunkContent, designObjectsCount);
     }
@@ -306,14 +306,14 @@ internal class ChunkedChangesSerializer : IDisposable
         return conversionResult.Objects
             .Select(o =>
             {
-                IAlmetiaObject? almetiaObject = o.ToAlmetia();
+                IAlmetiaObject? almetiaObject = ObjectConverter.ToAlmetia(o);
 
                 return almetiaObject == null
                            ? null
                            : new Change
                              {
                                  AlmetiaObject = almetiaObject,
-                                 ChangeType = conversionResult.ChangeType.ToAlmetia()
+                                 ChangeType = ChangeConverter.ToAlmetia(conversionResult.ChangeType)
                              };
             })
             .Where(c => c != null);
@@ -384,7 +384,7 @@ internal class ChunkedChangesSerializer : IDisposable
 
         if (conversionResult.Artifacts?.Count > 0)
         {
-            artifactsInChunk.AddRange(conversionResult.Artifacts.ToAlmetia());
+            artifactsInChunk.AddRange(ObjectConverter.ToAlmetia(conversionResult.Artifacts));
         }
     }
 

@@ -123,7 +123,7 @@ namespace Zalsavex.Plugin.Core.SyncStatus
             RefreshCommand = null;
         }
 
-        public void Connected(EnvMode envMode, Action refreshCommand)
+        public void Connected(EnvMode envMode, Action refreshCommand = null)
         {
             var hostName = GetHostName(envMode);
 

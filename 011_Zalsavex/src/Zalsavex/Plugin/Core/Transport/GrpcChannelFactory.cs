@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Grpc.Core;
 using Grpc.Net.Client;
 using Microsoft.Extensions.DependencyInjection;
-using Zalsavex.Api.V1.Persistence;
+using static Zalsavex.Api.V1.Persistence;
 using Zalsavex.Plugin.Auth;
 using Zalsavex.Plugin.Core.Authentication;
 

@@ -29,7 +29,7 @@ namespace Zalsavex.Plugin.Core.Transport
         /// <summary>
         /// The comment ids narrow the result to those comments on the given asset.
         /// </summary>
-        Task<CommentsWithRelations> GetCommentsWithRelations(DomainProject project, System.Guid assetGuid, IEnumerable<System.Guid> commentUuids, CancellationToken cancellationToken);
+        Task<CommentsWithRelations> GetCommentsWithRelations(DomainProject project, System.Guid assetGuid, IEnumerable<System.Guid> commentUuids = null, CancellationToken cancellationToken = default);
         Task<DomainAssetRelations> GetAssetRelations(DomainProject project, System.Guid assetId, CancellationToken cancellationToken);
         /// <summary>
         /// The two flags choose whether object properties and external properties are fetched,
@@ -67,7 +67,7 @@ namespace Zalsavex.Plugin.Core.Transport
         /// Streams objects in batches and calls onBatchSent after each one; the verify flag travels
         /// with each object. Returns an int count.
         /// </summary>
-        Task<int> SendChangesetStream(IEnumerable<(DomainObject objectToSend, bool verify)> objects, DomainProject project, System.Guid modelAssetId, IEnumerable<DomainThreeDModelDynamicAsset> modelAssets, System.Action<int> onBatchSent, int maxKnownVersion, CancellationToken cancellationToken);
+        Task<int> SendChangesetStream(IEnumerable<(DomainObject Object, bool CountsAsDesignAppObject)> objects, DomainProject project, System.Guid modelAssetId, IEnumerable<DomainThreeDModelDynamicAsset> modelAssets, System.Action<int> onBatchSent, int maxKnownVersion, CancellationToken cancellationToken);
 
         /// <summary>
         /// A null toVersion leaves the range open-ended from fromVersion.
@@ -112,7 +112,7 @@ namespace Zalsavex.Plugin.Core.Transport
         /// Swaps a resource key for a signed URL used to reach that resource.
         /// </summary>
         Task<string> GetSignedResourceUrl(string resourceKey, CancellationToken cancellationToken);
-        Task<RepresentationBulkResponse> CreateRepresentations(DomainProject project, IEnumerable<DomainMimeType> mimeTypes, CancellationToken cancellationToken);
+        Task<Almetia.Core.Serialization.Json.REST.RepresentationBulkCreateResponse> CreateRepresentations(DomainProject project, IEnumerable<DomainMimeType> mimeTypes, CancellationToken cancellationToken);
         Task SendUserSettings(UserSettings settings, CancellationToken cancellationToken);
         Task<UserSettings> GetUserSettings(CancellationToken cancellationToken);
         Task<DomainUser> GetUser(CancellationToken cancellationToken);

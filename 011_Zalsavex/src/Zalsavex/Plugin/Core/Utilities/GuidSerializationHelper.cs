@@ -10,7 +10,7 @@ public static class GuidSerializationHelper
     /// bytes) gives the order of the text form, so "00112233-4455-6677-..." yields 00 11 22 33 44
     /// 55 66 77 ...
     /// </summary>
-    public static byte[] ToBigEndianBytes(Guid guid)
+    public static byte[] ToBigEndianBytes(this Guid guid)
     {
         var bytes = guid.ToByteArray();
 

@@ -45,7 +45,7 @@ public static class PersistenceModelIdHelper
         return GuidSerializationHelper.FromBigEndianBytes(bigEndianBytes);
     }
 
-    public static Guid ToZalsavex2InstanceParentObjectId(Guid parentObjectId, Guid modelAssetObjectId) =>
+    public static Guid ToZalsavex2InstanceParentObjectId(this Guid parentObjectId, Guid modelAssetObjectId) =>
         parentObjectId == modelAssetObjectId && parentObjectId != Guid.Empty
             ? SentinelEntityId
             : parentObjectId;

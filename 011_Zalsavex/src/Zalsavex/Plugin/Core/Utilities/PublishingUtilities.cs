@@ -36,7 +36,7 @@ namespace Zalsavex.Plugin.Core.Utilities
                 // Set the Zalsavex project to new one
                 state.Project = new DomainProject
                 {
-                    ProjectName = Resources.UIStrings.ProjectNewName,
+                    ProjectName = Zalsavex.Plugin.Resources.UIStrings.ProjectNewName,
                     ProjectId = 0,
                 };
 
@@ -64,7 +64,7 @@ namespace Zalsavex.Plugin.Core.Utilities
                         projects = projectsRepository();
                     }
 
-                    var baseName = Resources.UIStrings.ProjectNewName;
+                    var baseName = Zalsavex.Plugin.Resources.UIStrings.ProjectNewName;
                     var projectName = CreateUniqueProjectName(baseName, projects);
 
                     var projectBoardId = Guid.NewGuid();

@@ -1,7 +1,8 @@
 using System;
 using System.Windows.Input;
+using Zalsavex.Plugin.Core;
 
-namespace Zalsavex.Plugin.Core.UI.Commands
+namespace Zalsavex.Plugin.UI.Commands
 {
     public class RelayCommand : ICommand
     {

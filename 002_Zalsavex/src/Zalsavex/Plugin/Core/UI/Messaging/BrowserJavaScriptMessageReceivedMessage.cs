@@ -1,4 +1,4 @@
-namespace Zalsavex.Plugin.Core.UI.Messaging
+namespace Zalsavex.Plugin.Core.Messaging
 {
     public class BrowserJavaScriptMessageReceivedMessage
     {

@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Zalsavex.Plugin.Core;
 
-namespace Zalsavex.Plugin.Core.UI.Messaging
+namespace Zalsavex.Plugin.Core.Messaging
 {
     /// <summary>
     /// Allows for decoupled messaging between different parts of the application.

@@ -1,4 +1,4 @@
-namespace Zalsavex.Plugin.Core.UI.Messaging
+namespace Zalsavex.Plugin.Core.Messaging
 {
     /// <summary>
     /// A message that gets sent when a project gets deleted.

@@ -1,6 +1,6 @@
 using System;
 
-namespace Zalsavex.Plugin.Core.UI.Messaging
+namespace Zalsavex.Plugin.Core.Messaging
 {
     /// <summary>
     /// A message that gets sent when a local sheet set gets deleted.

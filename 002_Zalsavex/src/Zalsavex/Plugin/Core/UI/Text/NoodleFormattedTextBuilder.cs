@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Almetia.Core.Serialization.Json;
 
-namespace Zalsavex.Plugin.Core.UI.Text
+namespace Zalsavex.Plugin.Core.Text
 {
     /// <summary>
     /// Only support a limited set of tags: div, br, span, sub, sup.

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace Zalsavex.Plugin.Core.UI.Text
+namespace Zalsavex.Plugin.Core.Text
 {
     /// <summary>
     /// Colors and sizes are plain strings, for example "#C20000", passed through to the serialized

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Zalsavex.Plugin.Core.UI.Text
+namespace Zalsavex.Plugin.Core.Text
 {
     public class TextEntity
     {

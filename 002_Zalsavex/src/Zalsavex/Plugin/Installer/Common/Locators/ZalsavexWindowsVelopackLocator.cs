@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
-using NuGet.Versioning;
+using Velopack;
 using Velopack.Locators;
+using Zalsavex.Plugin.Installer.Common.Telemetry;
 
 namespace Zalsavex.Plugin.Installer.Common.Locators
 {
@@ -17,8 +18,9 @@ namespace Zalsavex.Plugin.Installer.Common.Locators
     public override string AppContentDir { get; }
     public override string Channel { get; }
     public override SemanticVersion CurrentlyInstalledVersion { get; }
+    public override IProcessImpl Process { get; }
 
-    public ZalsavexWindowsVelopackLocator(SemanticVersion semanticVersion, ILogger logger) : base(logger)
+    public ZalsavexWindowsVelopackLocator(SemanticVersion semanticVersion, ILogger logger)
     {
       // AppId must match the installation directory name, because the update feed and the install
       // paths rely on that name.
@@ -28,6 +30,8 @@ namespace Zalsavex.Plugin.Installer.Common.Locators
       AppContentDir = System.IO.Path.Combine(CommonPaths.InstallationPath, "current");
       Channel = "win";
       CurrentlyInstalledVersion = semanticVersion;
+      AddLogger(new VelopackLogger(logger));
+      Process = new DefaultProcessImpl(Log);
     }
   }
 }

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using NuGet.Versioning;
 using Zalsavex.Plugin.Installer.Common.AppsManager;
 using Zalsavex.Plugin.Installer.Common.Locators;
 using Velopack;
@@ -42,7 +41,7 @@ namespace Zalsavex.Plugin.Installer.Common.Updates
       }
 
       var locator = new ZalsavexWindowsVelopackLocator(currentVersion, logger);
-      var manager = new UpdateManager(releaseFeedUrl, null, null, locator);
+      var manager = new UpdateManager(releaseFeedUrl, null, locator);
 
       var updateInfo = await manager.CheckForUpdatesAsync();
       // With no update info the current version is used, so the comparison below gives null.

@@ -26,9 +26,9 @@ public abstract class PendingConversionBase : IPendingConversion
 
     protected PendingConversionBase(string internalId, string internalTypeName, DomainChangeType changeType)
     {
-        // Only Create, Update and Delete are accepted; any other enum value, including an
+        // Only Create, Modify and Delete are accepted; any other enum value, including an
         // undefined cast, throws.
-        if (changeType is not (DomainChangeType.Create or DomainChangeType.Update or DomainChangeType.Delete))
+        if (changeType is not (DomainChangeType.Create or DomainChangeType.Modify or DomainChangeType.Delete))
             throw new ArgumentException($"Change type is not supported.", nameof(changeType));
 
         // The id and type name are not checked for null; they are used in log messages and

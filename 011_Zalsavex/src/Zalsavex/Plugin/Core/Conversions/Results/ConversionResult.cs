@@ -37,7 +37,7 @@ public class ConversionResult : IConversionResult
     {
         // Only objects is null-checked; orderNumber and artifacts are stored as given, so
         // Artifacts may be null.
-        ThrowIfNull(objects, nameof(objects));
+        objects.ThrowIfNull(nameof(objects));
         OrderNumber = orderNumber;
         Objects = objects;
         IsDesignAppObject = isDesignAppObject;

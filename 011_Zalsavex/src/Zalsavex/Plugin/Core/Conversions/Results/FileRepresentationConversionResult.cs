@@ -46,7 +46,7 @@ public class FileRepresentationConversionResult : ConversionResult, IAlmetiaRepr
         var id = representationIds.First();
 
         // Rejects Guid.Empty before it is attached to the asset.
-        ThrowIfEmpty(id);
+        id.ThrowIfEmpty();
 
         var representation = new DomainRepresentation
         {

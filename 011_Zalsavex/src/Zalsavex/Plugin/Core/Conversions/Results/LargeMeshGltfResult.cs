@@ -1,4 +1,5 @@
 using System.Buffers;
+using Zalsavex.Plugin.Core.Collections;
 using Zalsavex.Plugin.Core.Conversions.Interfaces;
 using Zalsavex.Plugin.Core.Models.Domain;
 
@@ -66,7 +67,7 @@ public class LargeMeshGltfResult : IConversionResult, IAlmetiaRepresentable
             // repeatable.
             var id = representationIds.Skip(i).First();
 
-            ThrowIfEmpty(id);
+            id.ThrowIfEmpty();
 
             var representation = new DomainRepresentation
             {

@@ -20,7 +20,7 @@ public class PendingConversionResult : ConversionResult, IPendingConversionResul
     : base(orderNumber, objects, isDesignAppObject, changeType, null)
     {
         // A pending result must carry at least one follow-up conversion.
-        ThrowIfNullOrEmpty(pendingConversions, nameof(pendingConversions));
+        pendingConversions.ThrowIfNullOrEmpty(nameof(pendingConversions));
 
         PendingConversions = pendingConversions;
     }

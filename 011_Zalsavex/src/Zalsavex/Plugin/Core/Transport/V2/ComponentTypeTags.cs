@@ -73,6 +73,10 @@ namespace Zalsavex.Plugin.Core.Transport.V2
 
         public static readonly int Level = GrpcComponentTypeTagHelper.GetComponentTypeTag(Zalsavex.Data.Model.V1.Level.Descriptor);
 
+        public static readonly int Room = GrpcComponentTypeTagHelper.GetComponentTypeTag(Zalsavex.Data.Spatial.V1.Room.Descriptor);
+
+        public static readonly int SpatialBoundary2D = GrpcComponentTypeTagHelper.GetComponentTypeTag(Zalsavex.Data.Spatial.V1.SpatialBoundary2D.Descriptor);
+
         /// <summary>
         /// RelativeElevation has both a type tag here and a field number below; references to its
         /// elevation value need both.

@@ -381,7 +381,7 @@ internal static class ComponentsParser
             parsed.ExternalProperties.RhinoObjectBase = new DomainRhinoObjectBaseData
             {
                 RhinoObjectId = ParseGuid(rhinoObjectBase.RhinoObjectId),
-                Hash = rhinoObjectBase.Hash
+                Hash = uint.TryParse(rhinoObjectBase.Hash, out var hash) ? hash : 0
             };
 
             return;

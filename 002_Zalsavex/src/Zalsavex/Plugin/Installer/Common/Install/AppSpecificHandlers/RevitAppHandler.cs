@@ -52,7 +52,7 @@ namespace Zalsavex.Plugin.Installer.Common.Install.AppSpecificHandlers
                 logger.LogInformation("Found matching Revit version {VersionString}.", potentialApp.VersionString);
                 // This is the per-user Revit add-ins folder for that version, for example
                 // %APPDATA%\Autodesk\Revit\Addins\2024.
-                var appPluginPath = Environment.ExpandEnvironmentVariables(@"%APPDATA%\Autodesk\Revit\Addins\" + potentialApp.VersionString + "");
+                var appPluginPath = Path.Combine(CommonConstants.RevitAddinsPath, potentialApp.VersionString);
                 potentialApp.AppPluginPath = appPluginPath;
                 return potentialApp;
             }
@@ -135,17 +135,17 @@ namespace Zalsavex.Plugin.Installer.Common.Install.AppSpecificHandlers
             try
             {
                 XmlDocument document = new();
-                document.Load(directory + "\\ZalsavexRevit.addin");
+                document.Load(Path.Combine(directory, "ZalsavexRevit.addin"));
                 XmlNode? nodeAssembly = document.SelectSingleNode("//Assembly");
                 if (nodeAssembly is not null)
                 {
-                    nodeAssembly.InnerText = directory + "\\Zalsavex.Plugin.Revit" + appVersionString + ".dll";
+                    nodeAssembly.InnerText = Path.Combine(directory, "Zalsavex.Plugin.Revit" + appVersionString + ".dll");
                 }
                 else
                 {
                     logger.LogError("<Assembly> element not found in *.addin XML!");
                 }
-                document.Save(directory + "\\ZalsavexRevit.addin");
+                document.Save(Path.Combine(directory, "ZalsavexRevit.addin"));
             }
             catch (Exception e)
             {

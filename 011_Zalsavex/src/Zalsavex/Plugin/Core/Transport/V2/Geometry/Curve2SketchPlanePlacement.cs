@@ -2,7 +2,6 @@ using Zalsavex.Data.Geometry.V1;
 using Zalsavex.Data.Model.V1;
 using Zalsavex.Plugin.Core.Domain.Geometry;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Models.Domain.Base;
 using System;
 
 namespace Zalsavex.Plugin.Core.Transport.V2.Geometry;
@@ -59,7 +58,7 @@ public static class Curve2SketchPlanePlacement {
 
         return new Zalsavex.Data.Model.V1.CoordinateSystem3 {
             CoordinateSystem = new Zalsavex.Data.Geometry.V1.CoordinateSystem3 {
-                Origin = new Point3 {
+                Origin = new Zalsavex.Data.Geometry.V1.Point3 {
                     X = workplane.Origin.X,
                     Y = workplane.Origin.Y,
                     Z = workplane.Origin.Z

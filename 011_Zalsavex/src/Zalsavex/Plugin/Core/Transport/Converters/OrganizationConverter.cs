@@ -1,0 +1,24 @@
+using Zalsavex.AccountManagement.Common.Model;
+using Zalsavex.Plugin.Core.Models.Domain;
+
+namespace Zalsavex.Plugin.Core.Transport.Converters;
+
+public static class OrganizationConverter
+{
+    /// <summary>
+    /// Null in gives null out; a missing name becomes empty.
+    /// </summary>
+    public static DomainOrganization? ToDomain(Organization? organization)
+    {
+        if (organization is null)
+        {
+            return null;
+        }
+
+        return new DomainOrganization
+        {
+            OrganizationId = organization.OrganizationId,
+            Name = organization.Name ?? string.Empty
+        };
+    }
+}
