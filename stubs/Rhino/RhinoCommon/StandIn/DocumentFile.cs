@@ -1,0 +1,158 @@
+// Part of the RhinoCommon stand-in, not of RhinoCommon: the stand-in's document file (its ".3dm"), JSON:
+// {
+//   "units": "Millimeters", "customUnit": { "name": "..", "metersPerUnit": 1.0 },   (customUnit only with CustomUnits)
+//   "layers": [ { "id": "..", "name": "Default", "color": "#000000", "visible": true, "parent": "<layer id>" } ],
+//   "materials": [ { "id": "..", "name": "..", "diffuse": "#FFFFFF", "transparency": 0.0, "texture": "file.png" } ],
+//   "blocks": [ { "id": "..", "name": "Chair", "description": "", "objects": [ <object> ] } ],
+//   "objects": [ <object> ],
+//   "plugins": { "<plug-in id>": "<base64 of the data the plug-in wrote>" } }
+// <object> = { "id": "..", "name": "..", "layer": 0, "colorSource": "ColorFromLayer", "color": "#000000",
+//   "materialSource": "MaterialFromLayer", "material": -1, "visible": true, "userStrings": { "k": "v" },
+//   "userDictionary": { "k": "v" }, "geometry": <geometry> }
+// <geometry> = { "type": "point", "location": [x,y,z] } | { "type": "line", "from": [..], "to": [..] }
+//   | { "type": "polyline", "points": [[..],..] } | { "type": "arc", "plane": { "origin", "x", "y" }, "radius", "angles": [a0,a1] }
+//   | { "type": "nurbscurve", "order", "points", "weights", "knots" } | { "type": "polycurve", "segments": [..] }
+//   | { "type": "mesh", "vertices": [[..],..], "faces": [[a,b,c,d],..] } (triangles repeat c as d)
+//   | { "type": "planesurface", "plane", "x": [t0,t1], "y": [t0,t1] } | { "type": "brep", "faces": [ { "surface", "loop" } ] }
+//   | { "type": "extrusion", "profile": <curve>, "height", "cap" } | { "type": "instancereference", "definition": "<block id>", "xform": [16 numbers, row by row] }
+// Plug-in objects (e.g. custom points) are saved as their geometry and come back as plain objects.
+using System.Drawing;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+
+namespace Rhino.StandIn
+{
+    public static class DocumentFile
+    {
+        private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
+
+        internal static RhinoDoc Read(string path, bool forTemplate)
+        {
+            var json = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
+            var doc = new RhinoDoc();
+            if (!forTemplate) doc.Path = Path.GetFullPath(path);
+            if (json["units"] is { } units && Enum.TryParse<UnitSystem>((string)units!, true, out var unitSystem)) doc.AdjustModelUnitSystem(unitSystem, false);
+            if (json["customUnit"] is JsonObject custom)
+            {
+                doc.CustomUnitName = (string?)custom["name"] ?? string.Empty;
+                doc.CustomMetersToUnits = (double?)custom["metersPerUnit"] ?? 1.0;
+            }
+            if (json["layers"] is JsonArray layers)
+            {
+                var first = true;
+                foreach (var node in layers)
+                {
+                    var layer = first ? doc.Layers[0] : new Layer();
+                    layer.Id = Guid.TryParse((string?)node!["id"], out var id) ? id : layer.Id;
+                    layer.Name = (string?)node["name"] ?? string.Empty;
+                    layer.Color = ReadColor(node["color"], Color.Black);
+                    layer.IsVisible = (bool?)node["visible"] ?? true;
+                    layer.ParentLayerId = Guid.TryParse((string?)node["parent"], out var parent) ? parent : Guid.Empty;
+                    if (!first) doc.Layers.Add(layer);
+                    first = false;
+                }
+            }
+            foreach (var node in json["materials"]?.AsArray() ?? [])
+            {
+                var material = new Material { Name = (string?)node!["name"] ?? string.Empty, DiffuseColor = ReadColor(node["diffuse"], Color.White), Transparency = (double?)node["transparency"] ?? 0 };
+                if (Guid.TryParse((string?)node["id"], out var id)) material.Id = id;
+                if ((string?)node["texture"] is { Length: > 0 } texture) material.SetBitmapTexture(texture);
+                doc.Materials.Add(material);
+            }
+            foreach (var node in json["blocks"]?.AsArray() ?? [])
+            {
+                var definition = new InstanceDefinition { Name = (string?)node!["name"] ?? string.Empty, Description = (string?)node["description"] ?? string.Empty };
+                if (Guid.TryParse((string?)node["id"], out var id)) definition.Id = id;
+                doc.InstanceDefinitions.AddLoaded(definition);
+                foreach (var objectNode in node["objects"]?.AsArray() ?? [])
+                {
+                    var obj = ReadObject(objectNode!.AsObject());
+                    doc.Objects.Attach(obj, definitionGeometry: true);
+                    definition.Objects.Add(obj);
+                }
+            }
+            foreach (var node in json["objects"]?.AsArray() ?? [])
+            {
+                doc.Objects.Attach(ReadObject(node!.AsObject()), definitionGeometry: false);
+            }
+            doc.Modified = false;
+            return doc;
+        }
+
+        internal static Dictionary<Guid, byte[]> ReadPlugInData(string path)
+        {
+            var json = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
+            return (json["plugins"]?.AsObject() ?? [])
+                .ToDictionary(p => Guid.Parse(p.Key), p => Convert.FromBase64String((string)p.Value!));
+        }
+
+        internal static void Write(RhinoDoc doc, string path, IReadOnlyDictionary<Guid, byte[]> plugInData)
+        {
+            var json = new JsonObject
+            {
+                ["units"] = doc.ModelUnitSystem.ToString(),
+                ["layers"] = new JsonArray(doc.Layers.Select(l => (JsonNode)new JsonObject
+                {
+                    ["id"] = l.Id.ToString(), ["name"] = l.Name, ["color"] = WriteColor(l.Color), ["visible"] = l.IsVisible,
+                    ["parent"] = l.ParentLayerId == Guid.Empty ? null : l.ParentLayerId.ToString()
+                }).ToArray()),
+                ["materials"] = new JsonArray(doc.Materials.Select(m => (JsonNode)new JsonObject
+                {
+                    ["id"] = m.Id.ToString(), ["name"] = m.Name, ["diffuse"] = WriteColor(m.DiffuseColor), ["transparency"] = m.Transparency,
+                    ["texture"] = m.GetBitmapTexture()?.FileName
+                }).ToArray()),
+                ["blocks"] = new JsonArray(doc.InstanceDefinitions.Select(d => (JsonNode)new JsonObject
+                {
+                    ["id"] = d.Id.ToString(), ["name"] = d.Name, ["description"] = d.Description,
+                    ["objects"] = new JsonArray(d.GetObjects().Select(o => (JsonNode)WriteObject(o)).ToArray())
+                }).ToArray()),
+                ["objects"] = new JsonArray(doc.Objects.Select(o => (JsonNode)WriteObject(o)).ToArray()),
+                ["plugins"] = new JsonObject(plugInData.Select(p => new KeyValuePair<string, JsonNode?>(p.Key.ToString(), Convert.ToBase64String(p.Value))))
+            };
+            if (doc.ModelUnitSystem == UnitSystem.CustomUnits)
+            {
+                json["customUnit"] = new JsonObject { ["name"] = doc.CustomUnitName, ["metersPerUnit"] = doc.CustomMetersToUnits };
+            }
+            File.WriteAllText(path, json.ToJsonString(Indented));
+        }
+
+        private static RhinoObject ReadObject(JsonObject node)
+        {
+            var attributes = new ObjectAttributes
+            {
+                Name = (string?)node["name"] ?? string.Empty,
+                LayerIndex = (int?)node["layer"] ?? 0,
+                ColorSource = Enum.TryParse<ObjectColorSource>((string?)node["colorSource"], out var colorSource) ? colorSource : ObjectColorSource.ColorFromLayer,
+                ObjectColor = ReadColor(node["color"], Color.Black),
+                MaterialSource = Enum.TryParse<ObjectMaterialSource>((string?)node["materialSource"], out var materialSource) ? materialSource : ObjectMaterialSource.MaterialFromLayer,
+                MaterialIndex = (int?)node["material"] ?? -1,
+                Visible = (bool?)node["visible"] ?? true
+            };
+            foreach (var pair in node["userStrings"]?.AsObject() ?? []) attributes.SetUserString(pair.Key, (string)pair.Value!);
+            foreach (var pair in node["userDictionary"]?.AsObject() ?? []) attributes.UserDictionary.Set(pair.Key, (string)pair.Value!);
+            var obj = DocObjects.Tables.ObjectTable.Create(GeometryBase.FromJson(node["geometry"]!.AsObject()), attributes);
+            if (Guid.TryParse((string?)node["id"], out var id)) obj.Id = id;
+            return obj;
+        }
+
+        private static JsonObject WriteObject(RhinoObject obj) => new()
+        {
+            ["id"] = obj.Id.ToString(),
+            ["name"] = obj.Attributes.Name,
+            ["layer"] = obj.Attributes.LayerIndex,
+            ["colorSource"] = obj.Attributes.ColorSource.ToString(),
+            ["color"] = WriteColor(obj.Attributes.ObjectColor),
+            ["materialSource"] = obj.Attributes.MaterialSource.ToString(),
+            ["material"] = obj.Attributes.MaterialIndex,
+            ["visible"] = obj.Attributes.Visible,
+            ["userStrings"] = new JsonObject(obj.Attributes.GetUserStrings().Select(p => new KeyValuePair<string, JsonNode?>(p.Key, p.Value))),
+            ["userDictionary"] = new JsonObject(obj.Attributes.UserDictionary.Where(p => p.Value is string).Select(p => new KeyValuePair<string, JsonNode?>(p.Key, (string)p.Value))),
+            ["geometry"] = obj.Geometry.ToJson()
+        };
+
+        private static Color ReadColor(JsonNode? node, Color fallback) => node is null ? fallback : ColorTranslator.FromHtml((string)node!);
+        private static string WriteColor(Color color) => $"#{color.R:X2}{color.G:X2}{color.B:X2}";
+    }
+}

@@ -1,0 +1,137 @@
+// Part of the RhinoCommon stand-in, not of RhinoCommon: what the host program (stubs/Rhino/RhinoHost) calls to do
+// Rhino's part: start the application, load plug-ins, run commands, open/save/close documents, pump the UI thread
+// (queued work and Idle), move the mouse in a view, and quit.
+using System.Reflection;
+using System.Runtime.Loader;
+using Rhino.Commands;
+using Rhino.Display;
+using Rhino.FileIO;
+using Rhino.PlugIns;
+using Rhino.UI;
+
+namespace Rhino.StandIn
+{
+    public static class RhinoSession
+    {
+        private static readonly List<PlugIn> PlugIns = [];
+
+        public static IReadOnlyList<PlugIn> LoadedPlugIns => PlugIns;
+
+        /// <summary>Binds the calling thread as the UI thread and opens a new document with a Perspective view.</summary>
+        public static RhinoDoc Start(Version version, Func<string, string?>? promptReader)
+        {
+            RhinoApp.BindUiThread();
+            RhinoApp.Version = version;
+            RhinoApp.PromptReader = promptReader;
+            return NewDocument();
+        }
+
+        /// <summary>Raises RhinoApp.Initialized once the plug-ins that load at start-up are loaded.</summary>
+        public static void Initialized() => RhinoApp.RaiseInitialized();
+
+        /// <summary>
+        /// Loads the plug-in assembly (its dependencies are resolved from its folder), creates its PlugIn class and
+        /// calls CreateCommands and OnLoad, as Rhino does at start-up.
+        /// </summary>
+        public static (PlugIn? PlugIn, LoadReturnCode Result, string Error) LoadPlugIn(string assemblyPath)
+        {
+            var fullPath = Path.GetFullPath(assemblyPath);
+            var folder = Path.GetDirectoryName(fullPath)!;
+            AssemblyLoadContext.Default.Resolving += (context, name) =>
+            {
+                var candidate = Path.Combine(folder, name.Name + ".dll");
+                return File.Exists(candidate) ? context.LoadFromAssemblyPath(candidate) : null;
+            };
+            var assembly = AssemblyLoadContext.Default.LoadFromAssemblyPath(fullPath);
+            var type = assembly.GetTypes().FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract);
+            if (type is null) return (null, LoadReturnCode.ErrorNoDialog, $"{assembly.GetName().Name} has no PlugIn class.");
+            var plugIn = (PlugIn)Activator.CreateInstance(type)!;
+            var result = plugIn.Load(out var error);
+            if (result == LoadReturnCode.Success) PlugIns.Add(plugIn);
+            return (plugIn, result, error);
+        }
+
+        public static bool RunCommand(string script) => RhinoApp.RunScript(script, echo: true);
+
+        public static RhinoDoc NewDocument()
+        {
+            RhinoDoc.ActiveDoc?.Close();
+            var doc = RhinoDoc.Create(null)!;
+            doc.Views.Add("Perspective", DefinedViewportProjection.Perspective, new System.Drawing.Rectangle(0, 0, 800, 600), false);
+            return doc;
+        }
+
+        /// <summary>Closes the active document and opens the file: BeginOpenDocument, the plug-ins' ReadDocument, EndOpenDocument.</summary>
+        public static RhinoDoc Open(string path)
+        {
+            RhinoDoc.ActiveDoc?.Close();
+            var doc = DocumentFile.Read(path, forTemplate: false);
+            doc.IsOpening = true;
+            RhinoDoc.Opened(doc);
+            RhinoDoc.RaiseBeginOpen(doc, doc.Path, false, false);
+            var data = DocumentFile.ReadPlugInData(path);
+            foreach (var plugIn in PlugIns)
+            {
+                if (!data.TryGetValue(plugIn.Id, out var bytes)) continue;
+                using var stream = new MemoryStream(bytes);
+                plugIn.CallReadDocument(doc, new BinaryArchiveReader(stream), new FileReadOptions { OpenMode = true });
+            }
+            doc.Views.Add("Perspective", DefinedViewportProjection.Perspective, new System.Drawing.Rectangle(0, 0, 800, 600), false);
+            doc.IsOpening = false;
+            RhinoDoc.RaiseEndOpen(doc, doc.Path, false, false);
+            doc.Modified = false;
+            return doc;
+        }
+
+        /// <summary>Saves the active document: BeginSaveDocument, the plug-ins' WriteDocument (when they ask for it), EndSaveDocument.</summary>
+        public static void Save(string path)
+        {
+            var doc = RhinoDoc.ActiveDoc ?? throw new InvalidOperationException("No document is open.");
+            var fullPath = Path.GetFullPath(path);
+            RhinoDoc.RaiseBeginSave(doc, fullPath, false);
+            var data = new Dictionary<Guid, byte[]>();
+            var options = new FileWriteOptions();
+            foreach (var plugIn in PlugIns.Where(p => p.CallShouldWriteDocument(options)))
+            {
+                using var stream = new MemoryStream();
+                var archive = new BinaryArchiveWriter(stream);
+                plugIn.CallWriteDocument(doc, archive, options);
+                archive.Flush();
+                if (stream.Length > 0) data[plugIn.Id] = stream.ToArray();
+            }
+            DocumentFile.Write(doc, fullPath, data);
+            doc.Path = fullPath;
+            doc.Modified = false;
+            RhinoDoc.RaiseEndSave(doc, fullPath, false);
+        }
+
+        public static void Close() => RhinoDoc.ActiveDoc?.Close();
+
+        /// <summary>Runs the work queued for the UI thread (waiting up to timeout for some), then raises Idle.</summary>
+        public static void Pump(TimeSpan timeout)
+        {
+            while (RhinoApp.PumpOnce(timeout)) timeout = TimeSpan.Zero;
+            RhinoApp.RaiseIdle();
+        }
+
+        /// <summary>Raises a mouse event in the active view; true when a mouse callback took it.</summary>
+        public static bool Mouse(string kind, MouseButton button, int x, int y)
+        {
+            var view = RhinoDoc.ActiveDoc?.Views.ActiveView ?? throw new InvalidOperationException("No active view.");
+            var eventKind = kind switch { "down" => MouseCallback.Kind.Down, "move" => MouseCallback.Kind.Move, _ => MouseCallback.Kind.Up };
+            return MouseCallback.Raise(eventKind, view, button, new System.Drawing.Point(x, y));
+        }
+
+        public static void EscapeKey() => RhinoApp.RaiseEscapeKeyPressed();
+
+        /// <summary>Closes the document and shuts the plug-ins down (OnShutdown), as Rhino does when it exits.</summary>
+        public static void Quit()
+        {
+            RhinoApp.IsClosing = true;
+            RhinoApp.RaiseClosing();
+            Close();
+            RhinoApp.IsExiting = true;
+            foreach (var plugIn in PlugIns) plugIn.Shutdown();
+        }
+    }
+}

@@ -1,0 +1,136 @@
+// Stand-in for RhinoCommon's Rhino.UI panels and mouse callbacks (Panels, ShowPanelEventArgs, PanelEventArgs,
+// MouseCallback, MouseCallbackEventArgs, MouseButton). A panel is a plug-in class the application creates when the
+// panel is first opened; here that creation runs for real and its failure (no UI platform) is reported.
+using System.Drawing;
+using Rhino.Display;
+
+namespace Rhino.UI
+{
+    public static partial class Panels
+    {
+        private static readonly Dictionary<Guid, (Type Type, string Caption, Icon? Icon, object? Instance)> Registered = new();
+        private static readonly HashSet<Guid> Visible = new();
+
+        public static void RegisterPanel(PlugIns.PlugIn plugIn, Type panelType, string caption, Icon? icon) =>
+            Registered[panelType.GUID] = (panelType, caption, icon, null);
+
+        public static IEnumerable<Type> RegisteredPanelTypes => Registered.Values.Select(r => r.Type);
+        public static bool IsPanelVisible(Type panelType) => Visible.Contains(panelType.GUID);
+        public static bool IsPanelVisible(Guid panelId) => Visible.Contains(panelId);
+
+        /// <summary>
+        /// Shows the panel: Show is raised with Show = true (once while docking, once fully shown), and the panel
+        /// object is created on first use. An exception from the panel's constructor is written to the command line.
+        /// </summary>
+        public static void OpenPanel(Type panelType) => OpenPanel(panelType.GUID);
+
+        public static void OpenPanel(Guid panelId)
+        {
+            if (!Registered.TryGetValue(panelId, out var panel) || !Visible.Add(panelId)) return;
+            Show?.Invoke(null, new ShowPanelEventArgs(panelId, 0, true));
+            if (panel.Instance is null)
+            {
+                try
+                {
+                    Registered[panelId] = panel with { Instance = Activator.CreateInstance(panel.Type) };
+                }
+                catch (Exception exception)
+                {
+                    var inner = exception is System.Reflection.TargetInvocationException { InnerException: { } e } ? e : exception;
+                    RhinoApp.WriteLine($"Panel \"{panel.Caption}\" could not be created here: {inner.GetType().Name}: {inner.Message}");
+                }
+            }
+            Show?.Invoke(null, new ShowPanelEventArgs(panelId, 0, true));
+        }
+
+        public static void ClosePanel(Type panelType) => ClosePanel(panelType.GUID);
+
+        public static void ClosePanel(Guid panelId)
+        {
+            if (!Visible.Remove(panelId)) return;
+            Show?.Invoke(null, new ShowPanelEventArgs(panelId, 0, false));
+            Closed?.Invoke(null, new PanelEventArgs(panelId, 0));
+        }
+
+        public static object? GetPanel(Guid panelId, RhinoDoc? doc) => Registered.TryGetValue(panelId, out var panel) ? panel.Instance : null;
+
+        public static event EventHandler<ShowPanelEventArgs>? Show;
+        public static event EventHandler<PanelEventArgs>? Closed;
+    }
+
+    public partial class PanelEventArgs : EventArgs
+    {
+        internal PanelEventArgs(Guid panelId, uint documentSerialNumber) { PanelId = panelId; DocumentSerialNumber = documentSerialNumber; }
+
+        public Guid PanelId { get; }
+        public uint DocumentSerialNumber { get; }
+    }
+
+    public partial class ShowPanelEventArgs : PanelEventArgs
+    {
+        internal ShowPanelEventArgs(Guid panelId, uint documentSerialNumber, bool show) : base(panelId, documentSerialNumber) { Show = show; }
+
+        public bool Show { get; }
+    }
+
+    public enum MouseButton { None = 0, Left = 1, Right = 2, Middle = 4, XButton1 = 8, XButton2 = 16 }
+
+    /// <summary>Gets the view mouse events while enabled; the host raises them through Rhino.StandIn.RhinoSession.</summary>
+    public abstract partial class MouseCallback
+    {
+        private static readonly List<MouseCallback> Callbacks = [];
+        private bool enabled;
+
+        public bool Enabled
+        {
+            get => enabled;
+            set
+            {
+                enabled = value;
+                if (value && !Callbacks.Contains(this)) Callbacks.Add(this);
+                if (!value) Callbacks.Remove(this);
+            }
+        }
+
+        protected virtual void OnMouseDown(MouseCallbackEventArgs e) { }
+        protected virtual void OnMouseMove(MouseCallbackEventArgs e) { }
+        protected virtual void OnMouseUp(MouseCallbackEventArgs e) { }
+        protected virtual void OnMouseDoubleClick(MouseCallbackEventArgs e) { }
+
+        internal enum Kind { Down, Move, Up }
+
+        /// <summary>Calls every enabled callback in turn until one cancels the event; true when cancelled.</summary>
+        internal static bool Raise(Kind kind, RhinoView view, MouseButton button, System.Drawing.Point point)
+        {
+            foreach (var callback in Callbacks.ToList())
+            {
+                var args = new MouseCallbackEventArgs(view, button, point);
+                switch (kind)
+                {
+                    case Kind.Down: callback.OnMouseDown(args); break;
+                    case Kind.Move: callback.OnMouseMove(args); break;
+                    default: callback.OnMouseUp(args); break;
+                }
+                if (args.Cancel) return true;
+            }
+            return false;
+        }
+    }
+
+    public partial class MouseCallbackEventArgs : EventArgs
+    {
+        internal MouseCallbackEventArgs(RhinoView view, MouseButton button, System.Drawing.Point viewportPoint)
+        {
+            View = view;
+            MouseButton = button;
+            ViewportPoint = viewportPoint;
+        }
+
+        public RhinoView View { get; }
+        public MouseButton MouseButton { get; }
+        public System.Drawing.Point ViewportPoint { get; }
+        public bool Cancel { get; set; }
+        public bool CtrlKeyDown { get; init; }
+        public bool ShiftKeyDown { get; init; }
+    }
+}
