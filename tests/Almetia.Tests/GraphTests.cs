@@ -12,8 +12,8 @@ public class GraphTests
     [Fact]
     public void BoardFlattensToReferencesAndIsRebuiltFromItsEdges()
     {
-        var text = new TextObject { ObjectId = Guid.NewGuid(), Content = "label" };
-        var frame = new Frame { ObjectId = Guid.NewGuid(), Name = "Frame A", AlmetiaObjects = new List<IAlmetiaObject> { text } };
+        var line = new SketchLine { ObjectId = Guid.NewGuid() };
+        var frame = new Frame { ObjectId = Guid.NewGuid(), Name = "Frame A", AlmetiaObjects = new List<IAlmetiaObject> { line } };
         var point = new AlmetiaPoint { ObjectId = Guid.NewGuid(), X = 1 };
         var external = new ExternalPoint("pt-1", ExternalIdType.Rhino) { X = 2 };
         var board = new Board { ObjectId = Guid.NewGuid(), Name = "Plan", ContainedAlmetiaObjects = new List<IAlmetiaObject> { frame, point, external } };
@@ -24,12 +24,12 @@ public class GraphTests
 
         // Nested objects are flattened first; every child is now a reference to its object.
         Assert.True(board.IsFlat);
-        Assert.Equal(new IReferable[] { text, frame, point, external }, referables);
+        Assert.Equal(new IReferable[] { line, frame, point, external }, referables);
         Assert.Collection(board.ContainedAlmetiaObjects,
             o => Assert.Equal(frame.ObjectId, Assert.IsType<AlmetiaReference>(o).ObjectId),
             o => Assert.Equal(point.ObjectId, Assert.IsType<AlmetiaReference>(o).ObjectId),
             o => Assert.Equal(("pt-1", ExternalIdType.Rhino), (Assert.IsType<ExternalReference>(o).ExternalId, ((ExternalReference)o).ExternalIdType)));
-        Assert.Equal(text.ObjectId, Assert.IsType<AlmetiaReference>(Assert.Single(frame.AlmetiaObjects)).ObjectId);
+        Assert.Equal(line.ObjectId, Assert.IsType<AlmetiaReference>(Assert.Single(frame.AlmetiaObjects)).ObjectId);
 
         // Store containment as edges with deterministic ids, then load a board from them.
         var edges = new[] { (IComplexObject)board, frame }
@@ -51,7 +51,7 @@ public class GraphTests
         Assert.True(loaded.IsUnflat);
         Assert.Equal(new IAlmetiaObject[] { frame, point }, loaded.ContainedAlmetiaObjects);
         Assert.Same(frame, loaded.ContainedAlmetiaObjects[0]);
-        Assert.Same(text, Assert.Single(frame.AlmetiaObjects));
+        Assert.Same(line, Assert.Single(frame.AlmetiaObjects));
     }
 
     [Fact]

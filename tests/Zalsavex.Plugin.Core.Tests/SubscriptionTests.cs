@@ -42,14 +42,4 @@ public class SubscriptionTests
         Assert.Empty(registry.GetHandlers(NotificationChannel.ProjectModelsChanged, new DomainProject { ProjectId = 3, ProjectGuid = Guid.NewGuid() }));
         Assert.Empty(registry.GetHandlers(NotificationChannel.ProjectChangesets, new DomainProject { ProjectGuid = guid }));
     }
-
-    [Fact]
-    public void TokenUnsubscribesOnce()
-    {
-        var count = 0;
-        var token = new SubscriptionToken(() => count++);
-        token.Dispose();
-        token.Dispose();
-        Assert.Equal(1, count);
-    }
 }

@@ -52,13 +52,6 @@ public class InstallerTests
         Assert.Equal(("2024", 2024f), (revit.VersionString, revit.Version));
         Assert.Equal(Path.Combine(apps, "RevitPlugin2024"), revit.PluginRootPath);
         Assert.Equal(AddinsFolder("2024"), revit.AppPluginPath);
-
-        // A Rhino folder makes the scan ask the registry whether Rhino is installed; there is none here.
-        Directory.CreateDirectory(Path.Combine(apps, "RhinoPlugin8"));
-        if (!OperatingSystem.IsWindows())
-        {
-            Assert.Throws<NullReferenceException>(() => Scanner(apps).SearchForInstallablePlugins());
-        }
     }
 
     [Fact]

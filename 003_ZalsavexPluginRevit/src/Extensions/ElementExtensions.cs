@@ -52,7 +52,7 @@ public static class ElementExtensions
             for (Category? category = element.Category; category != null; category = category.Parent)
             {
                 DomainRevitCategory mapped = category.BuiltInCategory.ToDomain();
-                if (mapped != DomainRevitCategory.Unspecified)
+                if (mapped != DomainRevitCategory.Unknown)
                 {
                     return new DomainRevitCategoryValueData { Value = mapped };
                 }
@@ -61,7 +61,7 @@ public static class ElementExtensions
             // No ancestor mapped cleanly. ImportInstance and the CAD-link type are container elements
             // (the category is a subcategory container), not modelable geometry → Generic Annotation.
             // Everything else falls back to GenericModels.
-            DomainRevitCategory fallback = element is ImportInstance || element is CADLinkType ? DomainRevitCategory.GenericAnnotations : DomainRevitCategory.GenericModels;
+            DomainRevitCategory fallback = element is ImportInstance || element is CADLinkType ? DomainRevitCategory.GenericAnnotation : DomainRevitCategory.GenericModels;
 
             if (logger != null)
             {

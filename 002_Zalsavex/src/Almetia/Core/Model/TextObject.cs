@@ -4,7 +4,8 @@ using Almetia.Core.Model.Geometry2;
 namespace Almetia.Core.Model;
 
 /// <summary>
-/// Like the other id-based types here, a text object is equal to any known object with its ObjectId.
+/// This class does not override Equals, so equality is by reference, unlike the id-based types
+/// here.
 /// </summary>
 public class TextObject : AlmetiaObjectBase, IKnownAlmetiaObject, IChildObject, IContainedObject, IDrawOrder
 {
@@ -17,9 +18,6 @@ public class TextObject : AlmetiaObjectBase, IKnownAlmetiaObject, IChildObject, 
     public double Order { get; set; }
     public IStyleComponent[]? Styles { get; set; }
     public Guid ObjectId { get; set; }
-
-    public override bool Equals(object? obj) => this.AlmetiaObjectEquals(obj);
-    public override int GetHashCode() => this.AlmetiaObjectGetHashCode();
 
     public IKnownAlmetiaObject Copy(IIdMapper mapper, IKnownAlmetiaObject? template = null)
     {

@@ -46,21 +46,20 @@ namespace Zalsavex.Data.Core.V1 {
             "cm9wZXJ0aWVzRW50cnkSEAoDa2V5GAEgASgJUgNrZXkSNQoFdmFsdWUYAiAB",
             "KAsyHy5tb3RpZi5kYXRhLmNvcmUudjEuU2NhbGFyVmFsdWVSBXZhbHVlOgI4",
             "AToF6lECCA8iQwoETWVzaBI0CgRkYXRhGAEgAygLMiAubW90aWYuZGF0YS5n",
-            "cmFwaGljcy52MS5HZW9tZXRyeVIEZGF0YToF6lECCBAiRgoXUmVwcmVzZW50",
-            "YXRpb25SZWZlcmVuY2USKwoRcmVwcmVzZW50YXRpb25faWQYASABKAxSEHJl",
-            "cHJlc2VudGF0aW9uSWQirQEKDlJlcHJlc2VudGF0aW9uEjsKAmlkGAEgASgL",
-            "MisubW90aWYuZGF0YS5jb3JlLnYxLlJlcHJlc2VudGF0aW9uUmVmZXJlbmNl",
-            "UgJpZBI5CgltaW1lX3R5cGUYAiABKA4yHC5tb3RpZi5kYXRhLmNvcmUudjEu",
-            "TWltZVR5cGVSCG1pbWVUeXBlEhwKCWV4dGVuc2lvbhgDIAEoCVIJZXh0ZW5z",
-            "aW9uOgXqUQIIESJdChdUaHVtYm5haWxSZXByZXNlbnRhdGlvbhI7CgJpZBgB",
-            "IAEoCzIrLm1vdGlmLmRhdGEuY29yZS52MS5SZXByZXNlbnRhdGlvblJlZmVy",
-            "ZW5jZVICaWQ6BepRAggTIlEKC1BsYWNlbWVudDJkEjsKCXBsYWNlbWVudBgB",
-            "IAEoCzIdLm1vdGlmLmRhdGEuZ2VvbWV0cnkudjEuQm94MmRSCXBsYWNlbWVu",
-            "dDoF6lECCBQiTgoIUHJlc2VudHMSOwoGc291cmNlGAEgASgLMiMubW90aWYu",
-            "ZXh0ZW5zaW9uLnYxLkVudGl0eVJlZmVyZW5jZVIGc291cmNlOgXqUQIIFSpX",
-            "CghNaW1lVHlwZRIZChVNSU1FX1RZUEVfVU5TUEVDSUZJRUQQABIXChNNSU1F",
-            "X1RZUEVfSU1BR0VfUE5HEAESFwoTTUlNRV9UWVBFX0lNQUdFX0pQRxACQhiq",
-            "AhVaYWxzYXZleC5EYXRhLkNvcmUuVjFiBnByb3RvMw=="));
+            "cmFwaGljcy52MS5HZW9tZXRyeVIEZGF0YToF6lECCBAirQEKDlJlcHJlc2Vu",
+            "dGF0aW9uEjsKAmlkGAEgASgLMisubW90aWYuZXh0ZW5zaW9uLnYxLlJlcHJl",
+            "c2VudGF0aW9uUmVmZXJlbmNlUgJpZBI5CgltaW1lX3R5cGUYAiABKA4yHC5t",
+            "b3RpZi5kYXRhLmNvcmUudjEuTWltZVR5cGVSCG1pbWVUeXBlEhwKCWV4dGVu",
+            "c2lvbhgDIAEoCVIJZXh0ZW5zaW9uOgXqUQIIESJdChdUaHVtYm5haWxSZXBy",
+            "ZXNlbnRhdGlvbhI7CgJpZBgBIAEoCzIrLm1vdGlmLmV4dGVuc2lvbi52MS5S",
+            "ZXByZXNlbnRhdGlvblJlZmVyZW5jZVICaWQ6BepRAggTIlEKC1BsYWNlbWVu",
+            "dDJkEjsKCXBsYWNlbWVudBgBIAEoCzIdLm1vdGlmLmRhdGEuZ2VvbWV0cnku",
+            "djEuQm94MmRSCXBsYWNlbWVudDoF6lECCBQiTgoIUHJlc2VudHMSOwoGc291",
+            "cmNlGAEgASgLMiMubW90aWYuZXh0ZW5zaW9uLnYxLkVudGl0eVJlZmVyZW5j",
+            "ZVIGc291cmNlOgXqUQIIFSpXCghNaW1lVHlwZRIZChVNSU1FX1RZUEVfVU5T",
+            "UEVDSUZJRUQQABIXChNNSU1FX1RZUEVfSU1BR0VfUE5HEAESFwoTTUlNRV9U",
+            "WVBFX0lNQUdFX0pQRxACQhiqAhVaYWxzYXZleC5EYXRhLkNvcmUuVjFiBnBy",
+            "b3RvMw=="));
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
           new pbr::FileDescriptor[] { global::Zalsavex.Data.Geometry.V1.GeometryReflection.Descriptor, global::Zalsavex.Data.Graphics.V1.MeshReflection.Descriptor, global::Zalsavex.Extension.V1.OptionsReflection.Descriptor, global::Zalsavex.Extension.V1.ReferenceReflection.Descriptor, },
           new pbr::GeneratedClrTypeInfo(new[] {typeof(global::Zalsavex.Data.Core.V1.MimeType), }, null, new pbr::GeneratedClrTypeInfo[] {
@@ -74,7 +73,6 @@ namespace Zalsavex.Data.Core.V1 {
             new pbr::GeneratedClrTypeInfo(typeof(global::Zalsavex.Data.Core.V1.ScalarValue), global::Zalsavex.Data.Core.V1.ScalarValue.Parser, new[]{ "StringValue" }, new[]{ "Value" }, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::Zalsavex.Data.Core.V1.ForeignProperties), global::Zalsavex.Data.Core.V1.ForeignProperties.Parser, new[]{ "Properties" }, null, null, null, new pbr::GeneratedClrTypeInfo[] { null, }),
             new pbr::GeneratedClrTypeInfo(typeof(global::Zalsavex.Data.Core.V1.Mesh), global::Zalsavex.Data.Core.V1.Mesh.Parser, new[]{ "Data" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::Zalsavex.Data.Core.V1.RepresentationReference), global::Zalsavex.Data.Core.V1.RepresentationReference.Parser, new[]{ "RepresentationId" }, null, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::Zalsavex.Data.Core.V1.Representation), global::Zalsavex.Data.Core.V1.Representation.Parser, new[]{ "Id", "MimeType", "Extension" }, null, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::Zalsavex.Data.Core.V1.ThumbnailRepresentation), global::Zalsavex.Data.Core.V1.ThumbnailRepresentation.Parser, new[]{ "Id" }, null, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::Zalsavex.Data.Core.V1.Placement2d), global::Zalsavex.Data.Core.V1.Placement2d.Parser, new[]{ "Placement" }, null, null, null, null),
@@ -2139,204 +2137,6 @@ namespace Zalsavex.Data.Core.V1 {
   }
 
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
-  public sealed partial class RepresentationReference : pb::IMessage<RepresentationReference>
-  #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
-      , pb::IBufferMessage
-  #endif
-  {
-    private static readonly pb::MessageParser<RepresentationReference> _parser = new pb::MessageParser<RepresentationReference>(() => new RepresentationReference());
-    private pb::UnknownFieldSet _unknownFields;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public static pb::MessageParser<RepresentationReference> Parser { get { return _parser; } }
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public static pbr::MessageDescriptor Descriptor {
-      get { return global::Zalsavex.Data.Core.V1.CoreReflection.Descriptor.MessageTypes[10]; }
-    }
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    pbr::MessageDescriptor pb::IMessage.Descriptor {
-      get { return Descriptor; }
-    }
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public RepresentationReference() {
-      OnConstruction();
-    }
-
-    partial void OnConstruction();
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public RepresentationReference(RepresentationReference other) : this() {
-      representationId_ = other.representationId_;
-      _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
-    }
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public RepresentationReference Clone() {
-      return new RepresentationReference(this);
-    }
-
-    /// <summary>Field number for the "representation_id" field.</summary>
-    public const int RepresentationIdFieldNumber = 1;
-    private pb::ByteString representationId_ = pb::ByteString.Empty;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public pb::ByteString RepresentationId {
-      get { return representationId_; }
-      set {
-        representationId_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
-      }
-    }
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public override bool Equals(object other) {
-      return Equals(other as RepresentationReference);
-    }
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public bool Equals(RepresentationReference other) {
-      if (ReferenceEquals(other, null)) {
-        return false;
-      }
-      if (ReferenceEquals(other, this)) {
-        return true;
-      }
-      if (RepresentationId != other.RepresentationId) return false;
-      return Equals(_unknownFields, other._unknownFields);
-    }
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public override int GetHashCode() {
-      int hash = 1;
-      if (RepresentationId.Length != 0) hash ^= RepresentationId.GetHashCode();
-      if (_unknownFields != null) {
-        hash ^= _unknownFields.GetHashCode();
-      }
-      return hash;
-    }
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public override string ToString() {
-      return pb::JsonFormatter.ToDiagnosticString(this);
-    }
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public void WriteTo(pb::CodedOutputStream output) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
-      output.WriteRawMessage(this);
-    #else
-      if (RepresentationId.Length != 0) {
-        output.WriteRawTag(10);
-        output.WriteBytes(RepresentationId);
-      }
-      if (_unknownFields != null) {
-        _unknownFields.WriteTo(output);
-      }
-    #endif
-    }
-
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
-      if (RepresentationId.Length != 0) {
-        output.WriteRawTag(10);
-        output.WriteBytes(RepresentationId);
-      }
-      if (_unknownFields != null) {
-        _unknownFields.WriteTo(ref output);
-      }
-    }
-    #endif
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public int CalculateSize() {
-      int size = 0;
-      if (RepresentationId.Length != 0) {
-        size += 1 + pb::CodedOutputStream.ComputeBytesSize(RepresentationId);
-      }
-      if (_unknownFields != null) {
-        size += _unknownFields.CalculateSize();
-      }
-      return size;
-    }
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public void MergeFrom(RepresentationReference other) {
-      if (other == null) {
-        return;
-      }
-      if (other.RepresentationId.Length != 0) {
-        RepresentationId = other.RepresentationId;
-      }
-      _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
-    }
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public void MergeFrom(pb::CodedInputStream input) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
-      input.ReadRawMessage(this);
-    #else
-      uint tag;
-      while ((tag = input.ReadTag()) != 0) {
-      if ((tag & 7) == 4) {
-        // Abort on any end group tag.
-        return;
-      }
-      switch(tag) {
-          default:
-            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
-            break;
-          case 10: {
-            RepresentationId = input.ReadBytes();
-            break;
-          }
-        }
-      }
-    #endif
-    }
-
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
-      uint tag;
-      while ((tag = input.ReadTag()) != 0) {
-      if ((tag & 7) == 4) {
-        // Abort on any end group tag.
-        return;
-      }
-      switch(tag) {
-          default:
-            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
-            break;
-          case 10: {
-            RepresentationId = input.ReadBytes();
-            break;
-          }
-        }
-      }
-    }
-    #endif
-
-  }
-
-  [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class Representation : pb::IMessage<Representation>
   #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       , pb::IBufferMessage
@@ -2351,7 +2151,7 @@ namespace Zalsavex.Data.Core.V1 {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public static pbr::MessageDescriptor Descriptor {
-      get { return global::Zalsavex.Data.Core.V1.CoreReflection.Descriptor.MessageTypes[11]; }
+      get { return global::Zalsavex.Data.Core.V1.CoreReflection.Descriptor.MessageTypes[10]; }
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
@@ -2385,10 +2185,10 @@ namespace Zalsavex.Data.Core.V1 {
 
     /// <summary>Field number for the "id" field.</summary>
     public const int IdFieldNumber = 1;
-    private global::Zalsavex.Data.Core.V1.RepresentationReference id_;
+    private global::Zalsavex.Extension.V1.RepresentationReference id_;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public global::Zalsavex.Data.Core.V1.RepresentationReference Id {
+    public global::Zalsavex.Extension.V1.RepresentationReference Id {
       get { return id_; }
       set {
         id_ = value;
@@ -2532,7 +2332,7 @@ namespace Zalsavex.Data.Core.V1 {
       }
       if (other.id_ != null) {
         if (id_ == null) {
-          Id = new global::Zalsavex.Data.Core.V1.RepresentationReference();
+          Id = new global::Zalsavex.Extension.V1.RepresentationReference();
         }
         Id.MergeFrom(other.Id);
       }
@@ -2563,7 +2363,7 @@ namespace Zalsavex.Data.Core.V1 {
             break;
           case 10: {
             if (id_ == null) {
-              Id = new global::Zalsavex.Data.Core.V1.RepresentationReference();
+              Id = new global::Zalsavex.Extension.V1.RepresentationReference();
             }
             input.ReadMessage(Id);
             break;
@@ -2597,7 +2397,7 @@ namespace Zalsavex.Data.Core.V1 {
             break;
           case 10: {
             if (id_ == null) {
-              Id = new global::Zalsavex.Data.Core.V1.RepresentationReference();
+              Id = new global::Zalsavex.Extension.V1.RepresentationReference();
             }
             input.ReadMessage(Id);
             break;
@@ -2632,7 +2432,7 @@ namespace Zalsavex.Data.Core.V1 {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public static pbr::MessageDescriptor Descriptor {
-      get { return global::Zalsavex.Data.Core.V1.CoreReflection.Descriptor.MessageTypes[12]; }
+      get { return global::Zalsavex.Data.Core.V1.CoreReflection.Descriptor.MessageTypes[11]; }
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
@@ -2664,10 +2464,10 @@ namespace Zalsavex.Data.Core.V1 {
 
     /// <summary>Field number for the "id" field.</summary>
     public const int IdFieldNumber = 1;
-    private global::Zalsavex.Data.Core.V1.RepresentationReference id_;
+    private global::Zalsavex.Extension.V1.RepresentationReference id_;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public global::Zalsavex.Data.Core.V1.RepresentationReference Id {
+    public global::Zalsavex.Extension.V1.RepresentationReference Id {
       get { return id_; }
       set {
         id_ = value;
@@ -2761,7 +2561,7 @@ namespace Zalsavex.Data.Core.V1 {
       }
       if (other.id_ != null) {
         if (id_ == null) {
-          Id = new global::Zalsavex.Data.Core.V1.RepresentationReference();
+          Id = new global::Zalsavex.Extension.V1.RepresentationReference();
         }
         Id.MergeFrom(other.Id);
       }
@@ -2786,7 +2586,7 @@ namespace Zalsavex.Data.Core.V1 {
             break;
           case 10: {
             if (id_ == null) {
-              Id = new global::Zalsavex.Data.Core.V1.RepresentationReference();
+              Id = new global::Zalsavex.Extension.V1.RepresentationReference();
             }
             input.ReadMessage(Id);
             break;
@@ -2812,7 +2612,7 @@ namespace Zalsavex.Data.Core.V1 {
             break;
           case 10: {
             if (id_ == null) {
-              Id = new global::Zalsavex.Data.Core.V1.RepresentationReference();
+              Id = new global::Zalsavex.Extension.V1.RepresentationReference();
             }
             input.ReadMessage(Id);
             break;
@@ -2839,7 +2639,7 @@ namespace Zalsavex.Data.Core.V1 {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public static pbr::MessageDescriptor Descriptor {
-      get { return global::Zalsavex.Data.Core.V1.CoreReflection.Descriptor.MessageTypes[13]; }
+      get { return global::Zalsavex.Data.Core.V1.CoreReflection.Descriptor.MessageTypes[12]; }
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
@@ -3046,7 +2846,7 @@ namespace Zalsavex.Data.Core.V1 {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public static pbr::MessageDescriptor Descriptor {
-      get { return global::Zalsavex.Data.Core.V1.CoreReflection.Descriptor.MessageTypes[14]; }
+      get { return global::Zalsavex.Data.Core.V1.CoreReflection.Descriptor.MessageTypes[13]; }
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]

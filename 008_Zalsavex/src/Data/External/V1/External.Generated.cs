@@ -34,7 +34,7 @@ namespace Zalsavex.Data.External.V1 {
             "OgXqUQIIFyJKChNSZXZpdFN5bWJvbE1ldGFkYXRhEiwKEmdlb21ldHJ5X3N5",
             "bWJvbF9pZBgBIAEoA1IQZ2VvbWV0cnlTeW1ib2xJZDoF6lECCBgiVAoPUmhp",
             "bm9PYmplY3RCYXNlEiYKD3JoaW5vX29iamVjdF9pZBgBIAEoDFINcmhpbm9P",
-            "YmplY3RJZBISCgRoYXNoGAIgASgJUgRoYXNoOgXqUQIIGSKEAQoVUmV2aXRW",
+            "YmplY3RJZBISCgRoYXNoGAIgASgNUgRoYXNoOgXqUQIIGSKEAQoVUmV2aXRW",
             "aWV3Q2F0ZWdvcnlEYXRhEksKDGRldGFpbF9sZXZlbBgBIAEoDjIoLm1vdGlm",
             "LmRhdGEuZXh0ZXJuYWwudjEuUmV2aXREZXRhaWxMZXZlbFILZGV0YWlsTGV2",
             "ZWwSHgoKdmlzaWJpbGl0eRgCIAEoCFIKdmlzaWJpbGl0eSKwAgoRUmV2aXRW",
@@ -830,13 +830,13 @@ namespace Zalsavex.Data.External.V1 {
 
     /// <summary>Field number for the "hash" field.</summary>
     public const int HashFieldNumber = 2;
-    private string hash_ = "";
+    private uint hash_;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public string Hash {
+    public uint Hash {
       get { return hash_; }
       set {
-        hash_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+        hash_ = value;
       }
     }
 
@@ -865,7 +865,7 @@ namespace Zalsavex.Data.External.V1 {
     public override int GetHashCode() {
       int hash = 1;
       if (RhinoObjectId.Length != 0) hash ^= RhinoObjectId.GetHashCode();
-      if (Hash.Length != 0) hash ^= Hash.GetHashCode();
+      if (Hash != 0) hash ^= Hash.GetHashCode();
       if (_unknownFields != null) {
         hash ^= _unknownFields.GetHashCode();
       }
@@ -888,9 +888,9 @@ namespace Zalsavex.Data.External.V1 {
         output.WriteRawTag(10);
         output.WriteBytes(RhinoObjectId);
       }
-      if (Hash.Length != 0) {
-        output.WriteRawTag(18);
-        output.WriteString(Hash);
+      if (Hash != 0) {
+        output.WriteRawTag(16);
+        output.WriteUInt32(Hash);
       }
       if (_unknownFields != null) {
         _unknownFields.WriteTo(output);
@@ -906,9 +906,9 @@ namespace Zalsavex.Data.External.V1 {
         output.WriteRawTag(10);
         output.WriteBytes(RhinoObjectId);
       }
-      if (Hash.Length != 0) {
-        output.WriteRawTag(18);
-        output.WriteString(Hash);
+      if (Hash != 0) {
+        output.WriteRawTag(16);
+        output.WriteUInt32(Hash);
       }
       if (_unknownFields != null) {
         _unknownFields.WriteTo(ref output);
@@ -923,8 +923,8 @@ namespace Zalsavex.Data.External.V1 {
       if (RhinoObjectId.Length != 0) {
         size += 1 + pb::CodedOutputStream.ComputeBytesSize(RhinoObjectId);
       }
-      if (Hash.Length != 0) {
-        size += 1 + pb::CodedOutputStream.ComputeStringSize(Hash);
+      if (Hash != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeUInt32Size(Hash);
       }
       if (_unknownFields != null) {
         size += _unknownFields.CalculateSize();
@@ -941,7 +941,7 @@ namespace Zalsavex.Data.External.V1 {
       if (other.RhinoObjectId.Length != 0) {
         RhinoObjectId = other.RhinoObjectId;
       }
-      if (other.Hash.Length != 0) {
+      if (other.Hash != 0) {
         Hash = other.Hash;
       }
       _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
@@ -967,8 +967,8 @@ namespace Zalsavex.Data.External.V1 {
             RhinoObjectId = input.ReadBytes();
             break;
           }
-          case 18: {
-            Hash = input.ReadString();
+          case 16: {
+            Hash = input.ReadUInt32();
             break;
           }
         }
@@ -994,8 +994,8 @@ namespace Zalsavex.Data.External.V1 {
             RhinoObjectId = input.ReadBytes();
             break;
           }
-          case 18: {
-            Hash = input.ReadString();
+          case 16: {
+            Hash = input.ReadUInt32();
             break;
           }
         }

@@ -30,7 +30,7 @@ namespace Zalsavex.Data.Spatial.V1 {
             "aWYvZXh0ZW5zaW9uL3YxL3JlZmVyZW5jZS5wcm90byI5CgRSb29tEhIKBG5h",
             "bWUYASABKAlSBG5hbWUSFgoGbnVtYmVyGAIgASgJUgZudW1iZXI6BepRAggm",
             "IvcBChhCb3VuZGFyeVNlZ21lbnRSZWZlcmVuY2USHQoKcmluZ19pbmRleBgB",
-            "IAEoBVIJcmluZ0luZGV4EiMKDXNlZ21lbnRfaW5kZXgYAiABKAVSDHNlZ21l",
+            "IAEoDVIJcmluZ0luZGV4EiMKDXNlZ21lbnRfaW5kZXgYAiABKA1SDHNlZ21l",
             "bnRJbmRleBJMCg9ib3VuZGluZ19lbnRpdHkYAyABKAsyIy5tb3RpZi5leHRl",
             "bnNpb24udjEuRW50aXR5UmVmZXJlbmNlUg5ib3VuZGluZ0VudGl0eRJJCg5i",
             "b3VuZGluZ19tb2RlbBgEIAEoCzIiLm1vdGlmLmV4dGVuc2lvbi52MS5Nb2Rl",
@@ -337,10 +337,10 @@ namespace Zalsavex.Data.Spatial.V1 {
 
     /// <summary>Field number for the "ring_index" field.</summary>
     public const int RingIndexFieldNumber = 1;
-    private int ringIndex_;
+    private uint ringIndex_;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public int RingIndex {
+    public uint RingIndex {
       get { return ringIndex_; }
       set {
         ringIndex_ = value;
@@ -349,10 +349,10 @@ namespace Zalsavex.Data.Spatial.V1 {
 
     /// <summary>Field number for the "segment_index" field.</summary>
     public const int SegmentIndexFieldNumber = 2;
-    private int segmentIndex_;
+    private uint segmentIndex_;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public int SegmentIndex {
+    public uint SegmentIndex {
       get { return segmentIndex_; }
       set {
         segmentIndex_ = value;
@@ -433,11 +433,11 @@ namespace Zalsavex.Data.Spatial.V1 {
     #else
       if (RingIndex != 0) {
         output.WriteRawTag(8);
-        output.WriteInt32(RingIndex);
+        output.WriteUInt32(RingIndex);
       }
       if (SegmentIndex != 0) {
         output.WriteRawTag(16);
-        output.WriteInt32(SegmentIndex);
+        output.WriteUInt32(SegmentIndex);
       }
       if (boundingEntity_ != null) {
         output.WriteRawTag(26);
@@ -459,11 +459,11 @@ namespace Zalsavex.Data.Spatial.V1 {
     void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
       if (RingIndex != 0) {
         output.WriteRawTag(8);
-        output.WriteInt32(RingIndex);
+        output.WriteUInt32(RingIndex);
       }
       if (SegmentIndex != 0) {
         output.WriteRawTag(16);
-        output.WriteInt32(SegmentIndex);
+        output.WriteUInt32(SegmentIndex);
       }
       if (boundingEntity_ != null) {
         output.WriteRawTag(26);
@@ -484,10 +484,10 @@ namespace Zalsavex.Data.Spatial.V1 {
     public int CalculateSize() {
       int size = 0;
       if (RingIndex != 0) {
-        size += 1 + pb::CodedOutputStream.ComputeInt32Size(RingIndex);
+        size += 1 + pb::CodedOutputStream.ComputeUInt32Size(RingIndex);
       }
       if (SegmentIndex != 0) {
-        size += 1 + pb::CodedOutputStream.ComputeInt32Size(SegmentIndex);
+        size += 1 + pb::CodedOutputStream.ComputeUInt32Size(SegmentIndex);
       }
       if (boundingEntity_ != null) {
         size += 1 + pb::CodedOutputStream.ComputeMessageSize(BoundingEntity);
@@ -545,11 +545,11 @@ namespace Zalsavex.Data.Spatial.V1 {
             _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
             break;
           case 8: {
-            RingIndex = input.ReadInt32();
+            RingIndex = input.ReadUInt32();
             break;
           }
           case 16: {
-            SegmentIndex = input.ReadInt32();
+            SegmentIndex = input.ReadUInt32();
             break;
           }
           case 26: {
@@ -586,11 +586,11 @@ namespace Zalsavex.Data.Spatial.V1 {
             _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
             break;
           case 8: {
-            RingIndex = input.ReadInt32();
+            RingIndex = input.ReadUInt32();
             break;
           }
           case 16: {
-            SegmentIndex = input.ReadInt32();
+            SegmentIndex = input.ReadUInt32();
             break;
           }
           case 26: {

@@ -38,8 +38,9 @@ namespace Zalsavex.Extension.V1 {
             "bi52MS5GaWVsZFBhdGhSBHBhdGgSOAoFbW9kZWwYBSABKAsyIi5tb3RpZi5l",
             "eHRlbnNpb24udjEuTW9kZWxSZWZlcmVuY2VSBW1vZGVsQggKBnRhcmdldCJI",
             "CglGaWVsZFBhdGgSOwoIc2VnbWVudHMYASADKAsyHy5tb3RpZi5leHRlbnNp",
-            "b24udjEuUGF0aFNlZ21lbnRSCHNlZ21lbnRzQhiqAhVaYWxzYXZleC5FeHRl",
-            "bnNpb24uVjFiBnByb3RvMw=="));
+            "b24udjEuUGF0aFNlZ21lbnRSCHNlZ21lbnRzIkYKF1JlcHJlc2VudGF0aW9u",
+            "UmVmZXJlbmNlEisKEXJlcHJlc2VudGF0aW9uX2lkGAEgASgMUhByZXByZXNl",
+            "bnRhdGlvbklkQhiqAhVaYWxzYXZleC5FeHRlbnNpb24uVjFiBnByb3RvMw=="));
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
           new pbr::FileDescriptor[] { global::Google.Protobuf.WellKnownTypes.EmptyReflection.Descriptor, },
           new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
@@ -47,7 +48,8 @@ namespace Zalsavex.Extension.V1 {
             new pbr::GeneratedClrTypeInfo(typeof(global::Zalsavex.Extension.V1.ModelReference), global::Zalsavex.Extension.V1.ModelReference.Parser, new[]{ "ModelId", "ModelVersion" }, null, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::Zalsavex.Extension.V1.PathSegment), global::Zalsavex.Extension.V1.PathSegment.Parser, new[]{ "Field", "StringKey", "UintKey" }, new[]{ "Key" }, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::Zalsavex.Extension.V1.DataReference), global::Zalsavex.Extension.V1.DataReference.Parser, new[]{ "EntityId", "ThisEntity", "ComponentId", "Path", "Model" }, new[]{ "Target" }, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::Zalsavex.Extension.V1.FieldPath), global::Zalsavex.Extension.V1.FieldPath.Parser, new[]{ "Segments" }, null, null, null, null)
+            new pbr::GeneratedClrTypeInfo(typeof(global::Zalsavex.Extension.V1.FieldPath), global::Zalsavex.Extension.V1.FieldPath.Parser, new[]{ "Segments" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::Zalsavex.Extension.V1.RepresentationReference), global::Zalsavex.Extension.V1.RepresentationReference.Parser, new[]{ "RepresentationId" }, null, null, null, null)
           }));
     }
     #endregion
@@ -811,6 +813,204 @@ namespace Zalsavex.Extension.V1 {
           }
           case 24: {
             UintKey = input.ReadUInt64();
+            break;
+          }
+        }
+      }
+    }
+    #endif
+
+  }
+
+  [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
+  public sealed partial class RepresentationReference : pb::IMessage<RepresentationReference>
+  #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+      , pb::IBufferMessage
+  #endif
+  {
+    private static readonly pb::MessageParser<RepresentationReference> _parser = new pb::MessageParser<RepresentationReference>(() => new RepresentationReference());
+    private pb::UnknownFieldSet _unknownFields;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public static pb::MessageParser<RepresentationReference> Parser { get { return _parser; } }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public static pbr::MessageDescriptor Descriptor {
+      get { return global::Zalsavex.Extension.V1.ReferenceReflection.Descriptor.MessageTypes[5]; }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    pbr::MessageDescriptor pb::IMessage.Descriptor {
+      get { return Descriptor; }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public RepresentationReference() {
+      OnConstruction();
+    }
+
+    partial void OnConstruction();
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public RepresentationReference(RepresentationReference other) : this() {
+      representationId_ = other.representationId_;
+      _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public RepresentationReference Clone() {
+      return new RepresentationReference(this);
+    }
+
+    /// <summary>Field number for the "representation_id" field.</summary>
+    public const int RepresentationIdFieldNumber = 1;
+    private pb::ByteString representationId_ = pb::ByteString.Empty;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public pb::ByteString RepresentationId {
+      get { return representationId_; }
+      set {
+        representationId_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+      }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public override bool Equals(object other) {
+      return Equals(other as RepresentationReference);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public bool Equals(RepresentationReference other) {
+      if (ReferenceEquals(other, null)) {
+        return false;
+      }
+      if (ReferenceEquals(other, this)) {
+        return true;
+      }
+      if (RepresentationId != other.RepresentationId) return false;
+      return Equals(_unknownFields, other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public override int GetHashCode() {
+      int hash = 1;
+      if (RepresentationId.Length != 0) hash ^= RepresentationId.GetHashCode();
+      if (_unknownFields != null) {
+        hash ^= _unknownFields.GetHashCode();
+      }
+      return hash;
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public override string ToString() {
+      return pb::JsonFormatter.ToDiagnosticString(this);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void WriteTo(pb::CodedOutputStream output) {
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+      output.WriteRawMessage(this);
+    #else
+      if (RepresentationId.Length != 0) {
+        output.WriteRawTag(10);
+        output.WriteBytes(RepresentationId);
+      }
+      if (_unknownFields != null) {
+        _unknownFields.WriteTo(output);
+      }
+    #endif
+    }
+
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+      if (RepresentationId.Length != 0) {
+        output.WriteRawTag(10);
+        output.WriteBytes(RepresentationId);
+      }
+      if (_unknownFields != null) {
+        _unknownFields.WriteTo(ref output);
+      }
+    }
+    #endif
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public int CalculateSize() {
+      int size = 0;
+      if (RepresentationId.Length != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeBytesSize(RepresentationId);
+      }
+      if (_unknownFields != null) {
+        size += _unknownFields.CalculateSize();
+      }
+      return size;
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void MergeFrom(RepresentationReference other) {
+      if (other == null) {
+        return;
+      }
+      if (other.RepresentationId.Length != 0) {
+        RepresentationId = other.RepresentationId;
+      }
+      _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void MergeFrom(pb::CodedInputStream input) {
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+      input.ReadRawMessage(this);
+    #else
+      uint tag;
+      while ((tag = input.ReadTag()) != 0) {
+      if ((tag & 7) == 4) {
+        // Abort on any end group tag.
+        return;
+      }
+      switch(tag) {
+          default:
+            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
+            break;
+          case 10: {
+            RepresentationId = input.ReadBytes();
+            break;
+          }
+        }
+      }
+    #endif
+    }
+
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
+      uint tag;
+      while ((tag = input.ReadTag()) != 0) {
+      if ((tag & 7) == 4) {
+        // Abort on any end group tag.
+        return;
+      }
+      switch(tag) {
+          default:
+            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
+            break;
+          case 10: {
+            RepresentationId = input.ReadBytes();
             break;
           }
         }

@@ -302,7 +302,7 @@ internal static class DomainObjectExtensions
         RhinoObjectBase externalObjectBase = new()
         {
             RhinoObjectId = ByteString.CopyFrom(GuidSerializationHelper.ToBigEndianBytes(rhinoObjectBase.RhinoObjectId)),
-            Hash = rhinoObjectBase.Hash.ToString(System.Globalization.CultureInfo.InvariantCulture)
+            Hash = rhinoObjectBase.Hash
         };
 
         components.Add(new Component

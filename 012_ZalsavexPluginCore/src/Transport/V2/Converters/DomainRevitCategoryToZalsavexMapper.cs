@@ -16,9 +16,9 @@ public static class DomainRevitCategoryToZalsavexMapper
         : RevitCategory.Unset;
 
     /// <summary>
-    /// Maps by numeric value; a number with no counterpart in the target enum becomes Unspecified.
+    /// Maps by numeric value; a number with no counterpart in the target enum becomes Unset.
     /// </summary>
     public static DomainRevitCategory ToDomain(RevitCategory category) => Enum.IsDefined(typeof(DomainRevitCategory), (int)category)
         ? (DomainRevitCategory)category
-        : DomainRevitCategory.Unspecified;
+        : DomainRevitCategory.Unset;
 }

@@ -100,8 +100,8 @@ public static class DomainRoomToEntityConverter
 
                 var entityReference = new BoundarySegmentReference
                 {
-                    RingIndex = (int)reference.RingIndex,
-                    SegmentIndex = (int)reference.SegmentIndex,
+                    RingIndex = reference.RingIndex,
+                    SegmentIndex = reference.SegmentIndex,
                     BoundingEntity = new EntityReference { EntityId = ByteString.CopyFrom(reference.BoundingEntityId.ToBigEndianBytes()) }
                 };
 

@@ -109,7 +109,7 @@ public static class DomainStaticAssetToEntityConverter
                 TypeTag = ComponentTypeTags.Representation,
                 Value = new Zalsavex.Data.Core.V1.Representation
                 {
-                    Id = new Zalsavex.Data.Core.V1.RepresentationReference
+                    Id = new RepresentationReference
                     {
                         RepresentationId = ByteString.CopyFrom(blob.RepresentationId.ToBigEndianBytes()),
                     },

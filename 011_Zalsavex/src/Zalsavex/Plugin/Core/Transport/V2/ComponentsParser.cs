@@ -381,7 +381,7 @@ internal static class ComponentsParser
             parsed.ExternalProperties.RhinoObjectBase = new DomainRhinoObjectBaseData
             {
                 RhinoObjectId = ParseGuid(rhinoObjectBase.RhinoObjectId),
-                Hash = uint.TryParse(rhinoObjectBase.Hash, out var hash) ? hash : 0
+                Hash = rhinoObjectBase.Hash
             };
 
             return;
