@@ -155,7 +155,7 @@ public class WebViewHost : IDisposable
     /// <summary>
     /// Extracts the web message as expanded of <see cref="CoreWebView2WebMessageReceivedEventArgs"/>. 
     /// </summary>
-    public static object ConvertWebMessage(CoreWebView2WebMessageReceivedEventArgs e)
+    public static dynamic ConvertWebMessage(CoreWebView2WebMessageReceivedEventArgs e)
     {
         // WebMessageAsJson is always JSON, so nested objects become ExpandoObject instances
         // readable through dynamic access.

@@ -44,7 +44,7 @@ namespace Zalsavex.Plugin.UI.ViewModels
 {
   public partial class NoodleViewModel : NotifyPropertyChangedBase, ICommentsVisibilitySource, IDisposable
   {
-    private readonly IRetryPolicy retryPolicy = RetryPolicy.DefaultExponentialBackoff;
+    private readonly IRetryPolicy retryPolicy = Core.Net.RetryPolicy.DefaultExponentialBackoff;
 
     private readonly ILogger logger;
     private readonly IUserCredentialsProvider userCredentialsProvider;
@@ -790,7 +790,7 @@ namespace Zalsavex.Plugin.UI.ViewModels
     private async Task RefreshAsync()
     {
       // Do something different if there is an issue
-      if (currentSyncStatus.Status == SyncStatusState.Error && currentSyncStatus.RefreshCommand is not null)
+      if (currentSyncStatus.Status == SyncStatusState.Failed && currentSyncStatus.RefreshCommand is not null)
       {
         currentSyncStatus.RefreshCommand.Invoke();
         return;
@@ -944,7 +944,7 @@ namespace Zalsavex.Plugin.UI.ViewModels
     {
       // Any value more than one past Connected is treated as None.
       if (state > NotificationsClientState.Connected + 1)
-        state = NotificationsClientState.None;
+        state = NotificationsClientState.Disconnected;
 
       logger.LogInformation("Updating connection state to {State}.", state);
       connectionState = state;
@@ -963,7 +963,7 @@ namespace Zalsavex.Plugin.UI.ViewModels
         return;
       }
 
-      if (state == NotificationsClientState.None)
+      if (state == NotificationsClientState.Disconnected)
       {
         // After a disconnect the project map is rebuilt on the next successful setup.
         projectMapIsUpdated = false;

@@ -80,7 +80,7 @@ namespace Zalsavex.Plugin.Core.SyncStatus
         /// Production gets a fixed heading without the host name; other environments get the
         /// formatted heading naming the host and environment.
         /// </summary>
-        public void Disconnected(EnvMode envMode, Action refreshCommand)
+        public void Disconnected(EnvMode envMode, Action refreshCommand = null)
         {
             bool isProd = envMode == EnvMode.Prod;
             var hostName = GetHostName(envMode);

@@ -4,7 +4,7 @@ namespace Zalsavex.Plugin.Core.Utilities
 {
     public static class ProcessUtilities
     {
-        public static void StartProcess(string fileName)
+        public static void StartProcess(this string fileName)
         {
             // Shell execution lets documents and URLs open in their associated program, not only
             // executables.

@@ -1,11 +1,7 @@
 using Almetia.Core.Serialization.Json;
 using Zalsavex.Plugin.Core.Enums;
 using Zalsavex.Plugin.Core.Extensions;
-using Zalsavex.Plugin.Core.Settings;
 using Zalsavex.Plugin.Core.Text;
-using Zalsavex.Plugin.Core.Transport.ExtensionHost.Responses;
-using Zalsavex.Plugin.Core.Transport.Listener;
-using Zalsavex.Plugin.Core.Transport.Model.Response;
 using Zalsavex.Plugin.UI.Commands;
 using Zalsavex.Plugin.UI.ViewModels;
 using System;

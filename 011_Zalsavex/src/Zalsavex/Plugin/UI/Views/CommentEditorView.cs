@@ -257,7 +257,7 @@ namespace Zalsavex.Plugin.UI.Views
             var boardData = viewModel.Boards
                 .Select(b => BoardConverter.ToAlmetia(b))
                 .Where(b => b != null)
-                .Cast<Board>()
+                .Cast<Almetia.Core.Model.Board>()
                 .Select(b => AlmetiaObjectConverter.Convert(b));
 
             string boards = AlmetiaJsonSerializer.Serialize(boardData);

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Zalsavex.Plugin.Diagnostics;
 using Zalsavex.Plugin.Resources;
 
 namespace Zalsavex.Plugin.UI.Views;

@@ -101,10 +101,10 @@ namespace Zalsavex.Plugin.UI.Views
 
             // The page URL depends on the backend flag at construction time.
             // ReloadNoodleForCurrentBackend makes the same choice again after a backend switch.
-            this.webViewHost = new WebViewHost(noodleUrl: coreOptionsMonitor.CurrentValue.IsZalsavex2 ? uriProvider.NoodleZalsavex2() : uriProvider.NoodleZalsavex1(),
+            this.webViewHost = new WebViewHost(uri: coreOptionsMonitor.CurrentValue.IsZalsavex2 ? uriProvider.NoodleZalsavex2() : uriProvider.NoodleZalsavex1(),
+                                               size: null,
                                                environmentProvider: environmentProvider,
-                                               logger: logger,
-                                               isTrackingMouseMovements: false);
+                                               logger: logger);
             this.noodleAppInteractionObserver.Bind(this.webViewHost);
 
             // This runs after webViewHost exists because the setter refreshes the view. The page

@@ -1,8 +1,9 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using Zalsavex.Plugin.Core;
 
-namespace Zalsavex.Plugin.Core.UI.Commands
+namespace Zalsavex.Plugin.UI.Commands
 {
     public class AsyncRelayCommand<TParam> : ICommand
     {

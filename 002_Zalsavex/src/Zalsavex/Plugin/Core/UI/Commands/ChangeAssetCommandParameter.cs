@@ -1,6 +1,6 @@
 using System;
 
-namespace Zalsavex.Plugin.Core.UI.Commands
+namespace Zalsavex.Plugin.UI.Commands
 {
     public class ChangeAssetCommandParameter
     {

@@ -2,7 +2,7 @@ using System.Windows.Input;
 using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Models;
 
-namespace Zalsavex.Plugin.Core.UI.Commands
+namespace Zalsavex.Plugin.UI.Commands
 {
     public static class CommandExtensions
     {

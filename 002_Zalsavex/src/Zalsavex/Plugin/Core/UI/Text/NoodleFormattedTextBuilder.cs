@@ -17,7 +17,7 @@ namespace Zalsavex.Plugin.Core.Text
     /// TimeAgo is the supported time markup.
     /// </summary>
 
-    internal sealed class NoodleFormattedTextBuilder
+    public sealed class NoodleFormattedTextBuilder
     {
         /// <summary>
         /// Exposes the live list, so callers that add to it change what ToString serializes.

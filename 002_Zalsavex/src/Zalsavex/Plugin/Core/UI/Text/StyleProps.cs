@@ -6,7 +6,7 @@ namespace Zalsavex.Plugin.Core.Text
     /// Colors and sizes are plain strings, for example "#C20000", passed through to the serialized
     /// text unchanged.
     /// </summary>
-    internal class StyleProps : ITextEntityProps
+    public class StyleProps : ITextEntityProps
     {
         public string Color { get; set; }
 

@@ -1,8 +1,9 @@
-namespace Zalsavex.Plugin.Core.UI.ViewModels
+namespace Zalsavex.Plugin.UI.ViewModels
 {
     using System;
 
-    using Almetia.Core.Model.Assets;
+    using Zalsavex.Plugin.Core;
+    using Zalsavex.Plugin.Core.Models.Domain;
 
     using Zalsavex.Plugin.Core.Models;
 
@@ -50,7 +51,7 @@ namespace Zalsavex.Plugin.Core.UI.ViewModels
         {
         }
 
-        public AssetViewModel(ThreeDModelDynamicAsset threeDModelDynamicAsset)
+        public AssetViewModel(DomainThreeDModelDynamicAsset threeDModelDynamicAsset)
         {
             // Fails fast on a null asset, before any property is copied.
             _ = threeDModelDynamicAsset.ThrowIfNull(nameof(threeDModelDynamicAsset));

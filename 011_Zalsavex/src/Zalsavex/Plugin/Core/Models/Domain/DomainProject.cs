@@ -18,9 +18,6 @@ public class DomainProject
 
     public string? ModifiedBy { get; set; }
 
-    public bool IsDisconnected() =>
-        ProjectId == Constants.DisconnectedProjectId && (ProjectGuid is null || ProjectGuid == Guid.Empty);
-
     /// <summary>
     /// Projects are equal by ProjectId, so a copy that carries only the id finds the full project;
     /// projects without a numeric id are equal by ProjectGuid.

@@ -21,4 +21,17 @@ public static class OrganizationConverter
             Name = organization.Name ?? string.Empty
         };
     }
+
+    /// <summary>
+    /// Null in gives null out; only the id and name travel.
+    /// </summary>
+    public static Organization? ToAlmetia(DomainOrganization? organization)
+    {
+        if (organization is null)
+        {
+            return null;
+        }
+
+        return new Organization(organization.OrganizationId, organization.Name, null, null);
+    }
 }
