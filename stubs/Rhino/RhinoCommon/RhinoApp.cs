@@ -145,6 +145,11 @@ namespace Rhino.ApplicationSettings
         }
     }
 
+    public static partial class ModelAidSettings
+    {
+        public static bool AutoGumballEnabled { get; set; } = true;
+    }
+
     public static partial class FileSettings
     {
         /// <summary>The template document for new documents ("" = none).</summary>

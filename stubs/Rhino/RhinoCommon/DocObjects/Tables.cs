@@ -107,6 +107,7 @@ namespace Rhino.DocObjects.Tables
                 .ToArray();
         }
 
+        public bool Delete(RhinoObject obj) => Delete(obj, true, false);
         public bool Delete(RhinoObject obj, bool quiet) => Delete(obj, quiet, false);
 
         public bool Delete(RhinoObject obj, bool quiet, bool ignoreModes)

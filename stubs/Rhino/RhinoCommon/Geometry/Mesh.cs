@@ -89,6 +89,21 @@ public partial class Mesh : GeometryBase
 
     public Mesh DuplicateMesh() => (Mesh)Duplicate();
 
+    /// <summary>Reverses the face orientation (and so the normals).</summary>
+    public void Flip(bool vertexNormals, bool faceNormals, bool faceOrientation)
+    {
+        if (faceOrientation)
+        {
+            for (var i = 0; i < Faces.Count; i++)
+            {
+                var f = Faces[i];
+                Faces[i] = f.IsTriangle ? new MeshFace(f.A, f.C, f.B) : new MeshFace(f.A, f.D, f.C, f.B);
+            }
+        }
+        if (vertexNormals && Normals.Count > 0) Normals.ComputeNormals();
+        if (faceNormals && FaceNormals.Count > 0) FaceNormals.ComputeFaceNormals();
+    }
+
     /// <summary>Meshes every face of the brep: a planar polygon face is triangulated, other faces become a grid.</summary>
     public static Mesh[]? CreateFromBrep(Brep brep, MeshingParameters meshingParameters)
     {

@@ -56,6 +56,13 @@ public partial struct Plane : IEquatable<Plane>
     public readonly Point3d ClosestPoint(Point3d testPoint) => ClosestParameter(testPoint, out var s, out var t) ? PointAt(s, t) : Point3d.Unset;
     public readonly double DistanceTo(Point3d testPoint) => (testPoint - Origin) * ZAxis;
 
+    /// <summary>Reverses the normal by swapping the x and y axes.</summary>
+    public void Flip()
+    {
+        (XAxis, YAxis) = (YAxis, XAxis);
+        ZAxis = -ZAxis;
+    }
+
     public bool Transform(Transform xform)
     {
         var origin = Origin; origin.Transform(xform);
@@ -145,6 +152,7 @@ public partial struct Line : IEquatable<Line>
     public Point3d To { get; set; }
 
     public readonly Vector3d Direction => To - From;
+    public readonly Vector3d UnitTangent { get { var d = Direction; d.Unitize(); return d; } }
     public readonly double Length => From.DistanceTo(To);
     public readonly bool IsValid => From.IsValid && To.IsValid && From != To;
     public readonly Point3d PointAt(double t) => From + (To - From) * t;

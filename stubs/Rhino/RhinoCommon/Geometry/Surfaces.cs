@@ -56,6 +56,17 @@ public abstract partial class Surface : GeometryBase
 
     public bool IsPlanar() => TryGetPlane(out _);
 
+    /// <summary>The frame at (u, v): origin on the surface, x along u, normal as NormalAt.</summary>
+    public bool FrameAt(double u, double v, out Plane frame)
+    {
+        var du = Math.Max(Domain(0).Length * 1e-6, 1e-9);
+        var origin = PointAt(u, v);
+        var xAxis = PointAt(u + du, v) - PointAt(u - du, v);
+        var normal = NormalAt(u, v);
+        frame = new Plane(origin, xAxis, Vector3d.CrossProduct(normal, xAxis));
+        return frame.IsValid;
+    }
+
     public override BoundingBox GetBoundingBox(bool accurate)
     {
         var box = BoundingBox.Empty;
@@ -150,9 +161,19 @@ public partial class BrepFace : Surface
     internal Polyline? OuterLoop { get; private set; }
 
     public Surface UnderlyingSurface() => Surface;
+    /// <summary>True when the face's normal is opposite to its surface's.</summary>
+    public bool OrientationIsReversed { get; internal set; }
+
+    /// <summary>The width and height of the face's domain rectangle (lengths for a plane surface).</summary>
+    public bool GetSurfaceSize(out double width, out double height)
+    {
+        width = PointAt(Domain(0).T0, Domain(1).T0).DistanceTo(PointAt(Domain(0).T1, Domain(1).T0));
+        height = PointAt(Domain(0).T0, Domain(1).T0).DistanceTo(PointAt(Domain(0).T0, Domain(1).T1));
+        return true;
+    }
     public override Interval Domain(int direction) => Surface.Domain(direction);
     public override Point3d PointAt(double u, double v) => Surface.PointAt(u, v);
-    public override Vector3d NormalAt(double u, double v) => Surface.NormalAt(u, v);
+    public override Vector3d NormalAt(double u, double v) => OrientationIsReversed ? -Surface.NormalAt(u, v) : Surface.NormalAt(u, v);
     public override bool ClosestPoint(Point3d testPoint, out double u, out double v) => Surface.ClosestPoint(testPoint, out u, out v);
     public override bool TryGetPlane(out Plane plane, double tolerance) => Surface.TryGetPlane(out plane, tolerance);
     public override bool TryGetCylinder(out Cylinder cylinder) => Surface.TryGetCylinder(out cylinder);
@@ -211,7 +232,7 @@ public partial class BrepFace : Surface
 
     internal override JsonObject ToJson()
     {
-        var json = new JsonObject { ["surface"] = Surface.ToJson() };
+        var json = new JsonObject { ["surface"] = Surface.ToJson(), ["reversed"] = OrientationIsReversed };
         if (OuterLoop is not null) json["loop"] = JsonGeometry.Write(OuterLoop);
         return json;
     }
@@ -280,6 +301,16 @@ public partial class Brep : GeometryBase
 
     public Brep DuplicateBrep() => (Brep)Duplicate();
 
+    /// <summary>Reverses every face's orientation.</summary>
+    public void Flip()
+    {
+        foreach (var face in Faces)
+        {
+            face.OrientationIsReversed = !face.OrientationIsReversed;
+            face.OuterLoop?.Reverse();
+        }
+    }
+
     public override bool Transform(Transform xform) => Faces.All(f => f.Transform(xform));
 
     public override BoundingBox GetBoundingBox(bool accurate)
@@ -302,7 +333,7 @@ public partial class Brep : GeometryBase
         foreach (var node in json["faces"]!.AsArray())
         {
             var loop = node!["loop"] is { } l ? new Polyline(JsonGeometry.ReadPoints(l)) : null;
-            brep.Faces.Items.Add(new BrepFace((Surface)FromJson(node["surface"]!.AsObject()), loop));
+            brep.Faces.Items.Add(new BrepFace((Surface)FromJson(node["surface"]!.AsObject()), loop) { OrientationIsReversed = (bool?)node["reversed"] ?? false });
         }
         return brep;
     }

@@ -1,6 +1,8 @@
 // Stand-in for RhinoCommon's Rhino.Geometry.Transform: a 4x4 matrix (row-major, M[row][column]) with real maths.
 namespace Rhino.Geometry;
 
+public enum TransformRigidType { RigidReflection = -1, NotRigid = 0, Rigid = 1 }
+
 public partial struct Transform : IEquatable<Transform>
 {
     public double M00, M01, M02, M03;
@@ -50,6 +52,29 @@ public partial struct Transform : IEquatable<Transform>
     }
 
     public readonly bool IsIdentity => Equals(Identity);
+
+    /// <summary>The determinant of the upper 3 x 3 (linear) part; negative for a mirroring transform.</summary>
+    public readonly double Determinant =>
+        M00 * (M11 * M22 - M12 * M21) - M01 * (M10 * M22 - M12 * M20) + M02 * (M10 * M21 - M11 * M20);
+
+    /// <summary>Rigid: rotation and translation; RigidReflection: with a mirror; NotRigid: scales, shears or projects.</summary>
+    public readonly TransformRigidType IsRigid(double tolerance)
+    {
+        if (Math.Abs(M30) > tolerance || Math.Abs(M31) > tolerance || Math.Abs(M32) > tolerance || Math.Abs(M33 - 1) > tolerance)
+        {
+            return TransformRigidType.NotRigid;
+        }
+        var columns = new[] { new Vector3d(M00, M10, M20), new Vector3d(M01, M11, M21), new Vector3d(M02, M12, M22) };
+        for (var i = 0; i < 3; i++)
+        {
+            if (Math.Abs(columns[i].Length - 1) > tolerance) return TransformRigidType.NotRigid;
+            for (var j = i + 1; j < 3; j++)
+            {
+                if (Math.Abs(columns[i] * columns[j]) > tolerance) return TransformRigidType.NotRigid;
+            }
+        }
+        return Determinant > 0 ? TransformRigidType.Rigid : TransformRigidType.RigidReflection;
+    }
     public readonly bool IsValid
     {
         get
