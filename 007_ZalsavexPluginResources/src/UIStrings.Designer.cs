@@ -895,6 +895,54 @@ namespace Zalsavex.Plugin.Resources {
             }
         }
         
+        public static string DevSettingsTab_Label_AssetID {
+            get {
+                return ResourceManager.GetString("DevSettingsTab_Label_AssetID", resourceCulture);
+            }
+        }
+        
+        public static string DevSettingsTab_Label_DocumentID {
+            get {
+                return ResourceManager.GetString("DevSettingsTab_Label_DocumentID", resourceCulture);
+            }
+        }
+        
+        public static string DevSettingsTab_Label_NotificationClientState {
+            get {
+                return ResourceManager.GetString("DevSettingsTab_Label_NotificationClientState", resourceCulture);
+            }
+        }
+        
+        public static string DevSettingsTab_Label_OrganizationID {
+            get {
+                return ResourceManager.GetString("DevSettingsTab_Label_OrganizationID", resourceCulture);
+            }
+        }
+        
+        public static string DevSettingsTab_Label_ProjectBoardID {
+            get {
+                return ResourceManager.GetString("DevSettingsTab_Label_ProjectBoardID", resourceCulture);
+            }
+        }
+        
+        public static string DevSettingsTab_Label_ProjectID {
+            get {
+                return ResourceManager.GetString("DevSettingsTab_Label_ProjectID", resourceCulture);
+            }
+        }
+        
+        public static string DevSettingsTab_Label_ProjectName {
+            get {
+                return ResourceManager.GetString("DevSettingsTab_Label_ProjectName", resourceCulture);
+            }
+        }
+        
+        public static string DevSettingsTab_Label_User {
+            get {
+                return ResourceManager.GetString("DevSettingsTab_Label_User", resourceCulture);
+            }
+        }
+        
         public static string WarningDialogTitle {
             get {
                 return ResourceManager.GetString("WarningDialogTitle", resourceCulture);

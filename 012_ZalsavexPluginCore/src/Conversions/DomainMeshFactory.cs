@@ -85,7 +85,7 @@ namespace Zalsavex.Plugin.Core.Conversions
         /// <summary>
         /// Converts a <see cref="Color"/> to a <see cref="DomainBaseColor"/> in sRGB space.
         /// </summary>
-        public static DomainBaseColor ToBaseColor(Color color)
+        public static DomainBaseColor ToBaseColor(this Color color)
         {
             return new DomainBaseColor
             {

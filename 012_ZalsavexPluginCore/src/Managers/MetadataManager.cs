@@ -135,7 +135,7 @@ namespace Zalsavex.Plugin.Core.Managers
             logger.LogDebug("Metadata synchronization started.");
         }
 
-        public async Task Request(DomainProject? project, Guid? documentId, bool waitForCompletion)
+        public async Task Request(DomainProject? project, Guid? documentId, bool waitForCompletion = false)
         {
             if (documentId == null || documentId == Guid.Empty) { return; }
             if (waitForCompletion)

@@ -8,6 +8,8 @@ namespace Zalsavex.Plugin.Core.Conversions;
 /// </summary>
 public static class SourcePropertiesProvider
 {
+    public const string RhinoSite = "Rhino";
+
     public static DomainSourceProperties CreateSourcePropertiesDomain(string sourceId, string sourceSystem, params string[] sourceTags)
     {
         return new DomainSourceProperties

@@ -5,7 +5,6 @@ using System.Linq;
 using Zalsavex.Plugin.Core;
 using Zalsavex.Plugin.Core.Comments;
 using Zalsavex.Plugin.Core.Extensions;
-using Zalsavex.Plugin.Core.ModelShare;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Rhino.Conversions.Extensions;
 using Zalsavex.Plugin.Rhino.Extensions;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Zalsavex.Plugin.Core;
 using Zalsavex.Plugin.Core.Comments;
-using Zalsavex.Plugin.Core.ModelShare;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Options;
 using Zalsavex.Plugin.Core.Transport;

@@ -22,7 +22,7 @@ using Rhino.Geometry;
 
 namespace Zalsavex.Plugin.Rhino.Comments;
 
-internal class RhinoCommentEditorPluginIntegration : ICommentEditorPluginIntegration
+internal partial class RhinoCommentEditorPluginIntegration : ICommentEditorPluginIntegration
 {
     private readonly ActiveCommentObserver activeCommentObserver = new ActiveCommentObserver();
     private readonly ILogger<RhinoCommentEditorPluginIntegration> logger;

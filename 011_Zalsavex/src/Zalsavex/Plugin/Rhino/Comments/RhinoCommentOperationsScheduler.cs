@@ -130,7 +130,7 @@ namespace Zalsavex.Plugin.Rhino.Comments
         {
             // If the backend delete fails, the comment is recreated locally.
             var undo = new CreateCommentDocumentOperation(repository, (RhinoComment)pluginComment, visibilitySource);
-            var operation = new DeleteCommentBackendOperation(repository, pluginComment, transport, project, assetId, undoOperation: undo);
+            var operation = new DeleteCommentBackendOperation(repository, pluginComment, transport, project, assetId, revertOperation: undo);
             Schedule(operation);
         }
 
@@ -160,7 +160,7 @@ namespace Zalsavex.Plugin.Rhino.Comments
         {
             // The undo only re-adds the reply locally and does not re-send it.
             var undo = new CreateReplyRepositoryOperation(repository, pluginComment, reply, /* undoOperation: */ null);
-            var operation = new DeleteReplyBackendOperation(repository, pluginComment, reply, transport, project, assetId, undoOperation: undo);
+            var operation = new DeleteReplyBackendOperation(repository, pluginComment, reply, transport, project, assetId, revertOperation: undo);
             Schedule(operation);
         }
 

@@ -214,8 +214,8 @@ namespace Zalsavex.Plugin.Rhino.Extensions
 
                 logger?.LogDebug(
                     "Orthographic camera set: Dimensions={Width}x{Height}, Zoom={Zoom}.",
-                    Math.Abs(camera.Right - camera.Left),
-                    Math.Abs(camera.Top - camera.Bottom),
+                    Math.Abs((camera.Right - camera.Left) ?? 0),
+                    Math.Abs((camera.Top - camera.Bottom) ?? 0),
                     camera.Zoom);
 
                 return camera;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Zalsavex.Plugin.Rhino.Extracting;
-using Zalsavex.Plugin.Rhino.Extracting.ObjectConverters;
 
 namespace Zalsavex.Plugin.Rhino.Extracting;
 

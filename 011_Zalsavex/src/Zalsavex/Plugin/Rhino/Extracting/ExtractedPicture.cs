@@ -1,7 +1,5 @@
 using System;
 using Zalsavex.Plugin.Rhino.Extracting;
-using Zalsavex.Plugin.Rhino.Extracting.ObjectConverters;
-using Zalsavex.Plugin.Rhino.Saving.AssetStorage;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 

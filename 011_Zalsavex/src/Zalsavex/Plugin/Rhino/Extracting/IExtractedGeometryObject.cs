@@ -5,6 +5,6 @@ namespace Zalsavex.Plugin.Rhino.Extracting
     /// </summary>
     public interface IExtractedGeometryObject : IExtractedBoundingBox
     {
-        global::Rhino.Geometry.GeometryBase Geometry { get; set; }
+        global::Rhino.Geometry.GeometryBase Geometry { get; init; }
     }
 }

@@ -7,6 +7,6 @@ namespace Zalsavex.Plugin.Rhino.Extracting
     /// </summary>
     public interface IExtractedHasParent
     {
-        Guid ParentId { get; set; }
+        Guid ParentId { get; init; }
     }
 }

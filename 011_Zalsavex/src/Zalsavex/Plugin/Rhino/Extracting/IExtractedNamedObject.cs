@@ -5,6 +5,6 @@ namespace Zalsavex.Plugin.Rhino.Extracting
     /// </summary>
     public interface IExtractedNamedObject
     {
-        string Name { get; set; }
+        string Name { get; init; }
     }
 }

@@ -7,8 +7,8 @@ namespace Zalsavex.Plugin.Rhino.Extracting
     /// </summary>
     public interface IExtractedObject
     {
-        Guid Id { get; set; }
+        Guid Id { get; init; }
 
-        uint Hash { get; set; }
+        uint Hash { get; init; }
     }
 }

@@ -7,6 +7,6 @@ namespace Zalsavex.Plugin.Rhino.Extracting
     /// </summary>
     public interface IExtractedObjects
     {
-        List<IExtractedObject> Objects { get; set; }
+        List<IExtractedObject> Objects { get; init; }
     }
 }

@@ -5,8 +5,8 @@ namespace Zalsavex.Plugin.Rhino.Extracting
     /// <summary>
     /// Extracted objects that point to another object by id.
     /// </summary>
-    public interface IExtractedReferenceObject
+    public interface IExtractedReferenceObject : IExtractedObject
     {
-        Guid ReferenceId { get; set; }
+        Guid ReferenceId { get; init; }
     }
 }

@@ -379,7 +379,7 @@ internal class RhinoDocConverter
         if (!assetsSnapshot.TryGetValue(reference.ReferenceId, out var refSnapshot))
         {
             _logger.LogError("Referenced snapshot not found.");
-            return (Guid.Empty, Guid.Empty, ChangeType.None);
+            return (Guid.Empty, Guid.Empty, default);
         }
 
         var (parentId, change) = this.GetAndUpdateParentId(assetsSnapshot, defaultId, extracted, objectSnapshot);
@@ -407,7 +407,7 @@ internal class RhinoDocConverter
             if (!assetsSnapshot.TryGetValue(extractedParentId, out var parentSnapshot) || parentSnapshot.AlmetiaId == Guid.Empty)
             {
                 _logger.LogError("Parent object ID set but parent snapshot not found.");
-                return (Guid.Empty, ChangeType.Error);
+                return (Guid.Empty, default);
             }
 
             parentId = parentSnapshot.AlmetiaId;

@@ -7,7 +7,7 @@ namespace Zalsavex.Plugin.Rhino.Extracting;
 internal class RhinoDocPendingConversionsList : RhinoPendingConversionsList
 {
     public void Document(
-        Rhino.RhinoDoc rhinoDoc,
+        global::Rhino.RhinoDoc rhinoDoc,
         string assetName,
         Guid documentAssetId,
         Guid documentId,
@@ -34,7 +34,7 @@ internal class RhinoDocPendingConversionsList : RhinoPendingConversionsList
             SourceProperties = SourcePropertiesProvider.FromTopLevelAssetToDomain(
                 documentAssetId,
                 SourcePropertiesProvider.RhinoSite,
-                topLevelContainerTypeName: ModelsConstants.SubAssetsConstants.DocumentSubAssetName
+                ModelsConstants.SubAssetsConstants.DocumentSubAssetName
             ),
             ExternalProperties = new DomainExternalProperties
             {
@@ -180,14 +180,14 @@ internal class RhinoDocPendingConversionsList : RhinoPendingConversionsList
     )
     {
         // Unlike Picture, the source properties here carry no sub-asset type, and
-        // ModelGeometryFactory is passed as null.
+        // the transform is passed as null.
         var pictureFrameInstance = new RhinoPictureFrameInstanceConversion(
             imagePath,
             geometryBase,
             name,
             parentObjectId,
             imageStaticAssetId,
-            ModelGeometryFactory: null,
+            transform: null,
             rhinoId,
             zalsavexId,
             hash,

@@ -1,3 +1,5 @@
+using System.Drawing;
+
 namespace Zalsavex.Plugin.Rhino.Extracting;
 
 /// <summary>
@@ -58,10 +60,7 @@ internal class RhinoPendingConversionsList : PendingConversionsList
             parentObjectId,
             rhinoId.ToString(),
             rhinoTypeName,
-            deleteEveryObject: false,
-            deleteWholeAssetObject: false,
-            parentModel: null,
-            additionalData: null
+            parentModel: null
         );
 
     public void DeleteObjectByZalsavexId(
@@ -76,10 +75,7 @@ internal class RhinoPendingConversionsList : PendingConversionsList
             parentObjectId,
             rhinoId.ToString(),
             rhinoTypeName,
-            deleteEveryObject: false,
-            deleteWholeAssetObject: false,
-            parentModel: parentModel,
-            additionalData: null
+            parentModel: parentModel
         );
 
     protected void Add(RhinoConversionBase pendingConversion)

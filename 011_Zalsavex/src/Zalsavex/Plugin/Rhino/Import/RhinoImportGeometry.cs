@@ -10,6 +10,7 @@ using Zalsavex.Plugin.Core.Transport.V2.Converters;
 using RhinoMesh = Rhino.Geometry.Mesh;
 using RhinoPoint3d = Rhino.Geometry.Point3d;
 using RhinoMeshFace = Rhino.Geometry.MeshFace;
+using Mesh = Zalsavex.Data.Core.V1.Mesh;
 
 namespace Zalsavex.Plugin.Rhino.Import;
 

@@ -7,17 +7,13 @@ using Microsoft.Extensions.Logging;
 using Zalsavex.Plugin.Auth;
 using Zalsavex.Plugin.Core;
 using Zalsavex.Plugin.Core.Authentication;
-using Zalsavex.Plugin.Core.Configuration;
 using Zalsavex.Plugin.Core.Managers;
 using Zalsavex.Plugin.Core.Messaging;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Repositories;
 using Zalsavex.Plugin.Core.Streaming;
 using Zalsavex.Plugin.Rhino.Comments;
-using Zalsavex.Plugin.Rhino.Persistence;
 using Zalsavex.Plugin.Rhino.Streaming;
 using Zalsavex.Plugin.UI.Commands;
-using Zalsavex.Plugin.UI.ViewModels.Rhino.Project;
 
 using Rhino;
 using Rhino.Commands;

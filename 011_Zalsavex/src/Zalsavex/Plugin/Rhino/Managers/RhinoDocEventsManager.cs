@@ -6,7 +6,6 @@ using Zalsavex.Plugin.Auth;
 using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Managers;
 using Zalsavex.Plugin.Rhino.Comments;
-using Zalsavex.Plugin.Rhino.Diagnostics;
 using Zalsavex.Plugin.Rhino.Streaming;
 using Zalsavex.Plugin.UI.Commands;
 

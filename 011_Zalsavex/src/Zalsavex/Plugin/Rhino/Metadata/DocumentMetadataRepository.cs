@@ -104,7 +104,7 @@ internal class DocumentMetadataRepository
         {
             using var stream = new MemoryStream();
             var storageData = streamingState.GetStorageData();
-            CacheFormatter.Serialize(stream, storageData);
+            CacheFormatter.Serialize(stream, storageData, (int)StorageCacheVersion.Latest);
             // The whole state is stored as a single byte array; the reader expects exactly this
             // layout.
             archiveWriter.WriteByteArray(stream.ToArray());
@@ -138,7 +138,7 @@ internal class DocumentMetadataRepository
             using var stream = new MemoryStream(serializedData);
             DocumentStorageData storageData = new();
             DeserializationArguments deserializationArguments = new();
-            CacheFormatter.Deserialize(stream, storageData, deserializationArguments);
+            CacheFormatter.Deserialize(stream, storageData, deserializationArguments, (int)StorageCacheVersion.Latest);
             streamingState.SetStorageData(storageData);
         }
         catch (Exception e)

@@ -142,7 +142,7 @@ namespace Zalsavex.Plugin.Rhino.Streaming
             var streamTask = CreateStreamTaskFromPendingConversions(
                 rhinoDoc,
                 pendingConversions,
-                new CoreFingerprintValidationOptions(CheckFingerprints: true, FingerprintHelper.GetFingerprint()),
+                new CoreFingerprintValidationOptions(checkFingerprints: true, FingerprintHelper.GetFingerprint()),
                 StreamCancellationTokenSource.Token,
                 conversionOptions);
             streamTaskScheduler.ScheduleTask(streamTask);
@@ -546,15 +546,15 @@ namespace Zalsavex.Plugin.Rhino.Streaming
                 streamingState.GeometryAsset.Id,
                 assetClearOptions.ClearComments))
             {
-                // Deletions are marked internal and not persisted so the clear pass does not leave
-                // its own records on the asset.
+                // Deletions are marked as an asset clear and not as design-app objects, so the clear
+                // pass does not leave its own records on the asset.
                 yield return new ZalsavexDeletedObjectConversion(
                     domainObject.ObjectId,
                     streamingState.GeometryAsset.Id,
                     "",
                     "",
-                    isInternal: true,
-                    isPersisted: false,
+                    isAssetClear: true,
+                    isDesignAppObject: false,
                     parentModel: parentModel);
             }
         }

@@ -1,6 +1,7 @@
 using Rhino.Display;
 using Rhino.Geometry;
 using System.Drawing;
+using Point = System.Drawing.Point;
 using Zalsavex.Plugin.Rhino.Extensions;
 
 namespace Zalsavex.Plugin.Rhino.UI

@@ -301,7 +301,7 @@ internal class RhinoNoodleProjectViewModel : NoodleProjectViewModel
 
         var dialog = messageBoxFactory.EditAssetNameDialog(
             stateManager.GeometryAsset.Name,
-            GetEditNameDialogTitle()
+            GetEditNameDialogTitle(isSheetSet: false)
         );
 
         // A dialog result of false or null counts as cancel. Blank or whitespace input is also
@@ -323,7 +323,7 @@ internal class RhinoNoodleProjectViewModel : NoodleProjectViewModel
         // and DocumentId.
         stateManager.GeometrySelection.Apply(
             new AssetSelectionIntent(
-                AssetSelectionChangeReason.OptimisticDisplayOverlay,
+                AssetSelectionChangeReason.UserRenamed,
                 active.Id,
                 dataContext.InputValue,
                 DocumentId: active.DocumentId

@@ -14,5 +14,16 @@ namespace Zalsavex.Plugin.Core.Messaging
         {
             ProjectId = projectId;
         }
+
+        /// <summary>
+        /// The deleted project; the panels of the newer generation send the whole project.
+        /// </summary>
+        public Models.Domain.DomainProject? Project { get; }
+
+        public ProjectDeletedMessage(Models.Domain.DomainProject project)
+            : this(project.ProjectId)
+        {
+            Project = project;
+        }
     }
 }

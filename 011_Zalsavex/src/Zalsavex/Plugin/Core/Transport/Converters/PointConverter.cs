@@ -8,13 +8,13 @@ public static class PointConverter
     /// <summary>
     /// The coordinates only; the unit is read separately (see <see cref="UnitConverter"/>).
     /// </summary>
-    public static DomainPoint3D ToDomain(Point almetiaPoint)
+    public static DomainPoint3D ToDomain(this Point almetiaPoint)
     {
         almetiaPoint.ThrowIfNull(nameof(almetiaPoint));
         return new DomainPoint3D(almetiaPoint.X, almetiaPoint.Y, almetiaPoint.Z);
     }
 
-    public static Point ToAlmetia(DomainPoint3D point, DomainUnit unit)
+    public static Point ToAlmetia(this DomainPoint3D point, DomainUnit unit)
     {
         return new Point
         {

@@ -18,7 +18,7 @@ public static class UnitConverter
         _ => DomainUnit.None
     };
 
-    public static Unit ToAlmetia(DomainUnit unit) => unit switch
+    public static Unit ToAlmetia(this DomainUnit unit) => unit switch
     {
         DomainUnit.Millimeter => Unit.Millimeter,
         DomainUnit.Centimeter => Unit.Centimeter,

@@ -61,11 +61,9 @@ public class RhinoAssetInstanceConverter : IObjectConverter
         assetInstanceConversion.ConversionOptions.AssignParentModel(domainObject);
 
         return new ConversionResult(
-            orderIndex: assetInstanceConversion.OrderNumber,
+            orderNumber: assetInstanceConversion.OrderNumber,
             objects: new Core.Collections.DomainObjects(domainObject),
             isDesignAppObject: pendingConversion.IsDesignAppObject,
-            changeType: pendingConversion.ChangeType,
-            options: null,
-            isDefaultMaterial: false);
+            changeType: pendingConversion.ChangeType);
     }
 }

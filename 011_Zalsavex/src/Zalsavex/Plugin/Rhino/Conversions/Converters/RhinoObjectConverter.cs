@@ -84,12 +84,10 @@ public class RhinoObjectConverter : IObjectConverter
         options.AssignParentModel(domainObject);
 
         return new ConversionResult(
-            orderIndex: pendingConversion.OrderNumber,
+            orderNumber: pendingConversion.OrderNumber,
             objects: new Core.Collections.DomainObjects(domainObject),
             isDesignAppObject: pendingConversion.IsDesignAppObject,
-            changeType: pendingConversion.ChangeType,
-            options: null,
-            isDefaultMaterial: false);
+            changeType: pendingConversion.ChangeType);
     }
 
     private ConversionResult ConvertGeometryToMeshes(RhinoObjectConversion pendingConversion, DomainExternalProperties externalProperties)
@@ -152,12 +150,10 @@ public class RhinoObjectConverter : IObjectConverter
         }
 
         return new ConversionResult(
-            orderIndex: pendingConversion.OrderNumber,
+            orderNumber: pendingConversion.OrderNumber,
             objects: new Core.Collections.DomainObjects(domainComponents),
             isDesignAppObject: pendingConversion.IsDesignAppObject,
-            changeType: pendingConversion.ChangeType,
-            options: null,
-            isDefaultMaterial: false);
+            changeType: pendingConversion.ChangeType);
     }
 
     // Reference geometry is only exported for objects parented to the document asset.

@@ -135,11 +135,9 @@ public class RhinoPictureFrameInstanceConverter : IObjectConverter
         pictureFrameConversion.ConversionOptions.AssignParentModel(domainObject);
 
         return new ConversionResult(
-            orderIndex: pendingConversion.OrderNumber,
+            orderNumber: pendingConversion.OrderNumber,
             objects: new Core.Collections.DomainObjects(domainObject),
             isDesignAppObject: pendingConversion.IsDesignAppObject,
-            changeType: pendingConversion.ChangeType,
-            options: null,
-            isDefaultMaterial: false);
+            changeType: pendingConversion.ChangeType);
     }
 }

@@ -1,5 +1,4 @@
-using Zalsavex.Plugin.Core.Files;
-using Zalsavex.Plugin.Rhino.Extending;
+using System.Drawing;
 using Zalsavex.Plugin.Rhino.Extensions;
 
 namespace Zalsavex.Plugin.Rhino.Extracting.Extractors;

@@ -1,7 +1,5 @@
 using Zalsavex.Plugin.Core.Exceptions;
-using Zalsavex.Plugin.Rhino.Extending;
 using Zalsavex.Plugin.Rhino.Extensions;
-using Zalsavex.Plugin.Rhino.Textures;
 
 namespace Zalsavex.Plugin.Rhino.Extracting.Extractors;
 

@@ -1,4 +1,3 @@
-using Zalsavex.Plugin.Core.Files;
 using Zalsavex.Plugin.Rhino.Extensions;
 
 namespace Zalsavex.Plugin.Rhino.Extracting.Extractors;
