@@ -36,8 +36,16 @@ namespace Rhino
         public static void WriteLine(string format, params object[] args) => WriteLine(string.Format(format, args));
         public static void Write(string message) => WriteLine(message);
 
-        /// <summary>Queues the action for the UI thread; it runs the next time the host pumps (also when called on the UI thread).</summary>
-        public static void InvokeOnUiThread(Delegate method, params object[] args) => UiQueue.Add(() => method.DynamicInvoke(args));
+        /// <summary>Runs the action on the UI thread: at once when called there, else queued until the host pumps.</summary>
+        public static void InvokeOnUiThread(Delegate method, params object[] args)
+        {
+            if (InvokeRequired)
+            {
+                UiQueue.Add(() => method.DynamicInvoke(args));
+                return;
+            }
+            method.DynamicInvoke(args);
+        }
 
         /// <summary>
         /// Runs a script: the first word names a command (English name, optionally with a leading "_" or "-"), the

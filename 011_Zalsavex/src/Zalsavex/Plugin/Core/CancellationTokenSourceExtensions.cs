@@ -24,11 +24,16 @@ public static class CancellationTokenSourceExtensions
 
     /// <summary>
     /// Cancels the source on the thread pool, so the token's callbacks do not run on the caller's
-    /// thread; a failing callback is logged.
+    /// thread; a failing callback is logged. A missing source (nothing started yet, as in the comment
+    /// scheduler's first StartNew) has nothing to cancel.
     /// </summary>
-    public static void QueueCancel(this CancellationTokenSource source, ILogger? logger)
+    public static void QueueCancel(this CancellationTokenSource? source, ILogger? logger)
     {
-        source.ThrowIfNull(nameof(source));
+        if (source is null)
+        {
+            return;
+        }
+
         _ = Task.Run(() =>
         {
             try
