@@ -28,8 +28,9 @@ public static class RestApi
 
         app.MapGet("/v1/user/settings", (HttpContext c, BackendState s) => Locked(s, () =>
         {
+            // A user who has saved nothing yet has empty settings, which the plug-ins then fill in.
             var user = s.EnsureUser(c.User);
-            return user.Settings == null ? Results.NoContent() : JsonHelpers.Json(user.Settings);
+            return JsonHelpers.Json(user.Settings ?? new JsonObject { ["propertyBlob"] = new JsonObject() });
         }));
 
         app.MapPut("/v1/user/settings", async (HttpContext c, BackendState s) =>
@@ -545,29 +546,47 @@ public static class RestApi
             return JsonHelpers.Json(RepresentationJson(record, s, $"{c.Request.Scheme}://{c.Request.Host}/uploads/{key}?signature={s.UploadSignature(key)}"));
         }));
 
-        // The upload target: a multipart POST as to a presigned storage URL, checked by the signature of its key.
+        // The upload target: a multipart POST as to a presigned storage URL, checked by the signature of its key. The
+        // file part may come without a file name, so the parts are read as they are.
         app.MapPost("/uploads", async (HttpContext c, BackendState s) =>
         {
-            if (!c.Request.HasFormContentType)
+            var boundary = Microsoft.Net.Http.Headers.MediaTypeHeaderValue.TryParse(c.Request.ContentType, out var type)
+                ? Microsoft.Net.Http.Headers.HeaderUtilities.RemoveQuotes(type.Boundary).Value
+                : null;
+            if (string.IsNullOrEmpty(boundary))
             {
                 return Results.BadRequest("A multipart form is expected.");
             }
 
-            var form = await c.Request.ReadFormAsync();
-            var key = form["key"].ToString();
-            var file = form.Files.GetFile("file");
-            if (file == null || !CryptographicOperations.FixedTimeEquals(
-                    System.Text.Encoding.UTF8.GetBytes(form["x-stand-in-signature"].ToString()),
+            var fields = new Dictionary<string, string>();
+            byte[]? data = null;
+            var reader = new Microsoft.AspNetCore.WebUtilities.MultipartReader(boundary, c.Request.Body);
+            while (await reader.ReadNextSectionAsync() is { } section)
+            {
+                var name = Microsoft.Net.Http.Headers.ContentDispositionHeaderValue.TryParse(section.ContentDisposition, out var disposition)
+                    ? Microsoft.Net.Http.Headers.HeaderUtilities.RemoveQuotes(disposition.Name).Value ?? string.Empty
+                    : string.Empty;
+                using var memory = new MemoryStream();
+                await section.Body.CopyToAsync(memory);
+                if (name == "file")
+                {
+                    data = memory.ToArray();
+                }
+                else
+                {
+                    fields[name] = System.Text.Encoding.UTF8.GetString(memory.ToArray());
+                }
+            }
+
+            var key = fields.GetValueOrDefault("key") ?? string.Empty;
+            if (data == null || !CryptographicOperations.FixedTimeEquals(
+                    System.Text.Encoding.UTF8.GetBytes(fields.GetValueOrDefault("x-stand-in-signature") ?? string.Empty),
                     System.Text.Encoding.UTF8.GetBytes(s.UploadSignature(key))))
             {
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
 
-            using var memory = new MemoryStream();
-            await file.CopyToAsync(memory);
-            var data = memory.ToArray();
-            var checksum = form["x-amz-checksum-sha256"].ToString();
-            if (checksum.Length > 0 && checksum != Convert.ToBase64String(SHA256.HashData(data)))
+            if (fields.TryGetValue("x-amz-checksum-sha256", out var checksum) && checksum != Convert.ToBase64String(SHA256.HashData(data)))
             {
                 return Results.BadRequest("The checksum does not match the file.");
             }
