@@ -176,39 +176,13 @@ public sealed class Notifier(IHubContext<NotificationHub> hub, NotificationSocke
         Content = content,
     };
 
-    public async Task ProjectAddedAsync(JsonObject projectJson, Guid projectGuid, Guid organizationId, IEnumerable<Guid> viewers, Guid actor)
-    {
-        foreach (var user in viewers)
-        {
-            await hub.Clients.Group(NotificationHub.CreatedGroup(user)).SendAsync("ProjectCreated", projectJson);
-            await sockets.SendAsync($"/ws/user/{user}/projects/{organizationId}", Envelope(new ContentNotification
-            {
-                UserProjects = new UserProjects
-                {
-                    UserId = ModelStore.ToBytes(user),
-                    OrganizationId = ModelStore.ToBytes(organizationId),
-                    ProjectAdded = new ProjectAdded { ProjectId = ModelStore.ToBytes(projectGuid), ActorUserId = ModelStore.ToBytes(actor) },
-                },
-            }));
-        }
-    }
+    public Task ProjectAddedAsync(JsonObject projectJson, Guid projectGuid, Guid organizationId, IEnumerable<Guid> viewers, Guid actor) =>
+        ProjectListChangedAsync(viewers, organizationId, NotificationHub.CreatedGroup, "ProjectCreated", projectJson,
+            p => p.ProjectAdded = new ProjectAdded { ProjectId = ModelStore.ToBytes(projectGuid), ActorUserId = ModelStore.ToBytes(actor) });
 
-    public async Task ProjectRemovedAsync(long projectId, Guid projectGuid, Guid organizationId, IEnumerable<Guid> viewers, Guid actor)
-    {
-        foreach (var user in viewers)
-        {
-            await hub.Clients.Group(NotificationHub.DeletedGroup(user)).SendAsync("ProjectDeleted", projectId);
-            await sockets.SendAsync($"/ws/user/{user}/projects/{organizationId}", Envelope(new ContentNotification
-            {
-                UserProjects = new UserProjects
-                {
-                    UserId = ModelStore.ToBytes(user),
-                    OrganizationId = ModelStore.ToBytes(organizationId),
-                    ProjectRemoved = new ProjectRemoved { ProjectId = ModelStore.ToBytes(projectGuid), ActorUserId = ModelStore.ToBytes(actor) },
-                },
-            }));
-        }
-    }
+    public Task ProjectRemovedAsync(long projectId, Guid projectGuid, Guid organizationId, IEnumerable<Guid> viewers, Guid actor) =>
+        ProjectListChangedAsync(viewers, organizationId, NotificationHub.DeletedGroup, "ProjectDeleted", projectId,
+            p => p.ProjectRemoved = new ProjectRemoved { ProjectId = ModelStore.ToBytes(projectGuid), ActorUserId = ModelStore.ToBytes(actor) });
 
     public async Task ChangesetAsync(long projectId, JsonObject metadata, IEnumerable<JsonObject> touched)
     {
@@ -250,6 +224,18 @@ public sealed class Notifier(IHubContext<NotificationHub> hub, NotificationSocke
             OccurredAt = ModelStore.Time(DateTime.UtcNow),
             AccessControl = new AccessControlNotification { Project = access },
         });
+    }
+
+    private async Task ProjectListChangedAsync(IEnumerable<Guid> viewers, Guid organizationId, Func<Guid, string> hubGroup,
+        string hubMethod, object hubArgument, Action<UserProjects> setAction)
+    {
+        foreach (var user in viewers)
+        {
+            await hub.Clients.Group(hubGroup(user)).SendAsync(hubMethod, hubArgument);
+            var projects = new UserProjects { UserId = ModelStore.ToBytes(user), OrganizationId = ModelStore.ToBytes(organizationId) };
+            setAction(projects);
+            await sockets.SendAsync($"/ws/user/{user}/projects/{organizationId}", Envelope(new ContentNotification { UserProjects = projects }));
+        }
     }
 
     /// <summary>A model was added, changed (with the component tags its version touched) or removed.</summary>

@@ -36,25 +36,13 @@ public class PersistenceService(BackendState state, Notifier notifier)
 
     public virtual async Task<DeleteModelResponse> DeleteModel(DeleteModelRequest request, ServerCallContext context)
     {
-        var (model, project, viewers) = Model(request.ModelId, context, edit: true);
-        lock (state.Gate)
-        {
-            model.Deleted = true;
-        }
-
-        await notifier.ModelChangedAsync(project, model.Id, viewers, added: false, removed: true, []);
+        await SetDeletedAsync(request.ModelId, context, deleted: true);
         return new DeleteModelResponse { ModelId = request.ModelId };
     }
 
     public virtual async Task<UndeleteModelResponse> UndeleteModel(UndeleteModelRequest request, ServerCallContext context)
     {
-        var (model, project, viewers) = Model(request.ModelId, context, edit: true);
-        lock (state.Gate)
-        {
-            model.Deleted = false;
-        }
-
-        await notifier.ModelChangedAsync(project, model.Id, viewers, added: true, removed: false, []);
+        await SetDeletedAsync(request.ModelId, context, deleted: false);
         return new UndeleteModelResponse { ModelId = request.ModelId };
     }
 
@@ -341,6 +329,17 @@ public class PersistenceService(BackendState state, Notifier notifier)
         {
             await responseStream.WriteAsync(detail);
         }
+    }
+
+    private async Task SetDeletedAsync(ByteString modelId, ServerCallContext context, bool deleted)
+    {
+        var (model, project, viewers) = Model(modelId, context, edit: true);
+        lock (state.Gate)
+        {
+            model.Deleted = deleted;
+        }
+
+        await notifier.ModelChangedAsync(project, model.Id, viewers, added: !deleted, removed: deleted, []);
     }
 
     private async Task<ChangesetResponse> ApplyAsync(ByteString projectBytes, ByteString modelBytes, int maxKnownVersion,

@@ -67,6 +67,7 @@ public class BackendJobTests
         Assert.Equal("<prod-user-pool-id>", current.PoolId);
         Assert.Equal(saved, current.AccessToken);
         Assert.Equal(Ann, (await Get<ITransport>().GetUser(None))!.Email);
+        Assert.True(Auth.Auth.CheckJwtLifetime(await authFlow.GetCommunityAccessTokenAsync(None), 60));
 
         authFlow.LogOut();
 
@@ -217,15 +218,17 @@ public class BackendJobTests
             var received = new TaskCompletionSource<DomainComment>();
             using var token = notifications.SubscribeToProjectCommentUpdates(project, (_, c) => received.TrySetResult(c));
             await WaitForAsync(() => notifications.State == Notifications.NotificationsClientState.Connected);
-            await Task.Delay(500);
 
             using var bob = await session.ClientAsync(Bob);
-            var comment = new JsonObject { ["almetiaObjectType"] = 5, ["almetiaObjectId"] = Guid.NewGuid().ToString(), ["content"] = "From Bob" };
-            var response = await bob.PostAsJsonAsync($"/v1/projects/{projectId}/assets/{Guid.NewGuid()}/changesets",
-                new JsonObject { ["changesetId"] = Guid.NewGuid().ToString(), ["changes"] = new JsonArray(new JsonObject { ["almetiaObject"] = comment, ["changeType"] = 1 }) });
-            response.EnsureSuccessStatusCode();
+            var comment = await UntilReceivedAsync(received, async () =>
+            {
+                var sent = new JsonObject { ["almetiaObjectType"] = 5, ["almetiaObjectId"] = Guid.NewGuid().ToString(), ["content"] = "From Bob" };
+                var response = await bob.PostAsJsonAsync($"/v1/projects/{projectId}/assets/{Guid.NewGuid()}/changesets",
+                    new JsonObject { ["changesetId"] = Guid.NewGuid().ToString(), ["changes"] = new JsonArray(new JsonObject { ["almetiaObject"] = sent, ["changeType"] = 1 }) });
+                response.EnsureSuccessStatusCode();
+            });
 
-            Assert.Equal("From Bob", (await received.Task.WaitAsync(TimeSpan.FromSeconds(20))).Content);
+            Assert.Equal("From Bob", comment.Content);
         }
 
         // Backend 2: a model another client writes arrives through the notification web socket.
@@ -235,24 +238,28 @@ public class BackendJobTests
             var notifications = Get<IBackendNotificationService>();
             await notifications.StartAsync();
             var received = new TaskCompletionSource<ModelsChange>();
-            using var token = notifications.SubscribeToProjectModelsChanges(project, received.SetResult);
+            using var token = notifications.SubscribeToProjectModelsChanges(project, r => received.TrySetResult(r));
             await WaitForAsync(() => notifications.State == Notifications.NotificationsClientState.Connected);
 
-            var modelId = Guid.NewGuid();
             var persistence = await session.PersistenceAsync(Bob);
-            var entity = new Entity { EntityId = ByteString.CopyFrom(Guid.NewGuid().ToByteArray(bigEndian: true)) };
-            entity.Components.Add(new Component { TypeTag = 1, Value = ByteString.CopyFromUtf8("x") });
-            var written = await persistence.ApplyChangesetAsync(new Changeset
+            var written = new List<Guid>();
+            var change = await UntilReceivedAsync(received, async () =>
             {
-                ProjectId = ByteString.CopyFrom(project.ProjectGuid!.Value.ToByteArray(bigEndian: true)),
-                ModelId = ByteString.CopyFrom(modelId.ToByteArray(bigEndian: true)),
-                Changes = { entity },
+                var modelId = Guid.NewGuid();
+                var entity = new Entity { EntityId = ByteString.CopyFrom(Guid.NewGuid().ToByteArray(bigEndian: true)) };
+                entity.Components.Add(new Component { TypeTag = 1, Value = ByteString.CopyFromUtf8("x") });
+                var response = await persistence.ApplyChangesetAsync(new Changeset
+                {
+                    ProjectId = ByteString.CopyFrom(project.ProjectGuid!.Value.ToByteArray(bigEndian: true)),
+                    ModelId = ByteString.CopyFrom(modelId.ToByteArray(bigEndian: true)),
+                    Changes = { entity },
+                });
+                Assert.Equal(1, response.ChangesetVersion);
+                written.Add(modelId);
             });
 
-            Assert.Equal(1, written.ChangesetVersion);
-            var change = await received.Task.WaitAsync(TimeSpan.FromSeconds(20));
             Assert.Equal(ModelsChangeType.Added, change.Type);
-            Assert.Equal(modelId, change.ModelId);
+            Assert.Contains(change.ModelId, written);
         }
     }
 
@@ -338,6 +345,19 @@ public class BackendJobTests
         var bobId = (await bob.GetFromJsonAsync<JsonObject>("/v1/user"))!["userGuid"]!.GetValue<Guid>();
         await transport.AddUserToProject(bobId, project, Enums.ProjectRole.Editor, None);
         return project;
+    }
+
+    /// <summary>Repeats another client's change until a subscriber has it: the subscription reaches the server a
+    /// moment after the connection.</summary>
+    private static async Task<T> UntilReceivedAsync<T>(TaskCompletionSource<T> received, Func<Task> change)
+    {
+        for (var attempt = 0; attempt < 20 && !received.Task.IsCompleted; attempt++)
+        {
+            await change();
+            await Task.WhenAny(received.Task, Task.Delay(1000));
+        }
+
+        return await received.Task.WaitAsync(TimeSpan.FromSeconds(1));
     }
 
     private static Task WaitForAsync(Func<bool> condition) => WaitForAsync(() => Task.FromResult(condition()));
