@@ -10,20 +10,23 @@ namespace Zalsavex.Plugin.Rhino.Tests;
 
 public class LoadTests
 {
-    /// <summary>The stand-in Rhino program (its executable is named Rhino, the host the plug-in checks for).</summary>
-    private static string HostProgram()
+    /// <summary>A build output of this configuration, e.g. the plug-in's folder with what it ships.</summary>
+    private static string Output(string project, string framework)
     {
         var testFolder = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         var root = new DirectoryInfo(testFolder);
         while (!File.Exists(Path.Combine(root.FullName, "Zalsavex.sln"))) root = root.Parent!;
         var configuration = new DirectoryInfo(testFolder).Parent!.Name;
-        return Path.Combine(root.FullName, "stubs", "Rhino", "RhinoHost", "bin", configuration, "net10.0", OperatingSystem.IsWindows() ? "Rhino.exe" : "Rhino");
+        return Path.Combine(root.FullName, project, "bin", configuration, framework);
     }
 
     [Fact]
     public void PluginLoadsInTheHostProgramAndRegistersItsCommands()
     {
-        var start = new ProcessStartInfo(HostProgram(), ["--plugin", Path.Combine(AppContext.BaseDirectory, "Zalsavex.Plugin.Rhino.dll")])
+        // The stand-in Rhino program: its executable is named Rhino, the host the plug-in checks for.
+        var rhino = Path.Combine(Output("stubs/Rhino/RhinoHost", "net10.0"), OperatingSystem.IsWindows() ? "Rhino.exe" : "Rhino");
+        var plugIn = Path.Combine(Output("projects/Zalsavex.Plugin.Rhino", "net10.0-windows"), "Zalsavex.Plugin.Rhino.dll");
+        var start = new ProcessStartInfo(rhino, ["--plugin", plugIn])
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,

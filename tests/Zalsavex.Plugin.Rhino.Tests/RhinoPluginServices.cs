@@ -1,10 +1,20 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Web;
+using Backend.StandIn;
+using Cognito.StandIn;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Rhino.StandIn;
 using Xunit;
+using Zalsavex.Plugin.Auth;
+using Zalsavex.Plugin.Core.Authentication;
 using Zalsavex.Plugin.Core.Hosting;
 using Zalsavex.Plugin.Core.Hosting.Test;
 using Zalsavex.Plugin.Rhino.Comments;
@@ -19,19 +29,52 @@ using Zalsavex.Plugin.UI.Views;
 namespace Zalsavex.Plugin.Rhino.Tests;
 
 /// <summary>
-/// The plug-in's services as PluginApplication registers them at load (its own
-/// BuildAndStartPluginHost), in a plug-in host installed through PluginHostTestHelper. The panel's
-/// message boxes and web views are WPF/WinForms controls, and the comment editor's pins are
-/// System.Drawing bitmaps; this machine can create neither (System.Drawing.Common is Windows-only).
-/// The host gives the message-box helper no factory (no test opens a dialog), keeps the message-box
-/// factory and the comment editor integration as empty objects and has no views. The load then
-/// stops where PluginFacade.Initialize registers the panel with its System.Drawing icon; everything
-/// before it has run (services built, event handlers subscribed).
+/// The backend stand-in on free ports of 127.0.0.1 with a user of the sign-in stand-in, the
+/// plug-in's settings file (rhino-settings.json beside it) pointed at it, and the plug-in's
+/// services as PluginApplication registers them at load (its own BuildAndStartPluginHost), in a
+/// plug-in host installed through PluginHostTestHelper; the user is signed in as the plug-in
+/// manager hands on what the login page returns. The panel's message boxes and web views are
+/// WPF/WinForms controls, and the comment editor's pins are System.Drawing bitmaps; this machine
+/// can create neither (System.Drawing.Common is Windows-only). The host gives the message-box
+/// helper no factory (no test opens a dialog), keeps the message-box factory and the comment
+/// editor integration as empty objects and has no views. The load then stops where
+/// PluginFacade.Initialize registers the panel with its System.Drawing icon; everything before it
+/// has run (services built, event handlers subscribed).
 /// </summary>
 public sealed class RhinoPluginServices : IDisposable
 {
+    public const string User = "ann@example.com";
+    private const string Password = "secret";
+
+    private readonly WebApplication backend;
+
+    [ModuleInitializer]
+    internal static void UsePrivateFolders()
+    {
+        // The saved credentials live under the temp folder and the sign-in users in the store the
+        // setting names: this run's own.
+        var temp = Path.Combine(Path.GetTempPath(), "zalsavex-rhino-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(temp);
+        Environment.SetEnvironmentVariable("TMPDIR", temp + Path.DirectorySeparatorChar);
+        Environment.SetEnvironmentVariable(CognitoUserStore.PathVariable, Path.Combine(temp, "cognito", "store.json"));
+    }
+
     public RhinoPluginServices()
     {
+        int apiPort = FreePort(), grpcPort = FreePort();
+        Api = $"http://127.0.0.1:{apiPort}";
+        backend = BackendProgram.Build([$"--Backend:Port={apiPort}", $"--Backend:GrpcPort={grpcPort}", $"--Backend:SeedUsers:0={User}:{Password}:Ann Lee", "--Logging:LogLevel:Default=Warning"]);
+        backend.StartAsync().GetAwaiter().GetResult();
+        var settings = Path.Combine(Path.GetDirectoryName(typeof(PluginApplication).Assembly.Location)!, "rhino-settings.json");
+        var core = JsonNode.Parse(File.ReadAllText(settings))!["Core"]!;
+        core["ApiEndpoint"] = Api;
+        core["HiveEndpoint"] = Api;
+        core["NotificationEndpoint"] = Api;
+        core["InstallerReleasesRepositoryUrl"] = Api + "/releases";
+        core["GrpcEndpoint"] = $"http://127.0.0.1:{grpcPort}";
+        core["GrpcWriteEndpoint"] = $"http://127.0.0.1:{grpcPort}";
+        File.WriteAllText(settings, new JsonObject { ["Version"] = "0.1", ["Core"] = core.DeepClone() }.ToJsonString());
+
         RhinoSession.Start(new Version(8, 0), null);
         PluginHostTestHelper.SetTestInstance(Host);
         PlugIn = new PluginApplication();
@@ -44,7 +87,11 @@ public sealed class RhinoPluginServices : IDisposable
         {
             LoadStop = exception.InnerException;
         }
+
+        SignIn().GetAwaiter().GetResult();
     }
+
+    public string Api { get; }
 
     public TestPluginHost Host { get; } = new();
 
@@ -59,6 +106,24 @@ public sealed class RhinoPluginServices : IDisposable
     {
         Host.Stop();
         PluginHostTestHelper.ClearTestInstance();
+        backend.StopAsync().GetAwaiter().GetResult();
+    }
+
+    private async Task SignIn()
+    {
+        using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var response = await client.PostAsync(Api + "/desktop-login?v=2",
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = User, ["password"] = Password }));
+        var authInfo = HttpUtility.ParseQueryString(response.Headers.Location!.Query)["authInfo"]!;
+        UserCredentialsHelper.SaveAndEncrypt(JsonSerializer.Deserialize<UserCredentials>(authInfo, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!);
+        await Get<IAuthFlow>().Login(launchBrowser: false);
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }
 

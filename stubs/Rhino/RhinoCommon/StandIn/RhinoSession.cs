@@ -46,7 +46,17 @@ namespace Rhino.StandIn
             var type = assembly.GetTypes().FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract);
             if (type is null) return (null, LoadReturnCode.ErrorNoDialog, $"{assembly.GetName().Name} has no PlugIn class.");
             var plugIn = (PlugIn)Activator.CreateInstance(type)!;
-            var result = plugIn.Load(out var error);
+            LoadReturnCode result;
+            string error;
+            try
+            {
+                result = plugIn.Load(out error);
+            }
+            catch (Exception exception)
+            {
+                // As Rhino does, an exception from OnLoad fails the load instead of the application.
+                (result, error) = (LoadReturnCode.ErrorNoDialog, $"{exception.GetType().Name}: {exception.Message}");
+            }
             if (result == LoadReturnCode.Success) PlugIns.Add(plugIn);
             return (plugIn, result, error);
         }
