@@ -17,8 +17,16 @@ namespace Zalsavex.Plugin.Rhino.Streaming
     internal partial class GeometryPublishingService
     {
         /// <summary>
+        /// The owning model of the last task's conversions; the publishing pipeline advances its
+        /// asset's changeset version as changesets are accepted.
+        /// </summary>
+        private Core.Models.Domain.DomainDocumentAssetReference lastOwningModel;
+
+        /// <summary>
         /// The initial publish names the asset it creates; incremental streams go to the asset that
-        /// is already selected. The caller schedules the task and may set its finished action.
+        /// is already selected. Each stream converts with fresh options, so the model published
+        /// last seeds their owning model: its version is the one the next changeset builds on. The
+        /// caller schedules the task and may set its finished action.
         /// </summary>
         private DefaultStreamTask CreateStreamTaskFromPendingConversions(
             global::Rhino.RhinoDoc rhinoDoc,
@@ -29,6 +37,15 @@ namespace Zalsavex.Plugin.Rhino.Streaming
             Guid? documentAssetId = null,
             string assetName = null)
         {
+            if (conversionOptions?.OwningModel is not null
+                && lastOwningModel?.Target is { } publishedModel
+                && publishedModel.ObjectId == conversionOptions.DocumentAssetId)
+            {
+                conversionOptions.RegisterOwningModelAsset(publishedModel);
+            }
+
+            lastOwningModel = conversionOptions?.OwningModel ?? lastOwningModel;
+
             return new DefaultStreamTask(
                 streamingState.Project,
                 documentAssetId ?? streamingState.GeometryAsset.Id,
