@@ -8,6 +8,7 @@ using Zalsavex.Plugin.Auth;
 using Zalsavex.Plugin.Core;
 using Zalsavex.Plugin.Core.Conversions;
 using Zalsavex.Plugin.Core.Conversions.Interfaces;
+using Zalsavex.Plugin.Core.Authentication;
 using Zalsavex.Plugin.Core.Hosting;
 using Zalsavex.Plugin.Core.Logging;
 using Zalsavex.Plugin.Core.Managers;

@@ -11,7 +11,9 @@ using Zalsavex.Plugin.Core.Conversions;
 using Zalsavex.Plugin.Core.Conversions.Interfaces;
 using Zalsavex.Plugin.Core.Conversions.Pending;
 using Zalsavex.Plugin.Core.Enums;
+using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Net;
+using Zalsavex.Plugin.Core.Transport.Converters;
 using Zalsavex.Plugin.Core.Utilities;
 using Zalsavex.Plugin.VisualProgramming.Interfaces;
 using Zalsavex.Plugin.VisualProgramming.Parameters;
@@ -133,10 +135,10 @@ namespace Zalsavex.Plugin.VisualProgramming
                         instanceId,
                         board.ObjectId,
                         asset.ObjectId,
-                        transformation,
+                        ObjectConverter.TransformToTransformationMatrix(transformation),
                         string.Empty,
                         internalTypeName,
-                        ChangeType.Create);
+                        DomainChangeType.Create);
                     pendingConversions.Add(conversion);
                 }
             }
@@ -145,7 +147,7 @@ namespace Zalsavex.Plugin.VisualProgramming
         }
 
         // Return Bitmap from ByteArray.
-        public static System.Drawing.Bitmap ConvertToBitmap(byte[] byteArray)
+        public static System.Drawing.Bitmap ConvertToBitmap(this byte[] byteArray)
         {
             using (var stream = new MemoryStream(byteArray))
             {
@@ -157,7 +159,7 @@ namespace Zalsavex.Plugin.VisualProgramming
         /// Returns a 24x24 bitmap the caller owns; the 16x16 image is drawn at offset 4, leaving a
         /// 4-pixel transparent border on every side.
         /// </summary>
-        public static System.Drawing.Bitmap ConvertResourceToBitmap(byte[] imageBytes)
+        public static System.Drawing.Bitmap ConvertResourceToBitmap(this byte[] imageBytes)
         {
             // We draw a resource with sizes of 16x16 pixels.
             // By drawing a 16x16 resource onto a 24x24 canvas we avoid anti-aliasing on the Grasshopper canvas.

@@ -1,4 +1,5 @@
 using Almetia.UserManagement.Common.Model;
+using Zalsavex.AccountManagement.Common.Model;
 using Grasshopper.Kernel.Types;
 using Zalsavex.Plugin.VisualProgramming.Parameters;
 using Zalsavex.Plugin.VisualProgramming.Resources;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Almetia.Core.Model;
 using Zalsavex.Plugin.VisualProgramming.Interfaces;
 using System.Linq;
-using Zalsavex.Plugin.Core.Convenience;
 
 
 namespace Zalsavex.Plugin.VisualProgramming.Wrappers

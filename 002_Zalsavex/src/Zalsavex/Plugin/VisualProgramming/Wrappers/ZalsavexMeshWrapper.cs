@@ -12,7 +12,7 @@ namespace Zalsavex.Plugin.VisualProgramming.Wrappers
     {
         private readonly AlmetiaMesh mesh;
         internal AlmetiaMesh Mesh => mesh;
-        public Guid? ParentObjectId => mesh.ParentObjectId;
+        public Guid? ParentObjectId => mesh.ContainerId;
 
         /// <summary>
         /// Throws if the mesh has no face list.

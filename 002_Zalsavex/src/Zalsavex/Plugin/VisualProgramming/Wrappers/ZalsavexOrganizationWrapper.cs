@@ -1,4 +1,4 @@
-using Almetia.UserManagement.Common.Model;
+using Zalsavex.AccountManagement.Common.Model;
 using System;
 using Zalsavex.Plugin.VisualProgramming.Interfaces;
 

@@ -26,7 +26,7 @@ namespace Zalsavex.Plugin.VisualProgramming.Wrappers
         public List<IZalsavexPoint2Wrapper> Points =>
             sketchObject.UserPoints.Select(q => new ZalsavexPoint2Wrapper(q)).ToList<IZalsavexPoint2Wrapper>();
 
-        internal ZalsavexSketchObjectWrapper(SketchObject<T> sketchObject):base(sketchObject)
+        internal ZalsavexSketchObjectWrapper(SketchObject<T> sketchObject):base((IKnownAlmetiaObject)sketchObject)
         {
             this.sketchObject = sketchObject;
         }

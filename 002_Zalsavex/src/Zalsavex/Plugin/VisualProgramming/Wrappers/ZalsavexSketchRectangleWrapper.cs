@@ -1,6 +1,5 @@
 using Almetia.Core.Model;
 using Almetia.Core.Model.Geometry2;
-using Almetia.Core.Model.Geometry2.Shapes;
 using Zalsavex.Plugin.VisualProgramming.Interfaces;
 
 namespace Zalsavex.Plugin.VisualProgramming.Wrappers

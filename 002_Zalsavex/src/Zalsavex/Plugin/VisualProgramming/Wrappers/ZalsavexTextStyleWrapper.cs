@@ -1,6 +1,7 @@
 using Almetia.Core.Model;
 using Zalsavex.Plugin.VisualProgramming.Interfaces;
 using Zalsavex.Plugin.VisualProgramming.Enums;
+using TextAlignment = Zalsavex.Plugin.VisualProgramming.Enums.TextAlignment;
 
 namespace Zalsavex.Plugin.VisualProgramming.Wrappers
 {
