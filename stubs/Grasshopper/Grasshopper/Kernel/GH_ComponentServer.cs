@@ -35,19 +35,7 @@ namespace Grasshopper.Kernel
         public GH_LoadedAssembly LoadExternalAssembly(string path)
         {
             path = Path.GetFullPath(path);
-            var resolver = new AssemblyDependencyResolver(path);
-            AssemblyLoadContext.Default.Resolving += (context, name) =>
-            {
-                var found = resolver.ResolveAssemblyToPath(name);
-                return found == null ? null : context.LoadFromAssemblyPath(found);
-            };
-            AssemblyLoadContext.Default.ResolvingUnmanagedDll += (_, name) =>
-            {
-                var found = resolver.ResolveUnmanagedDllToPath(name);
-                return found == null ? IntPtr.Zero : System.Runtime.InteropServices.NativeLibrary.Load(found);
-            };
-
-            var assembly = AssemblyLoadContext.Default.LoadFromAssemblyPath(path);
+            var assembly = new PluginLoadContext(path).LoadFromAssemblyPath(path);
             var types = assembly.GetTypes();
             var info = types.Where(t => typeof(GH_AssemblyInfo).IsAssignableFrom(t) && !t.IsAbstract)
                 .Select(t => (GH_AssemblyInfo)Activator.CreateInstance(t)!).FirstOrDefault();
@@ -79,6 +67,46 @@ namespace Grasshopper.Kernel
                 string.Equals(c.Name, nameOrGuid, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(c.NickName, nameOrGuid, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(c.Guid.ToString(), nameOrGuid, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
+    /// Each plug-in loads in a context of its own, with the dependency versions it was built with; the host's own
+    /// assemblies (this kernel, RhinoCommon, the UI and drawing assemblies it brings) are shared, so their types are one.
+    /// </summary>
+    internal sealed class PluginLoadContext : AssemblyLoadContext
+    {
+        private readonly AssemblyDependencyResolver resolver;
+        private readonly string folder;
+
+        internal PluginLoadContext(string path)
+            : base(Path.GetFileNameWithoutExtension(path))
+        {
+            resolver = new AssemblyDependencyResolver(path);
+            folder = Path.GetDirectoryName(path)!;
+        }
+
+        protected override Assembly? Load(AssemblyName name)
+        {
+            if (File.Exists(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")))
+            {
+                return null;
+            }
+
+            // The plug-in's deps.json first, then its folder (what it lists as framework-provided is copied there too).
+            var found = resolver.ResolveAssemblyToPath(name);
+            if (found == null && Default.Assemblies.All(a => a.GetName().Name != name.Name))
+            {
+                found = Path.Combine(folder, name.Name + ".dll");
+            }
+
+            return found != null && File.Exists(found) ? LoadFromAssemblyPath(found) : null;
+        }
+
+        protected override IntPtr LoadUnmanagedDll(string unmanagedDllName)
+        {
+            var found = resolver.ResolveUnmanagedDllToPath(unmanagedDllName);
+            return found == null ? IntPtr.Zero : LoadUnmanagedDllFromPath(found);
+        }
     }
 
     public sealed class GH_LoadedAssembly

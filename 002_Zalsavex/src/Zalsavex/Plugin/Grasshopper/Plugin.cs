@@ -1,6 +1,7 @@
 using Almetia.Core.Model;
 using Grasshopper;
 using Grasshopper.Kernel;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -16,12 +17,9 @@ using Zalsavex.Plugin.Core.Options;
 using Zalsavex.Plugin.Core.Progress;
 using Zalsavex.Plugin.Core.Transport;
 using Zalsavex.Plugin.Core.Utilities;
-using Zalsavex.Plugin.Rhino;
 using Zalsavex.Plugin.VisualProgramming;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.Composition.Hosting;
-using System.ComponentModel.Composition.Primitives;
 using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -126,29 +124,22 @@ namespace Zalsavex.Plugin.Grasshopper
             var host = PluginHost.CreatePluginHostBuilder(new PluginHostSettings
             {
                 SettingPath = GrasshopperPluginInfo.PluginSettingsPath,
-            }).Build();
+                LoggingSettings = new LoggingSettings { LogFileDirectory = GrasshopperPluginInfo.PluginTempPath, LogFileName = GrasshopperPluginInfo.PluginLogFileName, TelemetryPluginName = GrasshopperPluginInfo.PluginName },
+            });
 
-            PluginHost.Instance.Initialize(host);
+            PluginHost.Instance.BuildAndStart(host);
             CoreOptionsMonitor = PluginHost.Instance.GetService<IOptionsMonitor<CorePluginOptions>>();
             UserCredentialsProvider = PluginHost.Instance.GetService<IUserCredentialsProvider>();
             AuthFlow = PluginHost.Instance.GetService<IAuthFlow>();
-            // Converters are gathered through MEF once at load; a failure is logged and rethrown,
+            // Converters are gathered from the host's services once at load; a failure is logged and rethrown,
             // stopping the load.
-            Converter = new DesignAppConverter(GetConverters(), LoggerFactory.GetLogger(typeof(DesignAppConverter)));
+            Converter = new DesignAppConverter(GetConverters(), PluginHost.Instance.GetLogger<DesignAppConverter>());
             // Transport depends on the options, credentials and auth flow resolved above, so it
             // must come after them.
-            Transport = new ServerTransport(
-                CoreOptionsMonitor,
-                UserCredentialsProvider,
-                AuthFlow,
-                ServerTransport.GetHttpClient(CoreOptions.RequestTimeout),
-                ExternalIdType.Rhino,
-                httpClientInit: true,
-                GrasshopperPluginInfo.ZalsavexTempPath,
-                LoggerFactory.GetLogger(typeof(ServerTransport)));
-            S3Transport = new S3Transport(LoggerFactory.GetLogger(typeof(S3Transport)));
+            Transport = PluginHost.Instance.GetService<ITransport>();
+            S3Transport = PluginHost.Instance.GetService<IS3Transport>();
             // The sync manager needs the transport created just before it.
-            UserSettingsSyncManager = new UserSettingsSyncManager(UserCredentialsProvider, Transport, LoggerFactory.GetLogger(typeof(UserSettingsSyncManager)));
+            UserSettingsSyncManager = PluginHost.Instance.GetService<IUserSettingsSyncManager>();
             StreamProgressReporter = new StreamProgressReporter(LoggerFactory.GetLogger(typeof(StreamProgressReporter)));
             // Sync starts only after every dependency is in place.
             UserSettingsSyncManager.Start();
@@ -198,17 +189,8 @@ namespace Zalsavex.Plugin.Grasshopper
         {
             try
             {
-                var converterAssembly = typeof(Core.Core).Assembly;
-                var callingAssembly = GetType().Assembly;
-                // When the converters live in this same assembly, one catalog avoids exporting
-                // each converter twice.
-                using var container = converterAssembly == callingAssembly
-                    ? new CompositionContainer(new AssemblyCatalog(callingAssembly))
-                    : new CompositionContainer(new AggregateCatalog(new AssemblyCatalog(converterAssembly), new AssemblyCatalog(callingAssembly)));
-
-                // The container is disposed on return, so the converters are read out eagerly
-                // here.
-                return container.GetExportedValues<IObjectConverter>();
+                // The converters registered with the host (AddConverters in PriorityLoad).
+                return PluginHost.Instance.Services.GetServices<IObjectConverter>();
             }
             catch (Exception ex)
             {

@@ -6,6 +6,7 @@ using Zalsavex.Plugin.Core.Progress;
 using Zalsavex.Plugin.Core.Streaming;
 using Zalsavex.Plugin.Rhino.Conversions.Pending;
 using Zalsavex.Plugin.Rhino.Conversions;
+using Zalsavex.Plugin.VisualProgramming;
 using Zalsavex.Plugin.VisualProgramming.Parameters;
 using System;
 using System.Collections.Generic;
@@ -35,7 +36,7 @@ namespace Zalsavex.Plugin.Grasshopper
             // Plugin.Instance is null until PriorityLoad finishes, so this must only run after the
             // plugin has loaded.
             return new DefaultStreamTask(
-                project.Id,
+                project.ToDomainProject(),
                 Guid.NewGuid(),
                 ConversionType.General,
                 pendingConversions,
@@ -43,7 +44,6 @@ namespace Zalsavex.Plugin.Grasshopper
                 Plugin.Instance.StreamProgressReporter,
                 Plugin.Instance.Transport,
                 Plugin.Instance.S3Transport,
-                Plugin.Instance.UserSettingsSyncManager,
                 Plugin.Instance.CoreOptions,
                 Plugin.LoggerFactory.GetLogger(typeof(DefaultStreamTask)),
                 token);

@@ -36,7 +36,7 @@ namespace Zalsavex.Plugin.VisualProgramming
         /// Matches the role name case-insensitively, so "editor" and "EDITOR" both give Editor;
         /// null, empty or unknown text gives null rather than throwing.
         /// </summary>
-        public static ProjectRole? GetProjectRole(string roleStr)
+        public static ProjectRole? GetProjectRole(this string roleStr)
         {
             ProjectRole? role = null;
             if (string.Equals(roleStr, ProjectRole.Editor.ToString(), StringComparison.OrdinalIgnoreCase))

@@ -170,7 +170,7 @@ namespace Zalsavex.Plugin.Grasshopper.Components
 
     private static async Task<bool> AddUserToProject (ZalsavexProject project, ZalsavexUser user, ProjectRole role, CancellationToken token)
     {
-      await Plugin.Instance.Transport.AddUserToProject(user.Id, project.Id, role, token);
+      await Plugin.Instance.Transport.AddUserToProject(user.Id, project.ToDomainProject(), role, token);
       return true;
     }
 

@@ -13,6 +13,7 @@ using Zalsavex.Plugin.VisualProgramming.Parameters;
 using Zalsavex.Plugin.VisualProgramming.Resources;
 
 using Zalsavex.Plugin.Core.Streaming.Results;
+using Zalsavex.Plugin.Core.Transport.Converters;
 
 using Zalsavex.Plugin.Rhino;
 using Zalsavex.Plugin.Rhino.Conversions.Extensions;
@@ -170,7 +171,7 @@ namespace Zalsavex.Plugin.Grasshopper.Components
       // other objects in the publish result are left out.
       foreach (var change in result.ChangeResults.Select(cr => cr.ConversionResult))
       {
-        foreach (var instance in change.AlmetiaObjects.OfType<Almetia.Core.Model.Assets.AlmetiaAssetInstance>())
+        foreach (var instance in ObjectConverter.ToAlmetia(change.Objects).OfType<Almetia.Core.Model.Assets.AlmetiaAssetInstance>())
         {
           foreach (var tempId in instanceIds)
           {

@@ -1,5 +1,6 @@
 using Grasshopper.Kernel;
 using Microsoft.Extensions.Logging;
+using Zalsavex.Plugin.Core.Transport.Converters;
 using Zalsavex.Plugin.Grasshopper.Extensions;
 using Zalsavex.Plugin.Grasshopper.Parameters;
 using Zalsavex.Plugin.VisualProgramming;
@@ -89,7 +90,7 @@ public class CreateBoardComponent : EventTriggeredComponent<ZalsavexBoard>
     private static async Task<ZalsavexBoard?> CreateBoard(ZalsavexProject project, string name, CancellationToken token)
     {
         // If the transport returns no board, the output is null rather than an error.
-        var board = await Plugin.Instance.Transport.CreateBoard(name, project.Id, token);
+        var board = BoardConverter.ToAlmetia(await Plugin.Instance.Transport.CreateBoard(name, project.ToDomainProject(), token));
         return board is null ? default : new ZalsavexBoard(new ZalsavexBoardWrapper(board), project);
     }
 }

@@ -2,6 +2,7 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Microsoft.Extensions.Logging;
 using Zalsavex.Plugin.Core.Streaming.Results;
+using Zalsavex.Plugin.Core.Transport.Converters;
 using Zalsavex.Plugin.Grasshopper.Extensions;
 using Zalsavex.Plugin.Grasshopper.Extracting;
 using Zalsavex.Plugin.Grasshopper.Parameters;
@@ -114,7 +115,7 @@ public class CreateDynamicAssetComponent : EventTriggeredComponent<GH_Asset>
         // matches, the output is null.
         foreach (var cr in publishResult.ChangeResults.Select(cr => cr.ConversionResult))
         {
-            foreach (var obj in cr.AlmetiaObjects)
+            foreach (var obj in ObjectConverter.ToAlmetia(cr.Objects))
             {
                 if (obj is Almetia.Core.Model.Assets.ThreeDModelDynamicAsset asset && asset.ObjectId == streamId)
                 {

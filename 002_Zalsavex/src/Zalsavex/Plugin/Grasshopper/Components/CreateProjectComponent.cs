@@ -100,17 +100,17 @@ namespace Zalsavex.Plugin.Grasshopper.Components
         {
             // The lookup passes only the name, not the organization, so a project with this name
             // found by the lookup is returned even when the organization input differs.
-            Project project = await Plugin.Instance.Transport.GetProject(name, token: token);
+            Project project = (await Plugin.Instance.Transport.GetProject(name, token))?.ToAlmetiaProject();
 
             // If we didn't find the project, create it
             if (project == null)
             {
                 // No category is given to the new project.
-                project = await Plugin.Instance.Transport.CreateProject(
-                    name: name,
-                    organizationId: organization.Id,
-                    categoryId: null,
-                    token: token);
+                project = (await Plugin.Instance.Transport.CreateProject(
+                    name,
+                    organization.Id,
+                    null,
+                    token))?.ToAlmetiaProject();
             }
             
             // A null from both lookup and creation comes out as a null output instead of a wrapped

@@ -9,6 +9,8 @@ using Zalsavex.Plugin.Core.Conversions;
 using Zalsavex.Plugin.Core.Conversions.Interfaces;
 using Zalsavex.Plugin.Core.Conversions.Pending;
 using Zalsavex.Plugin.Core.Extensions;
+using Zalsavex.Plugin.Core.Models.Domain;
+using Zalsavex.Plugin.Core.Transport.Converters;
 using Zalsavex.Plugin.Grasshopper.Extensions;
 using Zalsavex.Plugin.Grasshopper.Parameters;
 using Zalsavex.Plugin.VisualProgramming;
@@ -121,7 +123,7 @@ namespace Zalsavex.Plugin.Grasshopper.Components
 
                 // The type check runs before the existence check, so an unsupported file reports
                 // only its extension, lowercased without the dot (e.g. "C:\a\b.XYZ" gives "xyz").
-                if (filePath.MimeTypeFromPath() == MimeType.Unsupported)
+                if (filePath.MimeTypeFromPath() == DomainMimeType.Unknown)
                 {
                     extension = System.IO.Path.GetExtension(filePath).TrimStart('.').ToLower();
                     this.LogAndAddRuntimeMessage(logger, GH_RuntimeMessageLevel.Warning,
@@ -141,7 +143,7 @@ namespace Zalsavex.Plugin.Grasshopper.Components
                 // Names pair with paths by index; a shorter names list covers only the first
                 // paths. Only trailing whitespace is removed from a given name.
                 string name = names.Count > i ? names[i].TrimEnd() : System.IO.Path.GetFileName(filePath);
-                var conversion = new FileConversion(filePath, name, guid, filePath, "File", ChangeType.Create);
+                var conversion = new FileConversion(filePath, name, guid, filePath, "File", DomainChangeType.Create);
                 conversions.Add(conversion);
             }
 
@@ -172,7 +174,7 @@ namespace Zalsavex.Plugin.Grasshopper.Components
             assets.AddRange(new GH_Asset[filePaths.Count]);
             foreach (var cr in pr.ChangeResults.Select(cr => cr.ConversionResult))
             {
-                var objectAssets = cr.AlmetiaObjects.OfType<StaticAsset>();
+                var objectAssets = ObjectConverter.ToAlmetia(cr.Objects).OfType<StaticAsset>();
                 foreach (var objectAsset in objectAssets)
                 {
                     for (int i = 0; i < guids.Count; i++)

@@ -1,5 +1,7 @@
 using Almetia.Core.Model;
 using Almetia.Core.Model.Assets;
+using Zalsavex.Plugin.Core.Transport.Converters;
+using Zalsavex.Plugin.VisualProgramming;
 using Zalsavex.Plugin.Grasshopper.Extensions;
 using Zalsavex.Plugin.Grasshopper.Parameters;
 using Zalsavex.Plugin.VisualProgramming.Wrappers;
@@ -158,7 +160,7 @@ public class GetAssetsComponent : ZalsavexTaskCapableComponent<IEnumerable<GH_As
         /* Get the assets */
         var assets = new List<GH_Asset>();
         var response = await VisualProgramming.Utilities.RunWithRetries(
-            async (t) => await Plugin.Instance.Transport.GetAssets(project.Id, types, t),
+            async (t) => await Plugin.Instance.Transport.GetAssets(project.ToDomainProject(), AssetTypeConverter.ToDomain(types), t),
             token, logger);
         // A null response means the retries gave up; an empty list is returned so the output is
         // cleared rather than left stale.
@@ -169,7 +171,7 @@ public class GetAssetsComponent : ZalsavexTaskCapableComponent<IEnumerable<GH_As
             return Enumerable.Empty<GH_Asset>();
         }
 
-        foreach (var a in response)
+        foreach (var a in response.Select(ObjectConverter.ToAlmetia))
         {
             if (a == null)
                 continue;

@@ -1,4 +1,6 @@
+using Zalsavex.Plugin.Core.Transport.Converters;
 using Zalsavex.Plugin.Grasshopper.Extensions;
+using Zalsavex.Plugin.VisualProgramming;
 using Zalsavex.Plugin.VisualProgramming.Wrappers;
 
 namespace Zalsavex.Plugin.Grasshopper.Components;
@@ -90,7 +92,7 @@ public class GetBoardsComponent : ZalsavexTaskCapableComponent<IEnumerable<Visua
         System.Threading.CancellationToken token)
     {
         var response = await VisualProgramming.Utilities.RunWithRetries(
-            async (t) => await Plugin.Instance.Transport.ListBoards(project.Id, t),
+            async (t) => await Plugin.Instance.Transport.ListBoards(project.ToDomainProject(), t),
             token, logger);
         // A null response means the retried request failed; an empty sequence clears the output
         // instead of keeping old boards.
@@ -104,7 +106,7 @@ public class GetBoardsComponent : ZalsavexTaskCapableComponent<IEnumerable<Visua
         // is lazy, so wrappers are built when the output list is set.
         return response
                 .OrderBy(b => b.Name)
-                .Select(b => new VisualProgramming.Parameters.ZalsavexBoard(new ZalsavexBoardWrapper(b), project));
+                .Select(b => new VisualProgramming.Parameters.ZalsavexBoard(new ZalsavexBoardWrapper(BoardConverter.ToAlmetia(b)), project));
     }
 
     private static readonly Microsoft.Extensions.Logging.ILogger logger = Plugin.LoggerFactory.GetCurrentClassLogger();

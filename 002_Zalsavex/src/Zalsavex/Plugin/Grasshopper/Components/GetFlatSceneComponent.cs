@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Almetia.Core.Model;
 using Grasshopper.Kernel;
 using Microsoft.Extensions.Logging;
+using Zalsavex.Plugin.Core.Transport.Converters;
 using Zalsavex.Plugin.Grasshopper.Extensions;
 using Zalsavex.Plugin.Grasshopper.Parameters;
 using Zalsavex.Plugin.VisualProgramming.Parameters;
@@ -70,7 +71,7 @@ namespace Zalsavex.Plugin.Grasshopper.Components
       // Requests the renderable state without board deltas, with retries; a null result means
       // every attempt failed.
       var flatScene = await Utilities.RunWithRetries(
-        c => Plugin.Instance.Transport.GetFlatSceneState(project.Id, boardId, renderable: true, includeBoardDeltas: false, c), token, logger);
+        c => Plugin.Instance.Transport.GetFlatSceneState(project.ToDomainProject(), boardId, true, false, c), token, logger);
 
       if (flatScene == null)
       {
@@ -83,7 +84,7 @@ namespace Zalsavex.Plugin.Grasshopper.Components
       // Newest objects come first; each is wrapped together with its project.
       return flatScene
         .OrderByDescending(c => c.CreatedTimestamp)
-        .Select(q => Utilities.CreateWrapper(project, q));
+        .Select(q => Utilities.CreateWrapper(project, ObjectConverter.ToAlmetia(q)));
     }
   }
 }

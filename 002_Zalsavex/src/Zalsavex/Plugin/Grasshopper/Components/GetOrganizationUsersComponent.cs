@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Grasshopper.Kernel;
 using Microsoft.Extensions.Logging;
+using Zalsavex.Plugin.Core.Transport.Converters;
 using Zalsavex.Plugin.Grasshopper.Extensions;
 using Zalsavex.Plugin.Grasshopper.Parameters;
 using Zalsavex.Plugin.VisualProgramming.Parameters;
@@ -83,7 +84,7 @@ namespace Zalsavex.Plugin.Grasshopper.Components
       // Sorts by email so that list indices stay stable between runs.
       return users
         .OrderBy(u => u.Email)
-        .Select(u => new ZalsavexUser(new VisualProgramming.Wrappers.ZalsavexUserWrapper(u)));
+        .Select(u => new ZalsavexUser(new VisualProgramming.Wrappers.ZalsavexUserWrapper(UserConverter.ToAlmetia(u))));
     }
   }
 }

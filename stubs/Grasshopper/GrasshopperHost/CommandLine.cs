@@ -1,0 +1,54 @@
+// Stand-in for Grasshopper (stubs/Grasshopper): splits a command line into words; double quotes group words, and a
+// backslash before a double quote keeps the quote.
+using System.Collections.Generic;
+using System.Text;
+
+namespace Grasshopper.StandIn.Host
+{
+    public static class CommandLine
+    {
+        public static List<string> Split(string line)
+        {
+            var words = new List<string>();
+            var word = new StringBuilder();
+            var quoted = false;
+            var inWord = false;
+            for (var i = 0; i < line.Length; i++)
+            {
+                var c = line[i];
+                if (c == '\\' && i + 1 < line.Length && line[i + 1] == '"')
+                {
+                    word.Append('"');
+                    inWord = true;
+                    i++;
+                }
+                else if (c == '"')
+                {
+                    quoted = !quoted;
+                    inWord = true;
+                }
+                else if (char.IsWhiteSpace(c) && !quoted)
+                {
+                    if (inWord)
+                    {
+                        words.Add(word.ToString());
+                        word.Clear();
+                        inWord = false;
+                    }
+                }
+                else
+                {
+                    word.Append(c);
+                    inWord = true;
+                }
+            }
+
+            if (inWord)
+            {
+                words.Add(word.ToString());
+            }
+
+            return words;
+        }
+    }
+}
