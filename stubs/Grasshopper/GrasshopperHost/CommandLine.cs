@@ -1,5 +1,5 @@
-// Stand-in for Grasshopper (stubs/Grasshopper): splits a command line into words; double quotes group words, and a
-// backslash before a double quote keeps the quote.
+// Stand-in for Grasshopper (stubs/Grasshopper): splits a command line into words; double or single quotes group words
+// (the other kind of quote is kept inside), and a backslash before a double quote keeps the quote.
 using System.Collections.Generic;
 using System.Text;
 
@@ -11,23 +11,23 @@ namespace Grasshopper.StandIn.Host
         {
             var words = new List<string>();
             var word = new StringBuilder();
-            var quoted = false;
+            var quote = '\0';
             var inWord = false;
             for (var i = 0; i < line.Length; i++)
             {
                 var c = line[i];
-                if (c == '\\' && i + 1 < line.Length && line[i + 1] == '"')
+                if (c == '\\' && quote != '\'' && i + 1 < line.Length && line[i + 1] == '"')
                 {
                     word.Append('"');
                     inWord = true;
                     i++;
                 }
-                else if (c == '"')
+                else if ((c == '"' || c == '\'') && (quote == '\0' || quote == c))
                 {
-                    quoted = !quoted;
+                    quote = quote == c ? '\0' : c;
                     inWord = true;
                 }
-                else if (char.IsWhiteSpace(c) && !quoted)
+                else if (char.IsWhiteSpace(c) && quote == '\0')
                 {
                     if (inWord)
                     {

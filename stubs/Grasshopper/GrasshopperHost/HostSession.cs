@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Rhino.StandIn;
@@ -13,7 +14,24 @@ namespace Grasshopper.StandIn.Host
 {
     public sealed class HostSession
     {
-        private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
+        /// <summary>Objects are read from JSON by their public properties; properties of span-holding types are left out.</summary>
+        private static readonly JsonSerializerOptions JsonOptions = new()
+        {
+            PropertyNameCaseInsensitive = true,
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver
+            {
+                Modifiers =
+                {
+                    info =>
+                    {
+                        foreach (var property in info.Properties.Where(p => HoldsSpan(Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType)).ToList())
+                        {
+                            info.Properties.Remove(property);
+                        }
+                    },
+                },
+            },
+        };
         private readonly List<GH_Component> solved = new();
 
         public GH_Document Document { get; } = new();
@@ -152,6 +170,8 @@ namespace Grasshopper.StandIn.Host
                 }
             }
         }
+
+        private static bool HoldsSpan(Type type) => type.IsByRefLike || type.GetProperties().Any(p => p.PropertyType.IsByRefLike);
 
         private static bool Matches(string name, string nickname, string text) =>
             string.Equals(name, text, StringComparison.OrdinalIgnoreCase) || string.Equals(nickname, text, StringComparison.OrdinalIgnoreCase);
