@@ -77,47 +77,44 @@ namespace Grasshopper.Kernel
         private int IterationCount() =>
             Math.Max(1, Params.Input.Where(p => p.Access == GH_ParamAccess.item).Select(p => p.VolatileData.Count).DefaultIfEmpty(1).Max());
 
-        public class GH_InputParamManager
+        /// <summary>Adds parameters to one side of a component (inputs or outputs).</summary>
+        public abstract class GH_ParamManager
         {
-            private readonly GH_Component owner;
+            private readonly List<IGH_Param> parameters;
 
-            internal GH_InputParamManager(GH_Component owner) => this.owner = owner;
+            private protected GH_ParamManager(List<IGH_Param> parameters) => this.parameters = parameters;
 
-            public int ParamCount => owner.Params.Input.Count;
+            public int ParamCount => parameters.Count;
 
-            public IGH_Param this[int index] => owner.Params.Input[index];
+            public IGH_Param this[int index] => parameters[index];
 
             public int AddParameter(IGH_Param parameter)
             {
-                owner.Params.Input.Add(parameter);
-                return owner.Params.Input.Count - 1;
+                parameters.Add(parameter);
+                return parameters.Count - 1;
             }
-
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-                AddParameter(new Param_String(name, nickname, description, access));
 
             public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) =>
                 AddParameter(new Param_Boolean(name, nickname, description, access));
         }
 
-        public class GH_OutputParamManager
+        public class GH_InputParamManager : GH_ParamManager
         {
-            private readonly GH_Component owner;
-
-            internal GH_OutputParamManager(GH_Component owner) => this.owner = owner;
-
-            public int ParamCount => owner.Params.Output.Count;
-
-            public IGH_Param this[int index] => owner.Params.Output[index];
-
-            public int AddParameter(IGH_Param parameter)
+            internal GH_InputParamManager(GH_Component owner)
+                : base(owner.Params.Input)
             {
-                owner.Params.Output.Add(parameter);
-                return owner.Params.Output.Count - 1;
             }
 
-            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) =>
-                AddParameter(new Param_Boolean(name, nickname, description, access));
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) =>
+                AddParameter(new Param_String(name, nickname, description, access));
+        }
+
+        public class GH_OutputParamManager : GH_ParamManager
+        {
+            internal GH_OutputParamManager(GH_Component owner)
+                : base(owner.Params.Output)
+            {
+            }
         }
     }
 
