@@ -189,7 +189,7 @@ namespace Zalsavex.Plugin.Grasshopper
         {
             try
             {
-                // The converters registered with the host (AddConverters in PriorityLoad).
+                // The converters registered with the host's services.
                 return PluginHost.Instance.Services.GetServices<IObjectConverter>();
             }
             catch (Exception ex)
