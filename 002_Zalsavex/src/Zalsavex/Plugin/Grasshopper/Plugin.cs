@@ -17,6 +17,8 @@ using Zalsavex.Plugin.Core.Options;
 using Zalsavex.Plugin.Core.Progress;
 using Zalsavex.Plugin.Core.Transport;
 using Zalsavex.Plugin.Core.Utilities;
+using Zalsavex.Plugin.Rhino;
+using Zalsavex.Plugin.Rhino.Conversions;
 using Zalsavex.Plugin.VisualProgramming;
 using System;
 using System.Collections.Generic;
@@ -127,6 +129,7 @@ namespace Zalsavex.Plugin.Grasshopper
                 LoggingSettings = new LoggingSettings { LogFileDirectory = GrasshopperPluginInfo.PluginTempPath, LogFileName = GrasshopperPluginInfo.PluginLogFileName, TelemetryPluginName = GrasshopperPluginInfo.PluginName },
             });
 
+            host.Services.AddConverters();
             PluginHost.Instance.BuildAndStart(host);
             CoreOptionsMonitor = PluginHost.Instance.GetService<IOptionsMonitor<CorePluginOptions>>();
             UserCredentialsProvider = PluginHost.Instance.GetService<IUserCredentialsProvider>();

@@ -70,7 +70,7 @@ namespace Zalsavex.Plugin.Grasshopper.Components
     {
       // Requests the renderable state without board deltas, with retries; a null result means
       // every attempt failed.
-      var flatScene = await Utilities.RunWithRetries(
+      var flatScene = await VisualProgramming.Utilities.RunWithRetries(
         c => Plugin.Instance.Transport.GetFlatSceneState(project.ToDomainProject(), boardId, true, false, c), token, logger);
 
       if (flatScene == null)
@@ -84,7 +84,7 @@ namespace Zalsavex.Plugin.Grasshopper.Components
       // Newest objects come first; each is wrapped together with its project.
       return flatScene
         .OrderByDescending(c => c.CreatedTimestamp)
-        .Select(q => Utilities.CreateWrapper(project, ObjectConverter.ToAlmetia(q)));
+        .Select(q => VisualProgramming.Utilities.CreateWrapper(project, ObjectConverter.ToAlmetia(q)));
     }
   }
 }

@@ -70,7 +70,7 @@ namespace Zalsavex.Plugin.Grasshopper.Components
     async Task<IEnumerable<ZalsavexUser>> GetOrganizationUsers(ZalsavexOrganization organization, CancellationToken token)
     {
       // Retries the request; a null result means every attempt failed.
-      var users = await Utilities.RunWithRetries(
+      var users = await VisualProgramming.Utilities.RunWithRetries(
         c => Plugin.Instance.Transport.GetOrganizationUsers(organization.Id, c), token, logger);
 
       if (users == null)
