@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Grasshopper.Kernel;
 using Microsoft.Extensions.Logging;
+using Zalsavex.Plugin.Core.Transport.Converters;
 using Zalsavex.Plugin.Grasshopper.Extensions;
 using Zalsavex.Plugin.Grasshopper.Parameters;
 using Zalsavex.Plugin.VisualProgramming.Parameters;
@@ -69,7 +70,7 @@ namespace Zalsavex.Plugin.Grasshopper.Components
     async Task<IEnumerable<ZalsavexUser>> GetOrganizationUsers(ZalsavexOrganization organization, CancellationToken token)
     {
       // Retries the request; a null result means every attempt failed.
-      var users = await Utilities.RunWithRetries(
+      var users = await VisualProgramming.Utilities.RunWithRetries(
         c => Plugin.Instance.Transport.GetOrganizationUsers(organization.Id, c), token, logger);
 
       if (users == null)
@@ -83,7 +84,7 @@ namespace Zalsavex.Plugin.Grasshopper.Components
       // Sorts by email so that list indices stay stable between runs.
       return users
         .OrderBy(u => u.Email)
-        .Select(u => new ZalsavexUser(new VisualProgramming.Wrappers.ZalsavexUserWrapper(u)));
+        .Select(u => new ZalsavexUser(new VisualProgramming.Wrappers.ZalsavexUserWrapper(UserConverter.ToAlmetia(u))));
     }
   }
 }
