@@ -30,16 +30,13 @@ namespace Zalsavex.Plugin.Rhino.Tests;
 
 /// <summary>
 /// The backend stand-in on free ports of 127.0.0.1 with a user of the sign-in stand-in, the
-/// plug-in's settings file (rhino-settings.json beside it) pointed at it, and the plug-in's
-/// services as PluginApplication registers them at load (its own BuildAndStartPluginHost), in a
-/// plug-in host installed through PluginHostTestHelper; the user is signed in as the plug-in
-/// manager hands on what the login page returns. The panel's message boxes and web views are
-/// WPF/WinForms controls, and the comment editor's pins are System.Drawing bitmaps; this machine
-/// can create neither (System.Drawing.Common is Windows-only). The host gives the message-box
-/// helper no factory (no test opens a dialog), keeps the message-box factory and the comment
-/// editor integration as empty objects and has no views. The load then stops where
-/// PluginFacade.Initialize registers the panel with its System.Drawing icon; everything before it
-/// has run (services built, event handlers subscribed).
+/// plug-in's settings file (rhino-settings.json beside it) pointed at it, and the plug-in loaded
+/// as Rhino loads it: its commands registered, then PluginApplication's own host building
+/// (BuildAndStartPluginHost: the services, PluginFacade.Initialize with its event handlers, the
+/// panel and the sign-in) in a plug-in host installed through PluginHostTestHelper. The panel's
+/// message boxes and web views are WPF/WinForms controls that this machine can't create: the host
+/// gives the message-box helper no factory and keeps the factory empty (no test opens a dialog), and
+/// has no views. The user is signed in as the plug-in manager hands on what the login page returns.
 /// </summary>
 public sealed class RhinoPluginServices : IDisposable
 {
@@ -78,15 +75,16 @@ public sealed class RhinoPluginServices : IDisposable
         RhinoSession.Start(new Version(8, 0), null);
         PluginHostTestHelper.SetTestInstance(Host);
         PlugIn = new PluginApplication();
+        // Rhino's load (CreateCommands, OnLoad) checks that the process is Rhino, which a test
+        // process is not: the same steps run here past that check.
+        var register = typeof(global::Rhino.PlugIns.PlugIn).GetMethod("RegisterCommand", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        foreach (var command in (global::Rhino.Commands.Command[])typeof(PluginApplication).GetMethod("CreatePluginCommands", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(PlugIn, null)!)
+        {
+            register.Invoke(PlugIn, [command]);
+        }
+
         var load = typeof(PluginApplication).GetMethod("BuildAndStartPluginHost", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        try
-        {
-            load.Invoke(PlugIn, [PlugIn]);
-        }
-        catch (TargetInvocationException exception)
-        {
-            LoadStop = exception.InnerException;
-        }
+        load.Invoke(PlugIn, [PlugIn]);
 
         SignIn().GetAwaiter().GetResult();
     }
@@ -96,9 +94,6 @@ public sealed class RhinoPluginServices : IDisposable
     public TestPluginHost Host { get; } = new();
 
     public PluginApplication PlugIn { get; }
-
-    /// <summary>What stopped the load (the panel's icon on this machine).</summary>
-    public Exception? LoadStop { get; }
 
     public T Get<T>() where T : class => Host.Services.GetRequiredService<T>();
 
@@ -145,8 +140,7 @@ public sealed class TestPluginHost : IPluginHost
     {
         hostBuilder.Services
             .AddSingleton(sp => new ModalsHelper(null!, sp.GetRequiredService<IMainThreadDispatcher>()))
-            .AddSingleton(_ => (MessageBoxFactory)RuntimeHelpers.GetUninitializedObject(typeof(MessageBoxFactory)))
-            .AddSingleton(_ => (RhinoCommentEditorPluginIntegration)RuntimeHelpers.GetUninitializedObject(typeof(RhinoCommentEditorPluginIntegration)));
+            .AddSingleton(_ => (MessageBoxFactory)RuntimeHelpers.GetUninitializedObject(typeof(MessageBoxFactory)));
         host = hostBuilder.Build();
         host.Start();
     }

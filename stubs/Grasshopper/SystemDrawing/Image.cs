@@ -144,6 +144,10 @@ namespace System.Drawing
 
     public sealed class Icon : IDisposable
     {
+        public Icon(Stream stream)
+        {
+        }
+
         public void Dispose()
         {
         }
