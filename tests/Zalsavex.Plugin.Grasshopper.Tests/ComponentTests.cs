@@ -16,13 +16,12 @@ public sealed class ComponentTests(GrasshopperFixture fixture)
         Assert.Equal("Zalsavex", plugin.Info!.Name);
         Assert.Equal(GH_LoadingInstruction.Proceed, plugin.Instruction);
         Assert.Equal('M', global::Grasshopper.Instances.ComponentServer.CategorySymbols["Zalsavex"]);
-        Assert.Subset(plugin.Components.Select(c => c.NickName).ToHashSet(), new HashSet<string>
+        Assert.Equal(new HashSet<string>
         {
-            "Get Assets", "Get Boards", "Get Flat Scene Asset Ids", "Get Organization Users",
-            "Create Project", "Create Board", "Add User to Project",
-        });
+            "Get Assets", "Get Boards", "Get Flat Scene Asset Ids", "Get Organization Users", "Create Project", "Create Board",
+            "Create Asset", "Create Dynamic Asset", "Create Asset Instance", "Add User to Project",
+        }, plugin.Components.Select(c => c.NickName).ToHashSet());
         Assert.All(plugin.Components, c => Assert.Equal("Zalsavex", c.Category));
-        Assert.True(plugin.Components.Count >= 7);
     }
 
     [Fact]
@@ -85,6 +84,48 @@ public sealed class ComponentTests(GrasshopperFixture fixture)
         var missing = Solve("Create Project", "Name=Nowhere", "Run=true");
         Assert.Equal((GH_RuntimeMessageLevel.Warning, "Input parameter Organization Name failed to collect data"), Assert.Single(missing.RuntimeMessages));
         Assert.Single(Items(project));
+    }
+
+    [Fact]
+    public void CreateAssetUploadsTheFilesAndCreateAssetInstancePlacesThemOnABoard()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gh-files-" + Guid.NewGuid().ToString("N"))).FullName;
+        File.WriteAllBytes(Path.Combine(folder, "plan.png"), Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAQAAAADCAIAAAA7ljmRAAAAEElEQVR4nGP4z8AARww4OQD1MQv1NXv7ggAAAABJRU5ErkJggg=="));
+        File.WriteAllText(Path.Combine(folder, "spec.pdf"), "%PDF-1.1\ntrailer<<>>\n%%EOF\n");
+        File.WriteAllText(Path.Combine(folder, "data.xyz"), "1");
+        Solve("Create Project", $"Organization Name={fixture.Organization}", "Name=Files", "Run=true");
+        var project = $"Project Name=${fixture.Session.Solved.Count}.Project Name";
+        var board = Solve("Create Board", project, "Name=Sheet", "Run=true");
+
+        var assets = Solve("Create Asset", project, $"File Path={folder}/plan.png", $"File Path={folder}/spec.pdf",
+            $"File Path={folder}/data.xyz", $"File Path={folder}/missing.png", "Asset Name=Plan ", "Run=true");
+        Assert.Equal(2, assets.RuntimeMessages.Count(m => m.Level == GH_RuntimeMessageLevel.Warning));
+        Assert.Collection(Items(assets), a => Assert.StartsWith("Image: \"Plan\"", a), a => Assert.StartsWith("PDF: \"spec.pdf\"", a),
+            a => Assert.Equal("<null>", a), a => Assert.Equal("<null>", a));
+
+        var instances = Solve("Create Asset Instance", $"Board Name=${fixture.Session.Solved.Count - 1}.Board Name",
+            $"Zalsavex Asset=${fixture.Session.Solved.Count}.Zalsavex Asset", "Transform=translate 10,0,0", "Run=true");
+        var projectId = (long)fixture.Get("/v1/projects?name=Files")[0]!["projectId"]!;
+        var scene = fixture.Get($"/v1/projects/{projectId}/assets/{Items(board)[0].Split(' ').Last()}/flatSceneState").AsArray();
+        Assert.Equal(Items(instances).Select(i => i.Split(' ').Last()).Order(), scene.Select(o => (string)o!["almetiaObjectId"]!).Order());
+        Assert.All(scene, o => Assert.Equal(10, (double)o!["transform"]!["transformationMatrix"]![12]!));
+    }
+
+    [Fact]
+    public void CreateDynamicAssetPublishesTheGeometryAsOneModelAsset()
+    {
+        Solve("Create Project", $"Organization Name={fixture.Organization}", "Name=Geometry", "Run=true");
+        var asset = Solve("Create Dynamic Asset", $"Project Name=${fixture.Session.Solved.Count}.Project Name", "Geometry=point 1,2,3",
+            "Geometry=line 0,0,0 10,0,0", "Geometry=circle 0,0,0 5", "Geometry=arc 0,0,0 5 90", "Geometry=rectangle 0,0,0 4,3,0",
+            "Asset Name=Massing ", "Run=true");
+
+        Assert.StartsWith("3d model: \"Massing\"", Assert.Single(Items(asset)));
+        var assetId = Items(asset)[0].Split(' ').Last();
+        var projectId = (long)fixture.Get("/v1/projects?name=Geometry")[0]!["projectId"]!;
+        var objects = fixture.Get($"/v1/projects/{projectId}/assets/{assetId}/flatSceneState").AsArray();
+        Assert.Equal(new[] { 1001, 1002, 1003, 1003, 1003 }, objects.Select(o => (int)o!["almetiaObjectType"]!));
+        Assert.Equal(Enumerable.Range(0, 5).Select(i => $"{assetId}-{i}"), objects.Select(o => (string)o!["externalId"]!));
     }
 
     private GH_Component Solve(string component, params string[] inputs)

@@ -108,6 +108,9 @@ namespace Grasshopper.Kernel
             public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) =>
                 AddParameter(new Param_String(name, nickname, description, access));
 
+            public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) =>
+                AddParameter(new Param_Geometry(name, nickname, description, access));
+
             public int AddTransformParameter(string name, string nickname, string description, GH_ParamAccess access) =>
                 AddParameter(new Param_Transform(name, nickname, description, access));
         }

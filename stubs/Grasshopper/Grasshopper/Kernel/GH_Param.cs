@@ -44,7 +44,7 @@ namespace Grasshopper.Kernel
 
         public IList<IGH_Goo?> VolatileData { get; } = new List<IGH_Goo?>();
 
-        public bool TryConvert(object? value, out IGH_Goo? goo)
+        public virtual bool TryConvert(object? value, out IGH_Goo? goo)
         {
             goo = null;
             switch (value)

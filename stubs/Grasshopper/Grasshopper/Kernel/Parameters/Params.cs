@@ -1,6 +1,7 @@
 // Stand-in for Grasshopper (stubs/Grasshopper): the built-in parameters behind GH_InputParamManager's Add*Parameter
 // calls.
 using System;
+using System.Linq;
 using Grasshopper.Kernel.Types;
 
 namespace Grasshopper.Kernel.Parameters
@@ -36,5 +37,32 @@ namespace Grasshopper.Kernel.Parameters
         }
 
         public override Guid ComponentGuid { get; } = new("5f0b1a0e-7c8e-4e3b-9b1e-3a8d2c6f4e03");
+    }
+}
+
+namespace Grasshopper.Kernel.Parameters
+{
+    /// <summary>Any geometry: a geometry item, or the text one of them reads (see GH_GeometricGoo).</summary>
+    public sealed class Param_Geometry : GH_Param<IGH_GeometricGoo>
+    {
+        public Param_Geometry(string name, string nickname, string description, GH_ParamAccess access)
+            : base(name, nickname, description, "Params", "Geometry", access)
+        {
+        }
+
+        public override Guid ComponentGuid { get; } = new("5f0b1a0e-7c8e-4e3b-9b1e-3a8d2c6f4e04");
+
+        public override bool TryConvert(object? value, out IGH_Goo? goo)
+        {
+            goo = value as IGH_GeometricGoo;
+            if (value == null || goo != null)
+            {
+                return true;
+            }
+
+            goo = new IGH_GeometricGoo[] { new GH_Point(), new GH_Line(), new GH_Circle(), new GH_Arc(), new GH_Rectangle() }
+                .FirstOrDefault(item => item.CastFrom(value));
+            return goo != null;
+        }
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
+using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Models.Geometry;
 using Zalsavex.Plugin.Rhino.Conversions.Pending;
 using Zalsavex.Plugin.Rhino.Extracting;
@@ -17,12 +18,12 @@ namespace Zalsavex.Plugin.Grasshopper.Extracting
   /// Turns a component's geometry into pending uploads: one asset for the component and one object
   /// per usable geometry item.
   /// </summary>
-  internal class ComponentPendingConversionList : PendingConversionsList
+  internal class ComponentPendingConversionList : RhinoPendingConversionsList
   {
     public void AddFromComponent(GH_Component component, IEnumerable<IGH_GeometricGoo> geometry, Guid assetId, string name, CancellationToken cancellationToken)
     {
       // Component type should be set to "create", so that it's applied on all boards if the component is deep-cloned
-      var changeType = Almetia.Core.Model.ChangeType.Create;
+      var changeType = DomainChangeType.Create;
 
       Component(component, assetId, name, changeType);
 
@@ -61,20 +62,19 @@ namespace Zalsavex.Plugin.Grasshopper.Extracting
         // reference id is not.
         var entityId = string.Format("{0}-{1}", assetId, index);
 
-        var material = new Material()
-        {
-          Name = string.Empty,
-          Color = Color.White,
-          Opacity = 1.0,
-        };
+        var material = new ExtractedAppearance(
+          BaseMaterialName: string.Empty,
+          BaseColor: Color.White,
+          Opacity: 1.0
+        );
 
-        Object(id, 0, entityId, string.Empty, geom, assetId, material, changeType);
+        Object(id, Guid.NewGuid(), 0, entityId, geom, assetId, material.BaseColor, material.Opacity, changeType, string.Empty);
 
         index++;
       }
     }
 
-    public void Component(GH_Component component, Guid assetId, string name, Almetia.Core.Model.ChangeType changeType)
+    public void Component(GH_Component component, Guid assetId, string name, DomainChangeType changeType)
     {
       // The flag is true only for Create, which is always the case when called from
       // AddFromComponent.
@@ -85,7 +85,7 @@ namespace Zalsavex.Plugin.Grasshopper.Extracting
         0,
         "RhinoDoc",
         changeType,
-        changeType == Almetia.Core.Model.ChangeType.Create);
+        changeType == DomainChangeType.Create);
       Add(conversion);
     }
   }
