@@ -4,7 +4,6 @@ namespace Zalsavex.Plugin.Revit.Comments
     using System.Threading;
     using System.Threading.Tasks;
     using Almetia.Core.Model.Geometry;
-    using Almetia.Core.Symbols.GDTs;
     using Autodesk.Revit.DB;
     using Autodesk.Revit.DB.Analysis;
     using Conversions;
@@ -80,7 +79,7 @@ namespace Zalsavex.Plugin.Revit.Comments
         /// Converts the geometry point field by field into a domain point, then uses the same
         /// resolution as below.
         /// </summary>
-        protected XYZ ResolvePosition(RevitComment comment, SheetAsset sheet, Point almetiaPoint, double toDocumentScale, ILogger logger)
+        protected XYZ ResolvePosition(RevitComment comment, SheetAsset sheet, Almetia.Core.Model.Geometry.Point almetiaPoint, double toDocumentScale, ILogger logger)
         {
             var point = new DomainPoint3D(almetiaPoint.X, almetiaPoint.Y, almetiaPoint.Z);
             return this.ResolvePosition(comment, sheet, point, toDocumentScale, logger);

@@ -11,7 +11,6 @@ using Zalsavex.Plugin.Revit.Extracting.Model;
 using Zalsavex.Plugin.Revit.Managers;
 using Zalsavex.Plugin.Revit.Models;
 using Zalsavex.Plugin.Revit.Streaming;
-using Zalsavex.Plugin.Revit.Streaming.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -18,7 +18,7 @@ public static class FamilyInstanceExtensions
     /// <param name="geometryOptions">Options used to read the instance geometry.</param>
     /// <param name="logger">Optional logger instance.</param>
     /// <returns>The real symbol id, or the instance symbol id when it cannot be resolved.</returns>
-    public static ElementId GetRealSymbolId(this FamilyInstance instance, Options geometryOptions, ILogger? logger)
+    public static ElementId GetRealSymbolId(this FamilyInstance instance, Autodesk.Revit.DB.Options geometryOptions, ILogger? logger)
     {
         GeometryElement geometry = instance.get_Geometry(geometryOptions);
         return GetRealSymbolId(instance, geometry, logger);

@@ -8,7 +8,6 @@ namespace Zalsavex.Plugin.Revit.Extensions
     using Core;
     using System.Linq;
     using System.Windows;
-    using Zalsavex.Plugin.Resources.Extensions;
 
     /// <summary>
     /// Extension helpers for comparing points, testing rectangles against an outline and converting

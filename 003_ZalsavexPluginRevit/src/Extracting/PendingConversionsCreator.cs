@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
-using Almetia.Revit.Logging;
 using Microsoft.Extensions.Logging;
 using Zalsavex.Plugin.Core.Conversions.Interfaces;
 using Zalsavex.Plugin.Core.Extracting.ChangeDetection;
@@ -16,9 +15,6 @@ using Zalsavex.Plugin.Revit.Extracting.ChangeDetection;
 using Zalsavex.Plugin.Revit.Extracting.Model;
 using Zalsavex.Plugin.Revit.Models;
 using Zalsavex.Plugin.Revit.Conversions;
-using Zalsavex.Plugin.Revit.Enums;
-using Engine.Entities;
-using Zalsavex.Plugin.Revit.Logging;
 using Zalsavex.Plugin.UI.Abstractions;
 using System;
 using System.Collections.Generic;

@@ -15,7 +15,6 @@ using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Managers;
 using Zalsavex.Plugin.Core.Models;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Models.Transport;
 using Zalsavex.Plugin.Core.Options;
 using Zalsavex.Plugin.Core.Progress;
 using Zalsavex.Plugin.Core.Services.ProjectAssets.AssetSelection;

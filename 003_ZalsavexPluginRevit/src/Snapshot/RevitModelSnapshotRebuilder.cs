@@ -4,8 +4,6 @@ using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Snapshot;
 using Zalsavex.Plugin.Core.Transport;
 using Zalsavex.Plugin.Revit.Models;
-using Zalsavex.Plugin.Revit.Services;
-using Zalsavex.Plugin.Revit.Services.Statics;
 using System;
 using System.Collections.Generic;
 using System.Threading;

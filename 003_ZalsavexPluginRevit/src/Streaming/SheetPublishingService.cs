@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Zalsavex.Plugin.Core;
-using Zalsavex.Plugin.Core.Abstractions.Models;
 using Zalsavex.Plugin.Core.Conversions;
 using Zalsavex.Plugin.Core.Conversions.Interfaces;
 using Zalsavex.Plugin.Core.Diagnostics;

@@ -13,7 +13,7 @@ internal interface ICommentGraphicsManager
   bool ShowComments { get; }
 
   int CreateCommentGraphics(XYZ position, ElementId viewId, Guid commentId);
-  void CreateCommentGraphicsBatch(IEnumerable<(XYZ position, ElementId viewId, Guid commentId)> entries);
+  void CreateCommentGraphicsBatch(IEnumerable<(XYZ Position, ElementId ViewId, Guid CommentId)> entries);
   void Activate(Guid commentId);
   void Deactivate(Guid commentId);
   /// <summary>

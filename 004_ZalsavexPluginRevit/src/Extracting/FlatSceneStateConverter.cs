@@ -9,11 +9,9 @@ using Autodesk.Revit.DB;
 using Zalsavex.Plugin.Core.Exceptions;
 using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Providers;
 using Zalsavex.Plugin.Diagnostics;
 using Zalsavex.Plugin.Revit.Extracting.Model;
 using Zalsavex.Plugin.Revit.Extensions;
-using Zalsavex.Plugin.Revit.Model;
 using Zalsavex.Plugin.Revit.Options;
 
 #endregion

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Microsoft.Extensions.Logging;
-using Zalsavex.Plugin.Conversions;
 using Zalsavex.Plugin.Core.Collections;
 using Zalsavex.Plugin.Core.Conversions;
 using Zalsavex.Plugin.Core.Conversions.Interfaces;

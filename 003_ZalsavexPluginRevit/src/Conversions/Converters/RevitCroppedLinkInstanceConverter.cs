@@ -10,10 +10,8 @@ using Zalsavex.Plugin.Core.Exceptions;
 using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Models;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Models.Meshes;
 using Zalsavex.Plugin.Core.Utilities;
 using Zalsavex.Plugin.Revit;
-using Zalsavex.Plugin.Revit.Abstractions.Events;
 using Zalsavex.Plugin.Revit.Conversions.Extensions;
 using Zalsavex.Plugin.Revit.Conversions.Exporters;
 using Zalsavex.Plugin.Revit.Conversions.Pending;
@@ -138,7 +136,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Revit3DConversionOptions options,
         Dictionary<string, BoundingBoxXYZ> boundingBoxCache,
         Dictionary<Document, GeometryElementCache> geometryCacheByDocument,
-        Options geometryOptions)
+        Autodesk.Revit.DB.Options geometryOptions)
     {
         foreach (var element in GetElementsForClassification(linkedDocument, hostLinkInstance, options))
         {
@@ -207,7 +205,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Revit3DConversionOptions options,
         Dictionary<string, BoundingBoxXYZ> boundingBoxCache,
         Dictionary<Document, GeometryElementCache> geometryCacheByDocument,
-        Options geometryOptions)
+        Autodesk.Revit.DB.Options geometryOptions)
     {
         // A nested link's geometry is read through its copy placed in the host model, whose total
         // transform already goes straight to world space, so the outer link's transform is not
@@ -252,7 +250,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Options geometryOptions,
+        Autodesk.Revit.DB.Options geometryOptions,
         Dictionary<Document, GeometryElementCache> geometryCacheByDocument,
         Dictionary<string, BoundingBoxXYZ> boundingBoxCache)
     {
@@ -305,7 +303,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Transform toWorld,
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
-        Options geometryOptions,
+        Autodesk.Revit.DB.Options geometryOptions,
         string reason,
         GeometryElement? geometry = null)
     {
@@ -353,7 +351,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Transform toWorld,
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
-        Options geometryOptions)
+        Autodesk.Revit.DB.Options geometryOptions)
     {
         try
         {
@@ -415,7 +413,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Transform toWorld,
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
-        Options geometryOptions)
+        Autodesk.Revit.DB.Options geometryOptions)
     {
         try
         {
@@ -508,7 +506,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Options geometryOptions,
+        Autodesk.Revit.DB.Options geometryOptions,
         Dictionary<Document, GeometryElementCache> geometryCacheByDocument,
         Dictionary<string, BoundingBoxXYZ> boundingBoxCache)
     {
@@ -568,7 +566,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Options geometryOptions,
+        Autodesk.Revit.DB.Options geometryOptions,
         Dictionary<Document, GeometryElementCache> geometryCacheByDocument,
         Dictionary<string, BoundingBoxXYZ> boundingBoxCache)
     {
@@ -618,7 +616,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Transform toWorld,
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
-        Options geometryOptions,
+        Autodesk.Revit.DB.Options geometryOptions,
         IReadOnlyList<Plane> sectionPlanes,
         bool clipToSectionBox)
     {
@@ -681,7 +679,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Options geometryOptions)
+        Autodesk.Revit.DB.Options geometryOptions)
     {
         var meshesByMaterial = new Dictionary<ElementId, List<MeshGeometry>>();
         var symbolId = RevitCroppedGeometryExporter.CollectCroppedFamilyInstanceMesh(
@@ -724,7 +722,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
         Dictionary<Document, GeometryElementCache> geometryCacheByDocument,
-        Options geometryOptions)
+        Autodesk.Revit.DB.Options geometryOptions)
     {
         var geometryCache = GetGeometryCache(familyInstance.Document, geometryCacheByDocument, geometryOptions);
 
@@ -797,7 +795,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Options geometryOptions,
+        Autodesk.Revit.DB.Options geometryOptions,
         Dictionary<Document, GeometryElementCache> geometryCacheByDocument,
         Dictionary<string, BoundingBoxXYZ> boundingBoxCache,
         int depth)
@@ -886,7 +884,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Options geometryOptions,
+        Autodesk.Revit.DB.Options geometryOptions,
         string reason,
         GeometryElement? geometry = null)
     {
@@ -923,7 +921,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Options geometryOptions)
+        Autodesk.Revit.DB.Options geometryOptions)
     {
         // Mesh export is tried first. Only an EmptyGeometryException moves on to curves;
         // AddCutMesh returning after a warning does not.
@@ -987,7 +985,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Transform toWorld,
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
-        Options geometryOptions)
+        Autodesk.Revit.DB.Options geometryOptions)
     {
         var curves = GetElementCurves(modelCurve, toWorld, geometryOptions);
         if (curves.Count == 0)
@@ -1011,7 +1009,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Options geometryOptions)
+        Autodesk.Revit.DB.Options geometryOptions)
     {
         var curves = GetElementCurves(modelCurve, toWorld, geometryOptions);
         var processedCurves = RevitCroppedGeometryExporter.CropCurvesToSectionBox(
@@ -1032,7 +1030,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
             modelCurve.Id.ToLong());
     }
 
-    private List<Curve> GetElementCurves(Element element, Transform toWorld, Options geometryOptions)
+    private List<Curve> GetElementCurves(Element element, Transform toWorld, Autodesk.Revit.DB.Options geometryOptions)
     {
         GeometryElement geometry;
         IEnumerable<Curve> curves;
@@ -1268,7 +1266,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
     private static GeometryElementCache GetGeometryCache(
         Document document,
         Dictionary<Document, GeometryElementCache> cacheByDocument,
-        Options geometryOptions)
+        Autodesk.Revit.DB.Options geometryOptions)
     {
         if (cacheByDocument.TryGetValue(document, out var cache))
             return cache;

@@ -6,7 +6,6 @@ using Zalsavex.Plugin.Core.Conversions.Interfaces;
 using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Models;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Models.Urns;
 using Zalsavex.Plugin.Core.Utilities;
 using Zalsavex.Plugin.Revit.Conversions.Exporters;
 using Zalsavex.Plugin.Revit.Conversions.Extensions;

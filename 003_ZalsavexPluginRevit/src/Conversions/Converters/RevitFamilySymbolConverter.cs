@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using Zalsavex.Plugin.Core.Collections;
-using Zalsavex.Plugin.Core.Conversions.Geometry;
 using Zalsavex.Plugin.Core.Conversions;
 using Zalsavex.Plugin.Core.Conversions.Interfaces;
 using Zalsavex.Plugin.Core.Conversions.Pending;
@@ -8,9 +7,7 @@ using Zalsavex.Plugin.Core.Domain.Geometry;
 using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Models;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Models.Urns;
 using Zalsavex.Plugin.Core.Utilities;
-using Zalsavex.Plugin.Revit.Conversions.Converters.Parameters;
 using Zalsavex.Plugin.Revit.Conversions.Exporters;
 using Zalsavex.Plugin.Revit.Conversions.Extensions;
 using Zalsavex.Plugin.Revit.Conversions.Pending;

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using Zalsavex.Plugin.Core.Collections;
 using Zalsavex.Plugin.Core.Conversions.Interfaces;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Models.Domain.Geometry;
 using Zalsavex.Plugin.Revit.Conversions.Extensions;
 using Zalsavex.Plugin.Revit.Conversions.Pending;
 using Zalsavex.Plugin.Revit.Conversions.Results;

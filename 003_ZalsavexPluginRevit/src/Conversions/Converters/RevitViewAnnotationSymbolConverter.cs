@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using Zalsavex.Plugin.Core;
 using Zalsavex.Plugin.Core.Collections;
 using Zalsavex.Plugin.Core.Conversions.Interfaces;
-using Zalsavex.Plugin.Core.ExternalProperties.Enums;
 using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Revit.Conversions.Pending;

@@ -302,7 +302,7 @@ internal static class RevitCroppedGeometryExporter
         FamilyInstance familyInstance,
         Transform toWorld,
         IReadOnlyList<Plane> sectionPlanes,
-        Options geometryOptions,
+        Autodesk.Revit.DB.Options geometryOptions,
         UnitSettings units,
         double meshQuality,
         Dictionary<ElementId, List<MeshGeometry>> meshesByMaterial)

@@ -6,7 +6,6 @@ using Zalsavex.Plugin.Core.Collections;
 using Zalsavex.Plugin.Core.Conversions.Pending;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Revit.Conversions.Extensions;
-using Zalsavex.Plugin.Revit.Conversions.Lookups;
 using Zalsavex.Plugin.Revit.Extracting.Model;
 
 namespace Zalsavex.Plugin.Revit.Conversions.Pending;

@@ -1,7 +1,6 @@
 using DomainMimeType = Zalsavex.Plugin.Core.Models.Domain.DomainMimeType;
 using Zalsavex.Plugin.Core.Collections;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Revit.Conversions.Lookups;
 using Zalsavex.Plugin.Revit.Extracting.Model;
 using Zalsavex.Plugin.Revit.Conversions;
 

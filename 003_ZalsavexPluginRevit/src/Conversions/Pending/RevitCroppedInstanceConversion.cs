@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Zalsavex.Plugin.Core.Conversions.Pending;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Revit.Conversions.Extensions;
-using Zalsavex.Plugin.Revit.Conversions.Lookups;
 
 namespace Zalsavex.Plugin.Revit.Conversions.Pending;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Immutable;
 using Autodesk.Revit.DB;
-using Zalsavex.Plugin.Revit.Conversions.Geometry;
 using Zalsavex.Plugin.Revit.Conversions.NativeGeometry;
 using Zalsavex.Plugin.Revit.Models;
 

@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Microsoft.Extensions.Logging;
 using Zalsavex.Plugin.Core;
-using Zalsavex.Plugin.Extracting;
 
 namespace Zalsavex.Plugin.Revit.Extracting.Extractors
 {

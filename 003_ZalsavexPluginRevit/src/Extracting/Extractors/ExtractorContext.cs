@@ -49,7 +49,7 @@ public class ExtractorContext
         }
     }
 
-    private ExtractorContext(Document mainDocument, View3D mainView, IExtractionCoordinator coordinator, Options options,
+    private ExtractorContext(Document mainDocument, View3D mainView, IExtractionCoordinator coordinator, Autodesk.Revit.DB.Options options,
         Lazy<Dictionary<RevitLinkedDocumentKey, RevitLinkInstance>> hostLinkInstancesByKey, bool isZalsavex2,
         CancellationToken cancellationToken, bool nativeGeometryExport)
     {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
-using Zalsavex.Plugin.Extracting.Model;
 using static Zalsavex.Plugin.Core.ValidationExtensions;
 
 namespace Zalsavex.Plugin.Revit.Extracting.Model

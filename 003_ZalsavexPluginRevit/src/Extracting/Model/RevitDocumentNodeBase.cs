@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Extracting.Model;
 using Zalsavex.Plugin.Revit.Extensions;
 using Zalsavex.Plugin.Revit.Models;
 

@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using Zalsavex.Plugin.Extracting.Model;
 using static Zalsavex.Plugin.Core.ValidationExtensions;
 
 namespace Zalsavex.Plugin.Revit.Extracting.Model

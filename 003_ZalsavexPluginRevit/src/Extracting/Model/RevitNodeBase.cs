@@ -1,7 +1,6 @@
 using System;
 using Autodesk.Revit.DB;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Extracting.Model;
 
 namespace Zalsavex.Plugin.Revit.Extracting.Model
 {

@@ -1,3 +1,5 @@
+using System.Windows;
+
 namespace Zalsavex.Plugin.Revit.Models.Sheets;
 
 /// <summary>
