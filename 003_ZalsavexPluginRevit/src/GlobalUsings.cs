@@ -12,3 +12,5 @@ global using Zalsavex.Plugin.Revit.Transactions;
 global using System.Diagnostics.CodeAnalysis;
 global using Zalsavex.Plugin.Revit.Extracting.Services;
 global using Zalsavex.Plugin.Core.Models.Domain;
+global using Zalsavex.Plugin.Resources;
+global using Zalsavex.Plugin.Revit.Extensions;

@@ -15,7 +15,7 @@ public static class BuiltInCategoryToDomainRevitCategoryMapper
     /// tells whether two elements fall in the same reported group, not whether they share the same
     /// Revit category.
     /// </summary>
-    public static DomainRevitCategory ToDomain(BuiltInCategory builtInCategory)
+    public static DomainRevitCategory ToDomain(this BuiltInCategory builtInCategory)
     {
         return Map.TryGetValue(builtInCategory, out var domainRevitCategory)
                    ? domainRevitCategory

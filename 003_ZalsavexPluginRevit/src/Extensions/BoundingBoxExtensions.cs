@@ -65,7 +65,7 @@ namespace Zalsavex.Plugin.Revit.Extensions
             };
         }
 
-        public static bool OutlineModified(Outline a, Outline b)
+        public static bool OutlineModified(this Outline a, Outline b)
         {
             // Modified when exactly one side is null, or both are present and either corner
             // differs beyond Revit's tolerance; two nulls count as unchanged.

@@ -52,7 +52,7 @@ public static class ElementExtensions
             for (Category? category = element.Category; category != null; category = category.Parent)
             {
                 DomainRevitCategory mapped = category.BuiltInCategory.ToDomain();
-                if (mapped != DomainRevitCategory.Unknown)
+                if (mapped != DomainRevitCategory.Unspecified)
                 {
                     return new DomainRevitCategoryValueData { Value = mapped };
                 }
@@ -61,7 +61,7 @@ public static class ElementExtensions
             // No ancestor mapped cleanly. ImportInstance and the CAD-link type are container elements
             // (the category is a subcategory container), not modelable geometry → Generic Annotation.
             // Everything else falls back to GenericModels.
-            DomainRevitCategory fallback = element is ImportInstance || element is CADLinkType ? DomainRevitCategory.GenericAnnotation : DomainRevitCategory.GenericModels;
+            DomainRevitCategory fallback = element is ImportInstance || element is CADLinkType ? DomainRevitCategory.GenericAnnotations : DomainRevitCategory.GenericModels;
 
             if (logger != null)
             {
@@ -296,7 +296,7 @@ public static class ElementExtensions
             return false;
         }
 
-        return parameter.HasValue<T>(value);
+        return ParameterExtensions.HasValue(parameter, value);
     }
 
     /// <summary>
@@ -316,7 +316,7 @@ public static class ElementExtensions
     {
         element.ThrowIfNull(nameof(element));
 
-        return element.TryGetParameter(name, out var parameter) && parameter.HasValue(value);
+        return element.TryGetParameter(name, out var parameter) && ParameterExtensions.HasValue(parameter, value);
     }
 
     /// <summary>
@@ -339,7 +339,7 @@ public static class ElementExtensions
         }
 
         // Check if value has already been set...
-        if (parameter.HasValue<T>(value))
+        if (ParameterExtensions.HasValue(parameter, value))
         {
             return false;
         }
@@ -375,7 +375,7 @@ public static class ElementExtensions
 
         // Cannot modify a reading only parameter...
         // Check if value has already been set...
-        if (parameter.IsReadOnly || parameter.HasValue(value))
+        if (parameter.IsReadOnly || ParameterExtensions.HasValue(parameter, value))
         {
             return false;
         }

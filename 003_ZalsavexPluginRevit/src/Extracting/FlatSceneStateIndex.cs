@@ -33,7 +33,7 @@ namespace Zalsavex.Plugin.Revit.Extracting
         /// <summary>
         /// Initializes a new instance of the <see cref="FlatSceneStateIndex"/> class
         /// </summary>
-        public FlatSceneStateIndex(DomainThreeDModelDynamicAsset topLevelAsset) : this(topLevelAsset, null)
+        public FlatSceneStateIndex(DomainThreeDModelDynamicAsset topLevelAsset) : this(topLevelAsset, (FlatSceneStateIndex)null)
         {
         }
 

@@ -33,7 +33,7 @@ internal class DocumentStorageSerializer
         try
         {
             using MemoryStream memoryStream = new();
-            CacheFormatter.Serialize(memoryStream, storageData);
+            CacheFormatter.Serialize(memoryStream, storageData, 1);
             data = memoryStream.ToArray();
             // Runs inside the try, so a schema write failure is logged as critical too before
             // being rethrown.
@@ -62,7 +62,7 @@ internal class DocumentStorageSerializer
             try
             {
                 using MemoryStream memoryStream = new(data);
-                CacheFormatter.Deserialize(memoryStream, storageData);
+                CacheFormatter.Deserialize(memoryStream, storageData, new DeserializationArguments(), 1);
             }
             catch(Exception ex)
             {

@@ -39,7 +39,7 @@ internal static class GeometryExporter
     /// <returns>A list of <see cref="DomainMeshPart"/>s exported from <paramref name="geometryElement"/>.</returns>
     /// <exception cref="ArgumentNullException"><paramref name="geometryElement"/>, <paramref name="units"/> or <paramref name="document"/> is null.</exception>
     public static IReadOnlyList<DomainMeshPart>? ExportToMeshParts(
-        GeometryElement geometryElement,
+        this GeometryElement geometryElement,
         UnitSettings units,
         double meshQuality,
         bool useSymbolGeometry,

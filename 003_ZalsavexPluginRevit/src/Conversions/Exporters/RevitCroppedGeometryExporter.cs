@@ -309,7 +309,7 @@ internal static class RevitCroppedGeometryExporter
     {
         // Takes the realised symbol id for the return value, and falls back to the instance's
         // declared Symbol when that id does not resolve to a FamilySymbol.
-        ElementId familySymbolId = familyInstance.GetRealSymbolId(geometryOptions);
+        ElementId familySymbolId = familyInstance.GetRealSymbolId(geometryOptions, null);
         ElementId lookupFamilySymbolId = familyInstance.Symbol.Id;
 
         if (familyInstance.Document.GetElement(familySymbolId) is not FamilySymbol familySymbol)

@@ -283,7 +283,7 @@ namespace Zalsavex.Plugin.Revit.Conversions.Exporters
                     cache,
                     units,
                     meshQuality,
-                    includeSourceProperties: false,
+                    useSymbolGeometry: false,
                     externalProperties,
                     publishingView,
                     logger,
@@ -400,11 +400,11 @@ namespace Zalsavex.Plugin.Revit.Conversions.Exporters
                 // target level and scaled once.
                 geomElement = transform is not null ? geomElement.GetTransformed(transform) : geomElement;
                 GeometryExporter.ExportInstanceGeometryToMeshesByMaterial(
-                    geome: geomElement,
+                    geometryElement: geomElement,
                     scale: units.ToAlmetiaScale,
-                    quality: meshQuality,
+                    meshQuality: meshQuality,
                     document: stairs.Document,
-                    view: publishingView,
+                    publishingView: publishingView,
                     meshesByMaterial: meshesByMaterial);
             }
         }

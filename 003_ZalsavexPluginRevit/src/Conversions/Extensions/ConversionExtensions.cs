@@ -489,7 +489,7 @@ namespace Zalsavex.Plugin.Revit.Conversions.Extensions
 
             var artifact = new DomainArtifact
             {
-                ArtifactType = (int)ArtifactType.BoundingBox3d,
+                ArtifactType = ArtifactConstants.BoundingBoxArtifactType,
                 ObjectId = objectId,
                 Data = bbData
             };
@@ -1302,8 +1302,8 @@ namespace Zalsavex.Plugin.Revit.Conversions.Extensions
                 arc.Normal.ToVector3D(),
                 arc.XDirection.ToVector3D(),
                 arc.Radius * scale,
-                startAngle: 0.0,
-                endAngle: TwoPi);
+                startParameter: 0.0,
+                endParameter: TwoPi);
         }
 
         private static DomainArcGeometry? ConvertAnalyticArc(Arc arc, double scale)
@@ -1324,8 +1324,8 @@ namespace Zalsavex.Plugin.Revit.Conversions.Extensions
                 arc.Normal.ToVector3D(),
                 arc.XDirection.ToVector3D(),
                 arc.Radius * scale,
-                startAngle: startParam,
-                endAngle: endParam);
+                startParameter: startParam,
+                endParameter: endParam);
         }
 
         private static DomainEllipseGeometry? ConvertFullEllipse(Ellipse ellipse, double scale)
@@ -1337,8 +1337,8 @@ namespace Zalsavex.Plugin.Revit.Conversions.Extensions
                 ellipse.YDirection.ToVector3D(),
                 ellipse.RadiusX * scale,
                 ellipse.RadiusY * scale,
-                startAngle: 0.0,
-                endAngle: TwoPi);
+                startParameter: 0.0,
+                endParameter: TwoPi);
         }
 
         private static DomainEllipseGeometry? ConvertAnalyticEllipse(Ellipse ellipse, double scale)
@@ -1359,8 +1359,8 @@ namespace Zalsavex.Plugin.Revit.Conversions.Extensions
                 ellipse.YDirection.ToVector3D(),
                 ellipse.RadiusX * scale,
                 ellipse.RadiusY * scale,
-                startAngle: startParam,
-                endAngle: endParam);
+                startParameter: startParam,
+                endParameter: endParam);
         }
 
         private static DomainNurbsGeometry? ConvertNurbs(NurbSpline nurbSpline, double scale)

@@ -19,7 +19,7 @@ public class RevitCADLinkTypeConversion : RevitElementConversion
         Revit3DConversionOptions conversionOptions,
         Guid parentZalsavexId
     ) : base(
-        id: cadLinkNode.ElementId,
+        elementId: cadLinkNode.ElementId,
         changeType: changeType,
         conversionOptions: conversionOptions,
         zalsavexId: cadLinkNode.ZalsavexObjectId.Value,

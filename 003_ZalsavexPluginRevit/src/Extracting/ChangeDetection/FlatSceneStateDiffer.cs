@@ -96,7 +96,7 @@ public sealed partial class FlatSceneStateDiffer : RevitDocumentDifferBase
         var isModified = context.ForceUpdate || !diff.Empty;
         // A changed link is recorded only by its owner, so a document linked more than once is not
         // reported twice.
-        if (Check(node, linkAsset, context, explicitIsModified: isModified)
+        if (Check(node, linkAsset, context, forceUpdate: isModified)
             && context.LinkOwners.IsOwner(node))
         {
           linksDiff.Modified.Add(diff);
@@ -118,7 +118,7 @@ public sealed partial class FlatSceneStateDiffer : RevitDocumentDifferBase
 
           var diff = VisitDocumentNode(node, fallback, context, hostScopeGuid);
           var isModified = context.ForceUpdate || !diff.Empty;
-          if (!Check(node, fallback, context, explicitIsModified: isModified)
+          if (!Check(node, fallback, context, forceUpdate: isModified)
               || !context.LinkOwners.IsOwner(node))
           {
             continue;
@@ -224,7 +224,7 @@ public sealed partial class FlatSceneStateDiffer : RevitDocumentDifferBase
         GetLinkStableGuid(linkNode, parentScopeGuid),
         GetLinkStableGuid(linkNode, projectGuid),
     };
-    foreach (var candidateId in candidateIdentities.Select(id => id.ForModelAsset(isDocumentId: true)))
+    foreach (var candidateId in candidateIdentities.Select(id => PersistenceModelIdHelper.ForModelAsset(id, true)))
     {
       if (candidateId != Guid.Empty && models.TryGetValue(candidateId, out var match))
       {
@@ -363,7 +363,7 @@ public sealed partial class FlatSceneStateDiffer : RevitDocumentDifferBase
             parentNode.CADLinks,
             symbol.Components,
             context,
-            parentDocumentAssetIdOverride: id);
+            parentAssetId: id);
 
         var forceUpdate = context.ForceUpdate || hasNewNestedSymbol;
         if (Check(node, symbol, parentNode, context, forceUpdate))
@@ -396,7 +396,7 @@ public sealed partial class FlatSceneStateDiffer : RevitDocumentDifferBase
           parentNode.CADLinks,
           ImmutableDictionary<ElementId, IDataNode>.Empty,
           context,
-          parentDocumentAssetIdOverride: newId);
+          parentAssetId: newId);
 
       symbolsDiff.Created.Add(createDiff);
       symbolsWithDiffs[symbolId] = node.DomainObject;

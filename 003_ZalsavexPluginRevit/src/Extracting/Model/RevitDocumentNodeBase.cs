@@ -45,7 +45,7 @@ namespace Zalsavex.Plugin.Revit.Extracting.Model
         /// </summary>
         protected RevitDocumentNodeBase(Document document,
                                         GeometryElementCache geometryElementCache)
-            : base(null)
+            : base((Element)null)
         {
             Document = document;
             GeometryElementCache = geometryElementCache;

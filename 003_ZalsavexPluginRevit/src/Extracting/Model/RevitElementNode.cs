@@ -9,7 +9,7 @@ namespace Zalsavex.Plugin.Revit.Extracting.Model
 		/// until they are set.
 		/// </summary>
 		public RevitElementNode()
-			: base(null)
+			: base((Element)null)
 		{
 		}
 

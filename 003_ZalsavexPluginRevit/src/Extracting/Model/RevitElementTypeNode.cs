@@ -16,7 +16,7 @@ namespace Zalsavex.Plugin.Revit.Extracting.Model
 		}
 
 		public RevitElementTypeNode()
-			: base(null)
+			: base((Element)null)
 		{
 		}
 

@@ -176,8 +176,8 @@ namespace Zalsavex.Plugin.Revit.Extracting.SheetSet
                 sheetSetAssetId,
                 sheet.ViewId.ToString(),
                 "View/Sheet",
-                sourceWasDeleted: false,
-                sourceDocumentClosed: false);
+                isAssetClearConversion: false,
+                isDesignAppObject: false);
         }
 
         public void AddZalsavex2SheetDeleteConversion(
@@ -194,10 +194,10 @@ namespace Zalsavex.Plugin.Revit.Extracting.SheetSet
                 owningModel.Target!.ObjectId,
                 sheetChange.ElementId.ToString(),
                 "Sheet",
-                sourceWasDeleted: false,
-                sourceDocumentClosed: false,
-                parentDocumentReference: owningModel,
-                domainObject: sheetChange.Published);
+                isAssetClearConversion: false,
+                isDesignAppObject: false,
+                parentModel: owningModel,
+                deletedObject: sheetChange.Published);
         }
 
         public void AddZalsavex2SheetTitleDeleteConversion(
@@ -216,10 +216,10 @@ namespace Zalsavex.Plugin.Revit.Extracting.SheetSet
                 owningModel.Target!.ObjectId,
                 sheetChange.ElementId.ToString(),
                 "TitleBlock",
-                sourceWasDeleted: false,
-                sourceDocumentClosed: false,
-                parentDocumentReference: owningModel,
-                domainObject: null);
+                isAssetClearConversion: false,
+                isDesignAppObject: false,
+                parentModel: owningModel,
+                deletedObject: null);
         }
 
         private static DomainExternalProperties GetAssetExternalProperties(Guid docId)
@@ -392,10 +392,10 @@ namespace Zalsavex.Plugin.Revit.Extracting.SheetSet
                     parentObjectId,
                     targetId,
                     "Viewport",
-                    sourceWasDeleted: false,
-                    sourceDocumentClosed: false,
-                    parentDocumentReference: null,
-                    domainObject: null);
+                    isAssetClearConversion: false,
+                    isDesignAppObject: false,
+                    parentModel: null,
+                    deletedObject: null);
             }
 
             foreach (var annotation in options.FlatSceneState.OfType<DomainViewAnnotationSymbol>())
@@ -417,8 +417,8 @@ namespace Zalsavex.Plugin.Revit.Extracting.SheetSet
                     parentObjectId,
                     targetId,
                     "ViewAnnotationSymbol",
-                    sourceWasDeleted: false,
-                    sourceDocumentClosed: false);
+                    isAssetClearConversion: false,
+                    isDesignAppObject: false);
             }
         }
     }

@@ -747,7 +747,8 @@ namespace Autodesk.Revit.DB.Architecture
 
     public class MultistoryStairs : Element
     {
-        public bool IsPinned => Property(nameof(IsPinned), false);
+        /// <summary>Stairs follow the standard stairs unless the file lists them in "UnpinnedStairsIds".</summary>
+        public bool IsPinned(Stairs stairs) => !PropertyIds("UnpinnedStairsIds").Contains(stairs.Id);
         public ElementId StandardStairsId => PropertyId(nameof(StandardStairsId));
         public ISet<ElementId> GetAllStairsIds() => Document.Elements.OfType<Stairs>().Where(s => s.MultistoryStairsId == Id).Select(s => s.Id).ToHashSet();
         public ISet<ElementId> GetStairsPlacementLevels(Stairs stairs) => new HashSet<ElementId>();

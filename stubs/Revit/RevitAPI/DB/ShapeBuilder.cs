@@ -56,7 +56,7 @@ namespace Autodesk.Revit.DB
         }
 
         public bool IsValidObject => true;
-        public bool MakesDataUnusable => true;
+        public bool MakesDataUnusable() => true;
         public int NumberEncountered => 1;
         public bool IsValidIssue() => true;
         public string GetIssueDescription() => description;

@@ -30,5 +30,8 @@ public class DocumentStorageData : CacheSerializable<DeserializationArguments>
         DocumentId = new Guid(reader.ReadBytes(16));
     }
 
+    /// <summary>Back to no document id, after stored data failed to read.</summary>
+    public void Reset() => DocumentId = Guid.Empty;
+
     public override string ToString() => $"document id: {DocumentId}";
 }

@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace Zalsavex.Plugin.Core.Models.Metadata;
 
 /// <summary>
@@ -6,4 +8,7 @@ namespace Zalsavex.Plugin.Core.Models.Metadata;
 public class Fingerprint
 {
     public string? MacAddress { get; set; }
+
+    /// <summary>The JSON form kept in a top-level asset's external properties (read back by DomainThreeDModelDynamicAsset.GetFingerprint).</summary>
+    public string ToJson() => JsonSerializer.Serialize(this);
 }
