@@ -187,6 +187,6 @@ internal class ExternalEventsOrchestratorService
         {
             print.PrintRange = oldPrintRange;
             print.Apply();
-        });
+        }, System.Threading.CancellationToken.None);
     }
 } 

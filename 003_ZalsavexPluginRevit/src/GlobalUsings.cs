@@ -14,3 +14,4 @@ global using Zalsavex.Plugin.Revit.Extracting.Services;
 global using Zalsavex.Plugin.Core.Models.Domain;
 global using Zalsavex.Plugin.Resources;
 global using Zalsavex.Plugin.Revit.Extensions;
+global using Zalsavex.Plugin.UI.ViewModels;

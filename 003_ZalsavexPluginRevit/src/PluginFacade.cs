@@ -164,19 +164,19 @@ namespace Zalsavex.Plugin.Revit
             Messenger.Register<SheetSetAssetDeletedMessage>(this, OnSheetSetAssetDeleted);
 
             application.RegisterDockablePane(ZalsavexPaneId, UIStrings.MainPlugin_Title, zalsavexPane);
-            // Sends the current theme once, with true meaning dark, so receivers start in the
+            // Sends the current theme once, with true meaning light, so receivers start in the
             // right theme without waiting for a change.
-            Messenger.Send(new UIThemeChangedMessage(UIThemeManager.CurrentTheme == UITheme.Dark));
+            Messenger.Send(new UIThemeChangedMessage(UIThemeManager.CurrentTheme != UITheme.Dark));
 
             // Not awaited; Initialize continues while sync runs.
-            _ = userSettingsSyncManager.Start();
+            userSettingsSyncManager.Start();
 
             revitEventsManager.SubscribeRevitAppEvents();
             pluginEventsManager.SubscribePluginEvents();
             documentStateManager.OnActiveDocumentChanged += OnDocumentChanged;
             // Not awaited. With false, startup shows no sign-in dialog when the user is not
             // authenticated.
-            _ = authFlow.SafeLogin(showAuthDialogIfUnauthenticated: false);
+            _ = authFlow.SafeLogin(launchBrowser: false);
 
             // The comment editor view is kept so Shutdown can dispose it. The next two services
             // are resolved and their instances are not kept.

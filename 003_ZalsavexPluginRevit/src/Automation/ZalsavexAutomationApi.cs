@@ -156,7 +156,7 @@ namespace Zalsavex.Plugin.Revit.Automation
                 Email = string.Empty,
             });
 
-            var safeLoginTask = authFlow.SafeLogin(isSilentCheck: false);
+            var safeLoginTask = authFlow.SafeLogin(launchBrowser: true);
 
             safeLoginTask.ConfigureAwait(false);
 
@@ -501,7 +501,7 @@ namespace Zalsavex.Plugin.Revit.Automation
         {
             try
             {
-                using var timeMeasurement = new TimeMeasurement($"Snapshot reconstruction", logger, disableTracking: true);
+                using var timeMeasurement = new TimeMeasurement($"Snapshot reconstruction", logger);
 
                 var doesAssetHaveSnapshot = await snapshotRebuilder.Reconstruct(
                     null,

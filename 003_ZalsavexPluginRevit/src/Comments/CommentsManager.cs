@@ -102,7 +102,7 @@ namespace Zalsavex.Plugin.Revit.Comments
 
             // Any open editor on one of these comments is closed before their graphics and data
             // are cleared.
-            if (comments.Any(c => c.IsEditorOpen))
+            if (revitCommentEditorIntegration.CurrentComment is { } openComment && comments.Any(c => c.RootCommentId == openComment.RootCommentId))
             {
                 revitCommentEditorIntegration.ForceCloseEditor();
             }
@@ -239,7 +239,7 @@ namespace Zalsavex.Plugin.Revit.Comments
 
             // 3D comments belong to no view, so they get InvalidElementId as their owner view id.
             var viewId = view.IsNot3D() ? view.Id : ElementId.InvalidElementId;
-            var commentType = view.IsNot3D() ? CommentType.TwoDimensional : CommentType.ThreeDimensional;
+            var commentType = view.IsNot3D() ? CommentType.TwoD : CommentType.ThreeD;
 
             var rc = new RevitComment(revitDocument, viewId, commentType, position, newComment);
             // Camera data is captured before scheduling, since the backend needs depth, zoom and
@@ -499,7 +499,7 @@ namespace Zalsavex.Plugin.Revit.Comments
         private void CaptureCommentCameraInformation(RevitComment revitComment)
         {
             // 2D comments carry no camera data; a comment without a root comment is skipped.
-            if (revitComment.RootComment != null && revitComment.CommentType != CommentType.TwoDimensional)
+            if (revitComment.RootComment != null && revitComment.CommentType != CommentType.TwoD)
             {
                 // Set depth, zoomLevel, and distance in localComment Object - will need this in the backend.
                 (revitComment.OwnerView ?? documentState.Document.ActiveView).Capture3DCommentCameraInformation(

@@ -161,10 +161,10 @@ namespace Zalsavex.Plugin.Revit.Comments
         }
 
         public override void CreateReply(PluginComment existingPluginComment, DomainComment reply)
-            => Schedule(new CreateReplyRepositoryOperation(repository, existingPluginComment, reply));
+            => Schedule(new CreateReplyRepositoryOperation(repository, existingPluginComment, reply, null));
 
         public override void ModifyReply(PluginComment existingPluginComment, DomainComment reply)
-            => Schedule(new ModifyReplyRepositoryOperation(repository, existingPluginComment, reply));
+            => Schedule(new ModifyReplyRepositoryOperation(repository, existingPluginComment, reply, null));
 
         public override void DeleteReply(PluginComment existingPluginComment, DomainComment reply)
             => Schedule(new DeleteReplyRepositoryOperation(repository, existingPluginComment, reply));
@@ -181,7 +181,7 @@ namespace Zalsavex.Plugin.Revit.Comments
                     transport,
                     project,
                     assetId,
-                    boardId));
+                    boardId, null));
         }
 
         public override void ModifyCommentOnBackend(PluginComment pluginComment,
@@ -197,7 +197,7 @@ namespace Zalsavex.Plugin.Revit.Comments
                     transport,
                     project,
                     assetId,
-                    boardId));
+                    boardId, null));
         }
 
         public override void ModifyReplyOnBackend(PluginComment pluginComment,
@@ -214,7 +214,7 @@ namespace Zalsavex.Plugin.Revit.Comments
                     transport,
                     project,
                     assetId,
-                    boardId));
+                    boardId, null));
         }
 
         /// <summary>
@@ -233,7 +233,7 @@ namespace Zalsavex.Plugin.Revit.Comments
                     pluginComment,
                     transport,
                     project,
-                    assetId));
+                    assetId, null));
         }
 
         public override void CreateReplyOnBackend(PluginComment pluginComment,
@@ -248,7 +248,7 @@ namespace Zalsavex.Plugin.Revit.Comments
                     reply,
                     transport,
                     project,
-                    assetId));
+                    assetId, default, null));
         }
 
         public override void DeleteReplyOnBackend(PluginComment pluginComment,
@@ -263,7 +263,7 @@ namespace Zalsavex.Plugin.Revit.Comments
                     reply,
                     transport,
                     project,
-                    assetId));
+                    assetId, null));
         }
 
         public void InitComment(RevitComment pluginComment)
@@ -357,7 +357,7 @@ namespace Zalsavex.Plugin.Revit.Comments
             {
                 // A non-3D view linked to a sheet gives a DrawingSheet comment; a 3D view gives a
                 // DrawingView comment.
-                var commentType = linkedView.IsNot3D() ? CommentType.DrawingSheet : CommentType.DrawingView;
+                var commentType = linkedView.IsNot3D() ? CommentType.TwoD : CommentType.PartiallyThreeD;
                 return (new RevitComment(
                     revitDocument,
                     linkedView.Id,

@@ -67,6 +67,22 @@ public class Revit3DConversionOptions : RevitConversionOptionsBase
         CorePluginOptions = corePluginOptions;
     }
 
+    /// <summary>
+    /// The options of a linked document, derived from its host's: the link's document, asset, geometry cache and
+    /// symbol references, with the host's units, quality, view, filters and settings. Owning models are set by the caller.
+    /// </summary>
+    public Revit3DConversionOptions(Extracting.Model.RevitDocumentNodeBase linkNode, Revit3DConversionOptions hostOptions)
+        : this(linkNode.Document, hostOptions.DocumentId, linkNode.ZalsavexObjectId ?? Guid.Empty, linkNode.GeometryElementCache, hostOptions.Units,
+            hostOptions.MeshQuality, hostOptions.UseGltf, hostOptions.PublishingView, hostOptions.DocumentAssetName, hostOptions.ElementFilter,
+            hostOptions.CategoriesState, hostOptions.ImageResolution, hostOptions.CorePluginOptions, linkNode.FamilySymbolReferenceCache)
+    {
+        RoomBoundaryOptions = hostOptions.RoomBoundaryOptions;
+        NativeGeometryExport = hostOptions.NativeGeometryExport;
+        RoomBoundingElementResolver = hostOptions.RoomBoundingElementResolver;
+        ProjectGuid = hostOptions.ProjectGuid;
+        NativeGeometry = hostOptions.NativeGeometry;
+    }
+
     public void AssignParentModel(DomainObject domainObject)
     {
         if (!IsZalsavex2)

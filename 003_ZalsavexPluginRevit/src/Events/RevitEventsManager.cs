@@ -171,7 +171,7 @@ namespace Zalsavex.Plugin.Revit.Events
                 return;
             }
 
-            Messenger.Send(new UIThemeChangedMessage(UIThemeManager.CurrentTheme == UITheme.Dark));
+            Messenger.Send(new UIThemeChangedMessage(UIThemeManager.CurrentTheme != UITheme.Dark));
         }
     }
 }

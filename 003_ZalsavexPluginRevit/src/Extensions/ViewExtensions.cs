@@ -752,7 +752,7 @@ namespace Zalsavex.Plugin.Revit.Extensions
                 ExportRange = ExportRange.SetOfViews,
                 ZoomType = ZoomFitType.Zoom,
                 Zoom = zoom,
-                ImageResolution = imageResolution,
+                ImageResolution = (ImageResolution)imageResolution,
                 HLRandWFViewsFileType = ImageFileType.PNG,
                 ShadowViewsFileType = ImageFileType.PNG
             };

@@ -109,9 +109,9 @@ namespace Zalsavex.Plugin.Revit.Extracting
             conversionOptions.NativeGeometry = BuildNativeGeometryIndex(documentNode, conversionOptions);
 
             ChangesDetectionOptions changesDetectionOptions =
-                new ChangesDetectionOptions(addZalsavexNodeIds: false, modifiedElementIdsExpanded, categoriesStateDiff,
+                new ChangesDetectionOptions(forceUpdate: false, modifiedElementIdsExpanded, categoriesStateDiff,
                     isZalsavex2: conversionOptions.IsZalsavex2, projectGuid: options.ProjectGuid,
-                    nativeGeometryIndex: conversionOptions.NativeGeometry);
+                    nativeGeometry: conversionOptions.NativeGeometry);
 
             // When clearing, diff against an empty remote state — all document elements become "Created"
             FlatSceneStateIndex diffAgainst = options.IsClearDocumentAsset
@@ -179,9 +179,9 @@ namespace Zalsavex.Plugin.Revit.Extracting
             options.ConversionOptions.NativeGeometry = BuildNativeGeometryIndex(documentNode, options.ConversionOptions);
 
             ChangesDetectionOptions changesDetectionOptions =
-                new ChangesDetectionOptions(addZalsavexNodeIds: false, modifiedElementIdsExpanded, categoriesStateDiff,
+                new ChangesDetectionOptions(forceUpdate: false, modifiedElementIdsExpanded, categoriesStateDiff,
                     isZalsavex2: options.ConversionOptions.IsZalsavex2, projectGuid: options.ProjectGuid,
-                    nativeGeometryIndex: options.ConversionOptions.NativeGeometry);
+                    nativeGeometry: options.ConversionOptions.NativeGeometry);
 
             RevitDocumentDifference differenceResult = documentNodeDiffer.DiffAndMap(
                 documentNode,

@@ -399,7 +399,7 @@ namespace Zalsavex.Plugin.Revit.Models
             RemoveZalsavexMetadata();
             ResetDocumentId();
             NoodleProjectViewModel.IsShowSaveRecommendedStatus = true;
-            ChangeProject(Constants.DisconnectedProject);
+            ChangeProject(Core.Constants.DisconnectedProject);
         }
 
         /// <summary>
@@ -446,7 +446,7 @@ namespace Zalsavex.Plugin.Revit.Models
 
                 if (requestMetadata)
                 {
-                    metadataManager.Request(Project, DocumentId);
+                    metadataManager.Request(Project, DocumentId, false);
                 }
 
                 return true;

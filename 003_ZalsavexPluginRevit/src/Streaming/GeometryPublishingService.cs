@@ -222,7 +222,7 @@ namespace Zalsavex.Plugin.Revit.Streaming
             state.ModelData.StreamSession = null;
             state.ModelData.PendingStreamSession = null;
 
-            state.CancellationTokenSource.QueueCancel();
+            state.CancellationTokenSource.QueueCancel(logger);
         }
 
         private async Task<IReadOnlyCollection<Guid>> GetLinkedModelIds(DomainProject project, RevitMainDocumentNode documentNode,

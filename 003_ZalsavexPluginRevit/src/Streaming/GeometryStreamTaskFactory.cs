@@ -18,7 +18,7 @@ namespace Zalsavex.Plugin.Revit.Streaming;
 /// Holds the converters, transports, notification service, option monitors and loggers that
 /// geometry stream tasks are built from.
 /// </summary>
-internal class GeometryStreamTaskFactory
+internal partial class GeometryStreamTaskFactory
 {
     private readonly PendingConversionsCreator conversionsCreator;
     private readonly DesignAppConverter designAppConverter;

@@ -68,8 +68,10 @@ internal class SheetSetStreamTask : DefaultStreamTask
             transport,
             s3Transport,
             corePluginOptions,
+            documentId: null,
             fingerprintValidationOptions: null,
             progressNotifications: progressNotifications,
+            finishedAction: null,
             logger: logger,
             cancellationToken: cancellationToken)
     {

@@ -251,7 +251,7 @@ namespace Zalsavex.Plugin.Revit.UI
                 // The project is resolved from the loaded list rather than taken directly from the
                 // parameter.
                 var project = ResolveProjectFromList(p.Project);
-                documentStateManager.Active?.ChangeProject(project, checkSheetSetList: true);
+                documentStateManager.Active?.ChangeProject(project);
             }
         }
 
@@ -477,7 +477,7 @@ namespace Zalsavex.Plugin.Revit.UI
 
                         uiView = viewToNavigate.GetUIView();
                     }
-                });
+                }, System.Threading.CancellationToken.None);
 
                 // The comment is selected only after the view switch has settled. If selection ran
                 // while the newly activated view still had invalid zoom corners, it could act on a
@@ -595,7 +595,7 @@ namespace Zalsavex.Plugin.Revit.UI
 
             // The rename keeps the current asset's Id and DocumentId, and only the name changes.
             var intent = new AssetSelectionIntent(
-                AssetSelectionChangeReason.NameEdited,
+                AssetSelectionChangeReason.UserRenamed,
                 currentSelection.Id,
                 vm.InputValue,
                 currentSelection.DocumentId);

@@ -37,17 +37,17 @@ internal sealed class RevitNoodleViewModelHost : INoodleViewModelHost
 
         // Metadata is requested before comments so both assets refresh against the same project
         // and document id.
-        metadataManager.Request(documentState.Project, documentState.DocumentId);
+        metadataManager.Request(documentState.Project, documentState.DocumentId, false);
         // Geometry and sheet-set assets are checked independently; either, both or neither may be
         // published.
         if (documentState.GeometryAsset.IsPublished)
         {
-            documentState.UpdateComments(isSheetSetAsset: false);
+            documentState.UpdateComments(sheetAsset: false);
         }
 
         if (documentState.SheetSetAsset.IsPublished)
         {
-            documentState.UpdateComments(isSheetSetAsset: true);
+            documentState.UpdateComments(sheetAsset: true);
         }
 
         // All work above runs synchronously, so the returned task is always already complete.

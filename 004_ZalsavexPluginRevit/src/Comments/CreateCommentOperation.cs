@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using Zalsavex.Plugin.Core;
 using Zalsavex.Plugin.Core.Comments;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Validation; 
 using Zalsavex.Plugin.Revit.Extensions;
 using Zalsavex.Plugin.Revit.Models.Sheets;
 using Zalsavex.Plugin.Revit.TemporaryGraphics;

@@ -83,7 +83,7 @@ internal class RevitCADLinkTypeConverter(IMainThreadDispatcher mainThreadDispatc
         // id is deleted.
         for (int i = overallCount; i < oldGeometryIds.Count; i++)
         {
-            pendingConversions.Add(new ZalsavexDeletedObjectConversion(oldGeometryIds[i], parentId, string.Empty, "Mesh", isDesignAppObject: false, deleteChildren: true, owningModel: isZalsavex2 ? conversionOptions.OwningModel : null));
+            pendingConversions.Add(new ZalsavexDeletedObjectConversion(oldGeometryIds[i], parentId, string.Empty, "Mesh", isAssetClear: false, isDesignAppObject: false, parentModel: isZalsavex2 ? conversionOptions.OwningModel : null));
         }
 
         // meshParts can be non-null but empty, so each branch checks its own count.
@@ -144,7 +144,7 @@ internal class RevitCADLinkTypeConverter(IMainThreadDispatcher mainThreadDispatc
             Name = cadLinkType.GetAssetName(isZalsavex2),
             ObjectId = assetId,
             ParentObjectId = documentAssetId,
-            Properties = cadLinkType.GetAllParameters(logger, allowReadOnly: true),
+            Properties = cadLinkType.GetAllParameters(logger),
             ExternalProperties = new DomainExternalProperties
             {
                 RevitObjectBase = new DomainRevitObjectBaseData
@@ -208,7 +208,7 @@ internal class RevitCADLinkTypeConverter(IMainThreadDispatcher mainThreadDispatc
 
         int count = existingIds.Count;
 
-        var allParameters = cadLinkType.GetAllParameters(logger, allowReadOnly: true);
+        var allParameters = cadLinkType.GetAllParameters(logger);
         string zalsavexDisplayName = cadLinkType.GetZalsavexDisplayName();
         for (int i = 0; i < curves.Count; i++)
         {
@@ -220,10 +220,10 @@ internal class RevitCADLinkTypeConverter(IMainThreadDispatcher mainThreadDispatc
             DomainObject domainObject = curves[i].ToDomainLineOrPolyline(
                 conversionOptions.Units,
                 objectId,
-                parentId: parentId,
-                parameters: allParameters,
+                parentObjectId: parentId,
+                properties: allParameters,
                 externalProperties: externalProperties,
-                objectType: zalsavexDisplayName);
+                name: zalsavexDisplayName);
 
             // New ids go to the overflow list only on Modify; on Create, every curve stays with
             // the asset.
@@ -282,11 +282,11 @@ internal class RevitCADLinkTypeConverter(IMainThreadDispatcher mainThreadDispatc
                     conversionOptions.GeometryCache,
                     conversionOptions.Units,
                     conversionOptions.MeshQuality,
-                    isSkipDecompose: false,
+                    useSymbolGeometry: false,
                     externalProperties: GetExternalProperties(cadLinkType, pendingConversion.Version),
                     publishingView: conversionOptions.PublishingView,
                     logger: logger,
-                    additionalTransform: alignmentTransform);
+                    transform: alignmentTransform);
             }
             catch (EmptyGeometryException)
             {

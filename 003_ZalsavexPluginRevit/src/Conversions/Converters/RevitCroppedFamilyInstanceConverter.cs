@@ -518,7 +518,7 @@ namespace Zalsavex.Plugin.Revit.Conversions.Converters
                     materialParts,
                     options.Units.TargetUnit,
                     externalProperties,
-                    additionalMeshProperties: null,
+                    sourceProperties: null,
                     parameters,
                     options.DocumentAssetId,
                     rootInstance.GetZalsavexDisplayName());

@@ -36,7 +36,7 @@ internal class RevitCroppedImportInstanceConverter(
         var importInstance = (ImportInstance)pendingConversion.Element;
         var options = pendingConversion.ConversionOptions;
 
-        var geometryOptions = new Options
+        var geometryOptions = new Autodesk.Revit.DB.Options
         {
             DetailLevel = options.PublishingView.DetailLevel,
         };
@@ -112,7 +112,7 @@ internal class RevitCroppedImportInstanceConverter(
                 options.MeshQuality,
                 false,
                 importInstance.Document,
-                options.PublishingView
+                options.PublishingView, null, false
             );
 
             if (meshParts == null || meshParts.Count == 0)

@@ -55,7 +55,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         logger.LogTrace("Processing cropped link instance: {RevitLinkInstanceName}.", revitLinkInstance.Name);
 
         var options = pendingConversion.ConversionOptions;
-        var geometryOptions = new Options
+        var geometryOptions = new Autodesk.Revit.DB.Options
         {
             DetailLevel = options.PublishingView.DetailLevel
         };
@@ -779,9 +779,9 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
                 meshParts,
                 options.Units.TargetUnit,
                 properties,
-                parameters: parameters,
-                documentAssetId: options.DocumentAssetId,
-                displayName: element.GetZalsavexDisplayName());
+                properties: parameters,
+                parentObjectId: options.DocumentAssetId,
+                name: element.GetZalsavexDisplayName());
 
             domainGeometry.AddRange(meshesByDocumentAsset);
         }
@@ -1066,9 +1066,9 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
             meshParts,
             options.Units.TargetUnit,
             properties,
-            parameters: element.GetAllParameters(logger),
-            documentAssetId: options.DocumentAssetId,
-            displayName: element.GetZalsavexDisplayName());
+            properties: element.GetAllParameters(logger),
+            parentObjectId: options.DocumentAssetId,
+            name: element.GetZalsavexDisplayName());
     }
 
     private DomainObject CreateDomainCurveObject(

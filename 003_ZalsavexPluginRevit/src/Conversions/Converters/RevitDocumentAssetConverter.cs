@@ -109,8 +109,7 @@ internal class RevitDocumentAssetConverter : MainThreadConverterBase<RevitDocume
 			documentBoundingBox?.ToBoundingBoxArtifactsDomain(
 					documentAssetConversion.AssetId,
 					conversionOptions.Units.ToAlmetiaScale
-					),
-					isZalsavex2: documentAssetConversion.ConversionOptions.IsZalsavex2
+					)
 			);
 	}
 

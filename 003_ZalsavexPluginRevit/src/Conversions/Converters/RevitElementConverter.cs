@@ -138,9 +138,8 @@ internal class RevitElementConverter : MainThreadConverterBase<RevitElementConve
 					pendingConversion.ZalsavexParentId,
 					pendingConversion.ElementId.ToString(),
 					pendingConversion.Element?.GetType().Name ?? string.Empty,
-					isMarkedForDelete: false,
-					isEmptyGeometry: true,
-					owningModel: options.IsZalsavex2 ? options.OwningModel : null
+					isAssetClear: false,
+					parentModel: options.IsZalsavex2 ? options.OwningModel : null
 				);
 
 				return new PendingConversionResult(

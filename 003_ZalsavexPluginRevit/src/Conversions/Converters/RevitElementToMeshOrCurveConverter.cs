@@ -167,7 +167,7 @@ internal class RevitElementToMeshOrCurveConverter : MainThreadConverterBase<Revi
 					properties,
 					externalProperties,
 					element.GetZalsavexDisplayName(),
-					worldWorkplane: curveWorkplane) is { } domainCurve)
+					workplane: curveWorkplane) is { } domainCurve)
 			{
 				result = BuildCurveConversionResult(pendingConversion, element, domainCurve);
 				return true;

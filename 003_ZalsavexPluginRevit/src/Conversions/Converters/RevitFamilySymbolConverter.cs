@@ -48,8 +48,8 @@ internal class RevitFamilySymbolConverter(
 
         var meshAndCurves = GeometryExporter.ExportMeshAndCurves(
             familySymbol, options.GeometryCache, options.Units, options.MeshQuality, true, options.PublishingView, logger);
-        var meshParts = meshAndCurves.MeshParts;
-        var localCurves = meshAndCurves.Curves;
+        var meshParts = meshAndCurves.Parts;
+        var localCurves = meshAndCurves.AllCurves;
 
         var domainAsset = CreateAsset(
             familySymbol,
@@ -99,9 +99,9 @@ internal class RevitFamilySymbolConverter(
             pendingConversions.Add(new ZalsavexDeletedObjectConversion(
                 existingMeshIds[i], pendingConversion.ZalsavexId,
                 string.Empty, "Mesh",
-                requireRestSync: true,
-                deleteDependentCurveWidths: isZalsavex2,
-                curveWidthOwningModel: isZalsavex2 ? options.OwningModel : null));
+                isAssetClear: false,
+                isDesignAppObject: false,
+                parentModel: isZalsavex2 ? options.OwningModel : null));
         }
 
         // Without meshes, pre-Zalsavex 2 targets fall back to standalone line or polyline objects
@@ -276,7 +276,7 @@ internal class RevitFamilySymbolConverter(
         {
             // Curves that fail to convert or that yield anything other than exactly one segment
             // are skipped, since the workplane is derived from that single segment.
-            if (!curve.TryToDomainCurve(options.Units, out var domainCurve, logger) || domainCurve is null)
+            if (!curve.TryToDomainCurve(options.Units, out var domainCurve) || domainCurve is null)
                 continue;
 
             var segments = domainCurve.Segments;
@@ -327,7 +327,7 @@ internal class RevitFamilySymbolConverter(
                 Guid.NewGuid(),
                 pendingConversion.ZalsavexId,
                 name: fallbackName,
-                properties: externalProperties);
+                properties: familySymbol.GetAllParameters(logger), externalProperties: externalProperties);
         }
     }
 

@@ -98,7 +98,7 @@ internal class RevitModelCurveConverter(IMainThreadDispatcher mainThreadDispatch
             domainObject = curveArray.Length > 1
                 ? curveArray.MergeCurvesToDomainPolyline(
                     options.Units,
-                    mapDrawingArcsAs3DArcs: true,
+                    sameParameterSpace: true,
                     pendingConversion.ZalsavexId,
                     parentObjectId: options.DocumentAssetId,
                     parameters,

@@ -188,7 +188,7 @@ namespace Zalsavex.Plugin.Revit.Conversions.Converters
 
             // The parameters are read once and the same dictionary is shared by every material's
             // meshes.
-            Dictionary<string, string> allParameters = familyInstance.GetAllParameters(logger, referenceable: true);
+            Dictionary<string, string> allParameters = familyInstance.GetAllParameters(logger);
 
             foreach (List<DomainMeshPart> meshParts in perMaterial)
             {

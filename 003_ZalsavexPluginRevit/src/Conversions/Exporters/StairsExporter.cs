@@ -60,7 +60,7 @@ namespace Zalsavex.Plugin.Revit.Conversions.Exporters
         }
 
         public static IReadOnlyList<DomainMesh> ExportMultistoryStairs(
-            MultistoryStairs multistoryStairs,
+            this MultistoryStairs multistoryStairs,
             View publishingView,
             GeometryElementCache cache,
             UnitSettings units,
@@ -146,7 +146,7 @@ namespace Zalsavex.Plugin.Revit.Conversions.Exporters
         /// and skipped when it yields no geometry.
         /// </summary>
         public static IReadOnlyList<DomainMesh> ExportMultistoryStairsForSectionBox(
-            MultistoryStairs multistoryStairs,
+            this MultistoryStairs multistoryStairs,
             View publishingView,
             GeometryElementCache cache,
             UnitSettings units,

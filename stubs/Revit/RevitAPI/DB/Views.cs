@@ -86,8 +86,9 @@ namespace Autodesk.Revit.DB
         public XYZ ViewDirection => PropertyXyz(nameof(ViewDirection)) ?? XYZ.BasisZ;
         public XYZ UpDirection => PropertyXyz(nameof(UpDirection)) ?? XYZ.BasisY;
         private XYZ RightDirection => PropertyXyz(nameof(RightDirection)) ?? UpDirection.CrossProduct(ViewDirection);
-        public SketchPlane? SketchPlane => Document.GetElement(PropertyId("SketchPlaneId")) as SketchPlane;
-        public bool ShowActiveWorkPlane { get => Property(nameof(ShowActiveWorkPlane), false); set => SetProperty(nameof(ShowActiveWorkPlane), value); }
+        public SketchPlane? SketchPlane { get => Document.GetElement(PropertyId("SketchPlaneId")) as SketchPlane; set => SetProperty("SketchPlaneId", value?.Id.Value); }
+        /// <summary>Shows the work plane in the view; the file keeps it as "WorkPlaneShown".</summary>
+        public void ShowActiveWorkPlane() => SetProperty("WorkPlaneShown", true);
 
         /// <summary>The view's extent on its projection plane.</summary>
         public BoundingBoxUV Outline => StandIn.DocumentFile.ReadOutline(this) ?? new BoundingBoxUV(-50, -50, 50, 50);

@@ -14,5 +14,14 @@ namespace Zalsavex.Plugin.Core.Messaging
         {
             ProjectId = projectId;
         }
+
+        /// <summary>The deleted project, as the plug-ins' receivers read it.</summary>
+        public Models.Domain.DomainProject? Project { get; }
+
+        public ProjectDeletedMessage(Models.Domain.DomainProject project)
+            : this(project.ProjectId)
+        {
+            Project = project;
+        }
     }
 }
