@@ -62,6 +62,24 @@ namespace Zalsavex.Plugin.Revit.UI
 
                 this.paneToggleButton = pbMainUI;
             }
+
+            // The comment and document commands: placing a comment needs a streamed document
+            // (CmdAvailabilityComment); the others an open document (CmdAvailabilityDefault).
+            AddCommandButton(ribbonPanel, Commands.AddComment, UIStrings.RibbonButton_AddComment, typeof(PlaceCommentCmd), typeof(CmdAvailabilityComment), icon32, icon16);
+            AddCommandButton(ribbonPanel, nameof(DisconnectDocCmd), UIStrings.RibbonButton_DisconnectDoc, typeof(DisconnectDocCmd), typeof(CmdAvailabilityDefault), icon32, icon16);
+            AddCommandButton(ribbonPanel, nameof(ReadMetadataCmd), UIStrings.RibbonButton_ReadMetadata, typeof(ReadMetadataCmd), typeof(CmdAvailabilityDefault), icon32, icon16);
+            AddCommandButton(ribbonPanel, nameof(WriteMetadataCmd), "Write metadata", typeof(WriteMetadataCmd), typeof(CmdAvailabilityDefault), icon32, icon16);
+        }
+
+        private static void AddCommandButton(RibbonPanel ribbonPanel, string name, string text, System.Type command, System.Type availability,
+            System.Windows.Media.ImageSource largeImage, System.Windows.Media.ImageSource image)
+        {
+            if (ribbonPanel.AddItem(new PushButtonData(name, text, Assembly.GetExecutingAssembly().Location, command.FullName)) is PushButton button)
+            {
+                button.AvailabilityClassName = availability.FullName;
+                button.LargeImage = largeImage;
+                button.Image = image;
+            }
         }
     }
 }
