@@ -13,10 +13,10 @@ public static class RevitContext
 {
     private static UIApplication? uiApplication;
 
-    public static UIApplication UiApplication =>
-        uiApplication ?? throw new InvalidOperationException("Revit has not started the add-in yet.");
+    /// <summary>Null until Revit starts the add-in, and in headless runs that have no Revit UI.</summary>
+    public static UIApplication UiApplication => uiApplication!;
 
-    public static Application Application => UiApplication.Application;
+    public static Application Application => uiApplication?.Application!;
 
     public static UIDocument? ActiveUiDocument => uiApplication?.ActiveUIDocument;
 

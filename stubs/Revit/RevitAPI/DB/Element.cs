@@ -105,10 +105,13 @@ namespace Autodesk.Revit.DB
         /// <summary>Hidden in a view when the view lists the element in its "HiddenElementIds".</summary>
         public bool IsHidden(View view) => view.PropertyIds("HiddenElementIds").Contains(Id);
 
-        public BoundingBoxXYZ? get_BoundingBox(View? view) => BoundingBox;
+        /// <summary>The box the document file gives, else the box around the element's geometry (null without either).</summary>
+        public BoundingBoxXYZ? get_BoundingBox(View? view) => BoundingBox ?? new GeometryElement(GeometryObjects()).GetBoundingBox();
 
-        /// <summary>Geometry is not modelled by the stand-in: every element has an empty geometry element.</summary>
-        public GeometryElement get_Geometry(Options options) => new GeometryElement(Enumerable.Empty<GeometryObject>());
+        /// <summary>The element's geometry from the document file ("geometry"); see StandIn/GeometryFile.cs.</summary>
+        public GeometryElement get_Geometry(Options options) => new GeometryElement(GeometryObjects());
+
+        internal virtual IEnumerable<GeometryObject> GeometryObjects() => StandIn.GeometryFile.Read(this);
 
         public IList<ElementId> GetDependentElements(ElementFilter? filter) =>
             Document.Elements

@@ -39,6 +39,21 @@ namespace Autodesk.Revit.DB
         public MEPModel? MEPModel => null;
         public ICollection<ElementId> GetSubComponentIds() => Document.Elements.OfType<FamilyInstance>().Where(i => i.PropertyId("SuperComponentId") == Id).Select(i => i.Id).ToList();
         public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) => new List<Reference>();
+
+        /// <summary>Its own geometry when the file gives it one, else its symbol's geometry placed by its transform.</summary>
+        internal override IEnumerable<GeometryObject> GeometryObjects()
+        {
+            var own = base.GeometryObjects().ToList();
+            if (own.Count > 0 || Symbol is not { } symbol)
+            {
+                return own;
+            }
+
+            var symbolGeometry = symbol.GeometryObjects().ToList();
+            return symbolGeometry.Count == 0
+                ? own
+                : new GeometryObject[] { new GeometryInstance(new GeometryElement(symbolGeometry), GetTotalTransform(), symbol.Id) };
+        }
     }
 
     public class MEPModel
@@ -426,6 +441,13 @@ namespace Autodesk.Revit.DB
     public class DirectShape : Element
     {
         private readonly List<GeometryObject> shape = new();
+        private Transform? placement;
+
+        /// <summary>Its shape, or the shape of its type where it was placed.</summary>
+        internal override IEnumerable<GeometryObject> GeometryObjects() =>
+            shape.Count > 0 || placement == null || Document.GetElement(TypeId) is not DirectShapeType type
+                ? shape.ToList()
+                : type.Shape.Select(g => GeometryElement.Transformed(g, placement)).ToList();
 
         public static DirectShape CreateElement(Document document, ElementId categoryId)
         {
@@ -438,6 +460,7 @@ namespace Autodesk.Revit.DB
         {
             var directShape = CreateElement(document, categoryId);
             directShape.TypeId = typeId;
+            directShape.placement = transform;
             return directShape;
         }
 
@@ -459,13 +482,11 @@ namespace Autodesk.Revit.DB
             return type;
         }
 
-        public void AppendShape(IList<GeometryObject> geometry)
-        {
-        }
+        internal List<GeometryObject> Shape { get; } = new();
 
-        public void SetShape(IList<GeometryObject> geometry)
-        {
-        }
+        public void AppendShape(IList<GeometryObject> geometry) => Document.RecordChange(this, () => Shape.AddRange(geometry), () => Shape.Count, count => Shape.RemoveRange(count, Shape.Count - count));
+
+        public void SetShape(IList<GeometryObject> geometry) => Document.RecordChange(this, () => { Shape.Clear(); Shape.AddRange(geometry); }, () => Shape.ToList(), old => { Shape.Clear(); Shape.AddRange(old); });
     }
 
     public class DirectShapeLibrary

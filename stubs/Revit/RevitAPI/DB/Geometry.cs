@@ -1,6 +1,7 @@
-// Stand-in for Revit's API (RevitAPI): geometry objects. Lines and arcs carry real maths; solids, meshes and faces
-// exist as types the add-in walks through, but the stand-in models no element geometry (get_Geometry is empty).
-// Written from the add-in's calls only.
+// Stand-in for Revit's API (RevitAPI): geometry objects. Curves carry real maths; solids are bounded by planar
+// polygon faces, meshes by triangles, both read from the document file (StandIn/DocumentFile.cs, "geometry"), and their
+// volume, areas, centroid, bounding boxes, triangulation, transforms and half-space cuts are computed. Curved faces are
+// types only. Written from the add-in's calls only.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -24,7 +25,32 @@ namespace Autodesk.Revit.DB
         }
 
         public GeometryElement GetTransformed(Transform transform) =>
-            new GeometryElement(objects.Select(o => o is Curve c ? c.CreateTransformed(transform) : o));
+            new GeometryElement(objects.Select(o => Transformed(o, transform)));
+
+        internal static GeometryObject Transformed(GeometryObject geometry, Transform transform) => geometry switch
+        {
+            Curve curve => curve.CreateTransformed(transform),
+            Solid solid => SolidUtils.CreateTransformed(solid, transform),
+            Mesh mesh => mesh.Transformed(transform),
+            Point point => Point.Create(transform.OfPoint(point.Coord)),
+            PolyLine polyLine => PolyLine.Create(polyLine.Coordinates.Select(transform.OfPoint).ToList()),
+            GeometryInstance instance => instance.Transformed(transform),
+            _ => geometry,
+        };
+
+        /// <summary>The box around every point of the geometry (instances as placed).</summary>
+        internal BoundingBoxXYZ? GetBoundingBox() => Polygon.Box(objects.SelectMany(Points));
+
+        private static IEnumerable<XYZ> Points(GeometryObject geometry) => geometry switch
+        {
+            Curve curve => curve.Tessellate(),
+            Solid solid => solid.PlanarFaces.SelectMany(f => f.Vertices),
+            Mesh mesh => mesh.Vertices,
+            Point point => new[] { point.Coord },
+            PolyLine polyLine => polyLine.Coordinates,
+            GeometryInstance instance => instance.GetInstanceGeometry().SelectMany(Points),
+            _ => Enumerable.Empty<XYZ>(),
+        };
 
         public IEnumerator<GeometryObject> GetEnumerator() => objects.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -48,6 +74,8 @@ namespace Autodesk.Revit.DB
         public GeometryElement GetSymbolGeometry() => SymbolGeometry;
         public GeometryElement GetSymbolGeometry(Transform transform) => SymbolGeometry.GetTransformed(transform);
         public SymbolGeometryId GetSymbolGeometryId() => new SymbolGeometryId(SymbolId);
+
+        internal GeometryInstance Transformed(Transform transform) => new(SymbolGeometry, transform.Multiply(Transform), SymbolId);
     }
 
     public class SymbolGeometryId
@@ -88,32 +116,119 @@ namespace Autodesk.Revit.DB
         }
 
         public int NumberOfCoordinates => coordinates.Count;
+        internal IList<XYZ> Coordinates => coordinates;
         public static PolyLine Create(IList<XYZ> coordinates) => new PolyLine(coordinates);
     }
 
+    /// <summary>
+    /// A solid bounded by planar faces (each a polygon whose vertices run counter-clockwise seen from outside). Volume,
+    /// area, centroid and bounding box are computed from the faces.
+    /// </summary>
     public class Solid : GeometryObject
     {
+        internal Solid(IEnumerable<PlanarFace> faces)
+        {
+            foreach (var face in faces)
+            {
+                Faces.Add(face);
+                foreach (var loop in face.EdgeLoops)
+                {
+                    foreach (var edge in loop)
+                    {
+                        Edges.Add(edge);
+                    }
+                }
+            }
+        }
+
         internal Solid()
+            : this(Enumerable.Empty<PlanarFace>())
         {
         }
 
         public FaceArray Faces { get; } = new();
         public EdgeArray Edges { get; } = new();
-        public double Volume => 0;
+
+        /// <summary>Signed volume from the faces' triangles (divergence theorem).</summary>
+        public double Volume => Triangles().Sum(t => t.A.DotProduct(t.B.CrossProduct(t.C))) / 6.0;
+
         public double SurfaceArea => Faces.Sum(f => f.Area);
-        public XYZ ComputeCentroid() => XYZ.Zero;
-        public BoundingBoxXYZ GetBoundingBox() => new BoundingBoxXYZ();
+
+        public XYZ ComputeCentroid()
+        {
+            var volume = 0.0;
+            var sum = XYZ.Zero;
+            foreach (var (a, b, c) in Triangles())
+            {
+                var v = a.DotProduct(b.CrossProduct(c)) / 6.0;
+                volume += v;
+                sum = sum.Add(a.Add(b).Add(c).Multiply(v / 4.0));
+            }
+
+            return Math.Abs(volume) < 1e-12 ? XYZ.Zero : sum.Divide(volume);
+        }
+
+        public BoundingBoxXYZ GetBoundingBox() => Polygon.Box(Faces.OfType<PlanarFace>().SelectMany(f => f.Vertices)) ?? new BoundingBoxXYZ();
+
+        internal IEnumerable<PlanarFace> PlanarFaces => Faces.OfType<PlanarFace>();
+
+        private IEnumerable<(XYZ A, XYZ B, XYZ C)> Triangles() =>
+            PlanarFaces.SelectMany(f => Enumerable.Range(1, Math.Max(0, f.Vertices.Count - 2)).Select(i => (f.Vertices[0], f.Vertices[i], f.Vertices[i + 1])));
     }
 
     public static class SolidUtils
     {
-        public static Solid CreateTransformed(Solid solid, Transform transform) => new Solid();
+        public static Solid CreateTransformed(Solid solid, Transform transform) =>
+            new Solid(solid.PlanarFaces.Select(f => f.Transformed(transform)));
     }
 
     public static class BooleanOperationsUtils
     {
-        /// <summary>The stand-in keeps no solid geometry: cutting yields an empty solid.</summary>
-        public static Solid CutWithHalfSpace(Solid solid, Plane plane) => new Solid();
+        /// <summary>
+        /// Keeps the part of the solid on the side of the plane its normal points away from: faces are clipped by the
+        /// plane and the cut is closed with a face in the plane.
+        /// </summary>
+        public static Solid CutWithHalfSpace(Solid solid, Plane plane)
+        {
+            double Distance(XYZ p) => p.Subtract(plane.Origin).DotProduct(plane.Normal);
+            var faces = new List<PlanarFace>();
+            var cutPoints = new List<XYZ>();
+            foreach (var face in solid.PlanarFaces)
+            {
+                var kept = new List<XYZ>();
+                var vertices = face.Vertices;
+                for (var i = 0; i < vertices.Count; i++)
+                {
+                    var current = vertices[i];
+                    var next = vertices[(i + 1) % vertices.Count];
+                    double dc = Distance(current), dn = Distance(next);
+                    if (dc >= 0)
+                    {
+                        kept.Add(current);
+                    }
+
+                    if ((dc >= 0) != (dn >= 0))
+                    {
+                        var crossing = current.Add(next.Subtract(current).Multiply(dc / (dc - dn)));
+                        kept.Add(crossing);
+                        cutPoints.Add(crossing);
+                    }
+                }
+
+                if (kept.Count >= 3)
+                {
+                    faces.Add(new PlanarFace(kept, face.MaterialElementId));
+                }
+            }
+
+            var cap = Polygon.ConvexHullInPlane(cutPoints, plane.Normal.Negate());
+            if (cap.Count >= 3)
+            {
+                faces.Add(new PlanarFace(cap, ElementId.InvalidElementId));
+            }
+
+            return new Solid(faces);
+        }
     }
 
     public class Mesh : GeometryObject
@@ -131,6 +246,11 @@ namespace Autodesk.Revit.DB
         public int NumTriangles => triangles.Count;
         public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
         public MeshTriangle get_Triangle(int index) => triangles[index];
+
+        internal IEnumerable<(int A, int B, int C)> Indices => triangles.Select(t => ((int)t.get_Index(0), (int)t.get_Index(1), (int)t.get_Index(2)));
+
+        internal Mesh Transformed(Transform transform) =>
+            new(vertices.Select(transform.OfPoint), Indices) { MaterialElementId = MaterialElementId };
     }
 
     public class MeshTriangle
@@ -150,19 +270,66 @@ namespace Autodesk.Revit.DB
 
     public abstract class Face : GeometryObject
     {
-        public double Area => 0;
+        public virtual double Area => 0;
         public EdgeArrayArray EdgeLoops { get; } = new();
         public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
-        public Mesh Triangulate() => new Mesh(Enumerable.Empty<XYZ>(), Enumerable.Empty<(int, int, int)>());
+        public virtual Mesh Triangulate() => new Mesh(Enumerable.Empty<XYZ>(), Enumerable.Empty<(int, int, int)>());
         public Mesh Triangulate(double levelOfDetail) => Triangulate();
-        public XYZ Evaluate(UV params_) => XYZ.Zero;
-        public BoundingBoxUV GetBoundingBox() => new BoundingBoxUV();
+        public virtual XYZ Evaluate(UV params_) => XYZ.Zero;
+        public virtual BoundingBoxUV GetBoundingBox() => new BoundingBoxUV();
     }
 
+    /// <summary>A planar polygon face. U and V run along the face's first edge and across it, from its first vertex.</summary>
     public class PlanarFace : Face
     {
-        public XYZ FaceNormal { get; internal set; } = XYZ.BasisZ;
-        public XYZ Origin { get; internal set; } = XYZ.Zero;
+        internal PlanarFace(IEnumerable<XYZ> vertices, ElementId materialId)
+        {
+            Vertices = vertices.ToList();
+            MaterialElementId = materialId;
+            var normal = XYZ.Zero;
+            for (var i = 0; i < Vertices.Count; i++)
+            {
+                normal = normal.Add(Vertices[i].CrossProduct(Vertices[(i + 1) % Vertices.Count]));
+            }
+
+            AreaValue = normal.GetLength() / 2;
+            FaceNormal = normal.GetLength() < 1e-12 ? XYZ.BasisZ : normal.Normalize();
+            Origin = Vertices.Count > 0 ? Vertices[0] : XYZ.Zero;
+            XVector = Vertices.Count > 1 && Vertices[1].DistanceTo(Origin) > 1e-12 ? Vertices[1].Subtract(Origin).Normalize() : XYZ.BasisX;
+            YVector = FaceNormal.CrossProduct(XVector);
+            var loop = new EdgeArray();
+            for (var i = 0; i < Vertices.Count; i++)
+            {
+                var next = Vertices[(i + 1) % Vertices.Count];
+                if (Vertices[i].DistanceTo(next) >= 1.0 / 256.0)
+                {
+                    loop.Add(new Edge(Line.CreateBound(Vertices[i], next)));
+                }
+            }
+
+            EdgeLoops.Add(loop);
+        }
+
+        internal IList<XYZ> Vertices { get; }
+        private double AreaValue { get; }
+        public override double Area => AreaValue;
+        public XYZ FaceNormal { get; }
+        public XYZ Origin { get; }
+        public XYZ XVector { get; }
+        public XYZ YVector { get; }
+
+        public override Mesh Triangulate() =>
+            new(Vertices, Enumerable.Range(1, Math.Max(0, Vertices.Count - 2)).Select(i => (0, i, i + 1))) { MaterialElementId = MaterialElementId };
+
+        public override XYZ Evaluate(UV params_) => Origin.Add(XVector.Multiply(params_.U)).Add(YVector.Multiply(params_.V));
+
+        public override BoundingBoxUV GetBoundingBox()
+        {
+            var uv = Vertices.Select(p => p.Subtract(Origin)).Select(d => (U: d.DotProduct(XVector), V: d.DotProduct(YVector))).ToList();
+            return uv.Count == 0 ? new BoundingBoxUV() : new BoundingBoxUV(uv.Min(p => p.U), uv.Min(p => p.V), uv.Max(p => p.U), uv.Max(p => p.V));
+        }
+
+        internal PlanarFace Transformed(Transform transform) => new(Vertices.Select(transform.OfPoint), MaterialElementId);
     }
 
     public class CylindricalFace : Face
@@ -184,6 +351,45 @@ namespace Autodesk.Revit.DB
     {
     }
 
+    /// <summary>Point-set helpers of the stand-in's geometry.</summary>
+    internal static class Polygon
+    {
+        internal static BoundingBoxXYZ? Box(IEnumerable<XYZ> points)
+        {
+            var list = points.ToList();
+            return list.Count == 0
+                ? null
+                : new BoundingBoxXYZ
+                {
+                    Min = new XYZ(list.Min(p => p.X), list.Min(p => p.Y), list.Min(p => p.Z)),
+                    Max = new XYZ(list.Max(p => p.X), list.Max(p => p.Y), list.Max(p => p.Z)),
+                };
+        }
+
+        /// <summary>The convex hull of points lying in one plane, counter-clockwise about <paramref name="normal"/>.</summary>
+        internal static List<XYZ> ConvexHullInPlane(IList<XYZ> points, XYZ normal)
+        {
+            var distinct = new List<XYZ>();
+            foreach (var point in points)
+            {
+                if (!distinct.Any(p => p.DistanceTo(point) < 1e-9))
+                {
+                    distinct.Add(point);
+                }
+            }
+
+            if (distinct.Count < 3)
+            {
+                return distinct;
+            }
+
+            var center = distinct.Aggregate(XYZ.Zero, (a, p) => a.Add(p)).Divide(distinct.Count);
+            var x = distinct[0].Subtract(center).Normalize();
+            var y = normal.Normalize().CrossProduct(x);
+            return distinct.OrderBy(p => Math.Atan2(p.Subtract(center).DotProduct(y), p.Subtract(center).DotProduct(x))).ToList();
+        }
+    }
+
     public class Edge : GeometryObject
     {
         private readonly Curve curve;
@@ -202,6 +408,8 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Face> faces = new();
 
+        internal void Add(Face face) => faces.Add(face);
+
         public int Size => faces.Count;
         public bool IsEmpty => faces.Count == 0;
         public Face this[int index] => faces[index];
@@ -213,6 +421,8 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Edge> edges = new();
 
+        internal void Add(Edge edge) => edges.Add(edge);
+
         public int Size => edges.Count;
         public bool IsEmpty => edges.Count == 0;
         public Edge this[int index] => edges[index];
@@ -223,6 +433,8 @@ namespace Autodesk.Revit.DB
     public class EdgeArrayArray : IEnumerable<EdgeArray>
     {
         private readonly List<EdgeArray> loops = new();
+
+        internal void Add(EdgeArray loop) => loops.Add(loop);
 
         public int Size => loops.Count;
         public bool IsEmpty => loops.Count == 0;

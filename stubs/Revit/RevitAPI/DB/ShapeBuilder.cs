@@ -109,19 +109,34 @@ namespace Autodesk.Revit.DB
         {
         }
 
-        /// <summary>Makes one mesh per face set; a solid target without a mesh fallback yields nothing.</summary>
+        /// <summary>
+        /// Makes a solid of each closed face set (unless the target is a mesh), else a mesh of it (unless a solid target
+        /// aborts instead of falling back to a mesh).
+        /// </summary>
         public void Build()
         {
             var issues = faceSets.Select(set => set.Faces.Where(f => f.Vertices.Count < 3).Select(_ => new TessellatedBuildIssue("A face has fewer than three vertices.")).ToList()).ToList();
             var meshAllowed = Target != TessellatedShapeBuilderTarget.Solid || Fallback != TessellatedShapeBuilderFallback.Abort;
             var objects = new List<GeometryObject>();
-            if (meshAllowed)
+            var outcome = TessellatedShapeBuilderOutcome.Nothing;
+            foreach (var set in faceSets)
             {
-                foreach (var set in faceSets)
+                var faces = set.Faces.Where(f => f.Vertices.Count >= 3).ToList();
+                if (faces.Count == 0)
+                {
+                    continue;
+                }
+
+                if (set.IsSolid && Target != TessellatedShapeBuilderTarget.Mesh)
+                {
+                    objects.Add(new Solid(faces.Select(f => new PlanarFace(f.Vertices, f.MaterialId))));
+                    outcome = TessellatedShapeBuilderOutcome.Solid;
+                }
+                else if (meshAllowed)
                 {
                     var vertices = new List<XYZ>();
                     var triangles = new List<(int, int, int)>();
-                    foreach (var face in set.Faces.Where(f => f.Vertices.Count >= 3))
+                    foreach (var face in faces)
                     {
                         var first = vertices.Count;
                         vertices.AddRange(face.Vertices);
@@ -131,14 +146,12 @@ namespace Autodesk.Revit.DB
                         }
                     }
 
-                    if (triangles.Count > 0)
-                    {
-                        objects.Add(new Mesh(vertices, triangles) { MaterialElementId = set.Faces[0].MaterialId });
-                    }
+                    objects.Add(new Mesh(vertices, triangles) { MaterialElementId = faces[0].MaterialId });
+                    outcome = outcome == TessellatedShapeBuilderOutcome.Solid ? outcome : TessellatedShapeBuilderOutcome.Mesh;
                 }
             }
 
-            result = new TessellatedShapeBuilderResult(objects.Count > 0 ? TessellatedShapeBuilderOutcome.Mesh : TessellatedShapeBuilderOutcome.Nothing, objects, issues);
+            result = new TessellatedShapeBuilderResult(outcome, objects, issues);
         }
 
         public TessellatedShapeBuilderResult GetBuildResult() =>

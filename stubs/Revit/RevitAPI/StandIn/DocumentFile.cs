@@ -10,7 +10,8 @@
 //       "parameters": { "ALL_MODEL_MARK": "W1", "Comments": "text", "WALL_USER_HEIGHT_PARAM": 10.0, "Count": 3,
 //                       "WALL_BASE_CONSTRAINT": { "elementId": 10 }, "Area": { "double": 12.5, "readOnly": true } },
 //       "location": { "curve": [[0,0,0],[20,0,0]] } or { "point": [0,0,0], "rotation": 0.0 },
-//       "boundingBox": { "min": [0,-0.3,0], "max": [20,0.3,10] },
+//       "boundingBox": { "min": [0,-0.3,0], "max": [20,0.3,10] },   (optional: else the box around "geometry")
+//       "geometry": [ { "box": { "min": [0,-0.3,0], "max": [20,0.3,10] }, "material": 300 } ],   (see StandIn/GeometryFile.cs)
 //       "transform": { "origin": [0,0,0], "basisX": [1,0,0], "basisY": [0,1,0], "basisZ": [0,0,1] },
 //       "properties": { "<member name>": value, ... } } ] }
 // "class" is the simple name of an element class of this assembly (Wall, FamilyInstance, View3D, Room...).
@@ -45,7 +46,23 @@ namespace Autodesk.Revit.StandIn
         {
             var document = new Document(application, title, string.Empty);
             AddCategories(document);
+            AddProjectInformation(document);
             return document;
+        }
+
+        /// <summary>Every project has its project information element; a file that lists none gets an empty one.</summary>
+        private static void AddProjectInformation(Document document)
+        {
+            if (document.IsFamilyDocument || document.Elements.OfType<ProjectInfo>().Any())
+            {
+                return;
+            }
+
+            var info = new ProjectInfo { Id = new ElementId(document.NewId()) };
+            info.UniqueId = $"{document.CreationGUID}-{info.Id.Value:x8}";
+            info.SetNameSilently("Project Information");
+            info.Category = document.Settings.Categories.get_Item(BuiltInCategory.OST_ProjectInformation);
+            document.Load(info);
         }
 
         internal static Document Load(Application application, string path)
@@ -70,6 +87,7 @@ namespace Autodesk.Revit.StandIn
                 }
             }
 
+            AddProjectInformation(document);
             return document;
         }
 
@@ -199,6 +217,11 @@ namespace Autodesk.Revit.StandIn
             if (item.TryGetProperty("transform", out var transform))
             {
                 element.Properties["Transform"] = transform.Clone();
+            }
+
+            if (item.TryGetProperty("geometry", out var geometry))
+            {
+                element.Properties["Geometry"] = geometry.Clone();
             }
 
             if (item.TryGetProperty("boundingBox", out var box))

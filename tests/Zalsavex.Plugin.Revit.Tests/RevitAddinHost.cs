@@ -1,0 +1,154 @@
+using System.Runtime.CompilerServices;
+using System.Text.Json.Nodes;
+using Autodesk.Revit.StandIn;
+using Autodesk.Revit.UI;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using Zalsavex.Plugin.Core.Hosting;
+using Zalsavex.Plugin.Core.Progress;
+using Zalsavex.Plugin.Core.Streaming;
+using Zalsavex.Plugin.Revit.Automation;
+using Zalsavex.Plugin.Revit.Comments;
+using Zalsavex.Plugin.Revit.Conversions;
+using Zalsavex.Plugin.Revit.Events;
+using Zalsavex.Plugin.Revit.Extracting;
+using Zalsavex.Plugin.Revit.Extracting.Services;
+using Zalsavex.Plugin.Revit.Import;
+using Zalsavex.Plugin.Revit.Managers;
+using Zalsavex.Plugin.Revit.Metadata;
+using Zalsavex.Plugin.Revit.Options;
+using Zalsavex.Plugin.Revit.Resources;
+using Zalsavex.Plugin.Revit.Schemas;
+using Zalsavex.Plugin.Revit.Streaming;
+using Zalsavex.Plugin.Revit.Transactions;
+using Zalsavex.Plugin.Revit.UI;
+using Zalsavex.Plugin.Revit.UI.Abstractions;
+using Zalsavex.Plugin.UI;
+using Zalsavex.Plugin.UI.Abstractions;
+using Zalsavex.Plugin.UI.Utilities;
+using Zalsavex.Plugin.UI.ViewModels;
+
+namespace Zalsavex.Plugin.Revit.Tests;
+
+/// <summary>
+/// The add-in as Revit runs it, as far as this machine can: a Revit stand-in session, and the plug-in host with the
+/// services PluginApplication.OnStartup registers. OnStartup itself cannot run here (it captures WPF's Dispatcher, and
+/// the Windows Desktop runtime is not on this machine), so the registrations are the same list, with the two that need
+/// WPF given their plain parts: the main-thread dispatcher runs on the calling thread, and the WPF pane and ribbon
+/// (ZalsavexPane, ZalsavexRibbonPanel) are left out.
+/// </summary>
+public sealed class RevitAddinHost : IDisposable
+{
+    public RevitAddinHost()
+    {
+        Folder = Directory.CreateTempSubdirectory("zalsavex-revit-").FullName;
+        Session = RevitSession.Start();
+
+        var settingsPath = Path.Combine(Folder, "revit-settings.json");
+        File.WriteAllText(settingsPath, new JsonObject
+        {
+            ["Version"] = "0.1",
+            ["Core"] = new JsonObject
+            {
+                ["ApiEndpoint"] = BackendEndpoint,
+                ["HiveEndpoint"] = BackendEndpoint,
+                ["GrpcEndpoint"] = BackendEndpoint,
+                ["NotificationEndpoint"] = BackendEndpoint,
+                ["InstallerReleasesRepositoryUrl"] = Folder,
+                ["EnableTelemetry"] = false,
+            },
+        }.ToJsonString());
+
+        var settings = new PluginHostSettings
+        {
+            App = "Revit",
+            Version = new Version(1, 0, 0),
+            HostApplicationVersion = $"Revit {Session.Application.ControlledApplication.VersionBuild}",
+            SettingPath = settingsPath,
+            AdditionalOptions = [typeof(RevitPluginOptions)],
+            LoggingSettings = new LoggingSettings { LogFileDirectory = Folder, LogFileName = "RevitPlugin", TelemetryPluginName = "Revit2024" },
+        };
+
+        var builder = PluginHost.CreatePluginHostBuilder(settings);
+        builder.Services
+            .AddSingleton(Session.UIControlledApplication)
+            .AddSingleton<IMainThreadDispatcher, InlineDispatcher>()
+            .AddSingleton<IHostWindow, HostWindow>()
+            .AddSingleton<CommentIconDragMouseHook>()
+            .AddSingleton<RevitCommentEditorPluginIntegration>()
+            .AddSingleton(sp => sp.GetRequiredService<RevitCommentEditorPluginIntegration>() as ICommentEditorPluginIntegration)
+            .AddSingleton(sp => sp.GetRequiredService<RevitCommentEditorPluginIntegration>() as IRevitCommentEditorIntegration)
+            .AddSingleton<CommentPrintSuppressionService>()
+            .AddSingleton<DocumentStateManager>()
+            .AddSingleton(sp => sp.GetRequiredService<DocumentStateManager>() as INoodleProjectViewModelSource)
+            .AddSingleton<INoodleViewModelHost, RevitNoodleViewModelHost>()
+            .AddSingleton<RevitShapeBuilder>()
+            .AddSingleton<RevitImportBridge>()
+            .AddSingleton<ISyncRequestsDispatcher, RevitSyncRequestsDispatcher>()
+            .AddUIServices()
+            .AddSingleton<ExternalEventsOrchestratorService>()
+            .AddSingleton<RevitUIAutomation>()
+            .AddSingleton<ZalsavexAutomationApi>()
+            .AddSingleton<RevitDocumentMetadataReader>()
+            .AddSingleton<DocumentStorageSerializer>()
+            .AddSingleton<ZalsavexMetadataSchema>()
+            .AddSingleton<TransactionMachine>()
+            .AddSingleton<RevitTransactionsService>()
+            .AddSingleton<ElementFilterProvider>()
+            .AddSingleton<EditModeChecker>()
+            .AddSingleton<RevitTemporaryGraphicsHandler>()
+            .AddSingleton<LateLoadHandler>()
+            .AddSingleton<RevitAddinContentLocator>()
+            .AddSingleton<RevitEventsManager>()
+            .AddSingleton<StreamConnectionRecoveryHandler>()
+            .AddSingleton<IStreamRecoveryHost, RevitStreamRecoveryHost>()
+            .AddSingleton<StreamRecoveryManager>()
+            .AddSingleton<PluginEventsManager>()
+            .AddSingleton<SheetPublishingService>()
+            .AddSingleton<RevitDocumentLifecycleManager>()
+            .AddSingleton<RevitDocumentEvents>()
+            // The WPF parts: message boxes have no factory (no test opens one) and the ribbon panel is the object
+            // whose construction would have built the WPF button images.
+            .AddSingleton(sp => new ModalsHelper(null!, sp.GetRequiredService<IMainThreadDispatcher>()))
+            .AddSingleton(_ => (MessageBoxFactory)RuntimeHelpers.GetUninitializedObject(typeof(MessageBoxFactory)))
+            .AddSingleton(_ => (ZalsavexRibbonPanel)RuntimeHelpers.GetUninitializedObject(typeof(ZalsavexRibbonPanel)))
+            .AddTransient<StreamTaskScheduler>()
+            .AddTransient<StreamProgressReporter>()
+            .AddExtractors()
+            .AddConverters();
+        PluginHost.Instance.BuildAndStart(builder);
+
+        // The comment editor is created before Revit's context exists, so it takes the add-in's own path for runs
+        // without Revit's UI: no Win32 mouse hook (user32) and no view events.
+        Get<RevitCommentEditorPluginIntegration>();
+        Integration.RevitContext.Initialize(Session.UIControlledApplication);
+    }
+
+    /// <summary>Where the add-in's server endpoints point: the backend stand-in when a test started one, else nothing listens.</summary>
+    public static string BackendEndpoint { get; set; } = "http://127.0.0.1:9";
+
+    public string Folder { get; }
+
+    public RevitSession Session { get; }
+
+    public T Get<T>() where T : class => PluginHost.Instance.GetService<T>();
+
+    public static string DocumentPath(string name) => Path.Combine(AppContext.BaseDirectory, "Documents", name);
+
+    public void Dispose()
+    {
+        PluginHost.Instance.Stop();
+    }
+
+    private sealed class InlineDispatcher : IMainThreadDispatcher
+    {
+        public void Invoke(Action action) => action();
+
+        public T Invoke<T>(Func<T> function) => function();
+    }
+}
+
+[CollectionDefinition(nameof(RevitAddinHost))]
+public sealed class RevitAddinHostCollection : ICollectionFixture<RevitAddinHost>
+{
+}
