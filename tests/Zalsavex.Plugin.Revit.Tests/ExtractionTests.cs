@@ -12,6 +12,10 @@ namespace Zalsavex.Plugin.Revit.Tests;
 [Collection(nameof(RevitAddinHost))]
 public class ExtractionTests(RevitAddinHost host)
 {
+    /// <summary>
+    /// The 3-D publish of a new asset: the document is extracted through its publishing view and every pending
+    /// conversion becomes domain objects, from the elements' geometry (feet) in metres.
+    /// </summary>
     [Fact]
     public async Task DocumentIsExtractedAndConvertedToDomainObjects()
     {
@@ -21,13 +25,29 @@ public class ExtractionTests(RevitAddinHost host)
         var creation = await host.Get<GeometryPublishingService>().CreatePublishTask(
             document, null, 1, Guid.Empty, "Office", view, new UnitSettings(DomainUnit.Foot, DomainUnit.Meter),
             host.Get<StreamProgressReporter>(), ImmutableHashSet<ElementId>.Empty, CancellationToken.None);
-
         var converter = host.Get<DesignAppConverter>();
         var objects = creation.StreamTask.PendingConversions
-            .Select(p => converter.ToAlmetia(p, CancellationToken.None))
-            .SelectMany(r => r.Objects)
+            .SelectMany(p => converter.ToAlmetia(p, CancellationToken.None).Objects)
             .ToList();
-        foreach (var o in objects) Console.WriteLine($"{o.GetType().Name} {o.ObjectId}");
-        Assert.NotEmpty(objects);
+
+        var documentAsset = objects.OfType<DomainThreeDModelDynamicAsset>().First(a => a.ParentObjectId == null);
+        Assert.Equal("Office", documentAsset.Name);
+
+        // The desk's type becomes an asset holding the type's geometry once; the desk places it.
+        var deskAsset = objects.OfType<DomainThreeDModelDynamicAsset>().Single(a => a.ParentObjectId == documentAsset.ObjectId);
+        var deskMesh = Assert.Single(objects.OfType<DomainMesh>(), m => m.ParentObjectId == deskAsset.ObjectId);
+        Assert.Equal(24, deskMesh.Vertices!.Count / 3);
+        Assert.Equal(0.762, deskMesh.Vertices.Max(), 6);
+        var desk = Assert.Single(objects.OfType<DomainAssetInstance>());
+        Assert.Equal(deskAsset.ObjectId, desk.ReferenceAssetId);
+        Assert.Equal([2.4384, 1.8288, 0.0], desk.TransformationMatrix![12..15].Select(v => Math.Round(v, 6)));
+
+        // Each wall is one mesh under the document asset, in metres: the 20 ft wall runs from 0 to 6.096 m.
+        var walls = objects.OfType<DomainMesh>().Where(m => m.ExternalProperties?.RevitCategoryValue?.Value == DomainRevitCategory.Walls).ToList();
+        Assert.Equal(2, walls.Count);
+        Assert.All(walls, w => Assert.Equal(documentAsset.ObjectId, w.ParentObjectId));
+        Assert.Contains(walls, w => Math.Abs(Xs(w).Max() - 6.096) < 1e-6 && Math.Abs(Xs(w).Min()) < 1e-6);
     }
+
+    private static IEnumerable<double> Xs(DomainMesh mesh) => mesh.Vertices!.Where((_, i) => i % 3 == 0);
 }
