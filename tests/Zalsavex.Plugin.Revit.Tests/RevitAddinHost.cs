@@ -133,6 +133,22 @@ public sealed class RevitAddinHost : IDisposable
 
     public T Get<T>() where T : class => PluginHost.Instance.GetService<T>();
 
+    /// <summary>PluginFacade.Initialize's subscriptions to Revit's and the plug-in's events (once).</summary>
+    public void SubscribeStartupEvents()
+    {
+        lock (this)
+        {
+            if (!subscribed)
+            {
+                Get<RevitEventsManager>().SubscribeRevitAppEvents();
+                Get<PluginEventsManager>().SubscribePluginEvents();
+                subscribed = true;
+            }
+        }
+    }
+
+    private bool subscribed;
+
     public static string DocumentPath(string name) => Path.Combine(AppContext.BaseDirectory, "Documents", name);
 
     public void Dispose()
