@@ -44,7 +44,8 @@ public sealed class RevitAddinHost : IDisposable
         Folder = Directory.CreateTempSubdirectory("zalsavex-revit-").FullName;
         Session = RevitSession.Start();
 
-        var settingsPath = Path.Combine(Folder, "revit-settings.json");
+        // Beside the add-in, as PluginApplication keeps it: the add-in's content/ is found from its folder.
+        var settingsPath = Path.Combine(AppContext.BaseDirectory, "revit-settings.json");
         File.WriteAllText(settingsPath, new JsonObject
         {
             ["Version"] = "0.1",

@@ -135,14 +135,19 @@ namespace Autodesk.Revit.DB
             }
         }
 
+        /// <summary>Stand-in only (not Revit's API): the controls shown, by index, for a host or test to look at.</summary>
+        public IReadOnlyDictionary<int, (InCanvasControlData Data, ElementId ViewId, bool Visible)> Controls => controls;
+
         public int AddControl(InCanvasControlData data, ElementId viewId)
         {
+            RequireImage(data);
             controls[nextIndex] = (data, viewId, true);
             return nextIndex++;
         }
 
         public void UpdateControl(int index, InCanvasControlData data)
         {
+            RequireImage(data);
             var control = Get(index);
             controls[index] = (data, control.ViewId, control.Visible);
         }
@@ -160,6 +165,14 @@ namespace Autodesk.Revit.DB
         }
 
         public void Clear() => controls.Clear();
+
+        private static void RequireImage(InCanvasControlData data)
+        {
+            if (!System.IO.File.Exists(data.ImagePath))
+            {
+                throw new Exceptions.ArgumentException($"The control's image {data.ImagePath} does not exist.");
+            }
+        }
 
         private (InCanvasControlData Data, ElementId ViewId, bool Visible) Get(int index) =>
             controls.TryGetValue(index, out var control) ? control : throw new Exceptions.ArgumentException($"No temporary graphics control with index {index}.");
