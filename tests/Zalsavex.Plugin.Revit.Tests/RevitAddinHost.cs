@@ -1,4 +1,13 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Web;
+using Backend.StandIn;
+using Cognito.StandIn;
+using Microsoft.AspNetCore.Builder;
+using Zalsavex.Plugin.Auth;
+using Zalsavex.Plugin.Core.Authentication;
 using System.Text.Json.Nodes;
 using Autodesk.Revit.StandIn;
 using Autodesk.Revit.UI;
@@ -31,7 +40,8 @@ using Zalsavex.Plugin.UI.ViewModels;
 namespace Zalsavex.Plugin.Revit.Tests;
 
 /// <summary>
-/// The add-in as Revit runs it, as far as this machine can: a Revit stand-in session, and the plug-in host with the
+/// The add-in as Revit runs it, as far as this machine can: a Revit stand-in session, the backend stand-in on free ports
+/// of 127.0.0.1 with a signed-in user, and the plug-in host (its settings pointing at that backend) with the
 /// services PluginApplication.OnStartup registers. OnStartup itself cannot run here (it captures WPF's Dispatcher, and
 /// the Windows Desktop runtime is not on this machine), so the registrations are the same list, with the two that need
 /// WPF given their plain parts: the main-thread dispatcher runs on the calling thread, and the WPF pane and ribbon
@@ -39,9 +49,26 @@ namespace Zalsavex.Plugin.Revit.Tests;
 /// </summary>
 public sealed class RevitAddinHost : IDisposable
 {
+    public const string User = "ann@example.com";
+    public const string Password = "secret";
+
+    private readonly WebApplication backend;
+
     public RevitAddinHost()
     {
         Folder = Directory.CreateTempSubdirectory("zalsavex-revit-").FullName;
+        int apiPort = FreePort(), grpcPort = FreePort();
+        backend = BackendProgram.Build(
+        [
+            $"--Backend:Port={apiPort}",
+            $"--Backend:GrpcPort={grpcPort}",
+            $"--Backend:ReleasesFolder={Path.Combine(Folder, "releases")}",
+            $"--Backend:SeedUsers:0={User}:{Password}:Ann Lee",
+            "--Logging:LogLevel:Default=Warning",
+        ]);
+        backend.StartAsync().GetAwaiter().GetResult();
+        var api = $"http://127.0.0.1:{apiPort}";
+        var grpc = $"http://127.0.0.1:{grpcPort}";
         Session = RevitSession.Start();
 
         // Beside the add-in, as PluginApplication keeps it: the add-in's content/ is found from its folder.
@@ -51,11 +78,12 @@ public sealed class RevitAddinHost : IDisposable
             ["Version"] = "0.1",
             ["Core"] = new JsonObject
             {
-                ["ApiEndpoint"] = BackendEndpoint,
-                ["HiveEndpoint"] = BackendEndpoint,
-                ["GrpcEndpoint"] = BackendEndpoint,
-                ["NotificationEndpoint"] = BackendEndpoint,
-                ["InstallerReleasesRepositoryUrl"] = Folder,
+                ["ApiEndpoint"] = api,
+                ["HiveEndpoint"] = api,
+                ["GrpcEndpoint"] = grpc,
+                ["GrpcWriteEndpoint"] = grpc,
+                ["NotificationEndpoint"] = api,
+                ["InstallerReleasesRepositoryUrl"] = api + "/releases",
                 ["EnableTelemetry"] = false,
             },
         }.ToJsonString());
@@ -123,10 +151,34 @@ public sealed class RevitAddinHost : IDisposable
         // without Revit's UI: no Win32 mouse hook (user32) and no view events.
         Get<RevitCommentEditorPluginIntegration>();
         Integration.RevitContext.Initialize(Session.UIControlledApplication);
+
+        // Signed in as the plug-in manager saves what the backend's login page hands on.
+        using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var redirect = client.PostAsync(api + "/desktop-login?v=2",
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = User, ["password"] = Password })).GetAwaiter().GetResult().Headers.Location!;
+        var credentials = JsonSerializer.Deserialize<UserCredentials>(HttpUtility.ParseQueryString(redirect.Query)["authInfo"]!,
+            new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+        UserCredentialsHelper.SaveAndEncrypt(credentials!);
+        Assert.True(Get<IAuthFlow>().Login(launchBrowser: false).GetAwaiter().GetResult());
     }
 
-    /// <summary>Where the add-in's server endpoints point: the backend stand-in when a test started one, else nothing listens.</summary>
-    public static string BackendEndpoint { get; set; } = "http://127.0.0.1:9";
+    /// <summary>This run's own temp folder and sign-in store, apart from the user's.</summary>
+    [ModuleInitializer]
+    internal static void UsePrivateFolders()
+    {
+        var temp = Path.Combine(Path.GetTempPath(), "zalsavex-revit-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(temp);
+        Environment.SetEnvironmentVariable("TMPDIR", temp + Path.DirectorySeparatorChar);
+        Environment.SetEnvironmentVariable(CognitoUserStore.PathVariable, Path.Combine(temp, "cognito", "store.json"));
+        Environment.SetEnvironmentVariable("OTEL_EXPORTER_OTLP_ENDPOINT", "http://127.0.0.1:4318");
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
 
     public string Folder { get; }
 
@@ -154,7 +206,15 @@ public sealed class RevitAddinHost : IDisposable
 
     public void Dispose()
     {
-        PluginHost.Instance.Stop();
+        try
+        {
+            PluginHost.Instance.Stop();
+        }
+        finally
+        {
+            backend.StopAsync().GetAwaiter().GetResult();
+            ((IDisposable)backend).Dispose();
+        }
     }
 
     private sealed class InlineDispatcher : IMainThreadDispatcher
