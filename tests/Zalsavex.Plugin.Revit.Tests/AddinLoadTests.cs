@@ -33,7 +33,7 @@ public class AddinLoadTests(RevitAddinHost host)
         Assert.Contains(handlers, h => h.StartsWith("SelectionChanged -> " + typeof(RevitEventsManager).FullName));
 
         // The document's state needs WPF here (the sheet model's System.Windows.Size), so the comment commands stay off.
-        host.Session.OpenAndActivate(RevitAddinHost.DocumentPath("office.json"));
+        host.Open("office.json");
         Assert.True(host.Session.IsCommandAvailable(new CmdAvailabilityDefault()));
         Assert.False(host.Session.IsCommandAvailable(new CmdAvailabilityComment()));
         Assert.Equal(Result.Succeeded, host.Session.RunExternalCommand(new ZalsavexPaneCmd(), out _));

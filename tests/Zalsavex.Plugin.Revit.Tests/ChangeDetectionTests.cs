@@ -17,7 +17,7 @@ public class ChangeDetectionTests(RevitAddinHost host)
     [Fact]
     public void EditsBetweenTwoStatesOfADocumentAreDetected()
     {
-        var document = host.Session.OpenAndActivate(RevitAddinHost.DocumentPath("office.json")).Document;
+        var document = host.Open("office.json");
         var view = (View3D)document.GetElement(new ElementId(30));
         var collecting = host.Get<GeometryCollectingService>();
         var filter = host.Get<ElementFilterProvider>().ElementsFilter;

@@ -20,7 +20,7 @@ public class CommentTests(RevitAddinHost host)
     [Fact]
     public void CommentMarkerIsPlacedMovedHiddenAndRemoved()
     {
-        var document = host.Session.OpenAndActivate(RevitAddinHost.DocumentPath("office.json")).Document;
+        var document = host.Open("office.json");
         var viewModel = host.Get<NoodleViewModel>();
         var repository = new RevitCommentsRepository();
         var graphics = new RevitCommentGraphicsManager(document, viewModel, repository, host.Get<RevitAddinContentLocator>());

@@ -19,7 +19,7 @@ public class ExtractionTests(RevitAddinHost host)
     [Fact]
     public async Task DocumentIsExtractedAndConvertedToDomainObjects()
     {
-        var document = host.Session.OpenAndActivate(RevitAddinHost.DocumentPath("office.json")).Document;
+        var document = host.Open("office.json");
         var view = (View3D)document.GetElement(new ElementId(30));
 
         var creation = await host.Get<GeometryPublishingService>().CreatePublishTask(

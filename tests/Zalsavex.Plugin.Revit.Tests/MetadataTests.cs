@@ -17,7 +17,7 @@ public class MetadataTests(RevitAddinHost host)
     [Fact]
     public void MetadataIsWrittenThenReadBackAndRemoved()
     {
-        var document = host.Session.OpenAndActivate(RevitAddinHost.DocumentPath("office.json")).Document;
+        var document = host.Open("office.json");
         var serializer = host.Get<DocumentStorageSerializer>();
         var written = new DocumentStorageData { DocumentId = Guid.NewGuid() };
 

@@ -24,7 +24,7 @@ public class PublishTests(RevitAddinHost host)
         var transport = host.Get<ITransport>();
         var user = (await transport.GetUser(CancellationToken.None))!;
         var organization = (await transport.GetOrganizations(user.UserId, CancellationToken.None)).First();
-        var document = host.Session.OpenAndActivate(RevitAddinHost.DocumentPath("office.json")).Document;
+        var document = host.Open("office.json");
 
         var result = await api.PublishAsync(new ZalsavexPublishOptions
         {

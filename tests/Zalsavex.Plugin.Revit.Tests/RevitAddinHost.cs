@@ -202,7 +202,13 @@ public sealed class RevitAddinHost : IDisposable
 
     private bool subscribed;
 
-    public static string DocumentPath(string name) => Path.Combine(AppContext.BaseDirectory, "Documents", name);
+    /// <summary>Opens a copy of a test document of its own (Revit would hand back the open document of the same file).</summary>
+    public Autodesk.Revit.DB.Document Open(string name)
+    {
+        var copy = Path.Combine(Folder, $"{Path.GetFileNameWithoutExtension(name)}-{Guid.NewGuid():N}.json");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Documents", name), copy);
+        return Session.OpenAndActivate(copy).Document;
+    }
 
     public void Dispose()
     {
