@@ -15,7 +15,9 @@ namespace Zalsavex.Plugin.Core.Messaging
             ProjectId = projectId;
         }
 
-        /// <summary>The deleted project, as the plug-ins' receivers read it.</summary>
+        /// <summary>
+        /// The deleted project; the panels of the newer generation send the whole project.
+        /// </summary>
         public Models.Domain.DomainProject? Project { get; }
 
         public ProjectDeletedMessage(Models.Domain.DomainProject project)
