@@ -15,7 +15,6 @@ using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Managers;
 using Zalsavex.Plugin.Core.Models;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Models.Transport;
 using Zalsavex.Plugin.Core.Options;
 using Zalsavex.Plugin.Core.Progress;
 using Zalsavex.Plugin.Core.Services.ProjectAssets.AssetSelection;
@@ -400,7 +399,7 @@ namespace Zalsavex.Plugin.Revit.Models
             RemoveZalsavexMetadata();
             ResetDocumentId();
             NoodleProjectViewModel.IsShowSaveRecommendedStatus = true;
-            ChangeProject(Constants.DisconnectedProject);
+            ChangeProject(Core.Constants.DisconnectedProject);
         }
 
         /// <summary>
@@ -447,7 +446,7 @@ namespace Zalsavex.Plugin.Revit.Models
 
                 if (requestMetadata)
                 {
-                    metadataManager.Request(Project, DocumentId);
+                    metadataManager.Request(Project, DocumentId, false);
                 }
 
                 return true;

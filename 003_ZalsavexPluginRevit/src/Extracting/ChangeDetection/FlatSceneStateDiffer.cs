@@ -2,13 +2,11 @@ using Autodesk.Revit.DB;
 using Microsoft.Extensions.Logging;
 using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Extracting.ChangeDetection;
-using Zalsavex.Plugin.Core.Extracting.Models;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Utilities;
 using Zalsavex.Plugin.Diagnostics;
 using Zalsavex.Plugin.Revit.Conversions.Extensions;
 using Zalsavex.Plugin.Revit.Extensions;
-using Zalsavex.Plugin.Revit.Extracting.ChangeDetection.InstanceCollection;
 using Zalsavex.Plugin.Revit.Extracting.Helpers;
 using Zalsavex.Plugin.Revit.Extracting.Model;
 using System;
@@ -98,7 +96,7 @@ public sealed partial class FlatSceneStateDiffer : RevitDocumentDifferBase
         var isModified = context.ForceUpdate || !diff.Empty;
         // A changed link is recorded only by its owner, so a document linked more than once is not
         // reported twice.
-        if (Check(node, linkAsset, context, explicitIsModified: isModified)
+        if (Check(node, linkAsset, context, forceUpdate: isModified)
             && context.LinkOwners.IsOwner(node))
         {
           linksDiff.Modified.Add(diff);
@@ -120,7 +118,7 @@ public sealed partial class FlatSceneStateDiffer : RevitDocumentDifferBase
 
           var diff = VisitDocumentNode(node, fallback, context, hostScopeGuid);
           var isModified = context.ForceUpdate || !diff.Empty;
-          if (!Check(node, fallback, context, explicitIsModified: isModified)
+          if (!Check(node, fallback, context, forceUpdate: isModified)
               || !context.LinkOwners.IsOwner(node))
           {
             continue;
@@ -226,7 +224,7 @@ public sealed partial class FlatSceneStateDiffer : RevitDocumentDifferBase
         GetLinkStableGuid(linkNode, parentScopeGuid),
         GetLinkStableGuid(linkNode, projectGuid),
     };
-    foreach (var candidateId in candidateIdentities.Select(id => id.ForModelAsset(isDocumentId: true)))
+    foreach (var candidateId in candidateIdentities.Select(id => PersistenceModelIdHelper.ForModelAsset(id, true)))
     {
       if (candidateId != Guid.Empty && models.TryGetValue(candidateId, out var match))
       {
@@ -365,7 +363,7 @@ public sealed partial class FlatSceneStateDiffer : RevitDocumentDifferBase
             parentNode.CADLinks,
             symbol.Components,
             context,
-            parentDocumentAssetIdOverride: id);
+            parentAssetId: id);
 
         var forceUpdate = context.ForceUpdate || hasNewNestedSymbol;
         if (Check(node, symbol, parentNode, context, forceUpdate))
@@ -398,7 +396,7 @@ public sealed partial class FlatSceneStateDiffer : RevitDocumentDifferBase
           parentNode.CADLinks,
           ImmutableDictionary<ElementId, IDataNode>.Empty,
           context,
-          parentDocumentAssetIdOverride: newId);
+          parentAssetId: newId);
 
       symbolsDiff.Created.Add(createDiff);
       symbolsWithDiffs[symbolId] = node.DomainObject;
