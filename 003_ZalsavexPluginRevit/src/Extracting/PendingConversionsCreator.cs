@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
-using Almetia.Revit.Logging;
 using Microsoft.Extensions.Logging;
 using Zalsavex.Plugin.Core.Conversions.Interfaces;
 using Zalsavex.Plugin.Core.Extracting.ChangeDetection;
@@ -16,9 +15,6 @@ using Zalsavex.Plugin.Revit.Extracting.ChangeDetection;
 using Zalsavex.Plugin.Revit.Extracting.Model;
 using Zalsavex.Plugin.Revit.Models;
 using Zalsavex.Plugin.Revit.Conversions;
-using Zalsavex.Plugin.Revit.Enums;
-using Engine.Entities;
-using Zalsavex.Plugin.Revit.Logging;
 using Zalsavex.Plugin.UI.Abstractions;
 using System;
 using System.Collections.Generic;
@@ -113,9 +109,9 @@ namespace Zalsavex.Plugin.Revit.Extracting
             conversionOptions.NativeGeometry = BuildNativeGeometryIndex(documentNode, conversionOptions);
 
             ChangesDetectionOptions changesDetectionOptions =
-                new ChangesDetectionOptions(addZalsavexNodeIds: false, modifiedElementIdsExpanded, categoriesStateDiff,
+                new ChangesDetectionOptions(forceUpdate: false, modifiedElementIdsExpanded, categoriesStateDiff,
                     isZalsavex2: conversionOptions.IsZalsavex2, projectGuid: options.ProjectGuid,
-                    nativeGeometryIndex: conversionOptions.NativeGeometry);
+                    nativeGeometry: conversionOptions.NativeGeometry);
 
             // When clearing, diff against an empty remote state — all document elements become "Created"
             FlatSceneStateIndex diffAgainst = options.IsClearDocumentAsset
@@ -183,9 +179,9 @@ namespace Zalsavex.Plugin.Revit.Extracting
             options.ConversionOptions.NativeGeometry = BuildNativeGeometryIndex(documentNode, options.ConversionOptions);
 
             ChangesDetectionOptions changesDetectionOptions =
-                new ChangesDetectionOptions(addZalsavexNodeIds: false, modifiedElementIdsExpanded, categoriesStateDiff,
+                new ChangesDetectionOptions(forceUpdate: false, modifiedElementIdsExpanded, categoriesStateDiff,
                     isZalsavex2: options.ConversionOptions.IsZalsavex2, projectGuid: options.ProjectGuid,
-                    nativeGeometryIndex: options.ConversionOptions.NativeGeometry);
+                    nativeGeometry: options.ConversionOptions.NativeGeometry);
 
             RevitDocumentDifference differenceResult = documentNodeDiffer.DiffAndMap(
                 documentNode,

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Microsoft.Extensions.Logging;
-using Zalsavex.Plugin.Conversions;
 using Zalsavex.Plugin.Core.Collections;
 using Zalsavex.Plugin.Core.Conversions;
 using Zalsavex.Plugin.Core.Conversions.Interfaces;
@@ -37,7 +36,7 @@ internal class RevitCroppedImportInstanceConverter(
         var importInstance = (ImportInstance)pendingConversion.Element;
         var options = pendingConversion.ConversionOptions;
 
-        var geometryOptions = new Options
+        var geometryOptions = new Autodesk.Revit.DB.Options
         {
             DetailLevel = options.PublishingView.DetailLevel,
         };
@@ -113,7 +112,7 @@ internal class RevitCroppedImportInstanceConverter(
                 options.MeshQuality,
                 false,
                 importInstance.Document,
-                options.PublishingView
+                options.PublishingView, null, false
             );
 
             if (meshParts == null || meshParts.Count == 0)

@@ -302,14 +302,14 @@ internal static class RevitCroppedGeometryExporter
         FamilyInstance familyInstance,
         Transform toWorld,
         IReadOnlyList<Plane> sectionPlanes,
-        Options geometryOptions,
+        Autodesk.Revit.DB.Options geometryOptions,
         UnitSettings units,
         double meshQuality,
         Dictionary<ElementId, List<MeshGeometry>> meshesByMaterial)
     {
         // Takes the realised symbol id for the return value, and falls back to the instance's
         // declared Symbol when that id does not resolve to a FamilySymbol.
-        ElementId familySymbolId = familyInstance.GetRealSymbolId(geometryOptions);
+        ElementId familySymbolId = familyInstance.GetRealSymbolId(geometryOptions, null);
         ElementId lookupFamilySymbolId = familyInstance.Symbol.Id;
 
         if (familyInstance.Document.GetElement(familySymbolId) is not FamilySymbol familySymbol)
