@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Runtime.Loader;
 using System.Xml.Linq;
 
@@ -84,7 +85,13 @@ namespace Autodesk.Revit.StandIn.Host
         protected override IntPtr LoadUnmanagedDll(string unmanagedDllName)
         {
             var path = resolver.ResolveUnmanagedDllToPath(unmanagedDllName);
-            return path != null ? LoadUnmanagedDllFromPath(path) : IntPtr.Zero;
+            if (path != null)
+            {
+                return LoadUnmanagedDllFromPath(path);
+            }
+
+            // The host's own native libraries, such as the Windows API stand-in (stubs/Win32) on other systems.
+            return NativeLibrary.TryLoad(Path.Combine(AppContext.BaseDirectory, $"lib{unmanagedDllName}.so"), out var handle) ? handle : IntPtr.Zero;
         }
     }
 }

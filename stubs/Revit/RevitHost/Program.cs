@@ -7,6 +7,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
@@ -54,34 +56,20 @@ namespace Autodesk.Revit.StandIn.Host
             PrintRegistrations(session);
             Console.WriteLine("Type \"help\" for commands.");
 
-            string? line;
-            while ((line = Console.ReadLine()) != null)
+            // Revit's main thread: commands run on it, and so does the work others hand to its dispatcher while it waits
+            // for the next command.
+            var dispatcher = Dispatcher.CurrentDispatcher;
+            var reader = new Thread(() =>
             {
-                var words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
-                if (words.Length == 0)
+                string? line;
+                while ((line = Console.ReadLine()) != null && dispatcher.Invoke(() => Command(session, line)))
                 {
-                    continue;
                 }
 
-                if (words[0] == "quit")
-                {
-                    break;
-                }
-
-                try
-                {
-                    Execute(session, words[0], words.Length > 1 ? words[1].Trim() : string.Empty);
-                }
-                catch (Exception exception)
-                {
-                    Console.WriteLine($"error: {exception.GetType().Name}: {exception.Message}");
-                }
-
-                if (session.PendingExternalEventCount > 0)
-                {
-                    Console.WriteLine($"{session.PendingExternalEventCount} external event(s) pending: type \"idle\" to run them.");
-                }
-            }
+                dispatcher.InvokeShutdown();
+            }) { IsBackground = true };
+            reader.Start();
+            Dispatcher.Run();
 
             foreach (var (entry, application) in Applications)
             {
@@ -96,6 +84,37 @@ namespace Autodesk.Revit.StandIn.Host
             }
 
             return 0;
+        }
+
+        /// <summary>Runs one typed command; false for quit.</summary>
+        private static bool Command(RevitSession session, string line)
+        {
+            var words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0)
+            {
+                return true;
+            }
+
+            if (words[0] == "quit")
+            {
+                return false;
+            }
+
+            try
+            {
+                Execute(session, words[0], words.Length > 1 ? words[1].Trim() : string.Empty);
+            }
+            catch (Exception exception)
+            {
+                Console.WriteLine($"error: {exception.GetType().Name}: {exception.Message}");
+            }
+
+            if (session.PendingExternalEventCount > 0)
+            {
+                Console.WriteLine($"{session.PendingExternalEventCount} external event(s) pending: type \"idle\" to run them.");
+            }
+
+            return true;
         }
 
         private static void Load(RevitSession session, AddinEntry entry)

@@ -26,9 +26,14 @@ public static class CancellationTokenSourceExtensions
     /// Cancels the source on the thread pool, so the token's callbacks do not run on the caller's
     /// thread; a failing callback is logged.
     /// </summary>
-    public static void QueueCancel(this CancellationTokenSource source, ILogger? logger)
+    public static void QueueCancel(this CancellationTokenSource? source, ILogger? logger)
     {
-        source.ThrowIfNull(nameof(source));
+        // A scheduler's first start has no source yet: nothing to cancel (as StreamUtilities.QueueCancel).
+        if (source is null)
+        {
+            return;
+        }
+
         _ = Task.Run(() =>
         {
             try
