@@ -1,7 +1,6 @@
-using System.Reflection;
-using System.Xml.Linq;
 using Autodesk.Revit.UI;
 using Xunit;
+using Zalsavex.Plugin.Revit.Comments;
 using Zalsavex.Plugin.Revit.Events;
 using Zalsavex.Plugin.Revit.UI;
 
@@ -11,31 +10,50 @@ namespace Zalsavex.Plugin.Revit.Tests;
 public class AddinLoadTests(RevitAddinHost host)
 {
     /// <summary>
-    /// Revit's part of the load: the manifest beside the add-in names its application class. Then the start-up's work
-    /// past its WPF steps (the pane and the ribbon's images cannot be made here): the add-in's handlers on Revit's
-    /// document and UI events, and its commands run and enabled as their availability classes say.
+    /// The add-in loaded from its manifest by Revit's stand-in: OnStartup succeeds and leaves its ribbon panel (the pane
+    /// button and the four commands under their availability classes), the dockable pane and its handlers on Revit's
+    /// events; the silent sign-in has signed the saved user in.
     /// </summary>
     [Fact]
-    public void AddinLoadsFromItsManifestRegistersEventsAndRunsItsCommands()
+    public void AddinLoadsFromItsManifestWithRibbonPaneEventsAndSignIn()
     {
-        var addIn = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "ZalsavexRevit.addin")).Root!.Element("AddIn")!;
-        Assert.Equal("Application", addIn.Attribute("Type")!.Value);
-        var assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, addIn.Element("Assembly")!.Value));
-        Assert.Same(typeof(PluginApplication), assembly.GetType(addIn.Element("FullClassName")!.Value));
-        Assert.Equal(RevitConstants.ZalsavexPluginAppGuid, addIn.Element("ClientId")!.Value);
-        Assert.IsAssignableFrom<IExternalApplication>(new PluginApplication());
+        Assert.Equal(Result.Succeeded, host.StartupResult);
+        Assert.Equal(
+            [
+                ("Plugin", typeof(ZalsavexPaneCmd), typeof(CmdAvailabilityDefault)),
+                ("ZalsavexPluginAddComment", typeof(PlaceCommentCmd), typeof(CmdAvailabilityComment)),
+                ("DisconnectDocCmd", typeof(DisconnectDocCmd), typeof(CmdAvailabilityDefault)),
+                ("ReadMetadataCmd", typeof(ReadMetadataCmd), typeof(CmdAvailabilityDefault)),
+                ("WriteMetadataCmd", typeof(WriteMetadataCmd), typeof(CmdAvailabilityDefault)),
+            ],
+            host.Session.Ribbon.Buttons.Select(b => (b.Name, Type.GetType(b.ClassName + ", Zalsavex.Plugin.Revit"), Type.GetType(b.AvailabilityClassName + ", Zalsavex.Plugin.Revit"))));
 
-        host.SubscribeStartupEvents();
+        var pane = Assert.Single(host.Session.Panes);
+        Assert.Equal(PluginFacade.ZalsavexPaneId, pane.Id);
+        Assert.IsType<ZalsavexPane>(pane.Provider);
+
         var handlers = host.Session.DescribeEventHandlers().ToList();
         Assert.Contains(handlers, h => h.StartsWith("DocumentOpened -> " + typeof(RevitDocumentEvents).FullName));
         Assert.Contains(handlers, h => h.StartsWith("DocumentChanged -> " + typeof(RevitDocumentEvents).FullName));
-        Assert.Contains(handlers, h => h.StartsWith("ViewActivated -> " + typeof(RevitDocumentEvents).FullName));
-        Assert.Contains(handlers, h => h.StartsWith("SelectionChanged -> " + typeof(RevitEventsManager).FullName));
+        Assert.Contains(handlers, h => h.StartsWith("DocumentPrinting -> " + typeof(CommentPrintSuppressionService).FullName));
+        Assert.Contains(handlers, h => h.StartsWith("DockableFrameVisibilityChanged -> " + typeof(RevitEventsManager).FullName));
+        Assert.True(host.Get<Auth.IUserCredentialsProvider>().IsUserLoggedIn);
+    }
 
-        // The document's state needs WPF here (the sheet model's System.Windows.Size), so the comment commands stay off.
-        host.Open("office.json");
-        Assert.True(host.Session.IsCommandAvailable(new CmdAvailabilityDefault()));
-        Assert.False(host.Session.IsCommandAvailable(new CmdAvailabilityComment()));
-        Assert.Equal(Result.Succeeded, host.Session.RunExternalCommand(new ZalsavexPaneCmd(), out _));
+    /// <summary>The pane button hides the shown pane and shows it again; the button's text follows.</summary>
+    [Fact]
+    public void PaneButtonTogglesThePane()
+    {
+        var pane = host.Session.Panes.Single(p => p.Id == PluginFacade.ZalsavexPaneId);
+        var button = host.Session.Ribbon.Buttons.Single(b => b.Name == "Plugin");
+        var shown = pane.Shown;
+
+        Assert.Equal(Result.Succeeded, host.OnMainThread(() => host.Session.RunExternalCommand(new ZalsavexPaneCmd(), out _)));
+        Assert.Equal(!shown, pane.Shown);
+        Assert.Equal(shown ? "Show pane" : "Hide pane", button.ItemText);
+
+        host.OnMainThread(() => host.Session.RunExternalCommand(new ZalsavexPaneCmd(), out _));
+        Assert.Equal(shown, pane.Shown);
+        Assert.Equal(shown ? "Hide pane" : "Show pane", button.ItemText);
     }
 }

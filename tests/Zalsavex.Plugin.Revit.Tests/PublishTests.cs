@@ -18,7 +18,6 @@ public class PublishTests(RevitAddinHost host)
     [Fact]
     public async Task AutomationApiPublishesTheModelToTheBackend()
     {
-        ZalsavexApiAccessor.Initialize(host.Get<ZalsavexAutomationApi>());
         var api = ZalsavexApiAccessor.Api;
         Assert.True(api.IsUserAuthenticated());
         var transport = host.Get<ITransport>();
