@@ -24,11 +24,11 @@ public static class CancellationTokenSourceExtensions
 
     /// <summary>
     /// Cancels the source on the thread pool, so the token's callbacks do not run on the caller's
-    /// thread; a failing callback is logged.
+    /// thread; a failing callback is logged. A missing source (nothing started yet, as in the comment
+    /// scheduler's first StartNew) has nothing to cancel.
     /// </summary>
     public static void QueueCancel(this CancellationTokenSource? source, ILogger? logger)
     {
-        // A scheduler's first start has no source yet: nothing to cancel (as StreamUtilities.QueueCancel).
         if (source is null)
         {
             return;
