@@ -135,6 +135,24 @@ public sealed class RevitAddinHost : IDisposable
 
     public void OnMainThread(Action work) => mainThread.Invoke(work);
 
+    /// <summary>Revit idles (running raised external events) until the condition holds; false after a minute.</summary>
+    public async Task<bool> IdleUntil(Func<bool> done)
+    {
+        var waited = Stopwatch.StartNew();
+        while (!done())
+        {
+            if (waited.Elapsed > TimeSpan.FromMinutes(1))
+            {
+                return false;
+            }
+
+            OnMainThread(() => Session.Idle());
+            await Task.Delay(20);
+        }
+
+        return true;
+    }
+
     /// <summary>Opens a copy of a test document of its own (Revit would hand back the open document of the same file).</summary>
     public Autodesk.Revit.DB.Document Open(string name)
     {
