@@ -42,3 +42,48 @@ void *GetActiveWindow(void)
 {
     return 0;
 }
+
+/* user32: the thread's DPI awareness; there is none to hand back. */
+void *SetThreadDpiAwarenessContext(void *dpi_context)
+{
+    (void)dpi_context;
+    return 0;
+}
+
+typedef struct { int32_t x; int32_t y; } win32_point;
+
+/* user32: no window lies under any point. */
+void *WindowFromPoint(win32_point point)
+{
+    (void)point;
+    return 0;
+}
+
+/* user32: windows have no text or class here (UTF-16 buffers, as the callers pass them). */
+int32_t GetWindowTextLength(void *window)
+{
+    (void)window;
+    return 0;
+}
+
+int32_t GetWindowText(void *window, uint16_t *text, int32_t max_count)
+{
+    (void)window;
+    if (text && max_count > 0)
+    {
+        text[0] = 0;
+    }
+
+    return 0;
+}
+
+int32_t GetClassName(void *window, uint16_t *class_name, int32_t max_count)
+{
+    return GetWindowText(window, class_name, max_count);
+}
+
+void *GetParent(void *window)
+{
+    (void)window;
+    return 0;
+}

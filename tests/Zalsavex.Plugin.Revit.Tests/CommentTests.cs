@@ -1,11 +1,12 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExternalService;
+using Autodesk.Revit.StandIn;
 using Xunit;
 using Zalsavex.Plugin.Core.Models.Domain;
+using Zalsavex.Plugin.Core.Transport;
 using Zalsavex.Plugin.Revit.Comments;
 using Zalsavex.Plugin.Revit.Resources;
-using Zalsavex.Plugin.Revit.TemporaryGraphics;
-using Zalsavex.Plugin.UI.ViewModels;
+using Zalsavex.Plugin.Revit.UI;
 
 namespace Zalsavex.Plugin.Revit.Tests;
 
@@ -13,36 +14,34 @@ namespace Zalsavex.Plugin.Revit.Tests;
 public class CommentTests(RevitAddinHost host)
 {
     /// <summary>
-    /// A comment's marker in a view (what placing, showing, moving and deleting a comment do to the document's
-    /// temporary graphics): shown at the comment's point with the comment bitmap, moved, hidden while comments are off,
-    /// and removed.
+    /// A comment on a streamed model: PlaceCommentCmd (enabled while streaming) takes the user's pick on a wall and
+    /// places the comment's marker there; the editor's send (the editor's page is WebView2) creates it on the
+    /// backend, and the panel's delete removes it there and from the view.
     /// </summary>
     [Fact]
-    public void CommentMarkerIsPlacedMovedHiddenAndRemoved()
+    public async Task CommentIsPlacedCreatedOnTheBackendAndDeleted()
     {
+        var project = await host.CreateProject("Commented office");
         var document = host.Open("office.json");
-        var viewModel = host.Get<NoodleViewModel>();
-        var repository = new RevitCommentsRepository();
-        var graphics = new RevitCommentGraphicsManager(document, viewModel, repository, host.Get<RevitAddinContentLocator>());
-        var comment = new RevitComment(document, new ElementId(30), CommentType.ThreeD, new XYZ(5, 0, 3),
-            new DomainComment { ObjectId = Guid.NewGuid(), Content = "Check the opening" });
-        repository.Add(comment);
-        var id = comment.RootCommentId!.Value;
-        var controls = TemporaryGraphicsManager.GetTemporaryGraphicsManager(document).Controls;
+        var state = await host.ConnectAndStream(document, project);
+        Assert.True(host.OnMainThread(() => host.Session.IsCommandAvailable(new CmdAvailabilityComment())));
 
-        var index = graphics.CreateCommentGraphics(comment.Position!, new ElementId(30), id);
-        Assert.True(controls[index].Data.Position.IsAlmostEqualTo(new XYZ(5, 0, 3)));
-        Assert.Equal(host.Get<RevitAddinContentLocator>().CommentBitmapPath, controls[index].Data.ImagePath);
-        Assert.Equal(viewModel.ShowCommentsOnViews, graphics.IsCommentVisible(id));
+        RevitSession.PickNext(new ElementId(100), new XYZ(5, 0, 3));
+        host.OnMainThread(() => host.Session.RunExternalCommand(new PlaceCommentCmd(), out _));
+        var editor = host.Get<RevitCommentEditorPluginIntegration>();
+        Assert.True(await host.IdleUntil(() => editor.IsEditing));
+        var id = editor.CurrentComment!.RootCommentId!.Value;
+        var controls = TemporaryGraphicsManager.GetTemporaryGraphicsManager(document).Controls.Values;
+        Assert.Contains(controls, c => c.Data.Position.IsAlmostEqualTo(new XYZ(5, 0, 3)) && c.Data.ImagePath == host.Get<RevitAddinContentLocator>().CommentBitmapPath);
 
-        graphics.UpdateLocation(id, new XYZ(6, 0, 3));
-        Assert.True(controls[index].Data.Position.IsAlmostEqualTo(new XYZ(6, 0, 3)));
+        host.OnMainThread(() => editor.SendComment("Check the opening"));
+        var transport = host.Get<ITransport>();
+        Assert.True(await host.IdleUntil(() => Comments().Any(c => c.ObjectId == id)));
 
-        graphics.HideAll();
-        Assert.False(controls[index].Visible);
+        state.NoodleProjectViewModel.DeleteCommentCommand.Execute(id);
+        Assert.True(await host.IdleUntil(() => !Comments().Any()));
+        Assert.DoesNotContain(controls, c => c.Visible && c.Data.Position.IsAlmostEqualTo(new XYZ(5, 0, 3)));
 
-        graphics.Remove(id);
-        Assert.False(graphics.HasGraphics(id));
-        Assert.False(controls.ContainsKey(index));
+        List<DomainComment> Comments() => transport.GetAssetComments(state.Project, state.GeometryAsset.Id, CancellationToken.None).GetAwaiter().GetResult().ToList();
     }
 }

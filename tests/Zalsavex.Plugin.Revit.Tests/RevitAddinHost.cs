@@ -17,6 +17,11 @@ using Xunit;
 using Zalsavex.Plugin.Auth;
 using Zalsavex.Plugin.Core.Authentication;
 using Zalsavex.Plugin.Core.Hosting;
+using Zalsavex.Plugin.Core.Models.Domain;
+using Zalsavex.Plugin.Core.Transport;
+using Zalsavex.Plugin.Revit.Managers;
+using Zalsavex.Plugin.Revit.Models;
+using Zalsavex.Plugin.UI.Commands;
 
 namespace Zalsavex.Plugin.Revit.Tests;
 
@@ -134,6 +139,30 @@ public sealed class RevitAddinHost : IDisposable
     public T OnMainThread<T>(Func<T> work) => mainThread.Invoke(work);
 
     public void OnMainThread(Action work) => mainThread.Invoke(work);
+
+    /// <summary>A new project in the signed-in user's organization, as the panel lists them.</summary>
+    public async Task<DomainProject> CreateProject(string name)
+    {
+        var transport = Get<ITransport>();
+        var user = (await transport.GetUser(CancellationToken.None))!;
+        var organization = (await transport.GetOrganizations(user.UserId, CancellationToken.None)).First();
+        return await transport.CreateProject(name, organization.OrganizationId, null, CancellationToken.None);
+    }
+
+    /// <summary>
+    /// The panel's steps for a document: its project chosen, a new model asset and streaming switched on; returns the
+    /// document's state once the model is published and the stream session runs.
+    /// </summary>
+    internal async Task<DocumentState> ConnectAndStream(Autodesk.Revit.DB.Document document, DomainProject project)
+    {
+        var state = OnMainThread(() => Get<DocumentStateManager>()[document]);
+        var panel = state.NoodleProjectViewModel;
+        panel.ChangeProjectCommand.Execute(new ChangeProjectCommandParameter(project));
+        panel.PublishNewGeometryAssetCommand.Execute(true);
+        panel.ChangeStreamingCommand.Execute(true);
+        Assert.True(await IdleUntil(() => state.GeometryAsset.IsPublished && state.ModelData.StreamSession != null));
+        return state;
+    }
 
     /// <summary>Revit idles (running raised external events) until the condition holds; false after a minute.</summary>
     public async Task<bool> IdleUntil(Func<bool> done)

@@ -1,10 +1,7 @@
 using Autodesk.Revit.DB;
 using Xunit;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Transport;
-using Zalsavex.Plugin.Revit.Managers;
 using Zalsavex.Plugin.Revit.Streaming;
-using Zalsavex.Plugin.UI.Commands;
 
 namespace Zalsavex.Plugin.Revit.Tests;
 
@@ -18,21 +15,10 @@ public class StreamingTests(RevitAddinHost host)
     [Fact]
     public async Task ConnectedDocumentStreamsItsModelAndEditsToTheBackend()
     {
-        var transport = host.Get<ITransport>();
-        var user = (await transport.GetUser(CancellationToken.None))!;
-        var organization = (await transport.GetOrganizations(user.UserId, CancellationToken.None)).First();
-        var project = await transport.CreateProject("Streamed office", organization.OrganizationId, null, CancellationToken.None);
+        var project = await host.CreateProject("Streamed office");
         var document = host.Open("office.json");
-        var state = host.OnMainThread(() => host.Get<DocumentStateManager>().Active!);
-        Assert.Same(document, state.Document);
-        var panel = state.NoodleProjectViewModel;
-
-        panel.ChangeProjectCommand.Execute(new ChangeProjectCommandParameter(project));
+        var state = await host.ConnectAndStream(document, project);
         Assert.Equal(project.ProjectId, state.ProjectId);
-        panel.PublishNewGeometryAssetCommand.Execute(true);
-        panel.ChangeStreamingCommand.Execute(true);
-        Assert.True(await host.IdleUntil(() => state.GeometryAsset.IsPublished && state.ModelData.StreamSession != null));
-
         Assert.Equal(2, await PublishedWalls(state));
 
         host.OnMainThread(() =>

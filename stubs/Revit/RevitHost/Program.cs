@@ -26,6 +26,7 @@ namespace Autodesk.Revit.StandIn.Host
             "  select <element id>...             select elements (raises SelectionChanged)\n" +
             "  idle                               raise Idling and run the external events raised so far\n" +
             "  answer <TaskDialogResult>          answer the next task dialog (e.g. CommandLink1, Yes, Close)\n" +
+            "  pick <element id> <x> <y> <z>      the point (feet) on an element the next pick prompt gets\n" +
             "  list                               list the elements of the active document\n" +
             "  close                              close the active document\n" +
             "  quit                               shut the add-ins down (OnShutdown) and exit";
@@ -214,6 +215,10 @@ namespace Autodesk.Revit.StandIn.Host
                     break;
                 case "idle":
                     Console.WriteLine($"idle: {session.Idle()} external event(s) run");
+                    break;
+                case "pick":
+                    var pick = argument.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                    RevitSession.PickNext(new ElementId((long)pick[0]), new XYZ(pick[1], pick[2], pick[3]));
                     break;
                 case "answer":
                     RevitSession.AnswerNextTaskDialog(Enum.Parse<TaskDialogResult>(argument, ignoreCase: true));

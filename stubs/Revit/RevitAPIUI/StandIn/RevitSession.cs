@@ -16,6 +16,7 @@ namespace Autodesk.Revit.StandIn
     {
         private static readonly List<RevitSession> Sessions = new();
         private static readonly Queue<TaskDialogResult> TaskDialogAnswers = new();
+        private static readonly Queue<(ElementId Element, XYZ Point)> Picks = new();
         private readonly List<ExternalEvent> pendingEvents = new();
         private readonly List<Pane> panes = new();
         private readonly List<UIDocument> uiDocuments = new();
@@ -207,6 +208,23 @@ namespace Autodesk.Revit.StandIn
             lock (TaskDialogAnswers)
             {
                 TaskDialogAnswers.Enqueue(answer);
+            }
+        }
+
+        /// <summary>What the user picks at the next pick prompt: a point (feet) on an element.</summary>
+        public static void PickNext(ElementId element, XYZ point)
+        {
+            lock (Picks)
+            {
+                Picks.Enqueue((element, point));
+            }
+        }
+
+        internal static (ElementId Element, XYZ Point)? TakePick()
+        {
+            lock (Picks)
+            {
+                return Picks.Count > 0 ? Picks.Dequeue() : null;
             }
         }
 

@@ -146,13 +146,23 @@ namespace Autodesk.Revit.UI.Selection
             document.Session?.RaiseSelectionChanged(document.Document, selected);
         }
 
-        /// <summary>No user can pick here: picking is cancelled.</summary>
-        public Reference PickObject(ObjectType objectType, string statusPrompt) =>
-            throw new Exceptions.OperationCanceledException("Picking was cancelled (no user in the stand-in).");
+        /// <summary>The pick queued by <see cref="StandIn.RevitSession.PickNext"/>, as a user's click on an element; cancelled without one, or where the filter refuses it.</summary>
+        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null!, statusPrompt);
 
-        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) => PickObject(objectType, statusPrompt);
+        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
+        {
+            var pick = StandIn.RevitSession.TakePick() ?? throw new Exceptions.OperationCanceledException("Picking was cancelled (no pick was queued).");
+            var element = document.Document.GetElement(pick.Element) ?? throw new Exceptions.OperationCanceledException("The picked element is not in the document.");
+            var reference = Reference.AtPoint(pick.Element, pick.Point);
+            if (selectionFilter != null && (!selectionFilter.AllowElement(element) || !selectionFilter.AllowReference(reference, pick.Point)))
+            {
+                throw new Exceptions.OperationCanceledException("The picked element is not allowed here.");
+            }
+
+            return reference;
+        }
 
         public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt) =>
-            throw new Exceptions.OperationCanceledException("Picking was cancelled (no user in the stand-in).");
+            StandIn.RevitSession.TakePick()?.Point ?? throw new Exceptions.OperationCanceledException("Picking was cancelled (no pick was queued).");
     }
 }
