@@ -121,8 +121,13 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>The stand-in renders nothing: no image file is written.</summary>
+        /// <summary>Nothing is rendered: each view of the set is written as a blank PNG of the size the options ask for.</summary>
         public void ExportImage(ImageExportOptions options)
         {
+            foreach (var view in options.ViewIds.Select(GetElement).OfType<View>())
+            {
+                StandIn.BlankImage.WritePng($"{options.FilePath} - {view.Name}.png", StandIn.BlankImage.PixelSize(view, options));
+            }
         }
 
         // ----- element store used by the stand-in's loader and by element creation -----

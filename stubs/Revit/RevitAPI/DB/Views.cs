@@ -354,8 +354,8 @@ namespace Autodesk.Revit.DB
         public ImageResolution ImageResolution { get; set; }
         public ImageFileType HLRandWFViewsFileType { get; set; }
         public ImageFileType ShadowViewsFileType { get; set; }
-        public void SetViewsAndSheets(IList<ElementId> viewIds)
-        {
-        }
+        internal IList<ElementId> ViewIds { get; private set; } = new List<ElementId>();
+
+        public void SetViewsAndSheets(IList<ElementId> viewIds) => ViewIds = viewIds.ToList();
     }
 }
