@@ -8,37 +8,42 @@ using Zalsavex.Plugin.Resources;
 
 namespace Zalsavex.Plugin.Rhino.Tests;
 
+[Collection(RhinoPluginCollection.Name)]
 public class LoadTests
 {
-    /// <summary>A build output of this configuration, e.g. the plug-in's folder with what it ships.</summary>
-    private static string Output(string project, string framework)
+    /// <summary>
+    /// The host program (its executable is named Rhino, the host the plug-in checks for) loads the plug-in to the end:
+    /// its commands, its panel and its handlers on Rhino's events. The plug-in is a copy of its build output with the
+    /// settings the fixture wrote (its backend stand-in).
+    /// </summary>
+    [Fact]
+    public void PluginLoadsInTheHostProgramWithCommandsPanelAndEventHandlers()
     {
         var testFolder = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         var root = new DirectoryInfo(testFolder);
         while (!File.Exists(Path.Combine(root.FullName, "Zalsavex.sln"))) root = root.Parent!;
-        var configuration = new DirectoryInfo(testFolder).Parent!.Name;
-        return Path.Combine(root.FullName, project, "bin", configuration, framework);
-    }
-
-    [Fact]
-    public void PluginLoadsInTheHostProgramAndRegistersItsCommands()
-    {
-        // The stand-in Rhino program: its executable is named Rhino, the host the plug-in checks for.
-        var rhino = Path.Combine(Output("stubs/Rhino/RhinoHost", "net10.0"), OperatingSystem.IsWindows() ? "Rhino.exe" : "Rhino");
-        var plugIn = Path.Combine(Output("projects/Zalsavex.Plugin.Rhino", "net10.0-windows"), "Zalsavex.Plugin.Rhino.dll");
-        var start = new ProcessStartInfo(rhino, ["--plugin", plugIn])
+        string Output(string project) => Path.Combine(root.FullName, project, "bin", new DirectoryInfo(testFolder).Parent!.Name, "net10.0-windows");
+        var plugInFolder = Directory.CreateTempSubdirectory("rhino-plugin-").FullName;
+        foreach (var file in Directory.GetFiles(Output("projects/Zalsavex.Plugin.Rhino")))
+        {
+            File.Copy(file, Path.Combine(plugInFolder, Path.GetFileName(file)));
+        }
+        File.Copy(Path.Combine(testFolder, "rhino-settings.json"), Path.Combine(plugInFolder, "rhino-settings.json"), true);
+        var host = Path.Combine(Output("stubs/Rhino/RhinoHost"), OperatingSystem.IsWindows() ? "Rhino.exe" : "Rhino");
+        var start = new ProcessStartInfo(host, ["--plugin", Path.Combine(plugInFolder, "Zalsavex.Plugin.Rhino.dll")])
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
-            RedirectStandardError = true,
         };
-        using var host = Process.Start(start)!;
-        host.StandardInput.WriteLine("quit");
-        var output = host.StandardOutput.ReadToEnd();
-        Assert.True(host.WaitForExit(60_000));
+        using var rhino = Process.Start(start)!;
+        rhino.StandardInput.WriteLine("quit");
+        var output = rhino.StandardOutput.ReadToEnd();
+        Assert.True(rhino.WaitForExit(60_000));
 
+        Assert.Contains("plug-in Zalsavex.Plugin.Rhino.dll: Success", output);
         Assert.Contains("commands: Plugin (Plugin), ZalsavexPluginAddComment (ZalsavexPluginAddComment)", output);
-        Assert.DoesNotContain(UIStrings.UserMessage_PluginHostIsNotSupported, output);
+        Assert.Contains("panels: ZalsavexPanel", output);
+        Assert.Contains($"event RhinoDoc.AddRhinoObject -> {typeof(Comments.CommentManager).FullName}", output);
     }
 
     [Fact]

@@ -1,10 +1,8 @@
 using Rhino.Geometry;
-using Rhino.StandIn;
 using Xunit;
-using Zalsavex.Plugin.Auth;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Services.ProjectAssets.AssetSelection;
 using Zalsavex.Plugin.Core.Transport;
+using static Zalsavex.Plugin.Rhino.Tests.RhinoPluginServices;
 
 namespace Zalsavex.Plugin.Rhino.Tests;
 
@@ -12,46 +10,23 @@ namespace Zalsavex.Plugin.Rhino.Tests;
 public class PublishTests(RhinoPluginServices plugin)
 {
     /// <summary>
-    /// With the document connected to a project, turning streaming on (the panel's toggle)
-    /// publishes it as a new model on the backend stand-in; an object added afterwards is streamed
-    /// as the model's next changeset. The test stays on Rhino's UI thread throughout.
+    /// A document connected to a project and streamed (the panel's steps) becomes the project's model on the backend
+    /// stand-in, a box as its mesh; a box added afterwards is streamed to it. The test stays on Rhino's UI thread throughout.
     /// </summary>
     [Fact]
-    public void DocumentStreamedToAProjectBecomesItsModelAndFollowsItsChanges()
+    public void StreamedDocumentBecomesTheProjectsModelAndFollowsItsChanges()
     {
-        var doc = RhinoSession.Start(new Version(8, 0), null);
-        Assert.True(plugin.Get<IUserCredentialsProvider>().IsUserLoggedIn);
-        var transport = plugin.Get<ITransport>();
-        var project = Wait(() => transport.CreateProject("Design", null, null, CancellationToken.None))!;
+        var doc = NewDocument();
         doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(0, 0, 0, 1000, 1000, 1000))!);
-        var state = PluginFacade.StreamingState;
-        state.ChangeProject(project, requestMetadata: false);
-        state.GeometrySelection.Apply(AssetSelectionIntent.NewDraft("Office"));
-
-        state.StreamEnabled = true;
-        var model = PumpUntil(project, m => state.GeometryAsset.IsPublished);
-        Assert.Equal(state.GeometryAsset.Id, model.ObjectId);
-        Assert.Equal("Office", model.Name);
-        Assert.Equal(1, model.ChangesetVersion);
+        var state = plugin.ConnectAndStream(plugin.CreateProject("Design"));
+        Assert.Equal(1, Meshes());
         Assert.NotNull(state.DocumentId);
 
         doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(2000, 0, 0, 2500, 500, 500))!);
-        model = PumpUntil(project, m => m?.ChangesetVersion == 2);
-
-        Assert.Equal(2, model.ChangesetVersion);
+        Assert.True(PumpUntil(() => Meshes() == 2));
         state.StreamEnabled = false;
-    }
 
-    private DomainThreeDModelDynamicAsset PumpUntil(DomainProject project, Func<DomainThreeDModelDynamicAsset?, bool> condition)
-    {
-        DomainThreeDModelDynamicAsset? model = null;
-        for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until && !condition(model);)
-        {
-            RhinoSession.Pump(TimeSpan.FromMilliseconds(100));
-            model = Wait(() => plugin.Get<ITransport>().GetDynamicAssets(project, CancellationToken.None))?.SingleOrDefault();
-        }
-        return model ?? throw new TimeoutException("The model did not reach the backend.");
+        int Meshes() => Wait(() => plugin.Get<ITransport>().GetFlatSceneState(state.Project, state.GeometryAsset.Id, false, false, CancellationToken.None))
+            .OfType<DomainMesh>().Count();
     }
-
-    private static T Wait<T>(Func<Task<T>> call) => Task.Run(call).GetAwaiter().GetResult();
 }

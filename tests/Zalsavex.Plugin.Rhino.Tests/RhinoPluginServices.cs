@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -8,20 +7,18 @@ using System.Web;
 using Backend.StandIn;
 using Cognito.StandIn;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
+using Rhino;
+using Rhino.Commands;
+using Rhino.FileIO;
+using Rhino.PlugIns;
 using Rhino.StandIn;
 using Xunit;
 using Zalsavex.Plugin.Auth;
-using Zalsavex.Plugin.Core.Authentication;
 using Zalsavex.Plugin.Core.Hosting;
-using Zalsavex.Plugin.Core.Hosting.Test;
-using Zalsavex.Plugin.Rhino.Comments;
-using Zalsavex.Plugin.UI;
-using Zalsavex.Plugin.UI.Abstractions;
-using Zalsavex.Plugin.UI.Utilities;
-using Zalsavex.Plugin.UI.Views;
+using Zalsavex.Plugin.Core.Models.Domain;
+using Zalsavex.Plugin.Core.Transport;
+using Zalsavex.Plugin.Rhino.Streaming;
+using Zalsavex.Plugin.UI.Commands;
 
 // The stand-in application is one process-wide state (active document, UI thread, commands).
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -29,14 +26,13 @@ using Zalsavex.Plugin.UI.Views;
 namespace Zalsavex.Plugin.Rhino.Tests;
 
 /// <summary>
-/// The backend stand-in on free ports of 127.0.0.1 with a user of the sign-in stand-in, the
-/// plug-in's settings file (rhino-settings.json beside it) pointed at it, and the plug-in loaded
-/// as Rhino loads it: its commands registered, then PluginApplication's own host building
-/// (BuildAndStartPluginHost: the services, PluginFacade.Initialize with its event handlers, the
-/// panel and the sign-in) in a plug-in host installed through PluginHostTestHelper. The panel's
-/// message boxes and web views are WPF/WinForms controls that this machine can't create: the host
-/// gives the message-box helper no factory and keeps the factory empty (no test opens a dialog), and
-/// has no views. The user is signed in as the plug-in manager hands on what the login page returns.
+/// The plug-in as Rhino runs it: the backend stand-in on free ports of 127.0.0.1 with a user signed in beforehand
+/// as the plug-in manager saves the login page's answer, the plug-in's settings (rhino-settings.json beside it)
+/// pointed there, and a Rhino stand-in session with Rhino's Eto platform that loads the plug-in as the host program
+/// does (its commands, then OnLoad: PluginApplication's host building and PluginFacade.Initialize, whose silent
+/// sign-in signs the saved user in). The services are the plug-in's own, from the plug-in host's container. The
+/// Windows desktop assemblies are their run-time stand-ins (stubs/WindowsDesktop, WinForms and System.Drawing from
+/// stubs/Grasshopper), as in the host program. The settings select backend 1, the backend that has comments.
 /// </summary>
 public sealed class RhinoPluginServices : IDisposable
 {
@@ -59,59 +55,83 @@ public sealed class RhinoPluginServices : IDisposable
     public RhinoPluginServices()
     {
         int apiPort = FreePort(), grpcPort = FreePort();
-        Api = $"http://127.0.0.1:{apiPort}";
+        var api = $"http://127.0.0.1:{apiPort}";
         backend = BackendProgram.Build([$"--Backend:Port={apiPort}", $"--Backend:GrpcPort={grpcPort}", $"--Backend:SeedUsers:0={User}:{Password}:Ann Lee", "--Logging:LogLevel:Default=Warning"]);
         backend.StartAsync().GetAwaiter().GetResult();
         var settings = Path.Combine(Path.GetDirectoryName(typeof(PluginApplication).Assembly.Location)!, "rhino-settings.json");
         var core = JsonNode.Parse(File.ReadAllText(settings))!["Core"]!;
-        core["ApiEndpoint"] = Api;
-        core["HiveEndpoint"] = Api;
-        core["NotificationEndpoint"] = Api;
-        core["InstallerReleasesRepositoryUrl"] = Api + "/releases";
+        core["ApiEndpoint"] = api;
+        core["HiveEndpoint"] = api;
+        core["NotificationEndpoint"] = api;
+        core["InstallerReleasesRepositoryUrl"] = api + "/releases";
         core["GrpcEndpoint"] = $"http://127.0.0.1:{grpcPort}";
         core["GrpcWriteEndpoint"] = $"http://127.0.0.1:{grpcPort}";
+        core["Backend"] = "Zalsavex1";
         File.WriteAllText(settings, new JsonObject { ["Version"] = "0.1", ["Core"] = core.DeepClone() }.ToJsonString());
+        SignIn(api).GetAwaiter().GetResult();
 
         RhinoSession.Start(new Version(8, 0), null);
-        PluginHostTestHelper.SetTestInstance(Host);
-        PlugIn = new PluginApplication();
-        // Rhino's load (CreateCommands, OnLoad) checks that the process is Rhino, which a test
-        // process is not: the same steps run here past that check.
-        var register = typeof(global::Rhino.PlugIns.PlugIn).GetMethod("RegisterCommand", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        foreach (var command in (global::Rhino.Commands.Command[])typeof(PluginApplication).GetMethod("CreatePluginCommands", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(PlugIn, null)!)
-        {
-            register.Invoke(PlugIn, [command]);
-        }
-
-        var load = typeof(PluginApplication).GetMethod("BuildAndStartPluginHost", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        load.Invoke(PlugIn, [PlugIn]);
-
-        SignIn().GetAwaiter().GetResult();
+        Eto.Platform.Initialize(new Eto.Wpf.Platform());
+        (LoadResult, _) = RhinoSession.Load(new PluginInTestProcess());
+        PumpUntil(() => Get<IUserCredentialsProvider>().IsUserLoggedIn);
     }
 
-    public string Api { get; }
+    public LoadReturnCode LoadResult { get; }
 
-    public TestPluginHost Host { get; } = new();
+    public T Get<T>() where T : class => PluginHost.Instance.GetService<T>();
 
-    public PluginApplication PlugIn { get; }
+    /// <summary>A new document on the calling thread, which becomes Rhino's UI thread.</summary>
+    public static RhinoDoc NewDocument() => RhinoSession.Start(new Version(8, 0), null);
 
-    public T Get<T>() where T : class => Host.Services.GetRequiredService<T>();
+    /// <summary>Rhino runs its UI queue and idles until the condition holds, for up to a minute.</summary>
+    public static bool PumpUntil(Func<bool> condition)
+    {
+        for (var until = DateTime.UtcNow.AddMinutes(1); !condition(); RhinoSession.Pump(TimeSpan.FromMilliseconds(50)))
+        {
+            if (DateTime.UtcNow > until) return false;
+        }
+        return true;
+    }
+
+    public static T Wait<T>(Func<Task<T>> call) => Task.Run(call).GetAwaiter().GetResult();
+
+    /// <summary>A new project in the signed-in user's organization, as the panel lists them.</summary>
+    public DomainProject CreateProject(string name) => Wait(async () =>
+    {
+        var transport = Get<ITransport>();
+        var user = (await transport.GetUser(CancellationToken.None))!;
+        var organization = (await transport.GetOrganizations(user.UserId, CancellationToken.None)).First();
+        return await transport.CreateProject(name, organization.OrganizationId, null, CancellationToken.None);
+    });
+
+    /// <summary>
+    /// The panel's steps for the active document (the panel is a web page, so its clicks are the view-model commands
+    /// they reach): the project chosen, a new model, streaming switched on; returns once the model is published.
+    /// </summary>
+    internal RhinoStreamingState ConnectAndStream(DomainProject project)
+    {
+        var state = PluginFacade.StreamingState;
+        var panel = state.ProjectViewModel;
+        panel.ChangeProjectCommand.Execute(new ChangeProjectCommandParameter(project));
+        panel.PublishNewGeometryAssetCommand.Execute(true);
+        panel.ChangeStreamingCommand.Execute(true);
+        Assert.True(PumpUntil(() => state.GeometryAsset.IsPublished));
+        return state;
+    }
 
     public void Dispose()
     {
-        Host.Stop();
-        PluginHostTestHelper.ClearTestInstance();
+        RhinoSession.Quit();
         backend.StopAsync().GetAwaiter().GetResult();
     }
 
-    private async Task SignIn()
+    private static async Task SignIn(string api)
     {
         using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var response = await client.PostAsync(Api + "/desktop-login?v=2",
+        var response = await client.PostAsync(api + "/desktop-login?v=2",
             new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = User, ["password"] = Password }));
         var authInfo = HttpUtility.ParseQueryString(response.Headers.Location!.Query)["authInfo"]!;
         UserCredentialsHelper.SaveAndEncrypt(JsonSerializer.Deserialize<UserCredentials>(authInfo, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!);
-        await Get<IAuthFlow>().Login(launchBrowser: false);
     }
 
     private static int FreePort()
@@ -122,45 +142,29 @@ public sealed class RhinoPluginServices : IDisposable
     }
 }
 
+/// <summary>
+/// The plug-in's class as Rhino loads it, in this test process: PluginApplicationBase's entry points first check that
+/// the process is Rhino, which a test process is not (LoadTests runs that check both ways); here they run the steps
+/// that follow that check: the plug-in's commands, its load, its document data and its shutdown.
+/// </summary>
+internal sealed class PluginInTestProcess : PluginApplication
+{
+    protected override void CreateCommands()
+    {
+        foreach (var command in CreatePluginCommands()) RegisterCommand(command);
+    }
+
+    protected override LoadReturnCode OnLoad(ref string errorMessage) => LoadPlugin(this);
+
+    protected override void OnShutdown() => ShutdownPlugin();
+
+    protected override void WriteDocument(RhinoDoc doc, BinaryArchiveWriter archive, FileWriteOptions options) => WritePluginDocument(doc, archive);
+
+    protected override void ReadDocument(RhinoDoc doc, BinaryArchiveReader archive, FileReadOptions options) => ReadPluginDocument(doc, archive, options);
+}
+
 [CollectionDefinition(Name)]
 public sealed class RhinoPluginCollection : ICollectionFixture<RhinoPluginServices>
 {
     public const string Name = "Rhino plug-in";
-}
-
-public sealed class TestPluginHost : IPluginHost
-{
-    private IHost? host;
-
-    public IHost Host => host ?? throw new InvalidOperationException("The plug-in host is not built.");
-
-    public IServiceProvider Services => Host.Services;
-
-    public void BuildAndStart(HostApplicationBuilder hostBuilder)
-    {
-        hostBuilder.Services
-            .AddSingleton(sp => new ModalsHelper(null!, sp.GetRequiredService<IMainThreadDispatcher>()))
-            .AddSingleton(_ => (MessageBoxFactory)RuntimeHelpers.GetUninitializedObject(typeof(MessageBoxFactory)));
-        host = hostBuilder.Build();
-        host.Start();
-    }
-
-    public Task StopAsync() => host?.StopAsync() ?? Task.CompletedTask;
-
-    public void Stop()
-    {
-        host?.StopAsync().GetAwaiter().GetResult();
-        host?.Dispose();
-        host = null;
-    }
-
-    /// <summary>The views are WinForms/WebView2 controls: none here.</summary>
-    public T GetService<T>() where T : class =>
-        typeof(T) == typeof(NoodleView) || typeof(T) == typeof(CommentEditorView) ? null! : Services.GetRequiredService<T>();
-
-    public T? GetServiceOrDefault<T>() where T : class => Services.GetService<T>();
-
-    public IHostedService GetHostedService<T>() where T : IHostedService => Services.GetServices<IHostedService>().OfType<T>().First();
-
-    public ILogger<T> GetLogger<T>() => Services.GetRequiredService<ILogger<T>>();
 }

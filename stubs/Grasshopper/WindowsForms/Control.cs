@@ -70,6 +70,7 @@ namespace System.Windows.Forms
         public DockStyle Dock { get; set; }
         public Point Location { get; set; }
         public bool Visible { get; set; } = true;
+        public Size MinimumSize { get; set; }
         public bool Created { get; private set; }
         public bool IsDisposed { get; private set; }
 
@@ -179,7 +180,7 @@ namespace System.Windows.Forms
         }
     }
 
-    public class Panel : Control
+    public class Panel : ScrollableControl
     {
     }
 }

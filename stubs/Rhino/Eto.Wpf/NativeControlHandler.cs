@@ -1,6 +1,6 @@
 // Stand-in for Eto.Wpf's Eto.Wpf.Forms.Controls.NativeControlHandler: an Eto control handler around a WPF element.
-// Its size, visibility and enabled state are the element's; the rest is kept as plain state (there is no Eto
-// platform on this machine, so nothing shows).
+// Its size is the element's; the rest is kept as plain state (nothing shows here, and the WPF run-time stand-in keeps
+// no visibility, enabled state or focus).
 using System.Windows;
 using Eto.Drawing;
 using Eto.Forms;
@@ -21,9 +21,9 @@ namespace Eto.Wpf.Forms.Controls
         public Eto.Drawing.Size Size { get => new(Width, Height); set { Width = value.Width; Height = value.Height; } }
         public int Width { get => (int)Control.Width; set => Control.Width = value; }
         public int Height { get => (int)Control.Height; set => Control.Height = value; }
-        public bool Enabled { get => Control.IsEnabled; set => Control.IsEnabled = value; }
-        public bool Visible { get => Control.Visibility == Visibility.Visible; set => Control.Visibility = value ? Visibility.Visible : Visibility.Collapsed; }
-        public bool HasFocus => Control.IsFocused;
+        public bool Enabled { get; set; } = true;
+        public bool Visible { get; set; } = true;
+        public bool HasFocus { get; private set; }
         public Eto.Drawing.Point Location { get; set; }
         public string ToolTip { get; set; } = string.Empty;
         public Cursor Cursor { get; set; } = null!;
@@ -43,7 +43,7 @@ namespace Eto.Wpf.Forms.Controls
         public void SuspendLayout() { }
         public void ResumeLayout() { }
         public void UpdateLayout() { }
-        public void Focus() => Control.Focus();
+        public void Focus() => HasFocus = true;
         public void OnPreLoad(EventArgs e) { }
         public void OnLoad(EventArgs e) { }
         public void OnLoadComplete(EventArgs e) { }

@@ -51,6 +51,8 @@ namespace Rhino.StandIn.Host
                 return Input.TryTake(out var answer, Timeout.Infinite) ? answer.Trim() : null;
             });
             Console.WriteLine($"Rhino stand-in {version} ({Environment.ProcessPath})");
+            // Rhino's UI platform for Eto, on which plug-ins create their panels.
+            Eto.Platform.Initialize(new Eto.Wpf.Platform());
 
             foreach (var path in plugIns)
             {
@@ -62,6 +64,7 @@ namespace Rhino.StandIn.Host
                 }
             }
             Console.WriteLine($"  panels: {string.Join(", ", Panels.RegisteredPanelTypes.Select(t => t.Name))}");
+            foreach (var handler in RhinoSession.DescribeEventHandlers()) Console.WriteLine($"  event {handler}");
             RhinoSession.Initialized();
             if (document is not null) Report(() => RhinoSession.Open(document));
             RhinoSession.Pump(TimeSpan.Zero);

@@ -7,6 +7,23 @@ namespace System.Windows
         public double Width { get; set; } = double.NaN;
 
         public double Height { get; set; } = double.NaN;
+
+        /// <summary>The logical parent: the content control, decorator or panel that holds the element.</summary>
+        public DependencyObject? Parent { get; private set; }
+
+        /// <summary>Moves the logical parent from the element a holder let go of to the one it now holds.</summary>
+        internal static void Reparent(DependencyObject holder, object? previous, object? next)
+        {
+            if (previous is FrameworkElement old && old.Parent == holder)
+            {
+                old.Parent = null;
+            }
+
+            if (next is FrameworkElement element)
+            {
+                element.Parent = holder;
+            }
+        }
     }
 
     public struct Thickness
@@ -52,7 +69,17 @@ namespace System.Windows.Controls
 
     public class ContentControl : Control
     {
-        public object? Content { get; set; }
+        private object? content;
+
+        public object? Content
+        {
+            get => content;
+            set
+            {
+                Reparent(this, content, value);
+                content = value;
+            }
+        }
     }
 
     public class UserControl : ContentControl

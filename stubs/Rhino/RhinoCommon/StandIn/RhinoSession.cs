@@ -46,6 +46,16 @@ namespace Rhino.StandIn
             var type = assembly.GetTypes().FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract);
             if (type is null) return (null, LoadReturnCode.ErrorNoDialog, $"{assembly.GetName().Name} has no PlugIn class.");
             var plugIn = (PlugIn)Activator.CreateInstance(type)!;
+            var (result, error) = Load(plugIn);
+            return (plugIn, result, error);
+        }
+
+        /// <summary>
+        /// Loads a created plug-in as Rhino does at start-up: CreateCommands, then OnLoad. Once loaded, it takes part in
+        /// opening and saving documents and in quitting.
+        /// </summary>
+        public static (LoadReturnCode Result, string Error) Load(PlugIn plugIn)
+        {
             LoadReturnCode result;
             string error;
             try
@@ -58,8 +68,16 @@ namespace Rhino.StandIn
                 (result, error) = (LoadReturnCode.ErrorNoDialog, $"{exception.GetType().Name}: {exception.Message}");
             }
             if (result == LoadReturnCode.Success) PlugIns.Add(plugIn);
-            return (plugIn, result, error);
+            return (result, error);
         }
+
+        /// <summary>"RhinoDoc.AddRhinoObject -> Class.Method, ..." for each of RhinoCommon's static events that has handlers.</summary>
+        public static IEnumerable<string> DescribeEventHandlers() =>
+            from type in typeof(RhinoSession).Assembly.GetTypes()
+            from e in type.GetEvents(BindingFlags.Public | BindingFlags.Static)
+            let handlers = type.GetField(e.Name, BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null) as Delegate
+            where handlers is not null
+            select $"{type.Name}.{e.Name} -> {string.Join(", ", handlers.GetInvocationList().Select(h => $"{h.Method.DeclaringType?.FullName}.{h.Method.Name}"))}";
 
         public static bool RunCommand(string script) => RhinoApp.RunScript(script, echo: true);
 
