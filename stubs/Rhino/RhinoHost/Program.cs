@@ -53,6 +53,9 @@ namespace Rhino.StandIn.Host
             Console.WriteLine($"Rhino stand-in {version} ({Environment.ProcessPath})");
             // Rhino's UI platform for Eto, on which plug-ins create their panels.
             Eto.Platform.Initialize(new Eto.Wpf.Platform());
+            // The Windows API libraries the plug-ins call (user32, kernel32): off Windows, their stand-ins beside the host.
+            System.Runtime.Loader.AssemblyLoadContext.Default.ResolvingUnmanagedDll += (_, name) =>
+                System.Runtime.InteropServices.NativeLibrary.TryLoad(Path.Combine(AppContext.BaseDirectory, $"lib{name}.so"), out var library) ? library : IntPtr.Zero;
 
             foreach (var path in plugIns)
             {
@@ -109,8 +112,8 @@ namespace Rhino.StandIn.Host
                 case "help": Console.WriteLine(Help); break;
                 case "run": RhinoSession.RunCommand(string.Join(' ', words.Skip(1))); break;
                 case "new": RhinoSession.NewDocument(); Console.WriteLine("new document"); break;
-                case "open": Console.WriteLine($"opened {RhinoSession.Open(words[1]).Path}"); break;
-                case "save": RhinoSession.Save(words[1]); Console.WriteLine($"saved {doc.Path}"); break;
+                case "open": Console.WriteLine($"opened {RhinoSession.Open(words[1]).Path}{PlugInData(words[1])}"); break;
+                case "save": RhinoSession.Save(words[1]); Console.WriteLine($"saved {doc.Path}{PlugInData(words[1])}"); break;
                 case "close": RhinoSession.Close(); Console.WriteLine("closed"); break;
                 case "add":
                     GeometryBase geometry = words[1] switch
@@ -164,6 +167,13 @@ namespace Rhino.StandIn.Host
                     break;
                 default: Console.WriteLine($"unknown command \"{words[0]}\" (type help)"); break;
             }
+        }
+
+        /// <summary>" (plug-in data: name N bytes, ...)" for the plug-ins' data a document file holds.</summary>
+        private static string PlugInData(string path)
+        {
+            var data = DocumentFile.ReadPlugInData(path);
+            return data.Count == 0 ? " (no plug-in data)" : $" (plug-in data: {string.Join(", ", data.Select(d => $"{RhinoSession.LoadedPlugIns.FirstOrDefault(p => p.Id == d.Key)?.Name ?? d.Key.ToString()} {d.Value.Length} bytes"))})";
         }
 
         private static RhinoObject Find(RhinoDoc doc, string id) => doc.Objects.FindId(Guid.Parse(id)) ?? throw new ArgumentException($"no object {id}");

@@ -81,7 +81,7 @@ namespace Rhino.StandIn
             return doc;
         }
 
-        internal static Dictionary<Guid, byte[]> ReadPlugInData(string path)
+        public static Dictionary<Guid, byte[]> ReadPlugInData(string path)
         {
             var json = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
             return (json["plugins"]?.AsObject() ?? [])
