@@ -1,6 +1,6 @@
 // Stand-in for Revit loading an add-in (does Revit's part and no more): reads a .addin manifest, loads the named
 // assemblies, calls IExternalApplication.OnStartup, prints what the add-ins registered, then takes typed commands on
-// standard input (see "help"). Start: dotnet run --project stubs/Revit/RevitHost -- <path to .addin> [--version 2024] [--late]
+// standard input (see "help"). Start: dotnet run --project stubs/Revit/RevitHost -- <path to .addin> [--version 2024] [--late] [--open <document.json>]
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -39,7 +39,7 @@ namespace Autodesk.Revit.StandIn.Host
             var manifest = args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal));
             if (manifest == null || !File.Exists(manifest))
             {
-                Console.Error.WriteLine("usage: RevitHost <path to .addin> [--version 2024] [--late]");
+                Console.Error.WriteLine("usage: RevitHost <path to .addin> [--version 2024] [--late] [--open <document.json>]");
                 return 2;
             }
 
@@ -47,6 +47,12 @@ namespace Autodesk.Revit.StandIn.Host
             var version = versionIndex >= 0 && versionIndex + 1 < args.Length ? args[versionIndex + 1] : "2024";
             var session = RevitSession.Start(version, $"{version}.0 (stand-in)", isLateAddinLoading: args.Contains("--late"));
             Console.WriteLine($"Revit stand-in {version}: loading {Path.GetFullPath(manifest)}");
+            var openIndex = Array.IndexOf(args, "--open");
+            if (openIndex >= 0 && openIndex + 1 < args.Length)
+            {
+                // A document open before the add-ins load (with --late: an add-in loaded into a running session).
+                Execute(session, "open", args[openIndex + 1]);
+            }
 
             foreach (var entry in AddinEntry.Read(manifest))
             {
