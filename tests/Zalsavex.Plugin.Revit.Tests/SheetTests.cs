@@ -28,11 +28,13 @@ public class SheetTests(RevitAddinHost host)
         });
         var panel = state.NoodleProjectViewModel;
 
+        var sheetSet = Guid.Empty;
+        state.SheetSelection.SelectionChanged += (_, selected) => sheetSet = selected.Id != Guid.Empty ? selected.Id : sheetSet;
+
         panel.ChangeProjectCommand.Execute(new ChangeProjectCommandParameter(project));
         panel.PublishNewSheetAssetCommand.Execute(true);
         panel.ChangePublishingSheetsCommand.Execute(true);
-        Assert.True(await host.IdleUntil(() => state.SheetSetAsset.Id != Guid.Empty));
-        var sheetSet = state.SheetSetAsset.Id;
+        Assert.True(await host.IdleUntil(() => sheetSet != Guid.Empty));
 
         var transport = host.Get<ITransport>();
         Assert.True(await host.IdleUntil(() => transport.GetFlatSceneState(project, sheetSet, Array.Empty<Guid>(), false, false, CancellationToken.None)

@@ -96,9 +96,11 @@ namespace System.Windows.Forms
         public int Width => size.Width;
         public int Height => size.Height;
 
-        public event EventHandler? HandleCreated;
+        /// <summary>Never raised: no handle is made here.</summary>
+        public event EventHandler? HandleCreated { add { } remove { } }
         public event EventHandler? SizeChanged;
-        public event MouseEventHandler? MouseUp;
+        /// <summary>Never raised: there is no mouse here.</summary>
+        public event MouseEventHandler? MouseUp { add { } remove { } }
 
         public void CreateControl()
         {

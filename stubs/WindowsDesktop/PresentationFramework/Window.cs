@@ -41,10 +41,10 @@ namespace System.Windows
         public WindowStyle WindowStyle { get; set; } = WindowStyle.SingleBorderWindow;
 
         /// <summary>Never raised: no window source is made here.</summary>
-        public event EventHandler? SourceInitialized;
+        public event EventHandler? SourceInitialized { add { } remove { } }
 
         /// <summary>Never raised: nothing is rendered here.</summary>
-        public event EventHandler? ContentRendered;
+        public event EventHandler? ContentRendered { add { } remove { } }
 
         public bool? DialogResult { get; set; }
 

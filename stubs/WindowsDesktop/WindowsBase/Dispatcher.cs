@@ -101,19 +101,7 @@ namespace System.Windows.Threading
             return operation.Wait();
         }
 
-        public DispatcherOperation BeginInvoke(DispatcherPriority priority, Delegate method)
-        {
-            var operation = new DispatcherOperation(this, priority, method);
-            lock (queue)
-            {
-                // Higher priorities run first; the same priority in order of arrival.
-                var index = queue.FindIndex(o => o.Priority < priority);
-                queue.Insert(index < 0 ? queue.Count : index, operation);
-                Monitor.PulseAll(queue);
-            }
-
-            return operation;
-        }
+        public DispatcherOperation BeginInvoke(DispatcherPriority priority, Delegate method) => Enqueue(new DispatcherOperation(this, priority, method));
 
         public DispatcherOperation BeginInvoke(Delegate method, params object[] args) =>
             BeginInvoke(DispatcherPriority.Normal, args.Length == 0 ? method : new Func<object?>(() => method.DynamicInvoke(args)));
@@ -122,11 +110,14 @@ namespace System.Windows.Threading
 
         public DispatcherOperation InvokeAsync(Action callback, DispatcherPriority priority) => BeginInvoke(priority, callback);
 
-        public DispatcherOperation<TResult> InvokeAsync<TResult>(Func<TResult> callback)
+        public DispatcherOperation<TResult> InvokeAsync<TResult>(Func<TResult> callback) =>
+            Enqueue(new DispatcherOperation<TResult>(this, DispatcherPriority.Normal, callback));
+
+        private T Enqueue<T>(T operation) where T : DispatcherOperation
         {
-            var operation = new DispatcherOperation<TResult>(this, DispatcherPriority.Normal, callback);
             lock (queue)
             {
+                // Higher priorities run first; the same priority in order of arrival.
                 var index = queue.FindIndex(o => o.Priority < operation.Priority);
                 queue.Insert(index < 0 ? queue.Count : index, operation);
                 Monitor.PulseAll(queue);
