@@ -48,8 +48,6 @@ namespace System.Windows.Threading
 
         public Thread Thread { get; }
 
-        public bool HasShutdownStarted => shutdown;
-
         public static Dispatcher? FromThread(Thread thread)
         {
             lock (Dispatchers)
@@ -78,9 +76,7 @@ namespace System.Windows.Threading
             }
         }
 
-        public void Invoke(Action callback) => Invoke(callback, DispatcherPriority.Send);
-
-        public void Invoke(Action callback, DispatcherPriority priority) => Invoke(priority, callback);
+        public void Invoke(Action callback) => Invoke(DispatcherPriority.Send, callback);
 
         public TResult Invoke<TResult>(Func<TResult> callback) => (TResult)Invoke(DispatcherPriority.Send, callback)!;
 
@@ -103,12 +99,7 @@ namespace System.Windows.Threading
 
         public DispatcherOperation BeginInvoke(DispatcherPriority priority, Delegate method) => Enqueue(new DispatcherOperation(this, priority, method));
 
-        public DispatcherOperation BeginInvoke(Delegate method, params object[] args) =>
-            BeginInvoke(DispatcherPriority.Normal, args.Length == 0 ? method : new Func<object?>(() => method.DynamicInvoke(args)));
-
         public DispatcherOperation InvokeAsync(Action callback) => BeginInvoke(DispatcherPriority.Normal, callback);
-
-        public DispatcherOperation InvokeAsync(Action callback, DispatcherPriority priority) => BeginInvoke(priority, callback);
 
         public DispatcherOperation<TResult> InvokeAsync<TResult>(Func<TResult> callback) =>
             Enqueue(new DispatcherOperation<TResult>(this, DispatcherPriority.Normal, callback));
@@ -278,6 +269,5 @@ namespace System.Windows.Threading
 
         public bool CheckAccess() => Dispatcher.CheckAccess();
 
-        public void VerifyAccess() => Dispatcher.VerifyAccess();
     }
 }
