@@ -48,8 +48,6 @@ namespace System.Windows.Threading
 
         public Thread Thread { get; }
 
-        public bool HasShutdownStarted => shutdown;
-
         public static Dispatcher? FromThread(Thread thread)
         {
             lock (Dispatchers)
@@ -78,9 +76,7 @@ namespace System.Windows.Threading
             }
         }
 
-        public void Invoke(Action callback) => Invoke(callback, DispatcherPriority.Send);
-
-        public void Invoke(Action callback, DispatcherPriority priority) => Invoke(priority, callback);
+        public void Invoke(Action callback) => Invoke(DispatcherPriority.Send, callback);
 
         public TResult Invoke<TResult>(Func<TResult> callback) => (TResult)Invoke(DispatcherPriority.Send, callback)!;
 
@@ -101,32 +97,18 @@ namespace System.Windows.Threading
             return operation.Wait();
         }
 
-        public DispatcherOperation BeginInvoke(DispatcherPriority priority, Delegate method)
-        {
-            var operation = new DispatcherOperation(this, priority, method);
-            lock (queue)
-            {
-                // Higher priorities run first; the same priority in order of arrival.
-                var index = queue.FindIndex(o => o.Priority < priority);
-                queue.Insert(index < 0 ? queue.Count : index, operation);
-                Monitor.PulseAll(queue);
-            }
-
-            return operation;
-        }
-
-        public DispatcherOperation BeginInvoke(Delegate method, params object[] args) =>
-            BeginInvoke(DispatcherPriority.Normal, args.Length == 0 ? method : new Func<object?>(() => method.DynamicInvoke(args)));
+        public DispatcherOperation BeginInvoke(DispatcherPriority priority, Delegate method) => Enqueue(new DispatcherOperation(this, priority, method));
 
         public DispatcherOperation InvokeAsync(Action callback) => BeginInvoke(DispatcherPriority.Normal, callback);
 
-        public DispatcherOperation InvokeAsync(Action callback, DispatcherPriority priority) => BeginInvoke(priority, callback);
+        public DispatcherOperation<TResult> InvokeAsync<TResult>(Func<TResult> callback) =>
+            Enqueue(new DispatcherOperation<TResult>(this, DispatcherPriority.Normal, callback));
 
-        public DispatcherOperation<TResult> InvokeAsync<TResult>(Func<TResult> callback)
+        private T Enqueue<T>(T operation) where T : DispatcherOperation
         {
-            var operation = new DispatcherOperation<TResult>(this, DispatcherPriority.Normal, callback);
             lock (queue)
             {
+                // Higher priorities run first; the same priority in order of arrival.
                 var index = queue.FindIndex(o => o.Priority < operation.Priority);
                 queue.Insert(index < 0 ? queue.Count : index, operation);
                 Monitor.PulseAll(queue);
@@ -287,6 +269,5 @@ namespace System.Windows.Threading
 
         public bool CheckAccess() => Dispatcher.CheckAccess();
 
-        public void VerifyAccess() => Dispatcher.VerifyAccess();
     }
 }
