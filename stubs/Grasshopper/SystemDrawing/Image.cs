@@ -182,6 +182,44 @@ namespace System.Drawing
             }
         }
 
+        /// <summary>
+        /// A one-pixel line in the pen's colour from one point to the other (the Rhino stand-in's previews), clipped
+        /// to the image first.
+        /// </summary>
+        public void DrawLine(Pen pen, PointF from, PointF to)
+        {
+            // The part of the line inside the image: t from start to end, narrowed by each edge.
+            float dx = to.X - from.X, dy = to.Y - from.Y, start = 0, end = 1;
+            foreach (var (p, q) in new[] { (-dx, from.X), (dx, target.Width - 1 - from.X), (-dy, from.Y), (dy, target.Height - 1 - from.Y) })
+            {
+                if (p == 0 ? q < 0 : !float.IsFinite(q / p))
+                {
+                    return;
+                }
+
+                if (p < 0)
+                {
+                    start = Math.Max(start, q / p);
+                }
+                else if (p > 0)
+                {
+                    end = Math.Min(end, q / p);
+                }
+            }
+
+            var steps = (int)Math.Ceiling(Math.Max(Math.Abs(dx), Math.Abs(dy)) * Math.Max(end - start, 0));
+            for (var step = 0; start <= end && step <= steps; step++)
+            {
+                var t = start + (end - start) * (steps == 0 ? 0 : step / (float)steps);
+                var px = (int)Math.Round(from.X + dx * t);
+                var py = (int)Math.Round(from.Y + dy * t);
+                if (px >= 0 && py >= 0 && px < target.Width && py < target.Height)
+                {
+                    target.Pixels[py * target.Width + px] = pen.Color.ToArgb();
+                }
+            }
+        }
+
         public void Dispose()
         {
         }
