@@ -11,7 +11,7 @@ public class PublishTests(RhinoPluginServices plugin)
 {
     /// <summary>
     /// A document connected to a project and streamed (the panel's steps) becomes the project's model on the backend
-    /// stand-in, a box as its mesh; a box added afterwards is streamed to it. The test stays on Rhino's UI thread throughout.
+    /// stand-in, a box as its mesh; a box added afterwards is streamed to it. The test stays on Rhino's UI thread.
     /// </summary>
     [Fact]
     public void StreamedDocumentBecomesTheProjectsModelAndFollowsItsChanges()
