@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
-using Zalsavex.Plugin.UI.Commands;
+using Zalsavex.Plugin.Installer.Commands;
 using Zalsavex.Plugin.Installer.Interfaces;
 using System;
 using System.Windows;

@@ -2,7 +2,7 @@ using Microsoft.Extensions.Logging;
 using Zalsavex.Plugin.Installer.Common.Install.Models;
 using Zalsavex.Plugin.Installer.Common.Install.Utilities;
 using Zalsavex.Plugin.Installer.Interfaces;
-using Zalsavex.Plugin.UI.Commands;
+using Zalsavex.Plugin.Installer.Commands;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Input;
