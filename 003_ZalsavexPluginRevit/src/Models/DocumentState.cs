@@ -446,7 +446,7 @@ namespace Zalsavex.Plugin.Revit.Models
 
                 if (requestMetadata)
                 {
-                    metadataManager.Request(Project, DocumentId, false);
+                    metadataManager.Request(Project, DocumentId);
                 }
 
                 return true;

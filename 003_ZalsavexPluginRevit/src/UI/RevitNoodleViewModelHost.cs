@@ -37,7 +37,7 @@ internal sealed class RevitNoodleViewModelHost : INoodleViewModelHost
 
         // Metadata is requested before comments so both assets refresh against the same project
         // and document id.
-        metadataManager.Request(documentState.Project, documentState.DocumentId, false);
+        metadataManager.Request(documentState.Project, documentState.DocumentId);
         // Geometry and sheet-set assets are checked independently; either, both or neither may be
         // published.
         if (documentState.GeometryAsset.IsPublished)

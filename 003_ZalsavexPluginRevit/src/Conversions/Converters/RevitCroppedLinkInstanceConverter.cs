@@ -24,6 +24,7 @@ using Zalsavex.Plugin.Revit.Models;
 using Zalsavex.Plugin.UI.Abstractions;
 
 namespace Zalsavex.Plugin.Revit.Conversions.Converters;
+using Options = Autodesk.Revit.DB.Options;
 
 internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<RevitCroppedInstanceConversion>
 {
@@ -55,7 +56,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         logger.LogTrace("Processing cropped link instance: {RevitLinkInstanceName}.", revitLinkInstance.Name);
 
         var options = pendingConversion.ConversionOptions;
-        var geometryOptions = new Autodesk.Revit.DB.Options
+        var geometryOptions = new Options
         {
             DetailLevel = options.PublishingView.DetailLevel
         };
@@ -136,7 +137,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Revit3DConversionOptions options,
         Dictionary<string, BoundingBoxXYZ> boundingBoxCache,
         Dictionary<Document, GeometryElementCache> geometryCacheByDocument,
-        Autodesk.Revit.DB.Options geometryOptions)
+        Options geometryOptions)
     {
         foreach (var element in GetElementsForClassification(linkedDocument, hostLinkInstance, options))
         {
@@ -205,7 +206,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Revit3DConversionOptions options,
         Dictionary<string, BoundingBoxXYZ> boundingBoxCache,
         Dictionary<Document, GeometryElementCache> geometryCacheByDocument,
-        Autodesk.Revit.DB.Options geometryOptions)
+        Options geometryOptions)
     {
         // A nested link's geometry is read through its copy placed in the host model, whose total
         // transform already goes straight to world space, so the outer link's transform is not
@@ -250,7 +251,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Autodesk.Revit.DB.Options geometryOptions,
+        Options geometryOptions,
         Dictionary<Document, GeometryElementCache> geometryCacheByDocument,
         Dictionary<string, BoundingBoxXYZ> boundingBoxCache)
     {
@@ -303,7 +304,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Transform toWorld,
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
-        Autodesk.Revit.DB.Options geometryOptions,
+        Options geometryOptions,
         string reason,
         GeometryElement? geometry = null)
     {
@@ -351,7 +352,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Transform toWorld,
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
-        Autodesk.Revit.DB.Options geometryOptions)
+        Options geometryOptions)
     {
         try
         {
@@ -413,7 +414,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Transform toWorld,
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
-        Autodesk.Revit.DB.Options geometryOptions)
+        Options geometryOptions)
     {
         try
         {
@@ -506,7 +507,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Autodesk.Revit.DB.Options geometryOptions,
+        Options geometryOptions,
         Dictionary<Document, GeometryElementCache> geometryCacheByDocument,
         Dictionary<string, BoundingBoxXYZ> boundingBoxCache)
     {
@@ -566,7 +567,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Autodesk.Revit.DB.Options geometryOptions,
+        Options geometryOptions,
         Dictionary<Document, GeometryElementCache> geometryCacheByDocument,
         Dictionary<string, BoundingBoxXYZ> boundingBoxCache)
     {
@@ -616,7 +617,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Transform toWorld,
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
-        Autodesk.Revit.DB.Options geometryOptions,
+        Options geometryOptions,
         IReadOnlyList<Plane> sectionPlanes,
         bool clipToSectionBox)
     {
@@ -679,7 +680,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Autodesk.Revit.DB.Options geometryOptions)
+        Options geometryOptions)
     {
         var meshesByMaterial = new Dictionary<ElementId, List<MeshGeometry>>();
         var symbolId = RevitCroppedGeometryExporter.CollectCroppedFamilyInstanceMesh(
@@ -722,7 +723,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
         Dictionary<Document, GeometryElementCache> geometryCacheByDocument,
-        Autodesk.Revit.DB.Options geometryOptions)
+        Options geometryOptions)
     {
         var geometryCache = GetGeometryCache(familyInstance.Document, geometryCacheByDocument, geometryOptions);
 
@@ -795,7 +796,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Autodesk.Revit.DB.Options geometryOptions,
+        Options geometryOptions,
         Dictionary<Document, GeometryElementCache> geometryCacheByDocument,
         Dictionary<string, BoundingBoxXYZ> boundingBoxCache,
         int depth)
@@ -884,7 +885,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Autodesk.Revit.DB.Options geometryOptions,
+        Options geometryOptions,
         string reason,
         GeometryElement? geometry = null)
     {
@@ -921,7 +922,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Autodesk.Revit.DB.Options geometryOptions)
+        Options geometryOptions)
     {
         // Mesh export is tried first. Only an EmptyGeometryException moves on to curves;
         // AddCutMesh returning after a warning does not.
@@ -985,7 +986,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         Transform toWorld,
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
-        Autodesk.Revit.DB.Options geometryOptions)
+        Options geometryOptions)
     {
         var curves = GetElementCurves(modelCurve, toWorld, geometryOptions);
         if (curves.Count == 0)
@@ -1009,7 +1010,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
         List<DomainObject> domainGeometry,
         Revit3DConversionOptions options,
         IReadOnlyList<Plane> sectionPlanes,
-        Autodesk.Revit.DB.Options geometryOptions)
+        Options geometryOptions)
     {
         var curves = GetElementCurves(modelCurve, toWorld, geometryOptions);
         var processedCurves = RevitCroppedGeometryExporter.CropCurvesToSectionBox(
@@ -1030,7 +1031,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
             modelCurve.Id.ToLong());
     }
 
-    private List<Curve> GetElementCurves(Element element, Transform toWorld, Autodesk.Revit.DB.Options geometryOptions)
+    private List<Curve> GetElementCurves(Element element, Transform toWorld, Options geometryOptions)
     {
         GeometryElement geometry;
         IEnumerable<Curve> curves;
@@ -1266,7 +1267,7 @@ internal class RevitCroppedLinkInstanceConverter : MainThreadConverterBase<Revit
     private static GeometryElementCache GetGeometryCache(
         Document document,
         Dictionary<Document, GeometryElementCache> cacheByDocument,
-        Autodesk.Revit.DB.Options geometryOptions)
+        Options geometryOptions)
     {
         if (cacheByDocument.TryGetValue(document, out var cache))
             return cache;
