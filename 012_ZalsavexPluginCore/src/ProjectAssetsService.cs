@@ -634,7 +634,7 @@ public sealed class ProjectAssetsService : IProjectAssetsService, IDisposable
     {
         if (disposed) return;
 
-        // Only react to model asset deletions. The deleted type is the server's object type code.
+        // Only react to model asset deletions.
         var type = deletedObject.DeletedObjectType;
         if (type != (uint)Almetia.Core.Model.AlmetiaObjectType.ThreeDModelDynamicAsset)
         {

@@ -2,8 +2,7 @@ namespace Almetia.UserManagement.Common.Model
 {
     /// <summary>
     /// Class for an invitation types. 
-    /// Accepted invitation types are Organization, Project, both together, and a request for
-    /// project access.
+    /// Currently accepted invitation types are Organization and Project.
     /// </summary>
     public enum InvitationType
     {

@@ -595,8 +595,8 @@ internal sealed class RhinoEventsManager
         streamingState.GeometryAsset.Id,
         streamingState.GeometryAsset.Name.Trim());
 
-      // Converts the whole document rather than the queued items. createDocumentAsset is false,
-      // so the existing document asset is modified against the snapshot.
+      // Converts the whole document rather than the queued items. preserveExistingDiff is false,
+      // so the result is built from the current document against the snapshot.
       var (newDocumentSnapshot, conversions) = rhinoDocConverter.ToConversions(
         rhinoDoc,
         documentSnapshot,
