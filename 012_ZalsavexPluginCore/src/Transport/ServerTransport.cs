@@ -41,7 +41,6 @@ namespace Zalsavex.Plugin.Core.Transport
         private static readonly DomainAssetType[] DynamicAssetTypes =
         [
             DomainAssetType.ThreeDModelDynamicAsset,
-            DomainAssetType.SheetSet
         ];
 
         private sealed class AssetRelationsResponse
