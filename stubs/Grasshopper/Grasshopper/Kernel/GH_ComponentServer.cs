@@ -71,7 +71,8 @@ namespace Grasshopper.Kernel
 
     /// <summary>
     /// Each plug-in loads in a context of its own, with the dependency versions it was built with; the host's own
-    /// assemblies (this kernel, RhinoCommon, the UI and drawing assemblies it brings) are shared, so their types are one.
+    /// assemblies (this kernel, RhinoCommon, the System.Drawing.Common beside it, and WinForms, which the plug-in's folder
+    /// lacks) come from the default context, so their types are one.
     /// </summary>
     internal sealed class PluginLoadContext : AssemblyLoadContext
     {
