@@ -1,9 +1,10 @@
-using Rhino;
 using Rhino.Geometry;
 using Xunit;
+using Zalsavex.Plugin.Core.Comments;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Transport;
 using Zalsavex.Plugin.Rhino.Comments;
+using Zalsavex.Plugin.Rhino.Metadata;
 using static Zalsavex.Plugin.Rhino.Tests.RhinoPluginServices;
 
 namespace Zalsavex.Plugin.Rhino.Tests;
@@ -12,31 +13,29 @@ namespace Zalsavex.Plugin.Rhino.Tests;
 public class CommentTests(RhinoPluginServices plugin)
 {
     /// <summary>
-    /// On a streamed document, the add-comment command places a pin at the picked point, selected for the comment
-    /// editor; the editor's send (its page is WebView2) creates the comment on the backend. A comment another client
-    /// adds to the model comes back through the comment monitor as a pin at its point.
+    /// Below the comment scheduler (which takes ModalsHelper, WPF): a comment on a published model, as the editor's
+    /// send makes it, goes into the plug-in's comment repository and to the backend stand-in through Core's create
+    /// operation, which the scheduler would schedule.
     /// </summary>
     [Fact]
-    public void CommentPlacedReachesTheBackendAndTheMonitorSyncsAnother()
+    public void CommentOnAPublishedModelReachesTheRepositoryAndTheBackend()
     {
         var doc = NewDocument();
         doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(0, 0, 0, 1000, 1000, 1000))!);
-        var state = plugin.ConnectAndStream(plugin.CreateProject("Comments"));
-
-        Assert.True(RhinoApp.RunScript("ZalsavexPluginAddComment 100,200,300", echo: false));
-        var pin = Assert.IsType<CommentRhinoObject>(Assert.Single(doc.Objects.GetSelectedObjects(false, false)));
-        Assert.Equal(new Point3d(100, 200, 300), pin.PointGeometry.Location);
-        plugin.Get<RhinoCommentEditorPluginIntegration>().SendComment("Check the corner");
+        var project = plugin.CreateProject("Comments");
+        var modelId = Guid.NewGuid();
+        plugin.Publish(doc, project, modelId, Guid.NewGuid(), new Snapshot());
+        var root = new DomainComment { ObjectId = Guid.NewGuid(), Content = "Check the corner", ParentObjectId = modelId, TargetPoint = new DomainPoint3D(0.1, 0.2, 0.3) };
+        var comment = new RhinoComment(doc.RuntimeSerialNumber, Guid.NewGuid(), root);
+        var repository = plugin.Get<RhinoCommentsRepository>();
         var transport = plugin.Get<ITransport>();
-        Assert.True(PumpUntil(() => Comments().Any(c => c.Content == "Check the corner")));
 
-        var other = new DomainComment { ObjectId = Guid.NewGuid(), Content = "Seen", CreatedBy = "Ben", ParentObjectId = state.GeometryAsset.Id, TargetPoint = new DomainPoint3D(1, 1, 1) };
-        Wait(async () => { await transport.CreateComment(other, state.Project, state.GeometryAsset.Id, null, CancellationToken.None); return true; });
-        // The model is in millimetres, the server's point in metres.
-        Assert.True(PumpUntil(() => doc.Objects.OfType<CommentRhinoObject>().Any(c => c.PointGeometry.Location == new Point3d(1000, 1000, 1000))));
-        Assert.Equal(2, doc.Objects.OfType<CommentRhinoObject>().Count());
-        state.StreamEnabled = false;
+        var create = new CreateCommentBackendOperation(repository, comment, transport, project, modelId, null, null);
+        create.Begin();
+        Wait(async () => { await create.Execute(CancellationToken.None); return true; });
 
-        List<DomainComment> Comments() => Wait(() => transport.GetAssetComments(state.Project, state.GeometryAsset.Id, CancellationToken.None)).ToList();
+        Assert.Same(comment, repository.Find(root.ObjectId));
+        var sent = Assert.Single(Wait(() => transport.GetAssetComments(project, modelId, CancellationToken.None)));
+        Assert.Equal("Check the corner", sent.Content);
     }
 }

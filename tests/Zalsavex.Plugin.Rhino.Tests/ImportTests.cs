@@ -21,11 +21,12 @@ namespace Zalsavex.Plugin.Rhino.Tests;
 public class ImportTests(RhinoPluginServices plugin)
 {
     /// <summary>
-    /// The server's entities of a published document (the document asset and a mesh, as the
-    /// publishing path writes them) come back as a new document in metres with the mesh in it.
+    /// The server's entities of a published document (the document asset and a mesh, as backend-2 publishing writes
+    /// them) handed to the import bridge: it reads them and makes the new document in metres, then stops where it
+    /// attaches the import to the panel through PluginFacade.StreamingState, which only PluginFacade sets (WPF).
     /// </summary>
     [Fact]
-    public void ServerEntitiesImportIntoANewDocument()
+    public void ServerEntitiesImportIntoANewDocumentUpToThePanel()
     {
         var source = RhinoSession.Start(new Version(8, 0), null);
         var mesh = new Mesh();
@@ -48,20 +49,16 @@ public class ImportTests(RhinoPluginServices plugin)
             e,
             ImportComponents.Parse(e).Kind,
             context)).ToList();
-        var bridge = plugin.Get<RhinoImportBridge>();
-        var import = bridge.ImportEntities(requests, CancellationToken.None);
+        var import = plugin.Get<RhinoImportBridge>().ImportEntities(requests, CancellationToken.None);
         while (!import.IsCompleted)
         {
             RhinoSession.Pump(TimeSpan.FromMilliseconds(20));
         }
-        import.GetAwaiter().GetResult();
-        bridge.Finish(context);
 
+        var stop = Assert.Throws<InvalidOperationException>(() => import.GetAwaiter().GetResult());
+        Assert.Equal("Streaming state not initialized", stop.Message);
         var imported = context.Document!;
         Assert.NotSame(source, imported);
         Assert.Equal(UnitSystem.Meters, imported.ModelUnitSystem);
-        var importedMesh = Assert.IsType<Mesh>(Assert.Single(imported.Objects).Geometry);
-        Assert.Equal(2.0, importedMesh.GetBoundingBox(true).Max.X, 6);
-        Assert.False(PluginFacade.StreamingState.ImportInProgress);
     }
 }

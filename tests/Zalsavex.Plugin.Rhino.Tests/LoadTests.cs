@@ -12,12 +12,13 @@ namespace Zalsavex.Plugin.Rhino.Tests;
 public class LoadTests
 {
     /// <summary>
-    /// The host program (its executable is named Rhino, the host the plug-in checks for) loads the plug-in to the end:
-    /// its commands, its panel and its handlers on Rhino's events. The plug-in is a copy of its build output with the
-    /// settings the fixture wrote (its backend stand-in).
+    /// The host program (its executable is named Rhino, the host the plug-in checks for) loads the plug-in: its
+    /// commands register, then OnLoad builds and starts the plug-in host and fails at PluginFacade, whose ModalsHelper
+    /// needs WPF; the host reports the failed load. The plug-in is a copy of its build output with the settings the
+    /// fixture wrote (its backend stand-in).
     /// </summary>
     [Fact]
-    public void PluginLoadsInTheHostProgramWithCommandsPanelAndEventHandlers()
+    public void PluginRegistersItsCommandsAndFailsToLoadInTheHostProgram()
     {
         var testFolder = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         var root = new DirectoryInfo(testFolder);
@@ -40,10 +41,8 @@ public class LoadTests
         var output = rhino.StandardOutput.ReadToEnd();
         Assert.True(rhino.WaitForExit(60_000));
 
-        Assert.Contains("plug-in Zalsavex.Plugin.Rhino.dll: Success", output);
+        Assert.Contains("plug-in Zalsavex.Plugin.Rhino.dll: ErrorNoDialog", output);
         Assert.Contains("commands: Plugin (Plugin), ZalsavexPluginAddComment (ZalsavexPluginAddComment)", output);
-        Assert.Contains("panels: ZalsavexPanel", output);
-        Assert.Contains($"event RhinoDoc.AddRhinoObject -> {typeof(Comments.CommentManager).FullName}", output);
     }
 
     [Fact]

@@ -1,6 +1,9 @@
 using Rhino.Geometry;
-using Rhino.StandIn;
 using Xunit;
+using Zalsavex.Plugin.Core.Managers;
+using Zalsavex.Plugin.Core.Models.Domain;
+using Zalsavex.Plugin.Core.Models.UserSettings;
+using Zalsavex.Plugin.Rhino.Metadata;
 using static Zalsavex.Plugin.Rhino.Tests.RhinoPluginServices;
 
 namespace Zalsavex.Plugin.Rhino.Tests;
@@ -9,31 +12,30 @@ namespace Zalsavex.Plugin.Rhino.Tests;
 public class MetadataTests(RhinoPluginServices plugin)
 {
     /// <summary>
-    /// Rhino's save of a streamed document writes the plug-in's document id into its archive; opened again after
-    /// another document, the id reads back and brings the document's project and model back from the server.
-    /// Streaming again rebuilds the snapshot from the model, which recognizes the document as its own (another
-    /// document id would stop the stream at the conflict dialog).
+    /// Below the document metadata repository (it takes the streaming state, which needs WPF): the document id a
+    /// successful publish remembers with its project in the user settings (Core's sync, which PluginFacade.Initialize
+    /// starts) is read back by Core's metadata manager, as the plug-in's open handler asks it, and brings the project
+    /// back from the backend.
     /// </summary>
     [Fact]
-    public void DocumentIdSavedInTheArchiveReconnectsTheReopenedDocument()
+    public void PublishedDocumentIdReadsBackItsProject()
     {
         var doc = NewDocument();
-        var box = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(0, 0, 0, 1000, 1000, 1000))!);
+        doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(0, 0, 0, 1000, 1000, 1000))!);
         var project = plugin.CreateProject("Saved");
-        var state = plugin.ConnectAndStream(project);
-        var (documentId, model) = (state.DocumentId, state.GeometryAsset.Id);
-        var file = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.3dm");
-        RhinoSession.Save(file);
+        var documentId = Guid.NewGuid();
+        plugin.Publish(doc, project, Guid.NewGuid(), documentId, new Snapshot());
+        var settings = plugin.Get<IUserSettingsSyncManager>();
+        settings.Start();
+        settings.AddOrUpdateStreamConfig(documentId, new ProjectStreamConfig(project, Guid.Empty));
+        Assert.True(PumpUntil(() => Wait(() => settings.FetchLatestStreamConfigMapAsync(CancellationToken.None))?.ContainsKey(documentId) == true));
 
-        RhinoSession.NewDocument();
-        Assert.Null(state.DocumentId);
-        RhinoSession.Open(file);
+        DomainProject? received = null;
+        var metadata = plugin.Get<MetadataManager>();
+        metadata.OnProjectConfigReceived += (p, id) => { if (id == documentId) received = p; };
+        metadata.Request(documentId);
 
-        Assert.Equal(documentId, state.DocumentId);
-        Assert.True(PumpUntil(() => state.ProjectId == project.ProjectId && state.GeometryAsset.Id == model));
-        state.ProjectViewModel.ChangeStreamingCommand.Execute(true);
-        Assert.True(PumpUntil(() => state.DocumentSnapshot.Objects.ContainsKey(box)));
-        Assert.True(state.StreamEnabled);
-        state.StreamEnabled = false;
+        Assert.True(PumpUntil(() => received is not null));
+        Assert.Equal(project.ProjectId, received!.ProjectId);
     }
 }

@@ -2,6 +2,7 @@ using Rhino.Geometry;
 using Xunit;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Transport;
+using Zalsavex.Plugin.Rhino.Metadata;
 using static Zalsavex.Plugin.Rhino.Tests.RhinoPluginServices;
 
 namespace Zalsavex.Plugin.Rhino.Tests;
@@ -10,23 +11,28 @@ namespace Zalsavex.Plugin.Rhino.Tests;
 public class PublishTests(RhinoPluginServices plugin)
 {
     /// <summary>
-    /// A document connected to a project and streamed (the panel's steps) becomes the project's model on the backend
-    /// stand-in, a box as its mesh; a box added afterwards is streamed to it. The test stays on Rhino's UI thread.
+    /// Below the publishing service (which takes ModalsHelper, WPF): a document published to a new model of a project
+    /// on the backend stand-in, its box as a mesh; a box added afterwards is the one change the snapshot finds, and
+    /// is streamed to the model.
     /// </summary>
     [Fact]
-    public void StreamedDocumentBecomesTheProjectsModelAndFollowsItsChanges()
+    public void DocumentPublishedToANewModelAndAnAddedBoxStreamedAfterIt()
     {
         var doc = NewDocument();
         doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(0, 0, 0, 1000, 1000, 1000))!);
-        var state = plugin.ConnectAndStream(plugin.CreateProject("Design"));
+        var project = plugin.CreateProject("Design");
+        var (modelId, documentId) = (Guid.NewGuid(), Guid.NewGuid());
+
+        var (snapshot, _) = plugin.Publish(doc, project, modelId, documentId, new Snapshot());
         Assert.Equal(1, Meshes());
-        Assert.NotNull(state.DocumentId);
 
-        doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(2000, 0, 0, 2500, 500, 500))!);
-        Assert.True(PumpUntil(() => Meshes() == 2));
-        state.StreamEnabled = false;
+        var added = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(2000, 0, 0, 2500, 500, 500))!);
+        var (next, sent) = plugin.Publish(doc, project, modelId, documentId, snapshot);
+        Assert.Equal(1, sent);
+        Assert.True(next.Objects.ContainsKey(added));
+        Assert.Equal(2, Meshes());
 
-        int Meshes() => Wait(() => plugin.Get<ITransport>().GetFlatSceneState(state.Project, state.GeometryAsset.Id, false, false, CancellationToken.None))
+        int Meshes() => Wait(() => plugin.Get<ITransport>().GetFlatSceneState(project, modelId, false, false, CancellationToken.None))
             .OfType<DomainMesh>().Count();
     }
 }

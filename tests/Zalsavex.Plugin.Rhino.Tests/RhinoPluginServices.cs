@@ -7,18 +7,35 @@ using System.Web;
 using Backend.StandIn;
 using Cognito.StandIn;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Rhino;
-using Rhino.Commands;
-using Rhino.FileIO;
-using Rhino.PlugIns;
 using Rhino.StandIn;
 using Xunit;
 using Zalsavex.Plugin.Auth;
+using Zalsavex.Plugin.Core;
+using Zalsavex.Plugin.Core.Authentication;
+using Zalsavex.Plugin.Core.Conversions;
+using Zalsavex.Plugin.Core.Conversions.Interfaces;
 using Zalsavex.Plugin.Core.Hosting;
 using Zalsavex.Plugin.Core.Models.Domain;
+using Zalsavex.Plugin.Core.Options;
+using Zalsavex.Plugin.Core.Progress;
+using Zalsavex.Plugin.Core.Streaming;
+using Zalsavex.Plugin.Core.Streaming.Results;
 using Zalsavex.Plugin.Core.Transport;
-using Zalsavex.Plugin.Rhino.Streaming;
-using Zalsavex.Plugin.UI.Commands;
+using Zalsavex.Plugin.Core.Utilities;
+using Zalsavex.Plugin.Rhino.Comments;
+using Zalsavex.Plugin.Rhino.Conversions;
+using Zalsavex.Plugin.Rhino.Extensions;
+using Zalsavex.Plugin.Rhino.Extracting;
+using Zalsavex.Plugin.Rhino.Extracting.Extractors;
+using Zalsavex.Plugin.Rhino.Import;
+using Zalsavex.Plugin.Rhino.Metadata;
+using Zalsavex.Plugin.Rhino.UI.Abstractions;
+using Zalsavex.Plugin.Rhino.Utilities;
+using Zalsavex.Plugin.UI.Abstractions;
 
 // The stand-in application is one process-wide state (active document, UI thread, commands).
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,13 +43,13 @@ using Zalsavex.Plugin.UI.Commands;
 namespace Zalsavex.Plugin.Rhino.Tests;
 
 /// <summary>
-/// The plug-in as Rhino runs it: the backend stand-in on free ports of 127.0.0.1 with a user signed in beforehand
-/// as the plug-in manager saves the login page's answer, the plug-in's settings (rhino-settings.json beside it)
-/// pointed there, and a Rhino stand-in session with Rhino's Eto platform that loads the plug-in as the host program
-/// does (its commands, then OnLoad: PluginApplication's host building and PluginFacade.Initialize, whose silent
-/// sign-in signs the saved user in). The services are the plug-in's own, from the plug-in host's container. The
-/// Windows desktop assemblies are their run-time stand-ins (stubs/WindowsDesktop, WinForms and System.Drawing from
-/// stubs/Grasshopper), as in the host program. The settings select backend 1, the backend that has comments.
+/// The plug-in's services as far as they run without WPF: the backend stand-in on free ports of 127.0.0.1 with a user
+/// signed in beforehand as the plug-in manager saves the login page's answer, the plug-in's settings
+/// (rhino-settings.json beside it) pointed there with backend 1 (the one with comments), a Rhino stand-in session, and
+/// a plug-in host built as PluginApplication's OnLoad builds it, with its registrations less those whose services need
+/// WPF (the UI's, through AddUIServices: ModalsHelper, NoodleViewModel, the views; and what takes them: the streaming
+/// state, the comment scheduler and manager, the event managers, the publishing service, the document metadata
+/// repository, PluginFacade). OnLoad itself stops at PluginFacade (LoadTests). Signed in by Core's silent sign-in.
 /// </summary>
 public sealed class RhinoPluginServices : IDisposable
 {
@@ -71,12 +88,10 @@ public sealed class RhinoPluginServices : IDisposable
         SignIn(api).GetAwaiter().GetResult();
 
         RhinoSession.Start(new Version(8, 0), null);
-        Eto.Platform.Initialize(new Eto.Wpf.Platform());
-        (LoadResult, _) = RhinoSession.Load(new PluginInTestProcess());
+        BuildPluginHost(settings);
+        Get<IAuthFlow>().SafeLogin(false);
         PumpUntil(() => Get<IUserCredentialsProvider>().IsUserLoggedIn);
     }
-
-    public LoadReturnCode LoadResult { get; }
 
     public T Get<T>() where T : class => PluginHost.Instance.GetService<T>();
 
@@ -105,24 +120,77 @@ public sealed class RhinoPluginServices : IDisposable
     });
 
     /// <summary>
-    /// The panel's steps for the active document (the panel is a web page, so its clicks are the view-model commands
-    /// they reach): the project chosen, a new model, streaming switched on; returns once the model is published.
+    /// Publishes the document's changes since the snapshot to the model (made on the first publish) as the publishing
+    /// service does below its WPF step: the plug-in's extraction and conversion of the document, Core's stream task
+    /// through the plug-in's scheduler. Returns the new snapshot and the number of objects sent.
     /// </summary>
-    internal RhinoStreamingState ConnectAndStream(DomainProject project)
+    internal (Snapshot Snapshot, int Objects) Publish(RhinoDoc doc, DomainProject project, Guid modelId, Guid documentId, Snapshot snapshot)
     {
-        var state = PluginFacade.StreamingState;
-        var panel = state.ProjectViewModel;
-        panel.ChangeProjectCommand.Execute(new ChangeProjectCommandParameter(project));
-        panel.PublishNewGeometryAssetCommand.Execute(true);
-        panel.ChangeStreamingCommand.Execute(true);
-        Assert.True(PumpUntil(() => state.GeometryAsset.IsPublished));
-        return state;
+        var options = Get<IOptionsMonitor<CorePluginOptions>>().CurrentValue;
+        var newModel = snapshot.Objects.Count == 0;
+        var (next, pending) = Get<RhinoDocConverter>().ToConversions(doc, snapshot, modelId, documentId, newModel, false, "Office",
+            doc.CreateDocumentConversionOptions(options, modelId, "Office"), CancellationToken.None);
+        PublishResult? result = null;
+        var task = new DefaultStreamTask(project, modelId, ConversionType.General, pending.ToList(), Get<DesignAppConverter>(),
+            Get<IStreamProgressReporter>(), Get<ITransport>(), Get<IS3Transport>(), options, documentId,
+            new FingerprintValidationOptions(FingerprintHelper.GetFingerprint()), null, r => result = r,
+            Get<ILogger<DefaultStreamTask>>(), CancellationToken.None);
+        Get<StreamTaskScheduler>().ScheduleTask(task);
+        Assert.True(PumpUntil(() => result is not null));
+        Assert.True(result!.IsSuccess, result.Exception?.ToString());
+        return (next, pending.Count(p => p.IsDesignAppObject));
     }
 
     public void Dispose()
     {
+        PluginHost.Instance.Stop();
         RhinoSession.Quit();
         backend.StopAsync().GetAwaiter().GetResult();
+    }
+
+    /// <summary>PluginApplication's host building (BuildAndStartPluginHost) up to the facade, without WPF.</summary>
+    private static void BuildPluginHost(string settingPath)
+    {
+        var pluginVersion = typeof(PluginApplication).Assembly.GetName().Version!;
+        var builder = PluginHost.CreatePluginHostBuilder(new PluginHostSettings
+        {
+            App = nameof(Rhino),
+            Version = pluginVersion,
+            HostApplicationVersion = $"{nameof(Rhino)} {RhinoApp.Version}",
+            SettingPath = settingPath,
+            LoggingSettings = new LoggingSettings
+            {
+                LogFileDirectory = Path.Combine(Path.GetTempPath(), "Zalsavex", "Rhino8"),
+                LogFileName = "RhinoPlugin",
+                TelemetryPluginName = "Rhino8",
+                TelemetryServiceVersion = pluginVersion.ToString()
+            }
+        });
+        builder.Services
+            .AddTransient<IStreamProgressReporter, StreamProgressReporter>()
+            .AddSingleton<MainThreadDispatcher>()
+            .AddSingleton<IMainThreadDispatcher>(sp => sp.GetRequiredService<MainThreadDispatcher>())
+            .AddSingleton<IHostWindow, HostWindow>()
+            .AddSingleton<RhinoAppearanceTracker>()
+            .AddSingleton<StreamConnectionRecoveryHandler>()
+            .AddSingleton<RhinoImportBridge>()
+            .AddSingleton<ISyncRequestsDispatcher, RhinoSyncRequestsDispatcher>()
+            .AddSingleton<RhinoCommentsRepository>()
+            .AddSingleton<CommentDragDisplayConduit>()
+            .AddSingleton<BlockExtractor>()
+            .AddSingleton<PictureExtractor>()
+            .AddSingleton<BlockInstanceExtractor>()
+            .AddSingleton<PictureInstanceExtractor>()
+            .AddSingleton<RhinoObjectExtractor>()
+            .AddSingleton<ExtractorsRegistry>()
+            .AddSingleton<RhinoDocExtractor>()
+            .AddSingleton<RhinoDocConverter>()
+            .AddSingleton<StreamTaskScheduler>()
+            .AddConverters()
+            .AddSingleton<DesignAppConverter>(sp => new DesignAppConverter(
+                sp.GetServices<IObjectConverter>(),
+                sp.GetRequiredService<ILogger<DesignAppConverter>>()));
+        PluginHost.Instance.BuildAndStart(builder);
     }
 
     private static async Task SignIn(string api)
@@ -140,27 +208,6 @@ public sealed class RhinoPluginServices : IDisposable
         listener.Start();
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
-}
-
-/// <summary>
-/// The plug-in's class as Rhino loads it, in this test process: PluginApplicationBase's entry points first check that
-/// the process is Rhino, which a test process is not (LoadTests runs that check both ways); here they run the steps
-/// that follow that check: the plug-in's commands, its load, its document data and its shutdown.
-/// </summary>
-internal sealed class PluginInTestProcess : PluginApplication
-{
-    protected override void CreateCommands()
-    {
-        foreach (var command in CreatePluginCommands()) RegisterCommand(command);
-    }
-
-    protected override LoadReturnCode OnLoad(ref string errorMessage) => LoadPlugin(this);
-
-    protected override void OnShutdown() => ShutdownPlugin();
-
-    protected override void WriteDocument(RhinoDoc doc, BinaryArchiveWriter archive, FileWriteOptions options) => WritePluginDocument(doc, archive);
-
-    protected override void ReadDocument(RhinoDoc doc, BinaryArchiveReader archive, FileReadOptions options) => ReadPluginDocument(doc, archive, options);
 }
 
 [CollectionDefinition(Name)]
