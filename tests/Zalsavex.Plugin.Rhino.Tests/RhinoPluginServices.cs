@@ -33,9 +33,11 @@ using Zalsavex.Plugin.Rhino.Extracting;
 using Zalsavex.Plugin.Rhino.Extracting.Extractors;
 using Zalsavex.Plugin.Rhino.Import;
 using Zalsavex.Plugin.Rhino.Metadata;
+using Zalsavex.Plugin.Rhino.UI;
 using Zalsavex.Plugin.Rhino.UI.Abstractions;
 using Zalsavex.Plugin.Rhino.Utilities;
 using Zalsavex.Plugin.UI.Abstractions;
+using Zalsavex.Plugin.UI.ViewModels;
 
 // The stand-in application is one process-wide state (active document, UI thread, commands).
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -173,6 +175,8 @@ public sealed class RhinoPluginServices : IDisposable
             .AddSingleton<IHostWindow, HostWindow>()
             .AddSingleton<RhinoAppearanceTracker>()
             .AddSingleton<StreamConnectionRecoveryHandler>()
+            .AddSingleton<INoodleProjectViewModelSource, NoodleProjectViewModelSource>()
+            .AddSingleton<INoodleViewModelHost, RhinoNoodleViewModelHost>()
             .AddSingleton<RhinoImportBridge>()
             .AddSingleton<ISyncRequestsDispatcher, RhinoSyncRequestsDispatcher>()
             .AddSingleton<RhinoCommentsRepository>()

@@ -12,7 +12,7 @@ namespace Rhino.StandIn.Host
         private const string Help =
             "commands:\n" +
             "  run <command> [answers...]        run a command by English name; answers go to its prompts (a point is x,y,z)\n" +
-            "  quit";
+            "  help | quit";
 
         private static readonly BlockingCollection<string> Input = new();
 
