@@ -98,7 +98,6 @@ namespace Rhino
 
         internal static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
         internal static void RaiseInitialized() => Initialized?.Invoke(null, EventArgs.Empty);
-        internal static void RaiseEscapeKeyPressed() => EscapeKeyPressed?.Invoke(null, EventArgs.Empty);
         internal static void RaiseAppSettingsChanged() => AppSettingsChanged?.Invoke(null, EventArgs.Empty);
 
         public static event EventHandler? Idle;

@@ -4,8 +4,7 @@
 //   "layers": [ { "id": "..", "name": "Default", "color": "#000000", "visible": true, "parent": "<layer id>" } ],
 //   "materials": [ { "id": "..", "name": "..", "diffuse": "#FFFFFF", "transparency": 0.0, "texture": "file.png" } ],
 //   "blocks": [ { "id": "..", "name": "Chair", "description": "", "objects": [ <object> ] } ],
-//   "objects": [ <object> ],
-//   "plugins": { "<plug-in id>": "<base64 of the data the plug-in wrote>" } }
+//   "objects": [ <object> ] }
 // <object> = { "id": "..", "name": "..", "layer": 0, "colorSource": "ColorFromLayer", "color": "#000000",
 //   "materialSource": "MaterialFromLayer", "material": -1, "visible": true, "userStrings": { "k": "v" },
 //   "userDictionary": { "k": "v" }, "geometry": <geometry> }
@@ -15,7 +14,6 @@
 //   | { "type": "mesh", "vertices": [[..],..], "faces": [[a,b,c,d],..] } (triangles repeat c as d)
 //   | { "type": "planesurface", "plane", "x": [t0,t1], "y": [t0,t1] } | { "type": "brep", "faces": [ { "surface", "loop" } ] }
 //   | { "type": "extrusion", "profile": <curve>, "height", "cap" } | { "type": "instancereference", "definition": "<block id>", "xform": [16 numbers, row by row] }
-// Plug-in objects (e.g. custom points) are saved as their geometry and come back as plain objects.
 using System.Drawing;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -26,8 +24,6 @@ namespace Rhino.StandIn
 {
     public static class DocumentFile
     {
-        private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
-
         internal static RhinoDoc Read(string path, bool forTemplate)
         {
             var json = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
@@ -81,43 +77,6 @@ namespace Rhino.StandIn
             return doc;
         }
 
-        public static Dictionary<Guid, byte[]> ReadPlugInData(string path)
-        {
-            var json = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
-            return (json["plugins"]?.AsObject() ?? [])
-                .ToDictionary(p => Guid.Parse(p.Key), p => Convert.FromBase64String((string)p.Value!));
-        }
-
-        internal static void Write(RhinoDoc doc, string path, IReadOnlyDictionary<Guid, byte[]> plugInData)
-        {
-            var json = new JsonObject
-            {
-                ["units"] = doc.ModelUnitSystem.ToString(),
-                ["layers"] = new JsonArray(doc.Layers.Select(l => (JsonNode)new JsonObject
-                {
-                    ["id"] = l.Id.ToString(), ["name"] = l.Name, ["color"] = WriteColor(l.Color), ["visible"] = l.IsVisible,
-                    ["parent"] = l.ParentLayerId == Guid.Empty ? null : l.ParentLayerId.ToString()
-                }).ToArray()),
-                ["materials"] = new JsonArray(doc.Materials.Select(m => (JsonNode)new JsonObject
-                {
-                    ["id"] = m.Id.ToString(), ["name"] = m.Name, ["diffuse"] = WriteColor(m.DiffuseColor), ["transparency"] = m.Transparency,
-                    ["texture"] = m.GetBitmapTexture()?.FileName
-                }).ToArray()),
-                ["blocks"] = new JsonArray(doc.InstanceDefinitions.Select(d => (JsonNode)new JsonObject
-                {
-                    ["id"] = d.Id.ToString(), ["name"] = d.Name, ["description"] = d.Description,
-                    ["objects"] = new JsonArray(d.GetObjects().Select(o => (JsonNode)WriteObject(o)).ToArray())
-                }).ToArray()),
-                ["objects"] = new JsonArray(doc.Objects.Select(o => (JsonNode)WriteObject(o)).ToArray()),
-                ["plugins"] = new JsonObject(plugInData.Select(p => new KeyValuePair<string, JsonNode?>(p.Key.ToString(), Convert.ToBase64String(p.Value))))
-            };
-            if (doc.ModelUnitSystem == UnitSystem.CustomUnits)
-            {
-                json["customUnit"] = new JsonObject { ["name"] = doc.CustomUnitName, ["metersPerUnit"] = doc.CustomMetersToUnits };
-            }
-            File.WriteAllText(path, json.ToJsonString(Indented));
-        }
-
         private static RhinoObject ReadObject(JsonObject node)
         {
             var attributes = new ObjectAttributes
@@ -137,22 +96,6 @@ namespace Rhino.StandIn
             return obj;
         }
 
-        private static JsonObject WriteObject(RhinoObject obj) => new()
-        {
-            ["id"] = obj.Id.ToString(),
-            ["name"] = obj.Attributes.Name,
-            ["layer"] = obj.Attributes.LayerIndex,
-            ["colorSource"] = obj.Attributes.ColorSource.ToString(),
-            ["color"] = WriteColor(obj.Attributes.ObjectColor),
-            ["materialSource"] = obj.Attributes.MaterialSource.ToString(),
-            ["material"] = obj.Attributes.MaterialIndex,
-            ["visible"] = obj.Attributes.Visible,
-            ["userStrings"] = new JsonObject(obj.Attributes.GetUserStrings().Select(p => new KeyValuePair<string, JsonNode?>(p.Key, p.Value))),
-            ["userDictionary"] = new JsonObject(obj.Attributes.UserDictionary.Where(p => p.Value is string).Select(p => new KeyValuePair<string, JsonNode?>(p.Key, (string)p.Value))),
-            ["geometry"] = obj.Geometry.ToJson()
-        };
-
         private static Color ReadColor(JsonNode? node, Color fallback) => node is null ? fallback : ColorTranslator.FromHtml((string)node!);
-        private static string WriteColor(Color color) => $"#{color.R:X2}{color.G:X2}{color.B:X2}";
     }
 }

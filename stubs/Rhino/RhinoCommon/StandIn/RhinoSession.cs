@@ -71,14 +71,6 @@ namespace Rhino.StandIn
             return (result, error);
         }
 
-        /// <summary>"RhinoDoc.AddRhinoObject -> Class.Method, ..." for each of RhinoCommon's static events that has handlers.</summary>
-        public static IEnumerable<string> DescribeEventHandlers() =>
-            from type in typeof(RhinoSession).Assembly.GetTypes()
-            from e in type.GetEvents(BindingFlags.Public | BindingFlags.Static)
-            let handlers = type.GetField(e.Name, BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null) as Delegate
-            where handlers is not null
-            select $"{type.Name}.{e.Name} -> {string.Join(", ", handlers.GetInvocationList().Select(h => $"{h.Method.DeclaringType?.FullName}.{h.Method.Name}"))}";
-
         public static bool RunCommand(string script) => RhinoApp.RunScript(script, echo: true);
 
         public static RhinoDoc NewDocument()
@@ -89,50 +81,6 @@ namespace Rhino.StandIn
             return doc;
         }
 
-        /// <summary>Closes the active document and opens the file: BeginOpenDocument, the plug-ins' ReadDocument, EndOpenDocument.</summary>
-        public static RhinoDoc Open(string path)
-        {
-            RhinoDoc.ActiveDoc?.Close();
-            var doc = DocumentFile.Read(path, forTemplate: false);
-            doc.IsOpening = true;
-            RhinoDoc.Opened(doc);
-            RhinoDoc.RaiseBeginOpen(doc, doc.Path, false, false);
-            var data = DocumentFile.ReadPlugInData(path);
-            foreach (var plugIn in PlugIns)
-            {
-                if (!data.TryGetValue(plugIn.Id, out var bytes)) continue;
-                using var stream = new MemoryStream(bytes);
-                plugIn.CallReadDocument(doc, new BinaryArchiveReader(stream), new FileReadOptions { OpenMode = true });
-            }
-            doc.Views.Add("Perspective", DefinedViewportProjection.Perspective, new System.Drawing.Rectangle(0, 0, 800, 600), false);
-            doc.IsOpening = false;
-            RhinoDoc.RaiseEndOpen(doc, doc.Path, false, false);
-            doc.Modified = false;
-            return doc;
-        }
-
-        /// <summary>Saves the active document: BeginSaveDocument, the plug-ins' WriteDocument (when they ask for it), EndSaveDocument.</summary>
-        public static void Save(string path)
-        {
-            var doc = RhinoDoc.ActiveDoc ?? throw new InvalidOperationException("No document is open.");
-            var fullPath = Path.GetFullPath(path);
-            RhinoDoc.RaiseBeginSave(doc, fullPath, false);
-            var data = new Dictionary<Guid, byte[]>();
-            var options = new FileWriteOptions();
-            foreach (var plugIn in PlugIns.Where(p => p.CallShouldWriteDocument(options)))
-            {
-                using var stream = new MemoryStream();
-                var archive = new BinaryArchiveWriter(stream);
-                plugIn.CallWriteDocument(doc, archive, options);
-                archive.Flush();
-                if (stream.Length > 0) data[plugIn.Id] = stream.ToArray();
-            }
-            DocumentFile.Write(doc, fullPath, data);
-            doc.Path = fullPath;
-            doc.Modified = false;
-            RhinoDoc.RaiseEndSave(doc, fullPath, false);
-        }
-
         public static void Close() => RhinoDoc.ActiveDoc?.Close();
 
         /// <summary>Runs the work queued for the UI thread (waiting up to timeout for some), then raises Idle.</summary>
@@ -141,16 +89,6 @@ namespace Rhino.StandIn
             while (RhinoApp.PumpOnce(timeout)) timeout = TimeSpan.Zero;
             RhinoApp.RaiseIdle();
         }
-
-        /// <summary>Raises a mouse event in the active view; true when a mouse callback took it.</summary>
-        public static bool Mouse(string kind, MouseButton button, int x, int y)
-        {
-            var view = RhinoDoc.ActiveDoc?.Views.ActiveView ?? throw new InvalidOperationException("No active view.");
-            var eventKind = kind switch { "down" => MouseCallback.Kind.Down, "move" => MouseCallback.Kind.Move, _ => MouseCallback.Kind.Up };
-            return MouseCallback.Raise(eventKind, view, button, new System.Drawing.Point(x, y));
-        }
-
-        public static void EscapeKey() => RhinoApp.RaiseEscapeKeyPressed();
 
         /// <summary>Closes the document and shuts the plug-ins down (OnShutdown), as Rhino does when it exits.</summary>
         public static void Quit()

@@ -97,24 +97,6 @@ namespace Rhino.UI
         protected virtual void OnMouseUp(MouseCallbackEventArgs e) { }
         protected virtual void OnMouseDoubleClick(MouseCallbackEventArgs e) { }
 
-        internal enum Kind { Down, Move, Up }
-
-        /// <summary>Calls every enabled callback in turn until one cancels the event; true when cancelled.</summary>
-        internal static bool Raise(Kind kind, RhinoView view, MouseButton button, System.Drawing.Point point)
-        {
-            foreach (var callback in Callbacks.ToList())
-            {
-                var args = new MouseCallbackEventArgs(view, button, point);
-                switch (kind)
-                {
-                    case Kind.Down: callback.OnMouseDown(args); break;
-                    case Kind.Move: callback.OnMouseMove(args); break;
-                    default: callback.OnMouseUp(args); break;
-                }
-                if (args.Cancel) return true;
-            }
-            return false;
-        }
     }
 
     public partial class MouseCallbackEventArgs : EventArgs
