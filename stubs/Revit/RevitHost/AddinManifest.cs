@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Runtime.Loader;
 using System.Xml.Linq;
 
@@ -40,7 +39,8 @@ namespace Autodesk.Revit.StandIn.Host
 
     /// <summary>
     /// Loads an add-in and its dependencies from its own folder, as Revit does, while the Revit API assemblies stay the
-    /// host's own (one RevitAPI/RevitAPIUI for host and add-ins).
+    /// host's own (one RevitAPI/RevitAPIUI for host and add-ins), and so does System.Drawing, which Revit's desktop
+    /// run-time brings (here the real one of stubs/DesktopAssemblies, not the add-in's copy of the package).
     /// </summary>
     internal sealed class AddinLoadContext : AssemblyLoadContext
     {
@@ -73,7 +73,7 @@ namespace Autodesk.Revit.StandIn.Host
 
         protected override Assembly? Load(AssemblyName assemblyName)
         {
-            if (assemblyName.Name is "RevitAPI" or "RevitAPIUI")
+            if (assemblyName.Name is "RevitAPI" or "RevitAPIUI" or "System.Drawing.Common")
             {
                 return null;
             }
@@ -85,13 +85,7 @@ namespace Autodesk.Revit.StandIn.Host
         protected override IntPtr LoadUnmanagedDll(string unmanagedDllName)
         {
             var path = resolver.ResolveUnmanagedDllToPath(unmanagedDllName);
-            if (path != null)
-            {
-                return LoadUnmanagedDllFromPath(path);
-            }
-
-            // The host's own native libraries, such as the Windows API stand-in (stubs/Win32) on other systems.
-            return NativeLibrary.TryLoad(Path.Combine(AppContext.BaseDirectory, $"lib{unmanagedDllName}.so"), out var handle) ? handle : IntPtr.Zero;
+            return path != null ? LoadUnmanagedDllFromPath(path) : IntPtr.Zero;
         }
     }
 }
