@@ -1,11 +1,7 @@
-using System.Collections.Immutable;
 using Autodesk.Revit.DB;
 using Xunit;
-using Zalsavex.Plugin.Core;
 using Zalsavex.Plugin.Core.Conversions;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Progress;
-using Zalsavex.Plugin.Revit.Streaming;
 
 namespace Zalsavex.Plugin.Revit.Tests;
 
@@ -17,14 +13,10 @@ public class ExtractionTests(RevitAddinHost host)
     /// conversion becomes domain objects, from the elements' geometry (feet) in metres.
     /// </summary>
     [Fact]
-    public async Task DocumentIsExtractedAndConvertedToDomainObjects()
+    public void DocumentIsExtractedAndConvertedToDomainObjects()
     {
         var document = host.Open("office.json");
-        var view = (View3D)document.GetElement(new ElementId(30));
-
-        var creation = await host.Get<GeometryPublishingService>().CreatePublishTask(
-            document, null, 1, Guid.Empty, "Office", view, new UnitSettings(DomainUnit.Foot, DomainUnit.Meter),
-            host.Get<StreamProgressReporter>(), ImmutableHashSet<ElementId>.Empty, CancellationToken.None);
+        var creation = host.CreatePublishTask(document, (View3D)document.GetElement(new ElementId(30)), 1, "Office");
         var converter = host.Get<DesignAppConverter>();
         var objects = creation.StreamTask.PendingConversions
             .SelectMany(p => converter.ToAlmetia(p, CancellationToken.None).Objects)

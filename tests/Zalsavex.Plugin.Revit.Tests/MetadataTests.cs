@@ -1,11 +1,7 @@
-using Autodesk.Revit.UI;
 using Xunit;
-using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Models;
-using Zalsavex.Plugin.Revit.Managers;
 using Zalsavex.Plugin.Revit.Metadata;
-using Zalsavex.Plugin.Revit.UI;
-using Zalsavex.Plugin.UI.Commands;
+using Zalsavex.Plugin.Revit.Schemas;
 
 namespace Zalsavex.Plugin.Revit.Tests;
 
@@ -13,31 +9,23 @@ namespace Zalsavex.Plugin.Revit.Tests;
 public class MetadataTests(RevitAddinHost host)
 {
     /// <summary>
-    /// The ribbon's metadata commands on a connected document: WriteMetadataCmd writes the document state's id into
-    /// the document's extensible storage, ReadMetadataCmd reads it, and DisconnectDocCmd removes it and disconnects
-    /// the document from its project.
+    /// The document's metadata as the metadata commands keep it (the commands themselves reach the document state,
+    /// which takes WPF's dialogs): written into the document's extensible storage, read back, and removed as
+    /// disconnecting removes it.
     /// </summary>
     [Fact]
-    public async Task MetadataIsWrittenReadAndRemovedByDisconnecting()
+    public void MetadataIsWrittenReadAndRemoved()
     {
         var document = host.Open("office.json");
-        var state = host.OnMainThread(() => host.Get<DocumentStateManager>().Active!);
-        var project = await host.CreateProject("Metadata office");
-        state.NoodleProjectViewModel.ChangeProjectCommand.Execute(new ChangeProjectCommandParameter(project));
-        state.DocumentId = Guid.NewGuid();
         var serializer = host.Get<DocumentStorageSerializer>();
+        var written = new DocumentStorageData { DocumentId = Guid.NewGuid() };
 
-        Assert.Equal(Result.Succeeded, Run(new WriteMetadataCmd()));
+        host.OnMainThread(() => serializer.Write(document, written));
         var read = new DocumentStorageData();
         Assert.True(serializer.TryRead(read, document));
-        Assert.Equal(state.DocumentId, read.DocumentId);
-        Assert.Equal(Result.Succeeded, Run(new ReadMetadataCmd()));
+        Assert.Equal(written.DocumentId, read.DocumentId);
 
-        Assert.Equal(Result.Succeeded, Run(new DisconnectDocCmd()));
+        Assert.True(host.OnMainThread(() => host.Get<ZalsavexMetadataSchema>().Remove(document)));
         Assert.False(serializer.TryRead(new DocumentStorageData(), document));
-        Assert.Null(state.DocumentId);
-        Assert.True(state.Project.IsDisconnected());
     }
-
-    private Result Run(IExternalCommand command) => host.OnMainThread(() => host.Session.RunExternalCommand(command, out _));
 }

@@ -1,4 +1,5 @@
-using System.Diagnostics;
+using System.Collections.Concurrent;
+using System.Collections.Immutable;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -6,32 +7,50 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Web;
-using System.Windows.Threading;
-using System.Xml.Linq;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.StandIn;
-using Autodesk.Revit.UI;
 using Backend.StandIn;
 using Cognito.StandIn;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Xunit;
 using Zalsavex.Plugin.Auth;
+using Zalsavex.Plugin.Core;
 using Zalsavex.Plugin.Core.Authentication;
+using Zalsavex.Plugin.Core.Extensions;
 using Zalsavex.Plugin.Core.Hosting;
 using Zalsavex.Plugin.Core.Models.Domain;
+using Zalsavex.Plugin.Core.Options;
+using Zalsavex.Plugin.Core.Progress;
+using Zalsavex.Plugin.Core.Streaming;
 using Zalsavex.Plugin.Core.Transport;
+using Zalsavex.Plugin.Core.Utilities;
+using Zalsavex.Plugin.Revit.Conversions;
+using Zalsavex.Plugin.Revit.Extracting;
+using Zalsavex.Plugin.Revit.Extracting.Services;
+using Zalsavex.Plugin.Revit.Import;
+using Zalsavex.Plugin.Revit.Integration;
 using Zalsavex.Plugin.Revit.Managers;
-using Zalsavex.Plugin.Revit.Models;
-using Zalsavex.Plugin.UI.Commands;
+using Zalsavex.Plugin.Revit.Metadata;
+using Zalsavex.Plugin.Revit.Options;
+using Zalsavex.Plugin.Revit.Resources;
+using Zalsavex.Plugin.Revit.Schemas;
+using Zalsavex.Plugin.Revit.Streaming;
+using Zalsavex.Plugin.Revit.Transactions;
+using Zalsavex.Plugin.UI;
+using Zalsavex.Plugin.UI.Abstractions;
 
 namespace Zalsavex.Plugin.Revit.Tests;
 
 /// <summary>
-/// The add-in as Revit runs it: the backend stand-in on free ports of 127.0.0.1 with a user signed in as the plug-in
-/// manager saves the login page's answer, the add-in's settings beside it pointing there, and a Revit stand-in session
-/// on a main thread of its own (its WPF dispatcher pumping, as Revit's UI thread does) that loads the add-in from its
-/// manifest and runs PluginApplication.OnStartup, as RevitHost does. The services are OnStartup's, from the plug-in
-/// host's container. The Windows desktop assemblies are their run-time stand-ins (stubs/WindowsDesktop, WinForms from
-/// stubs/Grasshopper, user32/kernel32 from stubs/Win32).
+/// The add-in's classes below the step where WPF is first needed (PluginApplication.OnStartup can't be compiled here:
+/// it takes the WPF dispatcher and registers the WPF pane). The backend stand-in runs on free ports of 127.0.0.1 with
+/// a user signed in as the plug-in manager saves the login page's answer; a Revit stand-in session has a main thread
+/// of its own; the plug-in host is built as OnStartup builds it, from the add-in's settings beside it and its
+/// registrations that need no WPF type (the add-in's extractors and converters, Core's and the UI's registrations),
+/// with a main-thread dispatcher of the test's own where OnStartup's takes WPF's, and signed in silently as
+/// PluginFacade does.
 /// </summary>
 public sealed class RevitAddinHost : IDisposable
 {
@@ -39,8 +58,7 @@ public sealed class RevitAddinHost : IDisposable
     public const string Password = "secret";
 
     private readonly WebApplication backend;
-    private readonly Dispatcher mainThread;
-    private readonly IExternalApplication application;
+    private readonly MainThread mainThread = new();
 
     public RevitAddinHost()
     {
@@ -59,7 +77,8 @@ public sealed class RevitAddinHost : IDisposable
         var grpc = $"http://127.0.0.1:{grpcPort}";
 
         // Beside the add-in, where PluginApplication reads it.
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "revit-settings.json"), new JsonObject
+        var settingsPath = Path.Combine(AppContext.BaseDirectory, "revit-settings.json");
+        File.WriteAllText(settingsPath, new JsonObject
         {
             ["Version"] = "0.1",
             ["Core"] = new JsonObject
@@ -82,31 +101,43 @@ public sealed class RevitAddinHost : IDisposable
             new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
         UserCredentialsHelper.SaveAndEncrypt(credentials!);
 
-        var started = new TaskCompletionSource<Dispatcher>();
-        new Thread(() =>
-        {
-            started.SetResult(Dispatcher.CurrentDispatcher);
-            Dispatcher.Run();
-        }) { IsBackground = true, Name = "Revit main thread" }.Start();
-        mainThread = started.Task.GetAwaiter().GetResult();
-
-        (Session, application, StartupResult) = OnMainThread(() =>
+        Session = OnMainThread(() =>
         {
             var session = RevitSession.Start();
-            var addIn = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "ZalsavexRevit.addin")).Root!.Element("AddIn")!;
-            var assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, addIn.Element("Assembly")!.Value));
-            var loaded = (IExternalApplication)Activator.CreateInstance(assembly.GetType(addIn.Element("FullClassName")!.Value, true)!)!;
-            var result = loaded.OnStartup(session.UIControlledApplication);
-            session.Initialize();
-            return (session, loaded, result);
+            RevitContext.Initialize(session.UIControlledApplication);
+            return session;
         });
 
-        // OnStartup's silent sign-in runs on in the background.
-        var signedIn = Stopwatch.StartNew();
-        while (!Get<IUserCredentialsProvider>().IsUserLoggedIn && signedIn.Elapsed < TimeSpan.FromSeconds(30))
+        var version = typeof(PluginApplication).Assembly.GetAssemblyVersion();
+        var builder = PluginHost.CreatePluginHostBuilder(new PluginHostSettings
         {
-            Thread.Sleep(50);
-        }
+            App = "Revit",
+            Version = version,
+            HostApplicationVersion = $"Revit {Session.Application.VersionBuild}",
+            SettingPath = settingsPath,
+            AdditionalOptions = [typeof(RevitPluginOptions)],
+            LoggingSettings = new LoggingSettings { LogFileName = "RevitPlugin", TelemetryPluginName = "Revit2024", TelemetryServiceVersion = version.ToString() },
+        });
+        builder.Services
+            .AddSingleton(Session.UIControlledApplication)
+            .AddSingleton<IMainThreadDispatcher>(mainThread)
+            .AddSingleton<DocumentStateManager>()
+            .AddSingleton<RevitShapeBuilder>()
+            .AddSingleton<RevitImportBridge>()
+            .AddUIServices()
+            .AddSingleton<DocumentStorageSerializer>()
+            .AddSingleton<ZalsavexMetadataSchema>()
+            .AddSingleton<TransactionMachine>()
+            .AddSingleton<RevitTransactionsService>()
+            .AddSingleton<ElementFilterProvider>()
+            .AddSingleton<RevitAddinContentLocator>()
+            .AddSingleton<StreamConnectionRecoveryHandler>()
+            .AddTransient<StreamTaskScheduler>()
+            .AddTransient<StreamProgressReporter>()
+            .AddExtractors()
+            .AddConverters();
+        PluginHost.Instance.BuildAndStart(builder);
+        Get<IAuthFlow>().SafeLogin(launchBrowser: false).GetAwaiter().GetResult();
     }
 
     /// <summary>This run's own temp folder and sign-in store, apart from the user's.</summary>
@@ -133,8 +164,6 @@ public sealed class RevitAddinHost : IDisposable
 
     public T Get<T>() where T : class => PluginHost.Instance.GetService<T>();
 
-    public Result StartupResult { get; }
-
     /// <summary>Runs work on Revit's main thread, as Revit runs commands and events.</summary>
     public T OnMainThread<T>(Func<T> work) => mainThread.Invoke(work);
 
@@ -150,40 +179,22 @@ public sealed class RevitAddinHost : IDisposable
     }
 
     /// <summary>
-    /// The panel's steps for a document: its project chosen, a new model asset and streaming switched on; returns the
-    /// document's state once the model is published and the stream session runs.
+    /// The full publish task of a document to a new model asset of a project, as GeometryPublishingService builds it
+    /// for a document that no document state tracks (that service takes ModalsHelper, which can't be made here): the
+    /// document extracted through a 3-D view, then the task from GeometryStreamTaskFactory.
     /// </summary>
-    internal async Task<DocumentState> ConnectAndStream(Autodesk.Revit.DB.Document document, DomainProject project)
+    internal StreamTaskCreationResult CreatePublishTask(Document document, View3D view, long projectId, string name)
     {
-        var state = OnMainThread(() => Get<DocumentStateManager>()[document]);
-        var panel = state.NoodleProjectViewModel;
-        panel.ChangeProjectCommand.Execute(new ChangeProjectCommandParameter(project));
-        panel.PublishNewGeometryAssetCommand.Execute(true);
-        panel.ChangeStreamingCommand.Execute(true);
-        Assert.True(await IdleUntil(() => state.GeometryAsset.IsPublished && state.ModelData.StreamSession != null));
-        return state;
-    }
-
-    /// <summary>Revit idles (running raised external events) until the condition holds; false after a minute.</summary>
-    public async Task<bool> IdleUntil(Func<bool> done)
-    {
-        var waited = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (waited.Elapsed > TimeSpan.FromMinutes(1))
-            {
-                return false;
-            }
-
-            OnMainThread(() => Session.Idle());
-            await Task.Delay(20);
-        }
-
-        return true;
+        var filter = Get<ElementFilterProvider>().ElementsFilter;
+        var documentNode = Get<GeometryCollectingService>().ExtractDocumentNode(document, view, filter, CancellationToken.None);
+        var options = new StreamTaskFullCreationOptions(documentNode, FlatSceneStateIndex.Empty, view, new UnitSettings(DomainUnit.Foot, DomainUnit.Meter),
+            projectId, Get<StreamProgressReporter>(), new FingerprintValidationOptions(true, FingerprintHelper.GetFingerprint()), filter,
+            ImmutableHashSet<ElementId>.Empty, StreamTaskCreationInfo.CreateForGeometry(null, Guid.Empty, name, Get<IOptionsMonitor<CorePluginOptions>>().CurrentValue.IsZalsavex2));
+        return Get<GeometryStreamTaskFactory>().CreateForAll(options, CancellationToken.None);
     }
 
     /// <summary>Opens a copy of a test document of its own (Revit would hand back the open document of the same file).</summary>
-    public Autodesk.Revit.DB.Document Open(string name)
+    public Document Open(string name)
     {
         var copy = Path.Combine(Folder, $"{Path.GetFileNameWithoutExtension(name)}-{Guid.NewGuid():N}.json");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Documents", name), copy);
@@ -194,14 +205,66 @@ public sealed class RevitAddinHost : IDisposable
     {
         try
         {
-            OnMainThread(() => application.OnShutdown(Session.UIControlledApplication));
+            PluginHost.Instance.Stop();
         }
         finally
         {
-            mainThread.InvokeShutdown();
+            mainThread.Dispose();
             backend.StopAsync().GetAwaiter().GetResult();
             ((IDisposable)backend).Dispose();
         }
+    }
+
+    /// <summary>
+    /// Revit's main thread for the add-in's IMainThreadDispatcher (OnStartup's takes WPF's dispatcher): work handed to
+    /// it from other threads runs there in turn, and on it at once.
+    /// </summary>
+    private sealed class MainThread : IMainThreadDispatcher, IDisposable
+    {
+        private readonly BlockingCollection<Action> work = new();
+        private readonly Thread thread;
+
+        public MainThread()
+        {
+            thread = new Thread(() =>
+            {
+                foreach (var next in work.GetConsumingEnumerable())
+                {
+                    next();
+                }
+            }) { IsBackground = true, Name = "Revit main thread" };
+            thread.Start();
+        }
+
+        public void Invoke(Action action) => Invoke(() =>
+        {
+            action();
+            return true;
+        });
+
+        public T Invoke<T>(Func<T> function)
+        {
+            if (Thread.CurrentThread == thread)
+            {
+                return function();
+            }
+
+            var done = new TaskCompletionSource<T>();
+            work.Add(() =>
+            {
+                try
+                {
+                    done.SetResult(function());
+                }
+                catch (Exception exception)
+                {
+                    done.SetException(exception);
+                }
+            });
+            return done.Task.GetAwaiter().GetResult();
+        }
+
+        public void Dispose() => work.CompleteAdding();
     }
 }
 
