@@ -1,3 +1,4 @@
+using System.Drawing;
 using Autodesk.Revit.DB;
 using Xunit;
 using Zalsavex.Plugin.Core.Conversions;
@@ -10,7 +11,7 @@ public class ExtractionTests(RevitAddinHost host)
 {
     /// <summary>
     /// The 3-D publish of a new asset: the document is extracted through its publishing view and every pending
-    /// conversion becomes domain objects, from the elements' geometry (feet) in metres.
+    /// conversion becomes domain objects, from the elements' geometry (feet) in metres, with the view's thumbnail.
     /// </summary>
     [Fact]
     public void DocumentIsExtractedAndConvertedToDomainObjects()
@@ -24,6 +25,12 @@ public class ExtractionTests(RevitAddinHost host)
 
         var documentAsset = objects.OfType<DomainThreeDModelDynamicAsset>().First(a => a.ParentObjectId == null);
         Assert.Equal("Office", documentAsset.Name);
+
+        // Its thumbnail: the publishing view exported 512 pixels wide and read back as a PNG.
+        using (var thumbnail = Image.FromStream(new MemoryStream(documentAsset.Thumbnail!.Data!)))
+        {
+            Assert.Equal(512, thumbnail.Width);
+        }
 
         // The desk's type becomes an asset holding the type's geometry once; the desk places it.
         var deskAsset = objects.OfType<DomainThreeDModelDynamicAsset>().Single(a => a.ParentObjectId == documentAsset.ObjectId);

@@ -38,19 +38,19 @@ using Zalsavex.Plugin.Revit.Resources;
 using Zalsavex.Plugin.Revit.Schemas;
 using Zalsavex.Plugin.Revit.Streaming;
 using Zalsavex.Plugin.Revit.Transactions;
-using Zalsavex.Plugin.UI;
 using Zalsavex.Plugin.UI.Abstractions;
 
 namespace Zalsavex.Plugin.Revit.Tests;
 
 /// <summary>
 /// The add-in's classes below the step where WPF is first needed (PluginApplication.OnStartup can't be compiled here:
-/// it takes the WPF dispatcher and registers the WPF pane). The backend stand-in runs on free ports of 127.0.0.1 with
-/// a user signed in as the plug-in manager saves the login page's answer; a Revit stand-in session has a main thread
-/// of its own; the plug-in host is built as OnStartup builds it, from the add-in's settings beside it and its
-/// registrations that need no WPF type (the add-in's extractors and converters, Core's and the UI's registrations),
-/// with a main-thread dispatcher of the test's own where OnStartup's takes WPF's, and signed in silently as
-/// PluginFacade does.
+/// it takes WPF's dispatcher and registers the WPF pane). The backend stand-in runs on free ports of 127.0.0.1 with a
+/// user signed in as the plug-in manager saves the login page's answer; a Revit stand-in session has a main thread of
+/// its own. The plug-in host is built as OnStartup builds it, from the add-in's settings beside it (pointing at the
+/// backend stand-in) and those of its non-UI registrations that resolve without WPF, WinForms or Windows' user32/kernel32
+/// (the add-in's extractors and converters through its own AddExtractors/AddConverters), with a main-thread
+/// dispatcher of the test's own where OnStartup's takes WPF's; the saved user is signed in silently as PluginFacade
+/// does.
 /// </summary>
 public sealed class RevitAddinHost : IDisposable
 {
@@ -124,12 +124,15 @@ public sealed class RevitAddinHost : IDisposable
             .AddSingleton<DocumentStateManager>()
             .AddSingleton<RevitShapeBuilder>()
             .AddSingleton<RevitImportBridge>()
-            .AddUIServices()
+            .AddSingleton<ExternalEventsOrchestratorService>()
+            .AddSingleton<RevitUIAutomation>()
+            .AddSingleton<RevitDocumentMetadataReader>()
             .AddSingleton<DocumentStorageSerializer>()
             .AddSingleton<ZalsavexMetadataSchema>()
             .AddSingleton<TransactionMachine>()
             .AddSingleton<RevitTransactionsService>()
             .AddSingleton<ElementFilterProvider>()
+            .AddSingleton<EditModeChecker>()
             .AddSingleton<RevitAddinContentLocator>()
             .AddSingleton<StreamConnectionRecoveryHandler>()
             .AddTransient<StreamTaskScheduler>()
