@@ -1,11 +1,8 @@
-using System.Collections.Immutable;
+using System.Drawing;
 using Autodesk.Revit.DB;
 using Xunit;
-using Zalsavex.Plugin.Core;
 using Zalsavex.Plugin.Core.Conversions;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Progress;
-using Zalsavex.Plugin.Revit.Streaming;
 
 namespace Zalsavex.Plugin.Revit.Tests;
 
@@ -14,17 +11,13 @@ public class ExtractionTests(RevitAddinHost host)
 {
     /// <summary>
     /// The 3-D publish of a new asset: the document is extracted through its publishing view and every pending
-    /// conversion becomes domain objects, from the elements' geometry (feet) in metres.
+    /// conversion becomes domain objects, from the elements' geometry (feet) in metres, with the view's thumbnail.
     /// </summary>
     [Fact]
-    public async Task DocumentIsExtractedAndConvertedToDomainObjects()
+    public void DocumentIsExtractedAndConvertedToDomainObjects()
     {
         var document = host.Open("office.json");
-        var view = (View3D)document.GetElement(new ElementId(30));
-
-        var creation = await host.Get<GeometryPublishingService>().CreatePublishTask(
-            document, null, 1, Guid.Empty, "Office", view, new UnitSettings(DomainUnit.Foot, DomainUnit.Meter),
-            host.Get<StreamProgressReporter>(), ImmutableHashSet<ElementId>.Empty, CancellationToken.None);
+        var creation = host.CreatePublishTask(document, (View3D)document.GetElement(new ElementId(30)), 1, "Office");
         var converter = host.Get<DesignAppConverter>();
         var objects = creation.StreamTask.PendingConversions
             .SelectMany(p => converter.ToAlmetia(p, CancellationToken.None).Objects)
@@ -32,6 +25,12 @@ public class ExtractionTests(RevitAddinHost host)
 
         var documentAsset = objects.OfType<DomainThreeDModelDynamicAsset>().First(a => a.ParentObjectId == null);
         Assert.Equal("Office", documentAsset.Name);
+
+        // Its thumbnail: the publishing view exported 512 pixels wide and read back as a PNG.
+        using (var thumbnail = Image.FromStream(new MemoryStream(documentAsset.Thumbnail!.Data!)))
+        {
+            Assert.Equal(512, thumbnail.Width);
+        }
 
         // The desk's type becomes an asset holding the type's geometry once; the desk places it.
         var deskAsset = objects.OfType<DomainThreeDModelDynamicAsset>().Single(a => a.ParentObjectId == documentAsset.ObjectId);

@@ -1,9 +1,14 @@
+using System.Buffers;
+using System.Drawing;
 using Autodesk.Revit.DB;
 using Xunit;
+using Zalsavex.Plugin.Core;
+using Zalsavex.Plugin.Core.Conversions;
+using Zalsavex.Plugin.Core.Models;
 using Zalsavex.Plugin.Core.Models.Domain;
-using Zalsavex.Plugin.Core.Transport;
-using Zalsavex.Plugin.Revit.Managers;
-using Zalsavex.Plugin.UI.Commands;
+using Zalsavex.Plugin.Revit.Conversions;
+using Zalsavex.Plugin.Revit.Conversions.Pending;
+using Zalsavex.Plugin.Revit.Conversions.Results;
 
 namespace Zalsavex.Plugin.Revit.Tests;
 
@@ -11,33 +16,26 @@ namespace Zalsavex.Plugin.Revit.Tests;
 public class SheetTests(RevitAddinHost host)
 {
     /// <summary>
-    /// Sheets published from a connected document: with the sheet in the print dialog's in-session set, the panel's
-    /// new sheet asset and sheet publishing send the sheet set, its view exported as an image, to the backend.
+    /// A sheet of a sheet set as its publish converts it (the sheet set itself is collected into SheetAssets, which
+    /// hold WPF sizes): the sheet's view exported at 150 DPI and read back as a PNG, and the sheet asset in metres.
     /// </summary>
     [Fact]
-    public async Task SheetSetIsPublishedToTheBackend()
+    public void SheetIsExportedAsAnImageAndConverted()
     {
-        var project = await host.CreateProject("Sheet office");
         var document = host.Open("office.json");
-        var state = host.OnMainThread(() =>
-        {
-            var views = new ViewSet();
-            views.Insert((View)document.GetElement(new ElementId(200)));
-            document.PrintManager.ViewSheetSetting.InSession.Views = views;
-            return host.Get<DocumentStateManager>()[document];
-        });
-        var panel = state.NoodleProjectViewModel;
+        var conversion = new RevitViewConversion(new ElementId(200), DomainChangeType.Create,
+            new RevitSheetConversionOptions(document, Guid.NewGuid(), Guid.NewGuid(), new UnitSettings(DomainUnit.Foot, DomainUnit.Meter), SheetResolution.DPI_150),
+            Guid.NewGuid());
 
-        var sheetSet = Guid.Empty;
-        state.SheetSelection.SelectionChanged += (_, selected) => sheetSet = selected.Id != Guid.Empty ? selected.Id : sheetSet;
+        var result = (ImageConversionResult)host.Get<DesignAppConverter>().ToAlmetia(conversion, CancellationToken.None);
 
-        panel.ChangeProjectCommand.Execute(new ChangeProjectCommandParameter(project));
-        panel.PublishNewSheetAssetCommand.Execute(true);
-        panel.ChangePublishingSheetsCommand.Execute(true);
-        Assert.True(await host.IdleUntil(() => sheetSet != Guid.Empty));
-
-        var transport = host.Get<ITransport>();
-        Assert.True(await host.IdleUntil(() => transport.GetFlatSceneState(project, sheetSet, Array.Empty<Guid>(), false, false, CancellationToken.None)
-            .GetAwaiter().GetResult().OfType<DomainAssetInstance>().Any()));
+        var sheet = Assert.IsType<DomainSheet>(Assert.Single(result.Objects));
+        Assert.Equal("A101 - Ground Floor", sheet.Name);
+        Assert.Equal(2.76 * 0.3048, sheet.Width!.Value, 6);
+        Assert.Equal(1.95 * 0.3048, sheet.Height!.Value, 6);
+        using var image = Image.FromStream(new MemoryStream(result.ImageBytes.ToArray()));
+        // 2.76 ft by 1.95 ft at 150 dots per inch.
+        Assert.Equal((4968, 3510), (image.Width, image.Height));
+        Assert.Equal(new Size(image.Width, image.Height), result.Size);
     }
 }
