@@ -1,15 +1,9 @@
-using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Web;
 using Backend.StandIn;
-using Cognito.StandIn;
 using Grpc.Core;
 using Grpc.Net.Client;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using Zalsavex.Api.V1;
@@ -17,6 +11,7 @@ using Zalsavex.Plugin.Auth;
 using Zalsavex.Plugin.Core.Authentication;
 using Zalsavex.Plugin.Core.Hosting;
 using Zalsavex.Plugin.Core.Options;
+using Zalsavex.Plugin.Tests;
 
 // Core's host is one per process: tests that start it run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -31,39 +26,28 @@ internal sealed class BackendSession : IAsyncDisposable
 {
     public const string Ann = "ann@example.com";
     public const string Bob = "bob@example.com";
-    public const string Password = "secret";
+    public const string Password = BackendStandInHost.Password;
 
-    private readonly WebApplication backend;
+    private readonly BackendStandInHost backend;
 
-    private BackendSession(WebApplication backend, string folder, string api, string grpc)
+    private BackendSession(BackendStandInHost backend, string folder)
     {
         this.backend = backend;
         Folder = folder;
-        Api = api;
-        Grpc = grpc;
     }
 
     public string Folder { get; }
 
-    public string Api { get; }
+    public string Api => backend.Api;
 
-    public string Grpc { get; }
+    public string Grpc => backend.Grpc;
 
     public string SettingsPath => Path.Combine(Folder, "plugin-settings.json");
 
-    public BackendState State => backend.Services.GetRequiredService<BackendState>();
+    public BackendState State => backend.App.Services.GetRequiredService<BackendState>();
 
     [ModuleInitializer]
-    internal static void UsePrivateFolders()
-    {
-        // The saved credentials live under the temp folder and the sign-in users in the store the setting names:
-        // this run's own, apart from the user's.
-        var temp = Path.Combine(Path.GetTempPath(), "zalsavex-core-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(temp);
-        Environment.SetEnvironmentVariable("TMPDIR", temp + Path.DirectorySeparatorChar);
-        Environment.SetEnvironmentVariable(CognitoUserStore.PathVariable, Path.Combine(temp, "cognito", "store.json"));
-        Environment.SetEnvironmentVariable("OTEL_EXPORTER_OTLP_ENDPOINT", "http://127.0.0.1:4318");
-    }
+    internal static void UsePrivateFolders() => BackendStandInHost.UsePrivateFolders("zalsavex-core-tests-");
 
     public static T Get<T>() where T : class => PluginHost.Instance.GetService<T>();
 
@@ -71,18 +55,8 @@ internal sealed class BackendSession : IAsyncDisposable
     public static async Task<BackendSession> StartAsync(ZalsavexBackendVersion backendVersion, bool signIn = true)
     {
         var folder = Directory.CreateTempSubdirectory("zalsavex-backend-").FullName;
-        int apiPort = FreePort(), grpcPort = FreePort();
-        var app = BackendProgram.Build(
-        [
-            $"--Backend:Port={apiPort}",
-            $"--Backend:GrpcPort={grpcPort}",
-            $"--Backend:ReleasesFolder={Path.Combine(folder, "releases")}",
-            $"--Backend:SeedUsers:0={Ann}:{Password}:Ann Lee",
-            $"--Backend:SeedUsers:1={Bob}:{Password}:Bob Stone",
-            "--Logging:LogLevel:Default=Warning",
-        ]);
-        await app.StartAsync();
-        var session = new BackendSession(app, folder, $"http://127.0.0.1:{apiPort}", $"http://127.0.0.1:{grpcPort}");
+        var backend = await BackendStandInHost.StartAsync(Path.Combine(folder, "releases"), (Ann, "Ann Lee"), (Bob, "Bob Stone"));
+        var session = new BackendSession(backend, folder);
 
         File.WriteAllText(session.SettingsPath, new JsonObject
         {
@@ -112,9 +86,7 @@ internal sealed class BackendSession : IAsyncDisposable
             if (signIn)
             {
                 // Saved as the plug-in manager saves what the login page hands on.
-                var credentials = JsonSerializer.Deserialize<UserCredentials>(
-                    await session.LoginPageCredentialsAsync(Ann), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                UserCredentialsHelper.SaveAndEncrypt(credentials!);
+                await backend.SaveSignInAsync(Ann);
                 Assert.True(await Get<IAuthFlow>().Login(launchBrowser: false));
             }
         }
@@ -128,18 +100,10 @@ internal sealed class BackendSession : IAsyncDisposable
     }
 
     /// <summary>Signs in on the login page and returns its redirect to the plug-in manager.</summary>
-    public async Task<Uri> LoginPageRedirectAsync(string user)
-    {
-        using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var response = await client.PostAsync(Api + "/desktop-login?v=2",
-            new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = user, ["password"] = Password }));
-        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-        return response.Headers.Location!;
-    }
+    public Task<Uri> LoginPageRedirectAsync(string user) => backend.LoginPageRedirectAsync(user);
 
     /// <summary>The credentials JSON the login page hands on.</summary>
-    public async Task<string> LoginPageCredentialsAsync(string user) =>
-        HttpUtility.ParseQueryString((await LoginPageRedirectAsync(user)).Query)["authInfo"]!;
+    public Task<string> LoginPageCredentialsAsync(string user) => backend.LoginPageCredentialsAsync(user);
 
     /// <summary>Another client: an HTTP client of its own with the user's access token.</summary>
     public async Task<HttpClient> ClientAsync(string user)
@@ -175,19 +139,11 @@ internal sealed class BackendSession : IAsyncDisposable
         }
         finally
         {
-            await backend.StopAsync();
             await backend.DisposeAsync();
             if (File.Exists(UserCredentialsHelper.GetAuthFilePath()))
             {
                 UserCredentialsHelper.DeleteCredentials();
             }
         }
-    }
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }

@@ -1,20 +1,12 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Web;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.StandIn;
-using Backend.StandIn;
-using Cognito.StandIn;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Xunit;
-using Zalsavex.Plugin.Auth;
 using Zalsavex.Plugin.Core;
 using Zalsavex.Plugin.Core.Authentication;
 using Zalsavex.Plugin.Core.Extensions;
@@ -37,6 +29,7 @@ using Zalsavex.Plugin.Revit.Resources;
 using Zalsavex.Plugin.Revit.Schemas;
 using Zalsavex.Plugin.Revit.Streaming;
 using Zalsavex.Plugin.Revit.Transactions;
+using Zalsavex.Plugin.Tests;
 using Zalsavex.Plugin.UI.Abstractions;
 
 namespace Zalsavex.Plugin.Revit.Tests;
@@ -54,26 +47,14 @@ namespace Zalsavex.Plugin.Revit.Tests;
 public sealed class RevitAddinHost : IDisposable
 {
     public const string User = "ann@example.com";
-    public const string Password = "secret";
 
-    private readonly WebApplication backend;
+    private readonly BackendStandInHost backend;
     private readonly MainThread mainThread = new();
 
     public RevitAddinHost()
     {
         Folder = Directory.CreateTempSubdirectory("zalsavex-revit-").FullName;
-        int apiPort = FreePort(), grpcPort = FreePort();
-        backend = BackendProgram.Build(
-        [
-            $"--Backend:Port={apiPort}",
-            $"--Backend:GrpcPort={grpcPort}",
-            $"--Backend:ReleasesFolder={Path.Combine(Folder, "releases")}",
-            $"--Backend:SeedUsers:0={User}:{Password}:Ann Lee",
-            "--Logging:LogLevel:Default=Warning",
-        ]);
-        backend.StartAsync().GetAwaiter().GetResult();
-        var api = $"http://127.0.0.1:{apiPort}";
-        var grpc = $"http://127.0.0.1:{grpcPort}";
+        backend = BackendStandInHost.StartAsync(Path.Combine(Folder, "releases"), (User, "Ann Lee")).GetAwaiter().GetResult();
 
         // Beside the add-in, where PluginApplication reads it.
         var settingsPath = Path.Combine(AppContext.BaseDirectory, "revit-settings.json");
@@ -82,23 +63,18 @@ public sealed class RevitAddinHost : IDisposable
             ["Version"] = "0.1",
             ["Core"] = new JsonObject
             {
-                ["ApiEndpoint"] = api,
-                ["HiveEndpoint"] = api,
-                ["GrpcEndpoint"] = grpc,
-                ["GrpcWriteEndpoint"] = grpc,
-                ["NotificationEndpoint"] = api,
-                ["InstallerReleasesRepositoryUrl"] = api + "/releases",
+                ["ApiEndpoint"] = backend.Api,
+                ["HiveEndpoint"] = backend.Api,
+                ["GrpcEndpoint"] = backend.Grpc,
+                ["GrpcWriteEndpoint"] = backend.Grpc,
+                ["NotificationEndpoint"] = backend.Api,
+                ["InstallerReleasesRepositoryUrl"] = backend.Api + "/releases",
                 ["EnableTelemetry"] = false,
             },
         }.ToJsonString());
 
         // Signed in beforehand, as the plug-in manager saves what the backend's login page hands on.
-        using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var redirect = client.PostAsync(api + "/desktop-login?v=2",
-            new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = User, ["password"] = Password })).GetAwaiter().GetResult().Headers.Location!;
-        var credentials = JsonSerializer.Deserialize<UserCredentials>(HttpUtility.ParseQueryString(redirect.Query)["authInfo"]!,
-            new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-        UserCredentialsHelper.SaveAndEncrypt(credentials!);
+        backend.SaveSignInAsync(User).GetAwaiter().GetResult();
 
         Session = OnMainThread(() =>
         {
@@ -142,23 +118,8 @@ public sealed class RevitAddinHost : IDisposable
         Get<IAuthFlow>().SafeLogin(launchBrowser: false).GetAwaiter().GetResult();
     }
 
-    /// <summary>This run's own temp folder and sign-in store, apart from the user's.</summary>
     [ModuleInitializer]
-    internal static void UsePrivateFolders()
-    {
-        var temp = Path.Combine(Path.GetTempPath(), "zalsavex-revit-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(temp);
-        Environment.SetEnvironmentVariable("TMPDIR", temp + Path.DirectorySeparatorChar);
-        Environment.SetEnvironmentVariable(CognitoUserStore.PathVariable, Path.Combine(temp, "cognito", "store.json"));
-        Environment.SetEnvironmentVariable("OTEL_EXPORTER_OTLP_ENDPOINT", "http://127.0.0.1:4318");
-    }
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
+    internal static void UsePrivateFolders() => BackendStandInHost.UsePrivateFolders("zalsavex-revit-tests-");
 
     public string Folder { get; }
 
@@ -172,13 +133,7 @@ public sealed class RevitAddinHost : IDisposable
     public void OnMainThread(Action work) => mainThread.Invoke(work);
 
     /// <summary>A new project in the signed-in user's organization, as the panel lists them.</summary>
-    public async Task<DomainProject> CreateProject(string name)
-    {
-        var transport = Get<ITransport>();
-        var user = (await transport.GetUser(CancellationToken.None))!;
-        var organization = (await transport.GetOrganizations(user.UserId, CancellationToken.None)).First();
-        return await transport.CreateProject(name, organization.OrganizationId, null, CancellationToken.None);
-    }
+    public Task<DomainProject> CreateProject(string name) => BackendStandInHost.CreateProjectAsync(Get<ITransport>(), name);
 
     /// <summary>
     /// The full publish task of a document to a new model asset of a project, as GeometryPublishingService builds it
@@ -212,8 +167,7 @@ public sealed class RevitAddinHost : IDisposable
         finally
         {
             mainThread.Dispose();
-            backend.StopAsync().GetAwaiter().GetResult();
-            ((IDisposable)backend).Dispose();
+            backend.DisposeAsync().AsTask().GetAwaiter().GetResult();
         }
     }
 

@@ -1,12 +1,5 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Web;
-using Backend.StandIn;
-using Cognito.StandIn;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -36,6 +29,7 @@ using Zalsavex.Plugin.Rhino.Metadata;
 using Zalsavex.Plugin.Rhino.UI;
 using Zalsavex.Plugin.Rhino.UI.Abstractions;
 using Zalsavex.Plugin.Rhino.Utilities;
+using Zalsavex.Plugin.Tests;
 using Zalsavex.Plugin.UI.Abstractions;
 using Zalsavex.Plugin.UI.ViewModels;
 
@@ -56,38 +50,26 @@ namespace Zalsavex.Plugin.Rhino.Tests;
 public sealed class RhinoPluginServices : IDisposable
 {
     public const string User = "ann@example.com";
-    private const string Password = "secret";
 
-    private readonly WebApplication backend;
+    private readonly BackendStandInHost backend;
 
     [ModuleInitializer]
-    internal static void UsePrivateFolders()
-    {
-        // The saved credentials live under the temp folder and the sign-in users in the store the
-        // setting names: this run's own.
-        var temp = Path.Combine(Path.GetTempPath(), "zalsavex-rhino-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(temp);
-        Environment.SetEnvironmentVariable("TMPDIR", temp + Path.DirectorySeparatorChar);
-        Environment.SetEnvironmentVariable(CognitoUserStore.PathVariable, Path.Combine(temp, "cognito", "store.json"));
-    }
+    internal static void UsePrivateFolders() => BackendStandInHost.UsePrivateFolders("zalsavex-rhino-tests-");
 
     public RhinoPluginServices()
     {
-        int apiPort = FreePort(), grpcPort = FreePort();
-        var api = $"http://127.0.0.1:{apiPort}";
-        backend = BackendProgram.Build([$"--Backend:Port={apiPort}", $"--Backend:GrpcPort={grpcPort}", $"--Backend:SeedUsers:0={User}:{Password}:Ann Lee", "--Logging:LogLevel:Default=Warning"]);
-        backend.StartAsync().GetAwaiter().GetResult();
+        backend = BackendStandInHost.StartAsync(null, (User, "Ann Lee")).GetAwaiter().GetResult();
         var settings = Path.Combine(Path.GetDirectoryName(typeof(PluginApplication).Assembly.Location)!, "rhino-settings.json");
         var core = JsonNode.Parse(File.ReadAllText(settings))!["Core"]!;
-        core["ApiEndpoint"] = api;
-        core["HiveEndpoint"] = api;
-        core["NotificationEndpoint"] = api;
-        core["InstallerReleasesRepositoryUrl"] = api + "/releases";
-        core["GrpcEndpoint"] = $"http://127.0.0.1:{grpcPort}";
-        core["GrpcWriteEndpoint"] = $"http://127.0.0.1:{grpcPort}";
+        core["ApiEndpoint"] = backend.Api;
+        core["HiveEndpoint"] = backend.Api;
+        core["NotificationEndpoint"] = backend.Api;
+        core["InstallerReleasesRepositoryUrl"] = backend.Api + "/releases";
+        core["GrpcEndpoint"] = backend.Grpc;
+        core["GrpcWriteEndpoint"] = backend.Grpc;
         core["Backend"] = "Zalsavex1";
         File.WriteAllText(settings, new JsonObject { ["Version"] = "0.1", ["Core"] = core.DeepClone() }.ToJsonString());
-        SignIn(api).GetAwaiter().GetResult();
+        backend.SaveSignInAsync(User).GetAwaiter().GetResult();
 
         RhinoSession.Start(new Version(8, 0), null);
         BuildPluginHost(settings);
@@ -113,13 +95,7 @@ public sealed class RhinoPluginServices : IDisposable
     public static T Wait<T>(Func<Task<T>> call) => Task.Run(call).GetAwaiter().GetResult();
 
     /// <summary>A new project in the signed-in user's organization, as the panel lists them.</summary>
-    public DomainProject CreateProject(string name) => Wait(async () =>
-    {
-        var transport = Get<ITransport>();
-        var user = (await transport.GetUser(CancellationToken.None))!;
-        var organization = (await transport.GetOrganizations(user.UserId, CancellationToken.None)).First();
-        return await transport.CreateProject(name, organization.OrganizationId, null, CancellationToken.None);
-    });
+    public DomainProject CreateProject(string name) => Wait(() => BackendStandInHost.CreateProjectAsync(Get<ITransport>(), name));
 
     /// <summary>
     /// Publishes the document's changes since the snapshot to the model (made on the first publish) as the publishing
@@ -147,7 +123,7 @@ public sealed class RhinoPluginServices : IDisposable
     {
         PluginHost.Instance.Stop();
         RhinoSession.Quit();
-        backend.StopAsync().GetAwaiter().GetResult();
+        backend.DisposeAsync().AsTask().GetAwaiter().GetResult();
     }
 
     /// <summary>PluginApplication's host building (BuildAndStartPluginHost) up to the facade, without WPF.</summary>
@@ -195,22 +171,6 @@ public sealed class RhinoPluginServices : IDisposable
                 sp.GetServices<IObjectConverter>(),
                 sp.GetRequiredService<ILogger<DesignAppConverter>>()));
         PluginHost.Instance.BuildAndStart(builder);
-    }
-
-    private static async Task SignIn(string api)
-    {
-        using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var response = await client.PostAsync(api + "/desktop-login?v=2",
-            new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = User, ["password"] = Password }));
-        var authInfo = HttpUtility.ParseQueryString(response.Headers.Location!.Query)["authInfo"]!;
-        UserCredentialsHelper.SaveAndEncrypt(JsonSerializer.Deserialize<UserCredentials>(authInfo, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!);
-    }
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }
 
