@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Xml.Linq;
 using Xunit;
 using Zalsavex.Plugin.Auth;
 
@@ -77,6 +80,33 @@ public class PluginManagerTests
         {
             Assert.Contains("Failed to register protocol handler zalsavex", output);
         }
+    }
+
+    [Fact]
+    public void RegisterOnMonoWritesTheProtocolHandlerIntoMonosRegistry()
+    {
+        var exe = Path.GetFullPath(typeof(PluginManagerTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .Single(attribute => attribute.Key == "ManagerNet48Exe").Value!);
+        var home = Path.Combine(Path.GetTempPath(), "home-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(home);
+
+        // The first run registers; the second finds the handler already registered for this executable.
+        for (var run = 0; run < 2; run++)
+        {
+            var start = new ProcessStartInfo("mono") { RedirectStandardError = true, RedirectStandardOutput = true };
+            start.ArgumentList.Add(exe);
+            start.ArgumentList.Add("--register");
+            start.Environment["HOME"] = home;
+            start.Environment["TMPDIR"] = home + Path.DirectorySeparatorChar;
+            using var process = Process.Start(start)!;
+            var error = process.StandardError.ReadToEndAsync();
+            process.StandardOutput.ReadToEnd();
+            Assert.True(process.WaitForExit(60_000), "the manager did not exit");
+            Assert.True(process.ExitCode == 0, error.Result);
+        }
+
+        var command = XDocument.Load(Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "classes", "zalsavex", "shell", "open", "command", "values.xml"));
+        Assert.Equal($"\"{exe}\" \"%1\"", command.Root!.Elements("value").Single(value => (string?)value.Attribute("name") == string.Empty).Value);
     }
 
     private static (int ExitCode, string Output, string Temp) RunManagerOnTerminal(string argument)

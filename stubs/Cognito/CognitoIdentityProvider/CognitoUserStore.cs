@@ -68,7 +68,7 @@ public sealed class CognitoUserStore
 
             user.Email = email ?? username;
             user.Name = name ?? username;
-            user.PasswordSalt = Convert.ToBase64String(RandomNumberGenerator.GetBytes(16));
+            user.PasswordSalt = Convert.ToBase64String(RandomBytes(16));
             user.PasswordHash = HashPassword(password, user.PasswordSalt);
             sub = user.Sub;
         });
@@ -93,7 +93,7 @@ public sealed class CognitoUserStore
         Update(data =>
         {
             var user = FindUser(data, username);
-            if (user == null || !CryptographicOperations.FixedTimeEquals(
+            if (user == null || !FixedTimeEquals(
                     Convert.FromBase64String(user.PasswordHash),
                     Convert.FromBase64String(HashPassword(password, user.PasswordSalt))))
             {
@@ -132,7 +132,7 @@ public sealed class CognitoUserStore
 
     private static string NewRefreshToken(StoreData data, UserRecord user, string clientId)
     {
-        var token = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(48));
+        var token = Base64UrlEncoder.Encode(RandomBytes(48));
         data.RefreshTokens.Add(new RefreshTokenRecord
         {
             Token = token,
@@ -166,8 +166,28 @@ public sealed class CognitoUserStore
     }
 
     private static string HashPassword(string password, string salt) =>
-        Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(
-            password ?? string.Empty, Convert.FromBase64String(salt), 100_000, HashAlgorithmName.SHA256, 32));
+        Convert.ToBase64String(new Rfc2898DeriveBytes(
+            password ?? string.Empty, Convert.FromBase64String(salt), 100_000, HashAlgorithmName.SHA256).GetBytes(32));
+
+    /// <summary>Compares in a time that depends on the length alone (.NET Framework has no CryptographicOperations).</summary>
+    private static bool FixedTimeEquals(byte[] left, byte[] right)
+    {
+        var difference = left.Length ^ right.Length;
+        for (var i = 0; i < Math.Min(left.Length, right.Length); i++)
+        {
+            difference |= left[i] ^ right[i];
+        }
+
+        return difference == 0;
+    }
+
+    private static byte[] RandomBytes(int count)
+    {
+        var bytes = new byte[count];
+        using var random = RandomNumberGenerator.Create();
+        random.GetBytes(bytes);
+        return bytes;
+    }
 
     private StoreData Read()
     {
@@ -185,7 +205,7 @@ public sealed class CognitoUserStore
         var data = stream.Length == 0 ? null : JsonSerializer.Deserialize<StoreData>(stream, JsonOptions);
         if (data == null)
         {
-            data = new StoreData { SigningKey = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)) };
+            data = new StoreData { SigningKey = Convert.ToBase64String(RandomBytes(32)) };
             write = true;
         }
 
@@ -201,18 +221,24 @@ public sealed class CognitoUserStore
 
     private FileStream OpenLocked()
     {
+#if NET
         var options = new FileStreamOptions { Mode = FileMode.OpenOrCreate, Access = FileAccess.ReadWrite, Share = FileShare.None };
         if (!OperatingSystem.IsWindows())
         {
             // The store holds password hashes and the signing key: readable by this user alone.
             options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
         }
+#endif
 
         for (var attempt = 0; ; attempt++)
         {
             try
             {
+#if NET
                 return new FileStream(Path, options);
+#else
+                return new FileStream(Path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+#endif
             }
             catch (IOException) when (attempt < 100)
             {
