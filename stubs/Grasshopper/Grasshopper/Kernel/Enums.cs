@@ -7,7 +7,6 @@ namespace Grasshopper.Kernel
     {
         item = 0,
         list = 1,
-        tree = 2,
     }
 
     [Flags]
@@ -21,8 +20,6 @@ namespace Grasshopper.Kernel
 
     public enum GH_RuntimeMessageLevel
     {
-        Blank = 0,
-        Remark = 1,
         Warning = 10,
         Error = 20,
     }
@@ -30,6 +27,5 @@ namespace Grasshopper.Kernel
     public enum GH_LoadingInstruction
     {
         Proceed = 0,
-        Abort = 1,
     }
 }

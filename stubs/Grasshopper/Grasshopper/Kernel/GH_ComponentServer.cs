@@ -1,6 +1,6 @@
 // Stand-in for Grasshopper (stubs/Grasshopper): the component server. It loads a plug-in assembly as Grasshopper does
 // (its GH_AssemblyInfo, then each GH_AssemblyPriority's PriorityLoad, then every component class it can create) and
-// keeps the categories' icons and symbols.
+// keeps the categories' symbols.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -13,18 +13,14 @@ namespace Grasshopper.Kernel
 {
     public sealed class GH_ComponentServer
     {
-        private readonly List<GH_LoadedAssembly> assemblies = new();
-
-        public IReadOnlyDictionary<string, Bitmap> CategoryIcons => categoryIcons;
-
         public IReadOnlyDictionary<string, char> CategorySymbols => categorySymbols;
 
-        public IReadOnlyList<GH_LoadedAssembly> Assemblies => assemblies;
-
-        private readonly Dictionary<string, Bitmap> categoryIcons = new();
         private readonly Dictionary<string, char> categorySymbols = new();
 
-        public void AddCategoryIcon(string category, Bitmap icon) => categoryIcons[category] = icon;
+        /// <summary>The canvas's toolbar icon of a category; no toolbar here, so it is not kept.</summary>
+        public void AddCategoryIcon(string category, Bitmap icon)
+        {
+        }
 
         public void AddCategorySymbolName(string category, char symbol) => categorySymbols[category] = symbol;
 
@@ -39,17 +35,11 @@ namespace Grasshopper.Kernel
             var types = assembly.GetTypes();
             var info = types.Where(t => typeof(GH_AssemblyInfo).IsAssignableFrom(t) && !t.IsAbstract)
                 .Select(t => (GH_AssemblyInfo)Activator.CreateInstance(t)!).FirstOrDefault();
-            var loaded = new GH_LoadedAssembly(assembly, info);
-            assemblies.Add(loaded);
-
+            var loaded = new GH_LoadedAssembly(info);
             foreach (var priorityType in types.Where(t => typeof(GH_AssemblyPriority).IsAssignableFrom(t) && !t.IsAbstract))
             {
                 var priority = (GH_AssemblyPriority)Activator.CreateInstance(priorityType)!;
                 loaded.Instruction = priority.PriorityLoad();
-                if (loaded.Instruction == GH_LoadingInstruction.Abort)
-                {
-                    return loaded;
-                }
             }
 
             foreach (var componentType in types.Where(t => typeof(GH_Component).IsAssignableFrom(t) && !t.IsAbstract
@@ -60,13 +50,6 @@ namespace Grasshopper.Kernel
 
             return loaded;
         }
-
-        /// <summary>Finds a loaded component by its name, nickname or component Guid.</summary>
-        public GH_ComponentProxy? FindComponent(string nameOrGuid) =>
-            assemblies.SelectMany(a => a.Components).FirstOrDefault(c =>
-                string.Equals(c.Name, nameOrGuid, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(c.NickName, nameOrGuid, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(c.Guid.ToString(), nameOrGuid, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>
@@ -112,13 +95,7 @@ namespace Grasshopper.Kernel
 
     public sealed class GH_LoadedAssembly
     {
-        internal GH_LoadedAssembly(Assembly assembly, GH_AssemblyInfo? info)
-        {
-            Assembly = assembly;
-            Info = info;
-        }
-
-        public Assembly Assembly { get; }
+        internal GH_LoadedAssembly(GH_AssemblyInfo? info) => Info = info;
 
         public GH_AssemblyInfo? Info { get; }
 
@@ -130,26 +107,22 @@ namespace Grasshopper.Kernel
     /// <summary>What the toolbar shows of a component, read from one instance made at load time.</summary>
     public sealed class GH_ComponentProxy
     {
+        private readonly Type type;
+
         internal GH_ComponentProxy(Type type)
         {
-            Type = type;
+            this.type = type;
             var sample = CreateInstance();
             Name = sample.Name;
             NickName = sample.NickName;
-            Description = sample.Description;
             Category = sample.Category;
             SubCategory = sample.SubCategory;
             Guid = sample.ComponentGuid;
-            Exposure = sample.Exposure;
         }
-
-        public Type Type { get; }
 
         public string Name { get; }
 
         public string NickName { get; }
-
-        public string Description { get; }
 
         public string Category { get; }
 
@@ -157,11 +130,6 @@ namespace Grasshopper.Kernel
 
         public Guid Guid { get; }
 
-        public GH_Exposure Exposure { get; }
-
-        public GH_Component CreateInstance()
-        {
-            return (GH_Component)Activator.CreateInstance(Type)!;
-        }
+        public GH_Component CreateInstance() => (GH_Component)Activator.CreateInstance(type)!;
     }
 }
