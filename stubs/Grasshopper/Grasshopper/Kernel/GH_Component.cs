@@ -1,7 +1,7 @@
 // Stand-in for Grasshopper (stubs/Grasshopper): a component, with the kernel's part in solving it. A solution clears
 // the outputs and messages, skips the component when a required input has no data ("failed to collect data"), then
-// calls SolveInstance once per iteration (the longest item-access input; list inputs are whole in every iteration)
-// between BeforeSolveInstance and AfterSolveInstance.
+// calls SolveInstance once per iteration (the longest item-access input; list inputs are whole in every iteration),
+// then AfterSolveInstance.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,10 +30,6 @@ namespace Grasshopper.Kernel
 
         protected abstract void SolveInstance(IGH_DataAccess DA);
 
-        protected virtual void BeforeSolveInstance()
-        {
-        }
-
         protected virtual void AfterSolveInstance()
         {
         }
@@ -59,7 +55,6 @@ namespace Grasshopper.Kernel
                 return;
             }
 
-            BeforeSolveInstance();
             SolveIterations(IterationCount());
             AfterSolveInstance();
         }

@@ -2,26 +2,18 @@
 // with recompute during a solution gets another solution once the running one has ended, as on Grasshopper's canvas.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Grasshopper.Kernel
 {
     public sealed class GH_Document
     {
-        private readonly List<GH_DocumentObject> objects = new();
         private readonly Queue<GH_DocumentObject> scheduled = new();
         private readonly object gate = new();
-
-        public IReadOnlyList<GH_DocumentObject> Objects => objects;
 
         /// <summary>How many solutions ran since the document was made.</summary>
         public int SolutionCount { get; private set; }
 
-        public void AddObject(GH_DocumentObject documentObject)
-        {
-            documentObject.Document = this;
-            objects.Add(documentObject);
-        }
+        public void AddObject(GH_DocumentObject documentObject) => documentObject.Document = this;
 
         /// <summary>Asks for another solution of the object (ExpireSolution with recompute).</summary>
         public void ScheduleSolution(GH_DocumentObject documentObject)

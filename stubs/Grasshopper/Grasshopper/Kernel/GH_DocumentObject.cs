@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Linq;
 using System.Windows.Forms;
 using GH_IO.Serialization;
 
@@ -15,20 +14,17 @@ namespace Grasshopper.Kernel
         {
             Name = name;
             NickName = nickname;
-            Description = description;
             Category = category;
             SubCategory = subCategory;
         }
 
-        public string Name { get; set; }
+        public string Name { get; }
 
-        public string NickName { get; set; }
+        public string NickName { get; }
 
-        public string Description { get; set; }
+        public string Category { get; }
 
-        public string Category { get; set; }
-
-        public string SubCategory { get; set; }
+        public string SubCategory { get; }
 
         public Guid InstanceGuid { get; } = Guid.NewGuid();
 
@@ -38,12 +34,7 @@ namespace Grasshopper.Kernel
 
         protected virtual Bitmap? Icon => null;
 
-        /// <summary>The icon the canvas draws (the protected <see cref="Icon"/>).</summary>
-        public Bitmap? Icon_24x24 => Icon;
-
         /// <summary>The document the object sits in; null until it is placed in one.</summary>
-        public GH_Document? OnPingDocument() => Document;
-
         internal GH_Document? Document { get; set; }
 
         /// <summary>Marks the object's results stale; with recompute, asks its document for a new solution.</summary>
@@ -91,9 +82,6 @@ namespace Grasshopper.Kernel
         public bool Locked { get; set; }
 
         public IReadOnlyList<(GH_RuntimeMessageLevel Level, string Text)> RuntimeMessages => runtimeMessages;
-
-        public GH_RuntimeMessageLevel RuntimeMessageLevel =>
-            runtimeMessages.Count == 0 ? GH_RuntimeMessageLevel.Blank : runtimeMessages.Max(m => m.Level);
 
         public virtual void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text) => AddKernelMessage(level, text);
 

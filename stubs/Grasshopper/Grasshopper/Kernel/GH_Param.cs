@@ -12,9 +12,7 @@ namespace Grasshopper.Kernel
 
         string NickName { get; }
 
-        string Description { get; }
-
-        GH_ParamAccess Access { get; set; }
+        GH_ParamAccess Access { get; }
 
         bool Optional { get; set; }
 
@@ -36,7 +34,7 @@ namespace Grasshopper.Kernel
             Access = access;
         }
 
-        public GH_ParamAccess Access { get; set; }
+        public GH_ParamAccess Access { get; }
 
         public bool Optional { get; set; }
 

@@ -12,7 +12,6 @@ namespace Grasshopper.Kernel
     public abstract class GH_TaskCapableComponent<T> : GH_Component
     {
         private readonly Dictionary<int, Task<T>> tasksByIteration = new();
-        private CancellationTokenSource cancellation = new();
 
         protected GH_TaskCapableComponent(string name, string nickname, string description, string category, string subCategory)
             : base(name, nickname, description, category, subCategory)
@@ -26,10 +25,8 @@ namespace Grasshopper.Kernel
 
         protected List<Task<T>> TaskList { get; } = new();
 
-        protected CancellationToken CancelToken => cancellation.Token;
-
-        /// <summary>Cancels the tasks of the running solution.</summary>
-        public void RequestCancellation() => cancellation.Cancel();
+        /// <summary>The tasks' token; nothing cancels a solution here.</summary>
+        protected CancellationToken CancelToken => CancellationToken.None;
 
         private protected override void SolveIterations(int iterations)
         {
@@ -41,7 +38,6 @@ namespace Grasshopper.Kernel
 
             TaskList.Clear();
             tasksByIteration.Clear();
-            cancellation = new CancellationTokenSource();
             InPreSolve = true;
             try
             {

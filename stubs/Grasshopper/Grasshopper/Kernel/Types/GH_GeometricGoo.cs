@@ -18,14 +18,6 @@ namespace Grasshopper.Kernel.Types
 
     public abstract class GH_GeometricGoo<T> : GH_Goo<T>, IGH_GeometricGoo
     {
-        protected GH_GeometricGoo()
-        {
-        }
-
-        protected GH_GeometricGoo(T value) : base(value)
-        {
-        }
-
         public Guid ReferenceID { get; set; }
 
         public override bool IsValid => true;

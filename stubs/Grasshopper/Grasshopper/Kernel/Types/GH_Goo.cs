@@ -7,13 +7,7 @@ namespace Grasshopper.Kernel.Types
 {
     public interface IGH_Goo
     {
-        bool IsValid { get; }
-
         string TypeName { get; }
-
-        string TypeDescription { get; }
-
-        IGH_Goo Duplicate();
 
         bool CastFrom(object source);
 
