@@ -9,11 +9,8 @@ namespace Interop.UIAutomationClient
 {
     public enum TreeScope
     {
-        TreeScope_None = 0,
-        TreeScope_Element = 1,
         TreeScope_Children = 2,
         TreeScope_Descendants = 4,
-        TreeScope_Subtree = 7,
     }
 
     public static class UIA_PropertyIds
@@ -68,8 +65,6 @@ namespace Interop.UIAutomationClient
     {
         string CurrentName { get; }
 
-        string CurrentAutomationId { get; }
-
         int CurrentIsEnabled { get; }
 
         IUIAutomationElement? FindFirst(TreeScope scope, IUIAutomationCondition condition);
@@ -93,30 +88,21 @@ namespace Interop.UIAutomationClient
     /// <summary>The UI Automation client object (Windows 7 interface).</summary>
     public class CUIAutomation : IUIAutomation
     {
-        public IUIAutomationElement ElementFromHandle(IntPtr hwnd) => new Element(hwnd);
+        public IUIAutomationElement ElementFromHandle(IntPtr hwnd) => new Element();
 
-        public IUIAutomationCondition CreatePropertyCondition(int propertyId, object value) => new PropertyCondition(propertyId, value);
+        public IUIAutomationCondition CreatePropertyCondition(int propertyId, object value) => new Condition();
 
-        public IUIAutomationCondition CreateAndCondition(IUIAutomationCondition condition1, IUIAutomationCondition condition2) =>
-            new AndCondition(condition1, condition2);
+        public IUIAutomationCondition CreateAndCondition(IUIAutomationCondition condition1, IUIAutomationCondition condition2) => new Condition();
 
-        private sealed record PropertyCondition(int PropertyId, object Value) : IUIAutomationCondition;
-
-        private sealed record AndCondition(IUIAutomationCondition First, IUIAutomationCondition Second) : IUIAutomationCondition;
+        /// <summary>A search condition; no search finds anything here, so it keeps nothing.</summary>
+        private sealed class Condition : IUIAutomationCondition
+        {
+        }
 
         /// <summary>A window seen through its handle. Nothing lies below it on this machine.</summary>
         private sealed class Element : IUIAutomationElement
         {
-            private readonly IntPtr handle;
-
-            public Element(IntPtr handle)
-            {
-                this.handle = handle;
-            }
-
             public string CurrentName => string.Empty;
-
-            public string CurrentAutomationId => string.Empty;
 
             public int CurrentIsEnabled => 1;
 
@@ -126,14 +112,8 @@ namespace Interop.UIAutomationClient
 
             public object? GetCurrentPattern(int patternId) => null;
 
-            public object? GetCurrentPropertyValue(int propertyId) => propertyId switch
-            {
-                UIA_PropertyIds.UIA_ControlTypePropertyId => UIA_ControlTypeIds.UIA_WindowControlTypeId,
-                UIA_PropertyIds.UIA_NamePropertyId or UIA_PropertyIds.UIA_AutomationIdPropertyId or UIA_PropertyIds.UIA_ClassNamePropertyId => string.Empty,
-                _ => null,
-            };
-
-            public override string ToString() => $"window 0x{handle.ToInt64():x}";
+            // The add-in reads only the class name.
+            public object? GetCurrentPropertyValue(int propertyId) => propertyId == UIA_PropertyIds.UIA_ClassNamePropertyId ? string.Empty : null;
         }
 
         private sealed class ElementArray : IUIAutomationElementArray
