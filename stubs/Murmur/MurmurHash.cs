@@ -1,4 +1,4 @@
-// Stand-in for the murmurhash package, which is not served: MurmurHash3 (x86_32, x86_128, x64_128)
+// Stand-in for the murmurhash package, which is not served: MurmurHash3 (x86_32, x64_128)
 // written from the callers and the public-domain algorithm.
 using System;
 using System.Security.Cryptography;
@@ -17,12 +17,9 @@ namespace Murmur
         public static HashAlgorithm Create32(uint seed = 0, bool managed = true) => new Murmur32(seed);
 
         /// <summary>
-        /// MurmurHash3 128-bit: a 16-byte hash. X64 and X86 are different functions with different
-        /// results; Auto always picks the X64 variant, so the same input gives the same hash on
-        /// every machine.
+        /// MurmurHash3 x64_128: a 16-byte hash, the same for the same input on every machine.
         /// </summary>
-        public static HashAlgorithm Create128(uint seed = 0, bool managed = true, AlgorithmPreference preference = AlgorithmPreference.Auto) =>
-            preference == AlgorithmPreference.X86 ? new Murmur128X86(seed) : new Murmur128X64(seed);
+        public static HashAlgorithm Create128(uint seed = 0, bool managed = true) => new Murmur128X64(seed);
     }
 
     /// <summary>
@@ -249,103 +246,6 @@ namespace Murmur
             k2 *= C2;
             k2 = RotateLeft(k2, 33);
             return k2 * C1;
-        }
-    }
-
-    internal sealed class Murmur128X86 : MurmurBlockHash
-    {
-        private const uint C1 = 0x239b961b;
-        private const uint C2 = 0xab0e9789;
-        private const uint C3 = 0x38b34ae5;
-        private const uint C4 = 0xa1e38b93;
-        private uint h1;
-        private uint h2;
-        private uint h3;
-        private uint h4;
-
-        public Murmur128X86(uint seed) : base(seed, 16, 128)
-        {
-        }
-
-        protected override void Reset()
-        {
-            h1 = h2 = h3 = h4 = Seed;
-        }
-
-        protected override void Block(byte[] data, int offset)
-        {
-            h1 ^= Mix((uint)ReadLittleEndian(data, offset, 4), C1, 15, C2);
-            h1 = RotateLeft(h1, 19);
-            h1 += h2;
-            h1 = h1 * 5 + 0x561ccd1b;
-
-            h2 ^= Mix((uint)ReadLittleEndian(data, offset + 4, 4), C2, 16, C3);
-            h2 = RotateLeft(h2, 17);
-            h2 += h3;
-            h2 = h2 * 5 + 0x0bcaa747;
-
-            h3 ^= Mix((uint)ReadLittleEndian(data, offset + 8, 4), C3, 17, C4);
-            h3 = RotateLeft(h3, 15);
-            h3 += h4;
-            h3 = h3 * 5 + 0x96cd1c35;
-
-            h4 ^= Mix((uint)ReadLittleEndian(data, offset + 12, 4), C4, 18, C1);
-            h4 = RotateLeft(h4, 13);
-            h4 += h1;
-            h4 = h4 * 5 + 0x32ac3b17;
-        }
-
-        protected override byte[] Final(byte[] rest, int restLength)
-        {
-            uint a = h1, b = h2, c = h3, d = h4;
-            if (restLength > 12)
-            {
-                d ^= Mix((uint)ReadLittleEndian(rest, 12, restLength - 12), C4, 18, C1);
-            }
-            if (restLength > 8)
-            {
-                c ^= Mix((uint)ReadLittleEndian(rest, 8, Math.Min(restLength - 8, 4)), C3, 17, C4);
-            }
-            if (restLength > 4)
-            {
-                b ^= Mix((uint)ReadLittleEndian(rest, 4, Math.Min(restLength - 4, 4)), C2, 16, C3);
-            }
-            if (restLength > 0)
-            {
-                a ^= Mix((uint)ReadLittleEndian(rest, 0, Math.Min(restLength, 4)), C1, 15, C2);
-            }
-
-            var length = (uint)Length;
-            a ^= length;
-            b ^= length;
-            c ^= length;
-            d ^= length;
-            a += b + c + d;
-            b += a;
-            c += a;
-            d += a;
-            a = FMix(a);
-            b = FMix(b);
-            c = FMix(c);
-            d = FMix(d);
-            a += b + c + d;
-            b += a;
-            c += a;
-            d += a;
-
-            var result = new byte[16];
-            WriteLittleEndian(a, result, 0, 4);
-            WriteLittleEndian(b, result, 4, 4);
-            WriteLittleEndian(c, result, 8, 4);
-            WriteLittleEndian(d, result, 12, 4);
-            return result;
-        }
-
-        private static uint Mix(uint k, uint c1, int r, uint c2)
-        {
-            k *= c1;
-            k = RotateLeft(k, r);
-            return k * c2;
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the murmurhash package, which is not served: MurmurHash3 (x86_32, x86_128, x64_128)
+// Stand-in for the murmurhash package, which is not served: MurmurHash3 (x86_32, x64_128)
 // written from the callers and the public-domain algorithm.
 using System;
 using System.IO;
@@ -16,15 +16,14 @@ namespace Murmur
         private readonly Stream underlyingStream;
         private readonly HashAlgorithm algorithm;
         private byte[] hash;
-        private long written;
 
         public MurmurOutputStream(Stream underlyingStream, uint seed = 0, bool managed = true,
-            AlgorithmType type = AlgorithmType.Murmur128, AlgorithmPreference preference = AlgorithmPreference.Auto)
+            AlgorithmType type = AlgorithmType.Murmur128)
         {
             this.underlyingStream = underlyingStream ?? throw new ArgumentNullException(nameof(underlyingStream));
             algorithm = type == AlgorithmType.Murmur32
                 ? MurmurHash.Create32(seed, managed)
-                : MurmurHash.Create128(seed, managed, preference);
+                : MurmurHash.Create128(seed, managed);
         }
 
         /// <summary>
@@ -53,7 +52,7 @@ namespace Murmur
 
         public override long Position
         {
-            get => written;
+            get => throw new NotSupportedException();
             set => throw new NotSupportedException();
         }
 
@@ -64,7 +63,6 @@ namespace Murmur
                 algorithm.TransformBlock(buffer, offset, count, null, 0);
             }
             underlyingStream.Write(buffer, offset, count);
-            written += count;
         }
 
         public override void Flush() => underlyingStream.Flush();
