@@ -4,11 +4,11 @@ using System.Numerics;
 
 namespace SharpGLTF.Materials
 {
+    // The values are glTF's (Schema2.AlphaMode).
     public enum AlphaMode
     {
-        OPAQUE,
-        MASK,
-        BLEND,
+        OPAQUE = 0,
+        BLEND = 2,
     }
 
     public class MaterialBuilder

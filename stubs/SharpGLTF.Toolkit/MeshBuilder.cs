@@ -7,7 +7,7 @@ using SharpGLTF.Materials;
 namespace SharpGLTF.Geometry
 {
     public class MeshBuilder<TvG>
-        where TvG : struct, IVertexGeometry
+        where TvG : struct
     {
         private readonly Dictionary<MaterialBuilder, PrimitiveBuilder<MaterialBuilder, TvG, VertexEmpty, VertexEmpty>> primitives =
             new Dictionary<MaterialBuilder, PrimitiveBuilder<MaterialBuilder, TvG, VertexEmpty, VertexEmpty>>();
@@ -40,7 +40,7 @@ namespace SharpGLTF.Geometry
     /// Triangles of one material; equal vertices are stored once and shared through indices.
     /// </summary>
     public class PrimitiveBuilder<TMaterial, TvG, TvM, TvS>
-        where TvG : struct, IVertexGeometry
+        where TvG : struct
     {
         private readonly List<TvG> vertices = new List<TvG>();
         private readonly Dictionary<TvG, int> vertexIndex = new Dictionary<TvG, int>();

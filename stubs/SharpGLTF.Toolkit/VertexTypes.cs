@@ -4,24 +4,16 @@ using System.Numerics;
 
 namespace SharpGLTF.Geometry.VertexTypes
 {
-    /// <summary>
-    /// A vertex's geometry part: its position.
-    /// </summary>
-    public interface IVertexGeometry
+    public readonly struct VertexPosition
     {
-        Vector3 GetPosition();
-    }
-
-    public readonly struct VertexPosition : IVertexGeometry
-    {
-        public Vector3 Position { get; }
+        private readonly Vector3 position;
 
         public VertexPosition(float x, float y, float z)
         {
-            Position = new Vector3(x, y, z);
+            position = new Vector3(x, y, z);
         }
 
-        public Vector3 GetPosition() => Position;
+        public Vector3 GetPosition() => position;
     }
 
     /// <summary>
