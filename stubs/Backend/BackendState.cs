@@ -91,7 +91,6 @@ public sealed class ChangesetRecord
 {
     public Guid Id { get; init; }
     public Guid? ParentId { get; init; }
-    public Guid? BoardId { get; init; }
     public Guid Author { get; init; }
     public DateTime Timestamp { get; init; }
     public JsonArray Changes { get; init; } = new();
@@ -129,7 +128,6 @@ public sealed class RepresentationRecord
 public sealed class BackendState
 {
     public const uint DeletedObjectType = 1;
-    public const uint ReferenceType = 2;
     public const uint CommentType = 5;
     public const uint BoardType = 6;
     public const uint AssetInstanceType = 10;
@@ -288,7 +286,6 @@ public sealed class BackendState
         {
             Id = request.GuidOf("changesetId") ?? Guid.NewGuid(),
             ParentId = request.GuidOf("parentChangesetId"),
-            BoardId = boardId,
             Author = author,
             Timestamp = now,
             Changes = (JsonArray)changes.DeepClone(),

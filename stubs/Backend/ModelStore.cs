@@ -1,7 +1,7 @@
 // Stand-in for the product's backend: backend 2's models. A model is a versioned set of entities; every applied
 // changeset is one version that merges the entities it carries into the model (components set by type tag, a deleted
-// component or entity removed). Any version can be read back, which Query (as of a version), GetChanges (between two
-// versions) and the reverts use. Guarded by BackendState.Gate.
+// component or entity removed). Any version can be read back, which Query (as of a version) and GetChanges (between
+// two versions) use. Guarded by BackendState.Gate.
 using Google.Protobuf;
 using Google.Protobuf.WellKnownTypes;
 using Zalsavex.Api.V1;
@@ -13,8 +13,6 @@ public sealed class VersionRecord
     public int Version { get; init; }
     public Guid Author { get; init; }
     public DateTime CreatedAt { get; init; }
-    public int? RevertedToVersion { get; init; }
-    public bool HasDerived { get; init; }
 
     /// <summary>The state of each entity this version touched, after the version.</summary>
     public Dictionary<Guid, Entity> Entities { get; } = new();
@@ -24,7 +22,6 @@ public sealed class ModelRecord
 {
     public Guid Id { get; init; }
     public Guid ProjectId { get; init; }
-    public bool Deleted { get; set; }
     public List<VersionRecord> Versions { get; } = new();
     public int Version => Versions.Count == 0 ? 0 : Versions[^1].Version;
 
@@ -92,7 +89,7 @@ public sealed class ModelStore
     /// <summary>Applies a changeset. Returns the new version, or the entities that changed since
     /// <paramref name="maxKnownVersion"/> when the changeset touches any of them.</summary>
     public (int Version, List<Guid> Conflicts) Apply(ModelRecord model, int maxKnownVersion, IEnumerable<Entity> changes,
-        IEnumerable<Entity> derivedChanges, Guid author, int? revertedTo = null)
+        IEnumerable<Entity> derivedChanges, Guid author)
     {
         var changeList = changes.ToList();
         var derivedList = derivedChanges.ToList();
@@ -109,8 +106,6 @@ public sealed class ModelStore
             Version = model.Version + 1,
             Author = author,
             CreatedAt = DateTime.UtcNow,
-            RevertedToVersion = revertedTo,
-            HasDerived = derivedList.Count > 0,
         };
         foreach (var change in changeList.Concat(derivedList))
         {

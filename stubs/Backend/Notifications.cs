@@ -238,17 +238,13 @@ public sealed class Notifier(IHubContext<NotificationHub> hub, NotificationSocke
         }
     }
 
-    /// <summary>A model was added, changed (with the component tags its version touched) or removed.</summary>
-    public async Task ModelChangedAsync(Guid projectGuid, Guid modelId, IEnumerable<Guid> viewers, bool added, bool removed, IEnumerable<int> componentTags)
+    /// <summary>A model was added or changed (with the component tags its version touched).</summary>
+    public async Task ModelChangedAsync(Guid projectGuid, Guid modelId, IEnumerable<Guid> viewers, bool added, IEnumerable<int> componentTags)
     {
         foreach (var user in viewers)
         {
             var models = new UserModels { UserId = ModelStore.ToBytes(user), ProjectId = ModelStore.ToBytes(projectGuid) };
-            if (removed)
-            {
-                models.ModelRemoved = new ModelRemoved { ModelId = ModelStore.ToBytes(modelId) };
-            }
-            else if (added)
+            if (added)
             {
                 models.ModelAdded = new ModelAdded { ModelId = ModelStore.ToBytes(modelId) };
             }

@@ -20,30 +20,12 @@ public class PersistenceService(BackendState state, Notifier notifier)
 
     public static void BindService(ServiceBinderBase binder, PersistenceService? service)
     {
-        binder.AddMethod(Method(MethodType.Unary, "DeleteModel", DeleteModelRequest.Parser, DeleteModelResponse.Parser), (UnaryServerMethod<DeleteModelRequest, DeleteModelResponse>)null!);
-        binder.AddMethod(Method(MethodType.Unary, "UndeleteModel", UndeleteModelRequest.Parser, UndeleteModelResponse.Parser), (UnaryServerMethod<UndeleteModelRequest, UndeleteModelResponse>)null!);
         binder.AddMethod(Method(MethodType.Unary, "ListModels", ListModelsRequest.Parser, ListModelsResponse.Parser), (UnaryServerMethod<ListModelsRequest, ListModelsResponse>)null!);
         binder.AddMethod(Method(MethodType.ServerStreaming, "Query", QueryRequest.Parser, VersionedEntityResponse.Parser), (ServerStreamingServerMethod<QueryRequest, VersionedEntityResponse>)null!);
         binder.AddMethod(Method(MethodType.Unary, "ApplyChangeset", Changeset.Parser, ChangesetResponse.Parser), (UnaryServerMethod<Changeset, ChangesetResponse>)null!);
-        binder.AddMethod(Method(MethodType.Unary, "ListChangesets", ListChangesetRequest.Parser, ListChangesetsResponse.Parser), (UnaryServerMethod<ListChangesetRequest, ListChangesetsResponse>)null!);
         binder.AddMethod(Method(MethodType.ServerStreaming, "GetChanges", GetChangesRequest.Parser, VersionedEntityResponse.Parser), (ServerStreamingServerMethod<GetChangesRequest, VersionedEntityResponse>)null!);
         binder.AddMethod(Method(MethodType.ClientStreaming, "ApplyChangesetStream", ChangesetStream.Parser, ChangesetResponse.Parser), (ClientStreamingServerMethod<ChangesetStream, ChangesetResponse>)null!);
-        binder.AddMethod(Method(MethodType.Unary, "RevertToVersion", RevertToVersionRequest.Parser, RevertToVersionResponse.Parser), (UnaryServerMethod<RevertToVersionRequest, RevertToVersionResponse>)null!);
-        binder.AddMethod(Method(MethodType.Unary, "RevertOneChange", RevertOneChangeRequest.Parser, RevertOneChangeResponse.Parser), (UnaryServerMethod<RevertOneChangeRequest, RevertOneChangeResponse>)null!);
         binder.AddMethod(Method(MethodType.ServerStreaming, "ModelDetail", ModelDetailRequest.Parser, ModelDetailResponse.Parser), (ServerStreamingServerMethod<ModelDetailRequest, ModelDetailResponse>)null!);
-        binder.AddMethod(Method(MethodType.ServerStreaming, "EntityDetail", EntityDetailRequest.Parser, EntityDetailResponse.Parser), (ServerStreamingServerMethod<EntityDetailRequest, EntityDetailResponse>)null!);
-    }
-
-    public virtual async Task<DeleteModelResponse> DeleteModel(DeleteModelRequest request, ServerCallContext context)
-    {
-        await SetDeletedAsync(request.ModelId, context, deleted: true);
-        return new DeleteModelResponse { ModelId = request.ModelId };
-    }
-
-    public virtual async Task<UndeleteModelResponse> UndeleteModel(UndeleteModelRequest request, ServerCallContext context)
-    {
-        await SetDeletedAsync(request.ModelId, context, deleted: false);
-        return new UndeleteModelResponse { ModelId = request.ModelId };
     }
 
     public virtual Task<ListModelsResponse> ListModels(ListModelsRequest request, ServerCallContext context)
@@ -55,7 +37,7 @@ public class PersistenceService(BackendState state, Notifier notifier)
             var offset = int.TryParse(request.PageToken, out var o) && o > 0 ? o : 0;
             var pageSize = request.HasPageSize && request.PageSize > 0 ? (int)request.PageSize : DefaultPageSize;
             var matching = state.Models.Models.Values
-                .Where(m => m.ProjectId == projectId && m.Deleted == request.DeletedOnly)
+                .Where(m => m.ProjectId == projectId && !request.DeletedOnly)
                 .Select(m => (Model: m, Root: Root(m)))
                 .Where(m => ModelStore.Matches(m.Root, request.WhereAllComponents, request.WhereAnyComponents, request.WhereNoneComponents))
                 .ToList();
@@ -140,37 +122,6 @@ public class PersistenceService(BackendState state, Notifier notifier)
         return await ApplyAsync(header.ProjectId, header.ModelId, header.MaxKnownVersion, changes, derived, context);
     }
 
-    public virtual Task<ListChangesetsResponse> ListChangesets(ListChangesetRequest request, ServerCallContext context)
-    {
-        var (model, _, _) = Model(request.ModelId, context, edit: false);
-        lock (state.Gate)
-        {
-            var pageSize = request.HasPageSize && request.PageSize > 0 ? (int)request.PageSize : DefaultPageSize;
-            var versions = request.Direction == ListChangesetRequest.Types.Direction.AfterVersionExclusive
-                ? model.Versions.Where(v => v.Version > (request.HasFromVersion ? request.FromVersion : 0)).ToList()
-                : model.Versions.Where(v => v.Version <= (request.HasFromVersion ? request.FromVersion : model.Version)).Reverse().ToList();
-            var response = new ListChangesetsResponse { HasMore = versions.Count > pageSize };
-            foreach (var version in versions.Take(pageSize))
-            {
-                var item = new ChangesetListItem
-                {
-                    Version = version.Version,
-                    AuthorId = ModelStore.ToBytes(version.Author),
-                    CreatedAt = ModelStore.Time(version.CreatedAt),
-                    HasDerived = version.HasDerived,
-                };
-                if (version.RevertedToVersion is { } reverted)
-                {
-                    item.RevertedToVersion = reverted;
-                }
-
-                response.Changesets.Add(item);
-            }
-
-            return Task.FromResult(response);
-        }
-    }
-
     public virtual async Task GetChanges(GetChangesRequest request, IServerStreamWriter<VersionedEntityResponse> responseStream, ServerCallContext context)
     {
         var (model, _, _) = Model(request.ModelId, context, edit: false);
@@ -215,57 +166,6 @@ public class PersistenceService(BackendState state, Notifier notifier)
         await responseStream.WriteAsync(new VersionedEntityResponse { ChangesetVersion = lastVersion });
     }
 
-    public virtual async Task<RevertToVersionResponse> RevertToVersion(RevertToVersionRequest request, ServerCallContext context)
-    {
-        var (model, project, viewers) = Model(request.ModelId, context, edit: true);
-        int version;
-        List<Entity> changes;
-        lock (state.Gate)
-        {
-            if (request.MaxKnownVersion != model.Version || request.RevertToVersion < 0 || request.RevertToVersion > model.Version)
-            {
-                throw new RpcException(new Status(StatusCode.FailedPrecondition,
-                    $"max_known_version {request.MaxKnownVersion} or revert_to_version {request.RevertToVersion} does not fit the model's version {model.Version}."));
-            }
-
-            changes = Differences(model.StateAt(model.Version), model.StateAt(request.RevertToVersion));
-            version = state.Models.Apply(model, model.Version, changes, [], Caller(context), request.RevertToVersion).Version;
-        }
-
-        await notifier.ModelChangedAsync(project, model.Id, viewers, false, false, changes.SelectMany(c => c.Components).Select(c => c.TypeTag));
-        return new RevertToVersionResponse { ChangesetVersion = version };
-    }
-
-    public virtual async Task<RevertOneChangeResponse> RevertOneChange(RevertOneChangeRequest request, ServerCallContext context)
-    {
-        var (model, project, viewers) = Model(request.ModelId, context, edit: true);
-        List<Entity> changes;
-        int version;
-        lock (state.Gate)
-        {
-            var reverted = model.Versions.FirstOrDefault(v => v.Version == request.VersionToRevert)
-                ?? throw new RpcException(new Status(StatusCode.NotFound, $"Version {request.VersionToRevert} is not found."));
-            var lineage = request.UndoRedoLineageVersions.ToHashSet();
-            var changedSince = model.Versions
-                .Where(v => v.Version > reverted.Version && !lineage.Contains(v.Version))
-                .SelectMany(v => v.Entities.Keys)
-                .ToHashSet();
-            if (request.MaxKnownVersion > model.Version || reverted.Entities.Keys.Any(changedSince.Contains))
-            {
-                return new RevertOneChangeResponse { Conflict = new RevertOneChangeConflict() };
-            }
-
-            var before = model.StateAt(reverted.Version - 1);
-            changes = reverted.Entities.Keys
-                .Select(id => before.TryGetValue(id, out var old) ? old.Entity.Clone() : new Entity { EntityId = ModelStore.ToBytes(id), Deleted = new() })
-                .ToList();
-            version = state.Models.Apply(model, model.Version, changes, [], Caller(context)).Version;
-        }
-
-        await notifier.ModelChangedAsync(project, model.Id, viewers, false, false, changes.SelectMany(c => c.Components).Select(c => c.TypeTag));
-        return new RevertOneChangeResponse { Applied = new RevertOneChangeApplied { ChangesetVersion = version } };
-    }
-
     public virtual async Task ModelDetail(ModelDetailRequest request, IServerStreamWriter<ModelDetailResponse> responseStream, ServerCallContext context)
     {
         var details = new List<ModelDetailResponse>();
@@ -301,45 +201,6 @@ public class PersistenceService(BackendState state, Notifier notifier)
         {
             await responseStream.WriteAsync(detail);
         }
-    }
-
-    public virtual async Task EntityDetail(EntityDetailRequest request, IServerStreamWriter<EntityDetailResponse> responseStream, ServerCallContext context)
-    {
-        var (model, _, _) = Model(request.ModelId, context, edit: false);
-        var details = new List<EntityDetailResponse>();
-        lock (state.Gate)
-        {
-            var current = model.StateAt(model.Version);
-            foreach (var entityId in request.EntityIds)
-            {
-                if (current.TryGetValue(ModelStore.ToGuid(entityId), out var known))
-                {
-                    details.Add(new EntityDetailResponse
-                    {
-                        EntityId = entityId,
-                        LastChangedVersion = known.Version.Version,
-                        LastChangedBy = ModelStore.ToBytes(known.Version.Author),
-                        LastChangedAt = ModelStore.Time(known.Version.CreatedAt),
-                    });
-                }
-            }
-        }
-
-        foreach (var detail in details)
-        {
-            await responseStream.WriteAsync(detail);
-        }
-    }
-
-    private async Task SetDeletedAsync(ByteString modelId, ServerCallContext context, bool deleted)
-    {
-        var (model, project, viewers) = Model(modelId, context, edit: true);
-        lock (state.Gate)
-        {
-            model.Deleted = deleted;
-        }
-
-        await notifier.ModelChangedAsync(project, model.Id, viewers, added: !deleted, removed: deleted, []);
     }
 
     private async Task<ChangesetResponse> ApplyAsync(ByteString projectBytes, ByteString modelBytes, int maxKnownVersion,
@@ -394,41 +255,8 @@ public class PersistenceService(BackendState state, Notifier notifier)
             tags = changeList.Concat(derivedList).SelectMany(e => e.Components).Select(c => c.TypeTag).ToList();
         }
 
-        await notifier.ModelChangedAsync(projectId, modelId, viewers, added, removed: false, tags);
+        await notifier.ModelChangedAsync(projectId, modelId, viewers, added, tags);
         return response;
-    }
-
-    /// <summary>The changes that turn one state into another: the target's entities where they differ, deletions
-    /// for entities the target lacks.</summary>
-    private static List<Entity> Differences(Dictionary<Guid, (Entity Entity, VersionRecord Version)> from,
-        Dictionary<Guid, (Entity Entity, VersionRecord Version)> to)
-    {
-        var changes = new List<Entity>();
-        foreach (var (id, current) in from)
-        {
-            if (!to.TryGetValue(id, out var target))
-            {
-                if (current.Entity.Deleted == null)
-                {
-                    changes.Add(new Entity { EntityId = ModelStore.ToBytes(id), Deleted = new() });
-                }
-            }
-            else if (!target.Entity.Equals(current.Entity))
-            {
-                // Components the target lacks are deleted explicitly, since a change merges into the current state.
-                var change = target.Entity.Clone();
-                if (change.Deleted == null)
-                {
-                    var kept = change.Components.Select(c => c.TypeTag).ToHashSet();
-                    change.Components.Add(current.Entity.Components.Where(c => !kept.Contains(c.TypeTag))
-                        .Select(c => new Component { TypeTag = c.TypeTag, Deleted = new() }));
-                }
-
-                changes.Add(change);
-            }
-        }
-
-        return changes;
     }
 
     private static Entity Root(ModelRecord model) =>
