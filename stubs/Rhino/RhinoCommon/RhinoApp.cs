@@ -33,9 +33,6 @@ namespace Rhino
             Console.WriteLine(message);
         }
 
-        public static void WriteLine(string format, params object[] args) => WriteLine(string.Format(format, args));
-        public static void Write(string message) => WriteLine(message);
-
         /// <summary>Runs the action on the UI thread: at once when called there, else queued until the host pumps.</summary>
         public static void InvokeOnUiThread(Delegate method, params object[] args)
         {
@@ -62,8 +59,6 @@ namespace Rhino
             ScriptInput.Clear();
             return result == Result.Success;
         }
-
-        public static bool RunScript(string script, string mruDisplayString, bool echo) => RunScript(script, echo);
 
         /// <summary>Sends keys to the command line: "!" cancels the running command (a running prompt returns Cancel).</summary>
         public static void SendKeystrokes(string characters, bool appendReturn)
@@ -98,15 +93,15 @@ namespace Rhino
 
         internal static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
         internal static void RaiseInitialized() => Initialized?.Invoke(null, EventArgs.Empty);
-        internal static void RaiseAppSettingsChanged() => AppSettingsChanged?.Invoke(null, EventArgs.Empty);
 
         public static event EventHandler? Idle;
         public static event EventHandler? Initialized;
+
+        // The plug-ins subscribe to these; nothing here presses Escape or changes the settings.
+#pragma warning disable CS0067
         public static event EventHandler? EscapeKeyPressed;
         public static event EventHandler? AppSettingsChanged;
-        public static event EventHandler? Closing;
-
-        internal static void RaiseClosing() => Closing?.Invoke(null, EventArgs.Empty);
+#pragma warning restore CS0067
     }
 }
 
@@ -115,8 +110,6 @@ namespace Rhino.Runtime
     public static partial class HostUtils
     {
         public static bool RunningInNetCore => true;
-        public static bool RunningOnWindows => OperatingSystem.IsWindows();
-        public static bool RunningOnOSX => OperatingSystem.IsMacOS();
 
         /// <summary>The name and version of the program this code runs in (the running process's, read for real).</summary>
         public static void GetCurrentProcessInfo(out string processName, out Version processVersion)
@@ -130,9 +123,9 @@ namespace Rhino.Runtime
 
 namespace Rhino.ApplicationSettings
 {
-    public enum PaintColor { NormalStart = 0, NormalEnd = 1, HotStart = 2, HotEnd = 3, PressedStart = 4, PressedEnd = 5, PanelBackground = 6, TextEnabled = 7, TextDisabled = 8 }
+    public enum PaintColor { PanelBackground = 6, TextEnabled = 7, TextDisabled = 8 }
 
-    /// <summary>The application's colours; the stand-in starts in the light theme and the host can switch it.</summary>
+    /// <summary>The application's colours: the stand-in's are the light theme's.</summary>
     public static partial class AppearanceSettings
     {
         private static readonly Dictionary<PaintColor, Color> PaintColors = new()
@@ -144,12 +137,6 @@ namespace Rhino.ApplicationSettings
 
         public static Color SelectedObjectColor { get; set; } = Color.Yellow;
         public static Color GetPaintColor(PaintColor whichColor) => PaintColors.TryGetValue(whichColor, out var color) ? color : Color.White;
-
-        public static void SetPaintColor(PaintColor whichColor, Color c)
-        {
-            PaintColors[whichColor] = c;
-            RhinoApp.RaiseAppSettingsChanged();
-        }
     }
 
     public static partial class ModelAidSettings

@@ -25,7 +25,6 @@ namespace Rhino
         }
 
         public static RhinoDoc? ActiveDoc { get; internal set; }
-        public static IReadOnlyList<RhinoDoc> OpenDocumentsList => OpenDocuments;
 
         public uint RuntimeSerialNumber { get; }
         public ObjectTable Objects { get; }
@@ -39,9 +38,7 @@ namespace Rhino
         public string Path { get; internal set; } = string.Empty;
         public bool Modified { get; set; }
         public bool UndoRecordingEnabled { get; set; } = true;
-        public bool IsOpening { get; internal set; }
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
-        public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1);
         public int ModelDistanceDisplayPrecision { get; set; } = 3;
         internal string CustomUnitName { get; set; } = string.Empty;
         internal double CustomMetersToUnits { get; set; } = 1.0;
@@ -62,7 +59,7 @@ namespace Rhino
             {
                 var xform = Geometry.Transform.Scale(Geometry.Point3d.Origin, factor);
                 foreach (var obj in Objects.ToList()) obj.Geometry.Transform(xform);
-                UnitsChangedWithScaling?.Invoke(this, new UnitsChangedWithScalingEventArgs(this, factor));
+                UnitsChangedWithScaling?.Invoke(this, new UnitsChangedWithScalingEventArgs(this));
             }
             Modified = true;
             DocumentPropertiesChanged?.Invoke(this, new DocumentEventArgs(this));
@@ -98,55 +95,30 @@ namespace Rhino
             if (ActiveDoc == this) ActiveDoc = OpenDocuments.LastOrDefault();
         }
 
-        internal static void Opened(RhinoDoc doc)
-        {
-            OpenDocuments.Add(doc);
-            ActiveDoc = doc;
-        }
+        internal void RaiseSelection(bool selected) => (selected ? SelectObjects : DeselectObjects)?.Invoke(this, new RhinoObjectSelectionEventArgs(this));
 
-        internal void RaiseSelection(IEnumerable<RhinoObject> objects, bool selected)
-        {
-            var args = new RhinoObjectSelectionEventArgs(this, selected, objects.ToArray());
-            (selected ? SelectObjects : DeselectObjects)?.Invoke(this, args);
-        }
-
-        internal static void RaiseBeginOpen(RhinoDoc doc, string path, bool merge, bool reference) => BeginOpenDocument?.Invoke(doc, new DocumentOpenEventArgs(doc, path, merge, reference));
-        internal static void RaiseEndOpen(RhinoDoc doc, string path, bool merge, bool reference)
-        {
-            EndOpenDocument?.Invoke(doc, new DocumentOpenEventArgs(doc, path, merge, reference));
-            EndOpenDocumentInitialViewUpdate?.Invoke(doc, new DocumentOpenEventArgs(doc, path, merge, reference));
-        }
-        internal static void RaiseBeginSave(RhinoDoc doc, string path, bool exportSelected) => BeginSaveDocument?.Invoke(doc, new DocumentSaveEventArgs(doc, path, exportSelected));
-        internal static void RaiseEndSave(RhinoDoc doc, string path, bool exportSelected) => EndSaveDocument?.Invoke(doc, new DocumentSaveEventArgs(doc, path, exportSelected));
         internal static void RaiseAdd(RhinoObject obj) => AddRhinoObject?.Invoke(obj.Document, new RhinoObjectEventArgs(obj));
         internal static void RaiseDelete(RhinoObject obj) => DeleteRhinoObject?.Invoke(obj.Document, new RhinoObjectEventArgs(obj));
-        internal static void RaiseUndelete(RhinoObject obj) => UndeleteRhinoObject?.Invoke(obj.Document, new RhinoObjectEventArgs(obj));
         internal static void RaisePurge(RhinoObject obj) => PurgeRhinoObject?.Invoke(obj.Document, new RhinoObjectEventArgs(obj));
-        internal static void RaiseReplace(RhinoDoc doc, RhinoObject oldObject, RhinoObject newObject) => ReplaceRhinoObject?.Invoke(doc, new RhinoReplaceObjectEventArgs(doc, oldObject, newObject));
+        internal static void RaiseReplace(RhinoDoc doc, RhinoObject oldObject) => ReplaceRhinoObject?.Invoke(doc, new RhinoReplaceObjectEventArgs(oldObject));
         internal static void RaiseModifyAttributes(RhinoObject obj, ObjectAttributes oldAttributes, ObjectAttributes newAttributes) =>
             ModifyObjectAttributes?.Invoke(obj.Document, new RhinoModifyObjectAttributesEventArgs(obj, oldAttributes, newAttributes));
-        internal static void RaiseBeforeTransform(RhinoDoc doc, RhinoObject[] objects, Geometry.Transform xform) =>
-            BeforeTransformObjects?.Invoke(doc, new RhinoTransformObjectsEventArgs(objects, xform));
-        internal static void RaiseDeselectAll(RhinoDoc doc, int count) => DeselectAllObjects?.Invoke(doc, new RhinoDeselectAllObjectsEventArgs(doc, count));
-        internal static void RaiseInstanceDefinitionTable(RhinoDoc doc, InstanceDefinitionTableEventType type, int index, InstanceDefinition? newState, InstanceDefinition? oldState) =>
-            InstanceDefinitionTableEvent?.Invoke(doc, new InstanceDefinitionTableEventArgs(doc, type, index, newState, oldState));
-        internal static void RaiseLayerTable(RhinoDoc doc, LayerTableEventType type, int index, Layer? newState, Layer? oldState) =>
-            LayerTableEvent?.Invoke(doc, new LayerTableEventArgs(doc, type, index, newState, oldState));
+        internal static void RaiseBeforeTransform(RhinoDoc doc, RhinoObject[] objects) =>
+            BeforeTransformObjects?.Invoke(doc, new RhinoTransformObjectsEventArgs(objects));
+        internal static void RaiseDeselectAll(RhinoDoc doc) => DeselectAllObjects?.Invoke(doc, new RhinoDeselectAllObjectsEventArgs());
+        internal static void RaiseInstanceDefinitionTable(RhinoDoc doc, InstanceDefinitionTableEventType type, InstanceDefinition newState) =>
+            InstanceDefinitionTableEvent?.Invoke(doc, new InstanceDefinitionTableEventArgs(type, newState));
+        internal static void RaiseLayerTable(RhinoDoc doc, LayerTableEventType type, Layer? newState, Layer? oldState) =>
+            LayerTableEvent?.Invoke(doc, new LayerTableEventArgs(doc, type, newState, oldState));
         internal static void RaiseMaterialTable(RhinoDoc doc, MaterialTableEventType type, int index) =>
             MaterialTableEvent?.Invoke(doc, new MaterialTableEventArgs(doc, type, index));
 
         public static event EventHandler<DocumentEventArgs>? NewDocument;
         public static event EventHandler<DocumentEventArgs>? CloseDocument;
-        public static event EventHandler<DocumentOpenEventArgs>? BeginOpenDocument;
-        public static event EventHandler<DocumentOpenEventArgs>? EndOpenDocument;
-        public static event EventHandler<DocumentOpenEventArgs>? EndOpenDocumentInitialViewUpdate;
-        public static event EventHandler<DocumentSaveEventArgs>? BeginSaveDocument;
-        public static event EventHandler<DocumentSaveEventArgs>? EndSaveDocument;
         public static event EventHandler<DocumentEventArgs>? DocumentPropertiesChanged;
         public static event EventHandler<UnitsChangedWithScalingEventArgs>? UnitsChangedWithScaling;
         public static event EventHandler<RhinoObjectEventArgs>? AddRhinoObject;
         public static event EventHandler<RhinoObjectEventArgs>? DeleteRhinoObject;
-        public static event EventHandler<RhinoObjectEventArgs>? UndeleteRhinoObject;
         public static event EventHandler<RhinoObjectEventArgs>? PurgeRhinoObject;
         public static event EventHandler<RhinoReplaceObjectEventArgs>? ReplaceRhinoObject;
         public static event EventHandler<RhinoModifyObjectAttributesEventArgs>? ModifyObjectAttributes;
@@ -157,46 +129,43 @@ namespace Rhino
         public static event EventHandler<InstanceDefinitionTableEventArgs>? InstanceDefinitionTableEvent;
         public static event EventHandler<LayerTableEventArgs>? LayerTableEvent;
         public static event EventHandler<MaterialTableEventArgs>? MaterialTableEvent;
+
+        // The plug-ins subscribe to these; nothing here opens or saves a document or undeletes an object.
+#pragma warning disable CS0067
+        public static event EventHandler<DocumentOpenEventArgs>? BeginOpenDocument;
+        public static event EventHandler<DocumentOpenEventArgs>? EndOpenDocument;
+        public static event EventHandler<DocumentOpenEventArgs>? EndOpenDocumentInitialViewUpdate;
+        public static event EventHandler<DocumentSaveEventArgs>? BeginSaveDocument;
+        public static event EventHandler<RhinoObjectEventArgs>? UndeleteRhinoObject;
+#pragma warning restore CS0067
     }
 
     public partial class DocumentEventArgs : EventArgs
     {
-        internal DocumentEventArgs(RhinoDoc? document) { Document = document!; DocumentSerialNumber = document?.RuntimeSerialNumber ?? 0; }
+        internal DocumentEventArgs(RhinoDoc? document) { Document = document!; }
 
         public RhinoDoc Document { get; }
-        public uint DocumentSerialNumber { get; }
     }
 
     public partial class DocumentOpenEventArgs : DocumentEventArgs
     {
-        internal DocumentOpenEventArgs(RhinoDoc document, string fileName, bool merge, bool reference) : base(document)
+        internal DocumentOpenEventArgs(RhinoDoc document, string fileName, bool merge) : base(document)
         {
             FileName = fileName;
             Merge = merge;
-            Reference = reference;
         }
 
         public string FileName { get; }
         public bool Merge { get; }
-        public bool Reference { get; }
     }
 
     public partial class DocumentSaveEventArgs : DocumentEventArgs
     {
-        internal DocumentSaveEventArgs(RhinoDoc document, string fileName, bool exportSelected) : base(document)
-        {
-            FileName = fileName;
-            ExportSelected = exportSelected;
-        }
-
-        public string FileName { get; }
-        public bool ExportSelected { get; }
+        internal DocumentSaveEventArgs(RhinoDoc document) : base(document) { }
     }
 
     public partial class UnitsChangedWithScalingEventArgs : DocumentEventArgs
     {
-        internal UnitsChangedWithScalingEventArgs(RhinoDoc document, double scale) : base(document) { Scale = scale; }
-
-        public double Scale { get; }
+        internal UnitsChangedWithScalingEventArgs(RhinoDoc document) : base(document) { }
     }
 }

@@ -35,16 +35,11 @@ public enum UnitSystem
 public static partial class RhinoMath
 {
     public const double UnsetValue = -1.23432101234321e+308;
-    public const float UnsetSingle = -1.234321e+38f;
     public const double ZeroTolerance = 2.3283064365386962890625e-10;
-    public const double SqrtEpsilon = 1.490116119385000000e-8;
-    public const double DefaultAngleTolerance = Math.PI / 180.0;
 
     public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x) && Math.Abs(x) < 1e308;
     public static bool EpsilonEquals(double x, double y, double epsilon) => Math.Abs(x - y) <= epsilon || (double.IsNaN(x) && double.IsNaN(y));
     public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
-    public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
-    public static double Clamp(double value, double bound1, double bound2) => Math.Clamp(value, Math.Min(bound1, bound2), Math.Max(bound1, bound2));
 
     private static readonly uint[] CrcTable = Enumerable.Range(0, 256).Select(n =>
     {
@@ -63,7 +58,6 @@ public static partial class RhinoMath
 
     public static uint CRC32(uint currentRemainder, int value) => CRC32(currentRemainder, BitConverter.GetBytes(value));
     public static uint CRC32(uint currentRemainder, uint value) => CRC32(currentRemainder, BitConverter.GetBytes(value));
-    public static uint CRC32(uint currentRemainder, long value) => CRC32(currentRemainder, BitConverter.GetBytes(value));
     public static uint CRC32(uint currentRemainder, double value) => CRC32(currentRemainder, BitConverter.GetBytes(value));
 
     /// <summary>Metres per unit of each unit system (none and custom units count as metres).</summary>

@@ -5,30 +5,24 @@ using Rhino.FileIO;
 
 namespace Rhino.Commands
 {
-    public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3, UnknownCommand = 4, CancelModelessDialog = 5, ExitRhino = 0x0FFFFFFF }
+    public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3, UnknownCommand = 4 }
 
-    public enum RunMode { Interactive = 0, Scripted = 1 }
+    public enum RunMode { Scripted = 1 }
 
     public abstract partial class Command
     {
         private static readonly List<Command> Registered = [];
-        private static readonly Stack<Command> Running = new();
 
         protected Command() { }
 
         public abstract string EnglishName { get; }
         public virtual string LocalName => EnglishName;
-        public Guid Id { get; } = Guid.NewGuid();
         public PlugIns.PlugIn? PlugIn { get; internal set; }
         public static IReadOnlyList<Command> RegisteredCommands => Registered;
 
         protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 
         internal static void Register(Command command) => Registered.Add(command);
-
-        public static bool IsCommand(string name) => Registered.Any(c => string.Equals(c.EnglishName, name, StringComparison.OrdinalIgnoreCase));
-        public static bool InCommand() => Running.Count > 0;
-        public static string[] GetCommandStack() => Running.Select(c => c.EnglishName).ToArray();
 
         /// <summary>Runs the command registered under the English name, raising BeginCommand and EndCommand.</summary>
         internal static Result RunByName(string englishName, RhinoDoc? doc, RunMode mode)
@@ -44,8 +38,7 @@ namespace Rhino.Commands
 
         internal Result Run(RhinoDoc doc, RunMode mode)
         {
-            BeginCommand?.Invoke(this, new CommandEventArgs(this, Result.Success));
-            Running.Push(this);
+            BeginCommand?.Invoke(this, new CommandEventArgs(this));
             var result = Result.Failure;
             try
             {
@@ -57,8 +50,7 @@ namespace Rhino.Commands
             }
             finally
             {
-                Running.Pop();
-                EndCommand?.Invoke(this, new CommandEventArgs(this, result));
+                EndCommand?.Invoke(this, new CommandEventArgs(this));
             }
             return result;
         }
@@ -69,11 +61,9 @@ namespace Rhino.Commands
 
     public partial class CommandEventArgs : EventArgs
     {
-        internal CommandEventArgs(Command command, Result result) { CommandEnglishName = command.EnglishName; CommandLocalName = command.LocalName; CommandResult = result; }
+        internal CommandEventArgs(Command command) { CommandEnglishName = command.EnglishName; }
 
         public string CommandEnglishName { get; }
-        public string CommandLocalName { get; }
-        public Result CommandResult { get; }
     }
 }
 
@@ -81,18 +71,11 @@ namespace Rhino.PlugIns
 {
     public enum LoadReturnCode { Success = 1, ErrorShowDialog = 0, ErrorNoDialog = -1 }
 
-    public enum PlugInLoadTime { Disabled = 0, AtStartup = 1, WhenNeeded = 2, WhenNeededIgnoreDockingBars = 6, WhenNeededOrOptionsDialog = 10, WhenNeededOrTabbedDockBar = 18 }
+    public enum PlugInLoadTime { AtStartup = 1, WhenNeeded = 2 }
 
     public abstract partial class PlugIn
     {
-        private static readonly List<PlugIn> Loaded = [];
-
         public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
-        public Guid Id => GetType().GUID;
-        public string Name => GetType().Assembly.GetName().Name ?? GetType().Name;
-        public string Version => GetType().Assembly.GetName().Version?.ToString() ?? string.Empty;
-        public string Assembly => GetType().Assembly.Location;
-        public static IReadOnlyList<PlugIn> LoadedPlugIns => Loaded;
 
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
         protected virtual void OnShutdown() { }
@@ -118,14 +101,9 @@ namespace Rhino.PlugIns
         {
             errorMessage = string.Empty;
             CreateCommands();
-            var result = OnLoad(ref errorMessage);
-            if (result == LoadReturnCode.Success) Loaded.Add(this);
-            return result;
+            return OnLoad(ref errorMessage);
         }
 
         internal void Shutdown() => OnShutdown();
-        internal bool CallShouldWriteDocument(FileWriteOptions options) => ShouldCallWriteDocument(options);
-        internal void CallWriteDocument(RhinoDoc doc, BinaryArchiveWriter archive, FileWriteOptions options) => WriteDocument(doc, archive, options);
-        internal void CallReadDocument(RhinoDoc doc, BinaryArchiveReader archive, FileReadOptions options) => ReadDocument(doc, archive, options);
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for RhinoCommon's display pipeline (Rhino.Display: DisplayConduit, DisplayPipeline, DrawEventArgs,
-// DisplayBitmap, Color4f): conduits are called on every view redraw; the pipeline records what would be drawn.
+// DisplayBitmap, Color4f): conduits are called on every view redraw; the pipeline draws nothing.
 using System.Drawing;
 using Rhino.Geometry;
 
@@ -46,36 +46,24 @@ namespace Rhino.Display
 
         public DisplayPipeline Display { get; }
         public RhinoViewport Viewport { get; }
-        public RhinoDoc? RhinoDoc => Viewport.ParentView?.Document;
     }
 
-    /// <summary>Records the drawing calls made during one redraw.</summary>
+    /// <summary>The drawing calls of one redraw; nothing is drawn.</summary>
     public partial class DisplayPipeline
     {
-        private readonly List<string> drawn = [];
-
         internal DisplayPipeline(RhinoViewport viewport) { Viewport = viewport; }
 
         public RhinoViewport Viewport { get; }
-        /// <summary>One line per drawing call, e.g. "sprite 32 at 10,20".</summary>
-        public IReadOnlyList<string> Drawn => drawn;
 
-        public void Draw2dLine(System.Drawing.Point from, System.Drawing.Point to, Color color, float thickness) =>
-            drawn.Add($"line {from.X},{from.Y} to {to.X},{to.Y} {color.Name} {thickness}");
+        public void Draw2dLine(System.Drawing.Point from, System.Drawing.Point to, Color color, float thickness) { }
 
-        public void DrawSprite(DisplayBitmap bitmap, Point2d screenLocation, float size) =>
-            drawn.Add(FormattableString.Invariant($"sprite {size} at {screenLocation.X:0.#},{screenLocation.Y:0.#}"));
-
-        public void DrawPoint(Point3d point, Color color) => drawn.Add($"point {point} {color.Name}");
-        public void DrawLine(Line line, Color color) => drawn.Add($"line {line.From} to {line.To} {color.Name}");
-        public void Draw2dText(string text, Color color, Point2d screenCoordinate, bool middleJustified) => drawn.Add($"text \"{text}\"");
+        public void DrawSprite(DisplayBitmap bitmap, Point2d screenLocation, float size) { }
     }
 
     public partial class DisplayBitmap : IDisposable
     {
-        public DisplayBitmap(Bitmap bitmap) { Size = bitmap.Size; }
+        public DisplayBitmap(Bitmap bitmap) { }
 
-        public Size Size { get; }
         public void Dispose() { }
     }
 

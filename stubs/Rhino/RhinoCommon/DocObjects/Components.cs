@@ -11,16 +11,7 @@ namespace Rhino.Collections
     {
         internal readonly Dictionary<string, object> Items = new(StringComparer.OrdinalIgnoreCase);
 
-        public int Count => Items.Count;
-        public object this[string key] { get => Items[key]; set => Items[key] = value; }
-        public bool ContainsKey(string key) => Items.ContainsKey(key);
-        public bool Remove(string key) => Items.Remove(key);
-        public void Clear() => Items.Clear();
         public bool Set(string key, string value) { Items[key] = value; return true; }
-        public bool Set(string key, int value) { Items[key] = value; return true; }
-        public bool Set(string key, double value) { Items[key] = value; return true; }
-        public bool Set(string key, bool value) { Items[key] = value; return true; }
-        public bool Set(string key, Guid value) { Items[key] = value; return true; }
 
         public bool TryGetString(string key, out string value)
         {
@@ -28,7 +19,6 @@ namespace Rhino.Collections
             return value is not null;
         }
 
-        public string GetString(string key) => TryGetString(key, out var value) ? value : throw new KeyNotFoundException(key);
         public ArchivableDictionary Clone() { var copy = new ArchivableDictionary(); foreach (var pair in Items) copy.Items[pair.Key] = pair.Value; return copy; }
         public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => Items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -50,9 +40,6 @@ namespace Rhino.DocObjects
 
     public partial class ObjectAttributes : CommonObject
     {
-        private readonly Dictionary<string, string> userStrings = new();
-
-        public Guid ObjectId { get; internal set; }
         public string Name { get; set; } = string.Empty;
         public int LayerIndex { get; set; }
         public ObjectColorSource ColorSource { get; set; } = ObjectColorSource.ColorFromLayer;
@@ -62,22 +49,14 @@ namespace Rhino.DocObjects
         public bool Visible { get; set; } = true;
         public ObjectMode Mode { get; set; } = ObjectMode.Normal;
         public ArchivableDictionary UserDictionary { get; private set; } = new();
-        public int UserStringCount => userStrings.Count;
 
-        public bool SetUserString(string key, string value)
-        {
-            if (value is null) userStrings.Remove(key); else userStrings[key] = value;
-            return true;
-        }
-
-        public string? GetUserString(string key) => userStrings.TryGetValue(key, out var value) ? value : null;
-        public IReadOnlyDictionary<string, string> GetUserStrings() => userStrings;
+        /// <summary>Nothing reads user strings here, so none are kept.</summary>
+        public bool SetUserString(string key, string value) => true;
 
         public ObjectAttributes Duplicate()
         {
             var copy = (ObjectAttributes)MemberwiseClone();
             copy.UserDictionary = UserDictionary.Clone();
-            foreach (var pair in userStrings) copy.userStrings[pair.Key] = pair.Value;
             return copy;
         }
     }
@@ -86,7 +65,6 @@ namespace Rhino.DocObjects
     {
         public Color Color { get; set; } = Color.Black;
         public bool IsVisible { get; set; } = true;
-        public bool IsLocked { get; set; }
         public Guid ParentLayerId { get; set; }
         public RhinoDoc? Document { get; internal set; }
 
@@ -108,7 +86,6 @@ namespace Rhino.DocObjects
         public Color DiffuseColor { get; set; } = Color.White;
         public Color TransparentColor { get; set; } = Color.White;
         public double Transparency { get; set; }
-        public bool IsPhysicallyBased { get; private set; }
         public PhysicallyBasedMaterial PhysicallyBased => new(this);
 
         public Texture? GetBitmapTexture() => bitmapTexture;
@@ -119,13 +96,7 @@ namespace Rhino.DocObjects
             return true;
         }
 
-        public bool SetBitmapTexture(Texture texture)
-        {
-            bitmapTexture = texture;
-            return true;
-        }
-
-        public void ToPhysicallyBased() => IsPhysicallyBased = true;
+        public void ToPhysicallyBased() { }
     }
 
     /// <summary>The physically based view of a material: its base colour and alpha follow the material's diffuse colour and transparency.</summary>
@@ -172,7 +143,6 @@ namespace Rhino.FileIO
 
         public string FullPath { get; }
         public bool IsSet => !string.IsNullOrEmpty(FullPath);
-        public static FileReference CreateFromFullPath(string fullPath) => new(fullPath);
         public void Dispose() { }
     }
 }

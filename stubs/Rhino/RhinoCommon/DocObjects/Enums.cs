@@ -12,14 +12,9 @@ namespace Rhino.DocObjects
         Brep = 0x10,
         Mesh = 0x20,
         Light = 0x100,
-        Annotation = 0x200,
-        InstanceDefinition = 0x800,
         InstanceReference = 0x1000,
-        TextDot = 0x2000,
         Grip = 0x4000,
-        Hatch = 0x10000,
-        Extrusion = 0x40000000,
-        AnyObject = 0xFFFFFFFF
+        Extrusion = 0x40000000
     }
 
     public enum ObjectColorSource
@@ -41,16 +36,15 @@ namespace Rhino.DocObjects
     {
         Normal = 0,
         Hidden = 1,
-        Locked = 2,
-        InstanceDefinitionObject = 3
+        Locked = 2
     }
 }
 
 namespace Rhino.DocObjects.Tables
 {
-    public enum InstanceDefinitionTableEventType { Added = 0, Deleted = 1, Undeleted = 2, Modified = 3, Sorted = 4 }
+    public enum InstanceDefinitionTableEventType { Added = 0, Undeleted = 2, Modified = 3 }
 
-    public enum LayerTableEventType { Added = 0, Deleted = 1, Undeleted = 2, Modified = 3, Sorted = 4, Current = 5 }
+    public enum LayerTableEventType { Added = 0, Modified = 3 }
 
-    public enum MaterialTableEventType { Added = 0, Deleted = 1, Undeleted = 2, Modified = 3, Sorted = 4, Current = 5 }
+    public enum MaterialTableEventType { Added = 0, Modified = 3 }
 }

@@ -10,14 +10,11 @@ namespace Rhino.DocObjects.Tables
     {
         private readonly RhinoDoc doc;
         private readonly List<RhinoObject> all = [];
-        private static uint nextSerialNumber = 1;
 
         internal ObjectTable(RhinoDoc doc) { this.doc = doc; }
 
-        public RhinoDoc Document => doc;
         /// <summary>Model objects (not deleted, not block definition geometry).</summary>
         private IEnumerable<RhinoObject> Live => all.Where(o => !o.IsDeleted && !o.IsInstanceDefinitionGeometry);
-        public int Count => Live.Count();
 
         public BoundingBox BoundingBox
         {
@@ -38,24 +35,17 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
 
-        public Guid Add(GeometryBase geometry) => Add(geometry, null);
-
         public Guid Add(GeometryBase geometry, ObjectAttributes? attributes)
         {
             if (geometry is null) return Guid.Empty;
-            var obj = Create(geometry.Duplicate(), attributes?.Duplicate() ?? new ObjectAttributes { LayerIndex = doc.Layers.CurrentLayerIndex });
+            var obj = Create(geometry.Duplicate(), attributes?.Duplicate() ?? new ObjectAttributes());
             Attach(obj, definitionGeometry: false);
             RhinoDoc.RaiseAdd(obj);
             return obj.Id;
         }
 
-        public Guid AddPoint(Point3d point, ObjectAttributes? attributes = null) => Add(new Point(point), attributes);
-        public Guid AddLine(Point3d from, Point3d to, ObjectAttributes? attributes = null) => Add(new LineCurve(from, to), attributes);
-        public Guid AddCurve(Curve curve, ObjectAttributes? attributes = null) => Add(curve, attributes);
         public Guid AddMesh(Mesh mesh, ObjectAttributes? attributes = null) => Add(mesh, attributes);
         public Guid AddBrep(Brep brep, ObjectAttributes? attributes = null) => Add(brep, attributes);
-        public Guid AddExtrusion(Extrusion extrusion, ObjectAttributes? attributes = null) => Add(extrusion, attributes);
-        public Guid AddSurface(Surface surface, ObjectAttributes? attributes = null) => Add(surface, attributes);
 
         /// <summary>Places a block definition; Guid.Empty when the index names no definition.</summary>
         public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform, ObjectAttributes? attributes = null)
@@ -72,11 +62,8 @@ namespace Rhino.DocObjects.Tables
         internal void Attach(RhinoObject obj, bool definitionGeometry)
         {
             obj.Document = doc;
-            obj.Attributes.ObjectId = obj.Id;
             obj.IsInstanceDefinitionGeometry = definitionGeometry;
-            obj.RuntimeSerialNumber = nextSerialNumber++;
             obj.IsDeleted = false;
-            if (obj.Geometry is not null) obj.Geometry.IsDocumentControlled = true;
             all.Add(obj);
             if (!definitionGeometry) doc.Modified = true;
             obj.AddedToDocument(doc);
@@ -87,7 +74,6 @@ namespace Rhino.DocObjects.Tables
         public RhinoObject? FindId(Guid id) => all.LastOrDefault(o => o.Id == id && !o.IsDeleted);
         public RhinoObject? Find(Guid id) => FindId(id);
         public RhinoObject[] FindByLayer(Layer layer) => Live.Where(o => o.Attributes.LayerIndex == layer.Index).ToArray();
-        public RhinoObject[] FindByObjectType(ObjectType filter) => Live.Where(o => (o.ObjectType & filter) != 0).ToArray();
 
         /// <summary>
         /// Objects of the given type whose projection into the viewport lies in the window between the two client
@@ -108,7 +94,6 @@ namespace Rhino.DocObjects.Tables
         }
 
         public bool Delete(RhinoObject obj) => Delete(obj, true, false);
-        public bool Delete(RhinoObject obj, bool quiet) => Delete(obj, quiet, false);
 
         public bool Delete(RhinoObject obj, bool quiet, bool ignoreModes)
         {
@@ -118,18 +103,6 @@ namespace Rhino.DocObjects.Tables
             obj.DeletedFromDocument(doc);
             doc.Modified = true;
             RhinoDoc.RaiseDelete(obj);
-            return true;
-        }
-
-        public bool Delete(Guid objectId, bool quiet) => FindId(objectId) is { } obj && Delete(obj, quiet);
-        public int Delete(IEnumerable<Guid> objectIds, bool quiet) => objectIds.Count(id => Delete(id, quiet));
-
-        public bool Undelete(RhinoObject obj)
-        {
-            if (obj is null || !obj.IsDeleted || obj.Document != doc) return false;
-            obj.IsDeleted = false;
-            obj.AddedToDocument(doc);
-            RhinoDoc.RaiseUndelete(obj);
             return true;
         }
 
@@ -143,8 +116,6 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
 
-        public bool Purge(uint runtimeSerialNumber) => all.FirstOrDefault(o => o.RuntimeSerialNumber == runtimeSerialNumber) is { } obj && Purge(obj);
-
         /// <summary>Gives the object new geometry under the same id: raises ReplaceRhinoObject, then Delete (old) and Add (new).</summary>
         public bool Replace(Guid objectId, GeometryBase geometry)
         {
@@ -154,7 +125,7 @@ namespace Rhino.DocObjects.Tables
                 ? CloneCustom(old, geometry)
                 : Create(geometry.Duplicate(), old.Attributes.Duplicate());
             replacement.Id = old.Id;
-            RhinoDoc.RaiseReplace(doc, old, replacement);
+            RhinoDoc.RaiseReplace(doc, old);
             old.Select(false);
             old.IsDeleted = true;
             all.Remove(old);
@@ -181,7 +152,7 @@ namespace Rhino.DocObjects.Tables
         {
             var obj = FindId(objectId);
             if (obj is null) return Guid.Empty;
-            RhinoDoc.RaiseBeforeTransform(doc, [obj], xform);
+            RhinoDoc.RaiseBeforeTransform(doc, [obj]);
             var geometry = obj.Geometry.Duplicate();
             geometry.Transform(xform);
             if (deleteOriginal) return Replace(objectId, geometry) ? objectId : Guid.Empty;
@@ -193,15 +164,11 @@ namespace Rhino.DocObjects.Tables
             if (obj is null || obj.Document != doc) return false;
             var oldAttributes = obj.Attributes.Duplicate();
             obj.Attributes = newAttributes.Duplicate();
-            obj.Attributes.ObjectId = obj.Id;
             if (obj.IsHidden) obj.ClearSelection();
             doc.Modified = true;
             RhinoDoc.RaiseModifyAttributes(obj, oldAttributes, obj.Attributes);
             return true;
         }
-
-        public bool ModifyAttributes(Guid objectId, ObjectAttributes newAttributes, bool quiet) =>
-            FindId(objectId) is { } obj && ModifyAttributes(obj, newAttributes, quiet);
 
         public bool Show(Guid objectId, bool ignoreLayerMode) => SetVisible(objectId, true);
         public bool Hide(Guid objectId, bool ignoreLayerMode) => SetVisible(objectId, false);
@@ -227,13 +194,11 @@ namespace Rhino.DocObjects.Tables
         {
             var selected = Live.Where(o => o.IsSelected(false) != 0).ToList();
             selected.ForEach(o => o.ClearSelection());
-            if (selected.Count > 0) RhinoDoc.RaiseDeselectAll(doc, selected.Count);
+            if (selected.Count > 0) RhinoDoc.RaiseDeselectAll(doc);
             return selected.Count;
         }
 
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) => Live.Where(o => o.IsSelected(false) != 0).ToList();
-
-        internal IEnumerable<RhinoObject> AllObjects => all;
 
         public IEnumerator<RhinoObject> GetEnumerator() => Live.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -246,9 +211,6 @@ namespace Rhino.DocObjects.Tables
 
         internal LayerTable(RhinoDoc doc) { this.doc = doc; }
 
-        public int Count => layers.Count;
-        public int CurrentLayerIndex { get; set; }
-        public Layer CurrentLayer => layers[CurrentLayerIndex];
         public Layer this[int index] => layers[index];
 
         public int Add(Layer layer)
@@ -256,31 +218,12 @@ namespace Rhino.DocObjects.Tables
             layer.Index = layers.Count;
             layer.Document = doc;
             layers.Add(layer);
-            RhinoDoc.RaiseLayerTable(doc, LayerTableEventType.Added, layer.Index, layer, null);
+            RhinoDoc.RaiseLayerTable(doc, LayerTableEventType.Added, layer, null);
             return layer.Index;
         }
 
-        public int Add(string layerName, System.Drawing.Color layerColor) => Add(new Layer { Name = layerName, Color = layerColor });
-
         public Layer? FindIndex(int index) => index >= 0 && index < layers.Count && !layers[index].IsDeleted ? layers[index] : null;
         public Layer? FindId(Guid id) => layers.FirstOrDefault(l => l.Id == id && !l.IsDeleted);
-        public Layer? FindName(string name) => layers.FirstOrDefault(l => !l.IsDeleted && string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase));
-
-        /// <summary>Copies the new settings onto the layer at index; raises LayerTableEvent (Modified) with the old state.</summary>
-        public bool Modify(Layer newSettings, int layerIndex, bool quiet)
-        {
-            var layer = FindIndex(layerIndex);
-            if (layer is null) return false;
-            var old = new Layer { Id = layer.Id, Name = layer.Name, Color = layer.Color, IsVisible = layer.IsVisible, IsLocked = layer.IsLocked, ParentLayerId = layer.ParentLayerId, Index = layer.Index, Document = doc };
-            layer.Name = newSettings.Name;
-            layer.Color = newSettings.Color;
-            layer.IsVisible = newSettings.IsVisible;
-            layer.IsLocked = newSettings.IsLocked;
-            layer.ParentLayerId = newSettings.ParentLayerId;
-            doc.Modified = true;
-            RhinoDoc.RaiseLayerTable(doc, LayerTableEventType.Modified, layerIndex, layer, old);
-            return true;
-        }
 
         public IEnumerator<Layer> GetEnumerator() => layers.Where(l => !l.IsDeleted).ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -293,9 +236,6 @@ namespace Rhino.DocObjects.Tables
 
         internal MaterialTable(RhinoDoc doc) { this.doc = doc; }
 
-        public int Count => materials.Count;
-        public Material this[int index] => materials[index];
-
         public int Add(Material material)
         {
             material.Index = materials.Count;
@@ -304,19 +244,7 @@ namespace Rhino.DocObjects.Tables
             return material.Index;
         }
 
-        public int Add() => Add(new Material());
-
         public Material? FindIndex(int index) => index >= 0 && index < materials.Count && !materials[index].IsDeleted ? materials[index] : null;
-
-        /// <summary>Marks the material at index as changed; raises MaterialTableEvent (Modified).</summary>
-        public bool Modify(Material newSettings, int materialIndex, bool quiet)
-        {
-            if (FindIndex(materialIndex) is null) return false;
-            newSettings.Index = materialIndex;
-            materials[materialIndex] = newSettings;
-            RhinoDoc.RaiseMaterialTable(doc, MaterialTableEventType.Modified, materialIndex);
-            return true;
-        }
 
         public IEnumerator<Material> GetEnumerator() => materials.Where(m => !m.IsDeleted).ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -329,23 +257,19 @@ namespace Rhino.DocObjects.Tables
 
         internal InstanceDefinitionTable(RhinoDoc doc) { this.doc = doc; }
 
-        public int Count => definitions.Count;
         public InstanceDefinition? this[int index] => index >= 0 && index < definitions.Count ? definitions[index] : null;
 
         /// <summary>A new block definition from the geometry (placed relative to basePoint); -1 when the name is taken.</summary>
         public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
         {
             if (Find(name) is not null) return -1;
-            var definition = new InstanceDefinition { Name = name, Description = description, Index = definitions.Count, Document = doc };
+            var definition = new InstanceDefinition { Name = name, Index = definitions.Count };
             SetGeometry(definition, basePoint, geometry, attributes);
             definitions.Add(definition);
             doc.Modified = true;
-            RhinoDoc.RaiseInstanceDefinitionTable(doc, InstanceDefinitionTableEventType.Added, definition.Index, definition, null);
+            RhinoDoc.RaiseInstanceDefinitionTable(doc, InstanceDefinitionTableEventType.Added, definition);
             return definition.Index;
         }
-
-        public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry) =>
-            Add(name, description, basePoint, geometry, geometry.Select(_ => new ObjectAttributes()));
 
         private void SetGeometry(InstanceDefinition definition, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
         {
@@ -369,11 +293,9 @@ namespace Rhino.DocObjects.Tables
         {
             var definition = this[idefIndex];
             if (definition is null || definition.IsDeleted) return false;
-            var old = new InstanceDefinition { Id = definition.Id, Name = definition.Name, Index = definition.Index, Document = doc };
-            old.Objects.AddRange(definition.Objects);
             SetGeometry(definition, Point3d.Origin, newGeometry, newAttributes);
             doc.Modified = true;
-            RhinoDoc.RaiseInstanceDefinitionTable(doc, InstanceDefinitionTableEventType.Modified, idefIndex, definition, old);
+            RhinoDoc.RaiseInstanceDefinitionTable(doc, InstanceDefinitionTableEventType.Modified, definition);
             return true;
         }
 
@@ -382,23 +304,9 @@ namespace Rhino.DocObjects.Tables
 
         public InstanceDefinition? FindId(Guid id) => definitions.FirstOrDefault(d => d.Id == id && !d.IsDeleted);
 
-        /// <summary>Deletes an unused definition (or one whose references are deleted with it).</summary>
-        public bool Delete(int idefIndex, bool deleteReferences, bool quiet)
-        {
-            var definition = this[idefIndex];
-            if (definition is null || definition.IsDeleted) return false;
-            var references = definition.GetReferences(0);
-            if (references.Length > 0 && !deleteReferences) return false;
-            foreach (var reference in references) doc.Objects.Delete(reference, true, true);
-            definition.IsDeleted = true;
-            RhinoDoc.RaiseInstanceDefinitionTable(doc, InstanceDefinitionTableEventType.Deleted, idefIndex, definition, null);
-            return true;
-        }
-
         internal void AddLoaded(InstanceDefinition definition)
         {
             definition.Index = definitions.Count;
-            definition.Document = doc;
             definitions.Add(definition);
         }
 
@@ -408,28 +316,21 @@ namespace Rhino.DocObjects.Tables
 
     public partial class InstanceDefinitionTableEventArgs : EventArgs
     {
-        internal InstanceDefinitionTableEventArgs(RhinoDoc document, InstanceDefinitionTableEventType type, int index, InstanceDefinition? newState, InstanceDefinition? oldState)
-        {
-            Document = document; EventType = type; InstanceDefinitionIndex = index; NewState = newState!; OldState = oldState!;
-        }
+        internal InstanceDefinitionTableEventArgs(InstanceDefinitionTableEventType type, InstanceDefinition newState) { EventType = type; NewState = newState; }
 
-        public RhinoDoc Document { get; }
         public InstanceDefinitionTableEventType EventType { get; }
-        public int InstanceDefinitionIndex { get; }
         public InstanceDefinition NewState { get; }
-        public InstanceDefinition OldState { get; }
     }
 
     public partial class LayerTableEventArgs : EventArgs
     {
-        internal LayerTableEventArgs(RhinoDoc document, LayerTableEventType type, int index, Layer? newState, Layer? oldState)
+        internal LayerTableEventArgs(RhinoDoc document, LayerTableEventType type, Layer? newState, Layer? oldState)
         {
-            Document = document; EventType = type; LayerIndex = index; NewState = newState!; OldState = oldState!;
+            Document = document; EventType = type; NewState = newState!; OldState = oldState!;
         }
 
         public RhinoDoc Document { get; }
         public LayerTableEventType EventType { get; }
-        public int LayerIndex { get; }
         public Layer NewState { get; }
         public Layer OldState { get; }
     }
@@ -451,7 +352,6 @@ namespace Rhino.DocObjects
         internal RhinoObjectEventArgs(RhinoObject obj) { TheObject = obj; }
 
         public RhinoObject TheObject { get; }
-        public Guid ObjectId => TheObject.Id;
     }
 
     public partial class RhinoModifyObjectAttributesEventArgs : EventArgs
@@ -461,7 +361,6 @@ namespace Rhino.DocObjects
             RhinoObject = obj; OldAttributes = oldAttributes; NewAttributes = newAttributes;
         }
 
-        public RhinoDoc Document => RhinoObject.Document;
         public RhinoObject RhinoObject { get; }
         public ObjectAttributes OldAttributes { get; }
         public ObjectAttributes NewAttributes { get; }
@@ -469,41 +368,28 @@ namespace Rhino.DocObjects
 
     public partial class RhinoReplaceObjectEventArgs : EventArgs
     {
-        internal RhinoReplaceObjectEventArgs(RhinoDoc document, RhinoObject oldObject, RhinoObject newObject)
-        {
-            Document = document; OldRhinoObject = oldObject; NewRhinoObject = newObject;
-        }
+        internal RhinoReplaceObjectEventArgs(RhinoObject oldObject) { OldRhinoObject = oldObject; }
 
-        public RhinoDoc Document { get; }
         public Guid ObjectId => OldRhinoObject.Id;
         public RhinoObject OldRhinoObject { get; }
-        public RhinoObject NewRhinoObject { get; }
     }
 
     public partial class RhinoTransformObjectsEventArgs : EventArgs
     {
-        internal RhinoTransformObjectsEventArgs(RhinoObject[] objects, Transform transform) { Objects = objects; Transform = transform; }
+        internal RhinoTransformObjectsEventArgs(RhinoObject[] objects) { Objects = objects; }
 
         public RhinoObject[] Objects { get; }
-        public int ObjectCount => Objects.Length;
-        public Transform Transform { get; }
-        public bool ObjectsWillBeCopied => false;
     }
 
     public partial class RhinoObjectSelectionEventArgs : EventArgs
     {
-        internal RhinoObjectSelectionEventArgs(RhinoDoc document, bool selected, RhinoObject[] objects) { Document = document; Selected = selected; RhinoObjects = objects; }
+        internal RhinoObjectSelectionEventArgs(RhinoDoc document) { Document = document; }
 
         public RhinoDoc Document { get; }
-        public bool Selected { get; }
-        public RhinoObject[] RhinoObjects { get; }
     }
 
     public partial class RhinoDeselectAllObjectsEventArgs : EventArgs
     {
-        internal RhinoDeselectAllObjectsEventArgs(RhinoDoc document, int count) { Document = document; ObjectCount = count; }
-
-        public RhinoDoc Document { get; }
-        public int ObjectCount { get; }
+        internal RhinoDeselectAllObjectsEventArgs() { }
     }
 }

@@ -8,15 +8,8 @@ namespace Rhino.FileIO
 
         internal BinaryArchiveWriter(Stream stream) { writer = new BinaryWriter(stream, System.Text.Encoding.UTF8, leaveOpen: true); }
 
-        public bool WriteErrorOccured { get; private set; }
-
         /// <summary>Starts the plug-in's data with a version chunk (major, minor).</summary>
         public void Write3dmChunkVersion(int major, int minor) { writer.Write(major); writer.Write(minor); }
-        public void WriteBool(bool value) => writer.Write(value);
-        public void WriteInt(int value) => writer.Write(value);
-        public void WriteDouble(double value) => writer.Write(value);
-        public void WriteString(string value) => writer.Write(value ?? string.Empty);
-        public void WriteGuid(Guid value) => writer.Write(value.ToByteArray());
 
         /// <summary>A length-prefixed byte array.</summary>
         public void WriteByteArray(IEnumerable<byte> value)
@@ -25,8 +18,6 @@ namespace Rhino.FileIO
             writer.Write(bytes.Length);
             writer.Write(bytes);
         }
-
-        internal void Flush() => writer.Flush();
     }
 
     public partial class BinaryArchiveReader
@@ -35,19 +26,11 @@ namespace Rhino.FileIO
 
         internal BinaryArchiveReader(Stream stream) { reader = new BinaryReader(stream, System.Text.Encoding.UTF8, leaveOpen: true); }
 
-        public bool ReadErrorOccured { get; private set; }
-
         public void Read3dmChunkVersion(out int major, out int minor)
         {
             major = Read(reader.ReadInt32);
             minor = Read(reader.ReadInt32);
         }
-
-        public bool ReadBool() => Read(reader.ReadBoolean);
-        public int ReadInt() => Read(reader.ReadInt32);
-        public double ReadDouble() => Read(reader.ReadDouble);
-        public string ReadString() => Read(reader.ReadString);
-        public Guid ReadGuid() => new(Read(() => reader.ReadBytes(16)));
 
         public byte[] ReadByteArray()
         {
@@ -63,7 +46,6 @@ namespace Rhino.FileIO
             }
             catch (EndOfStreamException)
             {
-                ReadErrorOccured = true;
                 throw new IOException("Read past the end of the plug-in's document data.");
             }
         }
@@ -73,18 +55,9 @@ namespace Rhino.FileIO
     {
         /// <summary>True when the file is opened as the document (not imported or referenced).</summary>
         public bool OpenMode { get; set; } = true;
-        public bool ImportMode { get; set; }
-        public bool ImportReferenceMode { get; set; }
-        public bool InsertMode { get; set; }
-        public bool BatchMode { get; set; }
     }
 
     public partial class FileWriteOptions
     {
-        public bool WriteSelectedObjectsOnly { get; set; }
-        public bool WriteUserData { get; set; } = true;
-        public bool SuppressAllInput { get; set; }
-        public int FileVersion { get; set; } = 8;
-        public bool IncludeHistory { get; set; } = true;
     }
 }

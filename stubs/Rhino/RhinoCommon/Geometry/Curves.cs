@@ -14,20 +14,7 @@ public abstract partial class Curve : GeometryBase
 
     public Point3d PointAtStart => PointAt(Domain.T0);
     public Point3d PointAtEnd => PointAt(Domain.T1);
-    public Point3d PointAtNormalizedLength(double t) => PointAt(Domain.ParameterAt(t));
     public virtual bool IsClosed => PointAtStart.DistanceTo(PointAtEnd) <= RhinoMath.ZeroTolerance && !IsLinear();
-
-    public Vector3d TangentAt(double t)
-    {
-        var h = Math.Max(Math.Abs(Domain.Length) * 1e-6, 1e-9);
-        var a = PointAt(Math.Max(Domain.Min, t - h));
-        var b = PointAt(Math.Min(Domain.Max, t + h));
-        var tangent = b - a;
-        tangent.Unitize();
-        return tangent;
-    }
-
-    public double GetLength() => SamplePoints(256).Zip(SamplePoints(256).Skip(1), (a, b) => a.DistanceTo(b)).Sum();
 
     /// <summary>Points at evenly spaced parameters (count segments), for tests that look at the whole curve.</summary>
     protected virtual IEnumerable<Point3d> SamplePoints(int segments)
@@ -95,8 +82,6 @@ public abstract partial class Curve : GeometryBase
         if (line.Length <= tolerance) return false;
         return SamplePoints(64).All(p => line.ClosestPoint(p, false).DistanceTo(p) <= tolerance);
     }
-
-    public bool IsPlanar() => TryGetPlane(out _);
 
     /// <summary>The plane of a planar curve; false for a curve whose points do not span one plane.</summary>
     public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
@@ -175,17 +160,8 @@ public abstract partial class Curve : GeometryBase
         return true;
     }
 
-    public bool IsArc() => TryGetArc(out _);
     public bool IsCircle() => IsCircle(RhinoMath.ZeroTolerance);
     public bool IsCircle(double tolerance) => IsClosed && TryGetArc(out var arc, tolerance) && arc.IsCircle;
-
-    public bool TryGetCircle(out Circle circle)
-    {
-        circle = default;
-        if (!IsCircle() || !TryGetArc(out var arc)) return false;
-        circle = new Circle(arc.Plane, arc.Radius);
-        return true;
-    }
 
     public bool TryGetEllipse(out Ellipse ellipse) => TryGetEllipse(out ellipse, RhinoMath.ZeroTolerance);
 
@@ -233,8 +209,6 @@ public abstract partial class Curve : GeometryBase
     public virtual NurbsCurve? ToNurbsCurve() => null;
 
     public override BoundingBox GetBoundingBox(bool accurate) => new(SamplePoints(accurate ? 256 : 32));
-
-    public Curve DuplicateCurve() => (Curve)Duplicate();
 }
 
 public partial class LineCurve : Curve
@@ -283,8 +257,6 @@ public partial class PolylineCurve : Curve
 
     public PolylineCurve(IEnumerable<Point3d> points) { this.points = points.ToList(); }
 
-    public int PointCount => points.Count;
-    public Point3d Point(int index) => points[index];
     public override Interval Domain { get => new(0, Math.Max(0, points.Count - 1)); set { } }
     public override bool IsClosed => points.Count > 3 && points[0].DistanceTo(points[^1]) <= RhinoMath.ZeroTolerance;
 
@@ -329,8 +301,6 @@ public partial class ArcCurve : Curve
     public ArcCurve(Circle circle) : this(new Arc(circle, new Interval(0, 2 * Math.PI))) { }
 
     public Arc Arc { get; private set; }
-    public double Radius => Arc.Radius;
-    public bool IsCompleteCircle => Arc.IsCircle;
     public override Interval Domain { get => Arc.AngleDomain; set { } }
     public override bool IsClosed => Arc.IsCircle;
     public override Point3d PointAt(double t) => Arc.PointAt(t);
@@ -459,14 +429,6 @@ public partial class NurbsCurve : Curve
         return curve;
     }
 
-    public static NurbsCurve Create(bool periodic, int degree, IEnumerable<Point3d> points)
-    {
-        var list = points.ToList();
-        var curve = new NurbsCurve(degree + 1, list.Count);
-        for (var i = 0; i < list.Count; i++) curve.Points.SetPoint(i, list[i], 1);
-        return curve;
-    }
-
     public override Point3d PointAt(double t)
     {
         var degree = Degree;
@@ -555,7 +517,6 @@ public partial class NurbsCurvePointList : IEnumerable<ControlPoint>
     public int Count => points.Length;
     public ControlPoint this[int index] { get => points[index]; set => points[index] = value; }
     public bool SetPoint(int index, Point3d point, double weight) { points[index] = new ControlPoint(point, weight); return true; }
-    public bool SetPoint(int index, Point3d point) => SetPoint(index, point, points[index].Weight);
     public IEnumerator<ControlPoint> GetEnumerator() => ((IEnumerable<ControlPoint>)points).GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -580,15 +541,6 @@ public partial class PolyCurve : Curve
     public int SegmentCount => segments.Count;
     public Curve SegmentCurve(int index) => segments[index];
     public override Interval Domain { get => new(0, segments.Count); set { } }
-
-    public bool Append(Curve curve)
-    {
-        segments.Add(curve.DuplicateCurve());
-        return true;
-    }
-
-    public bool Append(Line line) => Append(new LineCurve(line));
-    public bool Append(Arc arc) => Append(new ArcCurve(arc));
 
     public override Point3d PointAt(double t)
     {

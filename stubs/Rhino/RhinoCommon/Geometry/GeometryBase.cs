@@ -10,15 +10,7 @@ namespace Rhino.Runtime
 {
     public abstract partial class CommonObject : IDisposable
     {
-        public virtual bool IsValid => true;
-        public bool IsDocumentControlled { get; internal set; }
-        public bool Disposed { get; private set; }
-
-        public void Dispose()
-        {
-            Disposed = true;
-            GC.SuppressFinalize(this);
-        }
+        public void Dispose() => GC.SuppressFinalize(this);
     }
 }
 
@@ -33,17 +25,7 @@ namespace Rhino.Geometry
         /// <summary>Applies the transform to the geometry in place.</summary>
         public abstract bool Transform(Transform xform);
 
-        public bool Translate(Vector3d translationVector) => Transform(Geometry.Transform.Translation(translationVector));
-        public bool Scale(double scaleFactor) => Transform(Geometry.Transform.Scale(Point3d.Origin, scaleFactor));
-
         public abstract BoundingBox GetBoundingBox(bool accurate);
-
-        public BoundingBox GetBoundingBox(Transform xform)
-        {
-            var copy = Duplicate();
-            copy.Transform(xform);
-            return copy.GetBoundingBox(true);
-        }
 
         public GeometryBase Duplicate()
         {
@@ -102,13 +84,9 @@ namespace Rhino.Geometry
     {
         private readonly List<Point3d> points = [];
 
-        public PointCloud() { }
         public PointCloud(IEnumerable<Point3d> points) { this.points.AddRange(points); }
 
-        public int Count => points.Count;
         public override ObjectType ObjectType => ObjectType.PointSet;
-        public void Add(Point3d point) => points.Add(point);
-        public Point3d[] GetPoints() => points.ToArray();
 
         public override bool Transform(Transform xform)
         {

@@ -25,17 +25,14 @@ public partial struct MeshFace : IEquatable<MeshFace>
 public partial class MeshPoint
 {
     public int FaceIndex { get; internal set; }
-    public Point3d Point { get; internal set; }
-    /// <summary>Barycentric weights of the face's corners A, B, C, D.</summary>
-    public double[] T { get; internal set; } = new double[4];
 }
 
 public partial class Mesh : GeometryBase
 {
     public Mesh()
     {
-        Vertices = new MeshVertexList(this);
-        Faces = new MeshFaceList(this);
+        Vertices = new MeshVertexList();
+        Faces = new MeshFaceList();
         Normals = new MeshVertexNormalList(this);
         FaceNormals = new MeshFaceNormalList(this);
     }
@@ -45,7 +42,6 @@ public partial class Mesh : GeometryBase
     public MeshVertexNormalList Normals { get; }
     public MeshFaceNormalList FaceNormals { get; }
     public override ObjectType ObjectType => ObjectType.Mesh;
-    public override bool IsValid => Vertices.Count > 0 && Faces.Count > 0;
 
     public void Append(Mesh other)
     {
@@ -149,7 +145,7 @@ public partial class Mesh : GeometryBase
             if (distance < bestDistance)
             {
                 bestDistance = distance;
-                best = new MeshPoint { FaceIndex = face, Point = p };
+                best = new MeshPoint { FaceIndex = face };
             }
         }
         if (best is null || (maximumDistance > 0 && bestDistance > maximumDistance)) return null;
@@ -207,20 +203,15 @@ public partial class Mesh : GeometryBase
 
 public partial class MeshVertexList : IEnumerable<Point3f>
 {
-    private readonly Mesh mesh;
     internal readonly List<Point3d> Points = [];
 
-    internal MeshVertexList(Mesh mesh) { this.mesh = mesh; }
+    internal MeshVertexList() { }
 
     public int Count => Points.Count;
     public bool UseDoublePrecisionVertices { get; set; }
     public Point3f this[int index] { get => new((float)Points[index].X, (float)Points[index].Y, (float)Points[index].Z); set => Points[index] = value; }
-    public Point3d Point3dAt(int index) => Points[index];
-    public int Add(double x, double y, double z) => Add(new Point3d(x, y, z));
     public int Add(Point3d vertex) { Points.Add(vertex); return Points.Count - 1; }
     public bool AddVertices(IEnumerable<Point3d> vertices) { Points.AddRange(vertices); return true; }
-    public bool SetVertex(int index, Point3d vertex) { Points[index] = vertex; return true; }
-    public Point3d[] ToPoint3dArray() => Points.ToArray();
     public void Clear() => Points.Clear();
     public IEnumerator<Point3f> GetEnumerator() { for (var i = 0; i < Points.Count; i++) yield return this[i]; }
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -228,14 +219,11 @@ public partial class MeshVertexList : IEnumerable<Point3f>
 
 public partial class MeshFaceList : IEnumerable<MeshFace>
 {
-    private readonly Mesh mesh;
     private readonly List<MeshFace> faces = [];
 
-    internal MeshFaceList(Mesh mesh) { this.mesh = mesh; }
+    internal MeshFaceList() { }
 
     public int Count => faces.Count;
-    public int TriangleCount => faces.Count(f => f.IsTriangle);
-    public int QuadCount => faces.Count(f => f.IsQuad);
     public MeshFace this[int index] { get => faces[index]; set => faces[index] = value; }
     public int AddFace(int a, int b, int c) => AddFace(new MeshFace(a, b, c));
     public int AddFace(int a, int b, int c, int d) => AddFace(new MeshFace(a, b, c, d));
@@ -255,7 +243,6 @@ public partial class MeshVertexNormalList : IEnumerable<Vector3d>
     internal MeshVertexNormalList(Mesh mesh) { this.mesh = mesh; }
 
     public int Count => normals.Count;
-    public Vector3d this[int index] => normals[index];
     public void Clear() => normals.Clear();
 
     public bool ComputeNormals()
@@ -289,7 +276,6 @@ public partial class MeshFaceNormalList : IEnumerable<Vector3d>
     internal MeshFaceNormalList(Mesh mesh) { this.mesh = mesh; }
 
     public int Count => normals.Count;
-    public Vector3d this[int index] => normals[index];
     public void Clear() => normals.Clear();
 
     public bool ComputeFaceNormals()
@@ -318,7 +304,6 @@ public partial class MeshingParameters
     /// <summary>Settings for render meshes: a new object on each call, so callers may change it.</summary>
     public static MeshingParameters QualityRenderMesh => new() { RefineAngle = 20 * Math.PI / 180, GridMinCount = 16, RelativeTolerance = 0 };
     public static MeshingParameters Default => new();
-    public static MeshingParameters FastRenderMesh => new() { GridMinCount = 4 };
 
     public bool JaggedSeams { get; set; }
     public double RelativeTolerance { get; set; }

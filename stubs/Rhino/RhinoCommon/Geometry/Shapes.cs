@@ -35,8 +35,6 @@ public partial struct Plane : IEquatable<Plane>
     }
 
     public static Plane WorldXY => new() { Origin = Point3d.Origin, XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis, ZAxis = Vector3d.ZAxis };
-    public static Plane WorldYZ => new() { Origin = Point3d.Origin, XAxis = Vector3d.YAxis, YAxis = Vector3d.ZAxis, ZAxis = Vector3d.XAxis };
-    public static Plane WorldZX => new() { Origin = Point3d.Origin, XAxis = Vector3d.ZAxis, YAxis = Vector3d.XAxis, ZAxis = Vector3d.YAxis };
     public static Plane Unset => new() { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
 
     public readonly Vector3d Normal => ZAxis;
@@ -53,7 +51,6 @@ public partial struct Plane : IEquatable<Plane>
         return true;
     }
 
-    public readonly Point3d ClosestPoint(Point3d testPoint) => ClosestParameter(testPoint, out var s, out var t) ? PointAt(s, t) : Point3d.Unset;
     public readonly double DistanceTo(Point3d testPoint) => (testPoint - Origin) * ZAxis;
 
     /// <summary>Reverses the normal by swapping the x and y axes.</summary>
@@ -93,7 +90,6 @@ public partial struct BoundingBox
     public Point3d Max { get; set; }
 
     public static BoundingBox Empty => new(new Point3d(1, 0, 0), new Point3d(-1, 0, 0));
-    public static BoundingBox Unset => new(Point3d.Unset, Point3d.Unset);
 
     public readonly bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
     public readonly Point3d Center => (Min + Max) / 2.0;
@@ -116,10 +112,6 @@ public partial struct BoundingBox
         Union(other.Min);
         Union(other.Max);
     }
-
-    public static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
-
-    public readonly bool Contains(Point3d point) => IsValid && point.X >= Min.X && point.X <= Max.X && point.Y >= Min.Y && point.Y <= Max.Y && point.Z >= Min.Z && point.Z <= Max.Z;
 
     public readonly Point3d[] GetCorners()
     {
@@ -146,7 +138,6 @@ public partial struct BoundingBox
 public partial struct Line : IEquatable<Line>
 {
     public Line(Point3d from, Point3d to) { From = from; To = to; }
-    public Line(Point3d start, Vector3d span) : this(start, start + span) { }
 
     public Point3d From { get; set; }
     public Point3d To { get; set; }
@@ -181,28 +172,7 @@ public partial class Polyline : List<Point3d>
     public Polyline() { }
     public Polyline(IEnumerable<Point3d> points) : base(points) { }
 
-    public bool IsValid => Count >= 2;
     public bool IsClosed => Count > 2 && this[0].EpsilonEquals(this[Count - 1], RhinoMath.ZeroTolerance);
-    public int SegmentCount => Math.Max(0, Count - 1);
-
-    public double Length
-    {
-        get
-        {
-            var length = 0.0;
-            for (var i = 1; i < Count; i++) length += this[i - 1].DistanceTo(this[i]);
-            return length;
-        }
-    }
-
-    public Line[] GetSegments()
-    {
-        var segments = new Line[SegmentCount];
-        for (var i = 1; i < Count; i++) segments[i - 1] = new Line(this[i - 1], this[i]);
-        return segments;
-    }
-
-    public PolylineCurve ToPolylineCurve() => new(this);
     public Polyline Duplicate() => new(this);
 }
 
@@ -213,11 +183,7 @@ public partial struct Circle
 
     public Plane Plane { get; set; }
     public double Radius { get; set; }
-    public readonly Point3d Center => Plane.Origin;
-    public readonly Vector3d Normal => Plane.ZAxis;
     public readonly bool IsValid => Radius > 0 && Plane.IsValid;
-    public readonly double Circumference => 2 * Math.PI * Radius;
-    public readonly Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
 }
 
 public partial struct Arc
@@ -240,10 +206,6 @@ public partial struct Arc
     public readonly Point3d Center => Plane.Origin;
     public readonly bool IsCircle => Math.Abs(Math.Abs(Angle) - 2 * Math.PI) <= RhinoMath.ZeroTolerance;
     public readonly bool IsValid => Radius > 0 && Plane.IsValid && Angle != 0;
-    public readonly double Length => Math.Abs(Angle) * Radius;
-    public readonly Point3d StartPoint => PointAt(StartAngle);
-    public readonly Point3d EndPoint => PointAt(EndAngle);
-    public readonly Point3d MidPoint => PointAt(AngleDomain.Mid);
     public readonly Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
 }
 
@@ -254,7 +216,6 @@ public partial struct Ellipse
     public Plane Plane { get; set; }
     public double Radius1 { get; set; }
     public double Radius2 { get; set; }
-    public readonly Point3d PointAt(double t) => Plane.PointAt(Radius1 * Math.Cos(t), Radius2 * Math.Sin(t));
 }
 
 public partial struct Cylinder
@@ -277,7 +238,6 @@ public partial struct Cylinder
     public readonly Vector3d Axis => BasePlane.ZAxis;
     public readonly bool IsFinite => Height1 != Height2;
     public readonly bool IsValid => Radius > 0 && BasePlane.IsValid;
-    public readonly double TotalHeight => Height2 - Height1;
 }
 
 public partial struct Ray3d

@@ -54,8 +54,6 @@ public abstract partial class Surface : GeometryBase
         return false;
     }
 
-    public bool IsPlanar() => TryGetPlane(out _);
-
     /// <summary>The frame at (u, v): origin on the surface, x along u, normal as NormalAt.</summary>
     public bool FrameAt(double u, double v, out Plane frame)
     {
@@ -346,15 +344,7 @@ public partial class Extrusion : Surface
     private double height;
     private bool capped;
 
-    public static Extrusion? Create(Curve planarCurve, double height, bool cap)
-    {
-        if (!planarCurve.TryGetPlane(out _)) return null;
-        return new Extrusion { profile = planarCurve.DuplicateCurve(), height = height, capped = cap && planarCurve.IsClosed };
-    }
-
     public override ObjectType ObjectType => ObjectType.Extrusion;
-    public bool IsCappedAtTop => capped;
-    public bool IsCappedAtBottom => capped;
     private Vector3d Direction { get { profile.TryGetPlane(out var plane); return plane.ZAxis * height; } }
 
     public override Interval Domain(int direction) => direction == 0 ? profile.Domain : new Interval(0, height);

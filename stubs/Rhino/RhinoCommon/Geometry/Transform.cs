@@ -18,15 +18,6 @@ public partial struct Transform : IEquatable<Transform>
 
     public static Transform Identity => new(1.0);
     public static Transform ZeroTransformation => new(0.0);
-    public static Transform Unset
-    {
-        get
-        {
-            var t = new Transform();
-            for (var r = 0; r < 4; r++) for (var c = 0; c < 4; c++) t[r, c] = RhinoMath.UnsetValue;
-            return t;
-        }
-    }
 
     public double this[int row, int column]
     {
@@ -102,21 +93,6 @@ public partial struct Transform : IEquatable<Transform>
         return ChangeBasis(plane, Plane.WorldXY) * s * ChangeBasis(Plane.WorldXY, plane);
     }
 
-    /// <summary>Rotation by angle (radians) about an axis through a centre point (Rodrigues' formula).</summary>
-    public static Transform Rotation(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter)
-    {
-        var axis = rotationAxis;
-        if (!axis.Unitize()) return Identity;
-        double c = Math.Cos(angleRadians), s = Math.Sin(angleRadians), t = 1 - c;
-        double x = axis.X, y = axis.Y, z = axis.Z;
-        var r = Identity;
-        r.M00 = c + x * x * t; r.M01 = x * y * t - z * s; r.M02 = x * z * t + y * s;
-        r.M10 = y * x * t + z * s; r.M11 = c + y * y * t; r.M12 = y * z * t - x * s;
-        r.M20 = z * x * t - y * s; r.M21 = z * y * t + x * s; r.M22 = c + z * z * t;
-        var centre = (Vector3d)rotationCenter;
-        return Translation(centre) * r * Translation(-centre);
-    }
-
     /// <summary>
     /// Maps coordinates relative to plane0 to coordinates relative to plane1: a point with coordinates (u, v, w)
     /// in plane0's frame gets the coordinates of the same world point in plane1's frame.
@@ -137,9 +113,6 @@ public partial struct Transform : IEquatable<Transform>
         t.M20 = plane.XAxis.Z; t.M21 = plane.YAxis.Z; t.M22 = plane.ZAxis.Z; t.M23 = plane.Origin.Z;
         return t;
     }
-
-    /// <summary>Maps the world frame onto the plane (rotation and translation).</summary>
-    public static Transform PlaneToPlane(Plane plane0, Plane plane1) => FrameToWorld(plane1) * (FrameToWorld(plane0).TryGetInverse(out var inv) ? inv : Identity);
 
     /// <summary>Gauss-Jordan inversion with partial pivoting.</summary>
     public readonly bool TryGetInverse(out Transform inverseTransform)
@@ -174,8 +147,6 @@ public partial struct Transform : IEquatable<Transform>
         for (var r = 0; r < 4; r++) for (var c = 0; c < 4; c++) inverseTransform[r, c] = a[r, 4 + c];
         return true;
     }
-
-    public static Transform Multiply(Transform a, Transform b) => a * b;
 
     public static Transform operator *(Transform a, Transform b)
     {

@@ -9,21 +9,13 @@ public partial struct Point3d : IEquatable<Point3d>
     public double Z;
 
     public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-    public Point3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
     public Point3d(Point3f point) : this(point.X, point.Y, point.Z) { }
 
     public static Point3d Origin => new(0, 0, 0);
     public static Point3d Unset => new(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
     public readonly bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
 
-    public double this[int index]
-    {
-        readonly get => index switch { 0 => X, 1 => Y, 2 => Z, _ => throw new IndexOutOfRangeException() };
-        set { switch (index) { case 0: X = value; break; case 1: Y = value; break; case 2: Z = value; break; default: throw new IndexOutOfRangeException(); } }
-    }
-
     public readonly double DistanceTo(Point3d other) => (this - other).Length;
-    public readonly double DistanceToSquared(Point3d other) => (this - other).SquareLength;
 
     public void Transform(Transform xform)
     {
@@ -42,11 +34,8 @@ public partial struct Point3d : IEquatable<Point3d>
     public static Point3d operator +(Point3d a, Point3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Point3d operator -(Point3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-    public static Point3d operator -(Point3d a) => new(-a.X, -a.Y, -a.Z);
     public static Point3d operator *(Point3d a, double s) => new(a.X * s, a.Y * s, a.Z * s);
-    public static Point3d operator *(double s, Point3d a) => a * s;
     public static Point3d operator /(Point3d a, double s) => new(a.X / s, a.Y / s, a.Z / s);
-    public static Point3d operator *(Transform t, Point3d p) { p.Transform(t); return p; }
     public static bool operator ==(Point3d a, Point3d b) => a.Equals(b);
     public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
     public static implicit operator Point3d(Point3f p) => new(p);
@@ -79,12 +68,9 @@ public partial struct Point2d : IEquatable<Point2d>
 
     public Point2d(double x, double y) { X = x; Y = y; }
 
-    public readonly double DistanceTo(Point2d other) => Math.Sqrt((X - other.X) * (X - other.X) + (Y - other.Y) * (Y - other.Y));
     public readonly bool Equals(Point2d other) => X == other.X && Y == other.Y;
     public override readonly bool Equals(object? obj) => obj is Point2d p && Equals(p);
     public override readonly int GetHashCode() => HashCode.Combine(X, Y);
-    public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
-    public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
     public override readonly string ToString() => FormattableString.Invariant($"{X},{Y}");
 }
 
@@ -95,7 +81,6 @@ public partial struct Vector3d : IEquatable<Vector3d>
     public double Z;
 
     public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-    public Vector3d(Point3d point) : this(point.X, point.Y, point.Z) { }
 
     public static Vector3d Zero => new(0, 0, 0);
     public static Vector3d XAxis => new(1, 0, 0);
@@ -106,8 +91,6 @@ public partial struct Vector3d : IEquatable<Vector3d>
     public readonly double Length => Math.Sqrt(SquareLength);
     public readonly double SquareLength => X * X + Y * Y + Z * Z;
     public readonly bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
-    public readonly bool IsZero => X == 0 && Y == 0 && Z == 0;
-    public readonly bool IsTiny(double tolerance = RhinoMath.ZeroTolerance) => Math.Abs(X) <= tolerance && Math.Abs(Y) <= tolerance && Math.Abs(Z) <= tolerance;
 
     /// <summary>Scales the vector to length 1; false (and unchanged) for a zero or invalid vector.</summary>
     public bool Unitize()
@@ -117,8 +100,6 @@ public partial struct Vector3d : IEquatable<Vector3d>
         X /= length; Y /= length; Z /= length;
         return true;
     }
-
-    public void Reverse() { X = -X; Y = -Y; Z = -Z; }
 
     public void Transform(Transform xform)
     {
@@ -137,28 +118,14 @@ public partial struct Vector3d : IEquatable<Vector3d>
         return Math.Acos(Math.Clamp(a * b, -1.0, 1.0));
     }
 
-    /// <summary>1 when parallel, -1 when anti-parallel, 0 otherwise (angle tolerance in radians).</summary>
-    public readonly int IsParallelTo(Vector3d other, double angleTolerance = RhinoMath.DefaultAngleTolerance)
-    {
-        var angle = VectorAngle(this, other);
-        if (angle == RhinoMath.UnsetValue) return 0;
-        if (angle <= angleTolerance) return 1;
-        if (Math.PI - angle <= angleTolerance) return -1;
-        return 0;
-    }
-
     public static Vector3d operator +(Vector3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-    public static Vector3d operator -(Vector3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3d operator -(Vector3d a) => new(-a.X, -a.Y, -a.Z);
     public static Vector3d operator *(Vector3d a, double s) => new(a.X * s, a.Y * s, a.Z * s);
-    public static Vector3d operator *(double s, Vector3d a) => a * s;
     public static Vector3d operator /(Vector3d a, double s) => new(a.X / s, a.Y / s, a.Z / s);
     /// <summary>Dot product.</summary>
     public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-    public static Vector3d operator *(Transform t, Vector3d v) { v.Transform(t); return v; }
     public static bool operator ==(Vector3d a, Vector3d b) => a.Equals(b);
     public static bool operator !=(Vector3d a, Vector3d b) => !a.Equals(b);
-    public static implicit operator Point3d(Vector3d v) => new(v.X, v.Y, v.Z);
 
     public readonly bool Equals(Vector3d other) => X == other.X && Y == other.Y && Z == other.Z;
     public override readonly bool Equals(object? obj) => obj is Vector3d v && Equals(v);
@@ -177,14 +144,10 @@ public partial struct Interval : IEquatable<Interval>
     public readonly double Max => Math.Max(T0, T1);
     public readonly double Mid => (T0 + T1) / 2.0;
     public readonly double Length => T1 - T0;
-    public readonly bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
     public readonly double ParameterAt(double normalized) => T0 + normalized * (T1 - T0);
     public readonly double NormalizedParameterAt(double t) => T1 == T0 ? 0 : (t - T0) / (T1 - T0);
-    public readonly bool IncludesParameter(double t) => t >= Min && t <= Max;
 
     public readonly bool Equals(Interval other) => T0 == other.T0 && T1 == other.T1;
     public override readonly bool Equals(object? obj) => obj is Interval i && Equals(i);
     public override readonly int GetHashCode() => HashCode.Combine(T0, T1);
-    public static bool operator ==(Interval a, Interval b) => a.Equals(b);
-    public static bool operator !=(Interval a, Interval b) => !a.Equals(b);
 }

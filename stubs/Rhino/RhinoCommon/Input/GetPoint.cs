@@ -6,7 +6,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Input
 {
-    public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Option = 3, Number = 4, Color = 5, Undo = 6, Miss = 7, Point = 8 }
+    public enum GetResult { Cancel = 1, Point = 8 }
 }
 
 namespace Rhino.Input.Custom

@@ -6,7 +6,7 @@ namespace Rhino.Render
 {
     public partial class RenderTexture
     {
-        public enum TextureGeneration { Allow = 0, Disallow = 1, Skip = 2 }
+        public enum TextureGeneration { Allow = 0 }
     }
 
     public partial class RenderMaterial

@@ -3,10 +3,10 @@
 //   "units": "Millimeters", "customUnit": { "name": "..", "metersPerUnit": 1.0 },   (customUnit only with CustomUnits)
 //   "layers": [ { "id": "..", "name": "Default", "color": "#000000", "visible": true, "parent": "<layer id>" } ],
 //   "materials": [ { "id": "..", "name": "..", "diffuse": "#FFFFFF", "transparency": 0.0, "texture": "file.png" } ],
-//   "blocks": [ { "id": "..", "name": "Chair", "description": "", "objects": [ <object> ] } ],
+//   "blocks": [ { "id": "..", "name": "Chair", "objects": [ <object> ] } ],
 //   "objects": [ <object> ] }
 // <object> = { "id": "..", "name": "..", "layer": 0, "colorSource": "ColorFromLayer", "color": "#000000",
-//   "materialSource": "MaterialFromLayer", "material": -1, "visible": true, "userStrings": { "k": "v" },
+//   "materialSource": "MaterialFromLayer", "material": -1, "visible": true,
 //   "userDictionary": { "k": "v" }, "geometry": <geometry> }
 // <geometry> = { "type": "point", "location": [x,y,z] } | { "type": "line", "from": [..], "to": [..] }
 //   | { "type": "polyline", "points": [[..],..] } | { "type": "arc", "plane": { "origin", "x", "y" }, "radius", "angles": [a0,a1] }
@@ -59,7 +59,7 @@ namespace Rhino.StandIn
             }
             foreach (var node in json["blocks"]?.AsArray() ?? [])
             {
-                var definition = new InstanceDefinition { Name = (string?)node!["name"] ?? string.Empty, Description = (string?)node["description"] ?? string.Empty };
+                var definition = new InstanceDefinition { Name = (string?)node!["name"] ?? string.Empty };
                 if (Guid.TryParse((string?)node["id"], out var id)) definition.Id = id;
                 doc.InstanceDefinitions.AddLoaded(definition);
                 foreach (var objectNode in node["objects"]?.AsArray() ?? [])
@@ -89,7 +89,6 @@ namespace Rhino.StandIn
                 MaterialIndex = (int?)node["material"] ?? -1,
                 Visible = (bool?)node["visible"] ?? true
             };
-            foreach (var pair in node["userStrings"]?.AsObject() ?? []) attributes.SetUserString(pair.Key, (string)pair.Value!);
             foreach (var pair in node["userDictionary"]?.AsObject() ?? []) attributes.UserDictionary.Set(pair.Key, (string)pair.Value!);
             var obj = DocObjects.Tables.ObjectTable.Create(GeometryBase.FromJson(node["geometry"]!.AsObject()), attributes);
             if (Guid.TryParse((string?)node["id"], out var id)) obj.Id = id;

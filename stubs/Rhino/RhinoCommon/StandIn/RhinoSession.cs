@@ -1,13 +1,9 @@
 // Part of the RhinoCommon stand-in, not of RhinoCommon: what the host program (stubs/Rhino/RhinoHost) calls to do
-// Rhino's part: start the application, load plug-ins, run commands, open/save/close documents, pump the UI thread
-// (queued work and Idle), move the mouse in a view, and quit.
-using System.Reflection;
+// Rhino's part: start the application, load plug-ins, run commands, pump the UI thread (queued work and Idle), and
+// quit.
 using System.Runtime.Loader;
-using Rhino.Commands;
 using Rhino.Display;
-using Rhino.FileIO;
 using Rhino.PlugIns;
-using Rhino.UI;
 
 namespace Rhino.StandIn
 {
@@ -15,15 +11,16 @@ namespace Rhino.StandIn
     {
         private static readonly List<PlugIn> PlugIns = [];
 
-        public static IReadOnlyList<PlugIn> LoadedPlugIns => PlugIns;
-
         /// <summary>Binds the calling thread as the UI thread and opens a new document with a Perspective view.</summary>
         public static RhinoDoc Start(Version version, Func<string, string?>? promptReader)
         {
             RhinoApp.BindUiThread();
             RhinoApp.Version = version;
             RhinoApp.PromptReader = promptReader;
-            return NewDocument();
+            RhinoDoc.ActiveDoc?.Close();
+            var doc = RhinoDoc.Create(null)!;
+            doc.Views.Add("Perspective", DefinedViewportProjection.Perspective, new System.Drawing.Rectangle(0, 0, 800, 600), false);
+            return doc;
         }
 
         /// <summary>Raises RhinoApp.Initialized once the plug-ins that load at start-up are loaded.</summary>
@@ -50,11 +47,8 @@ namespace Rhino.StandIn
             return (plugIn, result, error);
         }
 
-        /// <summary>
-        /// Loads a created plug-in as Rhino does at start-up: CreateCommands, then OnLoad. Once loaded, it takes part in
-        /// opening and saving documents and in quitting.
-        /// </summary>
-        public static (LoadReturnCode Result, string Error) Load(PlugIn plugIn)
+        /// <summary>Loads a created plug-in as Rhino does at start-up: CreateCommands, then OnLoad; once loaded, it is shut down on quit.</summary>
+        private static (LoadReturnCode Result, string Error) Load(PlugIn plugIn)
         {
             LoadReturnCode result;
             string error;
@@ -73,16 +67,6 @@ namespace Rhino.StandIn
 
         public static bool RunCommand(string script) => RhinoApp.RunScript(script, echo: true);
 
-        public static RhinoDoc NewDocument()
-        {
-            RhinoDoc.ActiveDoc?.Close();
-            var doc = RhinoDoc.Create(null)!;
-            doc.Views.Add("Perspective", DefinedViewportProjection.Perspective, new System.Drawing.Rectangle(0, 0, 800, 600), false);
-            return doc;
-        }
-
-        public static void Close() => RhinoDoc.ActiveDoc?.Close();
-
         /// <summary>Runs the work queued for the UI thread (waiting up to timeout for some), then raises Idle.</summary>
         public static void Pump(TimeSpan timeout)
         {
@@ -94,8 +78,7 @@ namespace Rhino.StandIn
         public static void Quit()
         {
             RhinoApp.IsClosing = true;
-            RhinoApp.RaiseClosing();
-            Close();
+            RhinoDoc.ActiveDoc?.Close();
             RhinoApp.IsExiting = true;
             foreach (var plugIn in PlugIns) plugIn.Shutdown();
         }

@@ -14,9 +14,7 @@ namespace Rhino.UI
         public static void RegisterPanel(PlugIns.PlugIn plugIn, Type panelType, string caption, Icon? icon) =>
             Registered[panelType.GUID] = (panelType, caption, icon, null);
 
-        public static IEnumerable<Type> RegisteredPanelTypes => Registered.Values.Select(r => r.Type);
         public static bool IsPanelVisible(Type panelType) => Visible.Contains(panelType.GUID);
-        public static bool IsPanelVisible(Guid panelId) => Visible.Contains(panelId);
 
         /// <summary>
         /// Shows the panel: Show is raised with Show = true (once while docking, once fully shown), and the panel
@@ -27,7 +25,7 @@ namespace Rhino.UI
         public static void OpenPanel(Guid panelId)
         {
             if (!Registered.TryGetValue(panelId, out var panel) || !Visible.Add(panelId)) return;
-            Show?.Invoke(null, new ShowPanelEventArgs(panelId, 0, true));
+            Show?.Invoke(null, new ShowPanelEventArgs(panelId, true));
             if (panel.Instance is null)
             {
                 try
@@ -40,7 +38,7 @@ namespace Rhino.UI
                     RhinoApp.WriteLine($"Panel \"{panel.Caption}\" could not be created here: {inner.GetType().Name}: {inner.Message}");
                 }
             }
-            Show?.Invoke(null, new ShowPanelEventArgs(panelId, 0, true));
+            Show?.Invoke(null, new ShowPanelEventArgs(panelId, true));
         }
 
         public static void ClosePanel(Type panelType) => ClosePanel(panelType.GUID);
@@ -48,11 +46,9 @@ namespace Rhino.UI
         public static void ClosePanel(Guid panelId)
         {
             if (!Visible.Remove(panelId)) return;
-            Show?.Invoke(null, new ShowPanelEventArgs(panelId, 0, false));
-            Closed?.Invoke(null, new PanelEventArgs(panelId, 0));
+            Show?.Invoke(null, new ShowPanelEventArgs(panelId, false));
+            Closed?.Invoke(null, new PanelEventArgs(panelId));
         }
-
-        public static object? GetPanel(Guid panelId, RhinoDoc? doc) => Registered.TryGetValue(panelId, out var panel) ? panel.Instance : null;
 
         public static event EventHandler<ShowPanelEventArgs>? Show;
         public static event EventHandler<PanelEventArgs>? Closed;
@@ -60,43 +56,28 @@ namespace Rhino.UI
 
     public partial class PanelEventArgs : EventArgs
     {
-        internal PanelEventArgs(Guid panelId, uint documentSerialNumber) { PanelId = panelId; DocumentSerialNumber = documentSerialNumber; }
+        internal PanelEventArgs(Guid panelId) { PanelId = panelId; }
 
         public Guid PanelId { get; }
-        public uint DocumentSerialNumber { get; }
     }
 
     public partial class ShowPanelEventArgs : PanelEventArgs
     {
-        internal ShowPanelEventArgs(Guid panelId, uint documentSerialNumber, bool show) : base(panelId, documentSerialNumber) { Show = show; }
+        internal ShowPanelEventArgs(Guid panelId, bool show) : base(panelId) { Show = show; }
 
         public bool Show { get; }
     }
 
-    public enum MouseButton { None = 0, Left = 1, Right = 2, Middle = 4, XButton1 = 8, XButton2 = 16 }
+    public enum MouseButton { Left = 1 }
 
-    /// <summary>Gets the view mouse events while enabled; the host raises them through Rhino.StandIn.RhinoSession.</summary>
+    /// <summary>Would get the view mouse events while enabled; the stand-in has no mouse, so none come.</summary>
     public abstract partial class MouseCallback
     {
-        private static readonly List<MouseCallback> Callbacks = [];
-        private bool enabled;
-
-        public bool Enabled
-        {
-            get => enabled;
-            set
-            {
-                enabled = value;
-                if (value && !Callbacks.Contains(this)) Callbacks.Add(this);
-                if (!value) Callbacks.Remove(this);
-            }
-        }
+        public bool Enabled { get; set; }
 
         protected virtual void OnMouseDown(MouseCallbackEventArgs e) { }
         protected virtual void OnMouseMove(MouseCallbackEventArgs e) { }
         protected virtual void OnMouseUp(MouseCallbackEventArgs e) { }
-        protected virtual void OnMouseDoubleClick(MouseCallbackEventArgs e) { }
-
     }
 
     public partial class MouseCallbackEventArgs : EventArgs
@@ -112,7 +93,5 @@ namespace Rhino.UI
         public MouseButton MouseButton { get; }
         public System.Drawing.Point ViewportPoint { get; }
         public bool Cancel { get; set; }
-        public bool CtrlKeyDown { get; init; }
-        public bool ShiftKeyDown { get; init; }
     }
 }
