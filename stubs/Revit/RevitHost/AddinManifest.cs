@@ -44,7 +44,7 @@ namespace Autodesk.Revit.StandIn.Host
     /// </summary>
     internal sealed class AddinLoadContext : AssemblyLoadContext
     {
-        private static readonly Dictionary<string, AddinLoadContext> Contexts = new(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, Assembly> Addins = new(StringComparer.OrdinalIgnoreCase);
         private readonly AssemblyDependencyResolver resolver;
         private readonly string directory;
 
@@ -53,22 +53,17 @@ namespace Autodesk.Revit.StandIn.Host
         {
             resolver = new AssemblyDependencyResolver(assemblyPath);
             directory = Path.GetDirectoryName(assemblyPath)!;
-            MainAssembly = LoadFromAssemblyPath(assemblyPath);
         }
-
-        public Assembly MainAssembly { get; }
-
-        public static IEnumerable<Assembly> Loaded => Contexts.Values.Select(c => c.MainAssembly);
 
         public static Assembly LoadAddin(string assemblyPath)
         {
             var fullPath = Path.GetFullPath(assemblyPath);
-            if (!Contexts.TryGetValue(fullPath, out var context))
+            if (!Addins.TryGetValue(fullPath, out var assembly))
             {
-                Contexts[fullPath] = context = new AddinLoadContext(fullPath);
+                Addins[fullPath] = assembly = new AddinLoadContext(fullPath).LoadFromAssemblyPath(fullPath);
             }
 
-            return context.MainAssembly;
+            return assembly;
         }
 
         protected override Assembly? Load(AssemblyName assemblyName)

@@ -46,7 +46,6 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionBuild { get; }
         public string VersionName { get; }
         public LanguageType Language { get; }
-        public Autodesk.Revit.Creation.Application Create { get; } = new();
 
         public event EventHandler<ApplicationInitializedEventArgs>? ApplicationInitialized;
         public event EventHandler<DocumentCreatingEventArgs>? DocumentCreating;
@@ -84,17 +83,14 @@ namespace Autodesk.Revit.ApplicationServices
         }
 
         internal void RaiseApplicationInitialized() => ApplicationInitialized?.Invoke(Application, new ApplicationInitializedEventArgs());
-        internal void RaiseDocumentCreating(string path) => DocumentCreating?.Invoke(Application, new DocumentCreatingEventArgs());
+        internal void RaiseDocumentCreating() => DocumentCreating?.Invoke(Application, new DocumentCreatingEventArgs());
         internal void RaiseDocumentCreated(Document document) => DocumentCreated?.Invoke(Application, new DocumentCreatedEventArgs(document));
-        internal void RaiseDocumentOpening(string path) => DocumentOpening?.Invoke(Application, new DocumentOpeningEventArgs(path));
+        internal void RaiseDocumentOpening() => DocumentOpening?.Invoke(Application, new DocumentOpeningEventArgs());
         internal void RaiseDocumentOpened(Document document) => DocumentOpened?.Invoke(Application, new DocumentOpenedEventArgs(document));
-        internal void RaiseDocumentSaved(Document document) => DocumentSaved?.Invoke(Application, new DocumentSavedEventArgs(document));
         internal void RaiseDocumentSavedAs(Document document, string originalPath) => DocumentSavedAs?.Invoke(Application, new DocumentSavedAsEventArgs(document, originalPath));
         internal void RaiseDocumentClosing(Document document) => DocumentClosing?.Invoke(Application, new DocumentClosingEventArgs(document));
-        internal void RaiseDocumentClosed(int documentId) => DocumentClosed?.Invoke(Application, new DocumentClosedEventArgs(documentId));
+        internal void RaiseDocumentClosed() => DocumentClosed?.Invoke(Application, new DocumentClosedEventArgs());
         internal void RaiseDocumentChanged(DocumentChangedEventArgs args) => DocumentChanged?.Invoke(Application, args);
-        internal void RaiseDocumentPrinting(Document document) => DocumentPrinting?.Invoke(Application, new DocumentPrintingEventArgs(document));
-        internal void RaiseDocumentPrinted(Document document) => DocumentPrinted?.Invoke(Application, new DocumentPrintedEventArgs(document));
 
         internal void AddDocumentChanged(EventHandler<DocumentChangedEventArgs> handler) => DocumentChanged += handler;
         internal void RemoveDocumentChanged(EventHandler<DocumentChangedEventArgs> handler) => DocumentChanged -= handler;
@@ -115,7 +111,6 @@ namespace Autodesk.Revit.ApplicationServices
     {
         private readonly List<Document> documents = new();
         private int nextDocumentId = 1;
-        private readonly Dictionary<Document, int> documentIds = new();
 
         public Application(string versionNumber, string versionBuild, LanguageType language = LanguageType.English_USA)
         {
@@ -123,11 +118,7 @@ namespace Autodesk.Revit.ApplicationServices
         }
 
         public ControlledApplication ControlledApplication { get; }
-        public string VersionNumber => ControlledApplication.VersionNumber;
         public string VersionBuild => ControlledApplication.VersionBuild;
-        public string VersionName => ControlledApplication.VersionName;
-        public LanguageType Language => ControlledApplication.Language;
-        public Autodesk.Revit.Creation.Application Create => ControlledApplication.Create;
         public DocumentSet Documents => new DocumentSet(documents);
 
         /// <summary>Shortest curve length and thinnest layer the model accepts, in feet.</summary>
@@ -179,7 +170,7 @@ namespace Autodesk.Revit.ApplicationServices
                 return open;
             }
 
-            ControlledApplication.RaiseDocumentOpening(fileName);
+            ControlledApplication.RaiseDocumentOpening();
             var document = StandIn.DocumentFile.Load(this, fileName);
             AddDocument(document);
             ControlledApplication.RaiseDocumentOpened(document);
@@ -189,7 +180,7 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Creates an empty project document, raising DocumentCreating/Created.</summary>
         public Document NewProjectDocument(string templateFileName)
         {
-            ControlledApplication.RaiseDocumentCreating(templateFileName);
+            ControlledApplication.RaiseDocumentCreating();
             var document = StandIn.DocumentFile.CreateEmpty(this, $"Project{nextDocumentId}");
             AddDocument(document);
             ControlledApplication.RaiseDocumentCreated(document);
@@ -207,7 +198,7 @@ namespace Autodesk.Revit.ApplicationServices
         internal void AddDocument(Document document)
         {
             documents.Add(document);
-            documentIds[document] = nextDocumentId++;
+            nextDocumentId++;
         }
 
         internal void CloseDocument(Document document)
@@ -225,7 +216,7 @@ namespace Autodesk.Revit.ApplicationServices
             ControlledApplication.RaiseDocumentClosing(document);
             documents.Remove(document);
             document.MarkClosed();
-            ControlledApplication.RaiseDocumentClosed(documentIds[document]);
+            ControlledApplication.RaiseDocumentClosed();
         }
 
         internal void RaiseDocumentChanged(Document document, ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted, IList<string> transactionNames) =>
@@ -241,7 +232,6 @@ namespace Autodesk.Revit.ApplicationServices
             this.documents = documents.ToList();
         }
 
-        public int Size => documents.Count;
         public bool IsEmpty => documents.Count == 0;
         public IEnumerator<Document> GetEnumerator() => documents.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

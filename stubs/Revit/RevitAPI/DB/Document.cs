@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
     public class Document
     {
         private readonly Dictionary<long, Element> elements = new();
-        private readonly Dictionary<string, Element> byUniqueId = new();
         private readonly List<Transaction> openTransactions = new();
         private readonly Stack<List<Action>> undoJournals = new();
         private readonly HashSet<long> added = new();
@@ -34,7 +33,6 @@ namespace Autodesk.Revit.DB
         public bool IsFamilyDocument { get; internal set; }
         public bool IsWorkshared { get; internal set; }
         public bool IsModelInCloud { get; internal set; }
-        public bool IsLinked { get; internal set; }
         internal string SourceFile { get; set; } = string.Empty;
         public bool IsValidObject => !closed;
         public Settings Settings { get; } = new();
@@ -59,10 +57,6 @@ namespace Autodesk.Revit.DB
         internal bool Contains(Element element) => elements.TryGetValue(element.Id.Value, out var found) && ReferenceEquals(found, element);
 
         public Element? GetElement(ElementId id) => id != null && elements.TryGetValue(id.Value, out var element) ? element : null;
-
-        public Element? GetElement(string uniqueId) => uniqueId != null && byUniqueId.TryGetValue(uniqueId, out var element) ? element : null;
-
-        public Element? GetElement(Reference reference) => GetElement(reference.ElementId);
 
         public Units GetUnits() => Units;
 
@@ -96,8 +90,6 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public bool Close() => Close(true);
-
         /// <summary>Writes the document file (StandIn/DocumentFile.cs format) and raises DocumentSavedAs.</summary>
         public void SaveAs(string filepath, SaveAsOptions options)
         {
@@ -112,12 +104,6 @@ namespace Autodesk.Revit.DB
             PathName = filepath;
             Title = System.IO.Path.GetFileNameWithoutExtension(filepath);
             Application.ControlledApplication.RaiseDocumentSavedAs(this, original);
-        }
-
-        /// <summary>Raises DocumentSaved; the stand-in leaves the opened file as it is (only SaveAs writes a file).</summary>
-        public void Save()
-        {
-            Application.ControlledApplication.RaiseDocumentSaved(this);
         }
 
         /// <summary>The stand-in renders nothing: no image file is written.</summary>
@@ -138,11 +124,6 @@ namespace Autodesk.Revit.DB
         {
             element.Document = this;
             elements[element.Id.Value] = element;
-            if (!string.IsNullOrEmpty(element.UniqueId))
-            {
-                byUniqueId[element.UniqueId] = element;
-            }
-
             nextId = Math.Max(nextId, element.Id.Value + 1);
         }
 
@@ -158,7 +139,6 @@ namespace Autodesk.Revit.DB
             undoJournals.Peek().Add(() =>
             {
                 elements.Remove(element.Id.Value);
-                byUniqueId.Remove(element.UniqueId);
                 added.Remove(element.Id.Value);
             });
             return element;
@@ -167,7 +147,6 @@ namespace Autodesk.Revit.DB
         private void Remove(Element element)
         {
             elements.Remove(element.Id.Value);
-            byUniqueId.Remove(element.UniqueId);
             var wasAdded = added.Remove(element.Id.Value);
             modified.Remove(element.Id.Value);
             if (!wasAdded)
@@ -319,7 +298,6 @@ namespace Autodesk.Revit.DB
         }
 
         internal string Path { get; }
-        public bool Empty => string.IsNullOrEmpty(Path);
         public Guid GetModelGUID() => Guid.Empty;
         public Guid GetProjectGUID() => Guid.Empty;
         public override string ToString() => Path;

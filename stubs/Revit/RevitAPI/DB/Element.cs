@@ -38,8 +38,6 @@ namespace Autodesk.Revit.DB
 
         public static bool operator ==(ElementId? left, ElementId? right) => left is null ? right is null : left.Equals(right);
         public static bool operator !=(ElementId? left, ElementId? right) => !(left == right);
-        public static bool operator <(ElementId left, ElementId right) => left.Value < right.Value;
-        public static bool operator >(ElementId left, ElementId right) => left.Value > right.Value;
     }
 
     public class Element : IDisposable
@@ -90,15 +88,6 @@ namespace Autodesk.Revit.DB
 
         public Parameter? get_Parameter(BuiltInParameter parameterId) =>
             parameterId == BuiltInParameter.INVALID ? null : parameters.FirstOrDefault(p => p.BuiltInParameter == parameterId);
-
-        public Parameter? get_Parameter(Guid guid) => parameters.FirstOrDefault(p => p.Guid == guid);
-
-        public Parameter? GetParameter(ForgeTypeId parameterTypeId) =>
-            parameters.FirstOrDefault(p => p.Definition.Name == parameterTypeId.TypeId);
-
-        public Parameter? LookupParameter(string name) => parameters.FirstOrDefault(p => p.Definition.Name == name);
-
-        public IList<Parameter> GetParameters(string name) => parameters.Where(p => p.Definition.Name == name).ToList();
 
         public ElementId GetTypeId() => TypeId;
 
@@ -201,8 +190,6 @@ namespace Autodesk.Revit.DB
             this.parameters = parameters.ToList();
         }
 
-        public int Size => parameters.Count;
-        public bool IsEmpty => parameters.Count == 0;
         public IEnumerator<Parameter> GetEnumerator() => parameters.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -373,14 +360,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Category> categories = new();
 
-        public int Size => categories.Count;
-        public bool IsEmpty => categories.Count == 0;
-        public bool Insert(Category category)
-        {
-            categories.Add(category);
-            return true;
-        }
-
         public IEnumerator<Category> GetEnumerator() => categories.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -393,7 +372,6 @@ namespace Autodesk.Revit.DB
         }
 
         public string TypeId { get; }
-        public bool Empty() => string.IsNullOrEmpty(TypeId);
         public bool Equals(ForgeTypeId? other) => other is not null && other.TypeId == TypeId;
         public override bool Equals(object? obj) => obj is ForgeTypeId other && Equals(other);
         public override int GetHashCode() => TypeId.GetHashCode();
@@ -435,8 +413,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Element> elements = new();
 
-        public int Size => elements.Count;
-        public bool IsEmpty => elements.Count == 0;
         public IEnumerator<Element> GetEnumerator() => elements.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -453,19 +429,6 @@ namespace Autodesk.Revit.DB
     public class ElementSet : IEnumerable<Element>
     {
         private readonly List<Element> elements = new();
-
-        public int Size => elements.Count;
-        public bool IsEmpty => elements.Count == 0;
-        public bool Insert(Element element)
-        {
-            if (elements.Contains(element))
-            {
-                return false;
-            }
-
-            elements.Add(element);
-            return true;
-        }
 
         public IEnumerator<Element> GetEnumerator() => elements.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

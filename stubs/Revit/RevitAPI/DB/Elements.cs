@@ -23,15 +23,12 @@ namespace Autodesk.Revit.DB
         Bottom = 6,
         CenterElevation = 7,
         Top = 8,
-        NotAReference = 12,
         StrongReference = 13,
-        WeakReference = 14,
     }
 
     public class FamilyInstance : Instance
     {
         public FamilySymbol? Symbol => Document.GetElement(TypeId) as FamilySymbol;
-        public Element? Host => Document.GetElement(OwnerHostId);
         public FamilyInstance? SuperComponent => Document.GetElement(PropertyId("SuperComponentId")) as FamilyInstance;
         public XYZ FacingOrientation => PropertyXyz(nameof(FacingOrientation)) ?? XYZ.BasisY;
         public XYZ HandOrientation => PropertyXyz(nameof(HandOrientation)) ?? XYZ.BasisX;
@@ -80,13 +77,7 @@ namespace Autodesk.Revit.DB
 
     public enum LinkedFileStatus
     {
-        Invalid = 0,
-        NotFound = 1,
         Loaded = 2,
-        Unloaded = 3,
-        InClosedWorkset = 4,
-        LocallyUnloaded = 5,
-        NotLoaded = 6,
     }
 
     public class RevitLinkType : ElementType
@@ -108,7 +99,6 @@ namespace Autodesk.Revit.DB
 
         private ModelPath Path { get; }
         public ModelPath GetAbsolutePath() => Path;
-        public ModelPath GetPath() => Path;
     }
 
     public class CADLinkType : ElementType
@@ -117,7 +107,6 @@ namespace Autodesk.Revit.DB
 
     public class ImportInstance : Instance
     {
-        public bool IsLinked => Property(nameof(IsLinked), false);
     }
 
     public class ImageType : ElementType
@@ -159,17 +148,12 @@ namespace Autodesk.Revit.DB
 
     public enum WallKind
     {
-        Unknown = -1,
         Basic = 0,
-        Curtain = 1,
-        Stacked = 2,
     }
 
     public enum WallCrossSection
     {
         Vertical = 0,
-        SingleSlanted = 1,
-        Tapered = 2,
     }
 
     public class Wall : HostObject
@@ -242,7 +226,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<ModelCurveArray> arrays = new();
 
-        public int Size => arrays.Count;
         public IEnumerator<ModelCurveArray> GetEnumerator() => arrays.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -268,26 +251,18 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Connector> connectors = new();
 
-        public int Size => connectors.Count;
-        public bool IsEmpty => connectors.Count == 0;
         public IEnumerator<Connector> GetEnumerator() => connectors.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public enum ConnectorType
     {
-        Invalid = 0,
         End = 1,
-        Curve = 2,
-        Physical = 19,
     }
 
     public enum ConnectorProfileType
     {
-        Invalid = -1,
         Round = 0,
-        Rectangular = 1,
-        Oval = 2,
     }
 
     public class Connector
@@ -355,8 +330,6 @@ namespace Autodesk.Revit.DB
     public enum SpatialElementType
     {
         Room = 0,
-        Area = 1,
-        Space = 2,
     }
 
     public class Area : SpatialElement
@@ -374,9 +347,6 @@ namespace Autodesk.Revit.DB
     public enum SpatialElementBoundaryLocation
     {
         Finish = 0,
-        Center = 1,
-        CoreBoundary = 2,
-        CoreCenter = 3,
     }
 
     public class SpatialElementBoundaryOptions
@@ -489,26 +459,18 @@ namespace Autodesk.Revit.DB
         public void SetShape(IList<GeometryObject> geometry) => Document.RecordChange(this, () => { Shape.Clear(); Shape.AddRange(geometry); }, () => Shape.ToList(), old => { Shape.Clear(); Shape.AddRange(old); });
     }
 
+    /// <summary>Nothing reads a document's shape definitions back: the stand-in keeps none.</summary>
     public class DirectShapeLibrary
     {
-        private static readonly Dictionary<Document, DirectShapeLibrary> Libraries = new();
-        private readonly Dictionary<string, ElementId> definitions = new();
-
-        public static DirectShapeLibrary GetDirectShapeLibrary(Document document)
+        private DirectShapeLibrary()
         {
-            lock (Libraries)
-            {
-                if (!Libraries.TryGetValue(document, out var library))
-                {
-                    Libraries[document] = library = new DirectShapeLibrary();
-                }
-
-                return library;
-            }
         }
 
-        public void AddDefinitionType(string id, ElementId typeId) => definitions[id] = typeId;
-        public bool Contains(string id) => definitions.ContainsKey(id);
+        public static DirectShapeLibrary GetDirectShapeLibrary(Document document) => new DirectShapeLibrary();
+
+        public void AddDefinitionType(string id, ElementId typeId)
+        {
+        }
     }
 
     public class DataStorage : Element
@@ -591,18 +553,10 @@ namespace Autodesk.Revit.DB
         REFERENCE_TYPE_LINEAR = 1,
         REFERENCE_TYPE_SURFACE = 2,
         REFERENCE_TYPE_FOREIGN = 3,
-        REFERENCE_TYPE_INSTANCE = 4,
-        REFERENCE_TYPE_CUT_EDGE = 5,
-        REFERENCE_TYPE_MESH = 6,
     }
 
     public class Reference
     {
-        public Reference(Element element)
-        {
-            ElementId = element.Id;
-        }
-
         private Reference(ElementId elementId, ElementId linkedElementId, ElementReferenceType type, XYZ? globalPoint)
         {
             ElementId = elementId;
@@ -635,30 +589,13 @@ namespace Autodesk.Revit.DB
         public Reference GetReference() => Reference;
     }
 
-    public enum FindReferenceTarget
-    {
-        Element = 0,
-        Mesh = 1,
-        Edge = 2,
-        Curve = 3,
-        Face = 4,
-        All = 5,
-    }
-
     /// <summary>Casts rays against elements' bounding boxes (the stand-in has no other geometry).</summary>
     public class ReferenceIntersector
     {
-        private readonly ElementFilter? filter;
         private readonly View3D view;
 
         public ReferenceIntersector(View3D view)
         {
-            this.view = view;
-        }
-
-        public ReferenceIntersector(ElementFilter filter, FindReferenceTarget targetType, View3D view)
-        {
-            this.filter = filter;
             this.view = view;
         }
 
@@ -668,7 +605,7 @@ namespace Autodesk.Revit.DB
             var ray = direction.Normalize();
             foreach (var element in new FilteredElementCollector(view.Document, view.Id))
             {
-                if ((filter == null || filter.PassesFilter(element)) && element.get_BoundingBox(null) is { } box && HitBox(origin, ray, box) is { } distance)
+                if (element.get_BoundingBox(null) is { } box && HitBox(origin, ray, box) is { } distance)
                 {
                     results.Add(new ReferenceWithContext(Reference.AtPoint(element.Id, origin.Add(ray.Multiply(distance))), distance));
                 }
@@ -738,9 +675,7 @@ namespace Autodesk.Revit.DB.Architecture
     {
         Straight = 0,
         Winder = 1,
-        Spiral = 2,
         FreeForm = 3,
-        Sketched = 4,
     }
 
     public class StairsRun : Element
@@ -813,10 +748,6 @@ namespace Autodesk.Revit.DB.Structure
     {
         NonStructural = 0,
         Beam = 1,
-        Brace = 2,
-        Column = 3,
-        Footing = 4,
-        UnknownFraming = 5,
     }
 
     public class Rebar : Element

@@ -10,27 +10,19 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     public enum AccessLevel
     {
         Public = 1,
-        Vendor = 2,
-        Application = 3,
     }
 
     public class SchemaBuilder
     {
         private readonly Guid guid;
-        private readonly List<(string Name, Type ValueType)> fields = new();
-        private string name = string.Empty;
+        private readonly List<string> fields = new();
 
         public SchemaBuilder(Guid guid)
         {
             this.guid = guid;
         }
 
-        public SchemaBuilder SetSchemaName(string schemaName)
-        {
-            name = schemaName;
-            return this;
-        }
-
+        public SchemaBuilder SetSchemaName(string schemaName) => this;
         public SchemaBuilder SetDocumentation(string documentation) => this;
         public SchemaBuilder SetVendorId(string vendorId) => this;
         public SchemaBuilder SetReadAccessLevel(AccessLevel accessLevel) => this;
@@ -38,7 +30,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public FieldBuilder AddArrayField(string fieldName, Type fieldType)
         {
-            fields.Add((fieldName, typeof(IList<>).MakeGenericType(fieldType)));
+            fields.Add(fieldName);
             return new FieldBuilder();
         }
 
@@ -50,7 +42,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
                 throw new Exceptions.InvalidOperationException($"A schema with GUID {guid} already exists.");
             }
 
-            var schema = new Schema(guid, name, fields);
+            var schema = new Schema(guid, fields);
             Schema.Register(schema);
             return schema;
         }
@@ -61,8 +53,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal FieldBuilder()
         {
         }
-
-        public FieldBuilder SetDocumentation(string documentation) => this;
     }
 
     public class Schema
@@ -70,15 +60,13 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private static readonly Dictionary<Guid, Schema> Registry = new();
         private readonly Dictionary<string, Field> fields;
 
-        internal Schema(Guid guid, string name, IEnumerable<(string Name, Type ValueType)> fields)
+        internal Schema(Guid guid, IEnumerable<string> fields)
         {
             GUID = guid;
-            SchemaName = name;
-            this.fields = fields.ToDictionary(f => f.Name, f => new Field(this, f.Name, f.ValueType));
+            this.fields = fields.ToDictionary(name => name, name => new Field(this, name));
         }
 
         public Guid GUID { get; }
-        public string SchemaName { get; }
 
         public static Schema? Lookup(Guid guid)
         {
@@ -101,16 +89,14 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
     public class Field
     {
-        internal Field(Schema schema, string name, Type valueType)
+        internal Field(Schema schema, string name)
         {
             Schema = schema;
             FieldName = name;
-            ValueType = valueType;
         }
 
         public Schema Schema { get; }
         internal string FieldName { get; }
-        internal Type ValueType { get; }
     }
 
     /// <summary>Values of one schema's fields. A default-constructed entity is invalid (no schema).</summary>

@@ -54,12 +54,6 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
         public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
 
-        public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude)
-        {
-            var ids = new HashSet<ElementId>(idsToExclude);
-            return Where(e => !ids.Contains(e.Id));
-        }
-
         public IList<Element> ToElements() => elements.ToList();
         public ICollection<ElementId> ToElementIds() => elements.Select(e => e.Id).ToList();
         public Element? FirstElement() => elements.FirstOrDefault();
@@ -133,14 +127,6 @@ namespace Autodesk.Revit.DB
         {
         }
 
-        public ElementCategoryFilter(BuiltInCategory category, bool inverted) : this(new ElementId(category), inverted)
-        {
-        }
-
-        public ElementCategoryFilter(ElementId categoryId) : this(categoryId, false)
-        {
-        }
-
         public ElementCategoryFilter(ElementId categoryId, bool inverted) : base(inverted)
         {
             this.categoryId = categoryId;
@@ -160,15 +146,6 @@ namespace Autodesk.Revit.DB
         public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories, bool inverted) : base(inverted)
         {
             categoryIds = categories.Select(c => (long)c).ToHashSet();
-        }
-
-        public ElementMulticategoryFilter(ICollection<ElementId> categoryIds) : this(categoryIds, false)
-        {
-        }
-
-        public ElementMulticategoryFilter(ICollection<ElementId> categoryIds, bool inverted) : base(inverted)
-        {
-            this.categoryIds = categoryIds.Select(c => c.Value).ToHashSet();
         }
 
         internal override bool Matches(Element element) => element.Category != null && categoryIds.Contains(element.Category.Id.Value);
@@ -214,8 +191,6 @@ namespace Autodesk.Revit.DB
         {
             this.outline = outline;
         }
-
-        public Outline GetBoundingBox() => new Outline(outline.MinimumPoint, outline.MaximumPoint);
 
         internal override bool Matches(Element element) =>
             element.get_BoundingBox(null) is { } box && outline.Intersects(new Outline(box.Min, box.Max), 0);

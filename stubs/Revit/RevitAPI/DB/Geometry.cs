@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
     public abstract class GeometryObject
     {
         public ElementId GraphicsStyleId { get; internal set; } = ElementId.InvalidElementId;
-        public int Id { get; internal set; } = -1;
     }
 
     public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
@@ -70,7 +69,6 @@ namespace Autodesk.Revit.DB
         public Transform Transform { get; }
 
         public GeometryElement GetInstanceGeometry() => SymbolGeometry.GetTransformed(Transform);
-        public GeometryElement GetInstanceGeometry(Transform transform) => SymbolGeometry.GetTransformed(transform.Multiply(Transform));
         public GeometryElement GetSymbolGeometry() => SymbolGeometry;
         public GeometryElement GetSymbolGeometry(Transform transform) => SymbolGeometry.GetTransformed(transform);
         public SymbolGeometryId GetSymbolGeometryId() => new SymbolGeometryId(SymbolId);
@@ -101,9 +99,6 @@ namespace Autodesk.Revit.DB
 
     public class Profile : GeometryObject
     {
-        internal Profile()
-        {
-        }
     }
 
     public class PolyLine : GeometryObject
@@ -139,11 +134,6 @@ namespace Autodesk.Revit.DB
                     }
                 }
             }
-        }
-
-        internal Solid()
-            : this(Enumerable.Empty<PlanarFace>())
-        {
         }
 
         public FaceArray Faces { get; } = new();
@@ -412,7 +402,6 @@ namespace Autodesk.Revit.DB
 
         public int Size => faces.Count;
         public bool IsEmpty => faces.Count == 0;
-        public Face this[int index] => faces[index];
         public IEnumerator<Face> GetEnumerator() => faces.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -425,7 +414,6 @@ namespace Autodesk.Revit.DB
 
         public int Size => edges.Count;
         public bool IsEmpty => edges.Count == 0;
-        public Edge this[int index] => edges[index];
         public IEnumerator<Edge> GetEnumerator() => edges.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -436,9 +424,6 @@ namespace Autodesk.Revit.DB
 
         internal void Add(EdgeArray loop) => loops.Add(loop);
 
-        public int Size => loops.Count;
-        public bool IsEmpty => loops.Count == 0;
-        public EdgeArray this[int index] => loops[index];
         public IEnumerator<EdgeArray> GetEnumerator() => loops.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -447,9 +432,6 @@ namespace Autodesk.Revit.DB
     {
         Disjoint = 4,
         Overlap = 8,
-        Subset = 16,
-        Superset = 32,
-        Equal = 64,
     }
 
     public class IntersectionResult
@@ -487,7 +469,6 @@ namespace Autodesk.Revit.DB
         private double StartParameter { get; }
         private double EndParameter { get; }
         public bool IsBound { get; private set; }
-        public Reference? Reference => null;
 
         public double Length => ApproximateLength;
 
@@ -549,8 +530,6 @@ namespace Autodesk.Revit.DB
             var side = referenceVector.CrossProduct(tangent).Normalize();
             return CreateTransformed(Transform.CreateTranslation(side.Multiply(offsetDist)));
         }
-
-        public SetComparisonResult Intersect(Curve curve) => Intersect(curve, out _);
 
         /// <summary>Intersects the tessellations of both curves.</summary>
         public SetComparisonResult Intersect(Curve curve, out IntersectionResultArray resultArray)
@@ -682,9 +661,6 @@ namespace Autodesk.Revit.DB
             return new Arc(center, radius, xDirection, yDirection, 0, Angle(end1));
         }
 
-        public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
-            new Arc(center, radius, xAxis.Normalize(), yAxis.Normalize(), startAngle, endAngle);
-
         public override Curve CreateTransformed(Transform transform)
         {
             var x = transform.OfVector(XDirection);
@@ -713,9 +689,6 @@ namespace Autodesk.Revit.DB
         public XYZ XDirection { get; }
         public XYZ YDirection { get; }
         public XYZ Normal => XDirection.CrossProduct(YDirection);
-
-        public static Curve CreateCurve(XYZ center, double xRadius, double yRadius, XYZ xAxis, XYZ yAxis, double startParameter, double endParameter) =>
-            new Ellipse(center, xRadius, yRadius, xAxis.Normalize(), yAxis.Normalize(), startParameter, endParameter);
 
         public override Curve CreateTransformed(Transform transform) =>
             new Ellipse(transform.OfPoint(Center), RadiusX * transform.Scale, RadiusY * transform.Scale, transform.OfVector(XDirection).Normalize(),
@@ -803,7 +776,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Curve> curves = new();
 
-        public void Append(Curve curve) => curves.Add(curve);
         public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -812,10 +784,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Curve> curves = new();
 
-        public int Size => curves.Count;
         public bool IsEmpty => curves.Count == 0;
-        public void Append(Curve curve) => curves.Add(curve);
-        public Curve this[int index] => curves[index];
         public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -825,7 +794,6 @@ namespace Autodesk.Revit.DB
         private readonly List<CurveArray> arrays = new();
 
         public int Size => arrays.Count;
-        public bool IsEmpty => arrays.Count == 0;
         public CurveArray this[int index] => arrays[index];
         public IEnumerator<CurveArray> GetEnumerator() => arrays.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -835,8 +803,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<ModelCurve> curves = new();
 
-        public int Size => curves.Count;
-        public bool IsEmpty => curves.Count == 0;
         public IEnumerator<ModelCurve> GetEnumerator() => curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

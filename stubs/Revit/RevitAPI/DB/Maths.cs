@@ -8,10 +8,6 @@ namespace Autodesk.Revit.DB
     {
         private const double Tolerance = 1e-9;
 
-        public XYZ() : this(0, 0, 0)
-        {
-        }
-
         public XYZ(double x, double y, double z)
         {
             X = x;
@@ -82,14 +78,6 @@ namespace Autodesk.Revit.DB
     /// <summary>An affine transform: three basis vectors and an origin.</summary>
     public class Transform
     {
-        public Transform(Transform source)
-        {
-            BasisX = source.BasisX;
-            BasisY = source.BasisY;
-            BasisZ = source.BasisZ;
-            Origin = source.Origin;
-        }
-
         private Transform(XYZ basisX, XYZ basisY, XYZ basisZ, XYZ origin)
         {
             BasisX = basisX;
@@ -148,8 +136,6 @@ namespace Autodesk.Revit.DB
         /// <summary>This transform applied after <paramref name="right"/>.</summary>
         public Transform Multiply(Transform right) =>
             new Transform(OfVector(right.BasisX), OfVector(right.BasisY), OfVector(right.BasisZ), OfPoint(right.Origin));
-
-        public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
     }
 
     public class BoundingBoxXYZ

@@ -88,7 +88,6 @@ namespace Autodesk.Revit.DB
 
         public TessellatedShapeBuilderTarget Target { get; set; }
         public TessellatedShapeBuilderFallback Fallback { get; set; }
-        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
         public string LogString { get; set; } = string.Empty;
         public int LogInteger { get; set; }
         public string OwnerInfo { get; set; } = string.Empty;

@@ -10,9 +10,6 @@ namespace Autodesk.Revit.DB
         Started = 1,
         RolledBack = 2,
         Committed = 3,
-        Pending = 4,
-        Error = 5,
-        Proceed = 6,
     }
 
     public class Transaction : IDisposable
@@ -31,8 +28,6 @@ namespace Autodesk.Revit.DB
             this.document = document ?? throw new Exceptions.ArgumentNullException(nameof(document));
             this.name = name;
         }
-
-        public bool IsValidObject => true;
 
         public TransactionStatus Start() => Start(name);
 
@@ -69,7 +64,6 @@ namespace Autodesk.Revit.DB
             return status;
         }
 
-        public TransactionStatus GetStatus() => status;
         public string GetName() => name;
 
         private void RequireStarted()

@@ -10,66 +10,29 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewType
     {
-        Undefined = 0,
         FloorPlan = 1,
-        EngineeringPlan = 2,
-        AreaPlan = 116,
-        CeilingPlan = 3,
-        Elevation = 4,
-        Section = 117,
-        Detail = 118,
         ThreeD = 9,
-        Schedule = 5,
-        DraftingView = 10,
-        DrawingSheet = 6,
-        Legend = 11,
-        Report = 8,
-        ProjectBrowser = 7,
-        SystemBrowser = 12,
-        CostReport = 13,
-        Rendering = 14,
-        Walkthrough = 15,
-        Internal = 214,
     }
 
     public enum ViewFamily
     {
         Invalid = 101,
         ThreeDimensional = 102,
-        Walkthrough = 103,
-        ImageView = 104,
-        Schedule = 105,
-        CostReport = 106,
-        Legend = 107,
-        Drafting = 108,
-        FloorPlan = 109,
-        CeilingPlan = 110,
-        AreaPlan = 111,
         Elevation = 112,
         Section = 113,
-        Detail = 114,
-        StructuralPlan = 115,
-        Sheet = 116,
     }
 
     public enum ViewDetailLevel
     {
         Undefined = 0,
-        Coarse = 1,
         Medium = 2,
         Fine = 3,
     }
 
     public enum DisplayStyle
     {
-        Undefined = -1,
-        Wireframe = 1,
         HLR = 2,
         Shading = 3,
-        ShadingWithEdges = 4,
-        Rendering = 5,
-        Realistic = 6,
-        FlatColors = 7,
     }
 
     public class View : Element
@@ -222,9 +185,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<View> views = new();
 
-        public int Size => views.Count;
-        public bool IsEmpty => views.Count == 0;
-
         public bool Insert(View view)
         {
             if (views.Contains(view))
@@ -236,7 +196,6 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public bool Contains(View view) => views.Contains(view);
         public IEnumerator<View> GetEnumerator() => views.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -279,14 +238,11 @@ namespace Autodesk.Revit.DB
             CurrentViewSheetSet = set;
             return true;
         }
-
-        public bool Save() => true;
     }
 
     public enum PrintRange
     {
         Current = 0,
-        Visible = 1,
         Select = 2,
     }
 
@@ -307,8 +263,6 @@ namespace Autodesk.Revit.DB
 
     public enum ExportRange
     {
-        CurrentView = 0,
-        VisibleRegionOfCurrentView = 1,
         SetOfViews = 2,
     }
 
@@ -321,7 +275,6 @@ namespace Autodesk.Revit.DB
     public enum FitDirectionType
     {
         Horizontal = 0,
-        Vertical = 1,
     }
 
     public enum ImageResolution
@@ -329,18 +282,11 @@ namespace Autodesk.Revit.DB
         DPI_72 = 0,
         DPI_150 = 1,
         DPI_300 = 2,
-        DPI_600 = 3,
     }
 
     public enum ImageFileType
     {
-        BMP = 0,
-        JPEGLossless = 1,
-        JPEGMedium = 2,
-        JPEGSmallest = 3,
         PNG = 4,
-        TARGA = 5,
-        TIFF = 6,
     }
 
     public class ImageExportOptions

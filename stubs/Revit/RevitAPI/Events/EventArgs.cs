@@ -8,16 +8,7 @@ namespace Autodesk.Revit.DB.Events
 {
     public enum RevitAPIPostEventStatus
     {
-        Cancelled = -1,
         Succeeded = 0,
-        Failed = 1,
-    }
-
-    public enum UndoOperation
-    {
-        TransactionCommitted = 0,
-        TransactionUndone = 1,
-        TransactionRedone = 2,
     }
 
     public class RevitAPIEventArgs : EventArgs
@@ -56,12 +47,9 @@ namespace Autodesk.Revit.DB.Events
 
     public class DocumentOpeningEventArgs : RevitAPIPreEventArgs
     {
-        internal DocumentOpeningEventArgs(string pathName)
+        internal DocumentOpeningEventArgs()
         {
-            PathName = pathName;
         }
-
-        public string PathName { get; }
     }
 
     public class DocumentOpenedEventArgs : RevitAPIPostEventArgs
@@ -76,11 +64,6 @@ namespace Autodesk.Revit.DB.Events
 
     public class DocumentSavedEventArgs : RevitAPIPostEventArgs
     {
-        internal DocumentSavedEventArgs(Document document)
-        {
-            Document = document;
-        }
-
         public Document Document { get; }
     }
 
@@ -108,63 +91,34 @@ namespace Autodesk.Revit.DB.Events
 
     public class DocumentClosedEventArgs : RevitAPIPostEventArgs
     {
-        internal DocumentClosedEventArgs(int documentId)
+        internal DocumentClosedEventArgs()
         {
-            DocumentId = documentId;
         }
-
-        public int DocumentId { get; }
     }
 
     public class DocumentPrintingEventArgs : RevitAPIPreEventArgs
     {
-        internal DocumentPrintingEventArgs(Document document)
-        {
-            Document = document;
-        }
-
         public Document Document { get; }
     }
 
     public class DocumentPrintedEventArgs : RevitAPIPostEventArgs
     {
-        internal DocumentPrintedEventArgs(Document document)
-        {
-            Document = document;
-        }
-
         public Document Document { get; }
     }
 
     public class DocumentReloadedLatestEventArgs : RevitAPIPostEventArgs
     {
-        internal DocumentReloadedLatestEventArgs(Document document)
-        {
-            Document = document;
-        }
-
         public Document Document { get; }
     }
 
     public class DocumentSynchronizingWithCentralEventArgs : RevitAPIPreEventArgs
     {
-        internal DocumentSynchronizingWithCentralEventArgs(Document document, SynchronizeWithCentralOptions options)
-        {
-            Document = document;
-            Options = options;
-        }
-
         public Document Document { get; }
         public SynchronizeWithCentralOptions Options { get; }
     }
 
     public class DocumentSynchronizedWithCentralEventArgs : RevitAPIPostEventArgs
     {
-        internal DocumentSynchronizedWithCentralEventArgs(Document document)
-        {
-            Document = document;
-        }
-
         public Document Document { get; }
     }
 
@@ -186,11 +140,8 @@ namespace Autodesk.Revit.DB.Events
             this.transactionNames = transactionNames;
         }
 
-        public UndoOperation Operation => UndoOperation.TransactionCommitted;
         public Document GetDocument() => document;
-        public ICollection<ElementId> GetAddedElementIds() => added.ToList();
         public ICollection<ElementId> GetAddedElementIds(ElementFilter filter) => added.Where(id => filter.PassesFilter(document, id)).ToList();
-        public ICollection<ElementId> GetModifiedElementIds() => modified.ToList();
         public ICollection<ElementId> GetModifiedElementIds(ElementFilter filter) => modified.Where(id => filter.PassesFilter(document, id)).ToList();
         public ICollection<ElementId> GetDeletedElementIds() => deleted.ToList();
         public IList<string> GetTransactionNames() => transactionNames.ToList();

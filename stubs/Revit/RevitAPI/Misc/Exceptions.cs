@@ -65,7 +65,6 @@ namespace Autodesk.Revit.Attributes
     public enum TransactionMode
     {
         Manual = 1,
-        ReadOnly = 2,
     }
 
     public enum RegenerationOption

@@ -3,11 +3,8 @@
 // Written from the add-in's usings only.
 namespace Autodesk.Revit.Creation
 {
-    public class Application
+    internal static class CreationNamespace
     {
-        internal Application()
-        {
-        }
     }
 }
 

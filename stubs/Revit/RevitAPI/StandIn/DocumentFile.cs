@@ -351,11 +351,6 @@ namespace Autodesk.Revit.StandIn
                     var name = instance.Property<string?>("LinkDocument", null);
                     var baseDirectory = Path.GetDirectoryName(instance.Document.SourceFile) ?? ".";
                     linked = name == null ? null : Load(instance.Document.Application, Path.Combine(baseDirectory, name));
-                    if (linked != null)
-                    {
-                        linked.IsLinked = true;
-                    }
-
                     LinkDocuments[instance] = linked;
                 }
 

@@ -1,6 +1,6 @@
 // Part of the Revit API stand-in (RevitAPIUI), not of Revit's API: one running "Revit" for a host program or a test.
-// It owns the application, the UI application objects, the ribbon, dockable panes, UI events and the queue of raised
-// external events, and does what Revit's UI would do: open/activate/close documents, activate views, select, idle.
+// It owns the application, the UI application objects, the ribbon, dockable panes and UI events, and does what
+// Revit's UI would do: open and activate documents, activate views.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,9 +15,6 @@ namespace Autodesk.Revit.StandIn
     public class RevitSession
     {
         private static readonly List<RevitSession> Sessions = new();
-        private static readonly Queue<TaskDialogResult> TaskDialogAnswers = new();
-        private static readonly Queue<(ElementId Element, XYZ Point)> Picks = new();
-        private readonly List<ExternalEvent> pendingEvents = new();
         private readonly List<Pane> panes = new();
         private readonly List<UIDocument> uiDocuments = new();
 
@@ -43,17 +40,6 @@ namespace Autodesk.Revit.StandIn
         public Ribbon Ribbon { get; } = new();
         public IReadOnlyList<Pane> Panes => panes;
         public UIDocument? ActiveUIDocument { get; private set; }
-        public List<string> PostedCommands { get; } = new();
-        public int PendingExternalEventCount
-        {
-            get
-            {
-                lock (pendingEvents)
-                {
-                    return pendingEvents.Count;
-                }
-            }
-        }
 
         internal event EventHandler<IdlingEventArgs>? Idling;
         internal event EventHandler<ViewActivatedEventArgs>? ViewActivated;
@@ -81,42 +67,11 @@ namespace Autodesk.Revit.StandIn
             }
         }
 
-        internal static RevitSession Of(Application application) =>
-            Find(application) ?? throw new Exceptions.ArgumentException("The application does not belong to a running session.");
-
         /// <summary>Start-up is over: ApplicationInitialized is raised and registered panes come to exist.</summary>
         public void Initialize()
         {
             IsInitialized = true;
             Application.ControlledApplication.RaiseApplicationInitialized();
-        }
-
-        /// <summary>One idle moment: Idling is raised, then the external events raised before it run.</summary>
-        public int Idle()
-        {
-            Idling?.Invoke(UIApplication, new IdlingEventArgs());
-            List<ExternalEvent> toRun;
-            lock (pendingEvents)
-            {
-                toRun = pendingEvents.ToList();
-                pendingEvents.Clear();
-            }
-
-            foreach (var externalEvent in toRun)
-            {
-                externalEvent.Run(UIApplication);
-            }
-
-            return toRun.Count;
-        }
-
-        internal static void Enqueue(ExternalEvent externalEvent)
-        {
-            var session = Current ?? throw new Exceptions.InvalidOperationException("No session is running.");
-            lock (session.pendingEvents)
-            {
-                session.pendingEvents.Add(externalEvent);
-            }
         }
 
         public UIDocument OpenAndActivate(string fileName)
@@ -138,25 +93,6 @@ namespace Autodesk.Revit.StandIn
             return uiDocument;
         }
 
-        /// <summary>Closes the active document (DocumentClosing/Closed) and activates the next open one, if any.</summary>
-        public bool CloseActiveDocument()
-        {
-            if (ActiveUIDocument is not { } active)
-            {
-                return false;
-            }
-
-            uiDocuments.Remove(active);
-            ActiveUIDocument = null;
-            active.Document.Close(false);
-            if (uiDocuments.LastOrDefault() is { } next && next.Document.ActiveView is { } view)
-            {
-                ActivateView(next, view);
-            }
-
-            return true;
-        }
-
         internal void ActivateView(UIDocument uiDocument, View view)
         {
             ActiveUIDocument = uiDocument;
@@ -164,19 +100,8 @@ namespace Autodesk.Revit.StandIn
             ViewActivated?.Invoke(UIApplication, new ViewActivatedEventArgs(uiDocument.Document, view));
         }
 
-        /// <summary>Makes a view of the active document active, raising ViewActivated.</summary>
-        public void ActivateView(View view)
-        {
-            var uiDocument = ActiveUIDocument ?? throw new Exceptions.InvalidOperationException("No document is open.");
-            ActivateView(uiDocument, view);
-        }
-
-        internal void RaiseSelectionChanged(Document document, IEnumerable<ElementId> selected) =>
-            SelectionChanged?.Invoke(UIApplication, new SelectionChangedEventArgs(document, selected));
-
         internal void PostCommand(RevitCommandId commandId)
         {
-            PostedCommands.Add(commandId.Name);
             Output.WriteLine($"[Revit] command posted: {commandId.Name}");
         }
 
@@ -185,55 +110,6 @@ namespace Autodesk.Revit.StandIn
         {
             message = string.Empty;
             return command.Execute(new ExternalCommandData(UIApplication), ref message, new ElementSet());
-        }
-
-        /// <summary>Asks a command's availability class whether its button is enabled now.</summary>
-        public bool IsCommandAvailable(IExternalCommandAvailability availability)
-        {
-            var categories = new CategorySet();
-            if (ActiveUIDocument is { } active)
-            {
-                foreach (var category in active.Selection.GetElementIds().Select(id => active.Document.GetElement(id)?.Category).OfType<Category>().Distinct())
-                {
-                    categories.Insert(category);
-                }
-            }
-
-            return availability.IsCommandAvailable(UIApplication, categories);
-        }
-
-        /// <summary>The answer the next task dialog gives instead of its default button.</summary>
-        public static void AnswerNextTaskDialog(TaskDialogResult answer)
-        {
-            lock (TaskDialogAnswers)
-            {
-                TaskDialogAnswers.Enqueue(answer);
-            }
-        }
-
-        /// <summary>What the user picks at the next pick prompt: a point (feet) on an element.</summary>
-        public static void PickNext(ElementId element, XYZ point)
-        {
-            lock (Picks)
-            {
-                Picks.Enqueue((element, point));
-            }
-        }
-
-        internal static (ElementId Element, XYZ Point)? TakePick()
-        {
-            lock (Picks)
-            {
-                return Picks.Count > 0 ? Picks.Dequeue() : null;
-            }
-        }
-
-        internal static TaskDialogResult? TakeTaskDialogAnswer()
-        {
-            lock (TaskDialogAnswers)
-            {
-                return TaskDialogAnswers.Count > 0 ? TaskDialogAnswers.Dequeue() : null;
-            }
         }
 
         internal void RegisterPane(DockablePaneId id, string title, IDockablePaneProvider provider)
@@ -301,7 +177,6 @@ namespace Autodesk.Revit.StandIn
 
         public IReadOnlyList<string> Tabs => tabs;
         public IEnumerable<RibbonPanel> PanelsOf(string tabName) => panels.Where(p => p.TabName == tabName);
-        public IEnumerable<PushButton> Buttons => panels.SelectMany(p => p.GetItems()).OfType<PushButton>();
 
         internal void CreateTab(string tabName)
         {

@@ -15,7 +15,6 @@ namespace Autodesk.Revit.UI
     {
         Failed = -1,
         Succeeded = 0,
-        Cancelled = 1,
     }
 
     public interface IExternalApplication
@@ -42,7 +41,6 @@ namespace Autodesk.Revit.UI
         }
 
         public UIApplication Application { get; }
-        public View? View => Application.ActiveUIDocument?.ActiveView;
     }
 
     /// <summary>The application as an add-in sees it while starting up.</summary>
@@ -74,23 +72,9 @@ namespace Autodesk.Revit.UI
             remove => Session.ThemeChanged -= value;
         }
 
-        public event EventHandler<IdlingEventArgs> Idling
-        {
-            add => Session.Idling += value;
-            remove => Session.Idling -= value;
-        }
-
-        public event EventHandler<ViewActivatedEventArgs> ViewActivated
-        {
-            add => Session.ViewActivated += value;
-            remove => Session.ViewActivated -= value;
-        }
-
         public void CreateRibbonTab(string tabName) => Session.Ribbon.CreateTab(tabName);
 
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => Session.Ribbon.CreatePanel(tabName, panelName);
-
-        public RibbonPanel CreateRibbonPanel(string panelName) => Session.Ribbon.CreatePanel("Add-Ins", panelName);
 
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => Session.RegisterPane(id, title, provider);
     }
@@ -98,11 +82,6 @@ namespace Autodesk.Revit.UI
     /// <summary>The running UI application: the active UI document and the UI events.</summary>
     public class UIApplication
     {
-        public UIApplication(Application application)
-        {
-            Session = RevitSession.Of(application);
-        }
-
         internal UIApplication(RevitSession session)
         {
             Session = session;
@@ -112,7 +91,6 @@ namespace Autodesk.Revit.UI
         public Application Application => Session.Application;
         public UIDocument? ActiveUIDocument => Session.ActiveUIDocument;
         public IntPtr MainWindowHandle => IntPtr.Zero;
-        public bool IsLateAddinLoading => Session.IsLateAddinLoading;
 
         public event EventHandler<IdlingEventArgs> Idling
         {
@@ -142,8 +120,6 @@ namespace Autodesk.Revit.UI
     public enum PostableCommand
     {
         Print = 1,
-        CloseActiveDocument = 2,
-        NewProject = 3,
     }
 
     public class RevitCommandId

@@ -1,5 +1,5 @@
 // Stand-in for Revit's UI API (RevitAPIUI): task dialogs (written to the console), themes and external events
-// (handlers run at the next idle). Written from the add-in's calls only.
+// (raised, never run: the stand-in has no idle time). Written from the add-in's calls only.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,14 +17,11 @@ namespace Autodesk.Revit.UI
         Close = 8,
         CommandLink1 = 1001,
         CommandLink2 = 1002,
-        CommandLink3 = 1003,
-        CommandLink4 = 1004,
     }
 
     [Flags]
     public enum TaskDialogCommonButtons
     {
-        None = 0,
         Ok = 1,
         Yes = 2,
         No = 4,
@@ -35,22 +32,17 @@ namespace Autodesk.Revit.UI
 
     public enum TaskDialogIcon
     {
-        TaskDialogIconNone = 0,
         TaskDialogIconWarning = 1,
-        TaskDialogIconError = 2,
         TaskDialogIconInformation = 3,
-        TaskDialogIconShield = 4,
     }
 
     public enum TaskDialogCommandLinkId
     {
         CommandLink1 = 1001,
         CommandLink2 = 1002,
-        CommandLink3 = 1003,
-        CommandLink4 = 1004,
     }
 
-    /// <summary>Writes the dialog to the console and answers with the host's queued answer, else the default button.</summary>
+    /// <summary>Writes the dialog to the console and answers with the default button.</summary>
     public class TaskDialog
     {
         private readonly List<(TaskDialogCommandLinkId Id, string Text, string Description)> links = new();
@@ -72,8 +64,6 @@ namespace Autodesk.Revit.UI
 
         public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent, string supportingContent) => links.Add((id, mainContent, supportingContent));
 
-        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent) => AddCommandLink(id, mainContent, string.Empty);
-
         public TaskDialogResult Show()
         {
             var output = StandIn.RevitSession.Output;
@@ -88,7 +78,7 @@ namespace Autodesk.Revit.UI
                 output.WriteLine($"  [{link.Id}] {link.Text}{(string.IsNullOrEmpty(link.Description) ? string.Empty : " - " + link.Description)}");
             }
 
-            var answer = StandIn.RevitSession.TakeTaskDialogAnswer() ?? (DefaultButton != TaskDialogResult.None ? DefaultButton : FirstButton());
+            var answer = DefaultButton != TaskDialogResult.None ? DefaultButton : FirstButton();
             output.WriteLine($"  -> {answer}");
             return answer;
         }
@@ -112,9 +102,6 @@ namespace Autodesk.Revit.UI
         }
 
         public static TaskDialogResult Show(string title, string mainInstruction) => new TaskDialog(title) { MainInstruction = mainInstruction }.Show();
-
-        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) =>
-            new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons }.Show();
     }
 
     public enum UITheme
@@ -126,7 +113,6 @@ namespace Autodesk.Revit.UI
     public enum ThemeType
     {
         UITheme = 0,
-        CanvasTheme = 1,
     }
 
     public static class UIThemeManager
@@ -145,23 +131,21 @@ namespace Autodesk.Revit.UI
         Accepted = 0,
         Pending = 1,
         Denied = 2,
-        TimedOut = 3,
     }
 
-    /// <summary>An event an add-in raises from any thread; its handler runs on the next idle of the host.</summary>
+    /// <summary>An event an add-in raises from any thread. The stand-in has no idle time: a raised event stays pending.</summary>
     public class ExternalEvent : IDisposable
     {
-        private readonly IExternalEventHandler handler;
         private bool disposed;
 
-        private ExternalEvent(IExternalEventHandler handler)
+        private ExternalEvent()
         {
-            this.handler = handler;
         }
 
         public bool IsPending { get; private set; }
 
-        public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler ?? throw new Exceptions.ArgumentNullException(nameof(handler)));
+        public static ExternalEvent Create(IExternalEventHandler handler) =>
+            handler != null ? new ExternalEvent() : throw new Exceptions.ArgumentNullException(nameof(handler));
 
         public ExternalEventRequest Raise()
         {
@@ -176,17 +160,7 @@ namespace Autodesk.Revit.UI
             }
 
             IsPending = true;
-            StandIn.RevitSession.Enqueue(this);
             return ExternalEventRequest.Accepted;
-        }
-
-        internal void Run(UIApplication application)
-        {
-            IsPending = false;
-            if (!disposed)
-            {
-                handler.Execute(application);
-            }
         }
 
         public void Dispose() => disposed = true;

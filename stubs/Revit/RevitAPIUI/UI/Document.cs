@@ -15,7 +15,7 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document)
         {
             Document = document;
-            Selection = new Selection.Selection(this);
+            Selection = new Selection.Selection();
         }
 
         public Document Document { get; }
@@ -42,10 +42,6 @@ namespace Autodesk.Revit.UI
         }
 
         public void UpdateAllOpenViews()
-        {
-        }
-
-        public void ShowElements(ICollection<ElementId> elementIds)
         {
         }
 
@@ -92,10 +88,6 @@ namespace Autodesk.Revit.UI
             corner1 = viewCorner1;
             corner2 = viewCorner2;
         }
-
-        public void Close()
-        {
-        }
     }
 }
 
@@ -103,22 +95,13 @@ namespace Autodesk.Revit.UI.Selection
 {
     public enum ObjectType
     {
-        Nothing = 0,
-        Element = 1,
         PointOnElement = 2,
-        Edge = 3,
-        Face = 4,
-        LinkedElement = 5,
-        Subelement = 6,
     }
 
     [Flags]
     public enum ObjectSnapTypes
     {
         None = 0,
-        Endpoints = 1,
-        Midpoints = 2,
-        Nearest = 4,
     }
 
     public interface ISelectionFilter
@@ -127,42 +110,17 @@ namespace Autodesk.Revit.UI.Selection
         bool AllowReference(Reference reference, XYZ position);
     }
 
-    /// <summary>The selected elements of a UI document; changing them raises SelectionChanged.</summary>
+    /// <summary>A UI document's selection. The stand-in has no user to pick: every pick prompt is cancelled.</summary>
     public class Selection
     {
-        private readonly UIDocument document;
-        private List<ElementId> selected = new();
-
-        internal Selection(UIDocument document)
+        internal Selection()
         {
-            this.document = document;
         }
 
-        public ICollection<ElementId> GetElementIds() => selected.ToList();
-
-        public void SetElementIds(ICollection<ElementId> elementIds)
-        {
-            selected = elementIds.ToList();
-            document.Session?.RaiseSelectionChanged(document.Document, selected);
-        }
-
-        /// <summary>The pick queued by <see cref="StandIn.RevitSession.PickNext"/>, as a user's click on an element; cancelled without one, or where the filter refuses it.</summary>
-        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null!, statusPrompt);
-
-        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
-        {
-            var pick = StandIn.RevitSession.TakePick() ?? throw new Exceptions.OperationCanceledException("Picking was cancelled (no pick was queued).");
-            var element = document.Document.GetElement(pick.Element) ?? throw new Exceptions.OperationCanceledException("The picked element is not in the document.");
-            var reference = Reference.AtPoint(pick.Element, pick.Point);
-            if (selectionFilter != null && (!selectionFilter.AllowElement(element) || !selectionFilter.AllowReference(reference, pick.Point)))
-            {
-                throw new Exceptions.OperationCanceledException("The picked element is not allowed here.");
-            }
-
-            return reference;
-        }
+        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
+            throw new Exceptions.OperationCanceledException("Picking was cancelled.");
 
         public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt) =>
-            StandIn.RevitSession.TakePick()?.Point ?? throw new Exceptions.OperationCanceledException("Picking was cancelled (no pick was queued).");
+            throw new Exceptions.OperationCanceledException("Picking was cancelled.");
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for Revit's UI API (RevitAPIUI): arguments of the UI events. Written from the add-in's calls only.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 
@@ -23,19 +22,10 @@ namespace Autodesk.Revit.UI.Events
         public View CurrentActiveView { get; }
     }
 
+    /// <summary>Nothing selects in the stand-in: SelectionChanged is never raised.</summary>
     public class SelectionChangedEventArgs : RevitAPIEventArgs
     {
-        private readonly Document document;
-        private readonly List<ElementId> selected;
-
-        internal SelectionChangedEventArgs(Document document, IEnumerable<ElementId> selected)
-        {
-            this.document = document;
-            this.selected = selected.ToList();
-        }
-
-        public Document GetDocument() => document;
-        public ISet<ElementId> GetSelectedElements() => selected.ToHashSet();
+        public ISet<ElementId> GetSelectedElements() => new HashSet<ElementId>();
     }
 
     public class DockableFrameVisibilityChangedEventArgs : RevitAPIEventArgs
@@ -52,11 +42,6 @@ namespace Autodesk.Revit.UI.Events
 
     public class ThemeChangedEventArgs : RevitAPIEventArgs
     {
-        internal ThemeChangedEventArgs(ThemeType themeChangedType)
-        {
-            ThemeChangedType = themeChangedType;
-        }
-
         public ThemeType ThemeChangedType { get; }
     }
 }

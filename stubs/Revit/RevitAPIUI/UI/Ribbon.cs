@@ -27,15 +27,11 @@ namespace Autodesk.Revit.UI
             : base(name)
         {
             Text = text;
-            AssemblyName = assemblyName;
             ClassName = className;
         }
 
-        public string AssemblyName { get; set; }
         public string ClassName { get; set; }
         public string AvailabilityClassName { get; set; } = string.Empty;
-        public ImageSource? Image { get; set; }
-        public ImageSource? LargeImage { get; set; }
     }
 
     public abstract class RibbonItem
@@ -68,12 +64,10 @@ namespace Autodesk.Revit.UI
         internal PushButton(PushButtonData data)
             : base(data.Name, data.Text, data.ToolTip)
         {
-            AssemblyName = data.AssemblyName;
             ClassName = data.ClassName;
             AvailabilityClassName = data.AvailabilityClassName;
         }
 
-        public string AssemblyName { get; }
         public string ClassName { get; }
         public string AvailabilityClassName { get; set; }
     }
@@ -86,12 +80,10 @@ namespace Autodesk.Revit.UI
         {
             TabName = tabName;
             Name = name;
-            Title = name;
         }
 
         internal string TabName { get; }
         public string Name { get; }
-        public string Title { get; set; }
 
         public RibbonItem AddItem(RibbonItemData itemData)
         {
@@ -150,11 +142,8 @@ namespace Autodesk.Revit.UI
         public DockablePane(DockablePaneId id)
         {
             pane = StandIn.RevitSession.FindPane(id) ?? throw new Exceptions.InvalidOperationException("The pane is not registered.");
-            Id = id;
         }
 
-        public DockablePaneId Id { get; }
-        public string GetTitle() => pane.Title;
         public bool IsShown() => pane.Shown;
         public void Show() => pane.SetShown(true);
         public void Hide() => pane.SetShown(false);

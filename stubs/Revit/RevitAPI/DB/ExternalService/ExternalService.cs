@@ -38,8 +38,6 @@ namespace Autodesk.Revit.DB.ExternalService
 
     public abstract class ExternalService
     {
-        private readonly List<IExternalServer> servers = new();
-
         internal ExternalService(ExternalServiceId serviceId)
         {
             ServiceId = serviceId;
@@ -53,20 +51,18 @@ namespace Autodesk.Revit.DB.ExternalService
             {
                 throw new Exceptions.ArgumentException("The server does not belong to this service.");
             }
-
-            servers.Add(server);
         }
     }
 
     public class MultiServerService : ExternalService
     {
-        private List<Guid> active = new();
-
         internal MultiServerService(ExternalServiceId serviceId) : base(serviceId)
         {
         }
 
-        public void SetActiveServers(IList<Guid> serverIds) => active = serverIds.ToList();
+        public void SetActiveServers(IList<Guid> serverIds)
+        {
+        }
     }
 
     public static class ExternalServiceRegistry
@@ -96,22 +92,13 @@ namespace Autodesk.Revit.DB
         public InCanvasControlData(string imagePath, XYZ position)
         {
             ImagePath = imagePath;
-            Position = position;
         }
 
         public string ImagePath { get; set; }
-        public XYZ Position { get; set; }
     }
 
     public class TemporaryGraphicsCommandData
     {
-        internal TemporaryGraphicsCommandData(Document document, int index)
-        {
-            Document = document;
-            Index = index;
-        }
-
-        public Document Document { get; }
         public int Index { get; }
     }
 
@@ -134,9 +121,6 @@ namespace Autodesk.Revit.DB
                 return manager;
             }
         }
-
-        /// <summary>Stand-in only (not Revit's API): the controls shown, by index, for a host or test to look at.</summary>
-        public IReadOnlyDictionary<int, (InCanvasControlData Data, ElementId ViewId, bool Visible)> Controls => controls;
 
         public int AddControl(InCanvasControlData data, ElementId viewId)
         {
@@ -163,8 +147,6 @@ namespace Autodesk.Revit.DB
             var control = Get(index);
             controls[index] = (control.Data, control.ViewId, visible);
         }
-
-        public void Clear() => controls.Clear();
 
         private static void RequireImage(InCanvasControlData data)
         {
