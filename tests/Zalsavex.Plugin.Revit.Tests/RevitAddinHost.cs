@@ -29,8 +29,11 @@ using Zalsavex.Plugin.Revit.Resources;
 using Zalsavex.Plugin.Revit.Schemas;
 using Zalsavex.Plugin.Revit.Streaming;
 using Zalsavex.Plugin.Revit.Transactions;
+using Zalsavex.Plugin.Revit.UI;
+using Zalsavex.Plugin.Revit.UI.Abstractions;
 using Zalsavex.Plugin.Tests;
 using Zalsavex.Plugin.UI.Abstractions;
+using Zalsavex.Plugin.UI.ViewModels;
 
 namespace Zalsavex.Plugin.Revit.Tests;
 
@@ -96,9 +99,14 @@ public sealed class RevitAddinHost : IDisposable
         builder.Services
             .AddSingleton(Session.UIControlledApplication)
             .AddSingleton<IMainThreadDispatcher>(mainThread)
+            .AddSingleton<IHostWindow, HostWindow>()
             .AddSingleton<DocumentStateManager>()
+            .AddSingleton(serviceProvider =>
+                serviceProvider.GetRequiredService<DocumentStateManager>() as INoodleProjectViewModelSource)
+            .AddSingleton<INoodleViewModelHost, RevitNoodleViewModelHost>()
             .AddSingleton<RevitShapeBuilder>()
             .AddSingleton<RevitImportBridge>()
+            .AddSingleton<ISyncRequestsDispatcher, RevitSyncRequestsDispatcher>()
             .AddSingleton<ExternalEventsOrchestratorService>()
             .AddSingleton<RevitUIAutomation>()
             .AddSingleton<RevitDocumentMetadataReader>()
