@@ -222,13 +222,12 @@ namespace Autodesk.Revit.DB
     {
         private object? value;
 
-        internal Parameter(string name, BuiltInParameter builtInParameter, StorageType storageType, object? value, bool isReadOnly, Guid guid = default)
+        internal Parameter(string name, BuiltInParameter builtInParameter, StorageType storageType, object? value, bool isReadOnly)
         {
             BuiltInParameter = builtInParameter;
             StorageType = storageType;
             this.value = value;
             IsReadOnly = isReadOnly;
-            Guid = guid;
             Definition = new Definition(name, storageType == StorageType.Double ? SpecTypeId.Length : new ForgeTypeId(string.Empty));
             Id = builtInParameter != BuiltInParameter.INVALID ? new ElementId(builtInParameter) : new ElementId(Math.Abs((long)name.GetHashCode()) + 1);
         }
@@ -236,7 +235,6 @@ namespace Autodesk.Revit.DB
         public Element Element { get; internal set; } = null!;
         public Definition Definition { get; }
         public ElementId Id { get; }
-        public Guid Guid { get; }
         internal BuiltInParameter BuiltInParameter { get; }
         public StorageType StorageType { get; }
         public bool IsReadOnly { get; }
