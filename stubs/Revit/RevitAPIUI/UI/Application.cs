@@ -2,8 +2,6 @@
 // Both UI application objects are views over one StandIn.RevitSession, which holds the ribbon, panes, UI events and
 // pending external events. Written from the add-in's calls only.
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.StandIn;

@@ -3,10 +3,8 @@
 // is cancelled (as when the user presses Esc).
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.StandIn;
-using Autodesk.Revit.UI.Selection;
 
 namespace Autodesk.Revit.UI
 {

@@ -1,5 +1,4 @@
 // Stand-in for Revit's UI API (RevitAPIUI): arguments of the UI events. Written from the add-in's calls only.
-using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
