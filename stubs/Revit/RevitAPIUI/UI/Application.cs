@@ -2,8 +2,6 @@
 // Both UI application objects are views over one StandIn.RevitSession, which holds the ribbon, panes, UI events and
 // pending external events. Written from the add-in's calls only.
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.StandIn;
@@ -15,7 +13,6 @@ namespace Autodesk.Revit.UI
     {
         Failed = -1,
         Succeeded = 0,
-        Cancelled = 1,
     }
 
     public interface IExternalApplication
@@ -42,7 +39,6 @@ namespace Autodesk.Revit.UI
         }
 
         public UIApplication Application { get; }
-        public View? View => Application.ActiveUIDocument?.ActiveView;
     }
 
     /// <summary>The application as an add-in sees it while starting up.</summary>
@@ -74,23 +70,9 @@ namespace Autodesk.Revit.UI
             remove => Session.ThemeChanged -= value;
         }
 
-        public event EventHandler<IdlingEventArgs> Idling
-        {
-            add => Session.Idling += value;
-            remove => Session.Idling -= value;
-        }
-
-        public event EventHandler<ViewActivatedEventArgs> ViewActivated
-        {
-            add => Session.ViewActivated += value;
-            remove => Session.ViewActivated -= value;
-        }
-
         public void CreateRibbonTab(string tabName) => Session.Ribbon.CreateTab(tabName);
 
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => Session.Ribbon.CreatePanel(tabName, panelName);
-
-        public RibbonPanel CreateRibbonPanel(string panelName) => Session.Ribbon.CreatePanel("Add-Ins", panelName);
 
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => Session.RegisterPane(id, title, provider);
     }
@@ -98,11 +80,6 @@ namespace Autodesk.Revit.UI
     /// <summary>The running UI application: the active UI document and the UI events.</summary>
     public class UIApplication
     {
-        public UIApplication(Application application)
-        {
-            Session = RevitSession.Of(application);
-        }
-
         internal UIApplication(RevitSession session)
         {
             Session = session;
@@ -112,7 +89,6 @@ namespace Autodesk.Revit.UI
         public Application Application => Session.Application;
         public UIDocument? ActiveUIDocument => Session.ActiveUIDocument;
         public IntPtr MainWindowHandle => IntPtr.Zero;
-        public bool IsLateAddinLoading => Session.IsLateAddinLoading;
 
         public event EventHandler<IdlingEventArgs> Idling
         {
@@ -142,8 +118,6 @@ namespace Autodesk.Revit.UI
     public enum PostableCommand
     {
         Print = 1,
-        CloseActiveDocument = 2,
-        NewProject = 3,
     }
 
     public class RevitCommandId
