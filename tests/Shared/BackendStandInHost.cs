@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Web;
 using Backend.StandIn;
 using Cognito.StandIn;
@@ -61,6 +62,18 @@ internal sealed class BackendStandInHost : IAsyncDisposable
         ]);
         await app.StartAsync();
         return new BackendStandInHost(app, $"http://127.0.0.1:{apiPort}", $"http://127.0.0.1:{grpcPort}");
+    }
+
+    /// <summary>Points a settings file's "Core" section at this stand-in: every endpoint the plug-ins call.</summary>
+    public JsonNode PointCoreAt(JsonNode core)
+    {
+        core["ApiEndpoint"] = Api;
+        core["HiveEndpoint"] = Api;
+        core["GrpcEndpoint"] = Grpc;
+        core["GrpcWriteEndpoint"] = Grpc;
+        core["NotificationEndpoint"] = Api;
+        core["InstallerReleasesRepositoryUrl"] = Api + "/releases";
+        return core;
     }
 
     /// <summary>Signs in on the login page and returns its redirect to the plug-in manager.</summary>

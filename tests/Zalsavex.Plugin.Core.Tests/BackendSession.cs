@@ -61,17 +61,11 @@ internal sealed class BackendSession : IAsyncDisposable
         File.WriteAllText(session.SettingsPath, new JsonObject
         {
             ["Version"] = "0.1",
-            ["Core"] = new JsonObject
+            ["Core"] = backend.PointCoreAt(new JsonObject
             {
-                ["ApiEndpoint"] = session.Api,
-                ["HiveEndpoint"] = session.Api,
-                ["GrpcEndpoint"] = session.Grpc,
-                ["GrpcWriteEndpoint"] = session.Grpc,
-                ["NotificationEndpoint"] = session.Api,
-                ["InstallerReleasesRepositoryUrl"] = session.Api + "/releases",
                 ["EnableTelemetry"] = false,
                 ["Backend"] = backendVersion.ToString(),
-            },
+            }),
         }.ToJsonString());
         var settings = new PluginHostSettings
         {

@@ -64,16 +64,7 @@ public sealed class RevitAddinHost : IDisposable
         File.WriteAllText(settingsPath, new JsonObject
         {
             ["Version"] = "0.1",
-            ["Core"] = new JsonObject
-            {
-                ["ApiEndpoint"] = backend.Api,
-                ["HiveEndpoint"] = backend.Api,
-                ["GrpcEndpoint"] = backend.Grpc,
-                ["GrpcWriteEndpoint"] = backend.Grpc,
-                ["NotificationEndpoint"] = backend.Api,
-                ["InstallerReleasesRepositoryUrl"] = backend.Api + "/releases",
-                ["EnableTelemetry"] = false,
-            },
+            ["Core"] = backend.PointCoreAt(new JsonObject { ["EnableTelemetry"] = false }),
         }.ToJsonString());
 
         // Signed in beforehand, as the plug-in manager saves what the backend's login page hands on.

@@ -60,13 +60,7 @@ public sealed class RhinoPluginServices : IDisposable
     {
         backend = BackendStandInHost.StartAsync(null, (User, "Ann Lee")).GetAwaiter().GetResult();
         var settings = Path.Combine(Path.GetDirectoryName(typeof(PluginApplication).Assembly.Location)!, "rhino-settings.json");
-        var core = JsonNode.Parse(File.ReadAllText(settings))!["Core"]!;
-        core["ApiEndpoint"] = backend.Api;
-        core["HiveEndpoint"] = backend.Api;
-        core["NotificationEndpoint"] = backend.Api;
-        core["InstallerReleasesRepositoryUrl"] = backend.Api + "/releases";
-        core["GrpcEndpoint"] = backend.Grpc;
-        core["GrpcWriteEndpoint"] = backend.Grpc;
+        var core = backend.PointCoreAt(JsonNode.Parse(File.ReadAllText(settings))!["Core"]!);
         core["Backend"] = "Zalsavex1";
         File.WriteAllText(settings, new JsonObject { ["Version"] = "0.1", ["Core"] = core.DeepClone() }.ToJsonString());
         backend.SaveSignInAsync(User).GetAwaiter().GetResult();
