@@ -78,7 +78,11 @@ internal sealed class PluginManager : IDisposable
     {
         try
         {
+#if NET
+            var executablePath = Environment.ProcessPath;
+#else
             var executablePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+#endif
             if (string.IsNullOrEmpty(executablePath) || !File.Exists(executablePath))
             {
                 Console.Error.WriteLine("Cannot find the ZalsavexPluginManager executable path.");
