@@ -19,6 +19,7 @@ public sealed class EcsObject : AlmetiaObjectBase, IKnownAlmetiaObject, IReferab
         // same JsonDocument.
         var copy = (EcsObject)MemberwiseClone();
         copy.ObjectId = mapper.MapId(ObjectId);
+        copy.ParentObjectId = ParentObjectId is { } parentId ? mapper.MapId(parentId) : null;
         return copy;
     }
 
