@@ -29,10 +29,11 @@ public class Edge : IReference, IKnownAlmetiaObject
 
     public IKnownAlmetiaObject Copy(IIdMapper mapper, IKnownAlmetiaObject? template = null)
     {
-        // The copy gets a mapped ObjectId, but InObjectId and OutObjectId keep their source
-        // values.
+        // The copy gets a mapped ObjectId, InObjectId and OutObjectId.
         var copy = (Edge)MemberwiseClone();
         copy.ObjectId = mapper.MapId(ObjectId);
+        copy.InObjectId = mapper.MapId(InObjectId);
+        copy.OutObjectId = mapper.MapId(OutObjectId);
         return copy;
     }
 }
