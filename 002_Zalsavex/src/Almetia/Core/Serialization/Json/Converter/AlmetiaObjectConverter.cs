@@ -300,9 +300,9 @@ namespace Almetia.Core.Serialization.Json.Converter
                 case CoreAlmetiaView coreView:
                     jsonObj = ApplySourceProperties(new JsonAlmetiaView()
                     {
-                        Name = coreView.Properties[ViewName],
+                        Name = coreView.Properties.GetValueOrDefault(ViewName),
                         Target = coreView.Target == null ? null : Convert(coreView.Target, parentObjectId: parentObjectId),
-                        Camera = new JsonCamera
+                        Camera = !coreView.Properties.ContainsKey(CameraNear) ? null : new JsonCamera
                         {
                             TransformationMatrix = coreView.TransformationMatrix?.ToList(),
                             Near = Double.Parse(coreView.Properties[CameraNear]),
@@ -314,7 +314,7 @@ namespace Almetia.Core.Serialization.Json.Converter
                             Fov = Double.Parse(coreView.Properties[CameraFov]),
                             Aspect = Double.Parse(coreView.Properties[CameraAspect]),
                             Zoom = Double.Parse(coreView.Properties[CameraZoom]),
-                            ProjectionType = coreView.Properties[CameraProjectionType] ?? "perspective",
+                            ProjectionType = coreView.Properties.GetValueOrDefault(CameraProjectionType) ?? "perspective",
                         },
                         AlmetiaObjectId = almetiaObjectId,
                         ParentObjectId = parentObjectId ?? coreView.ParentObjectId,
@@ -852,7 +852,7 @@ namespace Almetia.Core.Serialization.Json.Converter
                             Target = j.Target != null ? Convert(j.Target, null, null, null, null, null, externalIdMapService, null, changeSetId) : null,
                             ParentObjectId = j.ParentObjectId ?? parentObjectId,
                             Properties = MergeViewProperties(j.Properties, j.Camera, j.Name),
-                            TransformationMatrix = (j.TransformationMatrix ?? j.Camera.TransformationMatrix)?.ToArray(),
+                            TransformationMatrix = (j.TransformationMatrix ?? j.Camera?.TransformationMatrix)?.ToArray(),
                             Snapshot = j.Snapshot,
                             ExternalProperties = coreExternalProperties,
                         };
@@ -1581,7 +1581,7 @@ namespace Almetia.Core.Serialization.Json.Converter
                 {
                     // The camera matrix is the fallback only when the view has no matrix of its
                     // own.
-                    result.TransformationMatrix = view.Camera.TransformationMatrix?.ToArray();
+                    result.TransformationMatrix = view.Camera?.TransformationMatrix?.ToArray();
                 }
             }
         }
