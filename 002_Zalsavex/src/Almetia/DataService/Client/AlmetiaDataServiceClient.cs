@@ -217,6 +217,10 @@ namespace Almetia.DataService.Client
             _logger?.LogInformation("The connection is started.");
 
             State = DataServiceClientState.Connected;
+
+            // A new connection holds no server-side subscriptions, so existing local callbacks
+            // are subscribed again.
+            await ResubscribeEvents(cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -591,9 +595,17 @@ namespace Almetia.DataService.Client
                 objectTypeCallbacks.Add(objectType, new List<Action<T>> { callback });
                 // The server is asked to subscribe only when the first callback for this project
                 // and object type is added. Later callbacks for the same pair only join the local
-                // list. If InvokeAsync fails, the local entry is already stored, so a second call
-                // would not subscribe on the server again.
-                await _hubConnection.InvokeAsync(subscribeServerSideEventName, projectId, objectType, cancellationToken);
+                // list. If InvokeAsync fails, the local entry is removed again, so a later call
+                // subscribes on the server.
+                try
+                {
+                    await _hubConnection.InvokeAsync(subscribeServerSideEventName, projectId, objectType, cancellationToken);
+                }
+                catch
+                {
+                    objectTypeCallbacks.Remove(objectType);
+                    throw;
+                }
             }
         }
 
@@ -752,6 +764,16 @@ namespace Almetia.DataService.Client
                                 "SubscribeToChangesetUpdates",
                                 pToC.Key, linkedCts.Token),
                             $"subscribe to changeset updates for project {pToC.Key}");
+                    }
+
+                    // resubscribe artifact created callbacks
+                    foreach (var pToC in _artifactCreatedEventCallbacks.Where(pToC => pToC.Value.Any()))
+                    {
+                        await RetryWithBackoff(() =>
+                            _hubConnection.InvokeAsync(
+                                "SubscribeToArtifactCreated",
+                                pToC.Key, linkedCts.Token),
+                            $"subscribe to artifact created updates for project {pToC.Key}");
                     }
 
                     // resubscribe project and object type level callbacks
