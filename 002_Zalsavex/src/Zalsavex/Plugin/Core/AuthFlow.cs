@@ -258,7 +258,7 @@ public class AuthFlow : IAuthFlow, IDisposable
                     // task.
                     throw new AuthException("There was an error refreshing the tokens.", t.Exception.InnerException);
                 }
-            }, cancellationToken);
+            }, CancellationToken.None);
             
             await refreshingAuthTask;
         }
@@ -306,9 +306,15 @@ public class AuthFlow : IAuthFlow, IDisposable
                     return null;
                 }
 
-                var loadedInfo = await UserCredentialsHelper.WaitForCredentials(CredentialsTokenSource.Token);
-                isInBrowserLogin = false;
-                return loadedInfo;
+                try
+                {
+                    var loadedInfo = await UserCredentialsHelper.WaitForCredentials(CredentialsTokenSource.Token);
+                    return loadedInfo;
+                }
+                finally
+                {
+                    isInBrowserLogin = false;
+                }
             }
             else
             {
