@@ -141,8 +141,19 @@ public abstract class BackendCommentMonitorBase<TKey> : IDisposable
     switch (comment.Target)
     {
       case Point:
-        IEnumerable<AlmetiaComment> replies = await GetCommentRepliesAsync(comment);
-        ProcessCommentUpdate(comment, replies.ToList(), true);
+        try
+        {
+          IEnumerable<AlmetiaComment> replies = await GetCommentRepliesAsync(comment);
+          ProcessCommentUpdate(comment, replies.ToList(), true);
+        }
+        catch (OperationCanceledException e)
+        {
+          logger.LogDebug(e, "Requesting comment replies was cancelled.");
+        }
+        catch (Exception e)
+        {
+          logger.LogError(e, "Encountered error GetCommentRepliesAsync.");
+        }
         break;
       case AlmetiaReference reference:
         ProcessReplyUpdate(comment, reference);
