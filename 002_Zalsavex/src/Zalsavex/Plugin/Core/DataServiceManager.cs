@@ -63,6 +63,8 @@ public sealed class DataServiceManager : IDataServiceManager, IAsyncDisposable
 
     private long _startProjectId;
 
+    private CancellationToken _clientCancellationToken;
+
     /// <summary>
     /// Flag indicating if the client has been started, and requires stop before dispose.
     /// </summary>
@@ -102,7 +104,7 @@ public sealed class DataServiceManager : IDataServiceManager, IAsyncDisposable
                 // the button only asks listeners to reload remote data.
                 if (State == DataServiceClientState.Disconnected)
                 {
-                    _ = StartAsync(_startProjectId);
+                    _ = RestartAsync();
                     return;
                 }
 
@@ -122,8 +124,7 @@ public sealed class DataServiceManager : IDataServiceManager, IAsyncDisposable
         _networkChangedTimer = new Timer(_ =>
         {
             _logger.LogDebug("Restart after network change.");
-            // Restarts with the project of the last start, not the current one after
-            // ChangeProjectAsync.
+            // Restarts with the project of the last start or project change.
             _ = StartAsync(_startProjectId);
         }, this, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
         NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
@@ -137,6 +138,9 @@ public sealed class DataServiceManager : IDataServiceManager, IAsyncDisposable
         _networkChangedTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
         _networkChangedTimer.Dispose();
 
+        _stopStartSource?.CancelAndDispose();
+        _stopStartSource = null;
+        await _startSemaphore.WaitAsync().ConfigureAwait(false);
         _startSemaphore.Dispose();
 
         await DisposeDataServiceClientAsync().ConfigureAwait(false);
@@ -178,9 +182,9 @@ public sealed class DataServiceManager : IDataServiceManager, IAsyncDisposable
     {
         if (_clientStarted)
         {
-            // Only Connected or Reconnecting clients are torn down; any other state leaves the
-            // client and the started flag untouched.
-            if (State is DataServiceClientState.Connected or DataServiceClientState.Reconnecting)
+            // Only Connected, Reconnecting or Disconnected clients are torn down; any other state
+            // leaves the client and the started flag untouched.
+            if (State is DataServiceClientState.Connected or DataServiceClientState.Reconnecting or DataServiceClientState.Disconnected)
             {
                 // Callbacks can only be removed over a live connection, so a reconnecting client
                 // is disposed without unsubscribing.
@@ -245,6 +249,8 @@ public sealed class DataServiceManager : IDataServiceManager, IAsyncDisposable
 
         try
         {
+            _startProjectId = projectId;
+
             // A project id of zero or less means no open project and only drops the current
             // project subscription.
             if (projectId > 0)
@@ -310,21 +316,32 @@ public sealed class DataServiceManager : IDataServiceManager, IAsyncDisposable
 
     private IDataServiceClient GetOrCreateDataServiceClient(CancellationToken cancellationToken)
     {
+        _clientCancellationToken = cancellationToken;
+
         // If we already have a client, use it
         if (_dataServiceClient is null)
         {
-            // The client reads its cancellation token through a delegate over the token passed on
-            // creation. A client kept from an earlier start keeps that earlier token, which may
-            // have been cancelled since.
+            // The client reads its cancellation token through a delegate over the token of the
+            // latest start, so a client kept from an earlier start follows the current token.
             _dataServiceClient = DataServiceClient.CreateDataServiceClient(
                 _coreOptionsMonitor.CurrentValue.DataServiceHub,
                 _userCredentialsProvider,
                 _authFlow,
-                () => cancellationToken);
+                () => _clientCancellationToken);
             _dataServiceClient.StateChanged += OnStateChanged;
         }
 
         return _dataServiceClient;
+    }
+
+    private async Task RestartAsync()
+    {
+        if (_clientStarted)
+        {
+            await StopAsync().ConfigureAwait(false);
+        }
+
+        await StartAsync(_startProjectId).ConfigureAwait(false);
     }
 
     private async Task DisposeDataServiceClientAsync()
