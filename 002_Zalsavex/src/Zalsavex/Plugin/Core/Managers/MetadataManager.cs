@@ -339,6 +339,10 @@ namespace Zalsavex.Plugin.Core.Managers
                 // denied.
                 return checkedPermissions is not null && permissions.All(name => checkedPermissions.TryGetValue(name, out bool value) && value);
             }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
             catch
             {
                 this.logger.LogDebug("Unable to check permissions for project.");
@@ -360,6 +364,10 @@ namespace Zalsavex.Plugin.Core.Managers
 
                     return checkedPermissions is not null && permissions.All(name => checkedPermissions.TryGetValue(name, out bool value) && value);
                 }
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
             }
             catch
             {
