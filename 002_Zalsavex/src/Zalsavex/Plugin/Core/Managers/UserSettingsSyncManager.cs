@@ -329,19 +329,17 @@ namespace Zalsavex.Plugin.Core.Managers
         {
             try
             {
-                // If nothing can be fetched, updates are applied onto empty settings and then
-                // sent, which may send values the service did not have.
-                var remoteSettings = await FetchUserSettingsAsync(syncCancelToken) ?? new UserSettings();
-
-                // Only updates queued before this point are processed in one run, and Take blocks
-                // if the queue shrank meanwhile; the worker then finishes and does not wait for
-                // later updates until it is started again.
-                int count = updateActions.Count;
-                for (int i = 0; i < count; i++)
+                // Updates are taken as they are queued until the worker is stopped.
+                while (true)
                 {
-                    var action = updateActions.Take();
-                    // Each update mutates the same settings object, so later sends carry the
-                    // earlier changes too; a send happens only when the update reports a change.
+                    var action = updateActions.Take(syncCancelToken);
+
+                    // A user with no stored settings gets null here, so the update is applied onto
+                    // empty settings and then sent. A failed fetch throws instead.
+                    var remoteSettings = await FetchUserSettingsAsync(syncCancelToken) ?? new UserSettings();
+
+                    // Each update is applied to freshly fetched settings; a send happens only
+                    // when the update reports a change.
                     var needUpdate = action.Update(remoteSettings);
 
                     if (needUpdate)
@@ -356,6 +354,10 @@ namespace Zalsavex.Plugin.Core.Managers
                         }, syncCancelToken, logger);
                     }
                 }
+            }
+            catch (OperationCanceledException) when (syncCancelToken.IsCancellationRequested)
+            {
+                logger.LogTrace("User settings sync worker canceled.");
             }
             catch (Exception ex)
             {
