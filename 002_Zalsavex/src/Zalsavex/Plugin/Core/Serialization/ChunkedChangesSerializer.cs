@@ -117,6 +117,8 @@ namespace Zalsavex.Plugin.Core.Serialization
                     // Writes the saved bytes as the first array element of the new chunk, so the
                     // changes are not converted and serialized again.
                     writer.WriteRawValue(nextChange);
+
+                    writer.Flush();
                 }
 
                 // Runs after any split so the result is counted in the chunk that actually holds
