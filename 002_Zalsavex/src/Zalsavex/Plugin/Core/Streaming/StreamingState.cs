@@ -260,13 +260,13 @@ namespace Zalsavex.Plugin.Core.Streaming
 
         public FingerprintValidationOptions GetFingerprintOptions(bool checkFingerprints, string currentPath, Fingerprint fingerprint)
         {
-            // CheckPath is true when either path is unknown. Otherwise it needs an exact,
-            // case-sensitive match, so "C:\a.3dm" against "c:\a.3dm" gives false.
+            // CheckPath is true when either path is unknown. Otherwise it needs a
+            // case-insensitive match, so "C:\a.3dm" against "c:\a.3dm" gives true.
             var result = new FingerprintValidationOptions(fingerprint)
             {
                 CheckFingerprints = checkFingerprints,
                 CheckPath = OriginalDocumentPath == null || string.IsNullOrEmpty(currentPath)
-                            || OriginalDocumentPath.Equals(currentPath)
+                            || OriginalDocumentPath.Equals(currentPath, StringComparison.OrdinalIgnoreCase)
             };
             return result;
         }
