@@ -64,6 +64,7 @@ namespace Zalsavex.Plugin.Core.Transport
             return originalContent.CopyToAsync(compressedStream).ContinueWith(tsk =>
             {
                 compressedStream?.Dispose();
+                tsk.GetAwaiter().GetResult();
             });
         }
 
