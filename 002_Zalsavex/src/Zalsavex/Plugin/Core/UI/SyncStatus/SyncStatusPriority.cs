@@ -26,7 +26,7 @@ namespace Zalsavex.Plugin.Core.UI.SyncStatus
         public override bool Equals(object obj)
         {
             var other = obj as SyncStatusPriority;
-            return other != null &&
+            return !ReferenceEquals(other, null) &&
                    value == other.value;
         }
 
