@@ -122,11 +122,11 @@ namespace Zalsavex.Plugin.Core.Text
         }
 
         /// <summary>
-        /// This overload creates a Span wrapper, not a Sub.
+        /// This overload creates a Sub wrapper.
         /// </summary>
         public NoodleFormattedTextBuilder AddSub(StyleProps style = null)
         {
-            return AddEntityWrapper(TextEntityType.Span, style);
+            return AddEntityWrapper(TextEntityType.Sub, style);
         }
 
         public void AddSup(string content, StyleProps style = null)
@@ -135,11 +135,11 @@ namespace Zalsavex.Plugin.Core.Text
         }
 
         /// <summary>
-        /// This overload creates a Span wrapper, not a Sup.
+        /// This overload creates a Sup wrapper.
         /// </summary>
         public NoodleFormattedTextBuilder AddSup(StyleProps style = null)
         {
-            return AddEntityWrapper(TextEntityType.Span, style);
+            return AddEntityWrapper(TextEntityType.Sup, style);
         }
     }
 }
