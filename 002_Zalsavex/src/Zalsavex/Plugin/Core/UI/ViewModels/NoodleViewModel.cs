@@ -295,8 +295,8 @@ public class NoodleViewModel : NotifyPropertyChangedBase, IDisposable
         try
         {
             mainSyncStatus.Connecting(EnvMode);
-            // Version.Parse throws on an empty or malformed PluginVersion; the finally still marks
-            // the status as connected before the exception reaches the caller.
+            // Version.Parse throws on an empty or malformed PluginVersion; the failure is logged,
+            // the status shows as disconnected and the plugin is treated as not deprecated.
             var version = Version.Parse(PluginVersion);
             var deprecationInfo = await PluginHost.Instance
                 .GetService<DeprecationManager>()
@@ -308,11 +308,14 @@ public class NoodleViewModel : NotifyPropertyChangedBase, IDisposable
             // Any returned deprecation info counts as deprecated; null means the version is still
             // supported.
             IsDeprecated = deprecationInfo != null;
+            mainSyncStatus.Connected(EnvMode, RefreshRemoteDataCommand);
             return IsDeprecated;
         }
-        finally
+        catch (Exception ex)
         {
-            mainSyncStatus.Connected(EnvMode, RefreshRemoteDataCommand);
+            logger.LogError(ex, "Unable to check plugin deprecation.");
+            mainSyncStatus.Disconnected(EnvMode, RefreshRemoteDataCommand);
+            return false;
         }
     }
 
