@@ -78,9 +78,10 @@ namespace Zalsavex.Plugin.Core.UI.ViewModels
         private void RegistryChanged(object sender, EventArgs e)
         {
             // First, prioritize high priority items which are not completed.
-            var current = registry.Items.FirstOrDefault(IsHighPriority);
-            // The local variable shadows the field; this checks the registry's first high-priority
-            // item, not the one being shown.
+            var current = registry.Items.FirstOrDefault(x => IsHighPriority(x) && x.Status != SyncStatusState.Completed)
+                ?? registry.Items.FirstOrDefault(IsHighPriority);
+            // The local variable shadows the field; this checks the registry's first unfinished
+            // high-priority item (else its first high-priority item), not the one being shown.
             if (current != null && current.Status != SyncStatusState.Completed)
             {
                 Current = current;
