@@ -49,6 +49,18 @@ namespace Zalsavex.Plugin.Core.UI.Views
 
                 projectModel = value;
 
+                if (currentProjects != null)
+                {
+                    currentProjects.CollectionChanged -= OnCurrentProjectsCollectionChanged;
+                }
+
+                currentProjects = projectModel?.Projects;
+
+                if (currentProjects != null)
+                {
+                    currentProjects.CollectionChanged += OnCurrentProjectsCollectionChanged;
+                }
+
                 if (projectModel is INotifyPropertyChanged inpcChanged)
                 {
                     inpcChanged.PropertyChanged += OnDataPropertyChanged;
