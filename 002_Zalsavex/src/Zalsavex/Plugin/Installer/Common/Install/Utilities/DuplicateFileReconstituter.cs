@@ -53,7 +53,7 @@ namespace Zalsavex.Plugin.Installer.Common.Install.Utilities
                 string fileName = Path.GetFileName(filePath);
 
                 // Each deduplicated file has a name of the format _DUP_16385_8445388530312872149_Some.File.With.Extensions.dll.
-                var match = Regex.Match(fileName, $"{searchTok}(\\d{{4,8}})_(\\w{{8}})_");
+                var match = Regex.Match(fileName, $"{searchTok}(\\d{{4,8}})_(\\w{{8,}}?)_");
                 // A file that starts with the token but does not match the pattern is left
                 // untouched, with no log entry or error.
                 if (match.Success) {
