@@ -26,6 +26,7 @@ namespace Zalsavex.Plugin.Installer.Common.Locators
       // paths rely on that name.
       AppId = CommonConstants.InstallationDirectoryName;
       RootAppDir = CommonPaths.InstallationPath;
+      PackagesDir = System.IO.Path.Combine(CommonPaths.InstallationPath, "packages");
       UpdateExePath = System.IO.Path.Combine(CommonPaths.InstallationPath, "Update.exe");
       AppContentDir = System.IO.Path.Combine(CommonPaths.InstallationPath, "current");
       Channel = "win";
