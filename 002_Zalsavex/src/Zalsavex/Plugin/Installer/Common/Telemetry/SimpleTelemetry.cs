@@ -61,10 +61,13 @@ namespace Zalsavex.Plugin.Installer.Common.Telemetry
     }
 
     /// <summary>
-    /// Only suppresses finalization; the providers and the logger factory are not disposed here.
+    /// Disposes the providers and the logger factory, then suppresses finalization.
     /// </summary>
     public void Dispose()
     {
+      TracerProvider?.Dispose();
+      ProcessMeterProvider?.Dispose();
+      CurrentLoggerFactory?.Dispose();
       GC.SuppressFinalize(this);
     }
 
