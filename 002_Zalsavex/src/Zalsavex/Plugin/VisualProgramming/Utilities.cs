@@ -150,8 +150,9 @@ namespace Zalsavex.Plugin.VisualProgramming
         public static System.Drawing.Bitmap ConvertToBitmap(this byte[] byteArray)
         {
             using (var stream = new MemoryStream(byteArray))
+            using (var image = new System.Drawing.Bitmap(stream))
             {
-                return new System.Drawing.Bitmap(stream);
+                return new System.Drawing.Bitmap(image);
             }
         }
 
