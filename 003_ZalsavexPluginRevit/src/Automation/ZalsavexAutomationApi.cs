@@ -141,7 +141,22 @@ namespace Zalsavex.Plugin.Revit.Automation
             };
 
             // 6. Start auth
-            var authResponse = AsyncHelper.RunSync(async () => await user.StartWithSrpAuthAsync(authRequest).ConfigureAwait(false));
+            AuthFlowResponse authResponse;
+            try
+            {
+                authResponse = AsyncHelper.RunSync(async () => await user.StartWithSrpAuthAsync(authRequest).ConfigureAwait(false));
+            }
+            catch (Exception exception)
+            {
+                logger.LogError(exception, "Login failed.");
+                return false;
+            }
+
+            if (authResponse?.AuthenticationResult is null)
+            {
+                logger.LogWarning("Login did not complete: an additional challenge is required.");
+                return false;
+            }
             // Only the refresh token is kept from the SRP result. Display name and email are saved
             // empty.
             var refreshToken = authResponse.AuthenticationResult.RefreshToken;
