@@ -457,7 +457,7 @@ namespace Zalsavex.Plugin.Revit.Comments
             }
 
             View activeView = RevitContext.UiApplication!.ActiveUIDocument!.ActiveView;
-            var context = GetContext(activeView, currentComment.Position);
+            var context = GetContext(activeView, currentComment.Position ?? XYZ.Zero);
             if (context.Hwnd == IntPtr.Zero)
             {
                 return;
