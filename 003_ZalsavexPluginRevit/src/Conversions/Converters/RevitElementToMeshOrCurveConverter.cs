@@ -194,7 +194,8 @@ internal class RevitElementToMeshOrCurveConverter : MainThreadConverterBase<Revi
 
 	/// <summary>
 	/// Builds an orthonormal world workplane for the curve, with its origin at the curve start.
-	/// The normal comes from the cross product of the start and end tangents; for a straight
+	/// The normal comes from the cross product of the start and end tangents (for an arc, of the
+	/// start tangent and the start curvature direction); for a straight
 	/// curve it is derived from world Z, then world X, crossed with the start tangent.
 	/// </summary>
 	private static DomainWorkplane? TryGetWorldCurveWorkplane(Curve curve, UnitSettings units)
@@ -205,9 +206,11 @@ internal class RevitElementToMeshOrCurveConverter : MainThreadConverterBase<Revi
 		var lengthScale = units.ToAlmetiaScale;
 		var startTangent = curve.ComputeDerivatives(0, true).BasisX.Normalize();
 		var endTangent = curve.ComputeDerivatives(1, true).BasisX.Normalize();
-		// For an arc the cross product of the end tangents is its plane normal; for a straight
-		// line it is zero.
-		var normal = startTangent.CrossProduct(endTangent);
+		// For an arc the start tangent crossed with the direction towards the centre is its plane
+		// normal for any sweep; for a straight line the cross product of the end tangents is zero.
+		var normal = curve is Arc
+			? startTangent.CrossProduct(curve.ComputeDerivatives(0, true).BasisY.Normalize())
+			: startTangent.CrossProduct(endTangent);
 
 		if (normal.GetLength() < 1e-6)
 		{
