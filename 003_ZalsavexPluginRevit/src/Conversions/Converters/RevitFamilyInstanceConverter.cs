@@ -106,7 +106,7 @@ internal class RevitFamilyInstanceConverter(
 
         // Runs after the symbol reference export and, for beams, overwrites ReferenceGeometry with
         // line-based references.
-        TryAssignBeamReferences(domainInstance, familyInstance, transform, options);
+        TryAssignBeamReferences(domainInstance, familyInstance, familyInstance.GetTotalTransform(), options);
 
         return domainInstance;
     }
