@@ -42,7 +42,7 @@ internal static class ElementExporter
             geometryElement = cache.GeometryElement(element);
             // The cached geometry is never changed; a transformed copy is used when a transform is
             // given.
-            geometryElement = transform is null ? geometryElement : geometryElement.GetTransformed(transform);
+            geometryElement = transform is null ? geometryElement : geometryElement?.GetTransformed(transform);
             if (geometryElement is null)
             {
                 throw new EmptyGeometryException(element.Id.ToString());
