@@ -338,10 +338,10 @@ internal static class GeometryExporter
                     break;
                 }
                 
-                // Transforms compose down the nesting. An instance inside an instance gets parent
-                // times child, and that combined transform is what the symbol geometry is read
+                // Symbol geometry read with a transform already carries it, so a nested instance's
+                // transform already includes its parents and is what the symbol geometry is read
                 // with.
-                var symbolTransform = transform.Multiply(instance.Transform);
+                var symbolTransform = instance.Transform;
                 foreach (var go in instance.GetSymbolGeometry(symbolTransform).Where(ge => ge != null))
                 {
                     // For GeometryInstance geometry can be found at the symbol level.
