@@ -276,8 +276,11 @@ internal static class RevitCroppedGeometryExporter
             }
 
             // The parent transform is applied after the instance's own transform, so nested
-            // geometry ends up in the outer frame.
-            Transform instanceTransform = transform.Multiply(geometryInstance.Transform);
+            // geometry ends up in the outer frame. Instance geometry already carries the instance's
+            // own transform, so only the parent transform is applied to it.
+            Transform instanceTransform = useInstanceGeometry
+                ? transform
+                : transform.Multiply(geometryInstance.Transform);
             // Whichever of instance or symbol geometry is chosen at the top is kept for the entire
             // recursion.
             GeometryElement instanceGeometry = useInstanceGeometry
