@@ -53,7 +53,7 @@ namespace Zalsavex.Plugin.Revit.Conversions.Exporters {
         Priority = priority,
         Plane = new DomainPlane {
           Origin = ToDomainPoint(origin, scale),
-          Normal = ToDomainPoint(normal, scale)
+          Normal = ToDomainAxis(normal)
         }
       };
 
