@@ -414,7 +414,7 @@ namespace Zalsavex.Plugin.Revit.Conversions.Exporters
             XYZ metricSampleXY = planCurve.Evaluate(0.5, normalized: true);
             double baseElevation = run.BaseElevation;
             double topElevation = run.TopElevation;
-            double centerZ = (baseElevation + topElevation) * 0.5;
+            double centerZ = run.GetStairs().BaseElevation + (baseElevation + topElevation) * 0.5;
             center = new XYZ(metricSampleXY.X, metricSampleXY.Y, centerZ);
             return true;
         }
@@ -468,8 +468,8 @@ namespace Zalsavex.Plugin.Revit.Conversions.Exporters
             double maxZ = double.NegativeInfinity;
             XYZ startPlan = planCurve.GetEndPoint(0);
             XYZ endPlan = planCurve.GetEndPoint(1);
-            double baseElevation = run.BaseElevation;
-            double topElevation = run.TopElevation;
+            double baseElevation = run.GetStairs().BaseElevation + run.BaseElevation;
+            double topElevation = run.GetStairs().BaseElevation + run.TopElevation;
             slopeUp = ComputeRunSlopeUp(startPlan, endPlan, baseElevation, topElevation);
 
             // These four corners are the path ends at the base and top elevations. They make sure
@@ -585,10 +585,10 @@ namespace Zalsavex.Plugin.Revit.Conversions.Exporters
                 endOrigin = solidEndOrigin;
             }
 
-            leftOrigin = center + widthAxis * minY;
-            leftNormal = widthAxis.Negate();
-            rightOrigin = center + widthAxis * maxY;
-            rightNormal = widthAxis;
+            leftOrigin = center + widthAxis * maxY;
+            leftNormal = widthAxis;
+            rightOrigin = center + widthAxis * minY;
+            rightNormal = widthAxis.Negate();
 
             // Width × slope is perpendicular to the sloped run, giving the plane parallel to the
             // stair's pitch. It is flipped to point upward so that "top" and "bottom" stay
@@ -621,7 +621,7 @@ namespace Zalsavex.Plugin.Revit.Conversions.Exporters
             topNormal = bottomNormalCandidate;
 
             XYZ metricSampleXY = planCurve.Evaluate(0.5, normalized: true);
-            double centerZ = (run.BaseElevation + run.TopElevation) * 0.5;
+            double centerZ = run.GetStairs().BaseElevation + (run.BaseElevation + run.TopElevation) * 0.5;
             centerOrigin = new XYZ(metricSampleXY.X, metricSampleXY.Y, centerZ);
             // The centre plane runs along the run and splits it lengthwise, which is why its
             // normal is the width axis.
