@@ -66,7 +66,7 @@ internal sealed class NativeBoundarySlabGeometryRule : NativeGeometryRule
             return false;
         }
 
-        if (host is Floor floor && HasSlopingArrow(floor))
+        if ((host is Floor || host is Ceiling || host is FootPrintRoof) && HasSlopingArrow(host))
         {
             return false;
         }
@@ -97,9 +97,9 @@ internal sealed class NativeBoundarySlabGeometryRule : NativeGeometryRule
             false;
     }
 
-    private static bool HasSlopingArrow(Floor floor)
+    private static bool HasSlopingArrow(HostObject floor)
     {
-        // Slope arrows are curve elements that depend on the floor; other dependent curves have no
+        // Slope arrows are curve elements that depend on the slab; other dependent curves have no
         // slope parameter and are skipped by the null check.
         foreach (var id in floor.GetDependentElements(new ElementClassFilter(typeof(CurveElement))))
         {
@@ -137,7 +137,7 @@ internal sealed class NativeBoundarySlabGeometryRule : NativeGeometryRule
         return false;
     }
 
-    private static bool HasDifferentArrowHeights(Floor floor, CurveElement arrow)
+    private static bool HasDifferentArrowHeights(HostObject floor, CurveElement arrow)
     {
         var heightAtBase = ArrowEndElevation(floor, arrow, BuiltInParameter.SLOPE_ARROW_LEVEL_START, BuiltInParameter.SLOPE_START_HEIGHT);
         var heightAtTip = ArrowEndElevation(floor, arrow, BuiltInParameter.SLOPE_ARROW_LEVEL_END, BuiltInParameter.SLOPE_END_HEIGHT);
@@ -152,12 +152,12 @@ internal sealed class NativeBoundarySlabGeometryRule : NativeGeometryRule
     }
 
     private static double ArrowEndElevation(
-        Floor floor,
+        HostObject floor,
         CurveElement arrow,
         BuiltInParameter levelParameter,
         BuiltInParameter offsetParameter)
     {
-        // An arrow end without its own level is measured from the floor's level.
+        // An arrow end without its own level is measured from the slab's level.
         var levelId = arrow.get_Parameter(levelParameter)?.AsElementId() ?? ElementId.InvalidElementId;
         if (levelId == ElementId.InvalidElementId)
         {
