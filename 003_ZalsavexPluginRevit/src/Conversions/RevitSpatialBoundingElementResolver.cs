@@ -50,9 +50,10 @@ public sealed class RevitSpatialBoundingElementResolver
             return true;
         }
 
-        // Also reached when a linked lookup misses, so a linked element id can still match a host
-        // element with the same id.
-        if (hostElementZalsavexIds.TryGetValue(elementId, out var hostId))
+        // Only elements in the host document match here; a linked lookup that misses reports no
+        // match.
+        if (linkInstanceId == -1L
+            && hostElementZalsavexIds.TryGetValue(elementId, out var hostId))
         {
             boundingEntityId = hostId;
             return true;
