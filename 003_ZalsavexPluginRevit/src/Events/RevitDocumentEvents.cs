@@ -249,13 +249,14 @@ internal sealed class RevitDocumentEvents(
       documentState.Update3dViews();
       documentState.UpdateSheetSets();
 
-      // When streaming is off, the connection was lost, or a resume is running, modified ids are
-      // queued. Added ids, deleted ids and the view visibility change are not queued on this path.
+      // When streaming is off, the connection was lost, or a resume is running, modified and added
+      // ids are queued as modified. Deleted ids and the view visibility change are not queued on this path.
       if (!documentState.StreamEnabled
         || documentState.IsConnectionLostDuringStreaming
         || documentState.IsStreamingResumeInProgress) {
 
         documentState.ModelData.ModifiedElements.UnionWith(modifiedElements);
+        documentState.ModelData.ModifiedElements.UnionWith(addedElements);
         return;
       }
 
