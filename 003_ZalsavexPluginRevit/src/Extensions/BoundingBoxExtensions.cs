@@ -12,22 +12,26 @@ namespace Zalsavex.Plugin.Revit.Extensions
             // under rotation or mirroring, hence the per-axis min/max below.
             Transform t = boundingBox.Transform;
 
-            XYZ baseP0 = t.OfPoint(boundingBox.Min);
-            XYZ baseP1 = t.OfPoint(boundingBox.Max);
+            XYZ baseP0 = boundingBox.Min;
+            XYZ baseP1 = boundingBox.Max;
 
-            // Only the two corners are transformed, so a rotated box yields the outline of its
-            // diagonal, not of all eight corners.
-            XYZ minP = new XYZ(
-                Math.Min(baseP0.X, baseP1.X),
-                Math.Min(baseP0.Y, baseP1.Y),
-                Math.Min(baseP0.Z, baseP1.Z)
-            );
+            // All eight corners are transformed, so a rotated box yields the outline of the
+            // whole box.
+            List<XYZ> corners = new List<XYZ>();
+            foreach (double x in new[] { baseP0.X, baseP1.X })
+            {
+                foreach (double y in new[] { baseP0.Y, baseP1.Y })
+                {
+                    foreach (double z in new[] { baseP0.Z, baseP1.Z })
+                    {
+                        corners.Add(t.OfPoint(new XYZ(x, y, z)));
+                    }
+                }
+            }
 
-            XYZ maxP = new XYZ(
-                Math.Max(baseP0.X, baseP1.X),
-                Math.Max(baseP0.Y, baseP1.Y),
-                Math.Max(baseP0.Z, baseP1.Z)
-            );
+            BoundingBoxXYZ bounds = FromPoints(corners);
+            XYZ minP = bounds.Min;
+            XYZ maxP = bounds.Max;
             return new Outline(minP, maxP);
         }
 
