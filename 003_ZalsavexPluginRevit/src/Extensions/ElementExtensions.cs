@@ -506,12 +506,15 @@ public static class ElementExtensions
         // Check for each optional parameter and add it to the parameters collection.
         if (optionalParameters != null)
         {
-            // We are taking the optional built-in parameters and making sure we add them to the parameters collection duplicates be damned
+            // We are taking the optional built-in parameters and making sure we add them to the parameters collection when not already present
             // iff the parameter has a value.
 #pragma warning disable CA1851
             foreach (var parameter in optionalParameters.Select(builtInParameter => element.get_Parameter(builtInParameter)).Where(p => p?.HasValue == true))
             {
-                parameters.Add(parameter);
+                if (!parameters.Any(existing => existing.Id == parameter.Id))
+                {
+                    parameters.Add(parameter);
+                }
             }
 #pragma warning restore CA1851
         }
