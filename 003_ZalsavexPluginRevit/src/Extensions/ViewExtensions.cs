@@ -550,7 +550,7 @@ namespace Zalsavex.Plugin.Revit.Extensions
                 }
                 else if (viewRect.Y.IsGreaterOrEqualTo(viewOutline.MaximumPoint.Y - verticalMarginPixelSize))
                 {
-                    targetY = viewRect.Y - viewOutline.MaximumPoint.Y - verticalMarginPixelSize;
+                    targetY = viewRect.Y - (viewRect.Y - viewOutline.MaximumPoint.Y) - verticalMarginPixelSize;
                 }
                 else if (viewRect.Y.IsLessOrEqualTo(viewOutline.MaximumPoint.Y - verticalMarginPixelSize))
                 {
