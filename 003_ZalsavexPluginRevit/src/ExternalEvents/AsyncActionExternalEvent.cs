@@ -43,7 +43,8 @@ namespace Zalsavex.Plugin.Revit.ExternalEvents
             var completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             // Only one item is held: a second call before execution replaces this one, and the
             // replaced caller waits until its own timeout or cancellation.
-            pending = new Pending(action, completion);
+            var item = new Pending(action, completion);
+            pending = item;
 
             base.Raise();
 
@@ -68,8 +69,8 @@ namespace Zalsavex.Plugin.Revit.ExternalEvents
                 && !cancellationToken.IsCancellationRequested)
             {
                 // Clears the slot so a late Execute does not run work the caller has already given
-                // up on; this may also clear a newer caller's item.
-                Interlocked.Exchange(ref pending, null);
+                // up on; a newer caller's item is left in place.
+                Interlocked.CompareExchange(ref pending, null, item);
                 return false;
             }
         }
