@@ -196,9 +196,9 @@ public sealed partial class DocumentNodeDiffer(
                         context,
                         assetId);
 
-                    // Non-short-circuit OR: both operands are already computed, so the result is
+                    // Non-short-circuit OR: all operands are already computed, so the result is
                     // the same as with ||.
-                    var elementModified = context.ForceUpdate | symbolsModified;
+                    var elementModified = context.ForceUpdate | symbolsModified | !symbolDiff.Components.Empty;
                     if (!Check(currentSymbol, previousSymbol, parentNode, context, elementModified))
                     {
                         // Skipped symbols are not recorded in symbolsWithDiffs, so a later
