@@ -89,7 +89,7 @@ public class RevitDocumentNodeUpdater(ILogger<RevitDocumentNodeUpdater> logger, 
     }
 
     /// <summary>
-    /// Recurses into each link's own document tree. A stored link is replaced by the delta node
+    /// Recurses into each link's own document tree. A stored link receives the delta node's contents
     /// only when it has a Zalsavex object ID; otherwise the stored link stays and is not merged.
     /// </summary>
     private void VisitLinkNodes(
@@ -103,9 +103,8 @@ public class RevitDocumentNodeUpdater(ILogger<RevitDocumentNodeUpdater> logger, 
                 deltaLinkNode.Value.DomainObject = link.DomainObject;
                 if (deltaLinkNode.Value.ZalsavexObjectId != null)
                 {
-                    links[deltaLinkNode.Key] = deltaLinkNode.Value;
-                    // Passes the old link as the target, so its contents are merged into that
-                    // detached node rather than into the delta node that now sits in links.
+                    // Passes the stored link as the target, so the delta's contents are merged into
+                    // the node that stays in links.
                     VisitDocumentNode(deltaLinkNode.Value, link);
                 }
                 else
