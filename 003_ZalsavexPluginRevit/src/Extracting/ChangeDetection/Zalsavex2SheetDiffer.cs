@@ -47,7 +47,7 @@ internal sealed class Zalsavex2SheetDiffer
 
         foreach (var sheet in snapshot.Sheets)
         {
-            if (!selectedIds.Contains(sheet.Key))
+            if (!selectedIds.Contains(sheet.Key) && sheet.Value is not null)
             {
                 diff.Deleted.Add(RevitSheetDifference.Delete(sheet.Key, sheet.Value));
             }
