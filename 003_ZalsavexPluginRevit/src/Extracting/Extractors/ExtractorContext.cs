@@ -95,10 +95,10 @@ public class ExtractorContext
                 continue;
             }
 
-            // The first instance per key wins, except that a nested instance replaces a non-nested
+            // The first instance per key wins, except that a non-nested instance replaces a nested
             // one; among several of the same kind the earliest stays.
             if (!instances.TryGetValue(key, out var existing) ||
-                (IsNestedLinkInstance(mainDocument, instance) && !IsNestedLinkInstance(mainDocument, existing)))
+                (!IsNestedLinkInstance(mainDocument, instance) && IsNestedLinkInstance(mainDocument, existing)))
             {
                 instances[key] = instance;
             }
