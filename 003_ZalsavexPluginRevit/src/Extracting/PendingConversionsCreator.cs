@@ -243,6 +243,13 @@ namespace Zalsavex.Plugin.Revit.Extracting
             // without null checks.
             voidCutInstanceIds ??= new HashSet<ElementId>();
 
+            // The resolver is built only at the root, before links are processed; recursive link
+            // calls keep the resolver of the root options, whose copies carry it into link options.
+            if (options.IsZalsavex2 && documentNode is RevitMainDocumentNode)
+            {
+                options.RoomBoundingElementResolver = BuildRoomBoundingElementResolver(documentNode, linkOwners);
+            }
+
             // Links are processed first; each recursive call repeats this whole sequence for the
             // linked document with its own options.
             ProcessLinks(pendingConversions, links, options, documentNode, linkOwners, modifiedLinkModelIds, cutElementIds, sectionBoxInfo, voidCutInstanceIds);
@@ -256,13 +263,6 @@ namespace Zalsavex.Plugin.Revit.Extracting
 
             if (options.IsZalsavex2)
             {
-                // The resolver is built only at the root; recursive link calls keep the resolver
-                // of the root options, whose copies carry it into link options.
-                if (documentNode is RevitMainDocumentNode)
-                {
-                    options.RoomBoundingElementResolver = BuildRoomBoundingElementResolver(documentNode, linkOwners);
-                }
-
                 // Levels are scheduled by their own scheduler before elements, and ProcessElements
                 // then skips level elements so they are not scheduled twice.
                 LevelPendingConversionsScheduler.ScheduleLevels(pendingConversions, elements, options, logger);
@@ -754,8 +754,10 @@ namespace Zalsavex.Plugin.Revit.Extracting
                 return false;
             }
 
+            // Void-cut ids belong to the host document; linked void-cut instances were already
+            // removed from their document nodes.
             PopulatePendingConversions(link, pendingConversions, convertOptions, linkOwners,
-                modifiedLinkModelIds, cutElementIds, sectionBoxInfo, voidCutInstanceIds);
+                modifiedLinkModelIds, cutElementIds, sectionBoxInfo, new HashSet<ElementId>());
 
             return true;
         }
@@ -1218,7 +1220,7 @@ namespace Zalsavex.Plugin.Revit.Extracting
                     sectionBoxInfo,
                     linkToWorld,
                     voidCutInstances,
-                    voidCutInstanceIds);
+                    new HashSet<ElementId>());
 
                 VisitLinkDocumentsForVoidCut(
                     linkNode,
