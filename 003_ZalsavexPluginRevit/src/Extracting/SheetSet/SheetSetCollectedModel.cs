@@ -332,8 +332,11 @@ namespace Zalsavex.Plugin.Revit.Extracting.SheetSet
                 if (!publishedAnnotationZalsavexIds.Add(annotation.AnnotationZalsavexId))
                     continue;
 
-                // Known to the last published scene means modify; otherwise create.
-                var changeType = existingAnnotationZalsavexIds.Contains(annotation.AnnotationZalsavexId)
+                // Known to the last published scene of a kept, uncleared asset means modify;
+                // otherwise create.
+                var changeType = !options.ShouldCreateAsset
+                                 && !options.ClearAsset
+                                 && existingAnnotationZalsavexIds.Contains(annotation.AnnotationZalsavexId)
                     ? DomainChangeType.Modify
                     : DomainChangeType.Create;
 
