@@ -466,7 +466,6 @@ internal sealed class RevitImportBridge : IDesignAppBridge
             // Later sibling meshes find this shape on the parent and append to it, so one entity
             // ends up as one shape.
             parent.Element = reference.Element;
-            parent.MeshConsumed = true;
         }
     }
 
@@ -678,7 +677,12 @@ internal sealed class RevitImportBridge : IDesignAppBridge
 
     private void AppendProjectShape(RevitImportContext importContext, DirectShape shape, RevitImportReference mesh)
     {
-        if (!TryBuildWorld(importContext, mesh.Data, out var geometry, out _)) return;
+        if (!TryBuildWorld(importContext, mesh.Data, out var geometry, out var offset)) return;
+
+        if (offset.GetLength() > 1e-9)
+        {
+            geometry = TransformGeometry(geometry, Transform.CreateTranslation(offset));
+        }
 
         shape.AppendShape(geometry);
     }
