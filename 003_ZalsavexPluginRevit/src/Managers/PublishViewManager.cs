@@ -49,7 +49,7 @@ namespace Zalsavex.Plugin.Revit.Managers
         public bool GetOrCreatePublishingView()
         {
             // Looks the view up again in case it was created or renamed since construction.
-            if (PublishingView == null)
+            if (PublishingView == null || !PublishingView.IsValidObject)
             {
                 PublishingView = GetPublishingView();
             }
@@ -79,7 +79,7 @@ namespace Zalsavex.Plugin.Revit.Managers
                 }
             }
 
-            return PublishingView != null;
+            return PublishingView != null && PublishingView.IsValidObject;
         }
 
         /// <summary>
