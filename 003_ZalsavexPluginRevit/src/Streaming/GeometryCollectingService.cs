@@ -269,6 +269,7 @@ namespace Zalsavex.Plugin.Revit.Streaming
           // The fresh full node takes over assets that the last node held but this extraction did
           // not use.
           documentNode.CopyUnusedAssets(lastDocumentNode);
+          ApplyExtractedModelSettings(documentNode);
         }
       }
 
