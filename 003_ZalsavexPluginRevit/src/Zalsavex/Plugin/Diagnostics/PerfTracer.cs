@@ -178,7 +178,11 @@ public class PerfTracer : IDisposable
     /// Example: with a Frequency of 10,000,000 ticks per second, a timestamp of 25,000,000 gives
     /// 2,500,000 µs.
     /// </summary>
-    private static long NowUs() => Stopwatch.GetTimestamp() * 1000000L / Den;
+    private static long NowUs()
+    {
+        long ts = Stopwatch.GetTimestamp();
+        return ts / Den * 1000000L + ts % Den * 1000000L / Den;
+    }
     
     private void RegisterSessionStart(int pid, long startUs)
     {
