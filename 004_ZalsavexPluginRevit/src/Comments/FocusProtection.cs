@@ -171,7 +171,8 @@ public class FocusProtection : IDisposable
                     NativeMethods.SetFocus(webViewHandle);
                 }
 
-                // Control characters map to SendKeys tokens; other characters go as literal text.
+                // Control characters map to SendKeys tokens, SendKeys special characters are enclosed
+                // in braces, and other characters go as literal text.
                 var sendKeysText = ConvertToSendKeysFormat(keyChar);
                 if (!string.IsNullOrEmpty(sendKeysText))
                 {
@@ -198,6 +199,7 @@ public class FocusProtection : IDisposable
             '\t' => "{TAB}",
             '\x1B' => "{ESC}",
             ' ' => " ", // Space character should be sent as is, not as {SPACE}
+            '+' or '^' or '%' or '~' or '(' or ')' or '{' or '}' or '[' or ']' => "{" + keyChar + "}",
             _ => keyChar.ToString(),
         };
     }
