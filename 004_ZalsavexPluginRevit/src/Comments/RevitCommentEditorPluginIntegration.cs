@@ -470,7 +470,7 @@ internal class RevitCommentEditorPluginIntegration : IRevitCommentEditorIntegrat
         }
 
         var activeView = RevitContext.UiApplication.ActiveUIDocument.ActiveView;
-        var (view, isSheetContext, commentOrigin, viewHwnd) = this.GetContext(activeView, this.currentComment.Position);
+        var (view, isSheetContext, commentOrigin, viewHwnd) = this.GetContext(activeView, this.currentComment.Position ?? XYZ.Zero);
 
         if (viewHwnd == IntPtr.Zero)
         {
