@@ -74,7 +74,7 @@ internal class RevitParametricWallConverter : MainThreadConverterBase<RevitParam
         // unconnected height at a scale of 0.3048 gives TopOffsetMeters 3.048.
         double topOffset = pendingConversion.TopLevelEntityId != Guid.Empty
             ? GetDoubleParameter(revitWall, BuiltInParameter.WALL_TOP_OFFSET) * scale
-            : GetDoubleParameter(revitWall, BuiltInParameter.WALL_HEIGHT_TYPE) * scale;
+            : GetDoubleParameter(revitWall, BuiltInParameter.WALL_USER_HEIGHT_PARAM) * scale;
 
         // BaseElevationMeters is the level elevation plus the offset, for example 3.0 + 0.5 = 3.5;
         // the two parts are also stored separately so consumers can rebuild either one.
