@@ -49,11 +49,10 @@ internal sealed class BoundarySlabPendingConversionsScheduler : NativePendingCon
         // already has an entity id. Otherwise the base class keeps the mesh path.
         if (TryResolveLevelEntityId(slab.LevelId, documentNode, out Guid levelEntityId))
         {
-            // The bool that BoundarySlab returns is ignored here. True is reported even when the
-            // slab node lacks ids and nothing is queued.
-            pendingConversions.BoundarySlab(options, node, changeType, typeEntityId, levelEntityId,
+            // The bool that BoundarySlab returns is passed on. False is reported when the slab
+            // node lacks ids and nothing is queued, so the mesh fallback applies.
+            return pendingConversions.BoundarySlab(options, node, changeType, typeEntityId, levelEntityId,
                 sectionBoxInfo);
-            return true;
         }
 
         logger.LogWarning(
