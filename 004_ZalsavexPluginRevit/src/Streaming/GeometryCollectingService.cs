@@ -131,7 +131,7 @@ namespace Zalsavex.Plugin.Revit.Streaming
                         }
                     },
                     cancellationToken,
-                    waitUntilCompleted: false);
+                    waitUntilCompleted: true);
             }
             else
             {
@@ -243,6 +243,7 @@ namespace Zalsavex.Plugin.Revit.Streaming
                     // Assets that the fresh extraction no longer references are carried over from
                     // the last node so they stay available to later deltas.
                     tempDocumentNode.CopyUnusedAssets(lastDocumentNode);
+                    ApplyExtractedModelSettings(tempDocumentNode);
                 }
             }
 
