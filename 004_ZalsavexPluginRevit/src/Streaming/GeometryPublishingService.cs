@@ -87,6 +87,8 @@ internal class GeometryPublishingService
         // during the publish collect for the next run; the finished callback puts this snapshot
         // back if the publish fails, so no change is lost.
         state.ModelData.ModifiedElements.Clear();
+        try
+        {
 
         var info = StreamTaskCreationInfo.CreateForModel(state, coreOptionsMonitor.CurrentValue.IsZalsavex2);
         var fingerprints = new FingerprintValidationOptions(
@@ -193,6 +195,12 @@ internal class GeometryPublishingService
         };
 
         return creationResult;
+        }
+        catch
+        {
+            state.ModelData.ModifiedElements.UnionWith(modifiedElements);
+            throw;
+        }
     }
 
     public async Task<StreamTaskCreationResult> CreatePublishTask(Document document, Guid? documentId, long projectId, Guid assetId, string assetName, View3D publishingView, UnitSettings units, IStreamProgressReporter progressReporter, ImmutableHashSet<ElementId> modifiedElements, CancellationToken cancellationToken, bool forceOverwrite = false, Action? overwriteCanceledHandler = null)
