@@ -158,7 +158,7 @@ public class PerfTracer : IDisposable
         var ticks = Stopwatch.GetTimestamp();
         // Converts ticks to microseconds. At 10,000,000 ticks per second, 25,000,000 ticks is
         // 2,500,000 µs.
-        return ticks * 1_000_000 / Den;
+        return ticks / Den * 1_000_000 + ticks % Den * 1_000_000 / Den;
     }
 
     private void RegisterSessionStart(int pid, long startUs)
