@@ -28,6 +28,7 @@ public class MessageBox : Window
     private readonly ILogger logger;
     public ViewModels.MessageBoxViewModel DataContext => messageBoxView.DataContext;
     private nint centerOnOwnerHwnd = IntPtr.Zero;
+    private bool isModal;
 
     public MessageBox(MessageBoxView messageBoxView, string title, IHostWindow hostWindow, ILogger logger)
     {
@@ -90,13 +91,19 @@ public class MessageBox : Window
     }
     public void CloseCancel()
     {
-        DialogResult = false;
+        if (this.isModal)
+        {
+            DialogResult = false;
+        }
         Close();
     }
 
     public void CloseOk()
     {
-        DialogResult = true;
+        if (this.isModal)
+        {
+            DialogResult = true;
+        }
         Close();
     }
     /// <summary>
@@ -124,6 +131,7 @@ public class MessageBox : Window
         {
             try
             {
+                this.isModal = true;
                 bool? result = base.ShowDialog();
                 return result;
             }
