@@ -60,6 +60,18 @@ namespace Zalsavex.Plugin.UI.Views
 
                 projectModel = value;
 
+                if (currentProjects != null)
+                {
+                    currentProjects.CollectionChanged -= OnCurrentProjectsCollectionChanged;
+                }
+
+                currentProjects = projectModel?.Projects;
+
+                if (currentProjects != null)
+                {
+                    currentProjects.CollectionChanged += OnCurrentProjectsCollectionChanged;
+                }
+
                 if (projectModel != null)
                 {
                     projectModel.PropertyChanged += OnDataPropertyChanged;
