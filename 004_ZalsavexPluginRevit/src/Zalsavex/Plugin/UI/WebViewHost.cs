@@ -197,9 +197,17 @@ public class WebViewHost : IDisposable
         wv.WebMessageReceived -= OnWebMessageReceived;
         // ProcessFailed is only attached once the core exists, so there is nothing to detach
         // before then.
-        if (wv.CoreWebView2 is not null)
+        try
         {
-            wv.CoreWebView2.ProcessFailed -= OnProcessFailed;
+            if (wv.CoreWebView2 is not null)
+            {
+                wv.CoreWebView2.ProcessFailed -= OnProcessFailed;
+            }
+        }
+        catch (Exception ex)
+        {
+            // The core may no longer be reachable once its browser process has exited.
+            logger.LogDebug(ex, "WebView2 core was not reachable while detaching ProcessFailed.");
         }
     }
 
@@ -464,7 +472,7 @@ public class WebViewHost : IDisposable
                     {
                         window.chrome.webview.postMessage({ EventName: 'enterKeydown' })
                     }
-                });
+                }, true);
                 [...document.querySelectorAll('span')].find(el => /^\u00A9 \d{4} Zalsavex$/.test((el.textContent || '').trim()))?.addEventListener('click', () => window.chrome.webview.postMessage({ EventName: 'copyrightClickedEvent' }));";
 
         _ = ExecuteAsync(executeScript);
