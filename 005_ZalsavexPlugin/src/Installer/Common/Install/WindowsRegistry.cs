@@ -53,16 +53,16 @@ namespace Zalsavex.Plugin.Installer.Common.Install
                      Path.GetDirectoryName(
                          Process.GetCurrentProcess().MainModule.FileName)));
 
-            // Grab the characters before the first hyphen. We allow for the parent folder to contain a hyphen, though:
+            // Grab the characters after the first hyphen. We allow for the parent folder to contain a hyphen, though:
             int firstHypenIndex = versionFromPathName?.IndexOf('-') ?? 0;
 
             // An index of 0 means the name starts with a hyphen, and -1 means it has none. In
             // either case the full folder name is returned.
             if (versionFromPathName != null && firstHypenIndex > 0)
             {
-                // For example, "Installer-1.2.3" returns "Installer", the part before the first
+                // For example, "Installer-1.2.3" returns "1.2.3", the part after the first
                 // hyphen.
-                versionFromPathName = versionFromPathName.Substring(0, firstHypenIndex);
+                versionFromPathName = versionFromPathName.Substring(firstHypenIndex + 1);
             }
 
             // Return name and replace if null:
