@@ -682,7 +682,7 @@ namespace Almetia.Core.Serialization.Json.Converter
                 vBaseObj.Camera = vCoreObj.Camera;
                 // This must run before the View block below, which copies CameraTarget into
                 // Target.
-                vBaseObj.CameraTarget = Convert(vCoreObj.CameraTarget, containerId);
+                vBaseObj.CameraTarget = Convert(vCoreObj.CameraTarget, containerId: containerId);
                 vBaseObj.IsConstrained = vCoreObj.IsConstrained;
                 vBaseObj.ViewerReference = Convert(vCoreObj.ViewerReference, containerId: containerId);
                 if (vBaseObj is Serialization.Json.Model.View viewBase)
