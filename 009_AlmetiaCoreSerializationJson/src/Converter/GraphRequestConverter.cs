@@ -42,9 +42,7 @@ namespace Almetia.Core.Serialization.Json.Converter
             return new EdgeTypeTraversalCondition
             {
                 EdgeTypesToTraverse = request.EdgeTypesToTraverse,
-                TraversalDirection = request.TraversalDirection == GraphTraversalDirection.Undirected
-                    ? GraphTraversalDirection.In
-                    : request.TraversalDirection
+                TraversalDirection = request.TraversalDirection
             };
         }
 
