@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -10,15 +11,15 @@ public class IsoDateTimeConverter : JsonConverter<DateTime>
 {
     public override DateTime Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
-        // Parsing uses the current culture and, without style flags, converts an offset or "Z" to
-        // local time.
-        return DateTime.Parse(reader.GetString());
+        // Parsing uses the invariant culture and keeps a trailing "Z" as UTC; an offset is still
+        // converted to local time.
+        return DateTime.Parse(reader.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
     }
 
     public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options)
     {
         // Unspecified kinds are treated as local before conversion; for example 10:00:00.1234 UTC
         // is written as "...T10:00:00.123Z", truncating below a millisecond.
-        writer.WriteStringValue(value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+        writer.WriteStringValue(value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture));
     }
 }
