@@ -29,7 +29,7 @@ public class StyleComponentConverter : JsonConverter<IStyleComponent>
         uint? discriminator = null;
         // Scanning stops at the token after the first top-level "type" property, so any later
         // duplicate is ignored.
-        while (nestedReader.Read() && !discriminator.HasValue)
+        while (nestedReader.Read() && !discriminator.HasValue && nestedReader.CurrentDepth >= depth)
         {
             if (nestedReader.CurrentDepth == depth && nestedReader.TokenType == JsonTokenType.PropertyName && nestedReader.ValueTextEquals(ObjectType))
             {
