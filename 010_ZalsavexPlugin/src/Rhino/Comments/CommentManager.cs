@@ -59,9 +59,9 @@ internal class CommentManager
         if (rhinoDoc == null)
             return;
 
-        // Deferred query, so Any and Count each scan the document again; the loop runs over the
-        // live object table.
-        var comments = rhinoDoc.Objects.Where(o => o.IsCommentObject());
+        // The query is copied into a list, so the loop does not run over the live object table
+        // while objects are purged.
+        var comments = rhinoDoc.Objects.Where(o => o.IsCommentObject()).ToList();
         if (comments.Any())
         {
             this.logger.LogDebug("Deleting {Count} comment objects from document.", comments.Count());
