@@ -445,6 +445,12 @@ internal class RhinoCommentEditorPluginIntegration : ICommentEditorPluginIntegra
             }
 
             var rhinoObject = rhinoDoc.Objects.FindId(rhinoComment.RhinoId.Value);
+            if (rhinoObject == null)
+            {
+                this.logger.LogError("Unable to delete comment, no Rhino object for comment.");
+                return;
+            }
+
             // The object is deselected before deletion, so the selection change is handled while
             // the object still exists.
             if (rhinoObject.IsSelected(false) > 0)
