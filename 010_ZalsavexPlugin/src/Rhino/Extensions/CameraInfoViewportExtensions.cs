@@ -210,6 +210,9 @@ internal static class CameraInfoViewportExtensions
         // view direction, because CameraUp need not be exactly perpendicular to it.
         Vector3d xAxis = Vector3d.CrossProduct(direction, up);
         Vector3d yAxis = Vector3d.CrossProduct(xAxis, direction);
+        xAxis.Unitize();
+        yAxis.Unitize();
+        direction.Unitize();
 
         return ConstructTransformationMatrix(xAxis, yAxis, direction, eye, origin, units);
     }
@@ -221,7 +224,7 @@ internal static class CameraInfoViewportExtensions
     {
         if (viewport.GetCameraFrame(out Plane plane))
         {
-            return ConstructTransformationMatrix(plane.XAxis, plane.YAxis, plane.ZAxis, plane.Origin, origin, units);
+            return ConstructTransformationMatrix(plane.XAxis, plane.YAxis, -plane.ZAxis, plane.Origin, origin, units);
         }
 
         throw new InvalidOperationException("Can't get camera frame");
