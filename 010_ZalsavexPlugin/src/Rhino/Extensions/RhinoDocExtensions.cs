@@ -166,11 +166,11 @@ public static class RhinoDocExtensions
     }
 
     double num;
-    // Custom units report units per meter, so the scale to meters is its inverse. For example, 4
-    // units per meter gives 0.25 meters per unit.
-    if (rhinoDoc.ModelUnitSystem == UnitSystem.CustomUnits && rhinoDoc.GetCustomUnitSystem(true, out var _, out double unitsPerMeter))
+    // Custom units report meters per custom unit, which is already the scale to meters. For example,
+    // 0.25 meters per unit gives a scale of 0.25.
+    if (rhinoDoc.ModelUnitSystem == UnitSystem.CustomUnits && rhinoDoc.GetCustomUnitSystem(true, out var _, out double metersPerCustomUnit))
     {
-      num = 1.0 / unitsPerMeter;
+      num = metersPerCustomUnit;
     }
     else
     {
