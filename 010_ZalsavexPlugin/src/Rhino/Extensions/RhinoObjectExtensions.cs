@@ -206,7 +206,7 @@ public static class RhinoObjectExtensions
     // To my knowledge, currently the only way to detect if the material is one of rhino's built-in transparent
     // materials (the gems and glass) is "smells like gem / glass". This just assumes that if that is the case,
     // then materials with opacity of 1.0 are intended to be transparent.
-    if ((renderMaterial.SmellsLikeGem || renderMaterial.SmellsLikeGlass) && material.Transparency.IsEqualTo(1d))
+    if ((renderMaterial.SmellsLikeGem || renderMaterial.SmellsLikeGlass) && material.Transparency.IsEqualTo(0d))
     {
       return new ExtractedAppearance(
         material.Name ?? defaultMaterialName,
