@@ -352,6 +352,10 @@ internal class GeometryPublishingService
                 return;
             }
 
+            streamingState.StreamEnabled = false;
+            streamingState.PublishEnabled = false;
+            streamingState.StreamProgressReporter.ReportStreamFinished(ConversionType.Geometry);
+            StopStream();
             throw;
         }
 
