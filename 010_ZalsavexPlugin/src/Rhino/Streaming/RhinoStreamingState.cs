@@ -167,7 +167,8 @@ internal class RhinoStreamingState : StreamingState, IDisposable
         this.ProjectViewModel.PropertyChanged -= this.OnProjectViewModelPropertyChanged;
         this.MentionedUsers.UserListRefreshed -= this.OnMentionedUsersUpdated;
 
-        // The backend comment monitor is not disposed here.
+        // The backend comment monitor is stopped and disposed here.
+        this.backendCommentMonitor.Dispose();
         this.ProjectViewModel.Dispose();
         this.commentsCancellationTokenSource?.Dispose();
         this.MentionedUsers.Dispose();
