@@ -92,12 +92,13 @@ namespace Almetia.Core.Model
     public static class ViewObjectExtensions
     {
         /// <summary>
-        /// ViewReference is left out here, so a referable view reference alone does not make the
-        /// object unflat. Edges, Flatten and Unflatten do include it.
+        /// Any one referable reference, the view reference included, makes the object unflat, as
+        /// Edges, Flatten and Unflatten cover the same five references.
         /// </summary>
         public static bool IsUnflat(this IViewObject viewObject)
         {
-            return viewObject.CameraTarget is IReferable cameraTargetReferable && cameraTargetReferable.IsReferable()
+            return viewObject.ViewReference is IReferable viewReferable && viewReferable.IsReferable()
+                   || viewObject.CameraTarget is IReferable cameraTargetReferable && cameraTargetReferable.IsReferable()
                    || viewObject.ViewerReference is IReferable viewerReferable && viewerReferable.IsReferable()
                    || viewObject.VisibilityReference is IReferable visibilityReferable && visibilityReferable.IsReferable()
                    || viewObject.DisplayReference is IReferable displayReferable && displayReferable.IsReferable();
