@@ -71,10 +71,10 @@ namespace Almetia.Core.Model.Assets
         }
 
         /// <summary>
-        /// Both conditions must hold: an instance without an Asset is treated as flat even when its
-        /// contents are not.
+        /// An Asset must be set: an instance without an Asset is treated as flat even when its
+        /// contents are not. Otherwise unflat contents or an unflat Asset make it unflat.
         /// </summary>
-        public override bool IsUnflat => base.IsUnflat && Asset is not null;
+        public override bool IsUnflat => Asset is not null && (base.IsUnflat || Asset is IReferable assetReferable && assetReferable.IsReferable());
 
         public override void AddEdges(IEnumerable<Edge> edges)
         {
