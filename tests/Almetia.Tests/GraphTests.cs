@@ -70,11 +70,11 @@ public class GraphTests
         Assert.NotEqual(id, EdgeIdGenerator.GenerateEdgeId(inId, outId, EdgeType.ViewReference));
         Assert.NotEqual(EdgeIdGenerator.GenerateEdgeId(inId, EdgeType.Contains), EdgeIdGenerator.GenerateEdgeId(inId, Guid.Empty, EdgeType.Contains));
 
-        // Edges are equal by id; a copy gets a mapped id but keeps its end points.
+        // Edges are equal by id; a copy gets a mapped id and mapped end points.
         var edge = new Edge { ObjectId = id, InObjectId = inId, OutObjectId = outId, EdgeType = EdgeType.Contains };
         Assert.Equal(edge, new Edge { ObjectId = id });
         var copy = (Edge)edge.Copy(new FixedMapper(Guid.Empty));
-        Assert.Equal((Guid.Empty, inId, outId), (copy.ObjectId, copy.InObjectId, copy.OutObjectId));
+        Assert.Equal((Guid.Empty, Guid.Empty, Guid.Empty), (copy.ObjectId, copy.InObjectId, copy.OutObjectId));
     }
 
     private sealed class FixedMapper : IIdMapper

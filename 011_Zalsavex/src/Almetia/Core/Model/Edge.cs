@@ -33,10 +33,12 @@ namespace Almetia.Core.Model
 
 		public IKnownAlmetiaObject Copy(IIdMapper mapper, IKnownAlmetiaObject template = null)
         {
-			// Only the edge's own id is remapped. InObjectId and OutObjectId keep their old
-			// values, so a copied edge still points at the original endpoints.
+			// The edge's own id and both endpoint ids are remapped, so a copied edge points at
+			// the copied endpoints.
 			var result = (Edge)MemberwiseClone();
 			result.ObjectId = mapper.MapId(ObjectId);
+			result.InObjectId = mapper.MapId(InObjectId);
+			result.OutObjectId = mapper.MapId(OutObjectId);
 			return result;
 		}
 
