@@ -20,7 +20,7 @@ namespace Almetia.Core.Serialization.Json.Serializer
         {
             // Writes UTC with millisecond precision, for example a local 10:30:00 at UTC+2 becomes
             // "2024-01-01T08:30:00.000Z"; finer ticks are dropped.
-            writer.WriteStringValue(value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+            writer.WriteStringValue(value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
         }
     }
 }
