@@ -315,6 +315,10 @@ public class AuthFlow : IAuthFlow, IDisposable
         }
 
         var userCredentials = userCredentialsProvider.GetUserCredentials();
+        if (userCredentials == null)
+        {
+            throw new AuthException("Cannot send/receive without being logged in.");
+        }
 
         // CheckJwtLifetime returns false for an expired token. In that case one shared refresh
         // task is created for all callers that arrive while it runs.
