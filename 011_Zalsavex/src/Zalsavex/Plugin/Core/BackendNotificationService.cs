@@ -141,6 +141,11 @@ public sealed class BackendNotificationService : IBackendNotificationService, IA
         networkChangedTimer.Dispose();
 
         optionsChangeSubscription?.Dispose();
+        // A start that is still retrying is cancelled, and its semaphore slot is awaited so the
+        // loop has finished before the semaphore and client are torn down.
+        stopStartSource?.CancelAndDispose();
+        stopStartSource = null;
+        await startSemaphore.WaitAsync().ConfigureAwait(false);
         startSemaphore.Dispose();
         ClearSubscriptionState();
 
@@ -692,6 +697,11 @@ public sealed class BackendNotificationService : IBackendNotificationService, IA
             },
             logger,
             cancellationToken).ConfigureAwait(false);
+
+            lock (notificationsClientLock)
+            {
+                clientStarted = true;
+            }
 
             // Re-subscribe any watched projects so they survive the reconnect.
             await ReopenWatchedChannelsAsync().ConfigureAwait(false);
