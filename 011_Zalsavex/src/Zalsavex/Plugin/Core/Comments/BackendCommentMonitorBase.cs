@@ -281,7 +281,9 @@ namespace Zalsavex.Plugin.Core.Comments
             if (comment.TargetPoint.HasValue)
             {
                 // Root level comment
-                _ = ProcessCommentUpdate(project, comment, null, true);
+                _ = ProcessCommentUpdate(project, comment, null, true).ContinueWith(
+                    t => logger.LogError(t.Exception, "Encountered error processing comment update {CommentId}.", comment.ObjectId),
+                    TaskContinuationOptions.OnlyOnFaulted);
             }
             else if (comment.TargetObjectId.HasValue)
             {
