@@ -101,7 +101,6 @@ namespace Zalsavex.Plugin.Core.Comments
                     logger.LogDebug("Organization users list is empty, fetching project users for organization {OrganizationId} and project {Project}.", organizationId, project.ToString());
                     retrievedUsers = await transport.GetProjectUsers(project, token);
                     fetchedUsers = (retrievedUsers?.ToList()) ?? Enumerable.Empty<DomainUser>();
-                    isOrganizationEmpty = !fetchedUsers.Any();
                 }
 
                 // The list, time and keys are updated together under the lock so no reader sees a
