@@ -83,11 +83,14 @@ public static class DomainMeshFactory
     public static DomainBaseColor ToBaseColor(System.Drawing.Color color)
         => new()
         {
-            R = color.R / 255.0,
-            G = color.G / 255.0,
-            B = color.B / 255.0,
+            R = SrgbToLinear(color.R / 255.0),
+            G = SrgbToLinear(color.G / 255.0),
+            B = SrgbToLinear(color.B / 255.0),
             ColorSpace = DomainColorSpace.Linear
         };
+
+    private static double SrgbToLinear(double c)
+        => c <= 0.04045 ? c / 12.92 : Math.Pow((c + 0.055) / 1.055, 2.4);
 
     private static DomainMesh CreateMesh(
         UniqueZalsavexObjectIdProvider zalsavexIdProvider,
