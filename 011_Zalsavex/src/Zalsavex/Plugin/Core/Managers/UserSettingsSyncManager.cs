@@ -372,6 +372,9 @@ public class UserSettingsSyncManager : IUserSettingsSyncManager, IDisposable
         {
             while (true)
             {
+                // The fetch takes the semaphore itself, so it runs before the worker holds it.
+                var remoteSettings = await FetchUserSettingsAsync(syncCancelToken);
+
                 try
                 {
                     // Holding the semaphore while the queue drains makes WaitForCompletionAsync
@@ -384,9 +387,9 @@ public class UserSettingsSyncManager : IUserSettingsSyncManager, IDisposable
                     break;
                 }
 
-                var remoteSettings = await FetchUserSettingsAsync(syncCancelToken);
                 Exception? error = null;
                 IUpdateUserSettings? updateUserSettingsAction;
+                var failedActions = new List<IUpdateUserSettings>();
 
                 // Each queued change is applied on top of the result of the previous one, so
                 // several changes fold into one settings object and the whole object is sent after
@@ -420,9 +423,12 @@ public class UserSettingsSyncManager : IUserSettingsSyncManager, IDisposable
                         error = ex;
                         // A change that fails to send goes back on the queue so it is not lost.
                         // The first error seen is rethrown only after the semaphore is released.
-                        updateActions.Add(updateUserSettingsAction);
+                        failedActions.Add(updateUserSettingsAction);
                     }
                 }
+
+                foreach (var failedAction in failedActions)
+                    updateActions.Add(failedAction);
 
                 // The semaphore must be released before any rethrow, or every later fetch and
                 // WaitForCompletionAsync would block on it.
