@@ -117,7 +117,14 @@ namespace Zalsavex.Plugin.Core.Notifications
 			SetState(NotificationsClientState.Connected);
 			// Runs after the state is set to Connected, because InvokeAsync skips the call unless
 			// the hub connection itself is connected.
-			await SubscribeToUserPermissionChangedAsync(cancellationToken).ConfigureAwait(false);
+			try
+			{
+				await ResubscribeAsync(cancellationToken).ConfigureAwait(false);
+			}
+			catch (Exception ex)
+			{
+				logger.LogError(ex, "Failed to subscribe Zalsavex 1.0 events after start.");
+			}
 			logger.LogInformation("Zalsavex 1.0 notification client connected.");
 		}
 
