@@ -90,9 +90,9 @@ namespace Zalsavex.Plugin.Core.Progress
                     progressText,
                     date);
 
-                // After a successful object publish, a nonzero sheet count is reported with the
-                // sheets-failed text.
-                if (PublishSheetsCount > 0)
+                // After a successful object publish, a nonzero sheet count of sheets that were not
+                // published is reported with the sheets-failed text.
+                if (!PublishedSheets && PublishSheetsCount > 0)
                 {
                     progressText.AddSpan(". ");
                     progressText.AddSpan(string.Format(
