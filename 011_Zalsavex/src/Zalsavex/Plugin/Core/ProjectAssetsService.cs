@@ -100,11 +100,11 @@ public sealed class ProjectAssetsService : IProjectAssetsService
             return;
         }
 
+        // Captured before switching to Syncing so RefreshCoreAsync can still tell whether this
+        // is the first sync for the project.
+        ProjectSyncStatus statusBeforeRefresh = state.Status;
         try
         {
-            // Captured before switching to Syncing so RefreshCoreAsync can still tell whether this
-            // is the first sync for the project.
-            ProjectSyncStatus statusBeforeRefresh = state.Status;
             state.Status = ProjectSyncStatus.Syncing;
             NotifySubscribers(project, state);
             await RefreshCoreAsync(project, state, statusBeforeRefresh, trigger, ct);
@@ -112,6 +112,8 @@ public sealed class ProjectAssetsService : IProjectAssetsService
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             logger.LogDebug("TryRefreshAsync cancelled for {Project}.", project);
+            state.Status = statusBeforeRefresh;
+            NotifySubscribers(project, state);
         }
         catch (Exception ex)
         {
