@@ -124,6 +124,7 @@ internal class ChunkedChangesSerializer : IDisposable
                         {
                             yield return EndChunk();
                             StartChunk(project.ProjectId);
+                            firstObjectCommitted = false;
                         }
 
                         // get size of the chunk as it was before we added new changes
@@ -148,6 +149,7 @@ internal class ChunkedChangesSerializer : IDisposable
                             yield return EndChunk();
 
                             StartChunk(project.ProjectId);
+                            firstObjectCommitted = false;
 
                             // create a raw json value from bytes copied in the stream
                             writer.WriteRawValue(overflowChangeBytes);
