@@ -72,10 +72,10 @@ public class CompressedContent : HttpContent
         };
 
         // Disposing the compression stream flushes its final block. The continuation runs whether
-        // the copy succeeds or fails, and the returned task completes without passing on a copy
+        // the copy succeeds or fails, and the returned task passes on any copy
         // error.
         return originalContent.CopyToAsync(compressedStream)
-            .ContinueWith(_ => compressedStream?.Dispose());
+            .ContinueWith(t => { compressedStream?.Dispose(); t.GetAwaiter().GetResult(); });
     }
 
     /// <summary>
