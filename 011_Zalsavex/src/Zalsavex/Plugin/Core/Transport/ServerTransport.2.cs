@@ -216,9 +216,9 @@ public sealed partial class ServerTransport : ITransport
     
     public async Task<CommunityAuthResponse> GetCommunityAuthToken(CancellationToken cancellationToken)
     {
-        // Unlike the other paths this one has no leading slash, so it is appended to ApiEndpoint
+        // Like the other paths this one starts with a slash, so it is appended to ApiEndpoint
         // as written.
-        var response = await GetHttp($"communityapi/tokenexchange/clientcredentials", cancellationToken);
+        var response = await GetHttp($"/communityapi/tokenexchange/clientcredentials", cancellationToken);
         var jsonString = await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
         return jsonString.ToObject<CommunityAuthResponse>();
     }
