@@ -53,7 +53,7 @@ public sealed partial class ServerTransport : ITransport
         // This overload sends the changes under a freshly generated asset id, so every call is
         // tied to a different asset; callers that need a known asset use the overload that takes
         // one.
-        await CreateAndSendChangesetBulk(changes, Guid.NewGuid(), project, null, cancellationToken);
+        await CreateAndSendChangesetBulk(changes, Guid.NewGuid(), project, boardId, cancellationToken);
     }
 
     public async Task CreateAndSendChangesetBulk(ICollection<DomainChange> changes,
