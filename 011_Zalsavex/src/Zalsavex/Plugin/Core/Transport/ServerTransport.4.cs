@@ -34,6 +34,7 @@ using Rhino.UI.Controls;
 using Almetia.Core.Serialization;
 using Zalsavex.Plugin.Core.Models.Data;
 using Zalsavex.Plugin.Core.Serialization.CBOR.DTO;
+using Board = Almetia.Core.Model.Board;
 namespace Zalsavex.Plugin.Core.Transport
 {
     public sealed partial class ServerTransport : ITransport
