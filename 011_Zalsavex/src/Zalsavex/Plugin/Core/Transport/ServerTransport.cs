@@ -397,10 +397,12 @@ namespace Zalsavex.Plugin.Core.Transport
             catch (HttpRequestException ex)
             {
                 logger.LogError(ex, "{MethodName}: Connection failed.", nameof(CreateAndSendChangeset));
+                throw;
             }
             catch (AuthException ex)
             {
                 logger.LogError(ex, "{MethodName}: Token authentication failed.", nameof(CreateAndSendChangeset));
+                throw;
             }
         }
 
