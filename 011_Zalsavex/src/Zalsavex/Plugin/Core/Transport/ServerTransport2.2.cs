@@ -253,9 +253,9 @@ namespace Zalsavex.Plugin.Core.Transport
 
             if (queryParameters != null)
             {
-                // As in PostJsonHttp, values are not escaped and any existing query in the URL is
+                // Keys and values are URL-escaped. As in PostJsonHttp, any existing query in the URL is
                 // replaced.
-                var queryString = string.Join("&", queryParameters.Select(kvp => $"{kvp.Key}={kvp.Value}"));
+                var queryString = string.Join("&", queryParameters.Select(kvp => $"{Uri.EscapeDataString(kvp.Key)}={Uri.EscapeDataString(kvp.Value)}"));
 
                 requestUri = new UriBuilder(requestUri)
                 {
