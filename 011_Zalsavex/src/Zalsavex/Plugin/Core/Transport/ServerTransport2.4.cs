@@ -456,8 +456,9 @@ namespace Zalsavex.Plugin.Core.Transport
                 }
                 catch (Exception ex)
                 {
-                    // non blocking
+                    // logged, then passed on to the caller
                     logger.LogError(ex, "Failed to serialize large model data dynamic asset {ModelId}", modelId);
+                    throw;
                 }
 
             }
@@ -483,7 +484,7 @@ namespace Zalsavex.Plugin.Core.Transport
             {
                 // The request stream must be completed before ResponseAsync is awaited. The server
                 // replies only after the client half-closes, so the order cannot be swapped. If no
-                // stream was ever opened, the call throws and the catch below logs it.
+                // stream was ever opened, the call throws and the catch below logs and rethrows it.
                 await call!.RequestStream.CompleteAsync().ConfigureAwait(false);
                 var response = await call
                     .ResponseAsync.WithTimeout(timeout)
@@ -494,11 +495,13 @@ namespace Zalsavex.Plugin.Core.Transport
                         "[TransportLayerV2] Changeset stream completed without success for model {ModelId} (response {Response}).",
                         modelId,
                         response);
+                    throw new InvalidOperationException($"Changeset stream completed without success for model {modelId}.");
                 }
             }
             catch (Exception ex)
             {
                 logger.LogError(ex, "Failed to complete model for Model {ModelId}.", modelId);
+                throw;
             }
         }
         #endregion
