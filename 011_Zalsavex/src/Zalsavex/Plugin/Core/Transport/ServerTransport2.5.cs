@@ -118,7 +118,7 @@ public sealed partial class ServerTransport2 : ITransport
             // Any failing status surfaces here as an exception from the success check in
             // DeleteHttp.
             await DeleteHttp(
-                url: $"/v1/projects/{project.ProjectId}",
+                url: $"/v1/projects/{project.ProjectGuid}",
                 cancellationToken: cancellationToken
             );
 
@@ -268,8 +268,8 @@ public sealed partial class ServerTransport2 : ITransport
             }
             
             var changes = new List<DomainObject>();
-            // A null client here throws NullReferenceException, which the general catch below logs
-            // and rethrows.
+            // A persistence client is created when none is supplied.
+            client ??= await GetGrpcClientAsync(GrpcServices.Persistence, cancellationToken);
             using var call = client.GetChanges(request, callOptions);
         
             // Each MoveNext awaits the next streamed message; the token passed here stops the wait
