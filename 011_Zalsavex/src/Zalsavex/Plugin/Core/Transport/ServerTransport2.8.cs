@@ -185,7 +185,7 @@ namespace Zalsavex.Plugin.Core.Transport
                     for (int i = 0; i < nodes.Count; i++)
                     {
                         Entity primaryNode = nodes[i];
-                        bool isLastEntity = isLastObject && i == nodes.Count - 1;
+                        bool isLastEntity = i == nodes.Count - 1;
                         int valueSize = primaryNode.CalculateSize();
 
                         // Stream limits are checked before this entity is counted, and only once
