@@ -49,8 +49,8 @@ namespace Zalsavex.Plugin.Core.Transport.V2.Converters
             {
                 new Component
                 {
-                    // Name components are written even when Name is null; unlike the mesh and
-                    // level converters, no empty-string fallback is applied here.
+                    // Name components are written even when Name is null; as in the mesh and
+                    // level converters, an empty-string fallback is applied here.
                     TypeTag = ComponentTypeTags.Instance,
                     Value = instance.ToByteString()
                 },
@@ -62,12 +62,12 @@ namespace Zalsavex.Plugin.Core.Transport.V2.Converters
                 new Component
                 {
                     TypeTag = ComponentTypeTags.DefaultName,
-                    Value = (new DefaultName { Name = assetInstance.Name }).ToByteString()
+                    Value = (new DefaultName { Name = assetInstance.Name ?? string.Empty }).ToByteString()
                 },
                 new Component
                 {
                     TypeTag = ComponentTypeTags.AssignedName,
-                    Value = (new AssignedName { Name = assetInstance.Name }).ToByteString()
+                    Value = (new AssignedName { Name = assetInstance.Name ?? string.Empty }).ToByteString()
                 },
             };
 
