@@ -502,16 +502,16 @@ internal static class EntityToDomainConverter
                 var sin = Math.Sin(angle);
                 var t = 1.0 - cos;
 
-                // Rodrigues' rotation formula. For a 90° turn about Z this gives m01 = -1 and m10
-                // = 1.
+                // Rodrigues' rotation formula, transposed for row vectors. For a 90° turn about Z
+                // this gives m01 = 1 and m10 = -1.
                 m00 = cos + ax * ax * t;
-                m01 = ax * ay * t - az * sin;
-                m02 = ax * az * t + ay * sin;
-                m10 = ay * ax * t + az * sin;
+                m01 = ax * ay * t + az * sin;
+                m02 = ax * az * t - ay * sin;
+                m10 = ay * ax * t - az * sin;
                 m11 = cos + ay * ay * t;
-                m12 = ay * az * t - ax * sin;
-                m20 = az * ax * t - ay * sin;
-                m21 = az * ay * t + ax * sin;
+                m12 = ay * az * t + ax * sin;
+                m20 = az * ax * t + ay * sin;
+                m21 = az * ay * t - ax * sin;
                 m22 = cos + az * az * t;
             }
             else
