@@ -69,7 +69,7 @@ class CommentManager
         {
             return;
         }
-        IEnumerable<global::Rhino.DocObjects.RhinoObject> commentRhinoObjects = rhinoDoc.Objects.Where(o => o.IsCommentObject());
+        IEnumerable<global::Rhino.DocObjects.RhinoObject> commentRhinoObjects = rhinoDoc.Objects.Where(o => o.IsCommentObject()).ToList();
         if (commentRhinoObjects.Any())
         {
             logger.LogDebug("Deleting {Count} comment objects from document.", commentRhinoObjects.Count());
