@@ -51,7 +51,7 @@ public class RhinoComment : PluginComment
         RhinoComment clone = (RhinoComment)MemberwiseClone();
         var root = RootComment;
         // A new root is made so that changing the original's TargetPoint leaves the clone's value
-        // as it was. Only the listed fields are copied, and Status is not among them.
+        // as it was. Only the listed fields are copied.
         clone.RootComment = new DomainComment
         {
             CreatedBy = root.CreatedBy,
@@ -61,7 +61,8 @@ public class RhinoComment : PluginComment
             TargetObjectId = root.TargetObjectId,
             Content = root.Content,
             CreatedTimestamp = root.CreatedTimestamp,
-            ModifiedTimestamp = root.ModifiedTimestamp
+            ModifiedTimestamp = root.ModifiedTimestamp,
+            Status = root.Status
         };
         return clone;
     }

@@ -20,10 +20,8 @@ internal partial class RhinoCommentEditorPluginIntegration
             return;
         }
 
-        // The previous state is the undo of a failed sync; Clone leaves the status out, so it is
-        // copied here.
+        // The previous state is the undo of a failed sync.
         var previousComment = rhinoComment.Clone();
-        previousComment.RootComment.Status = rhinoComment.RootComment.Status;
         rhinoComment.RootComment.Status = status.ToString();
         rhinoComment.RootComment.ModifiedBy = GetCurrentUserDisplayNameString();
 
