@@ -331,6 +331,11 @@ internal partial class RhinoCommentEditorPluginIntegration : ICommentEditorPlugi
                 return;
             }
             var rhinoObject = doc.Objects.FindId(rhinoComment.RhinoId.Value);
+            if (rhinoObject is null)
+            {
+                logger.LogError("Unable to delete comment, no object for comment.");
+                return;
+            }
             // The object is unselected before deletion so the selection-driven editor closes
             // through the normal path.
             if (rhinoObject.IsSelected(false) is not 0)
@@ -556,7 +561,7 @@ internal partial class RhinoCommentEditorPluginIntegration : ICommentEditorPlugi
         }
 
         var doc = RhinoDoc.FromRuntimeSerialNumber(pluginComment.DocumentId);
-        var currentSelectedComments = doc.Objects.GetSelectedObjects(false, false);
+        var currentSelectedComments = doc?.Objects.GetSelectedObjects(false, false) ?? Enumerable.Empty<RhinoObject>();
         // The editor updates only when exactly this comment is the selected one.
         if (currentSelectedComments.Count(o => o is CommentRhinoObject c &&
                                                c.Id == pluginComment.RhinoId) == 1)
