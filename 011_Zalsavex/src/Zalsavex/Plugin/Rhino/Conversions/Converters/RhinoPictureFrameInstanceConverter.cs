@@ -59,6 +59,7 @@ public class RhinoPictureFrameInstanceConverter : IObjectConverter
         if (brepFace.OrientationIsReversed)
         {
             plane.Flip();
+            (surfaceWidth, surfaceHeight) = (surfaceHeight, surfaceWidth);
         }
 
         var transform = Transform.ChangeBasis(plane, Plane.WorldXY);
