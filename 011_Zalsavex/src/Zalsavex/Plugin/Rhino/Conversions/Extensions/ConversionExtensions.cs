@@ -117,7 +117,7 @@ namespace Zalsavex.Plugin.Rhino.Conversions.Extensions
             {
                 polyline = curve
                     .ToPolyline(mp.Tolerance, mp.RefineAngle, mp.MinimumEdgeLength, mp.MaximumEdgeLength)
-                    .ToPolyline() ?? throw new EmptyGeometryException(rhinoObjectId);
+                    ?.ToPolyline() ?? throw new EmptyGeometryException(rhinoObjectId);
             }
 
             var points = new List<DomainPoint3D>(polyline.Count);
