@@ -253,7 +253,7 @@ namespace Zalsavex.Plugin.Rhino.Extensions
             if (viewport.GetCameraFrame(out var plane))
             {
                 return ConstructTransformationMatrix(
-                    plane.XAxis, plane.YAxis, plane.ZAxis,
+                    plane.XAxis, plane.YAxis, -plane.ZAxis,
                     plane.Origin,
                     origin,
                     units);
