@@ -155,8 +155,7 @@ internal class RhinoDocPendingConversionsList : RhinoPendingConversionsList
             // A definition box that fails IsValid is stored as BoundingBox.Empty, never as given.
             SourceProperties = SourcePropertiesProvider.CreateSourcePropertiesDomain(
                 externalId,
-                SourcePropertiesProvider.RhinoSite,
-                ModelsConstants.SubAssetsConstants.Image
+                SourcePropertiesProvider.RhinoSite
             ),
             DefinitionBoundingBox = definitionBoundingBox.IsValid
                 ? definitionBoundingBox
