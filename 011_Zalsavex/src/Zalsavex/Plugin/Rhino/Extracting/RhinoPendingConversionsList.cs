@@ -29,7 +29,7 @@ internal class RhinoPendingConversionsList : PendingConversionsList
             rhinoId,
             zalsavexId,
             hash,
-            geometryBase.GetType().Name,
+            geometryBase?.GetType().Name ?? string.Empty,
             baseColor,
             opacity,
             changeType,
