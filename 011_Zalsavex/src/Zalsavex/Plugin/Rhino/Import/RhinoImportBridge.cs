@@ -77,6 +77,11 @@ internal sealed partial class RhinoImportBridge : IDesignAppBridge
     private void PrepareRequestsForImport(
         IReadOnlyList<EntityImportRequest> requests, RhinoImportPrepared?[] prepared)
     {
+        if (requests.Count == 0)
+        {
+            return;
+        }
+
         // The unit scale is read from the context before any document exists, so these prepared
         // results use whatever scale the context carried at the start.
         var unitScale = ContextOf(requests).UnitScale;
