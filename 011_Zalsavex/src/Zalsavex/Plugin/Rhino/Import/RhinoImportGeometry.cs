@@ -228,12 +228,12 @@ internal static class RhinoImportGeometry
             return IdentityMatrix();
 
         Isometry isometry = Isometry.Parser.ParseFrom(component.Value);
-        if (isometry.Translation is null)
+        if (isometry.Translation is null && isometry.Rotation is null)
             return IdentityMatrix();
 
-        double tx = isometry.Translation.X;
-        double ty = isometry.Translation.Y;
-        double tz = isometry.Translation.Z;
+        double tx = isometry.Translation?.X ?? 0d;
+        double ty = isometry.Translation?.Y ?? 0d;
+        double tz = isometry.Translation?.Z ?? 0d;
 
         double m00 = 1d, m01 = 0d, m02 = 0d;
         double m10 = 0d, m11 = 1d, m12 = 0d;
