@@ -441,9 +441,14 @@ internal sealed class RhinoEventsManager
       return;
     }
 
-    // Returns before the drop check, so a pending Esc drop stays set until something is queued.
+    // Returns before the drop check. A pending Esc drop is cleared once the Insert command ends.
     if (assetObjects.Count == 0 && docObjects.Count == 0 && deletedIds.Count == 0)
     {
+      if (!RhinoCommandsStateTracker.InInsertCommand)
+      {
+        dropConversions = false;
+      }
+
       return;
     }
 
