@@ -80,8 +80,8 @@ internal class DocumentMetadataRepository
         try
         {
             archive.Read3dmChunkVersion(out var major, out var minor);
-            // The read is rejected only when both the major and the minor version differ.
-            if (major != MetadataMajorVersion && minor != MetadataMinorVersion)
+            // The read is rejected when the major version differs.
+            if (major != MetadataMajorVersion)
             {
                 logger.LogError("Unexpected metadata version.");
                 return;
