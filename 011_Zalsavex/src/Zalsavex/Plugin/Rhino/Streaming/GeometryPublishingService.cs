@@ -229,6 +229,7 @@ namespace Zalsavex.Plugin.Rhino.Streaming
             // The token source is assigned before any await so that the CancellationToken property
             // and a second Publish or StartStream call see streaming as already started.
             StreamCancellationTokenSource = new CancellationTokenSource();
+            var cancellationToken = StreamCancellationTokenSource.Token;
             IStreamTask streamTask;
 
             try
@@ -262,7 +263,7 @@ namespace Zalsavex.Plugin.Rhino.Streaming
             {
                 using (new TimeMeasurement("Snapshot reconstruction", logger))
                 {
-                    bool isNewAsset = await rebuilder.Reconstruct(streamingState, coreOptions.IsZalsavex2, CancellationToken);
+                    bool isNewAsset = await rebuilder.Reconstruct(streamingState, coreOptions.IsZalsavex2, cancellationToken);
                     // A reconstructed asset that already exists remotely must have its
                     // plugin-owned objects cleared before the full document is republished; a
                     // brand new asset has nothing to clear.
@@ -309,7 +310,7 @@ namespace Zalsavex.Plugin.Rhino.Streaming
             // on the same options instance before it is handed to the stream task.
             fingerprintValidationOptions.CheckFingerprints = false;
 
-            streamTask = (await CreateStreamTaskForActiveDoc(clearOptions, fingerprintValidationOptions, CancellationToken, recovery)).StreamTask;
+            streamTask = (await CreateStreamTaskForActiveDoc(clearOptions, fingerprintValidationOptions, cancellationToken, recovery)).StreamTask;
             // With nothing to send the task is completed directly rather than scheduled, which
             // still runs its finished action.
             if (!streamTask.PendingConversions.Any())
