@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Zalsavex.Plugin.Core;
@@ -31,18 +32,30 @@ internal class MainThreadDispatcher : IMainThreadDispatcher
         if (!RhinoApp.InvokeRequired)
             return function.Invoke();
 
-        // Stays at default only if the function throws, in which case the event is never set.
+        // Stays at default only if the function throws, in which case the exception is rethrown here.
         var result = default(T);
+        var error = default(ExceptionDispatchInfo);
         // Use because we need to wait for the action to complete before returning
         var handle = new ManualResetEventSlim();
         RhinoApp.InvokeOnUiThread(new Action(() =>
         {
-            result = function.Invoke();
-            handle.Set();
+            try
+            {
+                result = function.Invoke();
+            }
+            catch (Exception e)
+            {
+                error = ExceptionDispatchInfo.Capture(e);
+            }
+            finally
+            {
+                handle.Set();
+            }
         }));
         // Blocks the calling thread until the UI thread has run the function; an exception inside
-        // it leaves this wait unreleased.
+        // it is rethrown on the calling thread.
         handle.Wait();
+        error?.Throw();
         return result;
     }
 
