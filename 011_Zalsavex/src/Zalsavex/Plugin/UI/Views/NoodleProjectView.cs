@@ -53,6 +53,12 @@ namespace Zalsavex.Plugin.UI.Views
                 if (this.projectModel is INotifyPropertyChanged inpc)
                     inpc.PropertyChanged += this.OnDataPropertyChanged;
 
+                if (this.currentProjects != null)
+                    this.currentProjects.CollectionChanged -= OnCurrentProjectsCollectionChanged;
+                this.currentProjects = this.projectModel?.Projects;
+                if (this.currentProjects != null)
+                    this.currentProjects.CollectionChanged += OnCurrentProjectsCollectionChanged;
+
                 BindAccessBlockedView();
                 this.RefreshView();
             }
