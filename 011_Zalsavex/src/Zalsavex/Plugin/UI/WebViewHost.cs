@@ -467,7 +467,7 @@ public class WebViewHost : IDisposable
                     {
                         window.chrome.webview.postMessage({ EventName: 'enterKeydown' })
                     }
-                });
+                }, true);
                 [...document.querySelectorAll('span')].find(el => /^\u00A9 \d{4} Zalsavex$/.test((el.textContent || '').trim()))?.addEventListener('click', () => window.chrome.webview.postMessage({ EventName: 'copyrightClickedEvent' }));";
         _ = ExecuteAsync(js);
         // Re-applied after every navigation because a recreated control or reloaded page starts at
