@@ -334,6 +334,8 @@ namespace Zalsavex.Plugin.Core.Authentication
             }
 
             var credentials = userCredentialsProvider.GetUserCredentials();
+            if (credentials == null)
+                throw new AuthException("Cannot send/receive without being logged in.");
 
             // A threshold of 60 means a token expiring within the next minute counts as expired.
             bool success = Plugin.Auth.Auth.CheckJwtLifetime(credentials.AccessToken, 60);
