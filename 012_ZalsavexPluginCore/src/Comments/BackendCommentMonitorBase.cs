@@ -213,7 +213,9 @@ namespace Zalsavex.Plugin.Core.Comments
 			{
 				// The reply list is taken from the plugin comment already known, since a single
 				// root update carries no replies; the returned task is not awaited.
-				ProcessCommentUpdate(project, comment, null, true);
+				ProcessCommentUpdate(project, comment, null, true).ContinueWith(
+					t => logger.LogError(t.Exception, "Processing update of comment {CommentId} failed.", comment.ObjectId),
+					TaskContinuationOptions.OnlyOnFaulted);
 			}
 			else if (comment.TargetObjectId != null)
 			{
