@@ -205,11 +205,19 @@ public class EntityScheduler
             ready.Enqueue(work);
         }
 
-        // Scheduling a referenced entity marks it needed, which may make deferred members of it
-        // needed as well, so the deferred set is checked again.
+        // Scheduling a referenced entity marks it and its dependencies in that model needed, which
+        // may make deferred entities needed as well, so the deferred set is checked again.
         if (IsCrossModel(key.Model))
         {
             NeedCrossModelEntity(key.Model, key.EntityId);
+            foreach (EntityKey dependency in work.Dependencies)
+            {
+                if (dependency.Model.Equals(key.Model))
+                {
+                    NeedCrossModelEntity(key.Model, dependency.EntityId);
+                }
+            }
+
             ScheduleDeferredCrossModelEntities(key.Model, cancellationToken);
         }
     }
