@@ -230,7 +230,7 @@ namespace Zalsavex.Plugin.Core.Managers
                 logger.LogInformation("Notify project config is received for {ProjectId} project, {DocumentId} document.", project.ProjectId, documentId);
                 OnProjectConfigReceived?.Invoke(fetchedProject, documentId);
             }
-            catch (ConstraintException exc)
+            catch (Exception exc) when (exc is GetMetadataHttpException || exc is ConstraintException)
             {
                 logger.LogWarning(exc, "Failed to get metadata for {ProjectId} project, {DocumentId} document.", project.ProjectId, documentId);
                 syncStatusInfo.Disconnected(coreOptionsMonitor.CurrentValue.EnvMode, () => Request(project, documentId));
