@@ -123,10 +123,17 @@ public sealed class ZalsavexV1NotificationsClient : INotificationsClient
         }
 
         this.SetState(NotificationsClientState.Connected);
-        // Only the permission-change subscription is sent on start. Project and global callbacks
-        // registered before start are stored locally, and the hub hears of them only after a
-        // reconnect.
-        await this.SubscribeToUserPermissionChangedAsync(cancellationToken).ConfigureAwait(false);
+        // Project and global callbacks registered before start are stored locally, so they are
+        // sent to the hub here together with the permission-change subscription.
+        try
+        {
+            await this.ResubscribeAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            this.logger.LogError(ex, "Failed to subscribe Zalsavex 1.0 events after start.");
+        }
+
         this.logger.LogInformation("Zalsavex 1.0 notification client connected.");
     }
 
@@ -614,8 +621,8 @@ public sealed class ZalsavexV1NotificationsClient : INotificationsClient
             await this.InvokeAsync(HubMethodNames.SubscribeToProjectDeletionUpdatesEventName, cancellationToken);
         }
 
-        // Permission-change subscription is always requested after a reconnect, whether or not
-        // anyone registered for it.
+        // Permission-change subscription is always requested on start and after a reconnect,
+        // whether or not anyone registered for it.
         await this.SubscribeToUserPermissionChangedAsync(cancellationToken).ConfigureAwait(false);
     }
 
@@ -674,7 +681,7 @@ public sealed class ZalsavexV1NotificationsClient : INotificationsClient
     {
         // Hub calls made while not connected are skipped silently, without throwing. The local
         // callback lists still change. Subscriptions recorded while disconnected reach the hub
-        // only when ResubscribeAsync replays them after a reconnect.
+        // only when ResubscribeAsync replays them on start or after a reconnect.
         if (this.disposed || this.hubConnection.State != HubConnectionState.Connected)
         {
             return;
