@@ -319,7 +319,7 @@ public sealed class ZalsavexV2NotificationsClient : INotificationsClient
                 "Notification server health check OK ({StatusCode}).",
                 (int)response.StatusCode);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             // Caller cancelled; nothing to do.
         }
@@ -402,6 +402,7 @@ public sealed class ZalsavexV2NotificationsClient : INotificationsClient
 
         // If the token is already cancelled, Task.Run never runs the loop. The continuation still
         // runs and removes the entry.
+        ChannelHandle? handle = null;
         var task = Task.Run(
                 async () => await RunChannelAsync(channelKey, channelPath, cts.Token),
                 cts.Token)
@@ -410,7 +411,11 @@ public sealed class ZalsavexV2NotificationsClient : INotificationsClient
                 {
                     lock (channelsLock)
                     {
-                        channels.Remove(channelKey);
+                        if (channels.TryGetValue(channelKey, out var current) &&
+                            ReferenceEquals(current, handle))
+                        {
+                            channels.Remove(channelKey);
+                        }
                     }
 
                     // Dropping a finished channel can change the aggregate, e.g. from Reconnecting
@@ -419,7 +424,8 @@ public sealed class ZalsavexV2NotificationsClient : INotificationsClient
                 },
                 TaskScheduler.Default);
 
-        return new ChannelHandle(cts, task);
+        handle = new ChannelHandle(cts, task);
+        return handle;
     }
 
     private async Task StopChannelAsync(ChannelHandle handle)
