@@ -123,7 +123,7 @@ public class PluginComment
         var targetPoint = comment.TargetPoint;
         if (tp.HasValue && targetPoint.HasValue)
         {
-            return !(this.RootComment.Content.Equals(comment.Content, StringComparison.Ordinal)
+            return !(string.Equals(this.RootComment.Content, comment.Content, StringComparison.Ordinal)
                      && tp.Value.IsEqualTo(targetPoint.Value)
                      && RootComment.Status == comment.Status);
         }
