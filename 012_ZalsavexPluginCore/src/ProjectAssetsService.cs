@@ -199,14 +199,18 @@ public sealed class ProjectAssetsService : IProjectAssetsService, IDisposable
 
         // Null asks the transport for all changesets; otherwise only those after the last applied
         // one.
-        var sinceChangesetId = statusBeforeRefresh != ProjectSyncStatus.NeverSynced
+        // A previous refresh that failed or was cancelled before recording any changeset counts as
+        // a first sync, since the cache may never have been filled.
+        var isFirstSync = statusBeforeRefresh == ProjectSyncStatus.NeverSynced ||
+                          (state.LastChangesetId == null && statusBeforeRefresh is ProjectSyncStatus.Error or ProjectSyncStatus.Syncing);
+        var sinceChangesetId = !isFirstSync
             ? state.LastChangesetId
             : (Guid?)null;
 
         var changesets = await transport.GetChangesetsAsync(project.ProjectId, sinceChangesetId, ct);
 
         // First sync: fetch without any changeset comparison
-        if (statusBeforeRefresh == ProjectSyncStatus.NeverSynced)
+        if (isFirstSync)
         {
             // Picks the newest by Timestamp, so the list's order does not matter. With no
             // changesets the state records a null id and the next refresh lists from the start
