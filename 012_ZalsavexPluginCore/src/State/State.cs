@@ -13,6 +13,7 @@ namespace Zalsavex.Plugin.Core.State;
 public class State<T> : IMutableState<T>
 {
     private readonly object syncLock = new object();
+    private readonly object notifyLock = new object();
     private readonly List<Action<T>> subscribers = new List<Action<T>>();
     private T current;
 
@@ -34,38 +35,44 @@ public class State<T> : IMutableState<T>
 
     public void Update(T value)
     {
-        lock (syncLock)
+        lock (notifyLock)
         {
-            // Setting an equal value does nothing and raises no notification. Reference types
-            // without their own Equals are compared by reference.
-            if (EqualityComparer<T>.Default.Equals(current, value))
+            lock (syncLock)
             {
-                return;
+                // Setting an equal value does nothing and raises no notification. Reference types
+                // without their own Equals are compared by reference.
+                if (EqualityComparer<T>.Default.Equals(current, value))
+                {
+                    return;
+                }
+
+                current = value;
             }
 
-            current = value;
+            NotifySubscribers(value);
         }
-
-        NotifySubscribers(value);
     }
 
     public void Update(Func<T, T> updater)
     {
         T next;
-        lock (syncLock)
+        lock (notifyLock)
         {
-            // The updater runs inside the lock, so it must not call back into this state or block
-            // for long.
-            next = updater(current);
-            if (EqualityComparer<T>.Default.Equals(current, next))
+            lock (syncLock)
             {
-                return;
+                // The updater runs inside the lock, so it must not call back into this state or block
+                // for long.
+                next = updater(current);
+                if (EqualityComparer<T>.Default.Equals(current, next))
+                {
+                    return;
+                }
+
+                current = next;
             }
 
-            current = next;
+            NotifySubscribers(next);
         }
-
-        NotifySubscribers(next);
     }
 
     public IDisposable Subscribe(Action<T> observer)
