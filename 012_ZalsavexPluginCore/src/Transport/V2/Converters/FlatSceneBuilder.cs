@@ -307,10 +307,14 @@ internal sealed class FlatSceneBuilder
     }
 
     // The first title block wins, and drawing parts stored earlier are kept.
-    sheetParts.TryGetValue(parsed.MemberOfId, out var existing);
+    // A sentinel member-of id means the title block belongs to the model's own asset.
+    var sheetId = parsed.MemberOfId == PersistenceModelIdHelper.SentinelEntityId
+      ? GetCurrentModel().ShallowAsset.ObjectId
+      : parsed.MemberOfId;
+    sheetParts.TryGetValue(sheetId, out var existing);
     if (existing.TitleBlockId == Guid.Empty)
     {
-      sheetParts[parsed.MemberOfId] = new PendingSheetParts(
+      sheetParts[sheetId] = new PendingSheetParts(
         existing.DrawingContentId,
         existing.ImageId,
         titleBlockId);
