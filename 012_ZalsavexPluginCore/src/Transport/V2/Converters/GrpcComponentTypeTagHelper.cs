@@ -11,7 +11,7 @@ public static class GrpcComponentTypeTagHelper
   public static int GetComponentTypeTag(MessageDescriptor descriptor)
   {
     var options = descriptor.GetOptions();
-    if (!options.HasExtension(Aextension.OptionsExtensions.Message))
+    if (options == null || !options.HasExtension(Aextension.OptionsExtensions.Message))
     {
         return 0;
     }
