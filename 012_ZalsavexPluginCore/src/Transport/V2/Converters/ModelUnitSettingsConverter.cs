@@ -49,6 +49,7 @@ public static class ModelUnitSettingsConverter
     private static LengthUnit ToLengthUnit(DomainUnit unit) =>
         unit switch
         {
+            DomainUnit.Millimeters => LengthUnit.Mm,
             DomainUnit.Centimeters => LengthUnit.Cm,
             DomainUnit.Decimeters => LengthUnit.Dm,
             DomainUnit.Meters => LengthUnit.M,
