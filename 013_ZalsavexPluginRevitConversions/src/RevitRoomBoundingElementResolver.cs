@@ -62,9 +62,10 @@ public sealed class RevitRoomBoundingElementResolver
             return true;
         }
 
-        // Reached for host geometry, and also when a linked pair has no entry, so an unmatched
-        // linked segment can fall back to a host id equal to its element id.
-        if (hostElementZalsavexIds.TryGetValue(elementId, out var hostBoundingEntityId))
+        // Reached only for host geometry; an unmatched linked segment does not fall back to a
+        // host id equal to its element id.
+        if (linkInstanceId == -1L
+            && hostElementZalsavexIds.TryGetValue(elementId, out var hostBoundingEntityId))
         {
             boundingEntityId = hostBoundingEntityId;
             return true;
