@@ -11,17 +11,17 @@ namespace Zalsavex.Plugin.UI.Commands
         private readonly Predicate<TParam> canExecute;
 
         /// <summary>
-        /// Subscribing throws, since this command never raises CanExecuteChanged.
+        /// Subscriptions are forwarded to CommandManager.RequerySuggested.
         /// </summary>
         public event EventHandler CanExecuteChanged
         {
             add
             {
-                throw new NotSupportedException();
+                CommandManager.RequerySuggested += value;
             }
             remove
             {
-                throw new NotSupportedException();
+                CommandManager.RequerySuggested -= value;
             }
         }
 
