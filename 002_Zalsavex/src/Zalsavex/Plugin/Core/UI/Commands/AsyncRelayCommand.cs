@@ -12,17 +12,17 @@ namespace Zalsavex.Plugin.UI.Commands
         private readonly Predicate<TParam> canExecute;
 
         /// <summary>
-        /// Subscribing throws, so a UI that binds to this command and subscribes fails at once.
+        /// Subscriptions are forwarded to CommandManager.RequerySuggested.
         /// </summary>
         public event EventHandler CanExecuteChanged
         {
             add
             {
-                throw new NotSupportedException();
+                CommandManager.RequerySuggested += value;
             }
             remove
             {
-                throw new NotSupportedException();
+                CommandManager.RequerySuggested -= value;
             }
         }
 
