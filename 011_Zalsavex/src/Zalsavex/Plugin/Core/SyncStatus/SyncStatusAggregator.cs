@@ -44,7 +44,8 @@ namespace Zalsavex.Plugin.Core.SyncStatus
         /// </summary>
         private void RegistryChanged(object? sender, EventArgs e)
         {
-            var newHighPriority = registry.Items.FirstOrDefault(IsHighPriority);
+            var newHighPriority = registry.Items.FirstOrDefault(x => IsHighPriority(x) && x.Status != SyncStatusState.Completed)
+                ?? registry.Items.FirstOrDefault(IsHighPriority);
             if (newHighPriority is not null && newHighPriority.Status != SyncStatusState.Completed)
             {
                 Current = newHighPriority;
