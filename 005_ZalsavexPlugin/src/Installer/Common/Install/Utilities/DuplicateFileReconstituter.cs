@@ -47,10 +47,10 @@ namespace Zalsavex.Plugin.Installer.Common.Install.Utilities
             {
                 // Extract DUP prefix name and check RegEx:
                 string currentFileName = Path.GetFileName(file);
-                // The size has 4 to 8 digits and the hash has 8 word characters. For example,
+                // The size has 4 to 8 digits and the hash has 8 or more word characters. For example,
                 // _DUP_12345_abcdef12_lib.dll maps to the store file 12345_abcdef12.DUP and is
                 // restored as lib.dll.
-                var role = Regex.Match(currentFileName, duplicatePrefix + @"(\d{4,8})_(\w{8})_");
+                var role = Regex.Match(currentFileName, duplicatePrefix + @"(\d{4,8})_(\w{8,}?)_");
                 if (role.Success)
                 {
                     string currentFileSize = role.Groups[1].Value;
