@@ -96,11 +96,11 @@ namespace Zalsavex.Plugin.Installer.Common.Telemetry
         }
 
         /// <summary>
-        /// Only suppresses finalization. The logger factory is not disposed, so buffered telemetry
-        /// may not be flushed on shutdown.
+        /// Disposes the logger factory, then suppresses finalization.
         /// </summary>
         public void Dispose()
         {
+            CurrentLoggerFactory.Dispose();
             GC.SuppressFinalize(this);
         }
 
