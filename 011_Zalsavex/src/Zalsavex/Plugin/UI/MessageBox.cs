@@ -24,6 +24,7 @@ namespace Zalsavex.Plugin.UI
 
         public MessageBoxViewModel DataContext => messageBoxView.DataContext;
         private IntPtr centerOnOwnerHwnd = IntPtr.Zero;
+        private bool isModal;
 
         public MessageBox(MessageBoxView messageBoxView, string title, IHostWindow hostWindow, ILogger logger)
         {
@@ -92,13 +93,19 @@ namespace Zalsavex.Plugin.UI
 
         public void CloseCancel()
         {
-            DialogResult = false;
+            if (isModal)
+            {
+                DialogResult = false;
+            }
             Close();
         }
 
         public void CloseOk()
         {
-            DialogResult = true;
+            if (isModal)
+            {
+                DialogResult = true;
+            }
             Close();
         }
 
@@ -112,6 +119,7 @@ namespace Zalsavex.Plugin.UI
             {
                 try
                 {
+                    isModal = true;
                     return base.ShowDialog();
                 }
                 catch (Exception ex)
