@@ -197,9 +197,17 @@ public class WebViewHost : IDisposable
         wv.CoreWebView2InitializationCompleted -= OnCoreWebView2InitializationCompleted;
         wv.NavigationCompleted -= OnNavigationCompleted;
         wv.WebMessageReceived -= OnWebMessageReceived;
-        if (wv.CoreWebView2 != null)
+        try
         {
-            wv.CoreWebView2.ProcessFailed -= OnProcessFailed;
+            if (wv.CoreWebView2 != null)
+            {
+                wv.CoreWebView2.ProcessFailed -= OnProcessFailed;
+            }
+        }
+        catch (Exception ex)
+        {
+            // The core is no longer reachable once its browser process has exited.
+            logger.LogDebug(ex, "WebView2 core was not reachable while detaching ProcessFailed.");
         }
     }
 
