@@ -138,6 +138,9 @@ public class InstallerTests
         var duplicates = Directory.CreateDirectory(Path.Combine(apps, "DUPLICATES")).FullName;
         File.WriteAllText(Path.Combine(duplicates, "12345_abcdef12.DUP"), "shared library");
         File.WriteAllText(Path.Combine(apps, "RevitPlugin2024", "_DUP_12345_abcdef12_Shared.dll"), "");
+        // The packer's names carry a longer duplicate code too.
+        File.WriteAllText(Path.Combine(duplicates, "16385_8445388530312872149.DUP"), "resources");
+        File.WriteAllText(Path.Combine(apps, "RevitPlugin2024", "_DUP_16385_8445388530312872149_Shared.resources.dll"), "");
         InstalledTargetApps.RevitVersions = new[] { "Revit2024", "Revit2025" };
         var scanner = Scanner(apps);
         var plugins = scanner.SearchForInstallablePlugins().Where(app => app.GeneralName.StartsWith("Revit")).ToList();
@@ -151,6 +154,7 @@ public class InstallerTests
         window.GoNextCommand.Execute(null);
 
         Assert.Equal("shared library", File.ReadAllText(Path.Combine(apps, "RevitPlugin2024", "Shared.dll")));
+        Assert.Equal("resources", File.ReadAllText(Path.Combine(apps, "RevitPlugin2024", "Shared.resources.dll")));
         Assert.Equal(Path.Combine(apps, "RevitPlugin2024", "Zalsavex.Plugin.Revit2024.dll"),
             AssemblyOf(Path.Combine(AddinsFolder("2024"), "ZalsavexRevit.addin")));
         Assert.False(File.Exists(Path.Combine(revit2025.AppPluginPath, "ZalsavexRevit.addin")));
