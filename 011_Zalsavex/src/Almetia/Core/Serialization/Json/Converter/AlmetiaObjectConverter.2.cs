@@ -274,11 +274,11 @@ namespace Almetia.Core.Serialization.Json.Converter
                     }, sourceId, sourceToolId, frame.SourceProperties);
                     break;
                 case Core.Model.AlmetiaView view:
-                    // The display name is read from the properties bag under the ViewName key, so
-                    // a view whose properties lack that key cannot be converted this way.
+                    // The display name is read from the properties bag under the ViewName key; a
+                    // view whose properties lack that key gets no name.
                     obj = ApplySourceProperties(new Model.View
                     {
-                        Name = view.Properties[ViewName],
+                        Name = view.Properties.GetValueOrDefault(ViewName),
                         AlmetiaObjectId = almetiaObjectId,
                         ParentObjectId = containerId ?? view.ContainerId,
                         GalleryOrder = view.GalleryOrder,
