@@ -283,12 +283,11 @@ namespace Almetia.Core.Serialization.Json.Converter
                     serializableObj = ApplySourceProperties(serializableObj, sourceId, sourceSystem, obj.SourceProperties);
                     break;
                 case Model.AlmetiaView obj:
-                    // The name is read from the ViewName property key and cast to string. The
-                    // indexer and the cast both require that key to be present and to hold a
-                    // string.
+                    // The name is read from the ViewName property key and cast to string; a view
+                    // without that key gets no name.
                     serializableObj = new JsonModel.View
                     {
-                        Name = (string) obj.Properties[ViewName],
+                        Name = (string) obj.Properties.GetValueOrDefault(ViewName),
                         AlmetiaObjectId = almetiaObjectId,
                         GalleryOrder = obj.GalleryOrder,
                         ParentObjectId = containerId ?? obj.ContainerId,
