@@ -11,9 +11,9 @@ namespace Almetia.Core.Serialization.Json.Serializer
     {
         public override DateTime Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
-            // Parses with DateTime.Parse under the current culture; a string with a Z suffix comes
-            // back converted to local time.
-            return DateTime.Parse(reader.GetString()!);
+            // Parses with DateTime.Parse under the invariant culture; a string with a Z suffix comes
+            // back as UTC.
+            return DateTime.Parse(reader.GetString()!, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
         }
 
         public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options)
