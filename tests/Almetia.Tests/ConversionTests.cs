@@ -118,6 +118,17 @@ public class ConversionTests
     }
 
     [Fact]
+    public void AViewReadWithoutANameConvertsBackToJson()
+    {
+        var viewId = Guid.NewGuid();
+        var json = AlmetiaJsonSerializer.Serialize<JsonModel.IAlmetiaObject>(new JsonModel.View { AlmetiaObjectId = viewId, Properties = new Dictionary<string, string> { ["level"] = "L2" } });
+        var view = Assert.IsType<AlmetiaView>(AlmetiaObjectConverter.Convert(AlmetiaJsonSerializer.Deserialize<JsonModel.IAlmetiaObject>(json)));
+
+        var back = Assert.IsType<JsonModel.View>(AlmetiaObjectConverter.Convert(view));
+        Assert.Equal((viewId, null, "L2"), (back.AlmetiaObjectId, back.Name, back.Properties["level"]));
+    }
+
+    [Fact]
     public void IncomingObjectsResolveExternalIdsThroughTheMapOrStayExternal()
     {
         var mappedId = Guid.NewGuid();
