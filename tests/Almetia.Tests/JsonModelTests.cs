@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using Almetia.Core.Model.Geometry2;
@@ -110,6 +111,27 @@ public class JsonModelTests
                 Assert.Equal("wall-17", point.SourceProperties.SourceId);
             },
             o => Assert.Equal(ReferencedId, Assert.IsType<JsonModel.Reference>(o).AlmetiaObjectId));
+    }
+
+    [Fact]
+    public void TimestampsTravelAsIsoUtcTextWhateverTheCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        // Thai culture counts years in the Buddhist calendar.
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            var modified = new DateTime(2024, 1, 1, 8, 30, 0, DateTimeKind.Utc);
+            var json = AlmetiaJsonSerializer.Serialize<JsonModel.IAlmetiaObject>(new JsonModel.Board { AlmetiaObjectId = BoardId, Name = "Plan", ModifiedTimestamp = modified });
+            Assert.Contains("\"modifiedTimestamp\":\"2024-01-01T08:30:00.000Z\"", json);
+
+            var back = AlmetiaJsonSerializer.Deserialize<JsonModel.IAlmetiaObject>(json).ModifiedTimestamp!.Value;
+            Assert.Equal((modified, DateTimeKind.Utc), (back, back.Kind));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
