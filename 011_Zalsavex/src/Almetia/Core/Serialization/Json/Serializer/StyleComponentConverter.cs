@@ -30,7 +30,7 @@ namespace Almetia.Core.Serialization.Json.Serializer
             Utf8JsonReader almetiaObjectTypeReader = reader;
             int depth = almetiaObjectTypeReader.CurrentDepth + 1;
             uint? almetiaObjectType = null;
-            while (almetiaObjectTypeReader.Read() && almetiaObjectType == null)
+            while (almetiaObjectTypeReader.Read() && almetiaObjectType == null && almetiaObjectTypeReader.CurrentDepth >= depth)
             {
                 //We are in the object, check for the type property
                 if (almetiaObjectTypeReader.CurrentDepth == depth && almetiaObjectTypeReader.TokenType == JsonTokenType.PropertyName
