@@ -652,8 +652,16 @@ namespace Almetia.DataService.Client
             {
                 callbacks.Add(projectId, new List<Action<T>> { callback });
                 // Same rule as for object types: only the first callback per project triggers a
-                // server subscription.
-                await _hubConnection.InvokeAsync(subscribeServerSideEventName, projectId, cancellationToken);
+                // server subscription, and a failed call removes the local entry again.
+                try
+                {
+                    await _hubConnection.InvokeAsync(subscribeServerSideEventName, projectId, cancellationToken);
+                }
+                catch
+                {
+                    callbacks.Remove(projectId);
+                    throw;
+                }
             }
         }
 
