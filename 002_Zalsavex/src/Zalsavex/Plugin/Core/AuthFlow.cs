@@ -219,7 +219,11 @@ public class AuthFlow : IAuthFlow, IDisposable
             await refreshingAuthTask;
         }
 
-        var currentCredentials = userCredentialsProvider.GetUserCredentials()!;
+        var currentCredentials = userCredentialsProvider.GetUserCredentials();
+        if (currentCredentials == null)
+        {
+            throw new AuthException("Cannot send/receive without being logged in.");
+        }
 
         // The token counts as expired when it has less than 60 seconds left.
         if (!Auth.Auth.CheckJwtLifetime(currentCredentials.AccessToken, 60))
