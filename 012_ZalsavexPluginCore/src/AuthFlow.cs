@@ -338,6 +338,8 @@ public class AuthFlow : IAuthFlow
         // Credentials are read after any pending refresh, so the lifetime check sees tokens that
         // refresh may have updated.
         var creds = userCredentialsProvider.GetUserCredentials();
+        if (creds == null)
+            throw new AuthException("Cannot send/receive without being logged in.");
         var tokenValid = Auth.CheckJwtLifetime(creds.AccessToken);
 
         if (!tokenValid)
