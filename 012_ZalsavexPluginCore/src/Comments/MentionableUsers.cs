@@ -125,7 +125,6 @@ public class MentionableUsers : IDisposable
                 logger.LogDebug("Organization users list is empty, fetching project users for organization {OrganizationId} and project {Project}.", organizationId, project.ToString());
                 var projectUsers = (await transport.GetProjectUsers(project, token))?.ToList();
                 enumerable = projectUsers ?? Enumerable.Empty<DomainUser>();
-                isOrganizationEmpty = !enumerable.Any();
             }
 
             lock (lockObject)
