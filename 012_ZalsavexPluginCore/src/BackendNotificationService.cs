@@ -108,6 +108,11 @@ namespace Zalsavex.Plugin.Core
             this.networkChangedTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
             this.networkChangedTimer.Dispose();
             this.optionsChangeSubscription?.Dispose();
+            // A start that is still retrying is cancelled, and its semaphore slot is awaited so the
+            // loop has finished before the semaphore and client are torn down.
+            this.stopStartSource?.CancelAndDispose();
+            this.stopStartSource = null;
+            await this.startSemaphore.WaitAsync().ConfigureAwait(false);
             this.startSemaphore.Dispose();
             // Subscriptions are cleared before the client is disposed, so the client's last
             // Disconnected event can't start a replay of channels.
