@@ -372,6 +372,18 @@ public class UserSettingsSyncManager : IUserSettingsSyncManager, IDisposable
         {
             while (true)
             {
+                IUpdateUserSettings? updateUserSettingsAction;
+                try
+                {
+                    // Waits for the next queued change, so changes queued after Start are sent
+                    // too. A cancelled wait ends the worker.
+                    updateUserSettingsAction = updateActions.Take(syncCancelToken);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
+
                 // The fetch takes the semaphore itself, so it runs before the worker holds it.
                 var remoteSettings = await FetchUserSettingsAsync(syncCancelToken);
 
@@ -388,13 +400,12 @@ public class UserSettingsSyncManager : IUserSettingsSyncManager, IDisposable
                 }
 
                 Exception? error = null;
-                IUpdateUserSettings? updateUserSettingsAction;
                 var failedActions = new List<IUpdateUserSettings>();
 
                 // Each queued change is applied on top of the result of the previous one, so
                 // several changes fold into one settings object and the whole object is sent after
                 // every step.
-                while (updateActions.TryTake(out updateUserSettingsAction))
+                do
                 {
                     try
                     {
@@ -426,6 +437,7 @@ public class UserSettingsSyncManager : IUserSettingsSyncManager, IDisposable
                         failedActions.Add(updateUserSettingsAction);
                     }
                 }
+                while (updateActions.TryTake(out updateUserSettingsAction));
 
                 foreach (var failedAction in failedActions)
                     updateActions.Add(failedAction);
@@ -436,10 +448,6 @@ public class UserSettingsSyncManager : IUserSettingsSyncManager, IDisposable
 
                 if (error is not null)
                     throw error;
-
-                // The worker makes one pass and then ends. Start must run again to flush changes
-                // queued after this point.
-                break;
             }
         }
         catch (Exception ex)
