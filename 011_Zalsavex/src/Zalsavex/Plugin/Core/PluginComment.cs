@@ -145,7 +145,7 @@ public class PluginComment
         {
             // Content is compared ordinally, so a change in letter case alone counts as an update;
             // the point uses the tolerant IsEqualTo.
-            return !RootComment.Content.Equals(comment.Content, StringComparison.Ordinal)
+            return !string.Equals(RootComment.Content, comment.Content, StringComparison.Ordinal)
                 || !targetPoint.Value.IsEqualTo(commentTargetPoint.Value)
                 || RootComment.Status != comment.Status;
         }
