@@ -17,6 +17,7 @@ namespace Zalsavex.Plugin.Core.State;
 public class State<T> : IMutableState<T>, IReadOnlyState<T>
 {
     private readonly object syncLock = new();
+    private readonly object notifyLock = new();
     /// <summary>
     /// Guarded by syncLock, and subscribers are always called outside it.
     /// </summary>
@@ -35,17 +36,20 @@ public class State<T> : IMutableState<T>, IReadOnlyState<T>
 
     public void Update(T value)
     {
-        lock (syncLock)
+        lock (notifyLock)
         {
-            // An equal value causes no notification. For reference types without overridden
-            // Equals, only a new instance counts as a change.
-            if (EqualityComparer<T>.Default.Equals(current, value))
-                return;
+            lock (syncLock)
+            {
+                // An equal value causes no notification. For reference types without overridden
+                // Equals, only a new instance counts as a change.
+                if (EqualityComparer<T>.Default.Equals(current, value))
+                    return;
 
-            current = value;
+                current = value;
+            }
+
+            NotifySubscribers(value);
         }
-
-        NotifySubscribers(value);
     }
 
     /// <summary>
@@ -55,18 +59,21 @@ public class State<T> : IMutableState<T>, IReadOnlyState<T>
     public void Update(Func<T, T> updater)
     {
         T newValue;
-        lock (syncLock)
+        lock (notifyLock)
         {
-            newValue = updater(current);
-            if (EqualityComparer<T>.Default.Equals(current, newValue))
-                return;
+            lock (syncLock)
+            {
+                newValue = updater(current);
+                if (EqualityComparer<T>.Default.Equals(current, newValue))
+                    return;
 
-            current = newValue;
+                current = newValue;
+            }
+
+            // Notification runs outside syncLock but inside notifyLock, so concurrent updates
+            // reach subscribers in the order they were applied.
+            NotifySubscribers(newValue);
         }
-
-        // Notification runs outside the lock; two concurrent updates may reach subscribers in
-        // either order.
-        NotifySubscribers(newValue);
     }
 
     public IDisposable Subscribe(Action<T> observer)
