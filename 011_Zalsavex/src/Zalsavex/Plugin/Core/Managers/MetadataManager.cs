@@ -216,9 +216,9 @@ public class MetadataManager : IDisposable
     {
         try
         {
-            // Every outcome except ConstraintException ends in Connected, including a denied
-            // access check or a null project config. Other exceptions bubble up and leave the
-            // status at Connecting.
+            // Every outcome except ConstraintException and GetMetadataHttpException ends in
+            // Connected, including a denied access check or a null project config. Other
+            // exceptions bubble up and leave the status at Connecting.
             syncStatusInfo.Connecting(coreOptionsMonitor.CurrentValue.EnvMode, forGetMetadata: true);
 
             if (await CheckAccesses(project))
@@ -240,7 +240,7 @@ public class MetadataManager : IDisposable
                 syncStatusInfo.Connected(coreOptionsMonitor.CurrentValue.EnvMode);
             }
         }
-        catch (ConstraintException ex)
+        catch (Exception ex) when (ex is GetMetadataHttpException or ConstraintException)
         {
             logger.LogWarning(ex, "Failed to get metadata for {ProjectId} project, {DocumentId} document.", project.ProjectId, documentId);
             // The retry callback repeats the same project and document request. It is a no-op if
