@@ -264,6 +264,35 @@ public class BackendJobTests
     }
 
     [Fact]
+    public async Task HubCallbacksRegisteredBeforeTheStartReceiveEvents()
+    {
+        await using var session = await StartAsync(ZalsavexBackendVersion.Zalsavex1);
+        var project = await SharedProjectAsync(session);
+        var client = new Notifications.ZalsavexV1NotificationsClient(Options.CurrentValue.DataServiceHub, Get<IAuthFlow>());
+        var received = new TaskCompletionSource<DomainComment>();
+        await client.SubscribeProjectCommentUpdatesAsync(project, (_, c) => received.TrySetResult(c), None);
+        try
+        {
+            await client.StartAsync(None);
+
+            using var bob = await session.ClientAsync(Bob);
+            var comment = await UntilReceivedAsync(received, async () =>
+            {
+                var sent = new JsonObject { ["almetiaObjectType"] = 5, ["almetiaObjectId"] = Guid.NewGuid().ToString(), ["content"] = "Early" };
+                var response = await bob.PostAsJsonAsync($"/v1/projects/{project.ProjectId}/assets/{Guid.NewGuid()}/changesets",
+                    new JsonObject { ["changesetId"] = Guid.NewGuid().ToString(), ["changes"] = new JsonArray(new JsonObject { ["almetiaObject"] = sent, ["changeType"] = 1 }) });
+                response.EnsureSuccessStatusCode();
+            });
+
+            Assert.Equal("Early", comment.Content);
+        }
+        finally
+        {
+            await client.DisposeAsync();
+        }
+    }
+
+    [Fact]
     public async Task UserSettingsSyncUpdateCheckAndBackendSwitch()
     {
         await using var session = await StartAsync(ZalsavexBackendVersion.Zalsavex1);
