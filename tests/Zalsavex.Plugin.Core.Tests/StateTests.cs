@@ -56,6 +56,30 @@ public class StateTests
     }
 
     [Fact]
+    public void ConcurrentUpdatesReachSubscribersInTheOrderTheyWereApplied()
+    {
+        var state = new State.State<int>(0);
+        Task? other = null;
+        // While the first update is being announced, another thread updates the state.
+        state.Subscribe(v =>
+        {
+            if (v == 1)
+            {
+                other = Task.Run(() => state.Update(2));
+                other.Wait(500);
+            }
+        });
+        var seen = new List<int>();
+        state.Subscribe(v => { lock (seen) seen.Add(v); });
+
+        state.Update(1);
+        other!.Wait();
+
+        Assert.Equal(2, state.Current);
+        Assert.Equal(2, seen.Last());
+    }
+
+    [Fact]
     public void AssetSelectionDraftCanBeCancelledBackToTheSelectedAsset()
     {
         var coordinator = new AssetSelectionCoordinator(() => "Default name", NullLogger.Instance);
