@@ -37,8 +37,8 @@ public static class AssetInstanceToEntityConverter
         {
             new() { TypeTag = ComponentTypeTags.Instance, Value = assetInstanceRel.ToByteString() },
             new() { TypeTag = ComponentTypeTags.Isometry, Value = assetInstanceTransform.ToByteString() },
-            new() { TypeTag = ComponentTypeTags.DefaultName, Value = new DefaultName { Name = assetInstance.Name }.ToByteString() },
-            new() { TypeTag = ComponentTypeTags.AssignedName, Value = new AssignedName { Name = assetInstance.Name }.ToByteString() },
+            new() { TypeTag = ComponentTypeTags.DefaultName, Value = new DefaultName { Name = assetInstance.Name ?? string.Empty }.ToByteString() },
+            new() { TypeTag = ComponentTypeTags.AssignedName, Value = new AssignedName { Name = assetInstance.Name ?? string.Empty }.ToByteString() },
         };
 
         // A Member relationship is added only for a non-empty parent id, unlike the mesh
