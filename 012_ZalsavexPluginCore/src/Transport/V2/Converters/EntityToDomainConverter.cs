@@ -373,7 +373,7 @@ namespace Zalsavex.Plugin.Core.Transport.V2.Converters
          double r20 = 0, r21 = 0, r22 = 1;
 
          // The rotation is a rotation vector: its length is the angle in radians and its direction
-         // the axis. Example: (0, 0, π/2) turns 90° about Z, giving r00 = 0, r01 = -1, r10 = 1,
+         // the axis. Example: (0, 0, π/2) turns 90° about Z, giving r00 = 0, r01 = 1, r10 = -1,
          // r11 = 0.
          if (isometry.Rotation is { } rotation)
          {
@@ -391,17 +391,18 @@ namespace Zalsavex.Plugin.Core.Transport.V2.Converters
                var s = Math.Sin(angle);
                var oneMinusC = 1 - c;
 
-               // Rodrigues' formula for the rotation matrix about a unit axis by the given angle.
+               // Rodrigues' formula for the rotation matrix about a unit axis by the given angle,
+               // transposed for row vectors, as the translation sits in the last row.
                r00 = c + ax * ax * oneMinusC;
-               r01 = ax * ay * oneMinusC - az * s;
-               r02 = ax * az * oneMinusC + ay * s;
+               r01 = ax * ay * oneMinusC + az * s;
+               r02 = ax * az * oneMinusC - ay * s;
 
-               r10 = ay * ax * oneMinusC + az * s;
+               r10 = ay * ax * oneMinusC - az * s;
                r11 = c + ay * ay * oneMinusC;
-               r12 = ay * az * oneMinusC - ax * s;
+               r12 = ay * az * oneMinusC + ax * s;
 
-               r20 = az * ax * oneMinusC - ay * s;
-               r21 = az * ay * oneMinusC + ax * s;
+               r20 = az * ax * oneMinusC + ay * s;
+               r21 = az * ay * oneMinusC - ax * s;
                r22 = c + az * az * oneMinusC;
             }
          }
