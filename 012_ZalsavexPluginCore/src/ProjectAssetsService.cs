@@ -99,11 +99,11 @@ public sealed class ProjectAssetsService : IProjectAssetsService, IDisposable
             return;
         }
 
+        // Captured before switching to Syncing, because RefreshCoreAsync must still know
+        // whether this is the first sync.
+        var statusBeforeRefresh = state.Status;
         try
         {
-            // Captured before switching to Syncing, because RefreshCoreAsync must still know
-            // whether this is the first sync.
-            var statusBeforeRefresh = state.Status;
             state.Status = ProjectSyncStatus.Syncing;
             NotifySubscribers(project, state);
 
@@ -112,6 +112,8 @@ public sealed class ProjectAssetsService : IProjectAssetsService, IDisposable
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             logger.LogDebug("TryRefreshAsync cancelled for {Project}.", project);
+            state.Status = statusBeforeRefresh;
+            NotifySubscribers(project, state);
         }
         catch (Exception ex)
         {
