@@ -201,14 +201,19 @@ public sealed class ProjectAssetsService : IProjectAssetsService
             return;
         }
 
+        // A previous refresh that failed before recording any changeset counts as a first sync,
+        // since the cache may never have been filled.
+        bool isFirstSync = statusBeforeRefresh == ProjectSyncStatus.NeverSynced
+            || (statusBeforeRefresh == ProjectSyncStatus.Error && state.LastChangesetId == null);
+
         // A null "since" id on the first sync asks for changesets without a starting point. Later
         // refreshes ask only for those after LastChangesetId.
         IReadOnlyList<ChangesetMetadata> changesetsResponse = await transport.GetChangesetsAsync(
             project.ProjectId,
-            statusBeforeRefresh == ProjectSyncStatus.NeverSynced ? null : state.LastChangesetId,
+            isFirstSync ? null : state.LastChangesetId,
             ct);
 
-        if (statusBeforeRefresh == ProjectSyncStatus.NeverSynced)
+        if (isFirstSync)
         {
             // Picks the newest changeset by Timestamp. With an empty list the assets are still
             // fetched, and the stored id becomes null.
