@@ -165,6 +165,14 @@ namespace Zalsavex.Plugin.Core.Import
             if (IsCrossModel(key.Model))
             {
                 NeedCrossModelEntity(key.Model, key.EntityId);
+                foreach (var dependency in work.Dependencies)
+                {
+                    if (dependency.Model.Equals(key.Model))
+                    {
+                        NeedCrossModelEntity(key.Model, dependency.EntityId);
+                    }
+                }
+
                 ScheduleDeferredCrossModelEntities(key.Model, cancellationToken);
             }
         }
