@@ -201,10 +201,13 @@ internal sealed class FlatSceneBuilder
         if (titleBlockId == Guid.Empty)
             return;
 
-        // Unlike drawing content, a sentinel MemberOf is not mapped to the model id here.
-        sheetParts.TryGetValue(parsed.MemberOfId, out var existing);
+        // As for drawing content, a sentinel MemberOf is mapped to the model asset id.
+        var sheetId = parsed.MemberOfId == PersistenceModelIdHelper.SentinelEntityId
+            ? GetCurrentModel().ShallowAsset.ObjectId
+            : parsed.MemberOfId;
+        sheetParts.TryGetValue(sheetId, out var existing);
         if (existing.TitleBlockId == Guid.Empty)
-            sheetParts[parsed.MemberOfId] = new PendingSheetParts(
+            sheetParts[sheetId] = new PendingSheetParts(
                 existing.DrawingContentId,
                 existing.ImageId,
                 titleBlockId);
