@@ -12,7 +12,7 @@ namespace Zalsavex.Plugin.Core.Transport.V2.Converters
     {
       // A message with no Zalsavex option gives 0, which callers must read as "no tag".
       var options = descriptor.GetOptions();
-      if (!options.HasExtension(OptionsExtensions.Message))
+      if (options == null || !options.HasExtension(OptionsExtensions.Message))
       {
         return 0;
       }
