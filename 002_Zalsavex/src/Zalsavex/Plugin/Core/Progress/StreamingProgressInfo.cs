@@ -80,9 +80,9 @@ namespace Zalsavex.Plugin.Core.Progress
         FormatPublishText(UIStrings.StreamingProgress_PublishingSuccessed, PublishObjectsCount, assetName,
           projectName, text, date);
 
-        // In the objects-success branch, PublishSheetsCount is rendered with the sheets-failed
-        // template.
-        if (PublishSheetsCount > 0)
+        // In the objects-success branch, PublishSheetsCount of sheets that were not published is
+        // rendered with the sheets-failed template.
+        if (!PublishedSheets && PublishSheetsCount > 0)
         {
           text.AddSpan(". ", null);
           text.AddSpan(string.Format(UIStrings.StreamingProgress_PublishingSheetsFailed, PublishSheetsCount), null);
