@@ -66,6 +66,20 @@ public class EntityConverterTests
     }
 
     [Fact]
+    public void UnnamedInstanceKeepsItsTurnThroughAnEntity()
+    {
+        // A quarter turn about Z with a translation, laid out as the hosts write it: rows are the
+        // basis vectors, the translation is the last row.
+        double[] quarterTurn = [0, 1, 0, 0, -1, 0, 0, 0, 0, 0, 1, 0, 5, 6, 7, 1];
+        var instance = new DomainAssetInstance { ObjectId = Guid.NewGuid(), ReferenceAssetId = Guid.NewGuid(), TransformationMatrix = quarterTurn };
+
+        var back = Assert.IsType<DomainAssetInstance>(RoundTrip(instance));
+
+        Assert.Equal(instance.ReferenceAssetId, back.ReferenceAssetId);
+        Assert.Equal(quarterTurn, back.TransformationMatrix!.Select(v => Math.Round(v, 9)));
+    }
+
+    [Fact]
     public void MeshExportsAsGlbWithItsTrianglesAndColour()
     {
         var mesh = new DomainMesh
