@@ -28,6 +28,8 @@ using Zalsavex.Plugin.Core.Progress;
 using Zalsavex.Plugin.Core.Services;
 using Zalsavex.Plugin.Core.Streaming;
 using Zalsavex.Plugin.Core.Transport;
+using Zalsavex.Plugin.Core.Transport.V2;
+using Zalsavex.Plugin.Core.Transport.V2.Converters;
 using Zalsavex.Plugin.Core.Utilities;
 using Zalsavex.Plugin.Core.Vendored.Velopack;
 using static Zalsavex.Plugin.Core.Tests.BackendSession;
@@ -179,6 +181,28 @@ public class BackendJobTests
         Assert.Equal("Level 2", Assert.IsType<DomainLevel>(Assert.Single(changes, c => c is DomainLevel)).Name);
         var scene = await transport.GetFlatSceneState(project, modelId, true, true, None);
         Assert.Equal(["Level 1", "Level 2"], scene.OfType<DomainLevel>().Select(l => l.Name).Order());
+    }
+
+    [Fact]
+    public async Task ImportingAModelBringsInTheEntityItPlacesFromAnotherModelWithItsParent()
+    {
+        await using var session = await StartAsync(ZalsavexBackendVersion.Zalsavex2);
+        var project = (await Get<ITransport>().CreateProject("Design", null, null, None))!;
+        var (hostId, linkedId, parentId, memberId) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        var instance = GrpcRelationshipFactory.CreateSameModelInstance(memberId);
+        instance.Model = new Zalsavex.Extension.V1.ModelReference { ModelId = Bytes(linkedId), ModelVersion = 1 };
+        var member = new Entity { EntityId = Bytes(memberId), Components = { new Component { TypeTag = ComponentTypeTags.Member, Value = GrpcRelationshipFactory.CreateMember(parentId).ToByteString() } } };
+        var placement = new Entity { EntityId = Bytes(Guid.NewGuid()), Components = { new Component { TypeTag = ComponentTypeTags.Instance, Value = instance.ToByteString() } } };
+        var persistence = await session.PersistenceAsync(Ann);
+        var projectId = Bytes(project.ProjectGuid!.Value);
+        await persistence.ApplyChangesetAsync(new Changeset { ProjectId = projectId, ModelId = Bytes(linkedId), Changes = { new Entity { EntityId = Bytes(parentId) }, member } });
+        await persistence.ApplyChangesetAsync(new Changeset { ProjectId = projectId, ModelId = Bytes(hostId), Changes = { placement } });
+
+        var bridge = new RecordingBridge();
+        await Get<SyncCoordinator>().Import(new SyncOptions(hostId, DesignAppTargetModel.New, new ProgressReporter(), bridge, new DesignAppImportContext()), None);
+
+        Assert.Contains(bridge.Requests, r => r.Key.EntityId == parentId);
+        Assert.Contains(bridge.Requests, r => r.Key.EntityId == memberId);
     }
 
     [Fact]
@@ -358,6 +382,8 @@ public class BackendJobTests
             new DesignAppConverter([new FixedConverter(model, level)]), new StreamProgressReporter(), Get<ITransport>(),
             Get<IS3Transport>(), Options.CurrentValue, NullLogger.Instance, None).Start();
     }
+
+    private static ByteString Bytes(Guid id) => ByteString.CopyFrom(id.ToByteArray(bigEndian: true));
 
     private static async Task<Guid> OrganizationIdAsync()
     {
