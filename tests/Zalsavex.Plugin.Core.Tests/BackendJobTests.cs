@@ -109,6 +109,29 @@ public class BackendJobTests
     }
 
     [Fact]
+    public async Task ACancelledAssetsRefreshTellsSubscribersItIsNoLongerSyncing()
+    {
+        await using var session = await StartAsync(ZalsavexBackendVersion.Zalsavex1);
+        var project = (await Get<ITransport>().CreateProject("Tower", await OrganizationIdAsync(), null, None))!;
+        var assets = Get<IProjectAssetsService>();
+        using var cancel = new CancellationTokenSource();
+        var statuses = new List<ProjectSyncStatus>();
+        // The caller gives up as soon as the refresh starts.
+        using var subscription = assets.Subscribe(project, snapshot =>
+        {
+            statuses.Add(snapshot.Status);
+            if (snapshot.Status == ProjectSyncStatus.Syncing)
+            {
+                cancel.Cancel();
+            }
+        });
+
+        await assets.TryRefreshAsync(project, RefreshTrigger.User, cancel.Token);
+
+        Assert.Equal([ProjectSyncStatus.Syncing, ProjectSyncStatus.NeverSynced], statuses);
+    }
+
+    [Fact]
     public async Task PublishingToBackend1UploadsTheRepresentationAndSendsTheChangesetAndItsArtifacts()
     {
         await using var session = await StartAsync(ZalsavexBackendVersion.Zalsavex1);
