@@ -4,7 +4,9 @@ using Xunit;
 using Zalsavex.Plugin.Core.Models;
 using Zalsavex.Plugin.Core.Models.Domain;
 using Zalsavex.Plugin.Core.Models.UserSettings;
+using Zalsavex.Plugin.Core.Progress;
 using Zalsavex.Plugin.Core.Services.ProjectAssets.AssetSelection;
+using Zalsavex.Plugin.Resources;
 
 namespace Zalsavex.Plugin.Core.Tests;
 
@@ -128,5 +130,16 @@ public class StateTests
         Assert.True(coordinator.EnsurePublishReady());
         Assert.Equal("Untitled", coordinator.Snapshot.Name);
         Assert.False(new AssetSelectionCoordinator(() => " ", NullLogger.Instance).EnsurePublishReady());
+    }
+
+    [Fact]
+    public void PublishedObjectsAndSheetsAreReportedWithoutAFailure()
+    {
+        var progress = new StreamingProgressInfo { PublishObjectsCount = 3, PublishedObjects = true, PublishSheetsCount = 2, PublishedSheets = true };
+
+        var result = progress.CreateStreamResult("Tower", "Design");
+
+        Assert.Equal(StreamResultStatus.Succeeded, result.Status);
+        Assert.DoesNotContain(result.Message, e => e.Content == string.Format(UIStrings.StreamingProgress_PublishingSheetsFailed, 2));
     }
 }
