@@ -206,9 +206,12 @@ namespace Zalsavex.Plugin.Revit.Conversions.Converters
             var startTangent = curve.ComputeDerivatives(0.0, true).BasisX.Normalize();
             var endTangent = curve.ComputeDerivatives(1.0, true).BasisX.Normalize();
 
-            // For an arc, the cross product of the start and end tangents gives the plane normal.
-            // For a straight line the tangents are parallel and the cross product is near zero.
-            var principalNormal = startTangent.CrossProduct(endTangent);
+            // For an arc, the start tangent crossed with the direction towards the centre gives the
+            // plane normal for any sweep. For a straight line the tangents are parallel and their
+            // cross product is near zero.
+            var principalNormal = curve is Arc
+                ? startTangent.CrossProduct(curve.ComputeDerivatives(0.0, true).BasisY.Normalize())
+                : startTangent.CrossProduct(endTangent);
             if (principalNormal.GetLength() < 1e-6)
             {
                 // Degenerate: use a global Z or X axis as the surrogate binormal.
