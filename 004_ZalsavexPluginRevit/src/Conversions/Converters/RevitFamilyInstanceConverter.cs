@@ -102,7 +102,7 @@ internal class RevitFamilyInstanceConverter : MainThreadConverterBase<RevitInsta
             : parent.GetTotalTransform().Inverse.Multiply(familyInstance.GetTotalTransform());
 
         // The transform is scaled only here, when it becomes the matrix; the raw transform kept in
-        // the local variable stays in Revit units for the beam exporter.
+        // the local variable stays in Revit units.
         var domainInstance = new DomainAssetInstance
         {
             ObjectId = objectId,
@@ -131,7 +131,7 @@ internal class RevitFamilyInstanceConverter : MainThreadConverterBase<RevitInsta
 
         // This runs after the symbol reference is set, so for beams its result overwrites that
         // reference geometry rather than merging with it.
-        TryAssignBeamReferences(domainInstance, familyInstance, transform, options);
+        TryAssignBeamReferences(domainInstance, familyInstance, familyInstance.GetTotalTransform(), options);
 
         return domainInstance;
     }
@@ -162,8 +162,8 @@ internal class RevitFamilyInstanceConverter : MainThreadConverterBase<RevitInsta
         // reference geometry assigned earlier.
         try
         {
-            // The exporter receives the inverse of the instance transform. For a child element
-            // this is the inverse of the parent-relative transform, not of the world transform.
+            // The exporter receives the inverse of the instance's world transform, so the beam's
+            // world-space location curve is brought back into the instance's local space.
             var hostTransform = instanceTransform.Inverse;
             domainInstance.ReferenceGeometry = RevitLineBasedReferenceExporter.Export(
                 familyInstance, options.Units, options.GeometryCache, hostTransform);
