@@ -48,5 +48,22 @@ public class ExtractionTests(RevitAddinHost host)
         Assert.Contains(walls, w => Math.Abs(Xs(w).Max() - 6.096) < 1e-6 && Math.Abs(Xs(w).Min()) < 1e-6);
     }
 
+    /// <summary>
+    /// A workshared element lists its workset among its parameters, and the workset is one of the built-in parameters
+    /// that every element's properties take: it is taken once, and the element keeps all its parameters.
+    /// </summary>
+    [Fact]
+    public void WorksharedElementKeepsItsParameters()
+    {
+        var document = host.Open("workshared.json");
+        var creation = host.CreatePublishTask(document, (View3D)document.GetElement(new ElementId(30)), 1, "Workshared");
+        var converter = host.Get<DesignAppConverter>();
+        var wall = creation.StreamTask.PendingConversions
+            .SelectMany(p => converter.ToAlmetia(p, CancellationToken.None).Objects)
+            .OfType<DomainMesh>()
+            .Single(m => m.ExternalProperties?.RevitCategoryValue?.Value == DomainRevitCategory.Walls);
+        Assert.Contains("W1", wall.Properties!.Values);
+    }
+
     private static IEnumerable<double> Xs(DomainMesh mesh) => mesh.Vertices!.Where((_, i) => i % 3 == 0);
 }
