@@ -484,7 +484,6 @@ internal sealed class RevitImportBridge : IDesignAppBridge
         // to it through AppendProjectShape rather than creating new elements.
         if (member is not null) {
             member.Element = reference.Element;
-            member.MeshConsumed = true;
         }
     }
 
@@ -699,8 +698,12 @@ internal sealed class RevitImportBridge : IDesignAppBridge
         Autodesk.Revit.DB.DirectShape shape,
         RevitImportReference mesh)
     {
-        if (!TryBuildWorld(importContext, mesh.Data, out IList<Autodesk.Revit.DB.GeometryObject>? geometry, out _)) {
+        if (!TryBuildWorld(importContext, mesh.Data, out IList<Autodesk.Revit.DB.GeometryObject>? geometry, out Autodesk.Revit.DB.XYZ offset)) {
             return;
+        }
+
+        if (offset.GetLength() > 1e-9) {
+            geometry = TransformGeometry(geometry, Autodesk.Revit.DB.Transform.CreateTranslation(offset));
         }
 
         shape.AppendShape(geometry);
