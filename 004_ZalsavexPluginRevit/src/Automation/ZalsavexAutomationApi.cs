@@ -145,11 +145,26 @@ namespace Zalsavex.Plugin.Revit.Automation
 
             // Only the refresh token is kept. Access and ID tokens from this response are dropped
             // and obtained again by the auth flow below.
-            string refreshToken = AsyncHelper.RunSync(async () =>
+            string? refreshToken;
+            try
             {
-                AuthFlowResponse authResponse = await user.StartWithSrpAuthAsync(authRequest).ConfigureAwait(false);
-                return authResponse.AuthenticationResult.RefreshToken;
-            });
+                refreshToken = AsyncHelper.RunSync(async () =>
+                {
+                    AuthFlowResponse authResponse = await user.StartWithSrpAuthAsync(authRequest).ConfigureAwait(false);
+                    return authResponse?.AuthenticationResult?.RefreshToken;
+                });
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Login failed.");
+                return false;
+            }
+
+            if (refreshToken is null)
+            {
+                _logger.LogWarning("Login did not complete: an additional challenge is required.");
+                return false;
+            }
 
             // Display name and email start empty; only the token and the pool identity are known
             // at this point.
