@@ -50,7 +50,7 @@ internal sealed class Zalsavex2SheetDiffer
         // deleted.
         foreach (var (sheetId, domainSheet) in snapshot.Sheets)
         {
-            if (!selectedIds.Contains(sheetId))
+            if (!selectedIds.Contains(sheetId) && domainSheet != null)
             {
                 diff.Deleted.Add(RevitSheetDifference.Delete(sheetId, domainSheet));
             }
