@@ -87,7 +87,10 @@ internal static class SheetSetPendingConversionsCreator
                 continue;
             }
 
-            var changeType = publishedAnnotationZalsavexIds.Contains(annotation.AnnotationZalsavexId)
+            // Only a kept, uncleared asset still holds the published annotations.
+            var changeType = !options.ShouldCreateAsset
+                && !options.ClearAsset
+                && publishedAnnotationZalsavexIds.Contains(annotation.AnnotationZalsavexId)
                 ? DomainChangeType.Update
                 : DomainChangeType.Create;
 
