@@ -46,8 +46,8 @@ namespace Zalsavex.Plugin.Revit.Extracting
 				return false;
 			}
 
-			pendingConversions.BoundarySlab(options, node, changeType, typeEntityId, levelEntityId, sectionBoxInfo);
-			return true;
+			// False when the slab node lacks ids and nothing is queued, so the mesh fallback applies.
+			return pendingConversions.BoundarySlab(options, node, changeType, typeEntityId, levelEntityId, sectionBoxInfo);
 		}
 
 		protected override void LogStaysNative(ILogger logger, Element element)
