@@ -42,82 +42,92 @@ namespace Zalsavex.Plugin.Revit.Streaming
             var modifiedElements = state.ModelData.ModifiedElements.ToImmutableHashSet();
             state.ModelData.ModifiedElements.Clear();
 
-            var info = StreamTaskCreationInfo.CreateForGeometry(state.DocumentId, state.GeometryAsset.Id, state.GeometryAsset.Name, isZalsavex2);
-            var fingerprints = new FingerprintValidationOptions(recovery.CheckFingerprints, FingerprintHelper.GetFingerprint());
-            var extractionFilter = elementFilterProvider.ElementsFilter;
-            var documentNode = collectingService.ExtractDocumentNode(state, extractionFilter, cancellationToken);
-
-            if (isZalsavex2)
+            try
             {
-                await collectingService.CollectFamilySymbolReferences(documentNode, state.AsyncExternalEvent, cancellationToken).ConfigureAwait(false);
-            }
+                var info = StreamTaskCreationInfo.CreateForGeometry(state.DocumentId, state.GeometryAsset.Id, state.GeometryAsset.Name, isZalsavex2);
+                var fingerprints = new FingerprintValidationOptions(recovery.CheckFingerprints, FingerprintHelper.GetFingerprint());
+                var extractionFilter = elementFilterProvider.ElementsFilter;
+                var documentNode = collectingService.ExtractDocumentNode(state, extractionFilter, cancellationToken);
 
-            info.IsOverwrite = recovery.ForceOverwrite;
-            var shouldFetchExistingHostState = !info.ShouldCreateAsset || recovery.SoftResync || recovery.ForceOverwrite;
-            var linkedModelIds = isZalsavex2 && state.Project is not null
-                ? await GetLinkedModelIds(state.Project, documentNode, info.DocumentAssetId, cancellationToken)
-                : Array.Empty<Guid>();
-
-            if (state.Project is not null && (shouldFetchExistingHostState || linkedModelIds.Count > 0))
-            {
-                var extraction = await collectingService.ExtractFlatSceneState(state.Project, info.DocumentAssetId, cancellationToken, linkedModelIds);
-                flatSceneStateIndex = extraction.Index;
-                if (flatSceneStateIndex.TopLevelAsset.ObjectId != Guid.Empty)
+                if (isZalsavex2)
                 {
-                    flatSceneState = extraction.FlatSceneState;
+                    await collectingService.CollectFamilySymbolReferences(documentNode, state.AsyncExternalEvent, cancellationToken).ConfigureAwait(false);
                 }
-            }
 
-            if (!info.ShouldCreateAsset || (shouldFetchExistingHostState && flatSceneStateIndex.TopLevelAsset.ObjectId != Guid.Empty))
-            {
-                var targetAsset = flatSceneStateIndex.TopLevelAsset;
-                KeepStoredDocumentId(info, state.DocumentId, targetAsset);
-                fingerprints.ModifiedTimestamp = targetAsset.ModifiedTimestamp ?? targetAsset.CreatedTimestamp;
-                ApplyOverwriteForExistingAsset(info, targetAsset, fingerprints, () =>
+                info.IsOverwrite = recovery.ForceOverwrite;
+                var shouldFetchExistingHostState = !info.ShouldCreateAsset || recovery.SoftResync || recovery.ForceOverwrite;
+                var linkedModelIds = isZalsavex2 && state.Project is not null
+                    ? await GetLinkedModelIds(state.Project, documentNode, info.DocumentAssetId, cancellationToken)
+                    : Array.Empty<Guid>();
+
+                if (state.Project is not null && (shouldFetchExistingHostState || linkedModelIds.Count > 0))
                 {
-                    if (streaming)
+                    var extraction = await collectingService.ExtractFlatSceneState(state.Project, info.DocumentAssetId, cancellationToken, linkedModelIds);
+                    flatSceneStateIndex = extraction.Index;
+                    if (flatSceneStateIndex.TopLevelAsset.ObjectId != Guid.Empty)
                     {
-                        state.StreamEnabled = false;
+                        flatSceneState = extraction.FlatSceneState;
                     }
-                    else
+                }
+
+                if (!info.ShouldCreateAsset || (shouldFetchExistingHostState && flatSceneStateIndex.TopLevelAsset.ObjectId != Guid.Empty))
+                {
+                    var targetAsset = flatSceneStateIndex.TopLevelAsset;
+                    KeepStoredDocumentId(info, state.DocumentId, targetAsset);
+                    fingerprints.ModifiedTimestamp = targetAsset.ModifiedTimestamp ?? targetAsset.CreatedTimestamp;
+                    ApplyOverwriteForExistingAsset(info, targetAsset, fingerprints, () =>
+                    {
+                        if (streaming)
+                        {
+                            state.StreamEnabled = false;
+                        }
+                        else
+                        {
+                            state.PublishEnabled = false;
+                        }
+                    });
+
+                    if (!info.IsOverwrite)
+                    {
+                        categoriesStateDiff = GeometryCollectingService.GetCategoryVisibility(documentNode, flatSceneStateIndex);
+                        await collectingService.FetchMissingAssets(documentNode, flatSceneStateIndex, state.Project, cancellationToken);
+                    }
+                }
+
+                var options = new StreamTaskFullCreationOptions(documentNode, flatSceneStateIndex, state, fingerprints, extractionFilter,
+                    modifiedElements, info, categoriesStateDiff, flatSceneState);
+                var creationResult = streamTaskFactory.CreateForAll(options, cancellationToken);
+
+                creationResult.StreamTask.FinishedAction = r =>
+                {
+                    creationResult.DocumentNode.ClearElementCache();
+                    if (streaming && (r.IsSuccess || r.IsNothingToPublish))
+                    {
+                        state.ModelData.StreamSession = creationResult.DocumentNode;
+                    }
+                    else if (!r.IsSuccess && !r.IsNothingToPublish)
+                    {
+                        state.ModelData.ModifiedElements.UnionWith(modifiedElements);
+                    }
+
+                    if (!streaming && (r.IsSuccess || r.IsNothingToPublish
+                        || r.Exception is not AssetValidationException and not ChangesetResponseErrorException))
                     {
                         state.PublishEnabled = false;
                     }
-                });
 
-                if (!info.IsOverwrite)
-                {
-                    categoriesStateDiff = GeometryCollectingService.GetCategoryVisibility(documentNode, flatSceneStateIndex);
-                    await collectingService.FetchMissingAssets(documentNode, flatSceneStateIndex, state.Project, cancellationToken);
-                }
+                    StreamFinished(state, r, creationResult.CreationContext, recovery);
+                };
+
+                return creationResult;
             }
-
-            var options = new StreamTaskFullCreationOptions(documentNode, flatSceneStateIndex, state, fingerprints, extractionFilter,
-                modifiedElements, info, categoriesStateDiff, flatSceneState);
-            var creationResult = streamTaskFactory.CreateForAll(options, cancellationToken);
-
-            creationResult.StreamTask.FinishedAction = r =>
+            catch
             {
-                creationResult.DocumentNode.ClearElementCache();
-                if (streaming && (r.IsSuccess || r.IsNothingToPublish))
-                {
-                    state.ModelData.StreamSession = creationResult.DocumentNode;
-                }
-                else if (!r.IsSuccess && !r.IsNothingToPublish)
-                {
-                    state.ModelData.ModifiedElements.UnionWith(modifiedElements);
-                }
-
-                if (!streaming && (r.IsSuccess || r.IsNothingToPublish
-                    || r.Exception is not AssetValidationException and not ChangesetResponseErrorException))
-                {
-                    state.PublishEnabled = false;
-                }
-
-                StreamFinished(state, r, creationResult.CreationContext, recovery);
-            };
-
-            return creationResult;
+                // Creation failed or was declined before the finished action was attached, so the taken changes
+                // are given back here.
+                state.ModelData.ModifiedElements.UnionWith(modifiedElements);
+                throw;
+            }
         }
 
         /// <summary>
