@@ -365,7 +365,7 @@ public sealed partial class FlatSceneStateDiffer : RevitDocumentDifferBase
             context,
             parentAssetId: id);
 
-        var forceUpdate = context.ForceUpdate || hasNewNestedSymbol;
+        var forceUpdate = context.ForceUpdate || hasNewNestedSymbol || !diff.Components.Empty;
         if (Check(node, symbol, parentNode, context, forceUpdate))
         {
           symbolsDiff.Modified.Add(diff);
