@@ -49,4 +49,36 @@ public class ChangeDetectionTests(RevitAddinHost host)
         Assert.Empty(diff.Elements.Created);
         Assert.True(diff.Instances.Empty);
     }
+
+    /// <summary>
+    /// An edit of an instance nested in a family's type (the chair of the desk), the type itself untouched: the delta
+    /// reports the desk's type as modified with the chair among its modified components.
+    /// </summary>
+    [Fact]
+    public void EditOfANestedInstanceIsReportedWithItsType()
+    {
+        var document = host.Open("desk-with-chair.json");
+        var view = (View3D)document.GetElement(new ElementId(30));
+        var collecting = host.Get<GeometryCollectingService>();
+        var filter = host.Get<ElementFilterProvider>().ElementsFilter;
+
+        var before = collecting.ExtractDocumentNode(document, view, filter, CancellationToken.None);
+        host.Get<FlatSceneStateDiffer>().DiffAndMap(before, FlatSceneStateIndex.Empty, new ChangesDetectionOptions(false, null));
+
+        using (var transaction = new Transaction(document, "Edit chair"))
+        {
+            transaction.Start();
+            document.GetElement(new ElementId(103)).get_Parameter(BuiltInParameter.ALL_MODEL_MARK)!.Set("C1-revised");
+            transaction.Commit();
+        }
+
+        var after = collecting.ExtractDocumentNode(document, view, filter, CancellationToken.None);
+        var diff = host.Get<DocumentNodeDiffer>().DiffAndMap(after, before,
+            new ChangesDetectionOptions(false, ImmutableHashSet.Create(new ElementId(103)), null));
+
+        var desk = Assert.Single(diff.Symbols.Modified);
+        Assert.Equal(50, desk.FamilySymbolNode.ElementId.Value);
+        Assert.Equal(103, Assert.Single(desk.Components.Modified).ElementId.Value);
+        Assert.True(diff.Instances.Empty);
+    }
 }
