@@ -1,7 +1,10 @@
 using Autodesk.Revit.DB;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using Zalsavex.Plugin.Core.Models.Domain;
+using Zalsavex.Plugin.Revit.Managers;
 using Zalsavex.Plugin.Revit.Streaming;
+using Zalsavex.Plugin.Revit.Transactions;
 
 namespace Zalsavex.Plugin.Revit.Tests;
 
@@ -27,5 +30,31 @@ public class PublishTests(RevitAddinHost host)
         var published = await host.Get<GeometryCollectingService>().ExtractFlatSceneState(project, creation.CreationContext.DocumentAssetId, CancellationToken.None);
         Assert.Equal(2, published.FlatSceneState.OfType<DomainMesh>().Count(m => Math.Abs(m.BaseColor!.R - 160 / 255.0) < 1e-9));
         Assert.Single(published.FlatSceneState.OfType<DomainAssetInstance>());
+    }
+
+    /// <summary>
+    /// The publishing view ("Zalsavex 3D View") is made when a publish first needs it; after the user deletes it, the
+    /// next publish makes a new one.
+    /// </summary>
+    [Fact]
+    public void DeletedPublishingViewIsMadeAgain()
+    {
+        var document = host.Open("office.json");
+        host.OnMainThread(() =>
+        {
+            var manager = new PublishViewManager(document, host.Get<RevitTransactionsService>(), NullLogger<PublishViewManager>.Instance);
+            Assert.True(manager.GetOrCreatePublishingView());
+            var deleted = manager.PublishingView!.Id;
+            using (var transaction = new Transaction(document, "Delete view"))
+            {
+                transaction.Start();
+                document.Delete(deleted);
+                transaction.Commit();
+            }
+
+            Assert.True(manager.GetOrCreatePublishingView());
+            Assert.True(manager.PublishingView!.IsValidObject);
+            Assert.NotEqual(deleted, manager.PublishingView.Id);
+        });
     }
 }
