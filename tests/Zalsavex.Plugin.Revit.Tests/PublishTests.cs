@@ -2,6 +2,8 @@ using Autodesk.Revit.DB;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using Zalsavex.Plugin.Core.Models.Domain;
+using Zalsavex.Plugin.Revit.ExternalEvents;
+using Zalsavex.Plugin.Revit.Extracting;
 using Zalsavex.Plugin.Revit.Managers;
 using Zalsavex.Plugin.Revit.Streaming;
 using Zalsavex.Plugin.Revit.Transactions;
@@ -56,5 +58,27 @@ public class PublishTests(RevitAddinHost host)
             Assert.True(manager.PublishingView!.IsValidObject);
             Assert.NotEqual(deleted, manager.PublishingView.Id);
         });
+    }
+
+    /// <summary>
+    /// A document's external event, shared by the start of a publish (which gives up once Revit stays busy past its
+    /// idle timeout) and the publish's collection of family references raised meanwhile: the collection still runs at
+    /// Revit's next idle turn.
+    /// </summary>
+    [Fact]
+    public async Task WorkRaisedBeforeAStartTimesOutStillRuns()
+    {
+        var document = host.Open("office.json");
+        var collecting = host.Get<GeometryCollectingService>();
+        var documentNode = collecting.ExtractDocumentNode(document, (View3D)document.GetElement(new ElementId(30)),
+            host.Get<ElementFilterProvider>().ElementsFilter, CancellationToken.None);
+        var externalEvent = new AsyncActionExternalEvent();
+
+        var start = externalEvent.RaiseAsync(() => { }, CancellationToken.None, applyRevitIdleTimeout: true);
+        var collection = collecting.CollectFamilySymbolReferences(documentNode, externalEvent, CancellationToken.None);
+        Assert.False(await start);
+
+        host.OnMainThread(() => externalEvent.Execute(host.Session.UIApplication));
+        Assert.Same(collection, await Task.WhenAny(collection, Task.Delay(TimeSpan.FromSeconds(10))));
     }
 }
