@@ -712,9 +712,9 @@ internal class RhinoCommentEditorPluginIntegration : ICommentEditorPluginIntegra
         }
 
         var rhinoDoc = RhinoDoc.FromRuntimeSerialNumber(pluginComment.DocumentId);
-        var selectedObjects = rhinoDoc
+        var selectedObjects = rhinoDoc?
             .Objects
-            .GetSelectedObjects(false, false);
+            .GetSelectedObjects(false, false) ?? Enumerable.Empty<RhinoObject>();
         var selectedCommentsCount = selectedObjects
             .Count(o => o is CommentRhinoObject rhinoComment &&
                         rhinoComment.Id == pluginComment.RhinoId);
