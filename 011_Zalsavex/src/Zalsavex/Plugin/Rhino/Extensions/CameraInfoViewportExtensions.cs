@@ -239,6 +239,9 @@ namespace Zalsavex.Plugin.Rhino.Extensions
             // so all three axes are mutually perpendicular.
             var sideVector = Vector3d.CrossProduct(viewVector, upVector);
             var newUpVector = Vector3d.CrossProduct(sideVector, viewVector);
+            sideVector.Unitize();
+            newUpVector.Unitize();
+            viewVector.Unitize();
 
             return ConstructTransformationMatrix(sideVector, newUpVector, viewVector, viewCentreLocation, origin, units);
         }
