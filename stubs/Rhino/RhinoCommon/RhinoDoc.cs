@@ -41,7 +41,7 @@ namespace Rhino
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
         public int ModelDistanceDisplayPrecision { get; set; } = 3;
         internal string CustomUnitName { get; set; } = string.Empty;
-        internal double CustomMetersToUnits { get; set; } = 1.0;
+        internal double CustomMetersPerUnit { get; set; } = 1.0;
 
         public UnitSystem ModelUnitSystem
         {
@@ -65,11 +65,11 @@ namespace Rhino
             DocumentPropertiesChanged?.Invoke(this, new DocumentEventArgs(this));
         }
 
-        /// <summary>The custom unit's name and how many of it make a metre; false unless the model uses custom units.</summary>
+        /// <summary>The custom unit's name and the metres in one of it; false unless the model uses custom units.</summary>
         public bool GetCustomUnitSystem(bool modelUnits, out string customUnitName, out double metersPerCustomUnit)
         {
             customUnitName = CustomUnitName;
-            metersPerCustomUnit = CustomMetersToUnits;
+            metersPerCustomUnit = CustomMetersPerUnit;
             return modelUnitSystem == UnitSystem.CustomUnits;
         }
 

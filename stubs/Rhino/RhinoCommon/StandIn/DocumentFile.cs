@@ -33,7 +33,7 @@ namespace Rhino.StandIn
             if (json["customUnit"] is JsonObject custom)
             {
                 doc.CustomUnitName = (string?)custom["name"] ?? string.Empty;
-                doc.CustomMetersToUnits = (double?)custom["metersPerUnit"] ?? 1.0;
+                doc.CustomMetersPerUnit = (double?)custom["metersPerUnit"] ?? 1.0;
             }
             if (json["layers"] is JsonArray layers)
             {

@@ -146,12 +146,11 @@ public static class RhinoDocExtensions
         var rhinoUnitSystem = rhinoDoc.ModelUnitSystem;
         double unitToMeters;
 
-        // For custom units Rhino reports meters-to-custom, so the inverse gives unit-to-meters;
-        // e.g. 1000 custom units per meter gives 0.001.
-        if (rhinoUnitSystem == UnitSystem.CustomUnits && rhinoDoc.GetCustomUnitSystem(true, out string _, out double metersToCustomUnits))
+        // For custom units Rhino reports meters per custom unit, which is already unit-to-meters;
+        // e.g. 0.001 meters per custom unit gives 0.001.
+        if (rhinoUnitSystem == UnitSystem.CustomUnits && rhinoDoc.GetCustomUnitSystem(true, out string _, out double metersPerCustomUnit))
         {
-            // A zero metersToCustomUnits would make this infinite.
-            unitToMeters = 1.0 / metersToCustomUnits;
+            unitToMeters = metersPerCustomUnit;
         }
         else
         {
