@@ -163,9 +163,9 @@ public static class RhinoObjectExtensions
     private static ExtractedAppearance AppearanceFromRenderMaterial(RenderMaterial renderMaterial, string defaultMaterialName)
     {
         var material = RhinoCompatibilityLayer.ToMaterial(renderMaterial);
-        // Fully transparent gems and glass would be invisible, so they get the transparent colour
-        // at fixed opacity 0.7.
-        if ((renderMaterial.SmellsLikeGem || renderMaterial.SmellsLikeGlass) && material.Transparency.IsEqualTo(1.0, 1e-10))
+        // Gems and glass whose simple material is fully opaque are meant to be transparent, so they
+        // get the transparent colour at fixed opacity 0.7.
+        if ((renderMaterial.SmellsLikeGem || renderMaterial.SmellsLikeGlass) && material.Transparency.IsEqualTo(0.0, 1e-10))
             return new(material.Name ?? defaultMaterialName,
                 material.TransparentColor,
                 1.0 - GemGlassBaseTransparency);
