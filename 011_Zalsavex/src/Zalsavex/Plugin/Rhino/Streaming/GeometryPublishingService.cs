@@ -293,6 +293,9 @@ namespace Zalsavex.Plugin.Rhino.Streaming
                     return;
                 }
 
+                streamingState.StreamEnabled = false;
+                streamingState.PublishEnabled = false;
+                streamingState.StreamProgressReporter.ReportStreamFinished(Core.ConversionType.General);
                 throw;
             }
 
