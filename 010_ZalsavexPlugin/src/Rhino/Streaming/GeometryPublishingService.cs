@@ -286,6 +286,7 @@ internal class GeometryPublishingService
         recovery ??= PublishRecoveryOptions.Default;
         // Set before the first await so that a second Publish call made meanwhile is rejected.
         StreamCancellationTokenSource = new CancellationTokenSource();
+        var cancellationToken = StreamCancellationTokenSource.Token;
         IStreamTask? streamTask;
         try
         {
@@ -327,7 +328,7 @@ internal class GeometryPublishingService
 
             // A false result from Reconstruct means the remote state could not be matched to this
             // document, so everything the plugin owns on the asset is cleared and republished.
-            clearOptions.ClearAsset = !await snapshotRebuilder.Reconstruct(streamingState, coreOptions.IsZalsavex2, CancellationToken);
+            clearOptions.ClearAsset = !await snapshotRebuilder.Reconstruct(streamingState, coreOptions.IsZalsavex2, cancellationToken);
             clearOptions.FlatSceneState = snapshotRebuilder.FlatSceneState;
             ZalsavexSidePluginChangeHandler.InvalidateModifiedObjectHashes(streamingState, snapshotRebuilder.FlatSceneState, snapshotRebuilder.ZalsavexSideChanges);
 
@@ -370,7 +371,7 @@ internal class GeometryPublishingService
         // Fingerprints were already checked during reconstruction. The initial full upload skips
         // the check so it is not rejected against state it is replacing.
         fingerprintValidationOptions.CheckFingerprints = false;
-        streamTask = (await CreateStreamTaskForActiveDoc(clearOptions, fingerprintValidationOptions, CancellationToken, recovery)).StreamTask;
+        streamTask = (await CreateStreamTaskForActiveDoc(clearOptions, fingerprintValidationOptions, cancellationToken, recovery)).StreamTask;
 
         // Completing directly still runs FinishedAction with a nothing-to-publish result, so
         // publishing is turned off as usual.
