@@ -170,6 +170,7 @@ namespace Zalsavex.Plugin.Rhino.Streaming
             MentionedUsers.UserListRefreshed -= OnMentionedUsersUpdated;
 
             // Release resources.
+            backendCommentMonitor.Dispose();
             ProjectViewModel.Dispose();
             // The null check covers an instance whose token source property was never read.
             commentsCancellationTokenSource?.Dispose();
