@@ -38,8 +38,8 @@ public class RhinoComment : PluginComment
         // RootComment is rebuilt.
         var clone = (RhinoComment)this.MemberwiseClone();
         var root = this.RootComment;
-        // Fields not listed, such as Status, are left at their defaults on the copy; a null
-        // RootComment throws here.
+        // Fields not listed are left at their defaults on the copy; a null RootComment throws
+        // here.
         clone.RootComment = new DomainComment
         {
             CreatedBy = root.CreatedBy,
@@ -49,7 +49,8 @@ public class RhinoComment : PluginComment
             TargetObjectId = root.TargetObjectId,
             Content = root.Content,
             CreatedTimestamp = root.CreatedTimestamp,
-            ModifiedTimestamp = root.ModifiedTimestamp
+            ModifiedTimestamp = root.ModifiedTimestamp,
+            Status = root.Status
         };
         return clone;
     }
