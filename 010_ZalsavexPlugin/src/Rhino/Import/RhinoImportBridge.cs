@@ -124,8 +124,12 @@ internal sealed class RhinoImportBridge(
         IReadOnlyList<EntityImportRequest> requests,
         RhinoImportPrepared?[] prepared)
     {
-        // Every request shares the context of the first request. An empty list throws here before
-        // any work is done.
+        if (requests.Count == 0)
+        {
+            return;
+        }
+
+        // Every request shares the context of the first request.
         var unitScale = ContextOf(requests).UnitScale;
         for (var index = 0; index < requests.Count; index++)
         {
