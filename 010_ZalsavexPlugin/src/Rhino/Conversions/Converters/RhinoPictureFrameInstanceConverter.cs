@@ -57,6 +57,7 @@ public class RhinoPictureFrameInstanceConverter : IObjectConverter
         {
             // Flipping keeps the plane normal matching the visible side of a reversed face.
             unscaledPlane.Flip();
+            (width, height) = (height, width);
         }
 
         // get the transform that maps the unscaled plane to the xy plane
