@@ -70,6 +70,8 @@ namespace Zalsavex.Plugin.Rhino.Conversions.Converters
             if (surface.OrientationIsReversed)
             {
                 frame.Flip();
+                xScale = (height / imageWidthInMilliMeters) * scale;
+                yScale = (width / imageHeightInMilliMeters) * scale;
             }
 
             var transform = Transform.ChangeBasis(frame, Plane.WorldXY);
