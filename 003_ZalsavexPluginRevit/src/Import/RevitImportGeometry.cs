@@ -202,8 +202,8 @@ internal static class RevitImportGeometry
 
     /// <summary>
     /// Builds a row-major 4x4 affine matrix with the translation in the last column. With no
-    /// isometry component, or one without a translation, the identity matrix is returned and any
-    /// rotation is ignored.
+    /// isometry component, or one with neither a translation nor a rotation, the identity matrix
+    /// is returned.
     /// </summary>
     public static double[] GetMatrix(Entity entity)
     {
@@ -217,14 +217,14 @@ internal static class RevitImportGeometry
 
         var isometry = Isometry.Parser.ParseFrom(matrixComponent.Value);
 
-        if (isometry.Translation is null)
+        if (isometry.Translation is null && isometry.Rotation is null)
         {
             return IdentityMatrix();
         }
 
-        var x = isometry.Translation.X;
-        var y = isometry.Translation.Y;
-        var z = isometry.Translation.Z;
+        var x = isometry.Translation?.X ?? 0d;
+        var y = isometry.Translation?.Y ?? 0d;
+        var z = isometry.Translation?.Z ?? 0d;
 
         double r00 = 1, r01 = 0, r02 = 0;
         double r10 = 0, r11 = 1, r12 = 0;
