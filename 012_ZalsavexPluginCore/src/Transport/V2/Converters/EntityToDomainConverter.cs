@@ -355,17 +355,17 @@ namespace Zalsavex.Plugin.Core.Transport.V2.Converters
       }
 
       /// <summary>
-      /// Builds a row-major 4x4 matrix with translation in the last row; no translation means no
-      /// matrix at all, even if a rotation is present.
+      /// Builds a row-major 4x4 matrix with translation in the last row; an isometry with neither a
+      /// translation nor a rotation means no matrix at all.
       /// </summary>
       private static double[] ToTransformationMatrix(Isometry isometry)
       {
-         if (isometry?.Translation is null)
+         if (isometry?.Translation is null && isometry?.Rotation is null)
             return null;
 
-         var tx = isometry.Translation.X;
-         var ty = isometry.Translation.Y;
-         var tz = isometry.Translation.Z;
+         var tx = isometry.Translation?.X ?? 0d;
+         var ty = isometry.Translation?.Y ?? 0d;
+         var tz = isometry.Translation?.Z ?? 0d;
 
          // Identity rotation by default.
          double r00 = 1, r01 = 0, r02 = 0;
