@@ -133,7 +133,7 @@ namespace Zalsavex.Plugin.Rhino.Conversions.Extensions
             if (!curve.TryGetPolyline(out global::Rhino.Geometry.Polyline curvePolyline))
             {
                 // if that fails, convert to nurbs curve first, then to polyline
-                curvePolyline = curve.ToPolyline(mp.Tolerance, mp.RefineAngle, mp.MinimumEdgeLength, mp.MaximumEdgeLength).ToPolyline();
+                curvePolyline = curve.ToPolyline(mp.Tolerance, mp.RefineAngle, mp.MinimumEdgeLength, mp.MaximumEdgeLength)?.ToPolyline();
                 // The approximation can give nothing back, and that case is reported as empty
                 // geometry instead of failing on a null later.
                 if (curvePolyline is null)
