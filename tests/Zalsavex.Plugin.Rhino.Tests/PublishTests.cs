@@ -1,3 +1,4 @@
+using Rhino.DocObjects;
 using Rhino.Geometry;
 using Xunit;
 using Zalsavex.Plugin.Core.Models.Domain;
@@ -34,5 +35,22 @@ public class PublishTests(RhinoPluginServices plugin)
 
         int Meshes() => Wait(() => plugin.Get<ITransport>().GetFlatSceneState(project, modelId, false, false, CancellationToken.None))
             .OfType<DomainMesh>().Count();
+    }
+
+    /// <summary>A block instance is published as an instance of its block, not tagged as a picture.</summary>
+    [Fact]
+    public void BlockInstancePublishedWithoutThePictureTag()
+    {
+        var doc = NewDocument();
+        var chair = doc.InstanceDefinitions.Add("Chair", "", Point3d.Origin, [Brep.CreateFromBox(new BoundingBox(0, 0, 0, 500, 500, 900))!], [new ObjectAttributes()]);
+        doc.Objects.AddInstanceObject(chair, Transform.Translation(2000, 0, 0));
+        var project = plugin.CreateProject("Blocks");
+        var modelId = Guid.NewGuid();
+
+        plugin.Publish(doc, project, modelId, Guid.NewGuid(), new Snapshot());
+
+        var instance = Assert.Single(Wait(() => plugin.Get<ITransport>().GetFlatSceneState(project, modelId, false, false, CancellationToken.None))
+            .OfType<DomainAssetInstance>());
+        Assert.DoesNotContain("Image", instance.SourceProperties?.SourceTags ?? []);
     }
 }
