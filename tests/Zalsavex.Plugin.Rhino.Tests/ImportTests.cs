@@ -61,4 +61,12 @@ public class ImportTests(RhinoPluginServices plugin)
         Assert.NotSame(source, imported);
         Assert.Equal(UnitSystem.Meters, imported.ModelUnitSystem);
     }
+
+    [Fact]
+    public void EmptyImportReturnsNoReferences()
+    {
+        var import = plugin.Get<RhinoImportBridge>().ImportEntities([], CancellationToken.None);
+
+        Assert.Empty(import.GetAwaiter().GetResult());
+    }
 }
