@@ -1,6 +1,0 @@
-namespace Almetia.Core.Serialization.Json.Converter
-{
-    public static partial class AlmetiaObjectConverter
-    {
-    }
-}
