@@ -63,7 +63,7 @@ public static partial class AlmetiaObjectConverter
         if(jsonObject.ExternalProperties != null)
             extProperties = ExternalPropertiesConverter.Convert(jsonObject.ExternalProperties);
 
-        ServerIAlmetiaObject? om = null;
+        ServerIAlmetiaObject? returnObj = null;
         // Three routes follow: a native or mapped id yields Almetia* objects, external id plus
         // type yields External* objects, and anything else is allowed only for a few id-less value
         // types. The route chosen here decides the concrete class, so changing these conditions
@@ -73,7 +73,7 @@ public static partial class AlmetiaObjectConverter
             switch (jsonObject)
             {
                 case Json.Model.DeletedObject d:
-                    om = new Core.Model.AlmetiaDeletedObject
+                    returnObj = new Core.Model.AlmetiaDeletedObject
                     {
                         ObjectId = objectId.Value,
                         ParentObjectId = d.ParentObjectId ?? containerId,
@@ -82,7 +82,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Reference r:
-                    om = new Core.Model.AlmetiaReference
+                    returnObj = new Core.Model.AlmetiaReference
                     {
                         ObjectId = objectId.Value,
                         Properties = r.Properties,
@@ -91,7 +91,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Assets.Sheet sheet:
-                    om = new Core.Model.Assets.Sheet
+                    returnObj = new Core.Model.Assets.Sheet
                     {
                         ObjectId = objectId.Value,
                         ContainedAlmetiaObjects = sheet.AlmetiaObjects?.Select(o => Convert(o,externalIdMap:externalIdMap,changeSetId:changeSetId)).ToList() ?? new List<ServerIAlmetiaObject>(),
@@ -115,7 +115,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Assets.ViewAsset view:
-                    om = new Core.Model.Assets.ViewAsset
+                    returnObj = new Core.Model.Assets.ViewAsset
                     {
                         ObjectId = objectId.Value,
                         ContainedAlmetiaObjects = view.AlmetiaObjects?.Select(o => Convert(o,externalIdMap:externalIdMap,changeSetId:changeSetId)).ToList() ?? new List<ServerIAlmetiaObject>(),
@@ -140,7 +140,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Assets.GeneratedStaticAsset genAsset:
-                    om = new Core.Model.Assets.GeneratedStaticAsset
+                    returnObj = new Core.Model.Assets.GeneratedStaticAsset
                     {
                         ObjectId = objectId.Value,
                         ContainedAlmetiaObjects = genAsset.AlmetiaObjects?.Select(o => Convert(o,externalIdMap:externalIdMap,changeSetId:changeSetId)).ToList() ?? new List<ServerIAlmetiaObject>(),
@@ -170,7 +170,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Assets.StaticAsset asset:
-                    om = new Core.Model.Assets.StaticAsset
+                    returnObj = new Core.Model.Assets.StaticAsset
                     {
                         ObjectId = objectId.Value,
                         ContainedAlmetiaObjects = asset.AlmetiaObjects?.Select(o => Convert(o,externalIdMap:externalIdMap,changeSetId:changeSetId)).ToList() ?? new List<ServerIAlmetiaObject>(),
@@ -194,7 +194,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Assets.SheetSet set:
-                    om = new Core.Model.Assets.SheetSet
+                    returnObj = new Core.Model.Assets.SheetSet
                     {
                         ObjectId = objectId.Value,
                         ContainedAlmetiaObjects = set.AlmetiaObjects?.Select(o => Convert(o,externalIdMap:externalIdMap,changeSetId:changeSetId)).ToList() ?? new List<ServerIAlmetiaObject>(),
@@ -206,7 +206,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Assets.ThreeDModelDynamicAsset three:
-                    om = new Core.Model.Assets.ThreeDModelDynamicAsset
+                    returnObj = new Core.Model.Assets.ThreeDModelDynamicAsset
                     {
                         ObjectId = objectId.Value,
                         ContainedAlmetiaObjects = three.AlmetiaObjects?.Select(o => Convert(o,externalIdMap:externalIdMap,changeSetId:changeSetId)).ToList() ?? new List<ServerIAlmetiaObject>(),
@@ -220,7 +220,7 @@ public static partial class AlmetiaObjectConverter
                 // The dimensionality number is cast directly to BoardDimensionality, so values
                 // outside the enum pass through unchecked.
                 case Json.Model.Board board:
-                    om = new Core.Model.Board
+                    returnObj = new Core.Model.Board
                     {
                         Dimensionality =  board.Dimensionality.HasValue ? (BoardDimensionality)board.Dimensionality.Value : null,
                         ObjectId = objectId.Value,
@@ -244,7 +244,7 @@ public static partial class AlmetiaObjectConverter
                         // externalId and externalIdType are non-null on this path, because
                         // objectId could only have been set from the map when both were present.
                         // GetValueOrDefault therefore never actually falls back here.
-                        om = new Core.Model.Geometry.ExternalLine(externalId, externalIdType.GetValueOrDefault())
+                        returnObj = new Core.Model.Geometry.ExternalLine(externalId, externalIdType.GetValueOrDefault())
                         {
                             Start = (Core.Model.Geometry.Point)Convert(line.Start,externalIdMap:externalIdMap,changeSetId:changeSetId)!,
                             End = (Core.Model.Geometry.Point)Convert(line.End,externalIdMap:externalIdMap,changeSetId:changeSetId)!,
@@ -256,7 +256,7 @@ public static partial class AlmetiaObjectConverter
                     }
                     else
                     {
-                        om = new Core.Model.Geometry.AlmetiaLine()
+                        returnObj = new Core.Model.Geometry.AlmetiaLine()
                         {
                             ObjectId = line.AlmetiaObjectId.Value,
                             Start = (Core.Model.Geometry.Point)Convert(line.Start,externalIdMap:externalIdMap,changeSetId:changeSetId)!,
@@ -270,7 +270,7 @@ public static partial class AlmetiaObjectConverter
                     }
                     break;
                 case Json.Model.Geometry.PolyLine polyline:
-                    om = new Core.Model.Geometry.AlmetiaPolyLine()
+                    returnObj = new Core.Model.Geometry.AlmetiaPolyLine()
                     {
                         ObjectId = objectId.Value,
                         Points = polyline.Points?.Select(p => (Core.Model.Geometry.Point)Convert(p,externalIdMap:externalIdMap)!).ToArray(),
@@ -282,7 +282,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Geometry.Mesh m:
-                    om = new Core.Model.Geometry.AlmetiaMesh()
+                    returnObj = new Core.Model.Geometry.AlmetiaMesh()
                     {
                         ObjectId = objectId.Value,
                         Vertices = m.Vertices,
@@ -313,7 +313,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Comment c:
-                    om = new Core.Model.AlmetiaComment()
+                    returnObj = new Core.Model.AlmetiaComment()
                     {
                         ObjectId = objectId.Value,
                         Content = c.Content,
@@ -330,7 +330,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Frame frame:
-                    om = new Core.Model.Frame()
+                    returnObj = new Core.Model.Frame()
                     {
                         ObjectId = objectId.Value,
                         AlmetiaObjects = frame.AlmetiaObjects?.Select(o => Convert(o,externalIdMap:externalIdMap,changeSetId:changeSetId)).ToList() ??
@@ -350,7 +350,7 @@ public static partial class AlmetiaObjectConverter
                     // asset must itself carry an id or external identity, or the conversion
                     // throws. Transform is converted without the id map. Since the result is cast
                     // with 'as', any non-Transform result becomes null.
-                    om = new Core.Model.Assets.AlmetiaAssetInstance()
+                    returnObj = new Core.Model.Assets.AlmetiaAssetInstance()
                     {
                         ObjectId = objectId.Value,
                         Asset = instance.Asset != null
@@ -370,7 +370,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.View view:
-                    om = new Core.Model.AlmetiaView
+                    returnObj = new Core.Model.AlmetiaView
                     {
                         ObjectId = objectId.Value,
                         GalleryOrder = view.GalleryOrder,
@@ -382,7 +382,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.ViewAnnotationSymbol symbol:
-                    om = new Core.Model.ViewAnnotationSymbol()
+                    returnObj = new Core.Model.ViewAnnotationSymbol()
                     {
                         ObjectId = objectId.Value,
                         ContainerId = symbol.ParentObjectId ?? containerId,
@@ -392,7 +392,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Viewport viewport:
-                    om = new Core.Model.Viewport()
+                    returnObj = new Core.Model.Viewport()
                     {
                         ObjectId = objectId.Value,
                         ContainerId = viewport.ParentObjectId ?? containerId,
@@ -405,7 +405,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.EcsObject eco:
-                    om = new Core.Model.EcsObject()
+                    returnObj = new Core.Model.EcsObject()
                     {
                         ObjectId = objectId.Value,
                         Contents = eco.Contents,
@@ -416,7 +416,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.TextObject textObject:
-                    om = new Core.Model.TextObject()
+                    returnObj = new Core.Model.TextObject()
                     {
                         ObjectId = objectId.Value,
                         Content = textObject.Content,
@@ -439,7 +439,7 @@ public static partial class AlmetiaObjectConverter
                         // came from somewhere else. With either part present, it is kept as
                         // external, and a missing id becomes an empty string.
                         if(externalId == null && externalIdType == null)
-                            om = new Core.Model.Geometry.Point()
+                            returnObj = new Core.Model.Geometry.Point()
                             {
                                 X = pt.X,
                                 Y = pt.Y,
@@ -451,7 +451,7 @@ public static partial class AlmetiaObjectConverter
                                 ExternalProperties = extProperties
                             };
                         else
-                            om = new Core.Model.Geometry.ExternalPoint(externalId ?? string.Empty, externalIdType.GetValueOrDefault())
+                            returnObj = new Core.Model.Geometry.ExternalPoint(externalId ?? string.Empty, externalIdType.GetValueOrDefault())
                             {
                                 X = pt.X,
                                 Y = pt.Y,
@@ -465,7 +465,7 @@ public static partial class AlmetiaObjectConverter
                     }
                     else
                     {
-                        om = new Core.Model.Geometry.AlmetiaPoint()
+                        returnObj = new Core.Model.Geometry.AlmetiaPoint()
                         {
                             ObjectId = pt.AlmetiaObjectId.Value,
                             X = pt.X,
@@ -480,7 +480,7 @@ public static partial class AlmetiaObjectConverter
                     }
                     break;
                 case Json.Model.SketchLine sl:
-                    om = new Core.Model.SketchLine()
+                    returnObj = new Core.Model.SketchLine()
                     {
                         ObjectId = objectId.Value,
                         UserPoints = sl.UserPoints,
@@ -496,7 +496,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.SketchFreehand sfh:
-                    om = new Core.Model.SketchFreehand()
+                    returnObj = new Core.Model.SketchFreehand()
                     {
                         ObjectId = objectId.Value,
                         UserPoints = sfh.UserPoints,
@@ -512,7 +512,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.SketchRectangle sr:
-                    om = new Core.Model.SketchRectangle()
+                    returnObj = new Core.Model.SketchRectangle()
                     {
                         ObjectId = objectId.Value,
                         UserPoints = sr.UserPoints,
@@ -530,7 +530,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.SketchPolyline sp:
-                    om = new Core.Model.SketchPolyline()
+                    returnObj = new Core.Model.SketchPolyline()
                     {
                         ObjectId = objectId.Value,
                         UserPoints = sp.UserPoints,
@@ -548,7 +548,7 @@ public static partial class AlmetiaObjectConverter
                 // A transform carries no ObjectId even on the native branch, so the resolved
                 // objectId is dropped for it.
                 case Json.Model.Math.Transform t:
-                    om = new Core.Model.Math.Transform()
+                    returnObj = new Core.Model.Math.Transform()
                     {
                         TransformMatrix = t.TransformMatrix,
                         TransformationMatrix = (t.TransformationMatrix ?? t.TransformMatrix?.SelectMany(v => v).ToList())?.ToArray(),
@@ -568,14 +568,14 @@ public static partial class AlmetiaObjectConverter
             switch (jsonObject)
             {
                 case Json.Model.DeletedObject d:
-                    om = new Core.Model.ExternalDeletedObject(externalId, externalIdType.Value)
+                    returnObj = new Core.Model.ExternalDeletedObject(externalId, externalIdType.Value)
                     {
                         ParentObjectId = d.ParentObjectId ?? containerId,
                         ExternalProperties = extProperties
                     };
                     break;
                 case Json.Model.Reference r:
-                    om = new Core.Model.ExternalReference(externalId,externalIdType.Value)
+                    returnObj = new Core.Model.ExternalReference(externalId,externalIdType.Value)
                     {
                         Properties = r.Properties,
                         TransformationMatrix = r.TransformationMatrix?.ToArray(),
@@ -594,7 +594,7 @@ public static partial class AlmetiaObjectConverter
                 case Json.Model.Comment:
                     throw new NotImplementedException("Only native Almetia comments are supported.");
                 case Json.Model.Geometry.Point pt:
-                    om = new Core.Model.Geometry.ExternalPoint(externalId, externalIdType.Value)
+                    returnObj = new Core.Model.Geometry.ExternalPoint(externalId, externalIdType.Value)
                     {
                         Unit = (Core.Model.Geometry.Unit)pt.Unit,
                         X = pt.X,
@@ -607,7 +607,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Geometry.Line line:
-                    om = new Core.Model.Geometry.ExternalLine(externalId, externalIdType.Value)
+                    returnObj = new Core.Model.Geometry.ExternalLine(externalId, externalIdType.Value)
                     {
                         Start = (Core.Model.Geometry.Point)Convert(line.Start,externalIdMap:externalIdMap,changeSetId:changeSetId)!,
                         End = (Core.Model.Geometry.Point)Convert(line.End,externalIdMap:externalIdMap,changeSetId:changeSetId)!,
@@ -618,7 +618,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Geometry.PolyLine polyline:
-                    om = new Core.Model.Geometry.ExternalPolyLine(externalId, externalIdType.Value)
+                    returnObj = new Core.Model.Geometry.ExternalPolyLine(externalId, externalIdType.Value)
                     {
                         Unit = (Core.Model.Geometry.Unit)polyline.Unit,
                         Points = polyline.Points?.Select(p => (Core.Model.Geometry.Point)Convert(p,externalIdMap:externalIdMap)!).ToArray()
@@ -630,7 +630,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Geometry.Mesh m:
-                    om = new Core.Model.Geometry.ExternalMesh(externalId, externalIdType.Value)
+                    returnObj = new Core.Model.Geometry.ExternalMesh(externalId, externalIdType.Value)
                     {
                         Unit = (Core.Model.Geometry.Unit)m.Unit,
                         Faces = m.Faces,
@@ -653,7 +653,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Assets.AssetInstance ai:
-                    om = new Core.Model.Assets.ExternalAssetInstance(externalId, externalIdType.Value)
+                    returnObj = new Core.Model.Assets.ExternalAssetInstance(externalId, externalIdType.Value)
                     {
                         Asset = ai.Asset != null
                             ? Convert(ai.Asset,externalIdMap:externalIdMap,changeSetId:changeSetId)
@@ -672,7 +672,7 @@ public static partial class AlmetiaObjectConverter
                     };
                     break;
                 case Json.Model.Math.Transform t:
-                    om = new Core.Model.Math.Transform()
+                    returnObj = new Core.Model.Math.Transform()
                     {
                         TransformMatrix = t.TransformMatrix,
                         TransformationMatrix = (t.TransformationMatrix ?? t.TransformMatrix?.SelectMany(v => v).ToList())?.ToArray(),
@@ -701,7 +701,7 @@ public static partial class AlmetiaObjectConverter
                 // they are the only types built without any id. The point here gets no
                 // ContainerId, unlike the identified branches.
                 case Json.Model.Geometry.Point pt:
-                    om = new Core.Model.Geometry.Point()
+                    returnObj = new Core.Model.Geometry.Point()
                     {
                         Unit = (Core.Model.Geometry.Unit)pt.Unit,
                         X = pt.X,
@@ -715,7 +715,7 @@ public static partial class AlmetiaObjectConverter
                 // In the id-less branch, SourceProperties are not copied into the transform here.
                 // The shared block below still sets SourceProperties from the JSON when present.
                 case Json.Model.Math.Transform t:
-                    om = new Core.Model.Math.Transform()
+                    returnObj = new Core.Model.Math.Transform()
                     {
                         TransformMatrix = t.TransformMatrix,
                         TransformationMatrix = (t.TransformationMatrix ?? t.TransformMatrix?.SelectMany(v => v).ToList())?.ToArray(),
@@ -731,44 +731,44 @@ public static partial class AlmetiaObjectConverter
         }
 
         //apply any additional passed-in values to the object
-        if (om != null)
+        if (returnObj != null)
         {
             // Users are taken only from the arguments, never from the JSON, so omitting them
             // clears them even if the JSON named a creator.
-            om.CreatedByUser = createdBy;
-            om.ModifiedByUser = modifiedBy;
+            returnObj.CreatedByUser = createdBy;
+            returnObj.ModifiedByUser = modifiedBy;
             // Timestamps and state passed in by the caller override the values in the JSON;
             // otherwise the JSON values are kept.
-            om.CreatedTimestamp = createdTimestamp ?? jsonObject.CreatedTimestamp;
-            om.ModifiedTimestamp = modifiedTimestamp ?? jsonObject.ModifiedTimestamp;
-            om.State = objectState ?? (ObjectState?)jsonObject.ObjectState;
+            returnObj.CreatedTimestamp = createdTimestamp ?? jsonObject.CreatedTimestamp;
+            returnObj.ModifiedTimestamp = modifiedTimestamp ?? jsonObject.ModifiedTimestamp;
+            returnObj.State = objectState ?? (ObjectState?)jsonObject.ObjectState;
             // Explicit SourceProperties are copied as given. Otherwise they are rebuilt from
             // whichever of the external id and type is known, so the source information is kept
             // even for objects that resolved to a native id.
             if (jsonObject.SourceProperties != null)
-                om.SourceProperties = SourcePropertiesConverter.Convert(jsonObject.SourceProperties);
+                returnObj.SourceProperties = SourcePropertiesConverter.Convert(jsonObject.SourceProperties);
             else
             {
                 if(externalId != null || externalIdType != null)
-                    om.SourceProperties = SourcePropertiesConverter.Convert(new Json.Model.SourceProperties()
+                    returnObj.SourceProperties = SourcePropertiesConverter.Convert(new Json.Model.SourceProperties()
                     {
                         SourceId = externalId,
                         SourceSystem = (uint)((byte?)externalIdType ?? 0),
                         SourceTags = Array.Empty<uint>()
                     });
                 else
-                    om.SourceProperties = null;
+                    returnObj.SourceProperties = null;
             }
         }
 
-        // These run even when om is null and after the object is fully built, because they fill in
+        // These run even when returnObj is null and after the object is fully built, because they fill in
         // contained properties, representations and view objects on the finished instance.
-        ConvertJsonContainedProperties(jsonObject,om);
-        ConvertJsonRepresentations(jsonObject,om);
-        ConvertJsonViewObjects(jsonObject,om,externalIdMap,changeSetId);
+        ConvertJsonContainedProperties(jsonObject,returnObj);
+        ConvertJsonRepresentations(jsonObject,returnObj);
+        ConvertJsonViewObjects(jsonObject,returnObj,externalIdMap,changeSetId);
         
         // This point is reached only with a built object, since every path that builds nothing
         // throws first.
-        return om;
+        return returnObj;
     }
 }
