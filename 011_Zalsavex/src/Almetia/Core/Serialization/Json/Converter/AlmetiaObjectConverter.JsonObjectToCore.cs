@@ -553,17 +553,16 @@ namespace Almetia.Core.Serialization.Json.Converter
                         $"Cannot convert from {jsonObj.GetType()} to IAlmetiaObject.");
             }
 
-            var coreObject = almetiaObject;
             // These shared steps run after the type-specific mapping for every kind, so any values
             // they set can override what the cases assigned. Keep them after the switch, because
             // they need the concrete core object.
-            ConvertJsonContainedProperties(jsonObj, coreObject);
-            ConvertJsonAlmetiaObjectProperties(jsonObj, coreObject, coreSourceProperties);
-            ConvertJsonRepresentations(jsonObj, coreObject);
+            ConvertJsonContainedProperties(jsonObj, almetiaObject);
+            ConvertJsonAlmetiaObjectProperties(jsonObj, almetiaObject, coreSourceProperties);
+            ConvertJsonRepresentations(jsonObj, almetiaObject);
             // The id map and changeset id are passed as null for every object.
-            ConvertJsonViewObjects(jsonObj, coreObject, null, null);
+            ConvertJsonViewObjects(jsonObj, almetiaObject, null, null);
 
-            return coreObject;
+            return almetiaObject;
         }
     }
 }
