@@ -57,8 +57,7 @@ public class RepresentationConverter
             var dataBytes = System.Convert.FromBase64String(representation.Base64Data);
             // The decoded array is wrapped in a single-segment ReadOnlySequence, which is the data
             // type the core model uses.
-            var dataBytes0 = new System.Buffers.ReadOnlySequence<byte>(dataBytes);
-            coreModelRepresentation.Data = dataBytes0;
+            coreModelRepresentation.Data = new System.Buffers.ReadOnlySequence<byte>(dataBytes);
         }
 
         return coreModelRepresentation;
