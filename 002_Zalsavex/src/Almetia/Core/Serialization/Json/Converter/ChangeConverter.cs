@@ -36,7 +36,7 @@ namespace Almetia.Core.Serialization.Json.Converter
         {
             return new JSON.Change
             {
-                ChangeType = (byte)(ushort)coreChg.ChangeType,
+                ChangeType = (byte)coreChg.ChangeType,
                 AlmetiaObject = AlmetiaObjectConverter.Convert(
                     almetiaObject: coreChg.AlmetiaObject,
                     createdTimestamp: createdTimestamp),

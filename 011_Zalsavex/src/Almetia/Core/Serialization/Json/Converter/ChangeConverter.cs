@@ -14,7 +14,7 @@ public static class ChangeConverter
         return new Model.Change
         {
             // ReSharper disable once RedundantCast
-            ChangeType = (byte)(ushort)coreChg.ChangeType,
+            ChangeType = (byte)coreChg.ChangeType,
             AlmetiaObject = AlmetiaObjectConverter.Convert(coreChg.AlmetiaObject, modifiedTimestamp: createdTimestamp)
         };
     }
