@@ -79,10 +79,10 @@ namespace Zalsavex.Plugin.Core.Transport.Converters
                 if (baseBoard == null) return null;
                 // The board's properties are copied into a new dictionary, so adding the kind tag
                 // never changes board.Properties itself.
-                var props2 = board.Properties != null
+                var boardProperties = board.Properties != null
                     ? new Dictionary<string, string>(board.Properties)
                     : new Dictionary<string, string>();
-                props2[FlatSceneDomainKindPropertyKey] = FlatSceneDomainKindBoard;
+                boardProperties[FlatSceneDomainKindPropertyKey] = FlatSceneDomainKindBoard;
                 return new DomainObject
                 {
                     ObjectId = baseBoard.ObjectId,
@@ -90,7 +90,7 @@ namespace Zalsavex.Plugin.Core.Transport.Converters
                     CreatedByUser = baseBoard.CreatedByUser,
                     CreatedTimestamp = baseBoard.CreatedTimestamp,
                     ModifiedTimestamp = baseBoard.ModifiedTimestamp,
-                    Properties = props2,
+                    Properties = boardProperties,
                 };
             }
 

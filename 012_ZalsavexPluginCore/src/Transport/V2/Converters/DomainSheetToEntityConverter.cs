@@ -235,14 +235,14 @@ public static class DomainSheetToEntityConverter
             return null;
         }
 
-        var library0 = library.Value;
+        var libraryModel = library.Value;
         var components = new List<Component>
         {
             new()
             {
                 // The instance points at the title-block type held in the library model.
                 TypeTag = ComponentTypeTags.Instance,
-                Value = CreateTitleBlockInstance(sheet.TitleBlockTypeId, library0).ToByteString(),
+                Value = CreateTitleBlockInstance(sheet.TitleBlockTypeId, libraryModel).ToByteString(),
             },
             new()
             {
@@ -260,7 +260,7 @@ public static class DomainSheetToEntityConverter
             new()
             {
                 TypeTag = ComponentTypeTags.ParameterBindingsBehavior,
-                Value = CreateTitleBlockBindings(sheet.TitleBlockTypeId, width, height, library0).ToByteString(),
+                Value = CreateTitleBlockBindings(sheet.TitleBlockTypeId, width, height, libraryModel).ToByteString(),
             },
             new()
             {

@@ -92,24 +92,24 @@ namespace Zalsavex.Plugin.Core.Utilities
         public static string RemoveInvalidCharsInFilename(string sourceName, char replacement = '_')
         {
             sourceName.ThrowIfNullOrWhiteSpace(nameof(sourceName));
-            var charDic = Path.GetInvalidFileNameChars();
-            var flag = false;
+            var invalidChars = Path.GetInvalidFileNameChars();
+            var previousWasInvalid = false;
             var builder = new StringBuilder();
             foreach (var c in sourceName)
             {
-                if (charDic.Contains(c))
+                if (invalidChars.Contains(c))
                 {
-                    // The flag collapses a run of invalid characters into one replacement, so
+                    // previousWasInvalid collapses a run of invalid characters into one replacement, so
                     // "a<>b" becomes "a_b" with the default '_'.
-                    if (!flag)
+                    if (!previousWasInvalid)
                     {
                         builder.Append(replacement);
-                        flag = true;
+                        previousWasInvalid = true;
                     }
                 }
                 else
                 {
-                    flag = false;
+                    previousWasInvalid = false;
                     builder.Append(c);
                 }
             }
