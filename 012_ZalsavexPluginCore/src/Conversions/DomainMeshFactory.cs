@@ -77,7 +77,7 @@ namespace Zalsavex.Plugin.Core.Conversions
                     parentObjectId,
                     name,
                     referenceGeometry,
-                    parts.Count > 1 ? i : (int?)null));
+                    parts.Count > 1 ? i : null));
             }
             return meshes;
         }

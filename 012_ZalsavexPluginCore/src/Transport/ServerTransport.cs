@@ -704,7 +704,7 @@ namespace Zalsavex.Plugin.Core.Transport
             var properties = await (await GetHttp($"/v1/projects/{project.ProjectId}/assets", cancellationToken, queryParameters)).ParseResponse()
                 .TransformAsync(s => AlmetiaJsonSerializer.Deserialize<Almetia.Core.Serialization.Json.Model.IAlmetiaObject[]>(s!));
 
-            var almetiaObjects = (properties!).Select(d => (Almetia.Core.Model.IAlmetiaObject)PluginAlmetiaObjectConverter.ConvertFromJson(d)).ToList();
+            var almetiaObjects = (properties!).Select(d => PluginAlmetiaObjectConverter.ConvertFromJson(d)).ToList();
 
             return ObjectConverter.ToDomain(almetiaObjects);
         }

@@ -149,7 +149,7 @@ namespace Zalsavex.Plugin.Core.Transport.Converters
             // board check and then to the fallback.
             if (domainObject is DomainDeletedChangeObject deleted && domainObject.ObjectId != Guid.Empty)
             {
-                return new Almetia.Core.Model.AlmetiaDeletedObject { ObjectId = domainObject.ObjectId, ParentObjectId = domainObject.ParentObjectId ?? Guid.Empty, DeletedAlmetiaObjectType = (uint?)deleted.DeletedAlmetiaObjectType };
+                return new Almetia.Core.Model.AlmetiaDeletedObject { ObjectId = domainObject.ObjectId, ParentObjectId = domainObject.ParentObjectId ?? Guid.Empty, DeletedAlmetiaObjectType = deleted.DeletedAlmetiaObjectType };
             }
 
             if (domainObject.Properties != null &&
