@@ -93,7 +93,7 @@ public interface IBackendNotificationService : IAsyncDisposable
 
     /// <summary>
     /// Broadcasts a plugin progress update over the notifications connection so the
-    /// Hub Status Dashboard can show it as a live backend upload (MOT-4972). Replaces
+    /// Hub Status Dashboard can show it as a live backend upload. Replaces
     /// the old HTTP endpoint call from the UI ViewModel. Does nothing if the connection
     /// isn't connected.
     /// </summary>

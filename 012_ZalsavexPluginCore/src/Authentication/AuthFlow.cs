@@ -47,7 +47,7 @@ namespace Zalsavex.Plugin.Core.Authentication
         /// updated after every change.
         /// </summary>
         private CorePluginOptions previousCoreOptions;
-        // MOT-4972: cached community token; guarded by communityAccessTokenLock; cleared on logout.
+        // Cached community token; guarded by communityAccessTokenLock; cleared on logout.
         private string cachedCommunityAccessToken;
         private readonly object communityAccessTokenLock = new();
 
@@ -396,7 +396,7 @@ namespace Zalsavex.Plugin.Core.Authentication
             return userCredentialsProvider.GetUserCredentials()?.AccessToken;
         }
 
-        // MOT-4972: cache community token for its JWT expiry so every call doesn't hit the backend.
+        // Caches the community token for its JWT expiry so every call doesn't hit the backend.
         public async Task<string> GetCommunityAccessTokenAsync(CancellationToken cancellationToken)
         {
             // A cache hit avoids a backend call; an expired entry is cleared and treated as a
@@ -537,7 +537,7 @@ namespace Zalsavex.Plugin.Core.Authentication
 
             return new CredentialResolution { Credentials = creds };
         }
-        // ---- Community token cache (MOT-4972) ----
+        // ---- Community token cache ----
         // Reads/writes guarded by communityAccessTokenLock; logout and endpoint changes clear the cache.
 
         private string TryTakeValidCachedCommunityAccessToken()

@@ -4,7 +4,7 @@ namespace Zalsavex.Plugin.Core.Authentication
 {
     /// <summary>
     /// Classifies a user-initiated sign-in failure so UI can explain what
-    /// happened (MOT-2707). Carries the underlying exception when one exists.
+    /// happened. Carries the underlying exception when one exists.
     /// </summary>
     public sealed class SignInFailureInfo
     {
