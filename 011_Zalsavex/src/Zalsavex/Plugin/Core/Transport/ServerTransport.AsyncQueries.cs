@@ -76,8 +76,7 @@ namespace Zalsavex.Plugin.Core.Transport
             var content = await response.ParseResponse();
             // Unlike relations and replies, errors here propagate to the caller rather than being
             // logged.
-            var objs = ObjectConverter.ToDomain(AlmetiaJsonSerializer.Deserialize<IAlmetiaObject[]>(content).Select(d => PluginAlmetiaObjectConverter.ConvertFromJson(d)!));
-            return objs;
+            return ObjectConverter.ToDomain(AlmetiaJsonSerializer.Deserialize<IAlmetiaObject[]>(content).Select(d => PluginAlmetiaObjectConverter.ConvertFromJson(d)!));
         }
 
         public async Task<IDictionary<string, Boolean>> GetCurrentUserPermissionsAsync(IEnumerable<string> permissions, Guid organizationId, Guid userId, CancellationToken cancellationToken)

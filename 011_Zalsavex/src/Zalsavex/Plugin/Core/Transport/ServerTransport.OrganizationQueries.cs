@@ -64,8 +64,7 @@ namespace Zalsavex.Plugin.Core.Transport
                 // The auth token is requested with a POST carrying an empty body.
                 var response = await PostJsonHttp(endpoint, String.Empty, cancellationToken);
                 var json = await response.ParseResponse();
-                var JWT = AlmetiaJsonSerializer.Deserialize<CommunityAuthResponse>(json);
-                return JWT;
+                return AlmetiaJsonSerializer.Deserialize<CommunityAuthResponse>(json);
             }
             catch (HttpRequestException ex)
             {
