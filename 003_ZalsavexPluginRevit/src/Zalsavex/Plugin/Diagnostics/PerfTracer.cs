@@ -151,16 +151,16 @@ public class PerfTracer : IDisposable
 
     private sealed class ScopeDisposable : IDisposable
     {
-        private readonly PerfTracer _s; 
-        private readonly string _n; 
+        private readonly PerfTracer _tracer; 
+        private readonly string _name; 
         private readonly int _pid; 
         private readonly int _tid; 
-        private int _d;
+        private int _disposed;
         
-        public ScopeDisposable(PerfTracer s, string n, int pid, int tid) 
+        public ScopeDisposable(PerfTracer tracer, string name, int pid, int tid) 
         { 
-            _s = s; 
-            _n = n; 
+            _tracer = tracer; 
+            _name = name; 
             _pid = pid; 
             _tid = tid; 
         }
@@ -169,8 +169,8 @@ public class PerfTracer : IDisposable
         { 
             // Exchange returns 1 for every Dispose after the first, so repeated or concurrent
             // disposal writes exactly one end event.
-            if (Interlocked.Exchange(ref _d, 1) == 0) 
-                _s.WriteEnd(_n, _pid, _tid); 
+            if (Interlocked.Exchange(ref _disposed, 1) == 0) 
+                _tracer.WriteEnd(_name, _pid, _tid); 
         }
     }
     

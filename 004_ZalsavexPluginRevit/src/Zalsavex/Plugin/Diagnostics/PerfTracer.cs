@@ -322,17 +322,17 @@ public class PerfTracer : IDisposable
 
     private sealed class ScopeDisposable : IDisposable
     {
-        private readonly PerfTracer _s;
-        private readonly string _n;
+        private readonly PerfTracer _tracer;
+        private readonly string _name;
         private readonly int _pid;
         private readonly int _tid;
-        private int _d;
-        public ScopeDisposable(PerfTracer s, string n, int pid, int tid) { _s = s; _n = n; _pid = pid; _tid = tid; }
+        private int _disposed;
+        public ScopeDisposable(PerfTracer tracer, string name, int pid, int tid) { _tracer = tracer; _name = name; _pid = pid; _tid = tid; }
         /// <summary>
         /// Interlocked.Exchange makes sure the end event is written once, even if Dispose is called
         /// concurrently.
         /// </summary>
-        public void Dispose() { if (Interlocked.Exchange(ref _d, 1) == 0) _s.WriteEnd(_n, _pid, _tid); }
+        public void Dispose() { if (Interlocked.Exchange(ref _disposed, 1) == 0) _tracer.WriteEnd(_name, _pid, _tid); }
     }
 
     private class PerfOratorSession(int id)
