@@ -6,7 +6,7 @@ using Zalsavex.Plugin.Core.Streaming;
 using Zalsavex.Plugin.Revit.Conversions;
 using Zalsavex.Plugin.Revit.Extracting;
 using Zalsavex.Plugin.Revit.Models;
-using TaskCancel = System.Threading.CancellationToken;
+using System.Threading;
 
 namespace Zalsavex.Plugin.Revit.Streaming;
 
@@ -16,7 +16,7 @@ namespace Zalsavex.Plugin.Revit.Streaming;
 /// </summary>
 internal partial class GeometryStreamTaskFactory
 {
-    public StreamTaskCreationResult CreateForAll(StreamTaskFullCreationOptions options, TaskCancel cancellationToken)
+    public StreamTaskCreationResult CreateForAll(StreamTaskFullCreationOptions options, CancellationToken cancellationToken)
     {
         if (options.Info is null || options.FlatSceneStateIndex is null || options.DocumentNode is null)
         {
@@ -37,7 +37,7 @@ internal partial class GeometryStreamTaskFactory
             CreateTask(project, info, pendingConversions, options.ProgressReporter, options, cancellationToken), documentNode, info);
     }
 
-    public StreamTaskCreationResult CreateForDelta(StreamTaskDeltaCreationOptions options, TaskCancel cancellationToken)
+    public StreamTaskCreationResult CreateForDelta(StreamTaskDeltaCreationOptions options, CancellationToken cancellationToken)
     {
         logger.LogTrace("Create Stream task for delta update.");
         if (options.DocumentNode is null || options.LastDocumentNode is null)
@@ -75,7 +75,7 @@ internal partial class GeometryStreamTaskFactory
 
     private DefaultStreamTask CreateTask(DomainProject project, StreamTaskCreationInfo info,
         System.Collections.Generic.IEnumerable<Core.Conversions.Interfaces.IPendingConversion> pendingConversions, Core.Progress.IStreamProgressReporter progressReporter,
-        StreamTaskCreationOptions options, TaskCancel cancellationToken) =>
+        StreamTaskCreationOptions options, CancellationToken cancellationToken) =>
         new(project,
             info.DocumentAssetId,
             ConversionType.General,

@@ -13,7 +13,7 @@ using Zalsavex.Plugin.Revit.Extracting;
 using Zalsavex.Plugin.Revit.Extracting.Model;
 using Zalsavex.Plugin.Revit.Models;
 using Zalsavex.Plugin.Revit.Options;
-using TaskCancel = System.Threading.CancellationToken;
+using System.Threading;
 
 namespace Zalsavex.Plugin.Revit.Streaming;
 
@@ -59,7 +59,7 @@ internal class GeometryStreamTaskFactory
     /// Options are read once from the monitors per call, so a settings change mid-stream does not
     /// affect a task already created.
     /// </summary>
-    public StreamTaskCreationResult CreateForAll(StreamTaskFullCreationOptions options, TaskCancel cancellationToken)
+    public StreamTaskCreationResult CreateForAll(StreamTaskFullCreationOptions options, CancellationToken cancellationToken)
     {
         // These are checked here even though they are not nullable in the type, because the
         // options can reach this method with them unset.
@@ -145,7 +145,7 @@ internal class GeometryStreamTaskFactory
     /// The delta path compares the new document node with the last streamed one, so both must exist
     /// before conversions can be built.
     /// </summary>
-    public StreamTaskCreationResult CreateForDelta(StreamTaskDeltaCreationOptions options, TaskCancel cancellationToken)
+    public StreamTaskCreationResult CreateForDelta(StreamTaskDeltaCreationOptions options, CancellationToken cancellationToken)
     {
         logger.LogTrace("Create Stream task for delta update.");
 
