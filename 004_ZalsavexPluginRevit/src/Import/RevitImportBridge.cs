@@ -11,8 +11,7 @@ using Zalsavex.Plugin.Revit.ExternalEvents;
 using Zalsavex.Plugin.Revit.Integration;
 using Zalsavex.Plugin.Revit.Managers;
 using Zalsavex.Plugin.Resources;
-using AnyRevitTransaction = Autodesk.Revit.DB.Transaction;
-using AximaTransaction = Zalsavex.Plugin.Revit.Transactions.RevitTransactionsService;
+using Zalsavex.Plugin.Revit.Transactions;
 using Zalsavex.Plugin.Revit.ViewModels.Modules;
 
 namespace Zalsavex.Plugin.Revit.Import;
@@ -127,7 +126,7 @@ internal sealed class RevitImportBridge : IDesignAppBridge
         }
 
         RevitImportContext importContext = RevitContextOf(requests);
-        AnyRevitTransaction? transaction = null;
+        Autodesk.Revit.DB.Transaction? transaction = null;
         long transactionStart = 0;
         int index = start;
 
@@ -227,9 +226,9 @@ internal sealed class RevitImportBridge : IDesignAppBridge
     /// </summary>
     private static TimeSpan TransactionDurationLimit => TimeSpan.FromMilliseconds(500);
 
-    private static AnyRevitTransaction StartTransaction(RevitImportContext importContext, out long start)
+    private static Autodesk.Revit.DB.Transaction StartTransaction(RevitImportContext importContext, out long start)
     {
-        var transaction = new AnyRevitTransaction(
+        var transaction = new Autodesk.Revit.DB.Transaction(
             importContext.Document ?? throw new InvalidOperationException("Import document is unavailable."),
             "Zalsavex import");
         transaction.Start();
@@ -314,7 +313,7 @@ internal sealed class RevitImportBridge : IDesignAppBridge
             return;
         }
         Autodesk.Revit.DB.ElementId viewTypeId = fileType.Id;
-        PluginFacade.GetService<AximaTransaction>().ExecuteInTransaction(() => {
+        PluginFacade.GetService<RevitTransactionsService>().ExecuteInTransaction(() => {
             var view = Autodesk.Revit.DB.View3D.CreateIsometric(document, viewTypeId);
             view.Name = Zalsavex3dViewName;
             view.DisplayStyle = Autodesk.Revit.DB.DisplayStyle.Shading;
