@@ -35,7 +35,7 @@ namespace Zalsavex.Plugin.Revit.Comments;
 [SuppressMessage(
     "Maintainability",
     "CA1506: Avoid excessive class coupling",
-    Justification = "defer to STEP 7 to refactor the async comment fiasco."
+    Justification = "defer the refactoring of the async comment fiasco."
 )]
 internal class CommentsManager : IDisposable
 {
