@@ -333,12 +333,10 @@ namespace Zalsavex.Plugin.Revit.Automation
 
                 if (options.Is2d)
                 {
-                    var result2d = await Publish2D(document, options, publishStopwatch, cancellationToken).ConfigureAwait(false);
-                    return result2d;
+                    return await Publish2D(document, options, publishStopwatch, cancellationToken).ConfigureAwait(false);
                 }
 
-                var result3d = await Publish3D(document, options, publishStopwatch, cancellationToken).ConfigureAwait(false);
-                return result3d;
+                return await Publish3D(document, options, publishStopwatch, cancellationToken).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

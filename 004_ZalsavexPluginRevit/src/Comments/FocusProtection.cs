@@ -152,8 +152,7 @@ public class FocusProtection : IDisposable
             return nint.Zero;
         }
 
-        var result = NativeMethods.CallWindowProc(originalParentWndProc, hWnd, msg, wParam, lParam);
-        return result;
+        return NativeMethods.CallWindowProc(originalParentWndProc, hWnd, msg, wParam, lParam);
     }
 
     private void SendKeyboardMessage(uint msg, uint wParam)

@@ -132,8 +132,7 @@ public class MessageBox : Window
             try
             {
                 this.isModal = true;
-                bool? result = base.ShowDialog();
-                return result;
+                return base.ShowDialog();
             }
             catch (Exception ex)
             {

@@ -1178,8 +1178,7 @@ namespace Zalsavex.Plugin.UI.Views
             string assetName = data is IDictionary<string, object> dic && dic.ContainsKey("AssetName") ? data.AssetName : string.Empty;
             string assetIdStr = data is IDictionary<string, object> dic2 && dic2.ContainsKey("AssetId") ? data.AssetId : string.Empty;
             var assetId = Guid.TryParse((string)assetIdStr, out var id) ? id : Guid.Empty;
-            var assetParameter = new ChangeAssetCommandParameter(assetName, assetId);
-            return assetParameter;
+            return new ChangeAssetCommandParameter(assetName, assetId);
         }
 
         private void BindAccessBlockedView()
