@@ -122,6 +122,6 @@ internal class RevitDocumentAssetConverter : MainThreadConverterBase<RevitDocume
 
 	private static BoundingBoxXYZ? GetDocumentBoundingBox(Document document, View view, ElementFilter elementFilter) =>
 		view is null
-			? (BoundingBoxXYZ?)null
+			? null
 			: BoundingBoxHelper.ComputeDocumentBoundingBox(document, view, elementFilter);
 }

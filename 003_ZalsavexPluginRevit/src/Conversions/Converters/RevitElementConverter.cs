@@ -94,7 +94,7 @@ internal class RevitElementConverter : MainThreadConverterBase<RevitElementConve
 								null
 							),
 						_ =>
-							(DomainReferenceGeometry?)null,
+							null,
 					};
 
 					if (referenceGeometry is not null)

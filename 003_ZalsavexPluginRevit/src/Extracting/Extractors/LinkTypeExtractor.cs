@@ -113,7 +113,7 @@ namespace Zalsavex.Plugin.Revit.Extracting.Extractors
             // only the type id counts.
             RevitLinkedDocumentKey documentKey = context.IsZalsavex2
                 ? RevitLinkedDocumentKey.Create(extractedInstance.GetLinkDocument())
-                : (RevitLinkedDocumentKey)null;
+                : null;
             IEnumerable<RevitLinkInstance> candidates = new FilteredElementCollector(context.MainDocument, context.MainView.Id)
                 .OfClass(typeof(RevitLinkInstance))
                 .Cast<RevitLinkInstance>();

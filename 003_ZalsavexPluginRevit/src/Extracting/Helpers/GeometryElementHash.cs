@@ -180,13 +180,12 @@ public static class GeometryElementHash
         {
             hash.TransformBlock(TRIANGLE_BYTES, 0, TRIANGLE_BYTES.Length, null, 0);
             MeshTriangle triangle = mesh.get_Triangle(i);
-            // Triangle indices are cast to uint and written little-endian regardless of machine
-            // byte order.
-            WriteUInt(INT_BUFFER, (uint)triangle.get_Index(0));
+            // Triangle indices (uint) are written little-endian regardless of machine byte order.
+            WriteUInt(INT_BUFFER, triangle.get_Index(0));
             hash.TransformBlock(INT_BUFFER, 0, INT_BUFFER.Length, null, 0);
-            WriteUInt(INT_BUFFER, (uint)triangle.get_Index(1));
+            WriteUInt(INT_BUFFER, triangle.get_Index(1));
             hash.TransformBlock(INT_BUFFER, 0, INT_BUFFER.Length, null, 0);
-            WriteUInt(INT_BUFFER, (uint)triangle.get_Index(2));
+            WriteUInt(INT_BUFFER, triangle.get_Index(2));
             hash.TransformBlock(INT_BUFFER, 0, INT_BUFFER.Length, null, 0);
         }
     }

@@ -327,11 +327,11 @@ namespace Zalsavex.Plugin.UI.ViewModels
       );
       Messenger.Register<BackendChangedMessage>(
         this,
-        (Action<BackendChangedMessage>)(_ => OnBackendChanged())
+        _ => OnBackendChanged()
       );
       Messenger.Register<BackendSwitchStateMessage>(
         this,
-        (Action<BackendSwitchStateMessage>)(m => OnBackendSwitchStateChanged(m.IsSwitching))
+        m => OnBackendSwitchStateChanged(m.IsSwitching)
       );
       // The main status covers the deprecation check and the organization fetch; it stays
       // registered for the view model's lifetime, unlike the project statuses.

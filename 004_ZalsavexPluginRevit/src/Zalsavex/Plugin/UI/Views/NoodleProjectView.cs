@@ -1177,7 +1177,7 @@ namespace Zalsavex.Plugin.UI.Views
             // Guid.Empty.
             string assetName = data is IDictionary<string, object> dic && dic.ContainsKey("AssetName") ? data.AssetName : string.Empty;
             string assetIdStr = data is IDictionary<string, object> dic2 && dic2.ContainsKey("AssetId") ? data.AssetId : string.Empty;
-            var assetId = Guid.TryParse((string)assetIdStr, out var id) ? id : Guid.Empty;
+            var assetId = Guid.TryParse(assetIdStr, out var id) ? id : Guid.Empty;
             return new ChangeAssetCommandParameter(assetName, assetId);
         }
 
