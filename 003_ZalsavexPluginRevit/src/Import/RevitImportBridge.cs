@@ -819,7 +819,7 @@ internal sealed class RevitImportBridge : IDesignAppBridge
         result.BasisX = new XYZ(matrix[0], matrix[4], matrix[8]);
         result.BasisY = new XYZ(matrix[1], matrix[5], matrix[9]);
         result.BasisZ = new XYZ(matrix[2], matrix[6], matrix[10]);
-        result.Origin = new XYZ(matrix[3], matrix[7], matrix[11]) * 3.280839895d;
+        result.Origin = new XYZ(matrix[3], matrix[7], matrix[11]) * RevitImportGeometry.MetersToFeet;
         return result;
     }
 

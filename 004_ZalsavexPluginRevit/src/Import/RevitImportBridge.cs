@@ -873,7 +873,7 @@ internal sealed class RevitImportBridge : IDesignAppBridge
         transform.BasisX = new Autodesk.Revit.DB.XYZ(matrix[0], matrix[4], matrix[8]);
         transform.BasisY = new Autodesk.Revit.DB.XYZ(matrix[1], matrix[5], matrix[9]);
         transform.BasisZ = new Autodesk.Revit.DB.XYZ(matrix[2], matrix[6], matrix[10]);
-        transform.Origin = new Autodesk.Revit.DB.XYZ(matrix[3], matrix[7], matrix[11]) * 3.280839895;
+        transform.Origin = new Autodesk.Revit.DB.XYZ(matrix[3], matrix[7], matrix[11]) * RevitImportGeometry.MetersToFeet;
         return transform;
     }
 
