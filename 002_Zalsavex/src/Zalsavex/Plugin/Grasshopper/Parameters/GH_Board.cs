@@ -1,7 +1,7 @@
 using System;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
-using ZalsavexVP = Zalsavex.Plugin.VisualProgramming.Parameters.ZalsavexBoard;
+using Zalsavex.Plugin.VisualProgramming.Parameters;
 
 namespace Zalsavex.Plugin.Grasshopper.Parameters
 {
@@ -9,14 +9,14 @@ namespace Zalsavex.Plugin.Grasshopper.Parameters
   /// Grasshopper wrapper for a board so it can flow between components; a null value marks the goo
   /// as invalid.
   /// </summary>
-  public sealed class GH_Board : GH_Goo<ZalsavexVP>
+  public sealed class GH_Board : GH_Goo<ZalsavexBoard>
   {
     public GH_Board()
     {
       m_value = null;
     }
 
-    public GH_Board(ZalsavexVP internal_data)
+    public GH_Board(ZalsavexBoard internal_data)
       : base(internal_data)
     {
     }
@@ -27,7 +27,7 @@ namespace Zalsavex.Plugin.Grasshopper.Parameters
 
     public override string TypeDescription => "Zalsavex board";
 
-    public static implicit operator ZalsavexVP(GH_Board d)
+    public static implicit operator ZalsavexBoard(GH_Board d)
     {
       return d.Value;
     }
@@ -48,8 +48,8 @@ namespace Zalsavex.Plugin.Grasshopper.Parameters
       // untouched and reports failure.
       var data = source switch
       {
-        ZalsavexVP board => board,
-        GH_Board goo when goo.Value is ZalsavexVP value => value,
+        ZalsavexBoard board => board,
+        GH_Board goo when goo.Value is ZalsavexBoard value => value,
         _ => null,
       };
 
@@ -66,7 +66,7 @@ namespace Zalsavex.Plugin.Grasshopper.Parameters
       var data = typeof(Q) switch
       {
         Type type when type == typeof(GH_Board) => (Q)(object)new GH_Board(Value),
-        Type type when type == typeof(ZalsavexVP) => (Q)(object)Value,
+        Type type when type == typeof(ZalsavexBoard) => (Q)(object)Value,
         _ => default
       };
 
