@@ -180,7 +180,7 @@ class CommentManager
         visibilitySource.ShowResolvedCommentsChanged -= OnShowResolvedCommentsChanged;
     }
 
-    void OnVisibilityChanged(object a, bool visibility)
+    void OnVisibilityChanged(object sender, bool visibility)
     {
         if (visibility)
         {
@@ -207,7 +207,7 @@ class CommentManager
         }
     }
 
-    void OnShowResolvedCommentsChanged(object a, bool showResolved)
+    void OnShowResolvedCommentsChanged(object sender, bool showResolved)
     {
         global::Rhino.RhinoApp.InvokeOnUiThread(() =>
         {
