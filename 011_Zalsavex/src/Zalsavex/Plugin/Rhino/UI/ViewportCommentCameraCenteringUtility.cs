@@ -15,7 +15,7 @@ internal class ViewportCommentCameraCenteringUtility
     {
         // Bounds arrive in viewport client pixels, the same space as the comment bounds, so the
         // origin of both is the viewport's top-left corner.
-        var viewportBounds = (ScreenRectangle)viewport.Bounds;
+        var viewportBounds = viewport.Bounds;
         viewport.GetCameraFrame(out var cameraPlane);
         // Only the frame's orientation is kept; zeroing the origin turns the change of basis into
         // a pure rotation, so it maps a direction without adding the camera position.
