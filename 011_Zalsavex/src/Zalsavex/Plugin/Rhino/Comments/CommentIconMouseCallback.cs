@@ -554,12 +554,12 @@ internal class CommentIconMouseCallback : MouseCallback
             }
 
             var worldPt = comment.PointGeometry.Location;
-            var klientPt = viewport.WorldToClient(worldPt);
+            var clientPoint = viewport.WorldToClient(worldPt);
 
-            hitRegion.X = (int)klientPt.X;
+            hitRegion.X = (int)clientPoint.X;
             // The icon rectangle extends upward from the projected point, so the point sits at the
             // icon's bottom-left corner.
-            hitRegion.Y = (int)klientPt.Y - CommentRhinoObject.ScaledIconSize;
+            hitRegion.Y = (int)clientPoint.Y - CommentRhinoObject.ScaledIconSize;
 
             if (hitRegion.Contains(clickPoint))
             {
