@@ -95,8 +95,7 @@ namespace Zalsavex.Plugin.Rhino.Conversions.Extensions
             // The point is labelled with the target unit, then multiplied by the scale factor to
             // that unit.
             var geometryPoint = point.ToAlmetia(units.AlmetiaUnit).Multiply(units.ToAlmetiaScale);
-            var almetiaPoint = new PointSchema { Point = geometryPoint };
-            return almetiaPoint;
+            return new PointSchema { Point = geometryPoint };
         }
 
         /// <summary>
@@ -113,8 +112,7 @@ namespace Zalsavex.Plugin.Rhino.Conversions.Extensions
             var start = lineCurve.PointAtStart.ToAlmetia(units.AlmetiaUnit).Multiply(units.ToAlmetiaScale);
             var end = lineCurve.PointAtEnd.ToAlmetia(units.AlmetiaUnit).Multiply(units.ToAlmetiaScale);
             var line = new Line(start, end);
-            var almetiaLine = new LineSchema { Line = line };
-            return almetiaLine;
+            return new LineSchema { Line = line };
         }
 
         /// <summary>
@@ -149,8 +147,7 @@ namespace Zalsavex.Plugin.Rhino.Conversions.Extensions
                 points[i] = curvePolyline[i].ToAlmetia(units.AlmetiaUnit).Multiply(units.ToAlmetiaScale);
             }
             var pl = new Polyline(points);
-            var almetiaPolyline = new PolylineSchema { Polyline = pl };
-            return almetiaPolyline;
+            return new PolylineSchema { Polyline = pl };
         }
 
         /// <summary>
