@@ -249,7 +249,7 @@ internal class RhinoDocConverter
             if (extracted is ExtractedBlock block)
             {
                 // Construct Block
-                var blockChange = GetChangeTypeAnUpdateAlmetiaId(snapshot);
+                var blockChange = GetChangeTypeAndUpdateAlmetiaId(snapshot);
                 pcl.Block(block.Id, block.Hash, snapshot.AlmetiaId, snapshot.ToExternalId(documentAssetId), block.Name, (DomainChangeType)blockChange, block.BoundingBox, documentAssetId);
 
                 if (!currentSnapshot.Assets.TryGetValue(block.Id, out var oldBlockSnapshot))
@@ -276,7 +276,7 @@ internal class RhinoDocConverter
             else if (extracted is ExtractedPicture picture)
             {
                 // Construct Picture
-                var pictureChange = GetChangeTypeAnUpdateAlmetiaId(snapshot);
+                var pictureChange = GetChangeTypeAndUpdateAlmetiaId(snapshot);
                 pcl.Picture(picture.Id, picture.Hash, snapshot.AlmetiaId, snapshot.ToExternalId(documentAssetId), picture.Path, (DomainChangeType)pictureChange, picture.BoundingBox);
             }
             else if (extracted is ExtractedBlockInstance instance)
@@ -348,7 +348,7 @@ internal class RhinoDocConverter
     /// </summary>
     /// <param name="objectSnapshot">The snapshot entry for the object.</param>
     /// <returns>The Change Type.</returns>
-    private static ChangeType GetChangeTypeAnUpdateAlmetiaId(Snapshot objectSnapshot)
+    private static ChangeType GetChangeTypeAndUpdateAlmetiaId(Snapshot objectSnapshot)
     {
         var change = ChangeType.Modify;
         if (objectSnapshot.AlmetiaId == Guid.Empty)
@@ -420,7 +420,7 @@ internal class RhinoDocConverter
             objectSnapshot.AlmetiaParentId = parentId;
         }
 
-        var change = GetChangeTypeAnUpdateAlmetiaId(objectSnapshot);
+        var change = GetChangeTypeAndUpdateAlmetiaId(objectSnapshot);
         return (parentId, change);
     }
 }
