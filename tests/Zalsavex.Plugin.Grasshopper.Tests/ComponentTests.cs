@@ -61,13 +61,13 @@ public sealed class ComponentTests(GrasshopperFixture fixture)
         var project = Solve("Create Project", $"Organization Name={fixture.Organization}", "Name=Roles", "Run=true");
         var projectId = Items(project).Count == 1 ? (long)fixture.Get("/v1/projects?name=Roles")[0]!["projectId"]! : 0;
         var bob = "@Almetia.UserManagement.Common.Model.User{\"userGuid\":\"" + fixture.BobId + "\",\"email\":\"bob@example.com\"}";
-        var project1 = $"Project Name=${fixture.Session.Solved.Count}.Project Name";
+        var projectInput = $"Project Name=${fixture.Session.Solved.Count}.Project Name";
 
-        var added = Solve("Add User to Project", project1, $"Email={bob}", "Role=REVIEWER", "Run=true");
+        var added = Solve("Add User to Project", projectInput, $"Email={bob}", "Role=REVIEWER", "Run=true");
         Assert.Equal("True", Assert.Single(Items(added)));
         Assert.Equal(6, RoleOfBob(projectId));
 
-        var unknown = Solve("Add User to Project", project1, $"Email={bob}", "Role=Owner", "Run=true");
+        var unknown = Solve("Add User to Project", projectInput, $"Email={bob}", "Role=Owner", "Run=true");
         Assert.Contains(unknown.RuntimeMessages, m => m.Level == GH_RuntimeMessageLevel.Error && m.Text.StartsWith("The Role must be one of"));
         Assert.Equal(5, RoleOfBob(projectId));
     }
