@@ -59,15 +59,15 @@ namespace Zalsavex.Plugin.Installer.Common.Install.Utilities
                 // folder, it is added twice.
                 foreach (var handler in appHandlerList.Handlers)
                 {
-                    var foundLegacyApp = handler.IsDirectoryMatchToThisHandler(directory);
-                    if (foundLegacyApp != null)
+                    var supportedApp = handler.IsDirectoryMatchToThisHandler(directory);
+                    if (supportedApp != null)
                     {
                         // A handler returns null to reject an app. Only non-null models end up in
                         // the result list.
-                        var isInstallable = handler.IsInstallable(foundLegacyApp);
-                        if (isInstallable != null)
+                        var installableApp = handler.IsInstallable(supportedApp);
+                        if (installableApp != null)
                         {
-                            appsToInstall.Add(isInstallable);
+                            appsToInstall.Add(installableApp);
                         }
                     }
                 }
@@ -163,9 +163,9 @@ namespace Zalsavex.Plugin.Installer.Common.Install.Utilities
         private static string GetDuplicatesPathFromAppPath(string appPath)
         {
             DirectoryInfo parent = Directory.GetParent(appPath) ?? throw new InvalidOperationException("ERROR: " + appPath + " is a root directory and has no parent.");
-            string retVal = Path.Combine(parent.FullName, "DUPLICATES");
+            string duplicatesPath = Path.Combine(parent.FullName, "DUPLICATES");
 
-            return Directory.Exists(retVal) ? retVal : null;
+            return Directory.Exists(duplicatesPath) ? duplicatesPath : null;
         }
     }
 }

@@ -50,11 +50,11 @@ namespace Zalsavex.Plugin.Installer.Common.Install.Utilities
                 // The size has 4 to 8 digits and the hash has 8 or more word characters. For example,
                 // _DUP_12345_abcdef12_lib.dll maps to the store file 12345_abcdef12.DUP and is
                 // restored as lib.dll.
-                var role = Regex.Match(currentFileName, duplicatePrefix + @"(\d{4,8})_(\w{8,}?)_");
-                if (role.Success)
+                var match = Regex.Match(currentFileName, duplicatePrefix + @"(\d{4,8})_(\w{8,}?)_");
+                if (match.Success)
                 {
-                    string currentFileSize = role.Groups[1].Value;
-                    string currentFileHash = role.Groups[2].Value;
+                    string currentFileSize = match.Groups[1].Value;
+                    string currentFileHash = match.Groups[2].Value;
                     string? currentFileDirectory = Path.GetDirectoryName(file);
                     var duplicateFileNameInStorePath = Path.Combine(duplicatesStorePath, currentFileSize + "_" + currentFileHash + ".DUP");
                     // Replace removes every occurrence of the prefix, not just the leading one.
