@@ -155,14 +155,14 @@ public static class TelemetryLogSanitizer
 
                 return sanitized;
             }
-            case object[] distinctValues:
+            case object[] objectArray:
             {
-                var sanitized = new object[distinctValues.Length];
-                for (var index = 0; index < distinctValues.Length; index++)
+                var sanitized = new object[objectArray.Length];
+                for (var index = 0; index < objectArray.Length; index++)
                 {
-                    sanitized[index] = distinctValues[index] is string itemString
+                    sanitized[index] = objectArray[index] is string itemString
                         ? SanitizeStringAttribute(key, itemString)
-                        : distinctValues[index];
+                        : objectArray[index];
                 }
 
                 return sanitized;
