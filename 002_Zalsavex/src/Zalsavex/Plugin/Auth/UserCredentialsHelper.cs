@@ -114,8 +114,7 @@ public static class UserCredentialsHelper
             tempDir = System.IO.Path.GetTempPath();
         }
 
-        var res = Path.Combine(tempDir, "Zalsavex", "Auth");
-        return res;
+        return Path.Combine(tempDir, "Zalsavex", "Auth");
     }
 
     private static void EnsureAuthFolderExists()

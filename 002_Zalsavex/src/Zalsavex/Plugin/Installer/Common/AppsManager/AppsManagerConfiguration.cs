@@ -20,8 +20,7 @@ namespace Zalsavex.Plugin.Installer.Common.AppsManager
             {
                 try
                 {
-                    AppsConfiguration? appsConfiguration = JsonSerializer.Deserialize<AppsConfiguration>(textData);
-                    return appsConfiguration;
+                    return JsonSerializer.Deserialize<AppsConfiguration>(textData);
                 }
                 catch (Exception e)
                 {
