@@ -255,7 +255,7 @@ namespace Zalsavex.Plugin.Installer
 
 				// Clears the pending request only after the files are in place, so a failed move
 				// is retried on the next start.
-				Common.AppsManager.AppsManagerConfiguration.SetIsMoveAppsRequested(appsRoot, isMoveAppsRequested: false, installerVersion.ToString(), newVersionFolderPath);
+				Common.AppsManager.AppsManagerConfiguration.SetIsMoveAppsRequested(appsRoot, isMoveAppsRequested: false, installerVersion, newVersionFolderPath);
 				logger?.LogInformation("Plugins {VersionedDirectoryName} installed.", installerVersion);
 			}
 			catch (Exception ex)
