@@ -43,7 +43,7 @@ namespace Zalsavex.Plugin.Installer.Common.Install.AppSpecificHandlers
         {
             // The version is formatted with one decimal place, so 8 becomes "8.0". This matches
             // Rhino's registry and AppData folder naming.
-            var dllPath = Environment.ExpandEnvironmentVariables(@"%APPDATA%\McNeel\Rhinoceros\" + VersionToMinorMajorString(potentialApp.Version) + @"\Plug-ins");
+            var appPluginPath = Environment.ExpandEnvironmentVariables(@"%APPDATA%\McNeel\Rhinoceros\" + VersionToMinorMajorString(potentialApp.Version) + @"\Plug-ins");
 
             if (!IsRhinoInstalled(potentialApp.Version))
             {
@@ -53,7 +53,7 @@ namespace Zalsavex.Plugin.Installer.Common.Install.AppSpecificHandlers
             else
             {
                 logger.LogInformation("Found matching Rhino version {VersionString}", potentialApp.VersionString);
-                potentialApp.AppPluginPath = dllPath;
+                potentialApp.AppPluginPath = appPluginPath;
                 return potentialApp;
             }
         }
