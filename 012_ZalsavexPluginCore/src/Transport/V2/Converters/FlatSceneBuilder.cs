@@ -103,7 +103,7 @@ internal sealed class FlatSceneBuilder
 
     if (IsTitleBlockInstance(parsed))
     {
-      StorePendingTitleBlockId(entity, parsed);
+      StorePendingTitleBlockId(entity, parsed, modelAssetId);
       return;
     }
 
@@ -288,7 +288,8 @@ internal sealed class FlatSceneBuilder
 
   private void StorePendingTitleBlockId(
     Entity entity,
-    ParsedComponents parsed)
+    ParsedComponents parsed,
+    Guid modelAssetId)
   {
     if (entity.EntityId == null || entity.EntityId.IsEmpty)
     {
@@ -309,7 +310,7 @@ internal sealed class FlatSceneBuilder
     // The first title block wins, and drawing parts stored earlier are kept.
     // A sentinel member-of id means the title block belongs to the model's own asset.
     var sheetId = parsed.MemberOfId == PersistenceModelIdHelper.SentinelEntityId
-      ? GetCurrentModel().ShallowAsset.ObjectId
+      ? modelAssetId
       : parsed.MemberOfId;
     sheetParts.TryGetValue(sheetId, out var existing);
     if (existing.TitleBlockId == Guid.Empty)

@@ -49,7 +49,7 @@ internal sealed class FlatSceneBuilder
         // carried over onto the sheet.
         if (IsTitleBlockInstance(parsed))
         {
-            StorePendingTitleBlockId(entity, parsed);
+            StorePendingTitleBlockId(entity, parsed, modelAssetId);
             return;
         }
 
@@ -192,7 +192,7 @@ internal sealed class FlatSceneBuilder
             sheetParts[sheetId] = new PendingSheetParts(drawingId, parsed.PresentedAssetId, existing.TitleBlockId);
     }
 
-    private void StorePendingTitleBlockId(Entity entity, ParsedComponents parsed)
+    private void StorePendingTitleBlockId(Entity entity, ParsedComponents parsed, Guid modelAssetId)
     {
         if (entity.EntityId == null || entity.EntityId.IsEmpty || parsed.MemberOfId == Guid.Empty)
             return;
@@ -203,7 +203,7 @@ internal sealed class FlatSceneBuilder
 
         // As for drawing content, a sentinel MemberOf is mapped to the model asset id.
         var sheetId = parsed.MemberOfId == PersistenceModelIdHelper.SentinelEntityId
-            ? GetCurrentModel().ShallowAsset.ObjectId
+            ? modelAssetId
             : parsed.MemberOfId;
         sheetParts.TryGetValue(sheetId, out var existing);
         if (existing.TitleBlockId == Guid.Empty)
