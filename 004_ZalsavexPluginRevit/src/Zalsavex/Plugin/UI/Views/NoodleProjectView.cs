@@ -60,17 +60,7 @@ namespace Zalsavex.Plugin.UI.Views
 
                 projectModel = value;
 
-                if (currentProjects != null)
-                {
-                    currentProjects.CollectionChanged -= OnCurrentProjectsCollectionChanged;
-                }
-
-                currentProjects = projectModel?.Projects;
-
-                if (currentProjects != null)
-                {
-                    currentProjects.CollectionChanged += OnCurrentProjectsCollectionChanged;
-                }
+                RebindCurrentProjects();
 
                 if (projectModel != null)
                 {
@@ -358,6 +348,24 @@ namespace Zalsavex.Plugin.UI.Views
             accessBlockedView.HandleWebMessage(jsonObject);
         }
 
+        /// <summary>
+        /// Moves the collection handler from the previous project list to the model's current one.
+        /// </summary>
+        private void RebindCurrentProjects()
+        {
+            if (currentProjects != null)
+            {
+                currentProjects.CollectionChanged -= OnCurrentProjectsCollectionChanged;
+            }
+
+            currentProjects = projectModel?.Projects;
+
+            if (currentProjects != null)
+            {
+                currentProjects.CollectionChanged += OnCurrentProjectsCollectionChanged;
+            }
+        }
+
         private void OnDataPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             switch (e.PropertyName)
@@ -367,17 +375,7 @@ namespace Zalsavex.Plugin.UI.Views
                     // When the Projects collection instance is replaced, the in-place change
                     // handler moves from the old collection to the new one. Without this, edits to
                     // the new collection would not refresh the list.
-                    if (currentProjects != null)
-                    {
-                        currentProjects.CollectionChanged -= OnCurrentProjectsCollectionChanged;
-                    }
-
-                    currentProjects = projectModel?.Projects;
-
-                    if (currentProjects != null)
-                    {
-                        currentProjects.CollectionChanged += OnCurrentProjectsCollectionChanged;
-                    }
+                    RebindCurrentProjects();
 
                     SetProjects();
                     SetBoards();

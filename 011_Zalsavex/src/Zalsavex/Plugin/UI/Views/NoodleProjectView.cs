@@ -53,11 +53,7 @@ namespace Zalsavex.Plugin.UI.Views
                 if (this.projectModel is INotifyPropertyChanged inpc)
                     inpc.PropertyChanged += this.OnDataPropertyChanged;
 
-                if (this.currentProjects != null)
-                    this.currentProjects.CollectionChanged -= OnCurrentProjectsCollectionChanged;
-                this.currentProjects = this.projectModel?.Projects;
-                if (this.currentProjects != null)
-                    this.currentProjects.CollectionChanged += OnCurrentProjectsCollectionChanged;
+                this.RebindCurrentProjects();
 
                 BindAccessBlockedView();
                 this.RefreshView();
@@ -285,6 +281,24 @@ namespace Zalsavex.Plugin.UI.Views
             this.accessBlockedView.HandleWebMessage(jsonObject);
         }
 
+        /// <summary>
+        /// Moves the collection handler from the previous project list to the model's current one.
+        /// </summary>
+        private void RebindCurrentProjects()
+        {
+            if (this.currentProjects != null)
+            {
+                this.currentProjects.CollectionChanged -= OnCurrentProjectsCollectionChanged;
+            }
+
+            this.currentProjects = this.projectModel?.Projects;
+
+            if (this.currentProjects != null)
+            {
+                this.currentProjects.CollectionChanged += OnCurrentProjectsCollectionChanged;
+            }
+        }
+
         private void OnDataPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             switch (e.PropertyName)
@@ -294,17 +308,7 @@ namespace Zalsavex.Plugin.UI.Views
                 // refresh.
                 case nameof(projectModel.Projects):
                     // Refresh projects
-                    if (this.currentProjects != null)
-                    {
-                        this.currentProjects.CollectionChanged -= OnCurrentProjectsCollectionChanged;
-                    }
-
-                    this.currentProjects = this.projectModel?.Projects;
-
-                    if (this.currentProjects != null)
-                    {
-                        this.currentProjects.CollectionChanged += OnCurrentProjectsCollectionChanged;
-                    }
+                    this.RebindCurrentProjects();
 
                     // Asset lists depend on whether the selected project is still listed, so they
                     // are refreshed along with the projects.

@@ -49,17 +49,7 @@ namespace Zalsavex.Plugin.Core.UI.Views
 
                 projectModel = value;
 
-                if (currentProjects != null)
-                {
-                    currentProjects.CollectionChanged -= OnCurrentProjectsCollectionChanged;
-                }
-
-                currentProjects = projectModel?.Projects;
-
-                if (currentProjects != null)
-                {
-                    currentProjects.CollectionChanged += OnCurrentProjectsCollectionChanged;
-                }
+                RebindCurrentProjects();
 
                 if (projectModel is INotifyPropertyChanged inpcChanged)
                 {
@@ -98,6 +88,24 @@ namespace Zalsavex.Plugin.Core.UI.Views
             SetSheetSetAssets();
         }
 
+        /// <summary>
+        /// Moves the collection handler from the previous project list to the model's current one.
+        /// </summary>
+        private void RebindCurrentProjects()
+        {
+            if (currentProjects != null)
+            {
+                currentProjects.CollectionChanged -= OnCurrentProjectsCollectionChanged;
+            }
+
+            currentProjects = projectModel?.Projects;
+
+            if (currentProjects != null)
+            {
+                currentProjects.CollectionChanged += OnCurrentProjectsCollectionChanged;
+            }
+        }
+
         private void OnDataPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             switch (e.PropertyName)
@@ -106,17 +114,7 @@ namespace Zalsavex.Plugin.Core.UI.Views
                 // handler moves from the old instance to the new one so that edits to the old list
                 // no longer refresh the page.
                 case nameof(projectModel.Projects):
-                    if (currentProjects != null)
-                    {
-                        currentProjects.CollectionChanged -= OnCurrentProjectsCollectionChanged;
-                    }
-
-                    currentProjects = projectModel?.Projects;
-
-                    if (currentProjects != null)
-                    {
-                        currentProjects.CollectionChanged += OnCurrentProjectsCollectionChanged;
-                    }
+                    RebindCurrentProjects();
 
                     // Boards and asset lists depend on whether the selected project is still in
                     // the list, so they are resent together with the projects.
