@@ -129,6 +129,16 @@ public class ConversionTests
     }
 
     [Fact]
+    public void AnAssetReadWithDetailLevelsCarriesThemIntoTheCoreModel()
+    {
+        var levelsId = Guid.NewGuid();
+        var json = AlmetiaJsonSerializer.Serialize<JsonModel.IAlmetiaObject>(new JsonModel.Assets.StaticAsset { AlmetiaObjectId = Guid.NewGuid(), DetailLevels = new JsonModel.Representation { RepresentationId = levelsId, MimeType = "application/json" } });
+        var asset = Assert.IsType<StaticAsset>(AlmetiaObjectConverter.Convert(AlmetiaJsonSerializer.Deserialize<JsonModel.IAlmetiaObject>(json)));
+
+        Assert.Equal((levelsId, "application/json"), (asset.DetailLevels?.RepresentationId, asset.DetailLevels?.MimeType));
+    }
+
+    [Fact]
     public void IncomingObjectsResolveExternalIdsThroughTheMapOrStayExternal()
     {
         var mappedId = Guid.NewGuid();
