@@ -139,17 +139,16 @@ internal class RhinoNoodleProjectViewModel : NoodleProjectViewModel
         }
 
         // A disconnected project selection clears the project, passing true where
-        // DisconnectStreamingProject passes false.
-        if (p.Project.IsDisconnected())
+        // DisconnectStreamingProject passes false, unless the option below applies.
+        if (p.Project.IsDisconnected() && !optionsMonitor.CurrentValue.AllowNoneProjectDisconnectDocument)
         {
             PluginFacade.StreamingState.ChangeProject(null, true);
             return;
         }
 
         DomainProject? project = ResolveProjectFromList(p.Project);
-        // When this option is on, every connected selection disconnects the document instead. The
-        // resolved project is then ignored.
-        if (optionsMonitor.CurrentValue.AllowNoneProjectDisconnectDocument)
+        // When this option is on, the disconnected selection disconnects the document instead.
+        if (optionsMonitor.CurrentValue.AllowNoneProjectDisconnectDocument && p.Project.IsDisconnected())
         {
             PluginFacade.StreamingState.DisconnectDocument();
             return;
