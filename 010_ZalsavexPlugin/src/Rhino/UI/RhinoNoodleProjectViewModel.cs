@@ -103,16 +103,15 @@ internal class RhinoNoodleProjectViewModel : NoodleProjectViewModel
         if (p == null)
             return;
 
-        if (p.Project.IsDisconnected())
+        if (p.Project.IsDisconnected() && !optionsMonitor.CurrentValue.AllowNoneProjectDisconnectDocument)
         {
             PluginFacade.StreamingState.ChangeProject(null, true);
             return;
         }
 
         DomainProject project = ResolveProjectFromList(p.Project);
-        // When this option is set the document is disconnected and the resolved project is not
-        // applied.
-        if (optionsMonitor.CurrentValue.AllowNoneProjectDisconnectDocument)
+        // When this option is set a disconnected selection disconnects the document instead.
+        if (optionsMonitor.CurrentValue.AllowNoneProjectDisconnectDocument && p.Project.IsDisconnected())
         {
             PluginFacade.StreamingState.DisconnectDocument();
             return;
