@@ -1,8 +1,13 @@
 using System.Drawing;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using Zalsavex.Plugin.Core.Conversions;
+using Zalsavex.Plugin.Core;
 using Zalsavex.Plugin.Core.Models.Domain;
+using Zalsavex.Plugin.Revit.Conversions.Exporters;
+using Zalsavex.Plugin.Revit.Models;
 
 namespace Zalsavex.Plugin.Revit.Tests;
 
@@ -63,6 +68,22 @@ public class ExtractionTests(RevitAddinHost host)
             .OfType<DomainMesh>()
             .Single(m => m.ExternalProperties?.RevitCategoryValue?.Value == DomainRevitCategory.Walls);
         Assert.Contains("W1", wall.Properties!.Values);
+    }
+
+    /// <summary>
+    /// The reference box of a stairs landing turned in plan lies along its footprint: the 10 ft square landing, its
+    /// sides along (3, 4) and (-4, 3), is 3.048 m across both ways, not the 14 ft of the world axes.
+    /// </summary>
+    [Fact]
+    public void RotatedLandingGetsItsReferenceBoxAlongItsFootprint()
+    {
+        var document = host.Open("rotated-landing.json");
+        var view = (View3D)document.GetElement(new ElementId(30));
+        var meshes = host.OnMainThread(() => StairsExporter.Export((Stairs)document.GetElement(new ElementId(200)), view, new GeometryElementCache(view),
+            new UnitSettings(DomainUnit.Foot, DomainUnit.Meter), Guid.NewGuid(), -1, new DomainExternalProperties(), null, true, NullLogger.Instance));
+        var planes = meshes[0].ReferenceGeometry!.Entries!.ToDictionary(e => e.Name!, e => e.Plane!.Origin);
+        Assert.Equal(3.048, Math.Sqrt(planes["landing_1_box_min_x"].DistanceSquared(planes["landing_1_box_max_x"])), 6);
+        Assert.Equal(3.048, Math.Sqrt(planes["landing_1_box_min_y"].DistanceSquared(planes["landing_1_box_max_y"])), 6);
     }
 
     private static IEnumerable<double> Xs(DomainMesh mesh) => mesh.Vertices!.Where((_, i) => i % 3 == 0);

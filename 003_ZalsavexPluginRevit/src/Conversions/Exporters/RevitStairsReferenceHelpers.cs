@@ -895,8 +895,7 @@ namespace Zalsavex.Plugin.Revit.Conversions.Exporters
         }
 
         /// <summary>
-        /// Takes the direction from the first footprint point to the last. For a closed loop whose
-        /// ends meet, this direction is zero and the caller falls back to the world axes.
+        /// Takes the direction of the footprint's first edge, from its first point to the next.
         /// </summary>
         private static bool TryGetPlanAxes(List<XYZ> planPoints, out XYZ axisX, out XYZ axisY)
         {
@@ -906,7 +905,7 @@ namespace Zalsavex.Plugin.Revit.Conversions.Exporters
                 return false;
             }
 
-            XYZ delta = planPoints[planPoints.Count - 1] - planPoints[0];
+            XYZ delta = planPoints[1] - planPoints[0];
             delta = new XYZ(delta.X, delta.Y, 0.0);
             if (delta.IsZeroLength())
             {

@@ -698,7 +698,19 @@ namespace Autodesk.Revit.DB.Architecture
     {
         public double BaseElevation => Property(nameof(BaseElevation), 0.0);
         public double Thickness => Property(nameof(Thickness), 0.0);
-        public CurveLoop GetFootprintBoundary() => new CurveLoop();
+
+        /// <summary>Lines through the corners listed in "Footprint" ([[x,y,z], ...]), closed back to the first.</summary>
+        public CurveLoop GetFootprintBoundary()
+        {
+            var loop = new CurveLoop();
+            var corners = Properties.TryGetValue("Footprint", out var value) ? value.EnumerateArray().Select(StandIn.DocumentFile.ReadXyz).ToList() : new List<XYZ>();
+            for (var i = 0; i < corners.Count; i++)
+            {
+                loop.Append(Line.CreateBound(corners[i], corners[(i + 1) % corners.Count]));
+            }
+
+            return loop;
+        }
     }
 
     public class MultistoryStairs : Element

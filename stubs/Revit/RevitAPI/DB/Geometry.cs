@@ -776,6 +776,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Curve> curves = new();
 
+        public void Append(Curve curve) => curves.Add(curve);
         public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -19,7 +19,8 @@
 // String value, a number with a fraction or exponent a Double, a whole number an Integer, {"elementId": n} an ElementId.
 // "properties" hold the values a class exposes beyond parameters, by member name (e.g. Elevation, SheetNumber,
 // ViewType, IsTemplate, ViewDirection [x,y,z], Outline [minU,minV,maxU,maxV], SectionBox {min,max},
-// SheetId/ViewId/SuperComponentId/FamilyId ids, HiddenCategoryIds [ids], Color [r,g,b], LinkDocument "other.json").
+// SheetId/ViewId/SuperComponentId/FamilyId ids, HiddenCategoryIds [ids], Color [r,g,b], LinkDocument "other.json",
+// a stairs landing's Footprint [[x,y,z], ...]).
 using System;
 using System.Collections.Generic;
 using System.IO;
