@@ -94,14 +94,11 @@ namespace Zalsavex.Plugin.Revit.Extracting.Model
 			}
 		}
 
-		/// <summary>
-		/// Unlike the document version, import instances are rejected here, so a component that is
-		/// an import instance makes a deep copy throw.
-		/// </summary>
 		private static RevitInstanceNodeBase CopyInstanceNode(RevitInstanceNodeBase source) => source switch
 		{
 			RevitFamilyInstanceNode familyInstance => new RevitFamilyInstanceNode(familyInstance),
 			RevitLinkInstanceNode linkInstance => new RevitLinkInstanceNode(linkInstance),
+			RevitImportInstanceNode importInstance => new RevitImportInstanceNode(importInstance),
 			_ => throw new System.NotSupportedException($"Unsupported instance node type: {source.GetType()}")
 		};
 	}
