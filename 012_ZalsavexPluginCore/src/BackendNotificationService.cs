@@ -152,8 +152,9 @@ namespace Zalsavex.Plugin.Core
                 // start from raising a Connected state.
                 if (this.clientStarted && this.notificationsClient is ZalsavexV2NotificationsClient)
                 {
-                    // ZalsavexV2 connects the SignalR hub asynchronously, so the synchronous Connected event is missed.
-                    this.OnStateChanged(this.State);
+                    // ZalsavexV2 connects each channel asynchronously once it is opened, so the synchronous Connected
+                    // event is missed; raising it here replays the subscriptions kept over a stop.
+                    this.OnStateChanged(NotificationsClientState.Connected);
                 }
             }
             finally
@@ -191,10 +192,14 @@ namespace Zalsavex.Plugin.Core
                     this.logger.LogWarning(
                         "Notification client is {State}; skipping hub unsubscribe.", this.State);
                 }
-                // Subscription state is cleared only on the started path. A stop that comes after
+                // Subscription state is cleared only once the user has signed out. A stop that
+                // restarts the client (a connection refresh, a backend switch) or that comes after
                 // a failed start keeps the registered subscribers, so the next start can replay
                 // them.
-                this.ClearSubscriptionState();
+                if (!this.userCredentialsProvider.IsUserLoggedIn)
+                {
+                    this.ClearSubscriptionState();
+                }
             }
             else
             {
@@ -254,7 +259,7 @@ namespace Zalsavex.Plugin.Core
                 // Do the teardown/restart off the caller's thread.
                 return Task.Run(async () =>
                 {
-                    // Stop clears the subscription state and tears the dead client down; Start then
+                    // Stop tears the dead client down and keeps the subscription state; Start then
                     // reconnects the transport and re-establishes the project channels.
                     await this.StopAsync().ConfigureAwait(false);
                     await this.StartAsync().ConfigureAwait(false);
@@ -903,7 +908,7 @@ namespace Zalsavex.Plugin.Core
             }
         }
 
-        // Clears every subscription when the service stops.
+        // Clears every subscription when the service is disposed, or stopped after sign-out.
         private void ClearSubscriptionState()
         {
             lock (this.stateLock)

@@ -40,7 +40,7 @@ public interface IBackendNotificationService : IAsyncDisposable
     /// <summary>Starts the connection (no-op if already negotiating or connected).</summary>
     Task StartAsync();
 
-    /// <summary>Stops the connection and clears all watch state.</summary>
+    /// <summary>Stops the connection; once the user has signed out, also clears all watch state.</summary>
     Task StopAsync();
 
     /// <summary>Tears the underlying connection down (revoking the old JWT) and starts a

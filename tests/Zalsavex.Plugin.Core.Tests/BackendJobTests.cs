@@ -311,6 +311,32 @@ public class BackendJobTests
     }
 
     [Fact]
+    public async Task ASubscriberKeepsReceivingAfterARefreshStopsAndStartsTheConnection()
+    {
+        await using var session = await StartAsync(ZalsavexBackendVersion.Zalsavex2);
+        var project = await SharedProjectAsync(session);
+        var notifications = Get<IBackendNotificationService>();
+        await notifications.StartAsync();
+        var received = new TaskCompletionSource<ModelsChange>();
+        using var token = notifications.SubscribeToProjectModelsChanges(project, r => received.TrySetResult(r));
+        await WaitForAsync(() => notifications.State == Notifications.NotificationsClientState.Connected);
+
+        // What a connection refresh does with a started client.
+        await notifications.StopAsync();
+        await notifications.StartAsync();
+
+        var persistence = await session.PersistenceAsync(Bob);
+        var change = await UntilReceivedAsync(received, async () =>
+        {
+            var entity = new Entity { EntityId = Bytes(Guid.NewGuid()) };
+            entity.Components.Add(new Component { TypeTag = 1, Value = ByteString.CopyFromUtf8("x") });
+            await persistence.ApplyChangesetAsync(new Changeset { ProjectId = Bytes(project.ProjectGuid!.Value), ModelId = Bytes(Guid.NewGuid()), Changes = { entity } });
+        });
+
+        Assert.Equal(ModelsChangeType.Added, change.Type);
+    }
+
+    [Fact]
     public async Task HubCallbacksRegisteredBeforeTheStartReceiveEvents()
     {
         await using var session = await StartAsync(ZalsavexBackendVersion.Zalsavex1);
