@@ -182,9 +182,11 @@ public sealed class BackendNotificationService : IBackendNotificationService, IA
 
             // Only the V2 client gets a state push here. Anything the V1 client reports arrives
             // through its own StateChanged event, which is hooked up when the client is created.
+            // V2 connects each channel only once it is opened, so Connected is raised here and
+            // replays the subscriptions kept over a stop.
             if (clientStarted && notificationsClient is ZalsavexV2NotificationsClient)
             {
-                OnStateChanged(State);
+                OnStateChanged(NotificationsClientState.Connected);
             }
         }
         finally
@@ -197,7 +199,8 @@ public sealed class BackendNotificationService : IBackendNotificationService, IA
     {
         // A started client is unhooked from the server's project created and deleted callbacks
         // only while Connected. While Reconnecting the hub calls are skipped silently; in any
-        // other state a warning is logged. All local subscription state is dropped in every case.
+        // other state a warning is logged. Local subscription state is dropped only once the user
+        // has signed out, so a restart (a connection refresh, a backend switch) replays it.
         if (clientStarted)
         {
             if (State == NotificationsClientState.Connected && Client is not null)
@@ -222,7 +225,8 @@ public sealed class BackendNotificationService : IBackendNotificationService, IA
                 logger.LogWarning("Notification client is {State}; skipping hub unsubscribe.", State);
             }
 
-            ClearSubscriptionState();
+            if (!userCredentialsProvider.IsUserLoggedIn)
+                ClearSubscriptionState();
         }
         else
         {
