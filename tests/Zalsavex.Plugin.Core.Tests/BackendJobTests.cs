@@ -109,6 +109,19 @@ public class BackendJobTests
     }
 
     [Fact]
+    public async Task OnBackend2AProjectIsDeletedByItsGuid()
+    {
+        await using var session = await StartAsync(ZalsavexBackendVersion.Zalsavex2);
+        var transport = Get<ITransport>();
+        var organizationId = await OrganizationIdAsync();
+        var project = (await transport.CreateProject("Annex", organizationId, null, None))!;
+
+        // The panel hands a backend-2 project on by its GUID.
+        Assert.True(await transport.DeleteProject(new DomainProject { ProjectGuid = project.ProjectGuid }, None));
+        Assert.DoesNotContain(await transport.GetOrganizationProjects(organizationId, true, None), p => p.ProjectGuid == project.ProjectGuid);
+    }
+
+    [Fact]
     public async Task ACancelledAssetsRefreshTellsSubscribersItIsNoLongerSyncing()
     {
         await using var session = await StartAsync(ZalsavexBackendVersion.Zalsavex1);

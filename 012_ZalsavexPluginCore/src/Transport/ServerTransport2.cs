@@ -156,7 +156,7 @@ public sealed class ServerTransport2 : ITransport
         var projectDeleted = false;
         try
         {
-            await this.DeleteHttp($"/v1/projects/{project.ProjectId}", cancellationToken);
+            await this.DeleteHttp($"/v1/projects/{project.ProjectGuid}", cancellationToken);
             projectDeleted = true;
         }
         catch (HttpRequestException ex)
