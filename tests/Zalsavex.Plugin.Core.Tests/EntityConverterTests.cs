@@ -66,6 +66,17 @@ public class EntityConverterTests
     }
 
     [Fact]
+    public void ModelRootCarriesADocumentReference()
+    {
+        var model = new DomainThreeDModelDynamicAsset { ObjectId = ModelId, Name = "Tower", IsModel = true };
+
+        var entity = DomainToGrpcChangesetConverter.ToEntity(model, ModelId, [], instanceProperties: true);
+
+        var ifc = Assert.Single(entity.Components, c => c.TypeTag == ComponentTypeTags.IfcValue);
+        Assert.Equal(Zalsavex.Data.External.V1.Ifc.DocumentReference, Zalsavex.Data.External.V1.IfcValue.Parser.ParseFrom(ifc.Value).Value);
+    }
+
+    [Fact]
     public void UnnamedInstanceKeepsItsTurnThroughAnEntity()
     {
         // A quarter turn about Z with a translation, laid out as the hosts write it: rows are the

@@ -147,7 +147,7 @@ public static class ThreeDModelDynamicAssetToEntityConverter
     }
 
     /// <summary>
-    /// Always writes an IfcValue of Wall; nothing from the asset affects it.
+    /// Always writes an IfcValue of DocumentReference; nothing from the asset affects it.
     /// </summary>
     private static void AddDocumentReferenceComponent(List<Component> components)
     {
@@ -156,7 +156,7 @@ public static class ThreeDModelDynamicAssetToEntityConverter
             TypeTag = ComponentTypeTags.IfcValue,
             Value = new Zalsavex.Data.External.V1.IfcValue
             {
-                Value = Zalsavex.Data.External.V1.Ifc.Wall
+                Value = Zalsavex.Data.External.V1.Ifc.DocumentReference
             }.ToByteString()
         });
     }
